@@ -1,0 +1,5 @@
+namespace ObtaVex.Services;
+
+public sealed partial class DashboardAnalyticsService
+{
+}

@@ -1,0 +1,7 @@
+using ObtaVex.Services.Interfaces;
+
+namespace ObtaVex.Services;
+
+public partial class GSTEngine : IGSTEngine
+{
+}

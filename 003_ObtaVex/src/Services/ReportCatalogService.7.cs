@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
+using ObtaVex.Services.Excel;
+using ObtaVex.Services.Iscan;
+using ObtaVex.Services.Reporting;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.ViewModels.SaleReturn;
+using ObtaVex.Services.Menu;
+using ObtaVex.Services.PosBilling;
+using ObtaVex.Services.SaleReturn;
+using System.Data;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+
+namespace ObtaVex.Services
+{
+    /// <summary>Executes report types and builds legacy screen result shells.</summary>
+    public static partial class ReportCatalogService
+    {
+        static async Task<ReportScreenResult> RunMPispReportAsync(IReportEngine engine, ReportRunOptions runOptions)
+        {
+            List<DailyItemSaleStockRow> rows = await engine.GenerateDailyItemSaleStockSummary(runOptions);
+            // A row counts toward reorder if it has a positive suggested quantity or its status is
+            // one of the two stock-shortage strings.
+            int needReorder = rows.Count(r => r.SuggestedOrderQty > 0 || r.Status == "Out of Stock" || r.Status == "Below Min");
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = "Item Sale + Stock",
+                Summary = Summary(
+                    $"Items sold: {rows.Count}",
+                    $"Need reorder: {needReorder}",
+                    $"Sale amount: ₹ {rows.Sum(r => r.SaleAmount):N2}"),
+                DrillHint = "Double-click product to open item ledger."
+            };
+        }
+
+        static async Task<ReportScreenResult> RunMExpiredReportAsync(IReportEngine engine, ReportRunOptions runOptions)
+        {
+            // With no expiry date given, the cutoff defaults to the end of the current month; any
+            // time of day is dropped.
+            DateTime expiryUpto = runOptions.Runtime?.ExpiryUpto?.Date ?? StockReportRules.EndOfMonth(DateTime.Today);
+            var rows = await engine.GenerateExpiredStockReport(expiryUpto);
+            return ListResult(rows, "Expired Stock", $"Expiry upto {expiryUpto:dd-MM-yyyy}: {rows.Count}");
+        }
+
+        static async Task<ReportScreenResult> RunMGstAnalyticalFamilyAsync(
+            IReportEngine engine,
+            GstAnalyticalSide side,
+            GstAnalyticalKind kind,
+            ReportRunOptions runOptions,
+            string sheetName)
+        {
+            List<GstAnalyticalRow> rows = await engine.GenerateGstAnalyticalReport(side, kind, runOptions);
+            string mode = runOptions.DetailMode == ReportDetailMode.Summary ? "Summary" : "Detail";
+            // Grouping or date/month totals switch to display rows; in that case the summary
+            // counts only Data rows and omits the amount totals.
+            if ((runOptions.GroupHierarchy != null && runOptions.GroupHierarchy.Count > 0)
+                || runOptions.ShowDateTotals || runOptions.ShowMonthTotals)
+            {
+                var displayRows = rows.Select(ToGstDisplayRow).ToList();
+                displayRows = ReportResultBuilder.ApplyHierarchyToDisplayRows(displayRows, runOptions);
+                return DisplayRowResult(
+                    displayRows,
+                    sheetName,
+                    $"{sheetName} ({mode}): {displayRows.Count(r => r.RowKind == ReportRowKind.Data)} rows",
+                    "Esc = back to options. Use Detail/Summary and Sale/Return on the options screen.");
+            }
+
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = sheetName,
+                Summary = Summary(
+                    $"{sheetName} ({mode}): {rows.Count} rows",
+                    $"Taxable: ₹ {rows.Sum(r => r.TaxableAmount):N2}",
+                    $"GST: ₹ {rows.Sum(r => r.GSTAmount):N2}",
+                    $"Net: ₹ {rows.Sum(r => r.InvoiceValue):N2}"),
+                DrillHint = "Esc = back to options. Use Detail/Summary and Sale/Return on the options screen."
+            };
+        }
+
+        static async Task<ReportScreenResult> RunNearExpiryAsync(IReportEngine engine, ReportRuntimeOptions options)
+        {
+            var rows = await engine.GenerateNearExpiryReport(options.MonthsAhead);
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = "Near Expiry",
+                Summary = Summary(
+                    $"Batches: {rows.Count}",
+                    $"MRP Value: ₹ {rows.Sum(r => r.MRPValue):N2}")
+            };
+        }
+
+        static async Task<ReportScreenResult> RunPendingPurchaseReturnChallanClaimsAsync(IReportEngine engine, ReportFilter filter)
+        {
+            var rows = await engine.GeneratePendingPurchaseReturnChallanClaims(filter);
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = "Pending PRC Claims",
+                Summary = Summary(
+                    $"Rows: {rows.Count}",
+                    $"Pending: ₹ {rows.GroupBy(r => r.ChallanNo).Sum(g => g.First().PendingAmount):N2}")
+            };
+        }
+
+        static async Task<ReportScreenResult> RunPendingSchemeClaimsAsync(IReportEngine engine, ReportFilter filter)
+        {
+            var rows = await engine.GeneratePendingSchemeClaims(filter);
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = "Pending Scheme Claims",
+                Summary = Summary(
+                    $"Rows: {rows.Count}",
+                    $"Pending: ₹ {rows.GroupBy(r => r.ClaimNo).Sum(g => g.First().PendingAmount):N2}")
+            };
+        }
+
+        /// <summary>
+        /// Builds the day-movement summary for the current company and, when a compare company is
+        /// set, merges the other company's movement into it by (item, batch, expiry).
+        /// </summary>
+        static async Task<ReportScreenResult> RunDailyItemSaleReturnStockSummaryAsync(
+            IReportEngine engine,
+            ReportRunOptions runOptions,
+            IServiceProvider? services)
+        {
+            // These config values are written into the caller's options object, so they persist
+            // after this call returns.
+            runOptions.Config["IncludeReturnColumn"] = "true";
+            runOptions.Config["CummulativeToDate"] = "false";
+            // SourceToDate wins over ToDate; with neither set the report runs to today.
+            runOptions.Runtime.ToDate = runOptions.Runtime.SourceToDate ?? runOptions.Runtime.ToDate ?? DateTime.Today;
+            int sourceCompanyId = App.CurrentCompanyId;
+            List<ReportDisplayRow> displayRows;
+            // The first pass is pinned to the company current at entry, so the compare pass below
+            // cannot leak into it.
+            using (new Data.CompanyScopeData.ScopedCompanySession(sourceCompanyId))
+                displayRows = await engine.GenerateDailyItemSaleReturnStockSummary(runOptions);
+            if (services != null && runOptions.Runtime.CompareWithCompanyId is > 0 and var compareCompanyId)
+            {
+                // A separate engine instance is resolved for the compare company, and it runs
+                // inside that company's scoped session.
+                var compareEngine = services.GetRequiredService<IReportEngine>();
+                using (new Data.CompanyScopeData.ScopedCompanySession(compareCompanyId))
+                {
+                    var compareRows = await compareEngine.GenerateDailyItemSaleReturnStockSummary(runOptions);
+                    // ToDictionary throws if two current rows share the same (item, batch, expiry)
+                    // key. Rows without an ItemId are left out of the match entirely.
+                    var byKey = displayRows.Where(r => r.ItemId.HasValue)
+                        .ToDictionary(r => (r.ItemId!.Value, r.Batch, r.Expiry));
+                    foreach (var compare in compareRows.Where(r => r.ItemId.HasValue))
+                    {
+                        if (byKey.TryGetValue((compare.ItemId!.Value, compare.Batch, compare.Expiry), out var current))
+                        {
+                            // On a match, the movement columns are overwritten with the compare
+                            // company's figures. ClosingStock is kept as the current company's
+                            // value and sits beside ComparedClosingStock.
+                            current.ComparedClosingStock = compare.ClosingStock;
+                            current.OpeningStock = compare.OpeningStock;
+                            current.PurchaseQty = compare.PurchaseQty;
+                            current.PurRetQty = compare.PurRetQty;
+                            current.ScrapQty = compare.ScrapQty;
+                            current.AdjPlusQty = compare.AdjPlusQty;
+                            current.AdjMinusQty = compare.AdjMinusQty;
+                            current.COQty = compare.COQty;
+                            current.CRQty = compare.CRQty;
+                        }
+                        else
+                        {
+                            // A key present only in the compare company is appended as a DateTotal
+                            // row marked "Added". Because it is not a Data row, it is left out of
+                            // the row count in the summary.
+                            var added = ToCompanyMovementRow(compare);
+                            added.RowKind = ReportRowKind.DateTotal;
+                            ReportResultBuilder.MarkCompanyMovementRow(added, "Added");
+                            displayRows.Add(added);
+                        }
+                    }
+
+                    // This pass also visits the rows appended above; those came from compareRows,
+                    // so they always match and are skipped.
+                    foreach (var current in displayRows.Where(r => r.ItemId.HasValue))
+                    {
+                        // This is a linear scan of compareRows for each current row, so the cost
+                        // grows with the product of the two row counts.
+                        if (compareRows.Any(r => r.ItemId == current.ItemId && r.Batch == current.Batch && r.Expiry == current.Expiry))
+                            continue;
+                        // A key missing from the compare company has its movements zeroed and its
+                        // closing reset to the ledger total, then it is marked "Removed".
+                        current.OpeningStock = 0m;
+                        current.PurchaseQty = current.PurRetQty = current.ScrapQty = 0m;
+                        current.AdjPlusQty = current.AdjMinusQty = current.COQty = current.CRQty = 0m;
+                        current.ComparedClosingStock = 0m;
+                        current.ClosingStock = current.TotalLedgerClosing;
+                        ReportResultBuilder.MarkCompanyMovementRow(current, "Removed");
+                    }
+
+                    // The hierarchy is reapplied after the merge so that the added and removed
+                    // rows take part in grouping.
+                    displayRows = ReportResultBuilder.ApplyHierarchyToDisplayRows(displayRows, runOptions);
+                }
+            }
+            return DisplayRowResult(
+                displayRows,
+                "Day Movement Stock Summary",
+                $"Day Movement Stock Summary: {displayRows.Count(r => r.RowKind == ReportRowKind.Data)} rows",
+                "Esc = back to options.");
+        }
+    }
+}

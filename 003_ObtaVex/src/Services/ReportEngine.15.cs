@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
+using ObtaVex.Services.Interfaces;
+
+namespace ObtaVex.Services
+{
+    public partial class ReportEngine : IReportEngine
+    {
+        /// <summary>
+        /// A zero or negative month count puts the cutoff at or before today, so the result is
+        /// empty.
+        /// </summary>
+        public async Task<List<ObtaVex.Models.DTOs.ExpiryStockRow>> GetExpiryStockAsync(int monthsAhead)
+        {
+            // Stock batches with a current balance and an expiry within the window
+            // from today.
+            var cutoff = DateTime.Today.AddMonths(monthsAhead);
+            // The window excludes batches expiring today and includes those expiring exactly on
+            // the cutoff. Example: with 3 months ahead, today 10 Jan gives a cutoff of 10 Apr.
+            var batches = await GetYearCtx().StockBatches
+                .AsNoTracking()
+                .Where(b => b.ClosingQty > 0 && b.ExpiryDate.HasValue
+                            && b.ExpiryDate.Value <= cutoff
+                            && b.ExpiryDate.Value > DateTime.Today)
+                .OrderBy(b => b.ExpiryDate)
+                .ToListAsync();
+
+            // Product names/codes live in the shared MASTER database ([LAW3-W2]),
+            // not the per-year DB — batch them in one query to vanish the N+1.
+            var productIds = batches.Select(b => b.ProductId).Distinct().ToList();
+            // Each row is looked up in this dictionary, so a product missing from master yields
+            // blank code and name rather than dropping the batch.
+            var products = await GetMasterCtx().Products
+                .AsNoTracking()
+                .Where(p => productIds.Contains(p.Id))
+                .ToDictionaryAsync(p => p.Id, p => new { p.Code, p.ItemName });
+
+            return batches.Select(b => new ObtaVex.Models.DTOs.ExpiryStockRow
+            {
+                ExpiryDate  = b.ExpiryDate!.Value,
+                ProductCode = products.TryGetValue(b.ProductId, out var p) ? p.Code : "",
+                ProductName = products.TryGetValue(b.ProductId, out var p2) ? p2.ItemName : "",
+                BatchNo     = b.BatchNo,
+                GRN_No      = b.GRN_No,
+                Quantity    = b.ClosingQty,
+                Rate        = b.Rate,
+                CostValue   = b.ClosingCostValue(),
+            }).ToList();
+        }
+
+        public async Task<List<ObtaVex.Models.DTOs.NegativeStockRow>> GetNegativeStockAsync()
+        {
+            // Stock batches with a NEGATIVE balance.
+            var batches = await GetYearCtx().StockBatches.AsNoTracking()
+                .Where(b => b.ClosingQty < 0)
+                .ToListAsync();
+
+            // Product names/codes live in the shared MASTER database ([LAW3-W2]).
+            var productIds = batches.Select(b => b.ProductId).Distinct().ToList();
+            var products = await GetMasterCtx().Products.AsNoTracking()
+                .Where(p => productIds.Contains(p.Id))
+                .ToDictionaryAsync(p => p.Id, p => new { p.Code, p.ItemName });
+
+            // The rows keep the order in which the database returned them, because this query does
+            // not sort them.
+            return batches.Select(b => new ObtaVex.Models.DTOs.NegativeStockRow
+            {
+                ProductCode = products.TryGetValue(b.ProductId, out var p) ? p.Code : "",
+                ProductName = products.TryGetValue(b.ProductId, out var p2) ? p2.ItemName : "",
+                BatchNo     = b.BatchNo,
+                GRN_No      = b.GRN_No,
+                Quantity    = b.ClosingQty,
+                Rate        = b.Rate,
+                CostValue   = b.ClosingCostValue(),
+            }).ToList();
+        }
+
+        public async Task<List<ObtaVex.Models.DTOs.NonMovingStockRow>> GetNonMovingStockAsync(int days)
+        {
+            // Negative day counts are clamped to zero, so the cutoff is never later than today and
+            // only products with no issue at all, or an issue before today, can qualify.
+            var cutoff = DateTime.Today.AddDays(-Math.Max(days, 0));
+            var master = GetMasterCtx();
+
+            // Last issue date per product from Return transactions.
+            var lastIssueByProduct = await GetYearCtx().Transactions.AsNoTracking()
+                .Where(t => t.TransactionType == ObtaVex.Models.TransactionType.Return && !t.IsReversed)
+                .GroupBy(t => t.ProductId)
+                .Select(g => new { ProductId = g.Key, LastIssue = g.Max(t => t.ReceivedDate) })
+                .ToDictionaryAsync(x => x.ProductId, x => x.LastIssue);
+
+            // Products with a current balance, but no recent movement.
+            var products = await master.Products.AsNoTracking()
+                .ToListAsync();
+
+            var result = new List<ObtaVex.Models.DTOs.NonMovingStockRow>();
+            foreach (var p in products)
+            {
+                // One balance query runs per master product, so the cost grows with the full
+                // product list, not just stocked products. Only positive batches are summed, so a
+                // negative batch never offsets a positive one.
+                var balance = await GetYearCtx().StockBatches.AsNoTracking()
+                    .Where(b => b.ProductId == p.Id && b.ClosingQty > 0)
+                    .SumAsync(b => (decimal?)b.ClosingQty) ?? 0;
+                if (balance <= 0) continue;
+
+                var lastIssue = lastIssueByProduct.TryGetValue(p.Id, out var d) ? d : (DateTime?)null;
+                // A product that was never issued always counts as non-moving while it has a
+                // positive balance.
+                if (lastIssue == null || lastIssue < cutoff)
+                {
+                    result.Add(new ObtaVex.Models.DTOs.NonMovingStockRow
+                    {
+                        ProductCode   = p.Code,
+                        ProductName   = p.ItemName,
+                        StockQty      = balance,
+                        LastIssueDate = lastIssue,
+                        DaysInStock   = lastIssue == null
+                            ? (int)(DateTime.Now - p.CreatedAt).TotalDays
+                            : (int)(DateTime.Today - lastIssue.Value).TotalDays,
+                    });
+                }
+            }
+            return result;
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
+using ObtaVex.Services.Interfaces;
+
+namespace ObtaVex.Services
+{
+    /// <summary>
+    /// Master Reports engine — sales register compute, salesman performance, top parties, etc.
+    /// </summary>
+    public partial class ReportEngine : IReportEngine
+    {
+        public async Task<SalesRegisterReportData> GetSalesRegisterAsync(DateTime from, DateTime to)
+        {
+            // Invoices live in the financial-year database and series names in master, so two
+            // contexts are used and the names are looked up separately rather than joined.
+            await using var yearCtx = GetYearCtx();
+            await using var masterCtx = GetMasterCtx();
+
+            // Both ends of the range are inclusive. If the dates carry a time, a `to` of midnight
+            // leaves out invoices later that same day.
+            var salesRows = await yearCtx.SalesInvoices.AsNoTracking()
+                .Where(s => s.InvoiceDate >= from && s.InvoiceDate <= to && s.IsActive)
+                .GroupBy(s => s.BillSeriesId)
+                .Select(g => new { BillSeriesId = g.Key, Amount = g.Sum(s => s.NetTotal), Count = g.Count() })
+                .ToListAsync();
+
+            var salesReturnRows = await yearCtx.SalesReturns.AsNoTracking()
+                .Where(r => r.ReturnDate >= from && r.ReturnDate <= to && r.IsActive)
+                .GroupBy(r => r.BillSeriesId)
+                .Select(g => new { BillSeriesId = g.Key, Amount = g.Sum(r => r.NetTotal), Count = g.Count() })
+                .ToListAsync();
+
+            // The two lists are merged so that a series that has only returns in the range still
+            // gets its name resolved.
+            var seriesIds = salesRows.Select(s => s.BillSeriesId)
+                .Concat(salesReturnRows.Select(s => s.BillSeriesId))
+                .Distinct()
+                .ToList();
+
+            var seriesMap = await masterCtx.BillSeries.AsNoTracking()
+                .Where(s => seriesIds.Contains(s.Id))
+                .Select(s => new { s.Id, s.Series })
+                .ToDictionaryAsync(s => s.Id, s => s.Series ?? "");
+
+            return new SalesRegisterReportData
+            {
+                Rows = salesRows.Select(s => new SalesRegisterReportRow
+                {
+                    SeriesName = seriesMap.TryGetValue(s.BillSeriesId, out var sn) ? sn : "—",
+                    Amount = s.Amount,
+                    BillCount = s.Count
+                }).OrderBy(r => r.SeriesName).ToList(),
+                ReturnRows = salesReturnRows.Select(r => new SalesReturnRegisterReportRow
+                {
+                    SeriesName = seriesMap.TryGetValue(r.BillSeriesId, out var sn) ? sn : "—",
+                    Amount = r.Amount,
+                    BillCount = r.Count
+                }).OrderBy(r => r.SeriesName).ToList(),
+                SalesTotal = salesRows.Sum(s => s.Amount),
+                SalesReturnTotal = salesReturnRows.Sum(r => r.Amount),
+                SalesBillCount = salesRows.Sum(s => s.Count),
+                SalesReturnBillCount = salesReturnRows.Sum(r => r.Count)
+            };
+        }
+
+        /// <summary>
+        /// Sales-team performance: totals rung on each salesman's invoices in the date
+        /// range, by header (not line) amounts so the numbers reconcile with the bills
+        /// a rep actually delivered. Salesman names come from master; one batched name
+        /// lookup, no N+1.
+        /// </summary>
+        public async Task<List<SalesmanPerformanceRow>> GetSalesmanPerformanceAsync(DateTime from, DateTime to)
+        {
+            var yearCtx = GetYearCtx();
+            var masterCtx = GetMasterCtx();
+
+            // Invoices with no salesman are left out, so these totals can be lower than the
+            // register's sales total.
+            var rows = await yearCtx.SalesInvoices.AsNoTracking()
+                .Where(s => s.InvoiceDate >= from && s.InvoiceDate <= to && s.SalesmanId.HasValue)
+                .GroupBy(s => s.SalesmanId!.Value)
+                .Select(g => new
+                {
+                    SalesmanId = g.Key,
+                    TotalSales = g.Sum(s => s.NetTotal),
+                    InvoiceCount = g.Count()
+                })
+                .ToListAsync();
+
+            var salesmanIds = rows.Select(s => s.SalesmanId).ToList();
+            var salesmen = await masterCtx.Salesmen.AsNoTracking()
+                .Where(s => salesmanIds.Contains(s.Id))
+                .ToDictionaryAsync(s => s.Id, s => s.Name);
+
+            return rows
+                .Select(r => new SalesmanPerformanceRow
+                {
+                    SalesmanName = salesmen.TryGetValue(r.SalesmanId, out var name) ? name : $"Salesman #{r.SalesmanId}",
+                    TotalSales = r.TotalSales,
+                    InvoiceCount = r.InvoiceCount
+                })
+                .OrderByDescending(r => r.TotalSales)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Top-N parties ranked by net sales in the date range. The ranking and the
+        /// Take(topN) run in the query; party codes and names come from master in one
+        /// batched lookup.
+        /// </summary>
+        public async Task<List<TopNRow>> GetTopNPartiesAsync(DateTime from, DateTime to, int topN)
+        {
+            var yearCtx = GetYearCtx();
+            var masterCtx = GetMasterCtx();
+
+            // Ordering happens before Take, so the database returns the highest totals. A topN of
+            // 0 yields an empty list.
+            var rollup = await yearCtx.SalesInvoices.AsNoTracking()
+                .Where(s => s.InvoiceDate >= from && s.InvoiceDate <= to)
+                .GroupBy(s => s.PartyId)
+                .Select(g => new { PartyId = g.Key, TotalAmount = g.Sum(s => s.NetTotal), Count = g.Count() })
+                .OrderByDescending(r => r.TotalAmount)
+                .Take(topN)
+                .ToListAsync();
+
+            var partyIds = rollup.Select(s => s.PartyId).ToList();
+            var parties = await masterCtx.Parties.AsNoTracking()
+                .Where(p => partyIds.Contains(p.Id))
+                .ToDictionaryAsync(p => p.Id, p => new { p.Code, p.Name });
+
+            return rollup
+                .Select(s => new TopNRow
+                {
+                    PartyCode = parties.TryGetValue(s.PartyId, out var p) ? p.Code : $"#{s.PartyId}",
+                    PartyName = parties.TryGetValue(s.PartyId, out var q) ? q.Name : $"Party #{s.PartyId}",
+                    TotalAmount = s.TotalAmount,
+                    InvoiceCount = s.Count
+                })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Maps each product id to its division name and a sort key. Products with no matching
+        /// item-division pair are absent from the result, so callers must handle missing keys.
+        /// </summary>
+        private async Task<Dictionary<int, ProductDivisionInfo>> LoadProductDivisionMapAsync(
+            List<int> productIds, MasterDbContext masterCtx)
+        {
+            // A null list is rejected, while an empty list just returns an empty map.
+            if (productIds == null)
+                throw new ArgumentNullException(nameof(productIds));
+
+            // Non-positive ids are dropped, and duplicates are removed so each id is queried only
+            // once.
+            var ids = productIds
+                .Where(id => id > 0)
+                .Distinct()
+                .ToList();
+
+            // Returning early here avoids sending a query with an empty Contains list.
+            if (ids.Count == 0)
+                return new Dictionary<int, ProductDivisionInfo>();
+
+            // Batching keeps each IN list bounded. For example, 2,500 ids run as three queries of
+            // 1,000, 1,000 and 500.
+            var batchSize = 1000;
+            var map = new Dictionary<int, ProductDivisionInfo>();
+
+            for (int i = 0; i < ids.Count; i += batchSize)
+            {
+                var batch = ids.Skip(i).Take(batchSize).ToList();
+
+                // This is an inner join, so an item whose DivisionId matches no division never
+                // appears in the rows.
+                var rows = await (
+                    from item in masterCtx.Items.AsNoTracking()
+                    join division in masterCtx.Divisions.AsNoTracking()
+                        on item.DivisionId equals division.Id
+                    where batch.Contains(item.Id)
+                    select new
+                    {
+                        // The sort key falls back from Code to Name to the division id as text, so
+                        // it is set whenever a division row exists.
+                        item.Id,
+                        DivisionName = division.Name,
+                        DivisionSortOrder = division.Code
+                                            ?? division.Name
+                                            ?? division.Id.ToString()
+                    }
+                ).ToListAsync();
+
+                foreach (var row in rows)
+                {
+                    // Ids are distinct across batches, so the indexer never overwrites a value
+                    // from an earlier batch.
+                    map[row.Id] = new ProductDivisionInfo
+                    {
+                        DivisionName = string.IsNullOrWhiteSpace(row.DivisionName)
+                            ? "Unassigned"
+                            : row.DivisionName,
+
+                        SortOrder = string.IsNullOrWhiteSpace(row.DivisionSortOrder)
+                            ? row.Id.ToString()
+                            : row.DivisionSortOrder!
+                    };
+                }
+            }
+
+            return map;
+        }
+    }
+}

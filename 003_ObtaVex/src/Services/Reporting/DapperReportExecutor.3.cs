@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using ObtaVex.Models.DTOs;
+
+namespace ObtaVex.Services.Reporting;
+
+public sealed partial class DapperReportExecutor
+{
+    /// <summary>
+    /// Sales rows all come first, then sales-return rows. Each set is included only when its flag
+    /// is on, so with both flags off nothing is yielded. The token given to WithCancellation
+    /// reaches both queries.
+    /// </summary>
+    public async IAsyncEnumerable<ReportDisplayRow> SearchDocumentRegisterAsync(
+       ReportQueryParameters parameters,
+       [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        // Sales
+        if (parameters.IncludeSales)
+        {
+            var (sql, dynamicParameters) = InvoiceDetailRegisterSqlBuilder.BuildSalesQuery(parameters);
+            // This enumerator is disposed when the block ends, so the sales query is closed before
+            // the return query opens.
+            await using var qq = StreamQueryAsync<InvoiceDetailSqlRow>(
+                sql,
+                dynamicParameters,
+                cancellationToken).GetAsyncEnumerator();
+
+            while (await qq.MoveNextAsync())
+            {
+                var row = qq.Current;
+                yield return MapInvoiceDetailRow(row);
+            }
+        }
+
+        // Sales Return
+        if (parameters.IncludeSalesReturn)
+        {
+            var (sql, dynamicParameters) = InvoiceDetailRegisterSqlBuilder.BuildSalesReturnQuery(parameters);
+            await using var qq = StreamQueryAsync<InvoiceDetailSqlRow>(
+                sql,
+                dynamicParameters,
+                cancellationToken).GetAsyncEnumerator();
+
+            while (await qq.MoveNextAsync())
+            {
+                var row = qq.Current;
+                yield return MapInvoiceDetailRow(row);
+            }
+        }
+    }
+
+    public async IAsyncEnumerable<ReportDisplayRow> SearchLedgerAsync(
+    ReportQueryParameters parameters,
+    LedgerOpeningInfo opening,
+    [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var (sql, dynamicParameters) = LedgerSqlBuilder.BuildPostingsQuery(parameters);
+
+        // The balance builds on rows in the order the query returns them, so that order decides
+        // every running figure. For example, an opening of 100 followed by a row with debit 50 and
+        // credit 20 shows 130.
+        var runningBalance = opening.OpeningNet;
+
+        await using var qq = StreamQueryAsync<LedgerSqlRow>(
+            sql,
+            dynamicParameters,
+            cancellationToken).GetAsyncEnumerator();
+
+        while (await qq.MoveNextAsync())
+        {
+            var row = qq.Current;
+            runningBalance += row.DebitAmount - row.CreditAmount;
+
+            // A null PartyId passes 0 here.
+            yield return MapLedgerRow(row, runningBalance, parameters.PartyId.GetValueOrDefault());
+        }
+    }
+
+    /// <summary>
+    /// Each row is mapped and yielded as it arrives, so no full result set is held in memory.
+    /// </summary>
+    public async IAsyncEnumerable<ReportDisplayRow> SearchLowStockAlertAsync(
+    ReportQueryParameters parameters,
+    [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var (sql, dynamicParameters) = StockReportSqlBuilder.BuildMinStockAlertQuery(parameters);
+
+        await using var qq = StreamQueryAsync<StockReportSqlRow>(
+            sql,
+            dynamicParameters,
+            cancellationToken).GetAsyncEnumerator();
+
+        while (await qq.MoveNextAsync())
+        {
+            var row = qq.Current;
+            yield return MapStockReportRow(row);
+        }
+    }
+}
