@@ -71,3 +71,23 @@ public enum PrintTemplateIssueSeverity
     Warning,
     Error
 }
+
+public enum PrintDocumentType
+{
+    SalesInvoice,
+    RetailSalesInvoice,
+    CreditNote,
+    RetailSalesReturn,
+    Report
+}
+
+public enum PrintBandType
+{
+    PageHeader,
+    Header,
+    Party,
+    Items,
+    TaxSummary,
+    Totals,
+    Footer
+}
