@@ -1,7 +1,8 @@
+extern alias Updater;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using ObtaVex.Services.Updates;
+using Updater::ObtaVex.Services.Updates;
 using Xunit;
 
 namespace ObtaVex.Tests.Updater;
