@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.MobileContracts;
 using ObtaVex.Models;

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.MobileContracts;
@@ -29,7 +30,7 @@ public sealed partial class MobileSyncAgent
         if (years.Count == 0)
         {
             using var year = db.GetActiveYearContext();
-            lines.AddRange(await ReadPurchaseLinesAsync(year, today.Year, from, today, productMeta));
+            lines.AddRange(await GetPartyPurchaseLinesAsync(from, today, year, productMeta, today.Year));
         }
         else
         {
@@ -40,7 +41,7 @@ public sealed partial class MobileSyncAgent
                 try
                 {
                     using var year = db.GetYearContext(fy.StartYear, fy.EndYear);
-                    lines.AddRange(await ReadPurchaseLinesAsync(year, fy.StartYear, from, today, productMeta));
+                    lines.AddRange(await GetPartyPurchaseLinesAsync(from, today, year, productMeta, fy.StartYear));
                 }
                 catch (Exception ex)
                 {

@@ -2,8 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using ObtaVex.Entities.Enums;
-using ObtaVex.Helpers;
 using ObtaVex.MobileContracts;
 using ObtaVex.Models;
 using ObtaVex.Services;
