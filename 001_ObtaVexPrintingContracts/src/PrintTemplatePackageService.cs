@@ -101,19 +101,19 @@ public sealed class PrintTemplatePackageService
         }
         if (file.Length > options.MaximumPackageBytes)
         {
-            result.AddError("package.too-large", "The template package is larger than allowed.", packagePath);
+            result.AddError("package.tooLarge", "The template package is larger than allowed.", packagePath);
             return null;
         }
 
         using var archive = ZipFile.OpenRead(packagePath);
         if (archive.Entries.Count > options.MaximumEntryCount)
         {
-            result.AddError("package.too-many-entries", "The template package holds too many files.", packagePath);
+            result.AddError("package.tooManyEntries", "The template package holds too many files.", packagePath);
             return null;
         }
         if (archive.Entries.Sum(entry => entry.Length) > options.MaximumExpandedBytes)
         {
-            result.AddError("package.expanded-too-large", "The template package expands beyond the allowed size.", packagePath);
+            result.AddError("package.expandedTooLarge", "The template package expands beyond the allowed size.", packagePath);
             return null;
         }
 
@@ -126,14 +126,14 @@ public sealed class PrintTemplatePackageService
                 continue;
             if (name.StartsWith('/') || name.Split('/').Contains(".."))
             {
-                result.AddError("package.unsafe-path", "The template package holds a file outside its folder.", name);
+                result.AddError("package.unsafePath", "The template package holds a file outside its folder.", name);
                 return null;
             }
             if (name.Equals(ManifestEntry, StringComparison.OrdinalIgnoreCase)) manifestBytes = ReadEntry(entry);
             else if (name.Equals(LayoutEntry, StringComparison.OrdinalIgnoreCase)) layoutBytes = ReadEntry(entry);
             else if (name.Equals(ThumbnailEntry, StringComparison.OrdinalIgnoreCase)) thumbnail = ReadEntry(entry);
             else if (name.StartsWith(AssetFolder, StringComparison.OrdinalIgnoreCase)) assets[name] = ReadEntry(entry);
-            else result.AddWarning("package.unknown-entry", "The template package holds a file that is not used.", name);
+            else result.AddWarning("package.unknownEntry", "The template package holds a file that is not used.", name);
         }
 
         if (manifestBytes is null || layoutBytes is null)
@@ -168,64 +168,80 @@ public sealed class PrintTemplatePackageService
         PrintTemplateValidationResult result)
     {
         options ??= new PrintTemplateValidationOptions();
+        // Codes and locations ("Band/Element/Columns/Header") are the ones PrintStudio's check list
+        // navigates by.
         if (manifest.PackageType != PrintTemplateManifest.ExpectedPackageType)
-            result.AddError("manifest.package-type", "This file is not an ObtaVex print template.", "manifest.packageType");
+            result.AddError("manifest.packageType", "This file is not an ObtaVex print template.");
         if (manifest.PackageVersion < 1 || manifest.PackageVersion > options.MaximumSupportedPackageVersion)
-            result.AddError("manifest.package-version", "The template package version is not supported.", "manifest.packageVersion");
+            result.AddError("manifest.packageVersion", "The template package version is not supported.");
         if (manifest.DataContractVersion < 1 || manifest.DataContractVersion > options.MaximumSupportedDataContractVersion)
-            result.AddError("manifest.data-version", "The template needs a newer bill data contract.", "manifest.dataContractVersion");
+            result.AddError("manifest.dataContractVersion", "The template needs a newer bill data contract.");
         if (manifest.TemplateId == Guid.Empty)
-            result.AddError("manifest.template-id", "The template has no ID.", "manifest.templateId");
+            result.AddError("manifest.templateId", "The template has no ID.");
         if (manifest.TemplateVersion < 1)
-            result.AddError("manifest.template-version", "The template version must be 1 or more.", "manifest.templateVersion");
+            result.AddError("manifest.templateVersion", "The template version must be 1 or more.");
         if (string.IsNullOrWhiteSpace(manifest.Name))
-            result.AddError("manifest.name", "The template has no name.", "manifest.name");
+            result.AddError("manifest.name", "The template has no name.");
         if (manifest.DocumentTypes.Count == 0)
-            result.AddError("manifest.document-types", "The template names no document type.", "manifest.documentTypes");
-        foreach (var documentType in manifest.DocumentTypes.Where(type => !options.SupportedDocumentTypes.Contains(type)))
-            result.AddError("manifest.document-type", $"Document type {documentType} is not supported.", "manifest.documentTypes");
+            result.AddError("manifest.documentTypes", "The template names no document type.");
+        if (manifest.DocumentTypes.Distinct().Count() != manifest.DocumentTypes.Count)
+            result.AddError("manifest.duplicateDocumentType", "A document type is named twice.");
+        foreach (var documentType in manifest.DocumentTypes.Where(type => !options.SupportedDocumentTypes.Contains(type)).Distinct())
+            result.AddError("manifest.unsupportedDocumentType", $"Document type {documentType} is not supported.");
         if (manifest.MinimumAppVersion is { Length: > 0 } minimum)
         {
             if (!Version.TryParse(minimum, out var required))
-                result.AddError("manifest.minimum-app-version", "The minimum application version is not a version.", "manifest.minimumAppVersion");
+                result.AddError("manifest.minimumAppVersion", "The minimum application version is not a version.");
             else if (options.CurrentAppVersion is not null && required > options.CurrentAppVersion)
-                result.AddError("manifest.minimum-app-version", $"The template needs ObtaVex {required} or later.", "manifest.minimumAppVersion");
+                result.AddError("manifest.minimumAppVersion", $"The template needs ObtaVex {required} or later.");
         }
         var page = manifest.Page;
         if (page.Size == PrintPaperSize.Custom && (page.CustomWidthMm is not > 0 || page.CustomHeightMm is not > 0))
-            result.AddError("page.custom-size", "A custom page needs a width and a height.", "manifest.page");
-        if (page.MarginLeftMm < 0 || page.MarginTopMm < 0 || page.MarginRightMm < 0 || page.MarginBottomMm < 0)
-            result.AddError("page.margin", "Page margins cannot be negative.", "manifest.page");
+            result.AddError("manifest.customPageSize", "A custom page needs a width and a height.");
+        foreach (var (side, margin) in new[] { ("left", page.MarginLeftMm), ("top", page.MarginTopMm), ("right", page.MarginRightMm), ("bottom", page.MarginBottomMm) })
+            if (margin < 0)
+                result.AddError("manifest.margin", $"The {side} margin cannot be negative.");
 
         if (layout.SchemaVersion < 1 || layout.SchemaVersion > PrintTemplateLayout.CurrentSchemaVersion)
-            result.AddError("layout.schema-version", "The layout schema version is not supported.", "layout.schemaVersion");
+            result.AddError("layout.schemaVersion", "The layout schema version is not supported.");
         if (layout.Bands.Count == 0)
-            result.AddError("layout.bands", "The layout has no band.", "layout.bands");
+            result.AddError("layout.bands", "The layout has no band.");
         foreach (var band in layout.Bands)
         {
-            var bandLocation = $"band '{band.Name}'";
             if (band.HeightMm <= 0)
-                result.AddError("band.height", "A band's height must be above zero.", bandLocation);
+                result.AddError("layout.bandHeight", "A band's height must be above zero.", band.Name);
             foreach (var element in band.Elements)
             {
-                var location = $"{bandLocation} / element '{element.Name}'";
+                var location = $"{band.Name}/{element.Name}";
                 if (element.WidthMm < 0 || element.HeightMm < 0 || element.LeftMm < 0 || element.TopMm < 0)
-                    result.AddError("element.geometry", "An element's position and size cannot be negative.", location);
+                    result.AddError("layout.elementBounds", "An element's position and size cannot be negative.", location);
                 else if (element.TopMm + element.HeightMm > band.HeightMm)
-                    result.AddWarning("element.outside-band", "The element reaches below its band.", location);
+                    result.AddWarning("layout.elementOverflow", "The element reaches below its band.", location);
                 if (!string.IsNullOrWhiteSpace(element.Binding) && !PrintFieldCatalog.ContainsBillField(element.Binding))
-                    result.AddError("element.binding", $"Unknown field '{element.Binding}'.", location);
-                foreach (var column in element.Columns.Where(column => !string.IsNullOrWhiteSpace(column.Binding) && !PrintFieldCatalog.ContainsBillField(column.Binding)))
-                    result.AddError("column.binding", $"Unknown field '{column.Binding}'.", $"{location} / column '{column.Header}'");
-                if (element.Type == PrintElementType.Table && element.Columns.Count == 0)
-                    result.AddError("element.table-columns", "A table needs at least one column.", location);
-                if (assets is not null && element.Type == PrintElementType.Image && string.IsNullOrWhiteSpace(element.Binding)
-                    && element.Properties.TryGetValue("asset", out var asset) && asset.ValueKind == JsonValueKind.String)
+                    result.AddError("layout.unknownBinding", $"Unknown field '{element.Binding}'.", location);
+                if (element.Type != PrintElementType.Table)
+                    continue;
+                if (element.Columns.Count == 0)
+                    result.AddError("layout.tableColumns", "A table needs at least one column.", location);
+                foreach (var column in element.Columns)
                 {
-                    var path = asset.GetString()!;
-                    if (!assets.ContainsKey(path.StartsWith(AssetFolder, StringComparison.OrdinalIgnoreCase) ? path : AssetFolder + path))
-                        result.AddError("element.asset", $"The image '{path}' is not in the package.", location);
+                    var columnLocation = $"{location}/Columns/{column.Header}";
+                    if (!string.IsNullOrWhiteSpace(column.Binding) && !PrintFieldCatalog.ContainsBillField(column.Binding))
+                        result.AddError("layout.unknownColumnBinding", $"Unknown field '{column.Binding}'.", columnLocation);
+                    if (column.Visible && column.WidthMm <= 0)
+                        result.AddError("layout.tableColumnWidth", "A column's width must be above zero.", columnLocation);
                 }
+                if (element.Columns.Where(column => column.Visible).Sum(column => column.WidthMm) > element.WidthMm)
+                    result.AddWarning("layout.tableWidth", "The columns are wider than their table.", location);
+            }
+            if (assets is null)
+                continue;
+            foreach (var element in band.Elements.Where(element => element.Type == PrintElementType.Image && string.IsNullOrWhiteSpace(element.Binding)))
+            {
+                if (element.Properties.TryGetValue("asset", out var asset) && asset.ValueKind == JsonValueKind.String
+                    && asset.GetString() is { } path
+                    && !assets.ContainsKey(path.StartsWith(AssetFolder, StringComparison.OrdinalIgnoreCase) ? path : AssetFolder + path))
+                    result.AddError("layout.missingAsset", $"The image '{path}' is not in the package.", $"{band.Name}/{element.Name}");
             }
         }
     }

@@ -954,13 +954,13 @@ public sealed class EInvoiceManualExportAgent
             return;
         }
 
-        invoice.EWayBillStatus = status;
+        invoice.EwayBillStatus = status;
         invoice.EWayBillAttemptCount++;
 
         // A null error leaves any earlier stored e-Way error in place.
         if (error != null)
         {
-            invoice.EWayBillLastError = error.Truncate(1000);
+            invoice.EwayLastError = error.Truncate(500);
         }
 
         await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

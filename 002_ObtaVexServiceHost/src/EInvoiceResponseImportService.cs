@@ -1,9 +1,11 @@
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
+using ObtaVex.Services.Reporting;
 
 namespace ObtaVex.ServiceHost;
 
@@ -39,7 +41,7 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
             try
             {
                 var json = await File.ReadAllTextAsync(path, cancellationToken);
-                using var db = new DatabaseManager();
+                var db = HeadlessReportServiceBootstrap.GetRequiredService<IDatabaseManager>();
                 var importedCorrelatedResponse = await TryImportCorrelatedEInvoiceResponseAsync(
                     db,
                     path,

@@ -27,6 +27,18 @@ public sealed partial class MobileSyncAgent
         var assignments = await ms.MobileUserTerritories.AsNoTracking()
             .Where(x => userIds.Contains(x.UserId))
             .ToListAsync();
+        // An area, route or city grant reaches the phone as the active parties in it.
+        var territoryParties = await ms.Parties.AsNoTracking()
+            .Where(p => p.IsActive)
+            .Select(p => new { p.Id, p.AreaId, p.RootId, p.CityId })
+            .ToListAsync();
+        IEnumerable<int> PartiesOf(MobileUserTerritory t) => t.TerritoryType switch
+        {
+            MobileTerritoryKind.Area => territoryParties.Where(p => p.AreaId == t.LocalTerritoryId).Select(p => p.Id),
+            MobileTerritoryKind.Route => territoryParties.Where(p => p.RootId == t.LocalTerritoryId).Select(p => p.Id),
+            MobileTerritoryKind.City => territoryParties.Where(p => p.CityId == t.LocalTerritoryId).Select(p => p.Id),
+            _ => [t.LocalTerritoryId]
+        };
 
         var request = new MobileUserPushRequest
         {
@@ -36,14 +48,14 @@ public sealed partial class MobileSyncAgent
             {
                 LocalUserId = x.Id,
                 Username = x.Username,
-                DisplayName = x.DisplayName,
+                DisplayName = x.FullName,
                 PasswordHash = x.PasswordHash,
                 PasswordSalt = x.PasswordSalt,
                 Role = x.Role.RoleName,
                 IsActive = x.IsActive,
-                ShowRate = x.ShowRate,
-                ShowMrp = x.ShowMrp,
-                AssignedPartyIds = assignments.Where(t => t.UserId == x.Id).Select(t => t.PartyId).ToList()
+                ShowRate = x.MobileShowRate,
+                ShowMrp = x.MobileShowMrp,
+                AssignedPartyIds = assignments.Where(t => t.UserId == x.Id).SelectMany(PartiesOf).Distinct().ToList()
             }).ToList()
         };
 

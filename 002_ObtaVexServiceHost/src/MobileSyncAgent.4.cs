@@ -46,15 +46,16 @@ public sealed partial class MobileSyncAgent
         var bills = data.Entries
             .Select(x => new OutstandingBillDto
             {
-                SourceDocumentNo = x.DocumentNo,
-                DocumentType = x.DocumentType,
-                SourceDocumentId = x.DocumentId,
+                SourceDocumentNo = x.BillNo,
+                // The outstanding report keeps sales invoices under their own id and opening bills
+                // under a negative id.
+                DocumentType = x.InvoiceId > 0 ? nameof(SalesInvoice) : "OpeningBill",
+                SourceDocumentId = x.InvoiceId,
                 PartyId = x.PartyId,
                 BillAmount = x.BillAmount,
                 PaidAmount = x.PaidAmount,
                 OutstandingAmount = x.OutstandingAmount,
-                DocumentDate = x.DocumentDate,
-                DueDate = x.DueDate,
+                DocumentDate = x.BillDate,
             })
             .ToList();
 

@@ -283,7 +283,7 @@ internal static class Program
         ServiceHostProcessLauncher.TryStopServiceHost(8000);
         Thread.Sleep(400);
         Console.WriteLine("Starting ServiceHost with system tray...");
-        if (!ServiceHostProcessLauncher.TryStartServiceHost(runInTray: true, false))
+        if (!ServiceHostProcessLauncher.TryStartServiceHost(withTray: true, false))
         {
             Console.WriteLine("Failed: ObtaVex.ServiceHost.exe not found next to ObtaVex.exe.");
             return 1;
@@ -320,7 +320,7 @@ internal static class Program
 
         // --no-start skips launching the tray. A failure to launch here is not treated as an error
         // and does not change the exit code.
-        if (!Has("no-start") && ServiceHostProcessLauncher.TryStartServiceHost(runInTray: true, true))
+        if (!Has("no-start") && ServiceHostProcessLauncher.TryStartServiceHost(withTray: true, true))
             Console.WriteLine("ServiceHost is running in the system tray.");
 
         // Skipped shortcuts that already exist do not count as errors. Only real errors give exit

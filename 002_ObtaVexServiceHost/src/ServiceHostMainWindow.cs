@@ -668,9 +668,9 @@ public class ServiceHostMainWindow : Window
                 // The hosted worker is preferred so its state and any guards are shared with
                 // scheduled runs. Otherwise a temporary worker is created and disposed inside the
                 // pool-thread lambda.
-                if (_worker != null) return _worker.RunAutoWhatsAppNow(forceRun: true);
+                if (_worker != null) return _worker.RunAutoWhatsAppNow(force: true);
                 using var w = new ServiceHostWorker(_settings);
-                return w.RunAutoWhatsAppNow(forceRun: true);
+                return w.RunAutoWhatsAppNow(force: true);
             });
             _whatsAppStatusText.Text = message;
             _whatsAppStatusText.Foreground = TextBrush;
@@ -1198,7 +1198,7 @@ public class ServiceHostMainWindow : Window
                 {
                     ReportKey = key,
                     Enabled = true,
-                    UseDivisionCycle = ObtaVex.Services.Reporting.ReportDeliveryCatalog.GetRequired(key).Mode == ReportDeliveryMode.DivisionCycle
+                    UseDivisionCycle = ObtaVex.Services.Reporting.ReportDeliveryCatalog.GetRequired(key).Mode == ReportDeliveryMode.SplitByCompanyDivision
                 });
                 BindJobsGrid(existing);
                 picker.Close();
@@ -1475,8 +1475,8 @@ public class ServiceHostMainWindow : Window
             // the sync returns. Both paths run on the thread pool so the window keeps repainting
             // while Progress posts updates back.
             var message = _worker != null
-                ? await Task.Run(() => _worker.RunMobileSyncNowAsync(forceRun: true, progress))
-                : await Task.Run(async () => { using var worker = new ServiceHostWorker(_settings); return await worker.RunMobileSyncNowAsync(forceRun: true, progress); });
+                ? await Task.Run(() => _worker.RunMobileSyncNowAsync(force: true, progress))
+                : await Task.Run(async () => { using var worker = new ServiceHostWorker(_settings); return await worker.RunMobileSyncNowAsync(force: true, progress); });
 
             _mobileProgressBar.IsIndeterminate = false;
             _mobileProgressBar.Value = 100;
@@ -1591,7 +1591,7 @@ public class ServiceHostMainWindow : Window
         // RunAutoEmailNow runs synchronously on the UI thread, so the window does not respond
         // until the email run returns.
         var message = _worker != null
-            ? _worker.RunAutoEmailNow(forceRun: true)
+            ? _worker.RunAutoEmailNow(force: true)
             : RunEmailWithTemporaryWorker();
 
         MessageBox.Show(message, "Auto Email", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1604,7 +1604,7 @@ public class ServiceHostMainWindow : Window
     private string RunEmailWithTemporaryWorker()
     {
         using var worker = new ServiceHostWorker(_settings);
-        return worker.RunAutoEmailNow(forceRun: true);
+        return worker.RunAutoEmailNow(force: true);
     }
 
     /// <summary>

@@ -174,4 +174,6 @@ public sealed class EInvoiceAutomationSettings
     public int BulkMaxFileBytes { get; set; } = 1_900_000;
     public string AutoBulkExportAtLocalTime { get; set; } = string.Empty;
     public bool EWayBillEnabled { get; set; }
+    public bool ResponseSyncEnabled { get; set; } = true;
+    public int MaximumResponseFilesPerCycle { get; set; } = 100;
 }

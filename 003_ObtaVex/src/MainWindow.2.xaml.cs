@@ -475,7 +475,7 @@ public partial class MainWindow : Window
 
     private string RunExitBackupShowingPath()
     {
-        var baseDir = BackupService.ResolveBackupDirectory();
+        var baseDir = BackupService.ResolveBackupDirectory(null);
         var expectedFolder = System.IO.Path.Combine(baseDir, "exit");
 
         var msg = new Window

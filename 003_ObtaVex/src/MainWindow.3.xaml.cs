@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.Entities;
 using ObtaVex.Services;
 using ObtaVex.Windows;
 using System;

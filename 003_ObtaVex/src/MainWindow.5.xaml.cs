@@ -2,13 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Permissions;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Navigation;
-using ObtaVex.Services.WhiteBooks;
-using ObtaVex.Services.Window;
-using ObtaVex.Views.Masters;
 using ObtaVex.Views.Reports;
 using ObtaVex.Views.Transactions;
 using ObtaVex.Views.Utilities;
@@ -257,7 +252,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         var priorUserId = session?.CurrentUser?.Id;
         var priorName = session?.CurrentUsername;
 
-        var login = new LoginWindow(embeddedSwitchMode: true)
+        var login = new LoginWindow(isSwitchUser: true)
         {
             Owner = this,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -280,7 +275,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             // The audit entry is written under the prior user's id and name, not the new user's.
             UserActivityLogWriter.Write(
                 "Logout",
-                details: $"Switched user from {priorName}",
+                description: $"Switched user from {priorName}",
                 userId: priorUserId,
                 username: priorName);
         }
@@ -400,9 +395,9 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                     progress.Report("Rebuilding indexes and analyzing tables…");
                     var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
                     var settings = App.Services.GetRequiredService<ISettingsService>();
-                    // forceRun is true because the user explicitly asked for the rebuild, whatever
-                    // the settings would otherwise decide.
-                    var result = await DatabaseIndexMaintenanceService.RebuildIndexesAsync(dbManager, settings, forceRun: true);
+                    // REINDEX and ANALYZE run because the user explicitly asked for the rebuild,
+                    // whatever the settings would otherwise decide.
+                    var result = await DatabaseIndexMaintenanceService.RebuildIndexesAsync(dbManager, settings, runReindexAndAnalyze: true);
                     StatusMessage = result.Summary;
                     progress.Report(result.Summary);
                 });
@@ -441,7 +436,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 {
                     // The tray icon is shown on restart, because the missing tray icon is the
                     // reason this branch offers a restart.
-                    if (!ServiceHostProcessLauncher.TryRestartServiceHost(showTrayIcon: true, minimizeToTray: false))
+                    if (!ServiceHostProcessLauncher.TryRestartServiceHost(withTray: true))
                     {
                         MessageBox.Show(
                             "Could not restart ObtaVex.ServiceHost.exe. Check Task Manager for ObtaVex.ServiceHost and end it, then try again.",
@@ -462,14 +457,14 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 {
                     // The settings console is opened without a tray icon, since the running host
                     // presumably already has its own.
-                    ServiceHostProcessLauncher.TryOpenServiceHostSettings(showTrayIcon: false);
+                    ServiceHostProcessLauncher.TryOpenServiceHostSettings();
                 }
                 // Cancel, or closing the prompt, also ends here without any change.
                 return;
             }
 
             // A false result is reported as a missing executable next to ObtaVex.exe.
-            if (!ServiceHostProcessLauncher.TryStartServiceHost(showTrayIcon: true, minimizeToTray: false))
+            if (!ServiceHostProcessLauncher.TryStartServiceHost(withTray: true))
             {
                 MessageBox.Show(
                     "Could not find ObtaVex.ServiceHost.exe next to ObtaVex.exe.",

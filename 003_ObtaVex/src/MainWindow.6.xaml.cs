@@ -30,10 +30,10 @@ namespace ObtaVex
                 // while the product help dialog is in use.
                 using var master = databaseManager.GetMasterContext();
                 var help = new MasterSelectionService(master, new ThemeService());
-                var product = help.ShowEntityHelp(
+                var product = help.ShowEntityHelp<Models.Product>(
                     "Select Product for Batch Edit",
                     query => query.Where(p => p.IsActive).OrderBy(p => p.ItemName),
-                    entityType: "Product");
+                    settingsKey: "Product");
                 if (product == null)
                     return;
 

@@ -14,30 +14,12 @@ using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Services.Updates;
 using System.Diagnostics;
 using ObtaVex.Views;
-using ObtaVex.Chat.Services;
-using ObtaVex.Chat.ViewModels;
-using ObtaVex.Chat.Views;
-using ObtaVex.Views.Product;
-using ObtaVex.Views.Customer;
-using ObtaVex.Views.Supplier;
-using ObtaVex.Views.Comments;
-using ObtaVex.Views.Inventory;
-using ObtaVex.Views.PurchaseDebitNote;
-using ObtaVex.Views.Banner;
-using ObtaVex.Views.Category;
-using ObtaVex.Views.Warehouse;
-using ObtaVex.Views.SchemeDiscount;
-using ObtaVex.Views.Hierarchy;
-using ObtaVex.Views.CompanyDistributor;
-using ObtaVex.Views.Account;
-using ObtaVex.Views.Must;
 using ObtaVex.Views.Reports;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Windows;
 using ObtaVex.Controls;
 using ObtaVex.Views.Home;
-using ObtaVex.Views.Security;
 
 namespace ObtaVex
 {
@@ -82,13 +64,12 @@ namespace ObtaVex
                 MDIContainer.Children
                     .OfType<MDIChildWindow>()
                     .Any(child => child.Title != "Dashboard") ||
-                MDIContainer.Children.OfType<MdiChildWindow>().Any() ||
                 Application.Current.Windows.Cast<Window>().Any(window =>
                     window != this && window != updateWindow && window.IsVisible);
 
-            // Any open MDI child other than the Dashboard, any child of the second MDI window
-            // type, or any other visible top-level window (except this shell and the update window
-            // itself) counts as open work and blocks the install.
+            // Any open MDI child other than the Dashboard, or any other visible top-level window
+            // (except this shell and the update window itself) counts as open work and blocks the
+            // install.
             if (!hasOpenWork)
                 return true;
 
@@ -547,14 +528,14 @@ namespace ObtaVex
             ApplyMenuGoNumbers();
             EnsureMenuShortcutClassHandler();
             LayoutHomeWelcomePanel();
-            FocusMenuGoBox(focusTextBox: true);
+            FocusMenuGoBox(force: true);
         }
 
         private void Window_Activated(object sender, EventArgs e)
         {
-            // On activation the Go box is focused without moving keyboard focus into its text,
-            // unlike first load.
-            FocusMenuGoBox(focusTextBox: false);
+            // On activation the Go box is focused unless another text box holds focus, unlike
+            // first load.
+            FocusMenuGoBox(force: false);
         }
 
         private void ApplyMenuGoNumbers()

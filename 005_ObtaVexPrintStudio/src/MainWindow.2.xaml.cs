@@ -147,7 +147,7 @@ public partial class MainWindow
                 },
                 new PrintLayoutBand
                 {
-                    Name = "Party", Type = PrintBandType.PartyDetail, HeightMm = 18,
+                    Name = "Party", Type = PrintBandType.Party, HeightMm = 18,
                     Elements =
                     [
                         FieldElement("Party name", "Party.Name", 0, 0, 120, 6, 9, true),
@@ -158,7 +158,7 @@ public partial class MainWindow
                 },
                 new PrintLayoutBand
                 {
-                    Name = "Items", Type = PrintBandType.ItemDetail, HeightMm = 64,
+                    Name = "Items", Type = PrintBandType.Items, HeightMm = 64,
                     Elements =
                     [
                         new PrintLayoutElement
@@ -183,7 +183,7 @@ public partial class MainWindow
                 },
                 new PrintLayoutBand
                 {
-                    Name = "Totals", Type = PrintBandType.FinancialSummary, HeightMm = 20,
+                    Name = "Totals", Type = PrintBandType.Totals, HeightMm = 20,
                     Elements =
                     [
                         FieldElement("Amount in words", "Totals.AmountInWords", 0, 0, 135, 14, 8),
@@ -333,7 +333,7 @@ public partial class MainWindow
                 Height = Math.Max(1, (double)element.Style.BorderWidth * Scale),
                 VerticalAlignment = VerticalAlignment.Center
             },
-            PrintElementType.Image when TryCreateAssetImage(element.Text, out var image) => image,
+            PrintElementType.Image when TryCreateAssetImage(element.Properties.TryGetValue("asset", out var asset) ? asset.GetString() : null, out var image) => image,
             PrintElementType.Table => CreateTablePreview(element),
             _ => new TextBlock
             {

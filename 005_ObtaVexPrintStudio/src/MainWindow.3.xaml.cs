@@ -66,8 +66,8 @@ public partial class MainWindow : Window
     {
         // This keeps at least 2 px so tiny elements stay visible and clickable.
         var height = Math.Max(2, (double)element.HeightMm * Scale);
-        if ((element.Type is PrintElementType.Field or PrintElementType.FormattedText or PrintElementType.Barcode)
-            && band.Type is PrintBandType.Header or PrintBandType.ItemLine or PrintBandType.Summary or PrintBandType.QuietZone)
+        if ((element.Type is PrintElementType.Field or PrintElementType.Text or PrintElementType.Barcode)
+            && band.Type is PrintBandType.Header or PrintBandType.Items or PrintBandType.Totals or PrintBandType.Footer)
         {
             // Text-like elements in these bands grow to 1.35 times the font size so their preview
             // text is not clipped.
@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         _redo.Clear();
     }
 
-    private void SetDirty(bool dirty)
+    private void SetDirty(bool dirty = true)
     {
         _dirty = dirty;
         UpdateDocumentStatus();
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
         if (page.Orientation == PrintOrientation.Landscape) (width, height) = (height, width);
         // The top portion halves only A4, and it does so after the swap, so top-portion A4 in
         // landscape is also 148.5 mm.
-        if (page.Portion == PrintPagePortion.Top && page.Size == PrintPaperSize.A4) return 148.5m;
+        if (page.Portion == PrintPagePortion.HalfPage && page.Size == PrintPaperSize.A4) return 148.5m;
         return height;
     }
 
@@ -405,8 +405,8 @@ public partial class MainWindow : Window
         PrintPaperSize.A5 => (148m, 210m),
         PrintPaperSize.Letter => (215.9m, 279.4m),
         PrintPaperSize.Legal => (215.9m, 355.6m),
-        PrintPaperSize.Receipt58 => (58m, 500m),
-        PrintPaperSize.Receipt80 => (80m, 500m),
+        PrintPaperSize.Thermal58Mm => (58m, 500m),
+        PrintPaperSize.Thermal80Mm => (80m, 500m),
         PrintPaperSize.Custom => (page.CustomWidthMm ?? 210m, page.CustomHeightMm ?? 297m),
         _ => (210m, 297m)
     };

@@ -236,7 +236,7 @@ public partial class MainWindow
         {
             Name = SplitWords(type.ToString()),
             Type = type,
-            HeightMm = type == PrintBandType.Detail ? 60m : 15m
+            HeightMm = type == PrintBandType.Items ? 60m : 15m
         };
         _layout.Bands.Add(band);
         _selectedBand = band;

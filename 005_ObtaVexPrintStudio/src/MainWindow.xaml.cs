@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private void PlaceField(PrintFieldDefinition field, PrintLayoutBand band, Point? position)
+    private void PlaceField(PrintFieldDefinition field, PrintLayoutBand band, Point? position = null)
     {
         if (field.IsLineField)
         {
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         var element = new PrintLayoutElement
         {
             Name = field.DisplayName,
-            Type = field.ValueType == PrintFieldValueType.Image ? PrintElementType.Picture : PrintElementType.Field,
+            Type = field.ValueType == PrintFieldValueType.Image ? PrintElementType.Image : PrintElementType.Field,
             Binding = field.Path,
             LeftMm = left,
             TopMm = top,
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         StatusText.Text = $"Added {header} to the item table. Adjust column widths in Properties if needed.";
     }
 
-    private void AddImageFile(string path, PrintLayoutBand? band, Point? position)
+    private void AddImageFile(string path, PrintLayoutBand? band, Point? position = null)
     {
         if (band is null)
         {
@@ -303,12 +303,12 @@ public partial class MainWindow : Window
             BandsList.SelectedItem = band;
             var element = new PrintLayoutElement
             {
-                Name = Path.GetFileNameWithoutExtension(path), Type = PrintElementType.Picture, Text = assetPath,
+                Name = Path.GetFileNameWithoutExtension(path), Type = PrintElementType.Image, Properties = { ["asset"] = System.Text.Json.JsonSerializer.SerializeToElement(assetPath) },
                 LeftMm = position is null ? 2 : Snap(Math.Clamp((decimal)(position.Value.X / Scale), 0, Math.Max(0,GetContentWidthMm(_manifest.Page)-35))),
                 TopMm = position is null ? NextElementTop(band) : Snap(Math.Max(0,(decimal)(position.Value.Y / Scale))),
                 WidthMm = 35, HeightMm = 20
             };
-            AddElement(element, changeSelectionBand:false);
+            AddElement(element, recordHistory:false);
             StatusText.Text = "Image added. Drag it to move; drag the blue corner to resize.";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)

@@ -40,7 +40,7 @@ public static class PrintStudioStarterCatalog
         {
             FirmHeader("TAX INVOICE",headerHeight,true,halfPage),
             WholesalePartyBand(partyHeight),
-            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.ItemRows,HeightMm=itemHeight,Elements=
+            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.Items,HeightMm=itemHeight,Elements=
             [
                 Table("Wholesale item table",itemHeight,halfPage ? WholesaleHalfColumns() : WholesaleFullColumns(),halfPage ? 7.1m : 7.6m)
             ]}
@@ -66,7 +66,7 @@ public static class PrintStudioStarterCatalog
         {
             FirmHeader("RETAIL PHARMACY INVOICE",headerHeight,!halfPage,halfPage),
             RetailPatientBand(patientHeight),
-            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.ItemRows,HeightMm=itemRowsTop,Elements=
+            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.Items,HeightMm=itemRowsTop,Elements=
             [
                 Table("Retail medicine table",itemRowsTop,halfPage ? RetailHalfColumns() : RetailFullColumns(),halfPage ? 7.2m : 7.7m)
             ]},
@@ -90,7 +90,7 @@ public static class PrintStudioStarterCatalog
             {
                 Size=PrintPaperSize.A4,
                 Orientation=PrintOrientation.Portrait,
-                Portion=halfPage ? PrintPagePortion.TopHalf : PrintPagePortion.FullPage,
+                Portion=halfPage ? PrintPagePortion.HalfPage : PrintPagePortion.FullPage,
                 MarginLeftMm=4,MarginTopMm=4,MarginRightMm=4,MarginBottomMm=4
             },
             Tags=[tradeMode==PrintTradeMode.Retail ? "retail" : "wholesale",halfPage ? "half-a4" : "full-a4","pharma"]
@@ -114,13 +114,13 @@ public static class PrintStudioStarterCatalog
             elements.Add(Text("Phone label","Phone:",75,height-5,14,4,7,true,"Left"));
             elements.Add(Field("Firm mobile","Firm.Mobile",89,height-5,42,4,7));
         }
-        return new PrintLayoutBand{Name="Firm and invoice header",Type=PrintBandType.CompanyHeader,HeightMm=height,Elements=elements};
+        return new PrintLayoutBand{Name="Firm and invoice header",Type=PrintBandType.Header,HeightMm=height,Elements=elements};
     }
 
     private static PrintLayoutBand WholesalePartyBand(decimal height)=>new()
     {
         Name="Bill-to and references",
-        Type=PrintBandType.PartyHeader,
+        Type=PrintBandType.Party,
         HeightMm=height,
         Elements=
         [
@@ -140,7 +140,7 @@ public static class PrintStudioStarterCatalog
     private static PrintLayoutBand RetailPatientBand(decimal height)=>new()
     {
         Name="Patient and invoice",
-        Type=PrintBandType.PartyHeader,
+        Type=PrintBandType.Party,
         HeightMm=height,
         Elements=
         [
@@ -300,7 +300,7 @@ public static class PrintStudioStarterCatalog
         item.Properties["headerHeightMm"]=System.Text.Json.JsonSerializer.SerializeToElement(landscape ? 8m : 6m);
         var bands=new List<PrintLayoutBand>{header};
         if(party!=null)bands.Add(party);
-        bands.Add(new PrintLayoutBand{Name="Items",Type=PrintBandType.ItemRows,HeightMm=itemHeight,Elements=[item]});
+        bands.Add(new PrintLayoutBand{Name="Items",Type=PrintBandType.Items,HeightMm=itemHeight,Elements=[item]});
         bands.Add(ReferenceFooter(kind,width,footerHeight));
         return(manifest,new PrintTemplateLayout{Bands=bands});
     }
@@ -310,7 +310,7 @@ public static class PrintStudioStarterCatalog
         // Header height per kind: 1 → 32, 2 → 29, 3 → 47, 4 → 31, and 0 and 5 → 43 mm. These
         // heights decide whether the DL and FSSAI rows appear.
         decimal height=kind==1 ? 32 : kind==2 ? 29 : kind==3 ? 47 : kind==4 ? 31 : 43;
-        var band=new PrintLayoutBand{Name="Firm and invoice heading",Type=PrintBandType.CompanyHeader,HeightMm=height};
+        var band=new PrintLayoutBand{Name="Firm and invoice heading",Type=PrintBandType.Header,HeightMm=height};
         var e=band.Elements;
         e.Add(Frame("Header border",0,0,width,height));
         // Firm text width stops before the right-hand block. That block is the customer box at 115
@@ -346,7 +346,7 @@ public static class PrintStudioStarterCatalog
         else if(kind is 2 or 3)
         {
             // The QR is a 27 mm square pinned 2 mm from the right edge of the header.
-            e.Add(new PrintLayoutElement{Name="Signed e-invoice QR",Type=PrintElementType.ImageQrCode,Binding="Compliance.SignedQr",LeftMm=width-29,TopMm=1,WidthMm=27,HeightMm=27});
+            e.Add(new PrintLayoutElement{Name="Signed e-invoice QR",Type=PrintElementType.QrCode,Binding="Compliance.SignedQr",LeftMm=width-29,TopMm=1,WidthMm=27,HeightMm=27});
             // Kind 2 narrows the title so it ends before the QR code.
             e.Add(Text("Invoice title","GST INVOICE",kind==2 ? 136 : 140,height-6,kind==2 ? 35 : width-142,5,10,true,"Right"));
             if(kind==3)
@@ -380,7 +380,7 @@ public static class PrintStudioStarterCatalog
         var band=new PrintLayoutBand
         {
             Name=shipTo ? "Bill to / ship to / invoice" : "Buyer and document references",
-            Type=PrintBandType.PartyHeader,
+            Type=PrintBandType.Party,
             HeightMm=height
         };
         var e=band.Elements;

@@ -3,6 +3,19 @@ using ObtaVex.Printing.Contracts;
 namespace ObtaVex.PrintStudio;
 
 /// <summary>
+/// The stationery the bill is printed on.
+/// </summary>
+public enum SampleBillPaper
+{
+    /// <summary>Blank paper: the firm's name, address and licences are printed too.</summary>
+    PlainPaper,
+    /// <summary>The firm's letterhead is printed at the top already.</summary>
+    Letterhead,
+    /// <summary>A pre-printed form that already carries the headings and column titles.</summary>
+    FullForm
+}
+
+/// <summary>
 /// Parameters driving the generated sample-bill format.
 /// </summary>
 /// <param name="HalfPage">Use a half-page layout.</param>

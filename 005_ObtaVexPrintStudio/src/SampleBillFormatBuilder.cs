@@ -40,12 +40,12 @@ public static class SampleBillFormatBuilder
         IReadOnlyList<SuggestedBillColumn>? columns)
     {
         var (manifest, layout) = request.Retail
-            ? PrintStudioStarterCatalog.CreateForSample(request.HalfPage, compactPharmacyHeader: true)
-            : PrintStudioStarterCatalog.CreateForSample(request.HalfPage, compactPharmacyHeader: false);
+            ? PrintStudioStarterCatalog.CreateForSample(request.HalfPage, retail: true)
+            : PrintStudioStarterCatalog.CreateForSample(request.HalfPage, retail: false);
         manifest.Page.Orientation = request.Landscape
             ? PrintOrientation.Landscape
             : PrintOrientation.Portrait;
-        manifest.Page.Portion = request.HalfPage ? PrintPagePortion.Half : PrintPagePortion.Whole;
+        manifest.Page.Portion = request.HalfPage ? PrintPagePortion.HalfPage : PrintPagePortion.FullPage;
 
         var paperNote = ApplyPaper(request, manifest, layout);
         // Scaling must come after ApplyPaper has set the margins, because the content width
@@ -82,7 +82,7 @@ public static class SampleBillFormatBuilder
         if (columnNote.Length > 0) summary += " " + columnNote;
         summary += " Drag any box that does not line up, then save the template.";
         manifest.Description = summary;
-        // HasItems is always false on this path.
+        // PlacedFromSample is always false on this path.
         return new SampleBillBuildResult(manifest, layout, summary, false);
     }
 
@@ -128,11 +128,11 @@ public static class SampleBillFormatBuilder
                 || (request.BankAlreadyPrinted && IsBank(element))
                 || (request.SignatureAlreadyPrinted && IsSignature(element))
                 || (request.TitleAlreadyPrinted && IsTitle(element))
-                || (request.Paper == SampleBillPaper.FullForm && element.Type == PrintElementType.StaticText));
+                || (request.Paper == SampleBillPaper.FullForm && element.Type == PrintElementType.Text));
 
         if (request.Paper == SampleBillPaper.FullForm)
         {
-            foreach (var table in layout.Bands.SelectMany(band => band.Elements).Where(element => element.Type == PrintElementType.ItemTable))
+            foreach (var table in layout.Bands.SelectMany(band => band.Elements).Where(element => element.Type == PrintElementType.Table))
             {
                 table.Name = "Item values";
                 table.Properties["showHeader"] = JsonSerializer.SerializeToElement(false);
@@ -143,7 +143,7 @@ public static class SampleBillFormatBuilder
 
         // Bands emptied by the removals above are dropped so they take no height. The item rows
         // band is kept even when empty, because rows are generated into it.
-        layout.Bands.RemoveAll(band => band.Elements.Count == 0 && band.Type != PrintBandType.ItemRows);
+        layout.Bands.RemoveAll(band => band.Elements.Count == 0 && band.Type != PrintBandType.Items);
         if (!clampedBlankTop) return string.Empty;
         return "The blank top was shortened so the bill still fits on the page.";
     }
@@ -156,7 +156,7 @@ public static class SampleBillFormatBuilder
         // columns are kept.
         if (columns == null || columns.Count < 4) return string.Empty;
         var table = layout.Bands.SelectMany(band => band.Elements)
-            .FirstOrDefault(element => element.Type == PrintElementType.ItemTable);
+            .FirstOrDefault(element => element.Type == PrintElementType.Table);
         if (table is null) return string.Empty;
 
         table.Columns = columns
@@ -192,7 +192,7 @@ public static class SampleBillFormatBuilder
             var rightOverflow = element.LeftMm + element.WidthMm - contentWidth;
             if (rightOverflow > 0) element.WidthMm = Math.Max(1m, element.WidthMm - rightOverflow);
 
-            if (element.Type != PrintElementType.ItemTable) continue;
+            if (element.Type != PrintElementType.Table) continue;
             foreach (var column in element.Columns) column.WidthMm = Math.Max(6m, RoundMm(column.WidthMm * factor));
             FitColumns(element);
         }
@@ -207,12 +207,12 @@ public static class SampleBillFormatBuilder
 
         // Billing totals and signatures are the bottom anchor. Shrink the body table rather than
         // shifting totals, E-way details or the signature/e-sign area down.
-        var table = layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.ItemRows);
+        var table = layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.Items);
         // The item rows band gives up height first, down to 28 mm. Only after that do the other
         // bands shrink, starting from the bottom and down to 8 mm each. Overflow can remain if
         // every band reaches its minimum.
         if (table is not null) overflow -= ShrinkBand(table, overflow, minimumHeight: 28m);
-        foreach (var band in layout.Bands.Where(band => band.Type != PrintBandType.ItemRows).Reverse())
+        foreach (var band in layout.Bands.Where(band => band.Type != PrintBandType.Items).Reverse())
         {
             if (overflow <= 0.1m) return;
             overflow -= ShrinkBand(band, overflow, minimumHeight: 8m);
@@ -227,7 +227,7 @@ public static class SampleBillFormatBuilder
         if (shrink <= 0) return 0m;
         band.HeightMm = RoundMm(band.HeightMm - shrink);
 
-        var table = band.Elements.FirstOrDefault(element => element.Type == PrintElementType.ItemTable);
+        var table = band.Elements.FirstOrDefault(element => element.Type == PrintElementType.Table);
         // An item table always fills its band, so its height follows the band.
         if (table is not null) table.HeightMm = band.HeightMm;
 
@@ -281,19 +281,19 @@ public static class SampleBillFormatBuilder
         // && binds tighter than ||, so this matches a bank binding or any static text containing
         // "bank".
         return element.Binding is not null && FirmBankBindings.Contains(element.Binding) ||
-               element.Type == PrintElementType.StaticText && (element.Text?.Contains("bank", StringComparison.OrdinalIgnoreCase) ?? false);
+               element.Type == PrintElementType.Text && (element.Text?.Contains("bank", StringComparison.OrdinalIgnoreCase) ?? false);
     }
 
     private static bool IsSignature(PrintLayoutElement element)
     {
-        return element.Type == PrintElementType.StaticText &&
+        return element.Type == PrintElementType.Text &&
                ((element.Text?.Contains("signatory", StringComparison.OrdinalIgnoreCase) ?? false) ||
                 (element.Text?.Contains("signature", StringComparison.OrdinalIgnoreCase) ?? false));
     }
 
     private static bool IsTitle(PrintLayoutElement element)
     {
-        return element.Type == PrintElementType.StaticText &&
+        return element.Type == PrintElementType.Text &&
                ((element.Text?.Contains("TAX INVOICE", StringComparison.OrdinalIgnoreCase) ?? false) ||
                 (element.Text?.Contains("PHARMACY INVOICE", StringComparison.OrdinalIgnoreCase) ?? false));
     }
@@ -314,7 +314,7 @@ public static class SampleBillFormatBuilder
     {
         // Half A4 is half of the 297 mm portrait height whatever the orientation. Other sizes use
         // the full sheet height.
-        return page.Portion == PrintPagePortion.Half && page.Size == PrintPaperSize.A4
+        return page.Portion == PrintPagePortion.HalfPage && page.Size == PrintPaperSize.A4
             ? 148.5m
             : PaperMm(page).HeightMm;
     }
@@ -336,13 +336,3 @@ public static class SampleBillFormatBuilder
 
     private static decimal RoundMm(decimal value) => Math.Round(value, 2, MidpointRounding.AwayFromZero);
 }
-
-/// <summary>
-/// Returns the editable starter layout along with what was suggested from the sample.
-/// The caller decides whether to save the template; the sample itself is returned separately.
-/// </summary>
-public sealed record SampleBillBuildResult(
-    PrintTemplateManifest Manifest,
-    PrintTemplateLayout Layout,
-    string Summary,
-    bool HasItems);

@@ -30,7 +30,7 @@ public static class SampleBillPdfLayout
 
         // Letterhead and pre-printed paper reserve a blank top, defaulting to 38 mm and clamped to
         // 8–50 mm. Plain paper uses a 4 mm margin.
-        var marginTop = request.Paper == SampleBillPaper.Plain
+        var marginTop = request.Paper == SampleBillPaper.PlainPaper
             ? 4M
             : Math.Clamp(request.BlankTopMm <= 0 ? 38M : request.BlankTopMm, 8M, 50M);
         var marginSide = 4M;
@@ -72,13 +72,13 @@ public static class SampleBillPdfLayout
         var all = new PrintLayoutBand
         {
             Name = "Items",
-            Type = PrintBandType.Body,
+            Type = PrintBandType.Items,
             HeightMm = Round(itemsHeight)
         };
         var totals = new PrintLayoutBand
         {
             Name = "Totals",
-            Type = PrintBandType.GrandTotal,
+            Type = PrintBandType.Totals,
             HeightMm = Round(totalsHeight)
         };
         var placed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -87,7 +87,7 @@ public static class SampleBillPdfLayout
             placed);
         // A plain-paper bill always gets a firm name field, even when no line was recognised as
         // one. It goes at the top-left of the heading.
-        if (request.Paper == SampleBillPaper.Plain &&
+        if (request.Paper == SampleBillPaper.PlainPaper &&
             !placed.Contains("Firm.Name"))
         {
             AddField(header, "Firm name", "Firm.Name", 0, 0,
@@ -142,7 +142,7 @@ public static class SampleBillPdfLayout
         FitColumns(items);
         all.Elements.Add(items);
 
-        if (request.Paper == SampleBillPaper.Plain &&
+        if (request.Paper == SampleBillPaper.PlainPaper &&
             !request.SignatureAlreadyPrinted &&
             !words.Any(word => Normalize(word.Text).Contains("signat", StringComparison.Ordinal)))
         {
@@ -163,14 +163,14 @@ public static class SampleBillPdfLayout
             TemplateVersion = 1,
             Name = "Sample bill",
             Description = "Format placed from the sample PDF. Preview uses sample data. Save with your own name.",
-            DocumentTypes = [request.Retail ? PrintDocumentType.RetailInvoice : PrintDocumentType.TaxInvoice],
+            DocumentTypes = [request.Retail ? PrintDocumentType.RetailSalesInvoice : PrintDocumentType.SalesInvoice],
             TradeMode = request.Retail ? PrintTradeMode.Retail : PrintTradeMode.Wholesale,
             Author = "ObtaVex Print Studio",
             Page = new PrintPageDefinition
             {
                 Size = PrintPaperSize.A4,
                 Orientation = request.Landscape ? PrintOrientation.Landscape : PrintOrientation.Portrait,
-                Portion = request.HalfPage ? PrintPagePortion.Half : PrintPagePortion.Full,
+                Portion = request.HalfPage ? PrintPagePortion.HalfPage : PrintPagePortion.FullPage,
                 MarginLeftMm = marginSide,
                 MarginTopMm = marginTop,
                 MarginRightMm = marginSide,
@@ -266,7 +266,7 @@ public static class SampleBillPdfLayout
             var bandTop = ReferenceEquals(band, header)
                 ? marginTop
                 : marginTop + header.HeightMm + items.HeightMm;
-            var usePlain = request.Paper == SampleBillPaper.Plain;
+            var usePlain = request.Paper == SampleBillPaper.PlainPaper;
             // On plain paper, the first unlabelled, non-numeric line in the upper 55% of the
             // heading is taken as the firm name. The next such line becomes the firm address, and
             // both count only before any party label has appeared.
@@ -294,7 +294,7 @@ public static class SampleBillPdfLayout
                     var binding = ResolveBinding(rule.Binding, partyStarted, request.Retail);
                     // On letterhead and pre-printed paper the firm's details are already printed.
                     // Firm.* labels therefore get neither a drawn label nor a live field.
-                    var firmRow = request.Paper != SampleBillPaper.Plain &&
+                    var firmRow = request.Paper != SampleBillPaper.PlainPaper &&
                         binding.StartsWith("Firm.", StringComparison.Ordinal);
                     var bankRow = request.BankAlreadyPrinted &&
                         binding.StartsWith("Firm.Bank", StringComparison.Ordinal);
@@ -359,7 +359,7 @@ public static class SampleBillPdfLayout
                     if (binding is not null)
                     {
                         var resolved = ResolveBinding(binding, partyStarted, request.Retail);
-                        if (request.Paper == SampleBillPaper.Plain || !resolved.StartsWith("Firm.", StringComparison.Ordinal))
+                        if (request.Paper == SampleBillPaper.PlainPaper || !resolved.StartsWith("Firm.", StringComparison.Ordinal))
                             Cover(band, [word], resolved, resolved, bandTop, marginSide, contentWidth, 8, placed: placed);
                     }
                     wordCount++;

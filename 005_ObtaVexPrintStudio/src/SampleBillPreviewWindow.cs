@@ -52,7 +52,7 @@ internal sealed class SampleBillPreviewWindow : Window
         var data = SampleData();
         // Only the first DataTable in the first repeating-body band is previewed. DrawBand skips
         // every other DataTable element, so they do not appear at all.
-        var table = layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.RepeatingBody)?.Elements.FirstOrDefault(element => element.Type == PrintElementType.DataTable);
+        var table = layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.Items)?.Elements.FirstOrDefault(element => element.Type == PrintElementType.Table);
         // Capacity comes from the table's height, so a short table shows fewer of the three sample
         // lines. For example, 17 mm with a header gives floor((17 - 5) / 5) = 2 rows.
         var capacity = RowCapacity(table);
@@ -64,21 +64,21 @@ internal sealed class SampleBillPreviewWindow : Window
         var footerTop = bottom;
         foreach (var band in layout.Bands)
         {
-            if (band.Type is PrintBandType.PageFooter or PrintBandType.SummaryFooter or PrintBandType.FinalFooter)
+            if (band.Type is PrintBandType.Footer)
                 DrawBand(page, band, manifest.Page.MarginLeftMm, footerTop - band.HeightMm, data, lines, table);
         }
 
         var y = manifest.Page.MarginTopMm;
         foreach (var band in layout.Bands)
         {
-            if (band.Type is PrintBandType.PageFooter or PrintBandType.SummaryFooter or PrintBandType.FinalFooter) continue;
+            if (band.Type is PrintBandType.Footer) continue;
             // A band that would run past the footer line stops all later bands, not just itself.
             // The 0.2 mm slack lets a band that ends exactly on the footer line through despite
             // rounding in the stored heights.
             if (y + band.HeightMm > footerTop + 0.2m) break;
             // Only the first repeating-body band receives the sample lines. Any other band gets an
             // empty list, so a second body band renders its table with blank rows.
-            DrawBand(page, band, manifest.Page.MarginLeftMm, y, data, ReferenceEquals(band, layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.RepeatingBody)) ? lines : [], table);
+            DrawBand(page, band, manifest.Page.MarginLeftMm, y, data, ReferenceEquals(band, layout.Bands.FirstOrDefault(band => band.Type == PrintBandType.Items)) ? lines : [], table);
             y += band.HeightMm;
         }
         // A FixedPage is not hosted in a visual tree until the viewer shows it, so layout is
@@ -88,7 +88,7 @@ internal sealed class SampleBillPreviewWindow : Window
         page.UpdateLayout();
         var document = new FixedDocument { DocumentPaginator = { PageSize = size } };
         var content = new PageContent();
-        content.AddChild(page);
+        ((System.Windows.Markup.IAddChild)content).AddChild(page);
         document.Pages.Add(content);
         return document;
     }
@@ -99,12 +99,12 @@ internal sealed class SampleBillPreviewWindow : Window
         {
             FrameworkElement? visual = element.Type switch
             {
-                PrintElementType.StaticText => Text(element.Text ?? string.Empty, element, false),
+                PrintElementType.Text => Text(element.Text ?? string.Empty, element, false),
                 PrintElementType.Field => Text(Value(data, element.Binding ?? string.Empty, element.Format), element, false),
                 PrintElementType.PageNumber => Text("Page 1 of 1", element, false),
-                PrintElementType.Border => new Rectangle { Stroke = Brushes.Black, StrokeThickness = 0.6, Fill = Brushes.Transparent },
-                PrintElementType.DivideLine => new Rectangle { Fill = Brushes.Black, Height = 1 },
-                PrintElementType.DataTable when ReferenceEquals(element, table) => Table(element, lines),
+                PrintElementType.Rectangle => new Rectangle { Stroke = Brushes.Black, StrokeThickness = 0.6, Fill = Brushes.Transparent },
+                PrintElementType.Line => new Rectangle { Fill = Brushes.Black, Height = 1 },
+                PrintElementType.Table when ReferenceEquals(element, table) => Table(element, lines),
                 _ => null
             };
             if (visual is null) continue;
@@ -273,7 +273,7 @@ internal sealed class SampleBillPreviewWindow : Window
         if (page.Orientation == PrintOrientation.Landscape) (width, height) = (height, width);
         // Halving is applied after the landscape swap, so landscape half-A4 becomes 297 × 148.5
         // mm.
-        if (page.Portion == PrintPagePortion.Half && page.Size == PrintPaperSize.A4) height = 148.5m;
+        if (page.Portion == PrintPagePortion.HalfPage && page.Size == PrintPaperSize.A4) height = 148.5m;
         return (width, height);
     }
 

@@ -14,6 +14,8 @@ using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ObtaVex.Tests")]
+
 namespace ObtaVex.DatabaseTool;
 
 internal static class Program
@@ -29,7 +31,7 @@ internal static class Program
     /// <summary>
     /// Entry point for running a command by its arguments from outside Main.
     /// </summary>
-    internal static Task<int> RunMaintenanceCommandAsync(string[] args) => RunCommandAsync(args);
+    internal static Task<int> RunMaintenanceCommandAsync(params string[] args) => RunCommandAsync(args);
 
     [STAThread]
     public static int Main(string[] args)
@@ -169,7 +171,7 @@ internal static class Program
 
     private static async Task<int> RunCorruptionScanAsync()
     {
-        var scan = await DatabaseHealthService.ScanForCorruptionAsync(quickMode: true);
+        var scan = await DatabaseHealthService.ScanForCorruptionAsync(runAmcheck: true);
         var text = scan.ToReport();
         DatabaseToolLog.Info($"Corruption scan: {scan.TablesScanned} table(s), {scan.TablesWithErrors} failure(s)");
         Console.WriteLine(text);
@@ -383,7 +385,7 @@ internal static class Program
 
         // The restore goes into a separate database and never into the configured one, so a safety
         // backup of the live database is not taken.
-        BackupService.RestoreBackup(supportPath, createPreRestoreBackup: false, restoreInDatabaseName: tempDatabase);
+        BackupService.RestoreBackup(supportPath, createPreRestoreBackup: false, targetDatabaseName: tempDatabase);
         DatabaseToolLog.Info($"Support restore completed into {tempDatabase} from {supportPath}");
 
         Console.WriteLine();
@@ -514,7 +516,7 @@ internal static class Program
             .Select(x => x.Id)
             .ToListAsync();
 
-        var einvoiceService = new EInvoiceJsonService(databaseManager, firmContext, cancelMode: false);
+        var einvoiceService = new EInvoiceJsonService(databaseManager, firmContext, enforceThirtyDayReportingLimit: false);
         var eInvoiceValid = 0;
         var eInvoiceIssues = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var saleId in recentB2bIds)

@@ -77,7 +77,7 @@ public partial class RetailPaymentPanel : UserControl
         // Order matters: slots are normalized before default ledgers are applied, and lines are
         // created only from the adjusted slots.
         var slots = RetailPaymentAllocationHelper.NormalizeSlots(settings.RetailPaymentSlots);
-        RetailPaymentAllocationHelper.ApplyDefaultLedgers(slots, cashPartyId);
+        RetailPaymentAllocationHelper.ApplyDefaultLedgers(slots, cashPartyId, null);
         _lines = RetailPaymentAllocationHelper.CreateLines(slots, netTotal, cashPartyId);
         foreach (var line in _lines)
             line.PropertyChanged += Line_PropertyChanged;

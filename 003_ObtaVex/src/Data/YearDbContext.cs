@@ -21,6 +21,43 @@ public partial class YearDbContext : DbContext
     }
 
     /// <summary>
+    /// Transaction tables live in the <c>transactions</c> schema under their DbSet names. Master
+    /// rows reached through navigations (Party, Product, FinancialYear, ...) are read from the
+    /// same tables in the <c>master</c> schema; mapped as views, so this context neither creates
+    /// them nor ties transaction rows to them with foreign keys.
+    /// </summary>
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.HasDefaultSchema("transactions");
+        ConfigureStockBatch(modelBuilder);
+        ApplyFinancialYearQueryFilters(modelBuilder);
+        // Retail flags are integer columns, as the schema upgrader adds them.
+        modelBuilder.Entity<SalesInvoice>().Property(e => e.IsRetailSale).HasConversion<int>();
+        modelBuilder.Entity<CreditNote>().Property(e => e.IsRetailSale).HasConversion<int>();
+        // A supplier's bill number is unique within a party and year (PurchaseInvoiceUniquePerParty).
+        modelBuilder.Entity<PurchaseInvoice>()
+            .HasIndex(e => new { e.FinancialYearId, e.PartyId, e.InvoiceNo })
+            .IsUnique();
+        modelBuilder.Entity<CreditNote>()
+            .HasOne(e => e.OriginalSalesInvoice)
+            .WithMany()
+            .HasForeignKey(e => e.LinkedSalesInvoiceId);
+        foreach (var (type, table) in MasterDbContext.TableNames)
+        {
+            if (modelBuilder.Model.FindEntityType(type) != null)
+                modelBuilder.Entity(type).ToView(table, MasterDbContext.Schema);
+        }
+        // Must run last: it only converts entity types already in the model.
+        ApplyIntegerBooleanConversions(modelBuilder);
+    }
+
+    /// <summary>
+    /// Read-only query over a set for list screens: rows are not tracked, so browsing a long list
+    /// does not fill the change tracker.
+    /// </summary>
+    public IQueryable<T> Browse<T>(DbSet<T> set) where T : class => set.AsNoTracking();
+
+    /// <summary>
     /// EF Core's parameterless SaveChanges() routes through this overload, so every synchronous
     /// save gets the stamping and logging.
     /// </summary>

@@ -8,7 +8,7 @@ using ObtaVex.Data;
 
 namespace ObtaVex.Migrations
 {
-    [DbContext(typeof(PharmaDbContext))]
+    [DbContext(typeof(MasterDbContext))]
     [Migration("20251108185649_UpdatePartyAccountFields")]
     public partial class UpdatePartyAccountFields : Migration
     {

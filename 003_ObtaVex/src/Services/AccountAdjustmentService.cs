@@ -91,7 +91,7 @@ public sealed class AccountAdjustmentService
             var isCapital = IsUnderCode(group, byId, "0100");
             // An account with no group, or a group not found, is neither profit and loss nor under
             // any code, and takes the Asset nature.
-            var isProfitAndLoss = group?.Statement is FinancialStatementType.Income or FinancialStatementType.Expense;
+            var isProfitAndLoss = group?.Nature is AccountNature.Income or AccountNature.Expense;
             return new AccountChoice
             {
                 PartyId = party.Id,

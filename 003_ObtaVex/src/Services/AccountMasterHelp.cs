@@ -1,6 +1,5 @@
 using ObtaVex.Data;
 using ObtaVex.Models;
-using ObtaVex.Services.UI;
 
 namespace ObtaVex.Services;
 

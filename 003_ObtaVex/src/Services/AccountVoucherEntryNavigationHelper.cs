@@ -76,7 +76,7 @@ public static class AccountVoucherEntryNavigationHelper
                 string.IsNullOrWhiteSpace(options.PartyCombo.Text) ? null : options.PartyCombo.Text.Trim(),
                 options.PartyCombo.SelectedValue as int?,
                 "Party",
-                assistKind: "Party");
+                masterEditKey: "Party");
             if (selected != null)
                 options.PartyCombo.SelectedValue = selected.Id;
         }
@@ -152,7 +152,7 @@ public static class AccountVoucherEntryNavigationHelper
             // Only numeric columns get the numeric editor setup; HSN, Description and Account stay
             // plain text.
             if (header == "Qty" || header == "Rate" || header == "Disc %" || header == "Disc Amt" || header == "GST%")
-                TransactionFieldInputHelper.PrepareGridEditorTextBox(tb);
+                TransactionFieldInputHelper.PrepareGridEditorTextBox(tb, false);
         };
 
         // The screen opens with focus in the date field.
@@ -262,7 +262,7 @@ public static class AccountVoucherEntryNavigationHelper
                 options.MasterContext,
                 GetLineString(line, "ExpenseAccountName"),
                 GetLineInt(line, "ExpenseAccountId"),
-                assistKind: "ExpenseAccount");
+                settingsKey: "ExpenseAccount");
             // Only a party result is passed back. A picked ledger that is not a party leaves the
             // line unchanged.
             if (selected?.Party != null)

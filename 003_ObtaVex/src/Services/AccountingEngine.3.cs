@@ -11,7 +11,7 @@ namespace ObtaVex.Services
 {
     public partial class AccountingEngine : IAccountingEngine
     {
-        public async Task CopyBalancesToNewYearAsync(
+        public async Task CarryForwardBalances(
             int fromYearStart, int fromYearEnd,
             int toYearStart, int toYearEnd)
         {
@@ -238,8 +238,8 @@ namespace ObtaVex.Services
             // The full newBalances list is passed along so the carried bills can be matched
             // against each party's new opening figure.
             if (billToBillParties.Any())
-                await CarryForwardUnsettledBills(sourceContext, destinationContext,
-                    newFinancialYear.Id, billToBillParties, newBalances);
+                await MigrateOpeningBalancesToNewFinancialYear(sourceContext, destinationContext,
+                    newFinancialYear.Id, newBalances, billToBillParties);
         }
     }
 }

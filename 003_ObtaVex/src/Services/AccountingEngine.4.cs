@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
-using ObtaVex.Printing.Contracts.Services;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Services;

@@ -12,7 +12,7 @@ namespace ObtaVex.Services
 {
     public partial class AccountingEngine : IAccountingEngine
     {
-        public async Task<decimal> GetPartyBalanceAsync(int partyId)
+        public async Task<decimal> GetPartyOutstanding(int partyId)
         {
             // Resolve ONE fy scope per read; used for both the opening and posting filters.
             var fy = FinancialYearReportScope.Resolve(_databaseManager);
@@ -79,7 +79,7 @@ namespace ObtaVex.Services
                 .ToDictionaryAsync(x => x.PartyId, x => x.Net);
 
             // Loads every party's debit and credit totals in one query. The end passed is the day
-            // after FyEndDate, so posting totals here and in GetPartyBalanceAsync agree only if
+            // after FyEndDate, so posting totals here and in GetPartyOutstanding agree only if
             // LoadAsync treats that end as exclusive.
             var postingTotals = await AccountingPostingTotals.LoadAsync(yearCtx, fy.FyStartDate, fy.FyEndDate.AddDays(1));
 
@@ -105,7 +105,7 @@ namespace ObtaVex.Services
                     p.TotalCredit = 0m;
                 }
 
-                // Same sign rule as GetPartyBalanceAsync, positive meaning a debit balance. For
+                // Same sign rule as GetPartyOutstanding, positive meaning a debit balance. For
                 // example, a 500 debit opening plus 200 debit and 300 credit gives 400.
                 p.ClosingBalance = open + p.TotalDebit - p.TotalCredit;
                 p.ModifiedDate = now;

@@ -28,7 +28,7 @@ namespace ObtaVex.Services
             DateTime fyEndExclusive = fy.FyEndDate.AddDays(1);
             // An unfiltered year context is used so the query filters below decide the year range
             // themselves. The context is owned here and disposed in the finally block.
-            AppDbContext context = _databaseManager.GetUnfilteredYearContext();
+            YearDbContext context = _databaseManager.GetUnfilteredYearContext();
 
             try
             {
@@ -79,6 +79,22 @@ namespace ObtaVex.Services
                 {
                     throw new InvalidOperationException(
                         "This financial year contains legacy non-return Credit/Debit Notes. Repost was rolled back; contact support to map their posting rules before rebuilding.");
+                }
+
+                // Writes the queued postings once 500 have gathered, or whatever is queued when
+                // forced, inside the open transaction, and then clears the change tracker.
+                async Task FlushPendingAsync(bool force = false)
+                {
+                    if (pending.Count == 0 || (!force && pending.Count < 500))
+                        return;
+
+                    context.LedgerPostings.AddRange(pending);
+                    await context.SaveChangesAsync();
+                    context.ChangeTracker.Clear();
+                    pending.Clear();
+                    Report(reposted >= totalVouchers
+                        ? $"Saved postings for all {totalVouchers:N0} vouchers…"
+                        : $"Saved postings for {reposted:N0} of {totalVouchers:N0} vouchers…");
                 }
 
                 Report("Posting sales invoices…");

@@ -2,7 +2,6 @@ using ObtaVex.Data;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Models;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Settings;
 using System.Linq;
 using System.Text.Json;
 

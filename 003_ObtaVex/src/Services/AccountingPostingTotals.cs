@@ -15,7 +15,7 @@ internal static class AccountingPostingTotals
     /// partyIds list means all parties.
     /// </summary>
     public static async Task<Dictionary<int, PartyPostingTotal>> LoadAsync(YearDbContext year, DateTime from,
-        DateTime toExclusive, IReadOnlyCollection<int>? partyIds)
+        DateTime toExclusive, IReadOnlyCollection<int>? partyIds = null)
     {
         var q = year.LedgerPostings.AsNoTracking()
             .Where(lp => lp.PartyId != null && lp.PostingDate >= from && lp.PostingDate < toExclusive);

@@ -1,11 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.UI;
 using System.Windows.Controls;
 using System.Windows.Input;
 

@@ -219,7 +219,7 @@ public sealed partial class AiDesktopClient
         EnsureShopOptIn(x=>x.ReportEnabled,"Ask Reports");
         // The scope guard also compares the role, the active financial year id and the firm label
         // captured at the start, so switching any of them cancels the request.
-        reportScope.EnsureCurrent(session?.CurrentUser?.Id,session?.SessionToken,UserAuthorization.CanViewReports,db.ActiveFinancialYearId,ActiveContextDisplayHelper.GetDisplayLabels().FinancialYearLabel);
+        reportScope.EnsureCurrent(session?.CurrentUser?.Id,session?.SessionToken,UserAuthorization.CanViewReports,db.ActiveFinancialYearId,ActiveContextDisplayHelper.GetDisplayLabels().Firm);
     }
     public async Task<string> ExplainShopBriefAsync(string period,IReadOnlyList<string> lines,CancellationToken ct=default)
     {
@@ -243,7 +243,7 @@ public sealed partial class AiDesktopClient
         EnsureShopOptIn(x=>x.ReportEnabled,"Books AI analysis");
         if(!UserAuthorization.CanViewReports)throw new UnauthorizedAccessException("Your role cannot view reports.");
         var db=App.Services.GetRequiredService<IDatabaseManager>();
-        var firm=ActiveContextDisplayHelper.GetDisplayLabels().FinancialYearLabel;
+        var firm=ActiveContextDisplayHelper.GetDisplayLabels().Firm;
         var context=new AiReportContextGuard(session,db.ActiveFinancialYearId,firm);
         // Only a snapshot taken today is accepted, so the analysis never describes a stale day.
         if (snapshot.AsOf.Date != DateTime.Today.Date) throw new InvalidOperationException("Whole-book AI analysis requires today's active financial year.");
@@ -314,8 +314,8 @@ public sealed partial class AiDesktopClient
             // the same limit for JSON calls. The HttpClient's 90-second timeout stays as the outer
             // bound.
             using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(75));
-            using var document=await SendRequestAsync("v1/ai/purchase-bill-image",content,timeout.Token,_=>VerifyPurchaseBillAsync(session));
-            return PurchaseBillAiMapper.Read(document.RootElement.GetProperty("bill"));
+            using var imageDocument=await SendRequestAsync("v1/ai/purchase-bill-image",content,timeout.Token,_=>VerifyPurchaseBillAsync(session));
+            return PurchaseBillAiMapper.Read(imageDocument.RootElement.GetProperty("bill"));
         }
         // When no prepared text is given, the raw bytes are read as UTF-8. This suits CSV, but a
         // PDF needs its text extracted first.
@@ -421,5 +421,26 @@ public sealed partial class AiDesktopClient
         // If that check throws, the parsed document is disposed here, since the caller never
         // receives it to dispose.
         try {await verifyCurrent(ct);return parsed;} catch {parsed.Dispose();throw;}
+    }
+    /// <summary>
+    /// The "message" (or "error") text of a failed reply, without control characters and cut to
+    /// 300 characters; null when the body carries no such text.
+    /// </summary>
+    private static async Task<string?> ReadSafeServerMessageAsync(HttpResponseMessage response,CancellationToken ct)
+    {
+        try
+        {
+            var body=await response.Content.ReadAsStringAsync(ct);
+            using var document=JsonDocument.Parse(body);
+            if(document.RootElement.ValueKind!=JsonValueKind.Object)return null;
+            foreach(var name in new[]{"message","error"})
+            {
+                if(!document.RootElement.TryGetProperty(name,out var value)||value.ValueKind!=JsonValueKind.String)continue;
+                var text=new string((value.GetString()??string.Empty).Where(c=>!char.IsControl(c)).ToArray()).Trim();
+                if(text.Length>0)return text.Length>300?text[..300]:text;
+            }
+        }
+        catch(JsonException){}
+        return null;
     }
 }

@@ -320,7 +320,7 @@ namespace ObtaVex.Services
             }
         }
 
-        public static string ResolveBackupDirectory(string? backupRootDirectory)
+        public static string ResolveBackupDirectory(string? backupRootDirectory = null)
         {
             if (string.IsNullOrWhiteSpace(backupRootDirectory))
                 return Path.Combine(AppPaths.GetApplicationDataDirectory(), "Backups");

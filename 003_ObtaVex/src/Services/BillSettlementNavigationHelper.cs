@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Views.Print;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace ObtaVex.Services;

@@ -7,7 +7,7 @@ namespace ObtaVex.Services;
 
 public sealed partial class BooksIntelligenceService
 {
-    public async Task<BooksSnapshot> AnalyzeAsync(CancellationToken ct = default)
+    public async Task<BooksSnapshot> BuildAsync(CancellationToken ct = default)
     {
         // The broad report flag is checked first. Explicit per-report denials are checked again
         // after the master context opens.
@@ -79,7 +79,7 @@ public sealed partial class BooksIntelligenceService
             throw new InvalidOperationException("Debtor, creditor, cash, bank or Indirect Expenses account head is missing. Check Account Heads before relying on book analysis.");
         // Expense groups are chosen by nature and statement type, not by the "4000" tree, so any
         // P&L expense group counts here.
-        var expenseGroups = groups.Where(g => g.FinancialStatement == FinancialStatementType.ProfitLoss && g.Nature == AccountNature.Expense).Select(g => g.Id).ToHashSet();
+        var expenseGroups = groups.Where(g => g.FinancialStatement == FinancialStatementType.ProfitAndLoss && g.Nature == AccountNature.Expense).Select(g => g.Id).ToHashSet();
         // The direct-expense tree may be empty. It is optional, and its section is skipped when it
         // has no accounts.
         var directExpenseGroups = TreeIds("1300");

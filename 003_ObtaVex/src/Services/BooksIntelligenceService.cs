@@ -126,7 +126,7 @@ public sealed partial class BooksIntelligenceService
                 $"Sundry {(alias == "C" ? "Debtors" : "Creditors")} bills and matching trade invoices/returns. " +
                 $"Last invoice: {(lastInvoice.HasValue ? lastInvoice.Value.ToString("dd MMM yyyy") : "outside the six-month view")}. " +
                 "Pending excludes unallocated opposite entries; ageing is from bill date. Voucher net after discount is not matched-bill settlement or proven cash collected.",
-                outstandingKey, Account: id));
+                outstandingKey, AccountId: id));
             // Only the top four parties are repeated in the limitations text; all eight still get
             // an insight.
             if (index < 4)
@@ -154,6 +154,6 @@ public sealed partial class BooksIntelligenceService
         int Id, string Name, int GroupId, bool System, int CreditDays, decimal CreditLimit);
 
     private sealed record Trade(int PartyId, int Id, DateTime Date, decimal Amount);
-    private sealed record ExpenseMonth(int Id, DateTime Month, decimal Net);
+    private sealed record ExpenseMonth(int Id, DateTime Date, decimal Net);
 
 }

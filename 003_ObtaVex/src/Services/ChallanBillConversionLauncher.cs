@@ -14,7 +14,7 @@ public static class ChallanBillConversionLauncher
         var engine = App.Services.GetRequiredService<ITransactionEngine>();
         // The null first argument opens a new document, so saving creates a fresh invoice that is
         // not linked to the source challan.
-        var child = new SalesInvoiceEditControl(null, dbManager, engine, false, onClose, onCloseRequested: onClose, isCustom: false);
+        var child = new SalesInvoiceEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose, isRetailMode: false);
         // The DTO is applied after construction and before the window is shown, so the user first
         // sees the converted values.
         child.ApplyFromConversionDto(dto);
@@ -25,7 +25,7 @@ public static class ChallanBillConversionLauncher
     {
         var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
         // Unlike the other three, this control takes no transaction engine.
-        var child = new PurchaseInvoiceEditControl(null, dbManager, false, onClose, onCloseRequested: onClose);
+        var child = new PurchaseInvoiceEditControl(null, dbManager, false, onClose, onCloseCallback: onClose);
         child.ApplyFromConversionDto(dto);
         // A DTO with no source type falls back to the default enum value and gets the challan
         // title unless that default is PurchaseOrder.
@@ -39,7 +39,7 @@ public static class ChallanBillConversionLauncher
     {
         var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
         var engine = App.Services.GetRequiredService<ITransactionEngine>();
-        var child = new SalesReturnEditControl(null, dbManager, engine, false, onClose, onCloseRequested: onClose, isCustom: false);
+        var child = new SalesReturnEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose, isRetailMode: false);
         child.ApplyFromConversionDto(dto);
         MainWindow.CreateChildEditWindow("New Sales Return (from Return Challan)", child);
     }
@@ -48,7 +48,7 @@ public static class ChallanBillConversionLauncher
     {
         var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
         var engine = App.Services.GetRequiredService<ITransactionEngine>();
-        var child = new PurchaseReturnEditControl(null, dbManager, engine, false, onClose, onCloseRequested: onClose);
+        var child = new PurchaseReturnEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose);
         child.ApplyFromConversionDto(dto);
         MainWindow.CreateChildEditWindow("New Purchase Return (from Return Challan)", child);
     }

@@ -341,7 +341,7 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
             instrument = new ChequeInstrument
             {
                 Direction = ChequeDirection.Received,
-                Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.Other,
+                Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.OnAccount,
                 Status = ChequeStatus.Deposited,
                 DepositedDate = voucher.VoucherDate.Date,
                 CreatedDate = DateTime.Now
@@ -397,7 +397,7 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
             instrument = new ChequeInstrument
             {
                 Direction = ChequeDirection.Issued,
-                Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.Other,
+                Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.OnAccount,
                 Status = ChequeStatus.Deposited,
                 DepositedDate = voucher.VoucherDate.Date,
                 CreatedDate = DateTime.Now
@@ -412,7 +412,7 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
         // ClearAsync and PresentIssuedAsync accept it.
         if (instrument.Purpose == ChequePurpose.BlankSecurity)
         {
-            instrument.Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.Other;
+            instrument.Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.OnAccount;
         }
         if (instrument.Status == ChequeStatus.Open)
         {
@@ -436,12 +436,12 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
         using var year = _databaseManager.GetActiveYearContext();
         var instrument = await year.ChequeInstruments.FirstOrDefaultAsync(c => c.Id == instrumentId)
                          ?? throw new InvalidOperationException("Cheque not found.");
-        if (instrument.Status == ChequeStatus.Cancelled || instrument.Status == ChequeStatus.Closed)
+        if (instrument.Status == ChequeStatus.Cancelled)
             throw new InvalidOperationException($"Cannot clear a {instrument.Status} cheque.");
         if (instrument.Purpose == ChequePurpose.BlankSecurity)
             throw new InvalidOperationException("A blank security leaf cannot be cleared. Complete it first.");
         // Clearing an already cleared cheque does nothing, so repeated reconciliation marks are
-        // harmless. The order matters: Cancelled, Closed and blank-security cheques are rejected
+        // harmless. The order matters: Cancelled and blank-security cheques are rejected
         // first.
         if (instrument.Status == ChequeStatus.Cleared)
             return;

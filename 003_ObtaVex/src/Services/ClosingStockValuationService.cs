@@ -63,7 +63,7 @@ internal sealed class ClosingStockValuationService
         // Only batch-level quantity detail rows with a real product and a non-zero closing
         // quantity are valued. Amount lines, group rows and totals are skipped.
         var productRows = displayRows
-            .Where(r => r.RowKind == ReportDisplayRowKind.Detail
+            .Where(r => r.RowKind == ReportRowKind.Data
                         && string.Equals(r.StatementLineType, "Qty", StringComparison.OrdinalIgnoreCase)
                         && r.ProductId > 0
                         && r.ClosingQty != 0)

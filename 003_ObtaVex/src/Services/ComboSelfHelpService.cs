@@ -146,16 +146,7 @@ public static class ComboSelfHelpService
             pickTitle,
             items,
             columns,
-            searchText: string.IsNullOrWhiteSpace(comboBox.Text) ? null : comboBox.Text.Trim(),
-            activeRowIndex: null,
-            quickFilters: null,
-            chitDetailTitle: null,
-            loadChitLinesSiblings: null,
-            lineType: null,
-            masterIdPropertyName: null,
-            onDelete: null,
-            focusControlPath: null,
-            getMasterId: null) as StringPickItem;
+            initialSearchText: string.IsNullOrWhiteSpace(comboBox.Text) ? null : comboBox.Text.Trim()) as StringPickItem;
 
         // A cancelled or non-string result leaves the current text as it was.
         if (picked is not null)

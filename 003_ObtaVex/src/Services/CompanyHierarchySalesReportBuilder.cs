@@ -48,7 +48,7 @@ public sealed class CompanyHierarchySalesReportBuilder
 
         // Detailed mode keeps one row per line. Otherwise lines are collapsed and sorted by the
         // same layout.
-        if (options.DetailMode == ReportDetailMode.Detailed)
+        if (options.DetailMode == ReportDetailMode.Detail)
             return SortDetailRows(detailRows, layout);
 
         return BuildSummaryRows(detailRows, layout);
@@ -511,7 +511,7 @@ public sealed class CompanyHierarchySalesReportBuilder
             : await master.CompanyDivisions
                 .AsNoTracking()
                 .Where(d => divisionIds.Contains(d.Id))
-                .ToDictionaryAsync(d => d.Id, d => ((string)d.Name, (int?)d.MainCompanyId));
+                .ToDictionaryAsync(d => d.Id, d => (Name: (string)d.Name, MainCompanyId: (int?)d.MainCompanyId));
 
         var mainCompanyIds = divisions.Values
             .Where(v => v.MainCompanyId.HasValue)

@@ -768,7 +768,7 @@ public class CrossYearHistoryService : ICrossYearHistoryService
         using var master = _dbManager.GetMasterContext();
         var rows = await master.Parties.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
-            .Select(p => new { p.Id, Name = p.Name, CityName = p.CityName })
+            .Select(p => new { p.Id, Name = p.Name, CityName = p.City != null ? p.City.Name : null })
             .ToListAsync();
 
         // A null city becomes an empty string. Name is passed through as stored.

@@ -58,9 +58,9 @@ public sealed partial class DashboardAnalyticsService
                 DashboardAnalyticsService.Number("Scheduled / controlled", controlled, "H / H1 / X / narcotic flag", "ProductMaster")
             },
             DashboardAnalyticsService.Ranking("Active items by division", "Assigned division only", "ProductMaster",
-                divisions.Select(x => new DashboardRank(DashboardAnalyticsService.Name(divisionNames, x.Id), x.Count))),
+                divisions.Select(x => new DashboardRank(DashboardAnalyticsService.Name(divisionNames, x.Id), x.Count.ToString("N0")))),
             DashboardAnalyticsService.Ranking("Active items by group", "Assigned group only", "ProductMaster",
-                groups.Select(x => new DashboardRank(DashboardAnalyticsService.Name(groupNames, x.Id), x.Count))),
+                groups.Select(x => new DashboardRank(DashboardAnalyticsService.Name(groupNames, x.Id), x.Count.ToString("N0")))),
             "Item totals and classification use shared masters; below-minimum uses live master stock, not an FY stock valuation. Schedule flags are informational, not legal verification.",
             $"Shared product master · live as at {DateTime.Today:dd MMM yyyy}"),
             new DashboardChart[]

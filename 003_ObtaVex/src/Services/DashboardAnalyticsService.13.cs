@@ -1,14 +1,14 @@
 using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.MasterModels;
 
 namespace ObtaVex.Services;
 
 public sealed partial class DashboardAnalyticsService
 {
-    public async Task<DashboardSectionData> PurchaseAsync(MasterDbContext master, PharmaDbContext year,
-        DateTime fyStart, DateTime asOf, int chartPeriod)
+    public async Task<DashboardSectionData> PurchaseAsync(MasterDbContext master, YearDbContext year,
+        DateTime fyStart, DateTime asOf, DashboardChartPeriod chartPeriod)
     {
         var d = asOf.Date;
         var end = d.AddDays(1);

@@ -13,7 +13,7 @@ public sealed partial class DashboardAnalyticsService
     /// of the cut-off day, plus live active counts from the shared master.
     /// </summary>
     public async Task<DashboardSectionData> BuildRetailAsync(MasterDbContext master, YearDbContext year,
-        DateTime fyStart, DateTime asOf, int chartPeriod)
+        DateTime fyStart, DateTime asOf, DashboardChartPeriod chartPeriod)
     {
         // asOf is a selectable cut-off. When the cut-off is today, keep the short
         // labels; otherwise use honest “on …” copy.
@@ -76,8 +76,8 @@ public sealed partial class DashboardAnalyticsService
             Number("Patient-linked bills", patientLinked, "FY bills with patient master link", "RetailSalesInvoice", null),
             Number("Active patients", patientCount, "Shared master", "RetailPatientMaster", null),
             Number("Active doctors", doctorCount, "Shared master", "RetailDoctorMaster", null)
-        ], Ranking("Doctors on retail bills", "FY billed by linked doctor", "RetailSalesInvoice", doctors.Select(d => new DashboardRank(d.Id is null ? "Walk-in / none" : doctorNames.GetValueOrDefault(d.Id.Value, $"Doctor #{d.Id}"), Money(d.Billed)))),
-            Ranking("Retail cash bills with Pending", "Newest matching bills by invoice ID; no patient details", "RetailSalesInvoice", pending.Select(g => new DashboardRank(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), Money(g.Pending)))), "Retail is selected by the invoice IsRetailSale flag; wholesale bills are excluded. Pending follows the pink cash-bill list rule (sum of Pending slots ≠ 0); refunds/returns are not deducted. Patient/doctor totals are live master counts.", $"Selected FY retail bills through {asOf:dd MMM yyyy} · patient/doctor masters live"),
+        ], Ranking("Doctors on retail bills", "FY billed by linked doctor", "RetailSalesInvoice", doctors.Select(d => new DashboardRank(d.Id is null ? "Walk-in / none" : doctorNames.GetValueOrDefault(d.Id.Value, $"Doctor #{d.Id}"), Currency(d.Billed)))),
+            Ranking("Retail cash bills with Pending", "Newest matching bills by invoice ID; no patient details", "RetailSalesInvoice", pending.Select(g => new DashboardRank(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), Currency(g.Pending)))), "Retail is selected by the invoice IsRetailSale flag; wholesale bills are excluded. Pending follows the pink cash-bill list rule (sum of Pending slots ≠ 0); refunds/returns are not deducted. Patient/doctor totals are live master counts.", $"Selected FY retail bills through {asOf:dd MMM yyyy} · patient/doctor masters live"),
             [
                 Chart("Retail billed · 14 days", "Daily retail invoice net", DashboardChartKind.Line, chartPoints, "RetailSalesInvoice"),
                 Chart($"Pending tender · {periodLabel}", "Cash Pending-slot total in chart period", DashboardChartKind.Bar, [new("Pending", pendingInChart, "RetailSalesInvoice"), new("FY pending bills", (decimal)pendingBills, "RetailSalesInvoice")], "RetailSalesInvoice")

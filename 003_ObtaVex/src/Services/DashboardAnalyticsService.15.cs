@@ -19,7 +19,7 @@ public sealed partial class DashboardAnalyticsService
     /// </summary>
     public async Task<DashboardSectionData> LoadSalesAsync(
         MasterDbContext master,
-        FinancialYearDbContext year,
+        YearDbContext year,
         DateTime fyStart,
         DateTime asOf,
         DashboardChartPeriod chartPeriod,

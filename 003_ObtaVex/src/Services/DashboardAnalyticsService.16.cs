@@ -9,7 +9,7 @@ public sealed partial class DashboardAnalyticsService
     /// asOf is compared directly against ExpiryDate, so any time-of-day component shifts the day
     /// boundaries.
     /// </summary>
-    public async Task<DashboardSectionData> GetStockAsync(AppDbContext master, AppDbContext year, DateTime asOf, int nearExpiryDays)
+    public async Task<DashboardSectionData> GetStockAsync(MasterDbContext master, YearDbContext year, DateTime asOf, int nearExpiryDays)
     {
         // withStock is one composable query reused by every stock count and sum, so a batch counts
         // as stocked when either primary or free quantity is positive; the nullable decimal casts

@@ -60,20 +60,20 @@ public sealed partial class DashboardAnalyticsService
 
             DashboardSectionData data = area switch
             {
-                DashboardArea.Sales => await SalesAsync(year, master, scope.FyStartDate, asOf, periodKey),
-                DashboardArea.Purchase => await PurchaseAsync(year, master, scope.FyStartDate, asOf, periodKey),
-                DashboardArea.Stock => await StockAsync(year, master, DateTime.Today, expiryDays),
-                DashboardArea.Accounts => await AccountsAsync(year, master, scope.FyStartDate, asOf, periodKey, _databaseManager.GetAvailableYears().Count >= 2 ? "AccountHeadYearComparison" : "TrialBalance"),
-                DashboardArea.Gst => await GstAsync(year, master, scope.FyStartDate, asOf, periodKey),
-                DashboardArea.Operations => await OperationsAsync(year, master, DateTime.Today),
+                DashboardArea.Sales => await LoadSalesAsync(master, year, scope.FyStartDate, asOf, periodKey),
+                DashboardArea.Purchase => await PurchaseAsync(master, year, scope.FyStartDate, asOf, periodKey),
+                DashboardArea.Stock => await GetStockAsync(master, year, DateTime.Today, expiryDays),
+                DashboardArea.Accounts => await AccountsAsync(master, year, scope.FyStartDate, asOf, periodKey, _databaseManager.GetAvailableYears().Count >= 2 ? "AccountHeadYearComparison" : "TrialBalance"),
+                DashboardArea.Gst => await Gst(master, year, null, scope.FyStartDate, asOf, periodKey),
+                DashboardArea.Operations => await LoadOperationsAsync(year, master, DateTime.Today),
                 DashboardArea.Trends => await TrendsAsync(),
                 DashboardArea.Masters => await MastersAsync(year, master),
                 DashboardArea.Parties => await PartiesAsync(master),
-                DashboardArea.Products => await ProductsAsync(master),
-                DashboardArea.Retail => await RetailAsync(year, master, scope.FyStartDate, asOf, periodKey),
-                DashboardArea.Collections => await CollectionsAsync(year, master, scope.FyStartDate, asOf, periodKey),
-                DashboardArea.Banking => await BankingAsync(year, master, DateTime.Today),
-                DashboardArea.Compliance => await ComplianceAsync(year, DateTime.Today),
+                DashboardArea.Products => await LoadProductAsync(master),
+                DashboardArea.Retail => await BuildRetailAsync(master, year, scope.FyStartDate, asOf, periodKey),
+                DashboardArea.Collections => await CollectionsAsync(master, year, asOf, scope.FyStartDate, periodKey),
+                DashboardArea.Banking => await GetChequeAnalyticsAsync(year, master, DateTime.Today),
+                DashboardArea.Compliance => await GetComplianceQueueAsync(year, DateTime.Today),
                 _ => throw new ArgumentOutOfRangeException(nameof(area))
             };
             // Re-checks the active year after the awaits; a switch mid-load would otherwise cache
@@ -163,6 +163,20 @@ public sealed partial class DashboardAnalyticsService
         DashboardReportScope? reportScope = null) => new(label, count.ToString("N0"), detail, action, reportScope);
     private static DashboardRanking Ranking(string title, string description, string action, IEnumerable<DashboardRank> rows) =>
         new(title, description, action, [.. rows]);
+
+    /// <summary>Name looked up by id, or "#id" when the id is missing or unknown.</summary>
+    private static string Name(IReadOnlyDictionary<int, string> names, int? id) =>
+        id is int key && names.TryGetValue(key, out var name) ? name : $"#{id}";
+
+    private static string Party(IReadOnlyDictionary<int, string> parties, int id) =>
+        parties.TryGetValue(id, out var name) ? name : $"Party #{id}";
+
+    private static DashboardRank Ranked(int? id, int count, IReadOnlyDictionary<int, string> names) =>
+        new(Name(names, id), count.ToString("N0"));
+
+    /// <summary>Label/value pairs on one line, e.g. "Party: Ravi · Amount: ₹ 1,200".</summary>
+    private static string Columns(params (string Label, string Value)[] columns) =>
+        string.Join(" · ", columns.Select(c => $"{c.Label}: {c.Value}"));
 
     private static async Task<Dictionary<int, string>> PartyNamesAsync(MasterDbContext master, IEnumerable<int> ids)
     {

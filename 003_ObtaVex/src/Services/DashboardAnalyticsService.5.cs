@@ -11,11 +11,11 @@ namespace ObtaVex.Services
     public sealed partial class DashboardAnalyticsService
     {
         public async Task<DashboardSectionData> CollectionsAsync(
-            AccountingDbContext master,
-            AccountingDbContext year,
+            MasterDbContext master,
+            YearDbContext year,
             DateTime asOf,
             DateTime fyStart,
-            string chartPeriod)
+            DashboardChartPeriod chartPeriod)
         {
             // All ranges are half-open against the start of the next day, so receipts stamped at
             // any time on asOf are counted. For example, asOf 15 Mar 17:40 gives day 15 Mar and

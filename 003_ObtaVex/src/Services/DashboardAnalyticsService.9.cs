@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Shared;
@@ -8,8 +9,8 @@ namespace ObtaVex.Services;
 public sealed partial class DashboardAnalyticsService
 {
     private async Task<DashboardSectionData> Gst(
-        ObtaVexDbContext master, ObtaVexDbContext year, DashboardReportScope s,
-        DateTime fyStart, DateTime asOf, string chartPeriod)
+        MasterDbContext master, YearDbContext year, DashboardReportScope s,
+        DateTime fyStart, DateTime asOf, DashboardChartPeriod chartPeriod)
     {
         // The upper bounds are exclusive. Adding one day to asOf keeps every invoice dated on the
         // cut-off day, e.g. asOf 15 Mar gives dates before 16 Mar.

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
 using ObtaVex.Models.DTOs;
 
 namespace ObtaVex.Services;
@@ -12,7 +13,7 @@ namespace ObtaVex.Services;
 public sealed partial class DashboardAnalyticsService
 {
     private async Task<DashboardSectionData> AccountsAsync(
-        AppDbContext master, AppDbContext year,
+        MasterDbContext master, YearDbContext year,
         DateTime fyStart, DateTime asOf,
         DashboardChartPeriod chartPeriod,
         string? accountHeadActionId)

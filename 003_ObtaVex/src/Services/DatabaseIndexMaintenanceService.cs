@@ -99,7 +99,7 @@ public static class DatabaseIndexMaintenanceService
     public static async Task<DatabaseMaintenanceResult> RebuildIndexesAsync(
         IDatabaseManager databaseManager,
         ISettingsService settings,
-        bool runReindexAndAnalyze,
+        bool runReindexAndAnalyze = false,
         CancellationToken cancellationToken = default)
     {
         // Missing indexes are always created first, so REINDEX only ever runs over the full

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -63,7 +63,7 @@ namespace ObtaVex.Services
                 })
                 .ToListAsync();
 
-            rows = new Dictionary<(string HSNCode, decimal GSTRate, bool IsIGST), HSNSummaryRow>();
+            var rows = new Dictionary<(string HSNCode, decimal GSTRate, bool IsIGST), HSNSummaryRow>();
 
             // Grouping by invoice first lets the header totals be allocated per invoice before
             // rows are merged across invoices.

@@ -442,7 +442,7 @@ public sealed class GstAnalyticalReportBuilder
         if (!includeDocuments && !includeReturns)
             return;
 
-        var wantSide = side == GstAnalyticalSide.Sale ? GstReportSide.Sale : GstReportSide.Purchase;
+        var wantSide = side == GstAnalyticalSide.Sale ? GstReportSide.Output : GstReportSide.Input;
         var entries = AccountVoucherGstReportHelper.LoadLines(year, from, to)
             .Where(l => l.Side == wantSide);
 

@@ -4,8 +4,6 @@ using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Views.Reports;
-using ObtaVex.Views.Sales;
-using ObtaVex.Views.Purchase;
 
 namespace ObtaVex.Services;
 
@@ -125,7 +123,7 @@ public static class HelpLedgerLauncher
         if (System.Windows.Application.Current.MainWindow is MainWindow main)
         {
             var win = main.CreateMDIChild(title, content);
-            main.ActivateMdiChild(win, bringToFront: true);
+            main.ActivateMdiChild(win, focusShell: true);
             return;
         }
         // Reached when no help owner is active and the main window is not a MainWindow; nothing is

@@ -806,7 +806,7 @@ public sealed class MasterListExportService
     {
         return frequency switch
         {
-            SeriesResetFrequency.None => "Never",
+            SeriesResetFrequency.Never => "Never",
             SeriesResetFrequency.CalendarYear => "Calendar Year",
             SeriesResetFrequency.Month => "Month",
             _ => "Financial Year"

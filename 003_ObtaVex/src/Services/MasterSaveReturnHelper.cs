@@ -79,7 +79,7 @@ public static class MasterSaveReturnHelper
             }
             else if (helpOwner != null)
             {
-                MasterSelectionPanel.EnsureHelpHostVisible(helpOwner, clearLastOpenedPartyId: true);
+                MasterSelectionPanel.EnsureHelpHostVisible(helpOwner, activate: true);
             }
 
             FormShortcutService.EnsureMainWindowRestored();
@@ -144,7 +144,7 @@ public static class MasterSaveReturnHelper
                 }
                 else if (helpOwner != null)
                 {
-                    MasterSelectionPanel.EnsureHelpHostVisible(helpOwner, clearLastOpenedPartyId: true);
+                    MasterSelectionPanel.EnsureHelpHostVisible(helpOwner, activate: true);
                 }
 
                 FormShortcutService.EnsureMainWindowRestored();

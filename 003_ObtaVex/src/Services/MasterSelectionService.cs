@@ -408,7 +408,7 @@ public partial class MasterSelectionService
             }
 
             // If no owner can be set, the dialog is shown unowned rather than failing the pick.
-            try { DialogOwnerHelper.TrySetOwner(dialog, owner: null); } catch (Exception) { dialog.Owner = null; }
+            try { DialogOwnerHelper.TrySetOwner(dialog, context: null); } catch (Exception) { dialog.Owner = null; }
 
             bool? result;
             try
@@ -865,7 +865,7 @@ public partial class MasterSelectionService
     public object? ShowSelectionWindow(
         string title,
         IEnumerable<object> items,
-        List<ColumnDefinition> columns,
+        List<ColumnDefinition>? columns = null,
         string? initialSearchText = null,
         int? initialSelectedId = null,
         List<QuickFilterDef>? quickFilters = null,
@@ -957,7 +957,7 @@ public partial class MasterSelectionService
             if (onItemDoubleClickDetails != null)
                 dialog.OnItemDoubleClickDetails = onItemDoubleClickDetails;
 
-            try { DialogOwnerHelper.TrySetOwner(dialog, owner: null); } catch { dialog.Owner = null; }
+            try { DialogOwnerHelper.TrySetOwner(dialog, context: null); } catch { dialog.Owner = null; }
 
             bool? result;
             try
@@ -1030,7 +1030,7 @@ public partial class MasterSelectionService
             dialog.EnableContextMasterEdit(AccountMasterHelp.ResolveMasterEditKey, () => loadRows().Cast<object>().ToList());
             if (quickFilters != null && quickFilters.Count > 0)
                 dialog.SetQuickFilters(quickFilters);
-            try { DialogOwnerHelper.TrySetOwner(dialog, owner: null); } catch { dialog.Owner = null; }
+            try { DialogOwnerHelper.TrySetOwner(dialog, context: null); } catch { dialog.Owner = null; }
 
             if (dialog.ShowDialog() != true)
                 return null;
@@ -1042,5 +1042,62 @@ public partial class MasterSelectionService
             MessageBox.Show($"Error showing account picker: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             return null;
         }
+    }
+    /// <summary>
+    /// One row by Id through the same filter and includes as the list, so a record the filter
+    /// excludes comes back as null.
+    /// </summary>
+    private static T? LoadEntityById<T>(
+        MasterDbContext context,
+        int id,
+        Func<IQueryable<T>, IQueryable<T>>? filter,
+        string[] includes) where T : class
+    {
+        IQueryable<T> query = context.Set<T>().AsNoTracking();
+        foreach (var inc in includes)
+        {
+            try { query = query.Include(inc); }
+            catch (Exception) { /* Skip invalid includes */ }
+        }
+        if (filter != null)
+            query = filter(query);
+
+        var entity = query.FirstOrDefault(e => EF.Property<int>(e, "Id") == id);
+        if (entity is Product product)
+            ProductHelpRateDisplay.FillBlankSaleRates(new[] { product });
+        return entity;
+    }
+
+    /// <summary>Help search fields matched on the server, when the entity has them.</summary>
+    private static readonly string[] HelpSearchProperties = ["Code", "Name", "ItemName", "ShortName", "PrintName"];
+
+    /// <summary>
+    /// Keeps rows whose code or name (the help's search fields) contains the text, ignoring case;
+    /// an entity with none of those fields is left unfiltered.
+    /// </summary>
+    private static IQueryable<T> ApplyHelpSearchFilter<T>(IQueryable<T> query, string searchText) where T : class
+    {
+        var properties = HelpSearchProperties
+            .Select(name => typeof(T).GetProperty(name, BindingFlags.Public | BindingFlags.Instance))
+            .Where(property => property != null && property.PropertyType == typeof(string))
+            .ToList();
+        if (properties.Count == 0 || string.IsNullOrWhiteSpace(searchText))
+            return query;
+
+        var needle = System.Linq.Expressions.Expression.Constant(searchText.Trim().ToLowerInvariant());
+        var row = System.Linq.Expressions.Expression.Parameter(typeof(T), "row");
+        var toLower = typeof(string).GetMethod(nameof(string.ToLower), Type.EmptyTypes)!;
+        var contains = typeof(string).GetMethod(nameof(string.Contains), new[] { typeof(string) })!;
+        System.Linq.Expressions.Expression? any = null;
+        foreach (var property in properties)
+        {
+            var value = System.Linq.Expressions.Expression.Property(row, property!);
+            var match = System.Linq.Expressions.Expression.AndAlso(
+                System.Linq.Expressions.Expression.NotEqual(value, System.Linq.Expressions.Expression.Constant(null, typeof(string))),
+                System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Call(value, toLower), contains, needle));
+            any = any == null ? match : System.Linq.Expressions.Expression.OrElse(any, match);
+        }
+
+        return query.Where(System.Linq.Expressions.Expression.Lambda<Func<T, bool>>(any!, row));
     }
 }

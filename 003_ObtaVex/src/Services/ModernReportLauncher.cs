@@ -154,6 +154,6 @@ public static class ModernReportLauncher
         var active = Application.Current.Windows
             .OfType<NestedMdiEditorHostWindow>()
             .FirstOrDefault(window => window.IsActive && window.IsVisible);
-        return active ?? NestedMdiEditorHostWindow.FindActiveHelpOwner();
+        return (Window?)active ?? NestedMdiEditorHostWindow.FindActiveHelpOwner();
     }
 }

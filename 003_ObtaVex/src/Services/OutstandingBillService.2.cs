@@ -297,8 +297,8 @@ public sealed partial class OutstandingBillService
     }
 
     /// <summary>
-    /// Sums TotalNetValue of posted opening-bill notes per opening bill. Ids with no posted note
-    /// are absent from the result, not zero. For example, two posted notes of 150.00 and 50.00 on
+    /// Sums the credit-note amounts adjusted against each opening bill. Ids with no adjustment
+    /// are absent from the result, not zero. For example, two adjustments of 150.00 and 50.00 on
     /// bill 7 give {7: 200.00}.
     /// </summary>
     private static async Task<Dictionary<int, decimal>> LoadOpeningNoteAmountsAsync(
@@ -311,18 +311,14 @@ public sealed partial class OutstandingBillService
         if (ids.Length == 0)
             return new Dictionary<int, decimal>();
 
-        var query = year.DocumentNoteHeaders
+        var query = year.OpeningBillNoteAdjustments
             .AsNoTracking()
-            .Where(h =>
-                h.Type == (int)DocumentNoteType.OpeningBills &&
-                h.Status == (int)DocumentNoteStatus.Posted &&
-                h.OpeningBillId != null &&
-                ids.Contains(h.OpeningBillId!.Value))
-            .GroupBy(h => h.OpeningBillId!.Value)
+            .Where(h => ids.Contains(h.LedgerOpeningBillId))
+            .GroupBy(h => h.LedgerOpeningBillId)
             .Select(g => new
             {
                 OpeningBillId = g.Key,
-                Amount = g.Sum(h => h.TotalNetValue)
+                Amount = g.Sum(h => h.AdjustedAmount)
             });
 
         var rows = await query.ToListAsync();

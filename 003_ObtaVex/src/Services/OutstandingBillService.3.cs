@@ -6,7 +6,7 @@ namespace ObtaVex.Services
 {
     public sealed partial class OutstandingBillService
     {
-        public async Task<List<OutstandingBillEntry>> GetOutstandingAsync(
+        public async Task<List<OutstandingBillEntry>> GetOutstandingPurchaseCreditNotesAsync(
             int partyId,
             int? excludePurchaseInvoiceId = null,
             DateTime? asOfDate = null)

@@ -10,7 +10,7 @@ public sealed partial class OutstandingBillService
     /// whose net amount exceeds what has been applied to them. Passing excludePurchaseInvoiceId
     /// leaves that invoice's adjustments out of the applied total.
     /// </summary>
-    public async Task<List<OutstandingBillEntry>> GetOutstandingDebitNotesForPartyAsync(int partyId, int? excludePurchaseInvoiceId = null, DateTime? asOfDate = null)
+    public async Task<List<OutstandingBillEntry>> GetOutstandingPurchaseDebitNotesAsync(int partyId, int? excludePurchaseInvoiceId = null, DateTime? asOfDate = null)
     {
         var asOf = asOfDate ?? DateTime.Today;
         using var db = _databaseManager.GetActiveYearContext();

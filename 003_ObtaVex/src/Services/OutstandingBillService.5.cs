@@ -19,7 +19,7 @@ public sealed partial class OutstandingBillService
     /// allocations applied to its number and the sales-invoice credit adjustments
     /// made against it.
     /// </summary>
-    public async Task<List<OutstandingBillEntry>> GetOutstandingAsync(
+    public async Task<List<OutstandingBillEntry>> GetOutstandingSalesReturnCreditsAsync(
         int partyId,
         int? excludeSalesInvoiceId = null,
         DateTime? asOfDate = null)

@@ -9,12 +9,12 @@ public sealed partial class OutstandingBillService
     /// Purchase invoices + credit-side openings, less payments and notes, posted up to <paramref name="asOfDate"/> (inclusive).
     /// Null asOfDate = today.
     /// </summary>
-    public async Task<List<OutstandingBillEntry>> GetOutstandingForPartyAsync(
+    public async Task<List<OutstandingBillEntry>> GetPayableBillsAsync(
         int partyId,
         DateTime? asOfDate = null,
         int? excludeReceiptVoucherId = null,
         int? excludePaymentVoucherId = null,
-        PartyBalanceScope stockOnlyScope = PartyBalanceScope.Overall)
+        StockOnlyBillScope stockOnlyScope = StockOnlyBillScope.Exclude)
     {
         // The time of day is dropped, so the cutoff date is included in full.
         var cutoff = (asOfDate ?? DateTime.Today).Date;
@@ -67,8 +67,8 @@ public sealed partial class OutstandingBillService
                      && b.LedgerOpeningBalance.PartyId == partyId
                      && !b.IsDebit
                      && (b.BillDate ?? b.LedgerOpeningBalance.OpeningDate) < asOfExclusive
-                     && (stockOnlyScope == PartyBalanceScope.Overall
-                         || b.LedgerOpeningBalance.IsStockOnly == (stockOnlyScope == PartyBalanceScope.StockOnly)))
+                     && (stockOnlyScope == StockOnlyBillScope.Include
+                         || b.LedgerOpeningBalance.IsStockOnly == (stockOnlyScope == StockOnlyBillScope.Only)))
             .Select(b => new
             {
                 b.Id,

@@ -24,12 +24,12 @@ namespace ObtaVex.Services
     /// </summary>
     public sealed partial class OutstandingBillService
     {
-        public async Task<List<OutstandingBillEntry>> GetOutstandingAsync(
+        public async Task<List<OutstandingBillEntry>> GetReceivableBillsAsync(
             int partyId,
-            int? excludeReceiptVoucherId,
-            int? excludePaymentVoucherId,
-            DateTime? asOfDate,
-            int? stockOnlyScope = null)
+            DateTime? asOfDate = null,
+            int? excludeReceiptVoucherId = null,
+            int? excludePaymentVoucherId = null,
+            StockOnlyBillScope stockOnlyScope = StockOnlyBillScope.Exclude)
         {
             // The bound is midnight after the as-of day, so bills dated on the as-of day itself
             // are included whatever their time of day. For example, an as-of date of 31 Mar keeps
@@ -69,8 +69,8 @@ namespace ObtaVex.Services
                 .Select(g => new { Id = g.Key, Amount = g.Sum(a => a.AdjustedAmount) })
                 .ToDictionaryAsync(a => a.Id, a => a.Amount);
 
-            // Scope 2 keeps every opening row and 1 keeps only stock-only rows. Any other value,
-            // including null, keeps only rows that are not stock-only.
+            // Include keeps every opening row and Only keeps only stock-only rows. Exclude keeps only
+            // rows that are not stock-only.
             var sourceRows = await db.LedgerOpeningBills.AsNoTracking()
                 .Where(b =>
                     b.LedgerOpeningBalance != null &&
@@ -79,7 +79,7 @@ namespace ObtaVex.Services
                     (b.BillDate ?? b.LedgerOpeningBalance.OpeningDate) < asOfExclusive &&
                     // Outside the all-bills scope, only opening rows whose stock-only flag
                     // matches the requested scope are kept.
-                    (stockOnlyScope == 2 || b.LedgerOpeningBalance.IsStockOnly == (stockOnlyScope == 1)))
+                    (stockOnlyScope == StockOnlyBillScope.Include || b.LedgerOpeningBalance.IsStockOnly == (stockOnlyScope == StockOnlyBillScope.Only)))
                 .Select(b => new
                 {
                     b.Id,

@@ -1,5 +1,4 @@
 using ObtaVex.Models;
-using ObtaVex.Domain.Infrastructure;
 
 namespace ObtaVex.Services;
 

@@ -40,6 +40,9 @@ public sealed class PurchaseBillDocumentExtractor
         new PdfFormatParser("Mankind/Cerebris", document => document.VisualText.Contains("MANKIND PHARMA", StringComparison.OrdinalIgnoreCase) && document.VisualText.Contains("Cerebris", StringComparison.OrdinalIgnoreCase), ParseMankindDocument)
     ];
 
+    /// <summary>Names of the built-in readers, in the order they are tried.</summary>
+    internal static IEnumerable<string> BuiltInFormatNames => PdfParsers.Select(parser => parser.Name);
+
     private readonly IPurchaseBillOcrService _ocrService;
 
     public PurchaseBillDocumentExtractor(IPurchaseBillOcrService ocrService)

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using ObtaVex.Infrastructure;
 using ObtaVex.Models;
 
 namespace ObtaVex.Services;

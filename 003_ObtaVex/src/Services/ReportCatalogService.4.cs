@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Resources;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Services
@@ -118,6 +117,20 @@ namespace ObtaVex.Services
                 ExportData = enriched,
                 ExportSheetName = sheetName,
                 Summary = Summary(summaryLines)
+            };
+        }
+
+        /// <summary>GST analysis rows of one side and grouping, with the taxable and GST totals.</summary>
+        private static async Task<ReportScreenResult> GstAnalytical(IReportEngine engine, ReportRunOptions runOptions,
+            GstAnalyticalSide side, GstAnalyticalKind kind, string title)
+        {
+            var rows = await engine.GenerateGstAnalyticalReport(side, kind, runOptions);
+            return new ReportScreenResult
+            {
+                Items = rows,
+                ExportData = rows,
+                ExportSheetName = title,
+                Summary = Summary($"Rows: {rows.Count}", $"Taxable: ₹ {rows.Sum(r => r.TaxableAmount):N2}", $"GST: ₹ {rows.Sum(r => r.GSTAmount):N2}")
             };
         }
 

@@ -14,11 +14,9 @@ using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Data;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Logging;
 using ObtaVex.Services.Printing;
 using ObtaVex.Services.Reporting;
 using Microsoft.EntityFrameworkCore;
-using ObtaVex.Helpers;
 
 namespace ObtaVex.Services
 {
@@ -28,7 +26,7 @@ namespace ObtaVex.Services
         /// Area-wise sales summary: groups the sales invoices selected by the
         /// report filter by the area of their party, optionally adding pending challans.
         /// </summary>
-        public async Task<AreaSummaryReportData> GetAreaSummaryReportDataAsync(ReportFilter filter)
+        public async Task<AreaSummaryReportData> GenerateAreaWiseSales(ReportFilter filter)
         {
             var yearCtx = GetYearCtx();
             var masterCtx = GetMasterCtx();
@@ -112,7 +110,7 @@ namespace ObtaVex.Services
         /// Item/batch stock detail: one row per non-zero-stock batch,
         /// optionally restricted to a single item.
         /// </summary>
-        public async Task<List<BatchStockDetailRow>> GetBatchStockDetailDataAsync(int? productId = null)
+        public async Task<List<BatchStockDetailRow>> GenerateBatchStockDetail(int? productId = null)
         {
             var yearCtx = GetYearCtx();
 

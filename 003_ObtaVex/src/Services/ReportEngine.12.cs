@@ -1,8 +1,6 @@
 using ObtaVex.Data;
-using ObtaVex.Models.Common;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Session;
 using Microsoft.EntityFrameworkCore;
 
 namespace ObtaVex.Services;

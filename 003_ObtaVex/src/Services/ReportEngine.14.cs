@@ -8,7 +8,7 @@ namespace ObtaVex.Services
 {
     public partial class ReportEngine : IReportEngine
     {
-        public async Task<List<ExpiryStockRow>> GetExpiryStockAsync(DateTime expiryUpto)
+        public async Task<List<ExpiryStockRow>> GenerateExpiredStockReport(DateTime expiryUpto)
         {
             var yDb = GetYearCtx();
 

@@ -16,7 +16,7 @@ namespace ObtaVex.Services
         /// A zero or negative month count puts the cutoff at or before today, so the result is
         /// empty.
         /// </summary>
-        public async Task<List<ObtaVex.Models.DTOs.ExpiryStockRow>> GetExpiryStockAsync(int monthsAhead)
+        public async Task<List<ObtaVex.Models.DTOs.ExpiryStockRow>> GenerateNearExpiryReport(int monthsAhead = 3)
         {
             // Stock batches with a current balance and an expiry within the window
             // from today.
@@ -54,7 +54,7 @@ namespace ObtaVex.Services
             }).ToList();
         }
 
-        public async Task<List<ObtaVex.Models.DTOs.NegativeStockRow>> GetNegativeStockAsync()
+        public async Task<List<ObtaVex.Models.DTOs.NegativeStockRow>> GenerateNegativeStockReport()
         {
             // Stock batches with a NEGATIVE balance.
             var batches = await GetYearCtx().StockBatches.AsNoTracking()
@@ -79,55 +79,6 @@ namespace ObtaVex.Services
                 Rate        = b.Rate,
                 CostValue   = b.ClosingCostValue(),
             }).ToList();
-        }
-
-        public async Task<List<ObtaVex.Models.DTOs.NonMovingStockRow>> GetNonMovingStockAsync(int days)
-        {
-            // Negative day counts are clamped to zero, so the cutoff is never later than today and
-            // only products with no issue at all, or an issue before today, can qualify.
-            var cutoff = DateTime.Today.AddDays(-Math.Max(days, 0));
-            var master = GetMasterCtx();
-
-            // Last issue date per product from Return transactions.
-            var lastIssueByProduct = await GetYearCtx().Transactions.AsNoTracking()
-                .Where(t => t.TransactionType == ObtaVex.Models.TransactionType.Return && !t.IsReversed)
-                .GroupBy(t => t.ProductId)
-                .Select(g => new { ProductId = g.Key, LastIssue = g.Max(t => t.ReceivedDate) })
-                .ToDictionaryAsync(x => x.ProductId, x => x.LastIssue);
-
-            // Products with a current balance, but no recent movement.
-            var products = await master.Products.AsNoTracking()
-                .ToListAsync();
-
-            var result = new List<ObtaVex.Models.DTOs.NonMovingStockRow>();
-            foreach (var p in products)
-            {
-                // One balance query runs per master product, so the cost grows with the full
-                // product list, not just stocked products. Only positive batches are summed, so a
-                // negative batch never offsets a positive one.
-                var balance = await GetYearCtx().StockBatches.AsNoTracking()
-                    .Where(b => b.ProductId == p.Id && b.ClosingQty > 0)
-                    .SumAsync(b => (decimal?)b.ClosingQty) ?? 0;
-                if (balance <= 0) continue;
-
-                var lastIssue = lastIssueByProduct.TryGetValue(p.Id, out var d) ? d : (DateTime?)null;
-                // A product that was never issued always counts as non-moving while it has a
-                // positive balance.
-                if (lastIssue == null || lastIssue < cutoff)
-                {
-                    result.Add(new ObtaVex.Models.DTOs.NonMovingStockRow
-                    {
-                        ProductCode   = p.Code,
-                        ProductName   = p.ItemName,
-                        StockQty      = balance,
-                        LastIssueDate = lastIssue,
-                        DaysInStock   = lastIssue == null
-                            ? (int)(DateTime.Now - p.CreatedAt).TotalDays
-                            : (int)(DateTime.Today - lastIssue.Value).TotalDays,
-                    });
-                }
-            }
-            return result;
         }
     }
 }

@@ -56,14 +56,14 @@ namespace ObtaVex.Services
                     lastSaleDates.TryGetValue(p.Id, out var lastSale);
                     return new NonMovingStockRow
                     {
-                        ProductName = p.Name,
+                        ProductName = p.ItemName,
                         BatchNumber = p.BatchNumber ?? "-",
                         ExpiryDate = p.ExpiryDate,
                         CompanyName = p.CompanyDivision?.MainCompany?.Name ?? "-",
-                        RackLocation = p.RackLocation ?? "-",
+                        RackLocation = p.Rack ?? "-",
                         ClosingQty = p.ClosingQty,
-                        MRP = p.MRP,
-                        StockValue = p.MRP * p.ClosingQty,
+                        MRP = p.Mrp,
+                        StockValue = p.Mrp * p.ClosingQty,
                         LastSaleDate = lastSale == default ? null : lastSale,
                         DaysSinceLastMovement = lastSale == default ? 999 : (int)(today - lastSale).TotalDays
                     };

@@ -13,7 +13,7 @@ namespace ObtaVex.Services
 {
     public partial class ReportEngine : IReportEngine
     {
-        public async Task<OutstandingReportData> GetReceivableOutstandingAsync(ReportFilter filter)
+        public async Task<OutstandingReportData> GenerateOutstanding(ReportFilter filter)
         {
             await using var yearCtx = GetYearCtx();
             await using var masterCtx = GetMasterCtx();

@@ -17,7 +17,7 @@ namespace ObtaVex.Services
         /// Purchase register with filter + PartyIds multi-select.
         /// Joins to PurchaseInvoiceItems to filter by ProductId when needed.
         /// </summary>
-        public async Task<PurchaseRegisterReportData> GeneratePurchaseRegisterAsync(ReportFilter filter)
+        public async Task<PurchaseRegisterReportData> GeneratePurchaseRegister(ReportFilter filter)
         {
             using var yearCtx = GetYearCtx();
             using var masterCtx = GetMasterCtx();

@@ -7,7 +7,7 @@ namespace ObtaVex.Services;
 
 public partial class ReportEngine : IReportEngine
 {
-    public async Task<SalesRegisterReportData> GetSalesRegisterReportDataAsync(ReportFilter filter)
+    public async Task<SalesRegisterReportData> GenerateSalesRegister(ReportFilter filter)
     {
         using var yearCtx = GetYearCtx();
         using var masterCtx = GetMasterCtx();

@@ -3,7 +3,6 @@ using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Utils;
 
 namespace ObtaVex.Services
 {

@@ -123,11 +123,11 @@ public partial class ReportEngine : IReportEngine
         if (filter.IncludePendingChallan)
         {
             var pending = await ObtaVex.Services.Reporting.PendingChallanReportHelper
-                .GetPendingPurchaseAmountByPartyAsync(yearCtx, filter.FromDate, filter.ToDate, partyId: null);
+                .GetPendingPurchaseAmountByPartyAsync(yearCtx, filter.FromDate, filter.ToDate, partyIds: null);
 
             foreach (var (partyId, challanAmt) in pending)
             {
-                // Pending challans are fetched for every party (partyId: null), so a supplier
+                // Pending challans are fetched for every party (partyIds: null), so a supplier
                 // excluded by the PartyId filter can still be added here as a new entry.
                 var existing = result.Entries.FirstOrDefault(e => e.PartyId == partyId);
                 if (existing != null)
@@ -228,7 +228,7 @@ public partial class ReportEngine : IReportEngine
                 if (existing != null)
                 {
                     existing.TotalQty += stats.Qty;
-                    existing.TotalFreeQty += stats.FreeQty;
+                    existing.TotalFreeQty += stats.Free;
                     existing.TotalAmount += stats.Amount;
                 }
                 else
@@ -244,7 +244,7 @@ public partial class ReportEngine : IReportEngine
                             ProductName = prod.ItemName,
                             Pack = prod.Pack ?? string.Empty,
                             TotalQty = stats.Qty,
-                            TotalFreeQty = stats.FreeQty,
+                            TotalFreeQty = stats.Free,
                             TotalAmount = stats.Amount
                         });
                     }

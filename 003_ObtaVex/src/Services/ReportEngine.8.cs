@@ -3,10 +3,8 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Services.Accounting;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
-using YearReportQuery = ObtaVex.Services.Reporting.YearReportQueryService;
 
 namespace ObtaVex.Services
 {

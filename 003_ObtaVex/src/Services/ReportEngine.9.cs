@@ -4,10 +4,7 @@ using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Documents.Entry;
 using ObtaVex.Services.Reporting;
-using ObtaVex.Services.Reporting.Adapters;
-using ObtaVex.Services.Reporting.Builders;
 
 namespace ObtaVex.Services
 {

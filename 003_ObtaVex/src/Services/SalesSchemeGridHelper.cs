@@ -265,10 +265,10 @@ public static class SalesSchemeGridHelper
         if (IsClearSchemeKey(key) && Keyboard.Modifiers == ModifierKeys.None &&
             line.SchemeApplicationMode is
                 SchemeApplicationMode.AutoFull or
-                SchemeApplicationMode.HalfScheme or
-                SchemeApplicationMode.NetScheme or
+                SchemeApplicationMode.HalfAmount or
+                SchemeApplicationMode.NetAmount or
                 SchemeApplicationMode.ManualFree or
-                SchemeApplicationMode.AutoReceivedSchemeClaim)
+                SchemeApplicationMode.Claim)
         {
             e.Handled = true;
             grid.CancelEdit(DataGridEditingUnit.Cell);
@@ -313,7 +313,7 @@ public static class SalesSchemeGridHelper
 
         // A half or net scheme stays applied unless the editor was left blank or reads 0, 0.0 or
         // 0.00. Any other typed value is not taken as a manual free quantity.
-        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme)
+        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount)
         {
             if (e.EditingElement is TextBox schemeFreeTextBox &&
                 (string.IsNullOrWhiteSpace(schemeFreeTextBox.Text) ||
@@ -372,8 +372,8 @@ public static class SalesSchemeGridHelper
 
         // Never replaces a half, net, manual or claim scheme. Only None or AutoFull lines are
         // recalculated.
-        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme or
-            SchemeApplicationMode.ManualFree or SchemeApplicationMode.AutoReceivedSchemeClaim)
+        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount or
+            SchemeApplicationMode.ManualFree or SchemeApplicationMode.Claim)
             return;
 
         var result = SalesSchemeApplicationService.TryAutoApplyFullFree(
@@ -397,8 +397,8 @@ public static class SalesSchemeGridHelper
         if (line.ProductId <= 0 || line.Qty <= 0)
             return;
 
-        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme or
-            SchemeApplicationMode.ManualFree or SchemeApplicationMode.AutoReceivedSchemeClaim)
+        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount or
+            SchemeApplicationMode.ManualFree or SchemeApplicationMode.Claim)
             return;
 
         // Uses the scheme already stored on the line rather than a database lookup. Both the sale
@@ -505,7 +505,7 @@ public static class SalesSchemeGridHelper
 
         // Switching from half or net to a typed free quantity first takes back the scheme discount
         // that was added to Discount3.
-        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme)
+        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount)
             ClearPriorSchemeAmounts(line);
 
         // Without claim prompts, the typed free quantity becomes its own scheme basis. For
@@ -562,7 +562,7 @@ public static class SalesSchemeGridHelper
         line.IsSchemeClaim = line.ClaimFreeQty > 0;
         line.SchemeDespatchFreeQty = 0m;
         line.SchemeApplicationMode = hasPoScheme
-            ? SchemeApplicationMode.AutoReceivedSchemeClaim
+            ? SchemeApplicationMode.Claim
             : SchemeApplicationMode.ManualFree;
         line.SchemeDiscountAmount = 0m;
         line.NotifySchemePropertiesChanged();
@@ -672,7 +672,7 @@ public static class SalesSchemeGridHelper
 
     private static void ClearPriorSchemeAmounts(ISalesSchemeLineTarget line)
     {
-        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme)
+        if (line.SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount)
         {
             // Takes away only the amount this helper added. If Discount3 is already lower than
             // that amount, it is reset to zero rather than going negative.
@@ -698,7 +698,7 @@ public static class SalesSchemeGridHelper
 
         // Discount3 is overwritten only for half and net results. Other modes keep the user's
         // Discount3.
-        if (result.Mode is SchemeApplicationMode.HalfScheme or SchemeApplicationMode.NetScheme)
+        if (result.Mode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount)
             line.Discount3 = result.Discount3;
 
         line.NotifySchemePropertiesChanged();

@@ -4,7 +4,6 @@ using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
-using ObtaVex.Models.Lookups;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
 
@@ -123,9 +122,9 @@ public sealed class ShopIntelligenceService
                     string.Join(" ", customers.Select(a => a.Message)),
                     "Same elapsed period versus the previous financial year. Returns offset invoices.",
                     "SalesYearComparison",
-                    ReportScope: null,
+                    Scope: null,
                     Area: "Sales",
-                    VerificationStep: "Review the comparison, then contact the affected customers to understand the change."));
+                    NextStep: "Review the comparison, then contact the affected customers to understand the change."));
             }
 
             if (items.Count > 0)
@@ -137,9 +136,9 @@ public sealed class ShopIntelligenceService
                     string.Join(" ", items.Select(a => a.Message)),
                     "Same elapsed period versus the previous financial year. A fall is not a reason to buy the old quantity.",
                     "SalesYearComparison",
-                    ReportScope: null,
+                    Scope: null,
                     Area: "Stock",
-                    VerificationStep: "Check current stock and recent demand before deciding the next purchase quantity."));
+                    NextStep: "Check current stock and recent demand before deciding the next purchase quantity."));
             }
 
             // The Watch row appears only when neither declining group produced a row, so this
@@ -154,9 +153,9 @@ public sealed class ShopIntelligenceService
                     comparison ?? "No party or item fell more than 20% for this same-period pair.",
                     "FY Trends uses the same comparison.",
                     "SalesYearComparison",
-                    ReportScope: null,
+                    Scope: null,
                     Area: "Sales",
-                    VerificationStep: "Open the comparison to inspect the underlying party and product figures."));
+                    NextStep: "Open the comparison to inspect the underlying party and product figures."));
             }
 
             return advice;
@@ -176,9 +175,9 @@ public sealed class ShopIntelligenceService
                     "Open FY Trends and run that check on its own. The other lines on this page are unaffected.",
                     "Sales FY Comparison",
                     "SalesYearComparison",
-                    ReportScope: null,
+                    Scope: null,
                     Area: "Sales",
-                    VerificationStep: "Run FY Trends separately; the other checks are still available."),
+                    NextStep: "Run FY Trends separately; the other checks are still available."),
             ];
         }
     }
@@ -310,9 +309,9 @@ public sealed class ShopIntelligenceService
                 $"{expired:N0} batches, NPR {Rupees(value)}. Largest: {JoinNames(top.Select(row => names.GetValueOrDefault(row.ProductId, "Item")))}.",
                 $"Live batches with stock whose expiry is before {asOf:dd MMM yyyy}. Locked and held stock is included.",
                 "ExpiredStock",
-                ReportScope: null,
+                Scope: null,
                 Area: "Stock",
-                VerificationStep: "Open Expired Stock, isolate the affected batches, and follow your return or disposal process."));
+                NextStep: "Open Expired Stock, isolate the affected batches, and follow your return or disposal process."));
         }
 
         // Operational breaches must also appear when no report has been run. A negative batch is an
@@ -328,9 +327,9 @@ public sealed class ShopIntelligenceService
                 $"{negative:N0} batches have primary or free quantity below zero.",
                 "Live stock. Correct them before promising those batches.",
                 "NegativeStock",
-                ReportScope: null,
+                Scope: null,
                 Area: "Stock",
-                VerificationStep: "Reconcile the negative batches against stock movements before committing quantities."));
+                NextStep: "Reconcile the negative batches against stock movements before committing quantities."));
         }
 
         // Ordered by excess over maximum. The count uses the whole set, and only the top three are
@@ -351,9 +350,9 @@ public sealed class ShopIntelligenceService
                 string.Join("; ", rows.Select(p => $"{p.ItemName} ({p.Closing:N0} / max {p.Max:N0})")) + ".",
                 "Product master closing quantity against Max Stock.",
                 "StockSummary",
-                ReportScope: null,
+                Scope: null,
                 Area: "Stock",
-                VerificationStep: "Check the stock summary and review the configured maximum before placing another order."));
+                NextStep: "Check the stock summary and review the configured maximum before placing another order."));
         }
 
         // The window runs from asOf through the cutoff, with both ends included. Example: with 30
@@ -383,9 +382,9 @@ public sealed class ShopIntelligenceService
                 $"{nearExpiry:N0} batches, NPR {Rupees(value)}. Soonest: {item} on {nearest.ExpiryDate:dd MMM yyyy}.",
                 $"Live batches expiring within {expiryDays} days (Settings → Billing → List expiry warning).",
                 "NearExpiry",
-                ReportScope: null,
+                Scope: null,
                 Area: "Stock",
-                VerificationStep: "Check batch dates and arrange permitted returns or stock rotation before expiry."));
+                NextStep: "Check batch dates and arrange permitted returns or stock rotation before expiry."));
         }
 
         // Products with MinStock 0 or less have no minimum set, so they are skipped.
@@ -406,9 +405,9 @@ public sealed class ShopIntelligenceService
                 $"{low:N0} active items. Largest gaps: {string.Join("; ", lowRows.Select(p => $"{p.ItemName} ({p.Closing:N0} / min {p.Min:N0})"))}.",
                 "Product master minimum stock. This does not create a purchase order.",
                 "MinStockAlert",
-                ReportScope: null,
+                Scope: null,
                 Area: "Stock",
-                VerificationStep: "Verify open purchase orders and actual demand before preparing a replenishment order."));
+                NextStep: "Verify open purchase orders and actual demand before preparing a replenishment order."));
         }
     }
 
@@ -448,7 +447,7 @@ public sealed class ShopIntelligenceService
                     "SalesRegister",
                     new DashboardReportScope(monthStart, asOf, true, null, ReportBillTypeFilter.Both),
                     Area: "Sales",
-                    VerificationStep: "Compare the same date ranges in the Sales Register and check which orders slowed."));
+                    NextStep: "Compare the same date ranges in the Sales Register and check which orders slowed."));
             }
             else if (change >= 15)
             {
@@ -461,7 +460,7 @@ public sealed class ShopIntelligenceService
                     "SalesRegister",
                     new DashboardReportScope(monthStart, asOf, true, null, ReportBillTypeFilter.Both),
                     Area: "Sales",
-                    VerificationStep: "Review the sales mix and check fast-moving items against available stock."));
+                    NextStep: "Review the sales mix and check fast-moving items against available stock."));
             }
             else
             {
@@ -474,7 +473,7 @@ public sealed class ShopIntelligenceService
                     "SalesRegister",
                     new DashboardReportScope(monthStart, asOf, true, null, ReportBillTypeFilter.Both),
                     Area: "Sales",
-                    VerificationStep: "Use the Sales Register to check the underlying invoices and returns."));
+                    NextStep: "Use the Sales Register to check the underlying invoices and returns."));
             }
         }
 
@@ -494,7 +493,7 @@ public sealed class ShopIntelligenceService
                 "DailyReceiptSummary",
                 new DashboardReportScope(monthStart, asOf),
                 Area: "Collections",
-                VerificationStep: "Review receipt vouchers and the bill-wise outstanding report before follow-up."));
+                NextStep: "Review receipt vouchers and the bill-wise outstanding report before follow-up."));
         }
 
         // Output tax leaves out stock-only sales series, in the same way NetSalesAsync does.
@@ -525,7 +524,7 @@ public sealed class ShopIntelligenceService
                 "SaleTaxWiseGst",
                 new DashboardReportScope(monthStart, asOf, null, null, ReportBillTypeFilter.Both),
                 Area: "Compliance",
-                VerificationStep: "Reconcile books with the GST portal and eligible ITC before filing or paying."));
+                NextStep: "Reconcile books with the GST portal and eligible ITC before filing or paying."));
         }
 
         // This total is not limited to the stretch. It covers every retail bill in the active year
@@ -544,7 +543,7 @@ public sealed class ShopIntelligenceService
                 "Retail cash bills only. Pending slots that are not zero.",
                 "SalesRegister",
                 Area: "Collections",
-                VerificationStep: "Check pending tender on the retail cash bills and reconcile payments."));
+                NextStep: "Check pending tender on the retail cash bills and reconcile payments."));
         }
     }
 
@@ -569,7 +568,7 @@ public sealed class ShopIntelligenceService
                 "A reviewed order is still saved by a person. This page does not approve one.",
                 "SalesOrder",
                 Area: "Orders",
-                VerificationStep: "Open each order, check its party and lines, then complete the normal review."));
+                NextStep: "Open each order, check its party and lines, then complete the normal review."));
         }
 
         int open = await year.SalesOrders.AsNoTracking()
@@ -586,7 +585,7 @@ public sealed class ShopIntelligenceService
                 "Active financial year order status.",
                 "SalesOrder",
                 Area: "Orders",
-                VerificationStep: "Open sales orders and check stock, quantities and delivery commitments."));
+                NextStep: "Open sales orders and check stock, quantities and delivery commitments."));
         }
 
         int openSales = await year.SalesChallans.AsNoTracking()
@@ -601,7 +600,7 @@ public sealed class ShopIntelligenceService
                 "Active financial year challan status.",
                 "SalesChallan",
                 Area: "Orders",
-                VerificationStep: "Review delivered quantities before converting the remaining challan balance."));
+                NextStep: "Review delivered quantities before converting the remaining challan balance."));
         }
 
         int open_ = await year.PurchaseChallans.AsNoTracking()
@@ -616,7 +615,7 @@ public sealed class ShopIntelligenceService
                 "Active financial year challan status.",
                 "PurchaseChallan",
                 Area: "Orders",
-                VerificationStep: "Match supplier bills to received quantities before conversion."));
+                NextStep: "Match supplier bills to received quantities before conversion."));
         }
 
         // Both failure statuses are combined into one Don't row. Pending rows are counted
@@ -633,7 +632,7 @@ public sealed class ShopIntelligenceService
                 "Local compliance queue. This is not proof of what the portal accepted.",
                 "ComplianceDashboard",
                 Area: "Compliance",
-                VerificationStep: "Open the compliance queue, inspect each failure and verify portal status."));
+                NextStep: "Open the compliance queue, inspect each failure and verify portal status."));
         }
 
         int pending = await year.GstComplianceOutbox.AsNoTracking()
@@ -648,7 +647,7 @@ public sealed class ShopIntelligenceService
                 "Local compliance queue.",
                 "ComplianceDashboard",
                 Area: "Compliance",
-                VerificationStep: "Process the queue and confirm the portal response before treating it as complete."));
+                NextStep: "Process the queue and confirm the portal response before treating it as complete."));
         }
 
         // Only status 0 rows with a positive amount are loaded. The maturity rule runs in memory
@@ -669,7 +668,7 @@ public sealed class ShopIntelligenceService
                 "Open instruments with an amount. Blank zero-amount leaves are left out.",
                 "ChequeRegister",
                 Area: "Banking",
-                VerificationStep: "Check maturity and instrument details in Cheque Register before deposit."));
+                NextStep: "Check maturity and instrument details in Cheque Register before deposit."));
         }
     }
 

@@ -1,13 +1,9 @@
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
-using ObtaVex.Domain.Commerce;
-using ObtaVex.Domain.Facility;
-using ObtaVex.Domain.Inventory;
-using ObtaVex.Domain.Integrations;
-using ObtaVex.Domain.System;
 
 namespace ObtaVex.Services;
 

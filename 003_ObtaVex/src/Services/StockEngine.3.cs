@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
-using ObtaVex.Data.Interceptors;
 using ObtaVex.Models;
-using ObtaVex.Models.Master;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Services
@@ -56,7 +54,7 @@ namespace ObtaVex.Services
         /// referenceDate count, and openings tied to a non-stock-managed series are dropped.
         /// </summary>
         public async Task<HashSet<(int ProductId, string BatchNo)>> GetOpeningBatchKeysFromMasterAsync(
-            PharmaDbContext masterContext,
+            MasterDbContext masterContext,
             int financialYearId,
             DateTime referenceDate)
         {

@@ -13,7 +13,7 @@ namespace ObtaVex.Services
         /// Recalculate and persist rates for all given products based on latest receipt for each.
         /// Batches with a manual metadata override keep their rates.
         /// </summary>
-        public async Task RecalcProductRatesAsync(IEnumerable<int> productIds)
+        public async Task RefreshLatestPurchaseRatesAsync(IEnumerable<int> productIds)
         {
             // Ids of zero or below and duplicates are dropped; an empty result returns before any
             // database context is opened.
@@ -25,7 +25,7 @@ namespace ObtaVex.Services
 
             // 1. Identify document series that do NOT affect stock for the receipt stream.
             var nonStockSeriesIds = await yearDb.DocumentSeries.AsNoTracking()
-                .Where(s => s.DocumentType == (int)ObtaVex.Models.DocumentType.PurchaseInvoice && !s.StockEffect)
+                .Where(s => s.DocumentType == ObtaVex.Models.DocumentType.PurchaseInvoice && !s.StockEffect)
                 .Select(s => s.Id)
                 .ToListAsync();
 

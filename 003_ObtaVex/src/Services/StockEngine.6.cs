@@ -2,14 +2,13 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
-using ObtaVex.Services.Events;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Services;
 
 public partial class StockEngine : IStockEngine
 {
-    public async Task<int> RefreshProductAggregates(IProgress<string>? progress = null, CancellationToken ct = default)
+    public async Task<int> ReplaceProductMasterRatesFromLatestBatchesAsync(IProgress<string>? progress = null)
     {
         progress?.Report("Reading batch rates…");
         // Batches are read from the active year's context, while products are written through the
@@ -66,7 +65,7 @@ public partial class StockEngine : IStockEngine
         return updatedCount;
     }
 
-    public async Task<StockBatch> GetPrimaryBatchAsync(int productId, decimal requiredQty)
+    public async Task<StockBatch?> SelectBatchFEFO(int productId, decimal requiredQty)
     {
         using var yearContext = _databaseManager.GetActiveYearContext();
 

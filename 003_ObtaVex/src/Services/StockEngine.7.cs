@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Infrastructure;
 using ObtaVex.Models;
 using ObtaVex.Services.Interfaces;
 using System.Collections.Generic;
@@ -15,7 +14,7 @@ public partial class StockEngine : IStockEngine
     /// Returns null when none qualifies. The context is disposed on return, so the entity comes
     /// back untracked.
     /// </summary>
-    public async Task<StockBatch?> GetAvailableBatchAsync(int productId, decimal requiredQty)
+    public async Task<StockBatch?> SelectBatchFIFO(int productId, decimal requiredQty)
     {
         using var yearContext = _databaseManager.GetActiveYearContext();
         return await yearContext.StockBatches

@@ -129,7 +129,7 @@ public static partial class StockOnlySeriesHelper
         return includeStockOnly || stockOnlyIds.Count == 0 || !(seriesId.HasValue && stockOnlyIds.Contains(seriesId.Value));
     }
 
-    public static IQueryable<SalesInvoice> FilterSalesInvoices(IQueryable<SalesInvoice> query, HashSet<int> stockOnlyIds, bool includeStockOnly)
+    public static IQueryable<SalesInvoice> FilterSalesInvoices(IQueryable<SalesInvoice> query, HashSet<int> stockOnlyIds, bool includeStockOnly = false)
     {
         // Returning the query untouched avoids sending an empty id list to the database.
         if (includeStockOnly || stockOnlyIds.Count == 0)
@@ -139,7 +139,7 @@ public static partial class StockOnlySeriesHelper
         return query.Where(si => !si.DocumentSeriesId.HasValue || !stockOnlyIds.Contains(si.DocumentSeriesId.Value));
     }
 
-    public static IQueryable<PurchaseInvoice> FilterPurchaseInvoices(IQueryable<PurchaseInvoice> query, HashSet<int> stockOnlyIds, bool includeStockOnly)
+    public static IQueryable<PurchaseInvoice> FilterPurchaseInvoices(IQueryable<PurchaseInvoice> query, HashSet<int> stockOnlyIds, bool includeStockOnly = false)
     {
         if (includeStockOnly || stockOnlyIds.Count == 0)
             return query;
@@ -169,6 +169,19 @@ public static partial class StockOnlySeriesHelper
             ReceiptIds = IdsOnSeries(year.ReceiptVouchers.AsNoTracking(), lookup.SettlementSeriesIds),
             PaymentIds = IdsOnSeries(year.PaymentVouchers.AsNoTracking(), lookup.SettlementSeriesIds),
         };
+    }
+
+    /// <summary>Ids of the documents whose DocumentSeriesId is one of the given series.</summary>
+    private static HashSet<int> IdsOnSeries<T>(IQueryable<T> query, HashSet<int> seriesIds) where T : class
+    {
+        if (seriesIds.Count == 0)
+            return new HashSet<int>();
+
+        var ids = seriesIds.Select(id => (int?)id).ToList();
+        return query
+            .Where(document => ids.Contains(EF.Property<int?>(document, "DocumentSeriesId")))
+            .Select(document => EF.Property<int>(document, "Id"))
+            .ToHashSet();
     }
 
     /// <summary>Settlement postings on stock-memo (Receipt/Payment) series — excluded from Receipts &amp; Payments register by default.</summary>

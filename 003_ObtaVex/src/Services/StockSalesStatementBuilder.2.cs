@@ -1,5 +1,3 @@
-using ObtaVex.Data.Entities;
-using ObtaVex.Infrastructure;
 using ObtaVex.Models.DTOs;
 using Microsoft.EntityFrameworkCore;
 

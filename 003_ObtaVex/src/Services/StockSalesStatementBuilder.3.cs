@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.Reports;
 using ObtaVex.Services.Reporting;
 
 namespace ObtaVex.Services;
@@ -369,36 +368,6 @@ public sealed partial class StockSalesStatementBuilder
             var entry = GetOrCreate(productMap, batchMap, item.ProductId, item.BatchNo);
             entry.PurchaseReturnChallanPhysical += item.PhysicalQty;
             entry.PurchaseReturnAmount += item.TotalAmount;
-        }
-    }
-
-    private static async Task AddSalesAsync(
-        YearDbContext year,
-        List<int> productIds,
-        DateTime from,
-        DateTime to,
-        Dictionary<int, MovementAggregate>? productMap,
-        Dictionary<BatchKey, MovementAggregate>? batchMap)
-    {
-        // The gate is read into a local before the query so EF captures it as a parameter. When it
-        // is null, sales from every document series are counted. Purchases, adjustments, transfers
-        // and self-expiry never read the gate.
-        var gate = SeriesGate.Value;
-        var items = await year.SaleItems.AsNoTracking()
-            .Where(x => x.Sale!.SaleDate >= from && x.Sale.SaleDate < to
-                && productIds.Contains(x.ProductId)
-                && (gate == null || x.Sale!.DocumentSeriesId == gate.Value.DocumentSeriesId))
-            .ToListAsync();
-
-        foreach (var item in items)
-        {
-            var entry = GetOrCreate(productMap, batchMap, item.ProductId, item.BatchNo);
-            entry.SalesPhysical += item.PhysicalQty;
-            entry.SalesFree += item.FreeQty;
-            entry.SalesAmount += item.TotalAmount;
-            entry.SalesDiscount += item.DiscAmount;
-            entry.SalesTax += item.TaxAmount;
-            entry.SalesPtrAmount += item.PtrAmount;
         }
     }
 

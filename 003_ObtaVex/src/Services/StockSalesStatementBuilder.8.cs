@@ -1,5 +1,4 @@
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models.DTOs;
 using Microsoft.EntityFrameworkCore;
 

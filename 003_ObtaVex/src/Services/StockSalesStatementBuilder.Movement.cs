@@ -1,7 +1,6 @@
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
-using ObtaVex.Models.ReadModels;
 using ObtaVex.Services;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -26,17 +26,17 @@ public sealed partial class TransactionBillPrintService
             Cells =
             {
                 GridDataCell(serial.ToString(CultureInfo.InvariantCulture), TextAlignment.Right, false, false,
-                    du, limit: columnLimits[0]),
-                GridDataCell(line.Description, TextAlignment.Left, false, true, du, limit: columnLimits[1]),
-                GridDataCell(line.Pack ?? string.Empty, TextAlignment.Left, false, false, du, limit: columnLimits[2]),
-                GridDataCell(FormatQty(line.Qty), TextAlignment.Right, false, true, du, limit: columnLimits[3]),
-                GridDataCell(FormatRate(line.Rate), TextAlignment.Right, false, false, du, limit: columnLimits[4]),
-                GridDataCell(FormatMoney(line.Mrp), TextAlignment.Right, false, false, du, limit: columnLimits[5]),
-                GridDataCell(FormatPercent(line.Discount1Percent), TextAlignment.Right, false, false, du, limit: columnLimits[6]),
-                GridDataCell(FormatPercent(line.Discount2Percent), TextAlignment.Right, false, false, du, limit: columnLimits[7]),
-                GridDataCell(FormatMoney(line.TaxableAmount), TextAlignment.Right, false, false, du, limit: columnLimits[8]),
-                GridDataCell(FormatPercent(line.GstRate), TextAlignment.Right, false, false, du, limit: columnLimits[9]),
-                GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, false, true, du, limit: columnLimits[10]),
+                    du, maxChars: columnLimits[0]),
+                GridDataCell(line.Description, TextAlignment.Left, false, true, du, maxChars: columnLimits[1]),
+                GridDataCell(line.Pack ?? string.Empty, TextAlignment.Left, false, false, du, maxChars: columnLimits[2]),
+                GridDataCell(FormatQty(line.Qty), TextAlignment.Right, false, true, du, maxChars: columnLimits[3]),
+                GridDataCell(FormatRate(line.Rate), TextAlignment.Right, false, false, du, maxChars: columnLimits[4]),
+                GridDataCell(FormatMoney(line.Mrp), TextAlignment.Right, false, false, du, maxChars: columnLimits[5]),
+                GridDataCell(FormatPercent(line.Discount1Percent), TextAlignment.Right, false, false, du, maxChars: columnLimits[6]),
+                GridDataCell(FormatPercent(line.Discount2Percent), TextAlignment.Right, false, false, du, maxChars: columnLimits[7]),
+                GridDataCell(FormatMoney(line.TaxableAmount), TextAlignment.Right, false, false, du, maxChars: columnLimits[8]),
+                GridDataCell(FormatPercent(line.GstRate), TextAlignment.Right, false, false, du, maxChars: columnLimits[9]),
+                GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, false, true, du, maxChars: columnLimits[10]),
             },
         };
     }
@@ -258,10 +258,10 @@ public sealed partial class TransactionBillPrintService
             Background = HeaderBackgroundBrush,
             Cells =
             {
-                GridDataCell("Sr", TextAlignment.Left, true, false, typography.GridHeaderFontSize, limit: 4),
-                GridDataCell("Bill No", TextAlignment.Left, true, false, typography.GridHeaderFontSize, limit: 24),
-                GridDataCell("Bill Date", TextAlignment.Left, true, false, typography.GridHeaderFontSize, limit: 12),
-                GridDataCell("Allocated", TextAlignment.Right, true, false, typography.GridHeaderFontSize, limit: 14),
+                GridDataCell("Sr", TextAlignment.Left, true, false, typography.GridHeaderFontSize, maxChars: 4),
+                GridDataCell("Bill No", TextAlignment.Left, true, false, typography.GridHeaderFontSize, maxChars: 24),
+                GridDataCell("Bill Date", TextAlignment.Left, true, false, typography.GridHeaderFontSize, maxChars: 12),
+                GridDataCell("Allocated", TextAlignment.Right, true, false, typography.GridHeaderFontSize, maxChars: 14),
             },
         });
 
@@ -273,10 +273,10 @@ public sealed partial class TransactionBillPrintService
             {
                 Cells =
                 {
-                    GridDataCell(serial.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, false, false, typography.GridDataFontSize, limit: 4),
-                    GridDataCell(allocation.BillNumber, TextAlignment.Left, false, false, typography.GridDataFontSize, limit: 24),
-                    GridDataCell(allocation.BillDate.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture), TextAlignment.Left, false, false, typography.GridDataFontSize, limit: 12),
-                    GridDataCell(FormatMoney(allocation.AllocatedAmount), TextAlignment.Right, false, false, typography.GridDataFontSize, limit: 14),
+                    GridDataCell(serial.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, false, false, typography.GridDataFontSize, maxChars: 4),
+                    GridDataCell(allocation.BillNumber, TextAlignment.Left, false, false, typography.GridDataFontSize, maxChars: 24),
+                    GridDataCell(allocation.BillDate.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture), TextAlignment.Left, false, false, typography.GridDataFontSize, maxChars: 12),
+                    GridDataCell(FormatMoney(allocation.AllocatedAmount), TextAlignment.Right, false, false, typography.GridDataFontSize, maxChars: 14),
                 },
             });
             serial++;

@@ -3,12 +3,9 @@ using System.Windows.Documents;
 using System.Globalization;
 using System.Windows.Media;
 using System.Printing;
-using ObtaVex.Constants;
 using ObtaVex.Data;
-using ObtaVex.Data.DTOs;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using DocumentFormat = ObtaVex.Models.DTOs.DocumentPrintFormat;
 
 namespace ObtaVex.Services;
 
@@ -34,11 +31,11 @@ public sealed partial class TransactionBillPrintService
         var header = new TableRow { Background = HeaderBackgroundBrush };
         // The minCharWidth values here must match the data cells below, column by column, so
         // header and body agree on width.
-        header.Cells.Add(GridDataCell("Sr", TextAlignment.Center, true, fontSize: type.GridHeaderFontSize, minCharWidth: 4));
-        header.Cells.Add(GridDataCell("Account", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, minCharWidth: 36));
-        header.Cells.Add(GridDataCell("Debit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, minCharWidth: 14));
-        header.Cells.Add(GridDataCell("Credit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, minCharWidth: 14));
-        header.Cells.Add(GridDataCell("Narration", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, minCharWidth: 28));
+        header.Cells.Add(GridDataCell("Sr", TextAlignment.Center, true, fontSize: type.GridHeaderFontSize, maxChars: 4));
+        header.Cells.Add(GridDataCell("Account", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, maxChars: 36));
+        header.Cells.Add(GridDataCell("Debit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, maxChars: 14));
+        header.Cells.Add(GridDataCell("Credit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, maxChars: 14));
+        header.Cells.Add(GridDataCell("Narration", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, maxChars: 28));
         rows.Rows.Add(header);
         var sr = 1;
         // Lines are printed in Id order so the serial numbers stay stable between reprints.
@@ -54,11 +51,11 @@ public sealed partial class TransactionBillPrintService
             {
                 Cells =
                 {
-                    GridDataCell(sr.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 4),
-                    GridDataCell(account, TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 36),
-                    GridDataCell(line.DebitAmount > 0 ? FormatMoney(line.DebitAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, minCharWidth: 14),
-                    GridDataCell(line.CreditAmount > 0 ? FormatMoney(line.CreditAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, minCharWidth: 14),
-                    GridDataCell(line.Narration ?? string.Empty, TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 28)
+                    GridDataCell(sr.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 4),
+                    GridDataCell(account, TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 36),
+                    GridDataCell(line.DebitAmount > 0 ? FormatMoney(line.DebitAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, maxChars: 14),
+                    GridDataCell(line.CreditAmount > 0 ? FormatMoney(line.CreditAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, maxChars: 14),
+                    GridDataCell(line.Narration ?? string.Empty, TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 28)
                 }
             });
             sr++;
@@ -74,7 +71,7 @@ public sealed partial class TransactionBillPrintService
     private static string FormatVoucherMoney(decimal value)
         => value.ToString("0.00", CultureInfo.GetCultureInfo("en-IN"));
 
-    private static Table BuildVoucherTotalsBlock(decimal amount, decimal discount, decimal net, DocumentFormat format, string amountLabel = "Amount")
+    private static Table BuildVoucherTotalsBlock(decimal amount, decimal discount, decimal net, DocumentPrintFormat format, string amountLabel = "Amount")
     {
         var type = BillPrintTypography.For(format);
         var table = new Table { CellSpacing = 0 };
@@ -102,7 +99,7 @@ public sealed partial class TransactionBillPrintService
         return table;
     }
 
-    private static Table BuildVoucherSignatureBlock(FirmPrintDetails firm, DocumentFormat format)
+    private static Table BuildVoucherSignatureBlock(FirmPrintDetails firm, DocumentPrintFormat format)
     {
         var type = BillPrintTypography.For(format);
         var table = new Table { CellSpacing = 0 };
@@ -144,6 +141,21 @@ public sealed partial class TransactionBillPrintService
     /// Same millimetre values as HalfPageBillPadding: 5 mm sides, 6.5 mm top and 4 mm bottom.
     /// </summary>
     static readonly Thickness WholesaleHalfPagePadding = new(18.897637795275593, 24.566929133858267, 18.897637795275593, 15.118110236220474);
+    /// <summary>
+    /// A4 page size in device-independent units (96 per inch): 210 mm by 297 mm.
+    /// </summary>
+    const double A4WidthDip = 793.7007874015748;
+    const double A4HeightDip = 1122.5196850393702;
+    /// <summary>
+    /// Wholesale bill text sizes, matching the general trade full page (firm 19, grid heading 10.2).
+    /// </summary>
+    const double WholesaleFirmNameFont = 19;
+    const double WholesaleGridHeaderFont = 10.2;
+    const double WholesaleGridFont = 9.8;
+    const double WholesaleTaxGridHeaderFont = 9.6;
+    const double WholesaleTaxRowHeight = 16;
+    /// <summary>Marks the filler grids that FitWholesaleHalfPageFooter may stretch.</summary>
+    static readonly object WholesaleStretchTag = new();
     static readonly Brush FirmNameBrush = new SolidColorBrush(Color.FromRgb(26, 74, 122));
     static readonly Brush DarkTextBrush = new SolidColorBrush(Color.FromRgb(31, 41, 55));
     static readonly Brush HeaderBackgroundBrush = new SolidColorBrush(Color.FromRgb(217, 226, 239));
@@ -209,9 +221,9 @@ public sealed partial class TransactionBillPrintService
         /// falls back to the HalfPageDetailed settings. That fallback ends because HalfPageDetailed
         /// has an explicit case.
         /// </summary>
-        public static BillPrintTypography For(DocumentFormat format) => format switch
+        public static BillPrintTypography For(DocumentPrintFormat format) => format switch
         {
-            DocumentFormat.HalfPageDetailed => new BillPrintTypography
+            DocumentPrintFormat.HalfPageDetailed => new BillPrintTypography
             {
                 FirmNameSize = 16,
                 PartyNameSize = 10.2,
@@ -224,7 +236,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.2,
                 MinimumLineRows = WholesaleHalfPageItemRows
             },
-            DocumentFormat.FullPageDetailed => new BillPrintTypography
+            DocumentPrintFormat.FullPageDetailed => new BillPrintTypography
             {
                 FirmNameSize = 19,
                 PartyNameSize = 11.2,
@@ -237,7 +249,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.8,
                 MinimumLineRows = 44
             },
-            DocumentFormat.GenerateTradeFullPage => new BillPrintTypography
+            DocumentPrintFormat.GenerateTradeFullPage => new BillPrintTypography
             {
                 FirmNameSize = 19,
                 PartyNameSize = 11.2,
@@ -250,7 +262,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.8,
                 MinimumLineRows = 44
             },
-            DocumentFormat.GeneralTradeFullPage => new BillPrintTypography
+            DocumentPrintFormat.GeneralTradeFullPage => new BillPrintTypography
             {
                 FirmNameSize = 19,
                 PartyNameSize = 11.2,
@@ -263,7 +275,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.8,
                 MinimumLineRows = 40
             },
-            DocumentFormat.CompactWholesale => new BillPrintTypography
+            DocumentPrintFormat.CompactWholesale => new BillPrintTypography
             {
                 FirmNameSize = 14.5,
                 PartyNameSize = 9.5,
@@ -276,7 +288,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.4,
                 MinimumLineRows = 67
             },
-            DocumentFormat.GstSummary => new BillPrintTypography
+            DocumentPrintFormat.GstSummary => new BillPrintTypography
             {
                 FirmNameSize = 19,
                 PartyNameSize = 11.2,
@@ -289,7 +301,7 @@ public sealed partial class TransactionBillPrintService
                 FinePrintFontSize = 7.8,
                 MinimumLineRows = 44
             },
-            _ => For(DocumentFormat.HalfPageDetailed)
+            _ => For(DocumentPrintFormat.HalfPageDetailed)
         };
     }
 

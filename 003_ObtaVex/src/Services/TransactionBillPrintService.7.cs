@@ -14,16 +14,6 @@ public sealed partial class TransactionBillPrintService
     /// This is the grid row count for a wholesale half-page bill.
     /// </summary>
     private const int WholesaleHalfPageItemRows = 11;
-    private static readonly Brush FirmNameBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#168FD8")!);
-    private static readonly Brush DarkTextBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#303030")!);
-    private static readonly Brush PanelBackgroundBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F7FFF8")!);
-    private static readonly Brush BorderBrushColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#168FD8")!);
-    /// <summary>
-    /// Each entry caps the text length of the grid column at the same index. The order must match
-    /// the 13 star widths and the 13 headings in BuildCompactLineTable. The array Length also sets
-    /// the number of cells in filler rows and the span of the return heading.
-    /// </summary>
-    private static readonly int[] CompactColumnMaxChars = [2, 28, 7, 8, 11, 6, 5, 6, 6, 4, 7, 6, 8];
 
     private static Table BuildBillFooter(
         FirmPrintDetails firm,
@@ -66,19 +56,19 @@ public sealed partial class TransactionBillPrintService
             Paragraph("Authorised Signatory", typo.FooterTitleSize - 0.2, null, TextAlignment.Left)));
         row.Cells.Add(FooterBlockCell(TextAlignment.Right,
             Paragraph("GST Details", typo.FooterTitleSize, FontWeights.Bold, TextAlignment.Right, DarkTextBrush),
-            TotalLine("Taxable", taxableAmount, showDarkBackground: false),
-            TotalLine("CGST", cgst, showDarkBackground: false),
-            TotalLine("SGST", sgst, showDarkBackground: false),
-            TotalLine("IGST", 0m, showDarkBackground: false),
-            TotalLine("Total GST", gstAmount, isBold: true)));
+            TotalLine("Taxable", taxableAmount),
+            TotalLine("CGST", cgst),
+            TotalLine("SGST", sgst),
+            TotalLine("IGST", 0m),
+            TotalLine("Total GST", gstAmount, bold: true)));
         var summaryParagraphs = new List<Paragraph>
         {
             Paragraph("Bill Summary", typo.FooterTitleSize, FontWeights.Bold, TextAlignment.Right, DarkTextBrush),
-            TotalLine("Gross", grossAmount, showDarkBackground: false),
-            TotalLine("Discount", discount, showDarkBackground: false),
-            TotalLine("Taxable", taxableAmount, showDarkBackground: false),
-            TotalLine("GST", gstAmount, showDarkBackground: false),
-            TotalLine("Invoice Amt", netTotal, isBold: true, showBorderLine: true)
+            TotalLine("Gross", grossAmount),
+            TotalLine("Discount", discount),
+            TotalLine("Taxable", taxableAmount),
+            TotalLine("GST", gstAmount),
+            TotalLine("Invoice Amt", netTotal, bold: true, strongBold: true)
         };
         // Only credit notes with a positive AdjustedAmount are listed. The same filter is used for
         // the row count in MinimumRowsFor, so the grid height and the number of footer lines stay
@@ -223,7 +213,7 @@ public sealed partial class TransactionBillPrintService
                     GridDataCell(FormatPercent(line.GstRate), TextAlignment.Right, maxChars: CompactColumnMaxChars[9], fontSize: typo.GridDataFontSize),
                     GridDataCell(FormatMoney(line.TaxableAmount), TextAlignment.Right, maxChars: CompactColumnMaxChars[10], fontSize: typo.GridDataFontSize),
                     GridDataCell(FormatMoney(line.GstAmount), TextAlignment.Right, maxChars: CompactColumnMaxChars[11], fontSize: typo.GridDataFontSize),
-                    GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, isBold: true, maxChars: CompactColumnMaxChars[12], fontSize: typo.GridDataFontSize)
+                    GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, bold: true, maxChars: CompactColumnMaxChars[12], fontSize: typo.GridDataFontSize)
                 }
             };
         }, () => CreateSectionHeadingRow("Return Items", CompactColumnMaxChars.Length, typo.GridHeaderFontSize));
@@ -286,7 +276,7 @@ public sealed partial class TransactionBillPrintService
                     GridDataCell(FormatMoney(summary.Gst / 2m), TextAlignment.Right, maxChars: 10, fontSize: typo.GridDataFontSize),
                     GridDataCell(FormatMoney(summary.Gst / 2m), TextAlignment.Right, maxChars: 10, fontSize: typo.GridDataFontSize),
                     GridDataCell(FormatMoney(0m), TextAlignment.Right, maxChars: 10, fontSize: typo.GridDataFontSize),
-                    GridDataCell(FormatMoney(summary.Gst), TextAlignment.Right, isBold: true, maxChars: 12, fontSize: typo.GridDataFontSize)
+                    GridDataCell(FormatMoney(summary.Gst), TextAlignment.Right, bold: true, maxChars: 12, fontSize: typo.GridDataFontSize)
                 }
             });
         }
@@ -297,12 +287,12 @@ public sealed partial class TransactionBillPrintService
             {
                 Cells =
                 {
-                    GridDataCell("TOTAL", TextAlignment.Right, isBold: true, maxChars: 6, fontSize: typo.GridDataFontSize),
-                    GridDataCell(FormatMoney(summaries.Sum(s => s.Taxable)), TextAlignment.Right, isBold: true, maxChars: 12, fontSize: typo.GridDataFontSize),
-                    GridDataCell(FormatMoney(totalGst / 2m), TextAlignment.Right, isBold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
-                GridDataCell(FormatMoney(totalGst / 2m), TextAlignment.Right, isBold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
-                GridDataCell(FormatMoney(0m), TextAlignment.Right, isBold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
-                GridDataCell(FormatMoney(totalGst), TextAlignment.Right, isBold: true, maxChars: 12, fontSize: typo.GridDataFontSize)
+                    GridDataCell("TOTAL", TextAlignment.Right, bold: true, maxChars: 6, fontSize: typo.GridDataFontSize),
+                    GridDataCell(FormatMoney(summaries.Sum(s => s.Taxable)), TextAlignment.Right, bold: true, maxChars: 12, fontSize: typo.GridDataFontSize),
+                    GridDataCell(FormatMoney(totalGst / 2m), TextAlignment.Right, bold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
+                GridDataCell(FormatMoney(totalGst / 2m), TextAlignment.Right, bold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
+                GridDataCell(FormatMoney(0m), TextAlignment.Right, bold: true, maxChars: 10, fontSize: typo.GridDataFontSize),
+                GridDataCell(FormatMoney(totalGst), TextAlignment.Right, bold: true, maxChars: 12, fontSize: typo.GridDataFontSize)
                 }
             });
         table.RowGroups.Add(group);

@@ -228,7 +228,7 @@ public sealed partial class TransactionBillPrintService
                 definition.Headings[index],
                 alignment,
                 theme,
-                heading: true,
+                header: true,
                 leftInset: ResolveRetailMidColumnInset(format, index)));
         }
 

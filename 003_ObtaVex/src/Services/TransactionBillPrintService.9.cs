@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using ClosedXML.Excel;
-using ObtaVex.Helpers;
-using ObtaVex.Infrastructure;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Printing.Contracts;
@@ -327,7 +325,7 @@ public sealed partial class TransactionBillPrintService
         };
     }
 
-    private static TableCell TradeGridCell(string text, TextAlignment alignment, HalfA4TradeTheme theme, bool header = false, bool bold = false, Brush? background = null, double extraRightPad = 0)
+    private static TableCell TradeGridCell(string text, TextAlignment alignment, HalfA4TradeTheme theme, bool header = false, bool bold = false, Brush? background = null, double extraRightPad = 0, double leftInset = 0)
     {
         // Text in a grid cell stays on one line and ends with an ellipsis when it overflows, so
         // long values never increase the row height beyond the theme's minimum.
@@ -343,7 +341,9 @@ public sealed partial class TransactionBillPrintService
             MinHeight = theme.GridRowHeight
         };
 
-        var leftInset = 2.0;
+        // The left inset given by the caller (extra room for some retail columns) is added to the
+        // base 2.0, as extraRightPad is on the right.
+        var cellLeftInset = 2.0 + leftInset;
         // Right-aligned cells get a wider right inset (3.2 against 2.0) so numbers do not touch
         // the border, and extraRightPad is added in both cases.
         var rightInset = alignment == TextAlignment.Right ? 3.2 + extraRightPad : 2.0 + extraRightPad;
@@ -353,7 +353,7 @@ public sealed partial class TransactionBillPrintService
             BorderBrush = HalfA4TradeBorderBrush,
             BorderThickness = HalfA4TradeBorder,
             Background = background ?? (header ? theme.GridHeaderBackground : Brushes.White),
-            Padding = new Thickness(leftInset, 0.5, rightInset, 0.5)
+            Padding = new Thickness(cellLeftInset, 0.5, rightInset, 0.5)
         };
     }
 

@@ -6,10 +6,8 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using QRCoder;
-using Controls = System.Windows.Controls;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfPageOrientation = System.Windows.Controls.PageOrientation;
 using WpfPrintDialog = System.Windows.Controls.PrintDialog;
 using WpfPrintQueue = System.Printing.PrintQueue;
 using WpfPrintTicket = System.Printing.PrintTicket;
@@ -20,11 +18,19 @@ using ObtaVex.Services.Reporting;
 
 namespace ObtaVex.Services
 {
+    using Controls = System.Windows.Controls;
+
     /// <summary>
     /// Prints sales invoice / sales return using configurable bill formats and layouts.
     /// </summary>
     public sealed partial class TransactionBillPrintService
     {
+        private readonly IDatabaseManager _databaseManager;
+        private readonly IFirmContextService _firmContext;
+        private readonly IReportPrinterSettingsService _printerSettings;
+        private readonly ObtaVex.Services.Printing.IPrintTemplateResolver _templateResolver;
+        private readonly ObtaVex.Services.Printing.DeclarativeBillRenderer _declarativeRenderer;
+
         public TransactionBillPrintService(
             IDatabaseManager databaseManager,
             IFirmContextService firmContext,
@@ -46,10 +52,10 @@ namespace ObtaVex.Services
             => PrintBundle(GetSalesReturnBundle(creditNoteId), "SalesReturn", creditNoteId);
 
         public BillDocumentBundle GetSalesInvoiceBundle(int invoiceId)
-            => BuildSalesInvoiceCore(invoiceId, "TAX INVOICE", isSalesReturn: false);
+            => BuildSalesInvoiceCore(invoiceId, "TAX INVOICE", isReturn: false);
 
         public BillDocumentBundle GetSalesReturnBundle(int creditNoteId)
-            => BuildSalesInvoiceCore(creditNoteId, "SALES RETURN / CREDIT NOTE", isSalesReturn: true);
+            => BuildSalesInvoiceCore(creditNoteId, "SALES RETURN / CREDIT NOTE", isReturn: true);
 
         /// <summary>
         /// Screen keys are matched without regard to case. Retail sales screens share the wholesale

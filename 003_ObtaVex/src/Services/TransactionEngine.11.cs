@@ -117,7 +117,7 @@ namespace ObtaVex.Services
             EnsureChallanDateInYear(dto.OrderDate, fy, "Order Date");
             var order = BuildSalesOrderEntity(dto, isInterState, fy.Id);
             order.OrderNo = _documentNumberService.AllocateNumber(DocumentType.SalesOrder, dto.DocumentSeriesId,
-                dto.OrderNo, isNew: true);
+                dto.OrderNo, isNewDocument: true);
             order.CreatedDate = DateTime.Now;
 
             using var year = _databaseManager.GetActiveYearContext();
@@ -141,7 +141,7 @@ namespace ObtaVex.Services
                 .FirstOrDefaultAsync(o => o.Id == dto.Id.Value)
                 ?? throw new InvalidOperationException($"Sales order {dto.Id} not found.");
 
-            if (existing.Status is OrderStatus.Fulfilled or OrderStatus.Cancelled)
+            if (existing.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 throw new InvalidOperationException($"Order with status {existing.Status} cannot be edited.");
             }
@@ -430,7 +430,7 @@ namespace ObtaVex.Services
             EnsureChallanDateInYear(dto.OrderDate, fy, "Order Date");
             var order = BuildPurchaseOrderEntity(dto, isInterState, fy.Id);
             order.OrderNo = _documentNumberService.AllocateNumber(DocumentType.PurchaseOrder, dto.DocumentSeriesId,
-                dto.OrderNo, isNew: true);
+                dto.OrderNo, isNewDocument: true);
             order.CreatedDate = DateTime.Now;
 
             using var year = _databaseManager.GetActiveYearContext();
@@ -469,7 +469,7 @@ namespace ObtaVex.Services
                 .FirstOrDefaultAsync(o => o.Id == dto.Id.Value)
                 ?? throw new InvalidOperationException($"Purchase order {dto.Id} not found.");
 
-            if (existing.Status is OrderStatus.Fulfilled or OrderStatus.Cancelled)
+            if (existing.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 throw new InvalidOperationException($"Order with status {existing.Status} cannot be edited.");
             }

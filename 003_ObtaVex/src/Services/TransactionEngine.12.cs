@@ -413,7 +413,7 @@ public partial class TransactionEngine : ITransactionEngine
         if (seriesEffects.UpdatesStock && !skipStockMovement)
         {
             var stockReturnItems = dto.Items
-                .Where(i => i.SourceDisposition == PurchaseReturnSourceDisposition.Stock && string.IsNullOrWhiteSpace(i.SourceChallanNo))
+                .Where(i => i.SourceDisposition == PurchaseReturnSourceDisposition.GenuinePurchaseReturn && string.IsNullOrWhiteSpace(i.SourceChallanNo))
                 .ToList();
 
             foreach (var item in stockReturnItems)
@@ -471,7 +471,7 @@ public partial class TransactionEngine : ITransactionEngine
         {
             foreach (var item in note.Items ?? [])
             {
-                if (item.SourceDisposition != PurchaseReturnSourceDisposition.Stock) continue;
+                if (item.SourceDisposition != PurchaseReturnSourceDisposition.GenuinePurchaseReturn) continue;
                 if (!string.IsNullOrWhiteSpace(item.SourceChallanNo)) continue;
                 if (string.IsNullOrEmpty(item.BatchNo)) continue;
 

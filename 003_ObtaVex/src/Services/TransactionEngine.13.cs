@@ -337,7 +337,7 @@ namespace ObtaVex.Services
                 if (reverse)
                     await _stockEngine.IncreaseStockAsync(item.ProductId, item.BatchNo, primaryQty, 0);
                 else
-                    await _stockEngine.RestoreStockFromPurchaseAsync(item.ProductId, item.BatchNo, primaryQty, 0, highMRP: false);
+                    await _stockEngine.RestoreStockFromPurchaseAsync(item.ProductId, item.BatchNo, primaryQty, 0);
             }
         }
 

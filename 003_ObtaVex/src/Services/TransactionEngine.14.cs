@@ -4,7 +4,6 @@ using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Printing;
-using ObtaVex.Services.Shared;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -183,12 +182,12 @@ namespace ObtaVex.Services
                 {
                     EnsureClaimAmount(challan);
                     decimal lineTotal = 0m;
-                    foreach (var item in items.Where(i => i.PurchaseReturnChallanId == challan.Id))
+                    foreach (var item in items.Where(i => i.SourceDocumentId == challan.Id))
                     {
                         // The DTO line is matched to its source challan line so that the converted
                         // value is taken proportionally from the amounts stored on the challan,
                         // not re-priced.
-                        var src = challan.Items.FirstOrDefault(x => x.Id == item.PurchaseReturnChallanItemId);
+                        var src = challan.Items.FirstOrDefault(x => x.Id == item.SourceItemId);
                         if (src == null || src.Qty <= 0)
                         {
                             // Fallback when there is no source line or its quantity is zero, which
@@ -295,7 +294,7 @@ namespace ObtaVex.Services
 
                 // Converted and cancelled quotations are frozen; any other status may be edited,
                 // provided no quantity has yet been fulfilled.
-                if (existing.Status is OrderStatus.Converted or OrderStatus.Cancelled)
+                if (existing.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
                     throw new InvalidOperationException(
                         $"Quotation with status {existing.Status} cannot be edited.");
 

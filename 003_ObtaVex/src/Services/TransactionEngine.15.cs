@@ -160,12 +160,12 @@ namespace ObtaVex.Services
                     ? () => _accountingEngine.ReverseSalesEntries(reversalInvoice)
                     : null,
                 seriesEffects.AffectsAccounts ? new[] { dto.PartyId } : Array.Empty<int>(),
-                accountRebuildActions: stockActions.Item2);
+                stockRollbackActions: stockActions.Item2);
         }
 
         private async Task ReverseSalesReturnEffectsAsync(YearDbContext context, CreditNote note)
         {
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(
+            (bool AffectsAccounts, bool AffectsStock) seriesEffects = await GetDocumentSeriesEffectsAsync(
                 note.DocumentSeriesId,
                 DocumentType.CreditNote);
             if (seriesEffects.AffectsStock && note.Items != null)
@@ -181,7 +181,7 @@ namespace ObtaVex.Services
                 // and no source item found among the return challan items) are reversed here.
                 // Their stock was added when the return was saved directly, not through a challan.
                 foreach (var item in note.Items.Where(i =>
-                    i.ReturnDisposition == ReturnDisposition.GoodForStock &&
+                    i.ReturnDisposition == SalesReturnDisposition.Salable &&
                     string.IsNullOrWhiteSpace(i.SourceChallanNo) &&
                     (!i.SourceItemId.HasValue || !returnChallanItemIdSet.Contains(i.SourceItemId.Value)) &&
                     !string.IsNullOrEmpty(i.BatchNo)))
@@ -391,16 +391,17 @@ namespace ObtaVex.Services
             {
                 await EnsureUniqueSourceLinesAsync(
                     context,
-                    dto.Items.Select(i => i.SourceSalesInvoiceItemId));
+                    dto.Items.Select(i => i.SourceSalesInvoiceItemId),
+                    null);
 
                 var claim = BuildSchemeClaimEntity(dto, fy.Id);
-                // The number is allocated with preview: true. Delete resyncs the series counter
+                // The number is reserved as for any new document. Delete resyncs the series counter
                 // from stored documents rather than releasing a number.
                 claim.ClaimNo = _documentNumberService.AllocateNumber(
                     DocumentType.SchemeClaim,
                     dto.DocumentSeriesId,
                     dto.ClaimNo,
-                    preview: true);
+                    isNewDocument: true);
                 claim.CreatedDate = DateTime.Now;
 
                 context.SchemeClaims.Add(claim);

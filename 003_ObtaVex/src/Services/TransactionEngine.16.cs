@@ -112,7 +112,7 @@ public partial class TransactionEngine : ITransactionEngine
 		var settled = await context.SchemeClaimSettlements
 			.Where(s => s.SchemeClaimId == claim.Id)
 			.SumAsync(s => s.SettledAmount);
-		claim.SettledAmount = Math.Round(settled.GetValueOrDefault(), 2);
+		claim.SettledAmount = Math.Round(settled, 2);
 
 		RecalcSchemeClaimStatus(claim);
 	}
@@ -239,7 +239,7 @@ public partial class TransactionEngine : ITransactionEngine
 			DocumentType.SelfExpiryWriteOff,
 			dto.DocumentSeriesId,
 			dto.EntryNo,
-			isNew: true);
+			isNewDocument: true);
 		entry.CreatedDate = DateTime.Now;
 
 		using var context = _databaseManager.GetActiveYearContext();
@@ -469,7 +469,7 @@ public partial class TransactionEngine : ITransactionEngine
 			DocumentType.StockEntry,
 			dto.DocumentSeriesId,
 			dto.EntryNo,
-			isNew: true);
+			isNewDocument: true);
 		entry.CreatedDate = DateTime.Now;
 
 		using var context = _databaseManager.GetActiveYearContext();

@@ -2,13 +2,14 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Services;
 
 public partial class TransactionEngine : ITransactionEngine
 {
-    public async Task CreatePurchaseOrderAsync(YearDbContext context, PurchaseOrder order, PurchaseOrderDto dto)
+    public async Task AllocatePurchaseIndents(YearDbContext context, PurchaseOrderDto dto, PurchaseOrder order)
     {
         // Previous allocations of this order are loaded so their indents are locked and re-spread
         // too, letting an edited order keep or give back quantity.
@@ -47,7 +48,7 @@ public partial class TransactionEngine : ITransactionEngine
         // before this order allocates; cancelled orders free their share.
         var allocated = await context.PurchaseIndentAllocations
             .IgnoreQueryFilters()
-            .Where(a => ids.Contains(a.PurchaseIndentId) && a.PurchaseOrderId != order.Id && (int)a.Order.Status != (int)TxStatus.Cancelled)
+            .Where(a => ids.Contains(a.PurchaseIndentId) && a.PurchaseOrderId != order.Id && (int)a.Order.Status != (int)OrderStatus.Cancelled)
             .GroupBy(a => a.PurchaseIndentId)
             .Select(g => new { Id = g.Key, Qty = g.Sum(a => a.Qty) })
             .ToDictionaryAsync(a => a.Id, a => a.Qty);

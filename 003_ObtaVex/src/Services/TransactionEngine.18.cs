@@ -14,7 +14,7 @@ namespace ObtaVex.Services
 {
     public partial class TransactionEngine : ITransactionEngine
     {
-        public async Task DeleteSelfExpiryEntryAsync(int entryId)
+        public async Task DeleteSelfExpiryEntry(int entryId)
         {
             EnsureCanDelete("self expiry entries");
             using var context = _databaseManager.GetActiveYearContext();

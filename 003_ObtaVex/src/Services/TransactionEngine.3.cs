@@ -132,7 +132,7 @@ public partial class TransactionEngine : ITransactionEngine
 
         // Runs the debit-note amount reversal before the challan status reversal; both receive
         // only the positive-quantity, sourced lines from the filter above.
-        await ApplyConvertedToDnAmountAsync(dnIds, dnItems, isReversal: true);
+        await ApplyConvertedToDnAmountAsync(dnIds, dnItems, reverse: true);
         await _documentConversionService.ReversePurchaseReturnChallanConversionStatus(
             purchaseReturnChallanQty);
     }
@@ -286,17 +286,17 @@ public partial class TransactionEngine : ITransactionEngine
             */
             SchemeApplicationMode mode = (SchemeApplicationMode)i.SchemeApplicationMode;
             decimal effectiveDiscount3 = SalesSchemeApplicationService.ResolveEffectiveLumpDiscount(
-                boundArgsDiscount3: i.Discount3,
+                discount3: i.Discount3,
                 mode: mode,
-                schemeDefaultDiscountAmount: i.SchemeDiscountAmount);
+                schemeDiscountAmount: i.SchemeDiscountAmount);
 
             decimal discount = ComputeLineDiscount(
                 qty: i.Qty,
                 rate: i.Rate,
-                d1: i.Discount1,
-                d2: i.Discount2,
-                d3: effectiveDiscount3,
-                d4: i.Discount4);
+                disc1: i.Discount1,
+                disc2: i.Discount2,
+                lumpSum: effectiveDiscount3,
+                disc4: i.Discount4);
             // Taxable value after discounts. Example: 10 × 50 = 500, less a discount of 25, gives
             // 475, and GST is computed on 475.
             decimal taxableAmount = lineTotal - discount;

@@ -314,7 +314,7 @@ namespace ObtaVex.Services
                     ExpiryDate = item.ExpiryDate,
                     Qty = item.Qty,
                     Rate = item.Rate,
-                    Status = SupplierReturnPoolStatus.Pending,
+                    Status = 0,
                     CreatedDate = DateTime.Now
                 });
             }

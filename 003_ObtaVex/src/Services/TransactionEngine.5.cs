@@ -6,13 +6,9 @@ using ObtaVex.Services.Interfaces;
 using InvoiceModel = ObtaVex.Models.SalesInvoice;
 using InvoiceItemModel = ObtaVex.Models.SalesInvoiceItem;
 using OrderModel = ObtaVex.Models.SalesOrder;
-using VoucherModel = ObtaVex.Models.SalesVoucher;
-using ReturnModel = ObtaVex.Models.SalesReturn;
 using PurchaseInvoiceModel = ObtaVex.Models.PurchaseInvoice;
 using PurchaseInvoiceItemModel = ObtaVex.Models.PurchaseInvoiceItem;
 using PurchaseOrderModel = ObtaVex.Models.PurchaseOrder;
-using PurchaseReturnModel = ObtaVex.Models.PurchaseReturn;
-using PurchaseVoucherModel = ObtaVex.Models.PurchaseVoucher;
 
 namespace ObtaVex.Services;
 
@@ -76,7 +72,7 @@ public partial class TransactionEngine : ITransactionEngine
         if (firstInShort != null)
             throw new InvalidOperationException(firstInShort);
 
-        var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.SalesInvoice);
+        (bool Ledger, bool Stock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.SalesInvoice);
 
         bool isPartyInterState = DetermineInterState(dto.PartyId);
 
@@ -171,7 +167,7 @@ public partial class TransactionEngine : ITransactionEngine
         await ReverseSalesInvoiceChallanLinksAsync(existing.Items);
 
         int previousPartyId = existing.PartyId;
-        var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.SalesInvoice);
+        (bool Ledger, bool Stock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.SalesInvoice);
         ApplySingleBatchMode(dto.Items);
         EnsureNoExpiredSalesBillingItems(dto.Items.Select(i => (i.ProductId, i.BatchNo, i.ExpiryDate)), dto.InvoiceDate);
 
@@ -332,7 +328,7 @@ public partial class TransactionEngine : ITransactionEngine
          // removed.
          await ReverseSalesInvoiceChallanLinksAsync(invoice.Items);
 
-         var seriesEffects = await GetDocumentSeriesEffectsAsync(invoice.DocumentSeriesId, DocumentType.SalesInvoice);
+         (bool Ledger, bool Stock) seriesEffects = await GetDocumentSeriesEffectsAsync(invoice.DocumentSeriesId, DocumentType.SalesInvoice);
          // Stock is restored only when the series posts stock, and only for lines with a batch,
          // mirroring how the sale deducted it.
          if (seriesEffects.Stock)

@@ -1,6 +1,7 @@
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -118,7 +119,7 @@ namespace ObtaVex.Services
                 // challan, so only those are reduced here; this is the mirror image of the return
                 // save.
                 foreach (var item in note.Items.Where(i =>
-                             i.ReturnDisposition == ReturnItemDisposition.SalableStock &&
+                             i.ReturnDisposition == SalesReturnDisposition.Salable &&
                              string.IsNullOrWhiteSpace(i.SourceChallanNo)))
                 {
                     if (!string.IsNullOrEmpty(item.BatchNo))
@@ -162,7 +163,7 @@ namespace ObtaVex.Services
 
             // The document series decides whether this invoice moves stock and whether it posts to
             // the ledger.
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.PurchaseInvoice);
+            (bool UpdateLedger, bool UpdateStock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.PurchaseInvoice);
 
             bool interState = DetermineInterState(dto.PartyId);
 
@@ -266,7 +267,7 @@ namespace ObtaVex.Services
             // When the series does not update stock, the old quantities are not reversed either,
             // so reversing and reapplying stay matched.
             bool skipStockMovement = false;
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.PurchaseInvoice);
+            (bool UpdateLedger, bool UpdateStock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.PurchaseInvoice);
             if (!seriesEffects.UpdateStock)
                 skipStockMovement = true;
 

@@ -268,7 +268,7 @@ public partial class TransactionEngine : ITransactionEngine
         // The number is allocated before the note is saved; a later failure rolls back the note
         // but cannot take the number back.
         creditNote.NoteNo = _documentNumberService.AllocateNumber(
-            DocumentType.CreditNote, dto.DocumentSeriesId);
+            DocumentType.CreditNote, dto.DocumentSeriesId, null, true);
 
         using var activeContext = _databaseManager.GetActiveYearContext();
         activeContext.CreditNotes.Add(creditNote);
@@ -292,14 +292,14 @@ public partial class TransactionEngine : ITransactionEngine
                     : (new List<Func<Task>>(), new List<Func<Task>>());
 
             await ApplyInventorySideEffectsAsync(
-                inventoryAlreadyApplied:        applyCnStockReversal,
-                inventoryAction:                forwardPairs,
-                shouldPosting:                  postAccounts,
-                postAccountsAction:             postAccounts
+                applyStock:                     applyCnStockReversal,
+                stockActions:                   forwardPairs,
+                applyAccounts:                  postAccounts,
+                postLedger:                     postAccounts
                                                     ? () => _accountingEngine.ReverseSalesEntries(reversalInvoice)
                                                     : null,
-                partyIdsToUpdate:               postAccounts ? [dto.PartyId] : Array.Empty<int>(),
-                inventoryReversalUndoAction:    reversalPairs);
+                partyIds:                       postAccounts ? [dto.PartyId] : Array.Empty<int>(),
+                stockRollbackActions:           reversalPairs);
 
             inventoryFullyApplied = true;
 
@@ -402,7 +402,7 @@ public partial class TransactionEngine : ITransactionEngine
                 ExpiryDate     = item.ExpiryDate,
                 Qty            = item.Qty,
                 Rate           = item.Rate,
-                Status         = Models.Enums.SupplierReturnStatus.Pending,
+                Status         = 0,
                 CreatedDate    = DateTime.Now
             });
         }
@@ -431,7 +431,7 @@ public partial class TransactionEngine : ITransactionEngine
 
         var debitNote = BuildDebitNoteFromPurchaseReturnDto(dto, isInterState);
         debitNote.NoteNo = _documentNumberService.AllocateNumber(
-            DocumentType.DebitNote, dto.DocumentSeriesId);
+            DocumentType.DebitNote, dto.DocumentSeriesId, null, true);
 
         using var context = _databaseManager.GetActiveYearContext();
         context.DebitNotes.Add(debitNote);
@@ -471,7 +471,7 @@ public partial class TransactionEngine : ITransactionEngine
         var voucher = new ReceiptVoucher
         {
             VoucherNo          = _documentNumberService.AllocateNumber(
-                                      DocumentType.Receipt, dto.DocumentSeriesId),
+                                      DocumentType.Receipt, dto.DocumentSeriesId, null, true),
             VoucherDate        = dto.VoucherDate,
             PartyId            = dto.PartyId,
             DocumentSeriesId   = dto.DocumentSeriesId,
@@ -515,17 +515,17 @@ public partial class TransactionEngine : ITransactionEngine
         // A receipt has no stock side; this shared helper is used only for the ledger posting and
         // the balance refresh of the party, bank and short/excess parties.
         await ApplyInventorySideEffectsAsync(
-            inventoryAlreadyApplied: false,
-            inventoryAction:         null,
-            shouldPosting:           postAccounts,
-            postAccountsAction:      postAccounts
+            applyStock:              false,
+            stockActions:            null,
+            applyAccounts:           postAccounts,
+            postLedger:              postAccounts
                                          ? () => _accountingEngine.PostReceiptEntries(voucher)
                                          : null,
-            partyIdsToUpdate:        postAccounts
+            partyIds:                postAccounts
                                          ? BuildCashBankVoucherPartyIds(
                                                dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId)
                                          : Array.Empty<int>(),
-            inventoryReversalUndoAction: null);
+            stockRollbackActions:        null);
 
         // The cheque is linked only after the postings exist, so that it points at a voucher that
         // has already been posted.
@@ -574,17 +574,17 @@ public partial class TransactionEngine : ITransactionEngine
         await context.SaveChangesAsync();
 
         await ApplyInventorySideEffectsAsync(
-            inventoryAlreadyApplied: false,
-            inventoryAction:         null,
-            shouldPosting:           postAccounts,
-            postAccountsAction:      postAccounts
+            applyStock:              false,
+            stockActions:            null,
+            applyAccounts:           postAccounts,
+            postLedger:              postAccounts
                                          ? () => _accountingEngine.PostReceiptEntries(voucher)
                                          : null,
-            partyIdsToUpdate:        postAccounts
+            partyIds:                postAccounts
                                          ? BuildCashBankVoucherPartyIds(
                                                dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId)
                                          : Array.Empty<int>(),
-            inventoryReversalUndoAction: null);
+            stockRollbackActions:        null);
 
         if (postAccounts)
             await TryLinkChequeFromReceiptAsync(voucher);

@@ -1,10 +1,8 @@
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Purchases;
 using Microsoft.EntityFrameworkCore;
 using Dapper;
 using System;
@@ -30,7 +28,7 @@ namespace ObtaVex.Services
             if (!canDelete)
                 throw new InvalidOperationException(reason ?? "Cannot delete this receipt voucher.");
 
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Receipt);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Receipt);
             // Party ids are captured before the delete, because the voucher and its allocations
             // are gone once SaveChanges runs.
             var partyIds = BuildCashBankVoucherPartyIds(voucher.PartyId, voucher.BankPartyId, voucher.ShortExcessPartyId);
@@ -65,12 +63,12 @@ namespace ObtaVex.Services
             if (dto.Amount <= 0) throw new InvalidOperationException("Payment amount must be greater than zero.");
             NormalizeBankTransferPaymentMode(dto);
             TruncateVoucherNarrations(dto);
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.Payment);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.Payment);
             // The voucher number is allocated before the save. If the save later fails, that
             // number may already be taken from the series.
             var voucher = new PaymentVoucher
             {
-                VoucherNo = _documentNumberService.AllocateNumber(DocumentType.Payment, dto.DocumentSeriesId),
+                VoucherNo = _documentNumberService.AllocateNumber(DocumentType.Payment, dto.DocumentSeriesId, null, true),
                 VoucherDate = dto.VoucherDate,
                 PartyId = dto.PartyId,
                 DocumentSeriesId = dto.DocumentSeriesId,
@@ -160,7 +158,7 @@ namespace ObtaVex.Services
             // A null series in the DTO keeps the voucher's current series. The series settings,
             // and so whether ledger work happens, come from the series the voucher ends up in.
             var seriesId = dto.DocumentSeriesId ?? voucher.DocumentSeriesId;
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(seriesId, DocumentType.Payment);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(seriesId, DocumentType.Payment);
 
             Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? chequeTx = null;
             // The cheque transaction is only opened for cheque mode on an accounting series. The
@@ -218,7 +216,7 @@ namespace ObtaVex.Services
                 .FirstOrDefaultAsync(p => p.Id == voucherId)
                 ?? throw new InvalidOperationException($"Payment voucher {voucherId} not found.");
 
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Payment);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Payment);
             var partyIds = BuildCashBankVoucherPartyIds(voucher.PartyId, voucher.BankPartyId, voucher.ShortExcessPartyId);
             var seriesId = voucher.DocumentSeriesId;
 
@@ -255,10 +253,10 @@ namespace ObtaVex.Services
             if (totalDebits == 0)
                 throw new InvalidOperationException("Journal voucher total amount cannot be zero.");
 
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.Journal);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.Journal);
             var voucher = new JournalVoucher
             {
-                VoucherNo = _documentNumberService.AllocateNumber(DocumentType.Journal, dto.DocumentSeriesId),
+                VoucherNo = _documentNumberService.AllocateNumber(DocumentType.Journal, dto.DocumentSeriesId, null, true),
                 VoucherDate = dto.VoucherDate,
                 DocumentSeriesId = dto.DocumentSeriesId,
                 Narration = dto.Narration,
@@ -301,7 +299,7 @@ namespace ObtaVex.Services
                 .FirstOrDefaultAsync(j => j.Id == voucherId)
                 ?? throw new InvalidOperationException($"Journal voucher {voucherId} not found.");
 
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Journal);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(voucher.DocumentSeriesId, DocumentType.Journal);
             // Journal parties are collected from the loaded items before they are deleted.
             var partyIds = voucher.Items.Where(i => i.PartyId != null && i.PartyId > 0).Select(i => i.PartyId!.Value).Distinct().ToList();
             var seriesId = voucher.DocumentSeriesId;
@@ -328,14 +326,14 @@ namespace ObtaVex.Services
             if (dto.Qty <= 0) throw new InvalidOperationException("Stock adjustment quantity must be greater than zero.");
 
             var documentType = dto.DocumentType;
-            var seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, documentType);
+            (bool applyAccounts, bool applyStock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, documentType);
 
             // A null batch number is treated as an empty batch for the stock checks and stock
             // actions. The entry itself still stores dto.BatchNo as given.
             var batchNo = dto.BatchNo ?? string.Empty;
             // Availability is checked only for reductions on a series that applies stock. A series
             // that skips stock effects can record a reduction without any stock on hand.
-            if (!dto.IsAddition && seriesEffects.applyStock && !_stockEngine.ValidateStockAvailability(dto.ProductId, batchNo, dto.Qty))
+            if (!dto.IsAddition && seriesEffects.applyStock && !_stockEngine.ValidateStockAvailability(dto.ProductId, batchNo, dto.Qty, 0m))
                 throw new InvalidOperationException($"Insufficient stock to reduce for product {dto.ProductId}, batch {batchNo}.");
             // For an addition, the batch is made to exist before the entry is saved, so the later
             // increase has a batch row to update.
@@ -344,7 +342,7 @@ namespace ObtaVex.Services
 
             var entry = new StockEntry
             {
-                EntryNo = _documentNumberService.AllocateNumber(documentType, dto.DocumentSeriesId),
+                EntryNo = _documentNumberService.AllocateNumber(documentType, dto.DocumentSeriesId, null, true),
                 ProductId = dto.ProductId,
                 DocumentType = documentType,
                 DocumentSeriesId = dto.DocumentSeriesId,
@@ -365,8 +363,8 @@ namespace ObtaVex.Services
                     ? new List<Func<Task>>
                     {
                         () => dto.IsAddition
-                            ? _stockEngine.IncreaseStockAsync(dto.ProductId, batchNo, dto.Qty)
-                            : _stockEngine.ReduceStockAsync(dto.ProductId, batchNo, dto.Qty)
+                            ? _stockEngine.IncreaseStockAsync(dto.ProductId, batchNo, dto.Qty, 0m)
+                            : _stockEngine.ReduceStockAsync(dto.ProductId, batchNo, dto.Qty, 0m)
                     }
                     : null,
                 applyAccounts: seriesEffects.applyAccounts,
@@ -387,16 +385,16 @@ namespace ObtaVex.Services
             // batch would reduce and then increase the same stock.
             if (dto.FromBatch == dto.ToBatch) throw new InvalidOperationException("Source and destination batches must be different.");
 
-            if (!_stockEngine.ValidateStockAvailability(dto.ProductId, dto.FromBatch, dto.Qty))
+            if (!_stockEngine.ValidateStockAvailability(dto.ProductId, dto.FromBatch, dto.Qty, 0m))
                 throw new InvalidOperationException($"Insufficient stock in source batch {dto.FromBatch} for product {dto.ProductId}.");
 
             // Transfers always apply stock, whatever the series settings. The destination batch is
             // created here if it is missing.
-            await _stockEngine.GetOrCreateBatchAsync(dto.ProductId, dto.ToBatch);
+            await _stockEngine.GetOrCreateBatchAsync(dto.ProductId, dto.ToBatch, null);
 
             var transfer = new StockTransfer
             {
-                TransferNo = _documentNumberService.AllocateNumber(DocumentType.StockTransfer),
+                TransferNo = _documentNumberService.AllocateNumber(DocumentType.StockTransfer, null, null, true),
                 ProductId = dto.ProductId,
                 Qty = dto.Qty,
                 FromLocation = dto.FromBatch,
@@ -413,8 +411,8 @@ namespace ObtaVex.Services
                 applyStock: true,
                 stockActions: new List<Func<Task>>
                 {
-                    () => _stockEngine.ReduceStockAsync(dto.ProductId, dto.FromBatch, dto.Qty),
-                    () => _stockEngine.IncreaseStockAsync(dto.ProductId, dto.ToBatch, dto.Qty)
+                    () => _stockEngine.ReduceStockAsync(dto.ProductId, dto.FromBatch, dto.Qty, 0m),
+                    () => _stockEngine.IncreaseStockAsync(dto.ProductId, dto.ToBatch, dto.Qty, 0m)
                 },
                 applyAccounts: false,
                 postLedger: null,
@@ -465,7 +463,7 @@ namespace ObtaVex.Services
             // Only the apply half of the action pairs is returned, and the rollback half is
             // dropped.
             var pair = BuildSalesInvoiceStockActionPairs(items, applyStockEffect);
-            return pair.apply;
+            return pair.Apply;
         }
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
-using ObtaVex.Models.Statics;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Data;
 using ObtaVex.Models.Shared;
@@ -129,9 +128,8 @@ namespace ObtaVex.Services
                 apply.Add(() => _stockEngine.ProcessPurchaseInwardAsync(
                     pProdId, pBatch, pExpiry, pQty, pFreeQty,
                     pRate, pDisc1, pDisc2, pDisc3, pDisc4, pMrp, pSaleRate1, pSaleRate2, pSaleRate3, pSaleRate4, pIsRepl));
-                // Undo passes removeBatchIfOutwardOnly false, so undoing an inward never asks the
-                // engine to delete the batch.
-                undo.Add(() => _stockEngine.RestoreStockFromPurchaseAsync(pProdId, pBatch, pQty, pFreeQty, removeBatchIfOutwardOnly: false));
+                // Undoing an inward only takes the quantities back; the batch itself is kept.
+                undo.Add(() => _stockEngine.RestoreStockFromPurchaseAsync(pProdId, pBatch, pQty, pFreeQty));
             }
             return (apply, undo);
         }
@@ -177,9 +175,9 @@ namespace ObtaVex.Services
         private List<System.Func<Task>> BuildPurchaseReturnStockActions(IEnumerable<PurchaseReturnItemDto> items)
         {
             var apply = new List<System.Func<Task>>();
-            // Only CarrierWetStock lines with no source challan number move stock here.
+            // Only genuine purchase return lines with no source challan number move stock here.
             foreach (var item in items.Where(i =>
-                         i.SourceDisposition == PurchaseReturnSourceDisposition.CarrierWetStock &&
+                         i.SourceDisposition == PurchaseReturnSourceDisposition.GenuinePurchaseReturn &&
                          string.IsNullOrWhiteSpace(i.SourceChallanNo)))
             {
                 if (string.IsNullOrEmpty(item.BatchNo)) continue;
@@ -188,7 +186,7 @@ namespace ObtaVex.Services
                 string batchNo = item.BatchNo!;
                 decimal primaryQty = ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor);
                 decimal primaryFree = ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor);
-                apply.Add(() => _stockEngine.RestoreStockFromPurchaseAsync(prodId, batchNo, primaryQty, primaryFree, removeBatchIfOutwardOnly: false));
+                apply.Add(() => _stockEngine.RestoreStockFromPurchaseAsync(prodId, batchNo, primaryQty, primaryFree));
             }
 
             return apply;

@@ -334,8 +334,7 @@ public partial class TransactionEngine : ITransactionEngine
                 oldItem.ProductId,
                 oldItem.BatchNo,
                 ProductUnitConversionService.ToPrimary(oldItem.Qty, oldItem.ConversionFactor),
-                ProductUnitConversionService.ToPrimary(oldItem.FreeQty, oldItem.ConversionFactor),
-                updateLatestPurchaseRate: false);
+                ProductUnitConversionService.ToPrimary(oldItem.FreeQty, oldItem.ConversionFactor));
         }
 
         var isInterState = DetermineInterState(dto.PartyId);
@@ -389,8 +388,7 @@ public partial class TransactionEngine : ITransactionEngine
                 item.ProductId,
                 item.BatchNo,
                 ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor),
-                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor),
-                updateLatestPurchaseRate: false);
+                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor));
         }
 
         var seriesId = challan.DocumentSeriesId;

@@ -1,4 +1,3 @@
-using ObtaVex.Desktop.Models;
 
 namespace ObtaVex.Services;
 

@@ -36,9 +36,9 @@ public static class TransactionEntryLevyDefaults
         var profile = TransactionEntryScreenRegistry.ResolveProfile(screenKey);
         // Only the four purchase profiles map to Purchase; every other profile, including any not
         // listed, defaults to Sales.
-        return profile is TransactionEntryProfile.PurchaseBill
+        return profile is TransactionEntryProfile.PurchaseInvoice
             or TransactionEntryProfile.PurchaseReturn
-            or TransactionEntryProfile.PurchaseExchange
+            or TransactionEntryProfile.PurchaseReturnChallan
             or TransactionEntryProfile.PurchaseOrder
                 ? LevyDocumentScope.Purchase
                 : LevyDocumentScope.Sales;
@@ -50,15 +50,15 @@ public static class TransactionEntryLevyDefaults
         var profile = TransactionEntryScreenRegistry.ResolveProfile(screenKey);
         // Profiles not listed here use the other footer layout, so a new profile must be added
         // explicitly.
-        return profile is TransactionEntryProfile.PurchaseBill
+        return profile is TransactionEntryProfile.PurchaseInvoice
             or TransactionEntryProfile.PurchaseReturn
-            or TransactionEntryProfile.PurchaseExchange
+            or TransactionEntryProfile.PurchaseReturnChallan
             or TransactionEntryProfile.PurchaseOrder
             or TransactionEntryProfile.SalesInvoice
-            or TransactionEntryProfile.Challan
+            or TransactionEntryProfile.SalesChallan
             or TransactionEntryProfile.SalesReturn
-            or TransactionEntryProfile.SalesRequest
-            or TransactionEntryProfile.SalesExchange;
+            or TransactionEntryProfile.SalesOrder
+            or TransactionEntryProfile.SalesReturnChallan;
     }
 
     /// <summary>Returns default visible levy codes for a transaction screen.</summary>
@@ -67,9 +67,9 @@ public static class TransactionEntryLevyDefaults
         var profile = TransactionEntryScreenRegistry.ResolveProfile(screenKey);
         // The shared set instances are returned, not copies, so a caller that changes the result
         // changes the defaults for every screen.
-        return profile is TransactionEntryProfile.PurchaseBill
+        return profile is TransactionEntryProfile.PurchaseInvoice
             or TransactionEntryProfile.PurchaseReturn
-            or TransactionEntryProfile.PurchaseExchange
+            or TransactionEntryProfile.PurchaseReturnChallan
             or TransactionEntryProfile.PurchaseOrder
             ? PurchaseLevyCodes
             : SalesLevyCodes;

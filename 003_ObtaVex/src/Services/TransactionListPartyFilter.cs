@@ -1,4 +1,3 @@
-using ObtaVex.AppModules.Transactions;
 using ObtaVex.Data;
 using ObtaVex.Models;
 

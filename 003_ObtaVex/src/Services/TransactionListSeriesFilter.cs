@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using ObtaVex.AppModules.Transactions;
 using ObtaVex.Data;
 using ObtaVex.Models;
 

@@ -38,7 +38,7 @@ namespace ObtaVex.Services
         /// A fresh random 32-byte salt per call, so the same password never gives the same stored
         /// hash twice.
         /// </summary>
-        private static (byte[] Hash, byte[] Salt) HashPassword(string password)
+        internal static (byte[] Hash, byte[] Salt) HashPassword(string password)
         {
             using var rng = RandomNumberGenerator.Create();
             var salt = new byte[SaltSize];
@@ -76,7 +76,7 @@ namespace ObtaVex.Services
                     UserActivityLogWriter.Write("LoginFailed", description: $"Failed login for '{username}'", username: username);
                     return new UserAuthenticationResult
                     {
-                        IsSuccess = false,
+                        Success = false,
                         Message = "Invalid username or password."
                     };
                 }
@@ -88,7 +88,7 @@ namespace ObtaVex.Services
                     int minutesLeft = Math.Max(1, (int)Math.Ceiling((user.LockedUntil.Value - DateTime.Now).TotalMinutes));
                     return new UserAuthenticationResult
                     {
-                        IsSuccess = false,
+                        Success = false,
                         Message = $"Account is locked for {minutesLeft} more minute(s) after {MaxFailedLoginAttempts} wrong passwords. An administrator can unlock it from Utilities → User Management."
                     };
                 }
@@ -105,7 +105,7 @@ namespace ObtaVex.Services
                 {
                     return new UserAuthenticationResult
                     {
-                        IsSuccess = false,
+                        Success = false,
                         Message = "Account is disabled. Contact administrator."
                     };
                 }
@@ -133,7 +133,7 @@ namespace ObtaVex.Services
                         UserActivityLogWriter.Write("LoginFailed", description: $"Account locked for {LockoutMinutes} minutes after {MaxFailedLoginAttempts} wrong passwords", userId: user.Id, username: user.Username);
                         return new UserAuthenticationResult
                         {
-                            IsSuccess = false,
+                            Success = false,
                             Message = $"Account locked for {LockoutMinutes} minutes after {MaxFailedLoginAttempts} wrong passwords. An administrator can unlock it, or set a new password, from Utilities → User Management."
                         };
                     }
@@ -143,7 +143,7 @@ namespace ObtaVex.Services
                     UserActivityLogWriter.Write("LoginFailed", description: "Failed login (wrong password)", userId: user.Id, username: user.Username);
                     return new UserAuthenticationResult
                     {
-                        IsSuccess = false,
+                        Success = false,
                         Message = attemptsLeft == 1
                             ? $"Invalid username or password. 1 attempt left. One more wrong password locks the account for {LockoutMinutes} minutes."
                             : $"Invalid username or password. {attemptsLeft} attempts left. {MaxFailedLoginAttempts} wrong passwords lock the account for {LockoutMinutes} minutes."
@@ -158,7 +158,7 @@ namespace ObtaVex.Services
 
                 return new UserAuthenticationResult
                 {
-                    IsSuccess = true,
+                    Success = true,
                     User = user
                 };
             }
@@ -168,7 +168,7 @@ namespace ObtaVex.Services
                 // instead of being thrown.
                 return new UserAuthenticationResult
                 {
-                    IsSuccess = false,
+                    Success = false,
                     Message = $"Authentication failed: {ex.Message}"
                 };
             }
@@ -233,7 +233,7 @@ namespace ObtaVex.Services
                 {
                     return new UserAuthenticationResult
                     {
-                        IsSuccess = false,
+                        Success = false,
                         Message = "Session expired or invalid."
                     };
                 }
@@ -244,7 +244,7 @@ namespace ObtaVex.Services
 
                 return new UserAuthenticationResult
                 {
-                    IsSuccess = true,
+                    Success = true,
                     User = session.User
                 };
             }
@@ -252,7 +252,7 @@ namespace ObtaVex.Services
             {
                 return new UserAuthenticationResult
                 {
-                    IsSuccess = false,
+                    Success = false,
                     Message = $"Session validation failed: {ex.Message}"
                 };
             }

@@ -15,21 +15,21 @@ namespace ObtaVex.Services
         public static readonly Brush RetailPendingRowBrush = Brush("#FCE4EC");
 
         /// <summary>
-        /// Needs all three: a debit balance, more than 0.009 left (so 0.009 or any rounding residue
+        /// Needs all three: a bill-to-bill party, more than 0.009 left (so 0.009 or any rounding residue
         /// stays unmarked) and a narration carrying a positive unadjusted amount.
         /// </summary>
         public static bool HasUnadjustedRemark(BalanceType balanceType, string? narration,
             decimal unadjustedAmount) =>
-            balanceType == BalanceType.Debit && unadjustedAmount > 0.009m &&
+            balanceType == BalanceType.BillToBill && unadjustedAmount > 0.009m &&
             BillAdjustmentNarrationHelper.HasPositiveUnadjustedAmount(narration);
 
         public static bool IsCashMode(PaymentMode mode) => mode == PaymentMode.Cash;
 
         /// <summary>
-        /// Cheque and ECS count as bank mode for row colouring.
+        /// Every mode other than cash (cheque, NEFT, UPI) counts as bank mode for row colouring.
         /// </summary>
         public static bool IsBankMode(PaymentMode mode) =>
-            mode is PaymentMode.Bank or PaymentMode.Cheque or PaymentMode.ECS;
+            mode is PaymentMode.Cheque or PaymentMode.NEFT or PaymentMode.UPI;
 
         private static SolidColorBrush Brush(string hex)
         {

@@ -185,9 +185,8 @@ public partial class PurchaseChallanViewModel : TransactionViewModelBase<Purchas
 
         foreach (var li in validItems)
         {
-            // cross-year lineage is passed as false because a challan created here has no
-            // earlier-year source line.
-            if (!StockBillingSettings.TryValidateLineQtyAndFree(li.Qty, li.FreeQty, crossYearLineage: false, out var qtyMessage))
+            // Minus quantities are not allowed on a purchase challan line.
+            if (!StockBillingSettings.TryValidateLineQtyAndFree(li.Qty, li.FreeQty, allowMinusLineQty: false, out var qtyMessage))
                 return Task.FromResult<string?>(qtyMessage);
             if (li.Rate < 0)
                 return Task.FromResult<string?>($"Rate cannot be negative for product '{li.ProductName}'.");

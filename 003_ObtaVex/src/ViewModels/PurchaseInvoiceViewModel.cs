@@ -161,12 +161,11 @@ namespace ObtaVex.ViewModels
 
             foreach (var item in validItems)
             {
-                // Passing freeQtyOnly: false means lines are checked as normal purchase lines, not
-                // as free-only lines.
+                // Minus quantities are not allowed on a purchase line.
                 if (!StockBillingSettings.TryValidateLineQtyAndFree(
                         item.Qty,
                         item.FreeQty,
-                        freeQtyOnly: false,
+                        allowMinusLineQty: false,
                         out var qfMsg))
                     return Task.FromResult<string>(qfMsg);
 

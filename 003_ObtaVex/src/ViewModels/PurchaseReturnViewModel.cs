@@ -382,7 +382,7 @@ namespace ObtaVex.ViewModels
 
                 if (!IsRateDifferenceMode)
                 {
-                    if (!StockBillingSettings.TryValidateLineQtyAndFree(item.Qty, item.FreeQty, allowZeroQty: false, out var qtyErr))
+                    if (!StockBillingSettings.TryValidateLineQtyAndFree(item.Qty, item.FreeQty, allowMinusLineQty: false, out var qtyErr))
                         return $"{qtyErr} (product '{item.ProductName}').";
 
                     // This writes back into the line during validation, possibly filling in the
@@ -524,7 +524,7 @@ namespace ObtaVex.ViewModels
         {
             try
             {
-                var history = await _historyService.GetPartyHistory(partyId, limit: 5, transactionType: TransactionType.Purchase);
+                var history = await _historyService.GetPartyHistory(partyId, 5, TransactionType.Purchase);
                 PartyHistory = new ObservableCollection<PartyTransactionHistory>(history);
             }
             catch
@@ -542,7 +542,7 @@ namespace ObtaVex.ViewModels
         {
             try
             {
-                var history = await _historyService.GetItemHistory(productId, limit: 5, transactionType: TransactionType.Purchase);
+                var history = await _historyService.GetItemHistory(productId, 5, TransactionType.Purchase);
                 ItemHistory = new ObservableCollection<ItemTransactionHistory>(history);
             }
             catch

@@ -196,7 +196,7 @@ public partial class ReceiptVoucherViewModel : ObservableObject
             BillAllocations.Clear();
 
             // Load outstanding bills from database
-            var bills = await _outstandingBillService.GetReceivableBillsAsync(partyId, stockOnlyBillScope: TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SelectedSeriesId));
+            var bills = await _outstandingBillService.GetReceivableBillsAsync(partyId, stockOnlyScope: TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SelectedSeriesId));
 
             // Running total of pending amounts in the displayed order, so each row shows what it
             // takes to clear every older bill through that one. For example, pending 500, 300 and

@@ -1,13 +1,11 @@
 using System.Windows;
 using Dapper;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Reporting;
 using ObtaVex.Utilities;
 using ObtaVex.Views;
-using ObtaVex.Views.Reporting;
 using ObtaVex.Windows;
 using ObtaVex.Printing.Contracts;
 using ObtaVex.Services.Printing;

@@ -680,7 +680,7 @@ public class SalesReturnItemViewModel : INotifyPropertyChanged, ISalesSchemeLine
         // For value-type schemes the benefit was given as money, not goods. Free quantity is
         // cleared and the scheme amount becomes the lump Discount3 (forced to 0 when NoDiscount is
         // on).
-        if (SchemeApplicationMode is SchemeApplicationMode.Value or SchemeApplicationMode.Both)
+        if (SchemeApplicationMode is SchemeApplicationMode.HalfAmount or SchemeApplicationMode.NetAmount)
         {
             FreeQty = 0m;
             Discount3 = lookup.SchemeDiscountAmount;

@@ -43,7 +43,7 @@ public partial class AccountAdjustmentWindow : Window
         else
         {
             var range = scope.GetDefaultDateRange();
-            FromDateText.Text = DateEntryService.ToDisplayString(range.From);
+            FromDateText.Text = DateEntryService.ToDisplayString(range.FromDate);
             ToDateText.Text = DateEntryService.ToDisplayString(scope.FyEndDate);
         }
         var theme = new ThemeService();

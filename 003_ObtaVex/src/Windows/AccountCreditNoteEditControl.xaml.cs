@@ -135,7 +135,7 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
     {
         NoteNoText.Text = note.NoteNo;
         DateText.Text = DateEntryService.ToDisplayString(note.NoteDate);
-        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, note.DocumentSeriesId, selectFirstWhenNone: true);
+        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, note.DocumentSeriesId, isEditMode: true);
         PartyCombo.SelectedValue = note.PartyId;
         TypeCombo.SelectedIndex = note.IsForCustomer ? 0 : 1;
         GSTApplicableCheck.IsChecked = note.IsGSTApplicable;
@@ -391,8 +391,8 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
             documentId,
             invoiceNo,
             _existing?.NetAmount ?? 0m,
-            isInterState: false,
-            owner: this);
+            false,
+            this);
     }
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)

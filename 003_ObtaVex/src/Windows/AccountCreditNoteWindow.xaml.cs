@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Helpers;
 
 namespace ObtaVex.Windows
 {

@@ -122,7 +122,7 @@ namespace ObtaVex.Windows
         {
             NoteNoText.Text = note.NoteNo;
             DateText.Text = DateEntryService.ToDisplayString(note.NoteDate);
-            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, note.DocumentSeriesId, loadedFromDb: true);
+            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, note.DocumentSeriesId, isEditMode: true);
             PartyCombo.SelectedValue = note.PartyId;
             TypeCombo.SelectedIndex = note.IsForCustomer ? 0 : 1;
             GSTApplicableCheck.IsChecked = note.IsGSTApplicable;
@@ -333,7 +333,7 @@ namespace ObtaVex.Windows
                 id,
                 docNo,
                 _existing?.NetAmount ?? 0m,
-                includeRepost: true,
+                false,
                 this);
         }
 

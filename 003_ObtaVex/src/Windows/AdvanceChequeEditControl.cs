@@ -433,7 +433,7 @@ public partial class AdvanceChequeEditControl : UserControl
             // than inserts.
             _isNew = false;
             _onSaved?.Invoke();
-            if (printAfterSave) ChequePrintWindow.ShowQueue(saved, preview: true);
+            if (printAfterSave) ChequePrintWindow.ShowQueue(saved, blank: true);
             CloseHost();
         }
         catch (Exception ex)

@@ -263,7 +263,7 @@ public partial class ChequeRegisterWindow : MasterListWindowBase
             // The selected leaf may not be Open and so not among the siblings; it is then printed
             // alone.
             ChequePrintWindow.ShowQueue(siblings.Count > 0 ? siblings : new List<ChequeInstrument> { c },
-                                         startInBatch: true);
+                                         blank: true);
         }
         else
         {
@@ -275,7 +275,7 @@ public partial class ChequeRegisterWindow : MasterListWindowBase
     private void BlankGiven_Click(object sender, RoutedEventArgs e)
     {
         OpenEntryWindow("Security Cheques to Supplier",
-            new AdvanceChequeEditControl(ChequeDirection.Issued, null, () => { LoadListData(); FocusListSearch(); }, FocusListSearch, blankOnly: true));
+            new AdvanceChequeEditControl(ChequeDirection.Issued, null, () => { LoadListData(); FocusListSearch(); }, FocusListSearch, blankGiven: true));
     }
 
     protected override string? DescribeSelectedRow(object? row) => row is ChequeInstrument c ? c.ChequeNo : base.DescribeSelectedRow(row);

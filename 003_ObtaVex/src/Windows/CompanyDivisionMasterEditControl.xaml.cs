@@ -1,5 +1,4 @@
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Printing;
 using ObtaVex.Printing.Contracts;

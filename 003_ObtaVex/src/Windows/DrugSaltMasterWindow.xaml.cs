@@ -190,8 +190,8 @@ namespace ObtaVex.Windows
                     ThemeService,
                     _autoCodeService,
                     drugSalt: null,
-                    onSuccess: () => { LoadData(); UpdateStatus("Drug/salt created successfully"); FocusDataGrid(); },
-                    onFocusGrid: FocusDataGrid
+                    onSaveCallback: () => { LoadData(); UpdateStatus("Drug/salt created successfully"); FocusDataGrid(); },
+                    onCloseCallback: FocusDataGrid
                 );
                 
                 MainWindow.CreateChildEditWindow("New Drug/Salt", editControl);
@@ -251,8 +251,8 @@ namespace ObtaVex.Windows
                     ThemeService,
                     _autoCodeService,
                     drugSaltToEdit,
-                    onSuccess: () => { LoadData(); UpdateStatus("Drug/salt updated successfully"); },
-                    onFocusGrid: FocusDataGrid
+                    onSaveCallback: () => { LoadData(); UpdateStatus("Drug/salt updated successfully"); },
+                    onCloseCallback: FocusDataGrid
                 );
                 
                 MainWindow.CreateChildEditWindow($"Edit Drug/Salt - {drugSaltToEdit.Code}", editControl);

@@ -781,8 +781,8 @@ namespace ObtaVex.Windows
                     MinWidth = 24,
                     Uid = config.PropertyName // Stamp Uid so settings round-trip can match the column
                 };
-                headerPresenter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                headerPresenter.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                headerPresenter.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                headerPresenter.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 
                 var headerText = new TextBlock
                 {
@@ -2031,7 +2031,7 @@ namespace ObtaVex.Windows
                     : column.Width.UnitType == DataGridLengthUnitType.Star
                         ? new GridLength(column.Width.Value, GridUnitType.Star)
                         : new GridLength(Math.Max(50, column.Width.Value), GridUnitType.Pixel);
-                totalsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = width });
+                totalsGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = width });
             }
 
             bool hasVisibleTotal = false;

@@ -219,7 +219,7 @@ namespace ObtaVex.Windows
             TransactionEntryUiHelper.ApplySeriesSelection(
                 SeriesCombo,
                 voucher.DocumentSeriesId,
-                allowFallback: true);
+                isEditMode: true);
             NarrationText.Text = voucher.Narration ?? string.Empty;
             _lines.Clear();
 

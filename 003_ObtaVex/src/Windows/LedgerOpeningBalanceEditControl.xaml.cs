@@ -61,7 +61,7 @@ namespace ObtaVex.Windows
             {
                 var currentText = PartyCombo.Text?.Trim();
                 var currentValue = PartyCombo.SelectedValue as int?;
-                var selected = selectionService.ShowSelectionWindow("Select Party",
+                var selected = selectionService.ShowSelectionWindow<Party>("Select Party",
                     MasterSelectionService.GetPartyColumns(),
                     q => q.Where(p => p.IsActive),
                     currentText, currentValue, nameof(Party.City), nameof(Party.State));

@@ -138,7 +138,7 @@ public partial class LoginWindow : Window
         {
             var result = await _authService.AuthenticateAsync(username, password);
 
-            if (!result.IsSuccess || result.User is null)
+            if (!result.Success || result.User is null)
             {
                 ErrorText.Text = result.Message ?? "Login failed.";
                 // Only the password is cleared, so the username can be retried.
@@ -173,9 +173,9 @@ public partial class LoginWindow : Window
             LoginWorkstationPreferencesService.SaveLastUsername(result.User.Username);
             UserActivityLogWriter.Write(
                 "Login",
-                performedByUserId: result.User.Id,
-                performedByUserName: result.User.Username,
-                details: "Logged in");
+                userId: result.User.Id,
+                username: result.User.Username,
+                description: "Logged in");
 
             LoginSucceeded = true;
             DialogResult = true;

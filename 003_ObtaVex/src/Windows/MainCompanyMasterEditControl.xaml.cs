@@ -300,8 +300,8 @@ namespace ObtaVex.Windows
             MasterSaveReturnHelper.AfterSuccessfulSave(
                 successMessage,
                 closeEditWindow: CloseChildWindow,
-                parentOnSave: _onSaveCallback,
-                parentOnSavedWithId: _onSavedWithIdCallback,
+                returnToParent: _onSaveCallback,
+                returnToParentWithId: _onSavedWithIdCallback,
                 savedId: GetSavedMasterId());
         }
 

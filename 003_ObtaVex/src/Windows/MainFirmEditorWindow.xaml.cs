@@ -22,7 +22,7 @@ namespace ObtaVex.Windows
             var editor = new MainFirmEditControl(
                 context,
                 firm,
-                onSaved: () =>
+                onSave: () =>
                 {
                     Saved?.Invoke(this, EventArgs.Empty);
                     // Setting DialogResult throws when the window was opened with Show rather than
@@ -30,7 +30,7 @@ namespace ObtaVex.Windows
                     try { DialogResult = true; } catch { }
                     Close();
                 },
-                onCancel: () =>
+                onClose: () =>
                 {
                     try { DialogResult = false; } catch { }
                     Close();

@@ -85,13 +85,13 @@ namespace ObtaVex.Windows
             var editor = new MainFirmEditControl(
                 Context,
                 newFirm,
-                onSaved: () =>
+                onSave: () =>
                 {
                     LoadListData();
                     UpdateListStatus("Firm created successfully");
                     FocusListSearch();
                 },
-                onCancel: () => FocusListSearch());
+                onClose: () => FocusListSearch());
 
             OpenMasterEdit("New Main Firm", editor);
         }
@@ -128,13 +128,13 @@ namespace ObtaVex.Windows
             var editor = new MainFirmEditControl(
                 Context,
                 firm,
-                onSaved: () =>
+                onSave: () =>
                 {
                     LoadListData();
                     UpdateListStatus("Firm updated successfully");
                     FocusListSearch();
                 },
-                onCancel: () => FocusListSearch());
+                onClose: () => FocusListSearch());
 
             OpenMasterEdit($"Edit Main Firm - {firm.Code}", editor);
         }

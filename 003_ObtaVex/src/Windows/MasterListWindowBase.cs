@@ -29,7 +29,7 @@ namespace ObtaVex.Windows
         private IDatabaseManager? _databaseManager;
         private TransactionListItemsDrillPanel? _itemDrillPanel;
         private Grid? _itemDrillHostGrid;
-        private ColumnDefinition? _itemDrillColumn;
+        private System.Windows.Controls.ColumnDefinition? _itemDrillColumn;
         private int _lastListCount;
         private string _lastEntityLabel = "record(s)";
         private int _listLoadGeneration;
@@ -992,9 +992,9 @@ namespace ObtaVex.Windows
                 Grid.SetColumn(_itemDrillHostGrid, column);
 
                 listGrid.Margin = new Thickness(0);
-                _itemDrillHostGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                _itemDrillHostGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 // Zero width keeps the panel hidden until a drill sets the column to 400.
-                _itemDrillColumn = new ColumnDefinition { Width = new GridLength(0) };
+                _itemDrillColumn = new System.Windows.Controls.ColumnDefinition { Width = new GridLength(0) };
                 _itemDrillHostGrid.ColumnDefinitions.Add(_itemDrillColumn);
 
                 Grid.SetColumn(listGrid, 0);

@@ -47,9 +47,9 @@ public partial class MasterMultiSelectionWindow : Window
             SaveWindowBounds();
         };
 
-        _panel = new MasterSelectionPanel(title, items, columns, themeService, masterSettingsKey: settingsKey);
-        _panel.ConfigureDialogMode(showShareCommandButton: false);
-        _panel.ConfigureExtendedSelection();
+        _panel = new MasterSelectionPanel(title, items, columns, themeService, settingsKey: settingsKey);
+        _panel.ConfigureDialogMode(true);
+        _panel.ConfigureExtendedSelection(true);
         PanelHost.Content = _panel;
 
         // Copied to a list here because the ids are only used later, in the Loaded handler.
@@ -108,16 +108,16 @@ public partial class MasterMultiSelectionWindow : Window
         var bounds = HelpWindowSettingsService.LoadWindowBounds(_settingsKey);
         if (bounds != null)
         {
-            Width = bounds.Value.Width;
-            Height = bounds.Value.Height;
+            Width = bounds.Value.width;
+            Height = bounds.Value.height;
             // The stored position is only used when the window's centre lies inside the work area;
             // otherwise the stored size is kept and the window stays centred on screen.
-            if (bounds.Value.Left != null && bounds.Value.Top != null &&
-                IsOnScreen(bounds.Value.Left.Value, bounds.Value.Top.Value, bounds.Value.Width, bounds.Value.Height))
+            if (bounds.Value.left != null && bounds.Value.top != null &&
+                IsOnScreen(bounds.Value.left.Value, bounds.Value.top.Value, bounds.Value.width, bounds.Value.height))
             {
                 WindowStartupLocation = WindowStartupLocation.Manual;
-                Left = bounds.Value.Left.Value;
-                Top = bounds.Value.Top.Value;
+                Left = bounds.Value.left.Value;
+                Top = bounds.Value.top.Value;
             }
         }
         _boundsRestored = true;

@@ -1709,8 +1709,7 @@ namespace ObtaVex.Windows
                 propertyType,
                 propertyName,
                 bold,
-                HelpWindowDisplayHelper.GridFontSize,
-                fontFamily: null);
+                HelpWindowDisplayHelper.GridFontSize);
         }
 
         private bool IsPropertyWritable(string propertyName)

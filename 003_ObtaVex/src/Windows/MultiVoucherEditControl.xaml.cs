@@ -913,7 +913,7 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
                     return;
                 }
 
-                var s = selectionService.ShowSelectionWindow(
+                var s = selectionService.ShowSelectionWindow<Salesman>(
                     "Select Salesman",
                     MasterSelectionService.GetSalesmanColumns(),
                     q => q.Where(x => x.IsActive).OrderBy(x => x.Name),
@@ -2504,11 +2504,11 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
 
         if (ReferenceEquals(e.Column, LineDateColumn))
         {
-            TransactionFieldInputHelper.PrepareGridEditorTextBox(textBox, dateOnly: true);
+            TransactionFieldInputHelper.PrepareGridEditorTextBox(textBox, isDateColumn: true);
         }
         else if (ReferenceEquals(e.Column, CreditColumn) || ReferenceEquals(e.Column, DebitColumn))
         {
-            TransactionFieldInputHelper.PrepareGridEditorTextBox(textBox, dateOnly: false);
+            TransactionFieldInputHelper.PrepareGridEditorTextBox(textBox, isDateColumn: false);
         }
         else
         {

@@ -201,7 +201,7 @@ namespace ObtaVex.Windows
             StatusText.Text = "Applying previewed settlements…";
             try
             {
-                var result = await Task.Run(() => _fifo.ApplyAsync(plan));
+                var result = await Task.Run(() => _fifo.ApplyFifoSettlementAsync(plan));
                 ResultsGrid.ItemsSource = null;
                 StatusText.Text = $"Applied {result.AllocationCount:N0} new links on {result.VoucherCount:N0} vouchers, ₹ {result.TotalAmount:N2}. " +
                                   "Click Refresh preview to verify outstanding; ledger postings were not changed.";

@@ -972,7 +972,7 @@ namespace ObtaVex.Windows
                 "Cancel");
             if (method == ThreeChoiceDialog.Choice.Cancel) return;
 
-            var verificationMode = method == ThreeChoiceDialog.Choice.First
+            var verificationMode = method == ThreeChoiceDialog.Choice.Primary
                 ? GstinVerificationWindow.VerificationMode.GstPortalCaptcha
                 : GstinVerificationWindow.VerificationMode.ProviderApi;
             var window = new GstinVerificationWindow(gstin, verificationMode);
@@ -1034,7 +1034,7 @@ namespace ObtaVex.Windows
                 }
                 // Officer-held designations remain manual; verified normal registration is regular.
                 GstStatusCombo.SelectedValue = result.TaxpayerType?.Contains("compo", StringComparison.OrdinalIgnoreCase) == true
-                    ? GstStatus.Composition
+                    ? GstStatus.Composite
                     : GstStatus.Regular;
             }
 

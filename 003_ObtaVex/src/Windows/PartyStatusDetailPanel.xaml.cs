@@ -450,8 +450,8 @@ public partial class PartyStatusDetailPanel : System.Windows.Controls.UserContro
             column,
             typeof(decimal),
             propertyName,
-            isRightAligned: false,
-            format: "N2");
+            bold: false,
+            stringFormat: "N2");
 
         return column;
     }
@@ -549,7 +549,7 @@ public partial class PartyStatusDetailPanel : System.Windows.Controls.UserContro
         var grid = new Grid { Margin = new Thickness(0, 0, 0, 4) };
         for (var i = 0; i < fields.Length; i++)
         {
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
 
         for (var i = 0; i < fields.Length; i++)

@@ -184,12 +184,12 @@ public partial class PartyStatusWindow : BaseMasterWindow
                 accounts,
                 columns,
                 theme,
-                helpColumnWindowCode: "PartyStatus");
+                settingsKey: "PartyStatus");
             _accountsPanel.EnableMasterEdit(
                 "Party",
                 LoadAccounts,
-                onReturnToGrid: null,
-                refreshFromServerOnComplete: true);
+                preferredPartyAccountGroupCode: null,
+                allowNew: true);
             _accountsPanel.SetQuickFilters(BuildQuickFilters());
             _accountsPanel.HighlightedItemChanged += AccountsPanel_HighlightedItemChanged;
 

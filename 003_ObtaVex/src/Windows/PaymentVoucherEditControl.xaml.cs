@@ -186,7 +186,7 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
         // list. SeriesCombo_SelectionChanged does this.
         var billScope = TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SeriesCombo.SelectedValue as int?);
 
-        var bills = await _outstandingBillService.GetPayableBillsAsync(partyId, stockOnlyFilter: billScope);
+        var bills = await _outstandingBillService.GetPayableBillsAsync(partyId, stockOnlyScope: billScope);
         decimal cumulative = 0;
         // Bills with nothing pending are dropped. Sorting by date and then by number gives a
         // stable oldest-first order when several bills share a date.
@@ -343,7 +343,7 @@ private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         => TransactionEntryPostSaveHelper.TryPrintDocument(DocumentType.Payment.ToString(), _existing?.Id ?? _lastSavedDocumentId);
 
     private void Preview_Click(object sender, RoutedEventArgs e)
-        => TransactionEntryPostSaveHelper.TryPreviewDocument(DocumentType.Payment.ToString(), _existing?.Id ?? _lastSavedDocumentId, owner: this);
+        => TransactionEntryPostSaveHelper.TryPreviewDocument(DocumentType.Payment.ToString(), _existing?.Id ?? _lastSavedDocumentId, context: this);
 
     private void Export_Click(object sender, RoutedEventArgs e)
     {

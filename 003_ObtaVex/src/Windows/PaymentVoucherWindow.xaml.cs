@@ -164,7 +164,7 @@ public partial class PaymentVoucherWindow : MasterListWindowBase
                 UpdateListStatus("Payments saved");
                 FocusListSearch();
             },
-            returnFocusOnClose: FocusListSearch);
+            onCloseCallback: FocusListSearch);
 
         OpenEntryWindow("Multi Payment Voucher", entryControl);
     }
@@ -202,10 +202,10 @@ public partial class PaymentVoucherWindow : MasterListWindowBase
                 UpdateListStatus("Payment updated");
                 FocusListSearch();
             },
-            returnFocusOnClose: FocusListSearch,
-            editPaymentVoucher: voucher,
-            editDocumentSeriesId: voucher.DocumentSeriesId,
-            editSalesmanId: voucher.SalesmanId)
+            onCloseCallback: FocusListSearch,
+            editPayment: voucher,
+            seriesId: voucher.DocumentSeriesId,
+            salesmanId: voucher.SalesmanId)
         {
             Tag = voucher
         };

@@ -121,9 +121,9 @@ public partial class PrintTemplateManagerWindow : Window
         // be previewed. Every other document type fails with an explanatory message.
         var bundle = documentType switch
         {
-            PrintDocumentType.WholeSaleInvoice or PrintDocumentType.RetailInvoice =>
+            PrintDocumentType.SalesInvoice or PrintDocumentType.RetailSalesInvoice =>
                 _billPrintService.GetSalesInvoiceBundle(id),
-            PrintDocumentType.WholeSaleReturn or PrintDocumentType.RetailSalesReturn =>
+            PrintDocumentType.CreditNote or PrintDocumentType.RetailSalesReturn =>
                 _billPrintService.GetSalesReturnBundle(id),
             _ => BillDocumentBundle.Fail(
                 "Actual-bill imported-template preview is currently enabled for sales invoices and sales returns.")

@@ -387,10 +387,12 @@ namespace ObtaVex.Windows
             var columns = MasterSelectionService.GetCompanyDivisionColumns();
             // The picker lists only active divisions, while the combo lists all of them, so an
             // inactive division already on a product stays visible there.
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<CompanyDivision>(
                 "Select Company Division",
                 columns,
                 query => query.Where(c => c.IsActive),
+                null,
+                null,
                 "MainCompany");
 
             // A null result means the picker was closed without choosing, and the current
@@ -406,7 +408,7 @@ namespace ObtaVex.Windows
             if (_selectionService == null || _context == null) return;
 
             var columns = MasterSelectionService.GetItemGroupColumns();
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<ItemGroup>(
                 "Select Item Group",
                 columns,
                 query => query.Where(g => g.IsActive));
@@ -422,7 +424,7 @@ namespace ObtaVex.Windows
             if (_selectionService == null || _context == null) return;
 
             var columns = MasterSelectionService.GetItemCategoryColumns();
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<ItemCategory>(
                 "Select Item Category",
                 columns,
                 query => query.Where(c => c.IsActive));
@@ -438,7 +440,7 @@ namespace ObtaVex.Windows
             if (_selectionService == null || _context == null) return;
 
             var columns = MasterSelectionService.GetHSNColumns();
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<HSN>(
                 "Select HSN",
                 columns,
                 query => query.Where(h => h.IsActive));
@@ -454,7 +456,7 @@ namespace ObtaVex.Windows
             if (_selectionService == null || _context == null) return;
 
             var columns = MasterSelectionService.GetTaxColumns();
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<Tax>(
                 "Select Tax",
                 columns,
                 query => query.Where(t => t.IsActive));
@@ -470,7 +472,7 @@ namespace ObtaVex.Windows
             if (_selectionService == null || _context == null) return;
 
             var columns = MasterSelectionService.GetDrugSaltColumns();
-            var selected = _selectionService.ShowSelectionWindow(
+            var selected = _selectionService.ShowSelectionWindow<DrugSalt>(
                 "Select Drug/Salt",
                 columns,
                 query => query.Where(d => d.IsActive));

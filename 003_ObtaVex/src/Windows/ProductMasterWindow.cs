@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
-using ObtaVex.Theme;
 using System.Windows.Input;
 namespace ObtaVex.Windows
 {

@@ -281,11 +281,11 @@ public partial class ProductStatusDetailPanel : UserControl
         };
 
         var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.2, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1.2, GridUnitType.Star) });
         // The width order (84, then six 52s) matches the template columns after the 1.2* batch
         // column.
         foreach (var w in new[] { 84d, 52, 52, 52, 52, 52, 52 })
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(w) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(w) });
 
         // The headers and headerAlignments arrays must have the same length; the loop indexes both
         // by i.
@@ -332,7 +332,7 @@ public partial class ProductStatusDetailPanel : UserControl
         {
             // Every field gets an equal star share, so a row of two fields gives each half the
             // width and a row of three gives each a third.
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
 
         for (int i = 0; i < fields.Length; i++)

@@ -458,7 +458,7 @@ namespace ObtaVex.Windows
                 query => query.Where(product => product.IsActive),
                 suggestion?.SearchText,
                 item.ProductId ?? suggestion?.ProductId,
-                moduleKey: "PurchaseImportProduct");
+                settingsKey: "PurchaseImportProduct");
             if (selected == null) return;
             item.ProductId = selected.Id;
             item.ProductDisplay = $"{selected.Code} - {selected.ItemName} ({selected.Pack})";

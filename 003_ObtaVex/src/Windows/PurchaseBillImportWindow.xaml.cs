@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using ObtaVex.Data;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Windows.Common;
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -180,7 +179,7 @@ public partial class PurchaseBillImportWindow : MasterListWindowBase
     {
         try
         {
-            var window = new PurchaseBillFormatWindow(_formats);
+            var window = new PurchaseBillFormatWindow(_formats, null, null);
             PurchaseBillFormatPrompt.AttachShownOwner(window, ShownDialogOwner());
             window.ShowDialog();
         }
@@ -249,7 +248,7 @@ public partial class PurchaseBillImportWindow : MasterListWindowBase
                 null,
                 _databaseManager,
                 false,
-                saveCompleted: () =>
+                onSaveCallback: () =>
                 {
                     // The save id stays 0 until the invoice has been stored, so an import is never
                     // linked to an unsaved invoice.
@@ -264,7 +263,7 @@ public partial class PurchaseBillImportWindow : MasterListWindowBase
                     }
                     LoadListData();
                 },
-                closeRequested: () =>
+                onCloseCallback: () =>
                 {
                     // The claim is given back whenever the invoice editor closes, whether or not
                     // it was saved.

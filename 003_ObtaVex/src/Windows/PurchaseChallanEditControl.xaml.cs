@@ -1626,7 +1626,7 @@ namespace ObtaVex.Windows
                         line.SaleRate3 = product.SaleRate3;
                         line.SaleRate4 = product.SaleRate4;
                         line.Pack = product.Pack ?? "";
-                        PurchaseBatchEntry.Apply(line, PurchaseBatchEntry.Load(_databaseManager, product.Id, null), applyDefaultRates: true);
+                        PurchaseBatchEntry.Apply(line, PurchaseBatchEntry.Load(_databaseManager, product.Id, null), includeDiscounts: true);
                         SafeRefreshGrid();
                         UpdateSerialNumbers();
                         FocusGridCell(rowIndex, "Product");
@@ -1719,10 +1719,10 @@ namespace ObtaVex.Windows
                         InventoryLabelSettings.SelectBatchTitle,
                         batches.Cast<object>(),
                         quickFilters: batchFilters,
-                        sourceTable: nameof(StockBatch),
-                        dataType: typeof(StockBatch),
-                        selectedId: batchHelpSelectedId,
-                        cacheKey: $"StockBatch_{item.ProductId}") as StockBatch;
+                        settingsKey: nameof(StockBatch),
+                        entityType: typeof(StockBatch),
+                        initialSelectedId: batchHelpSelectedId,
+                        selectionMemoryKey: $"StockBatch_{item.ProductId}") as StockBatch;
 
                     if (selectedBatch != null)
                     {
@@ -1788,7 +1788,7 @@ namespace ObtaVex.Windows
                         q => q.Where(p => p.IsActive).OrderBy(p => p.Name),
                         TransactionEntryMasterHelpHelper.ResolveInitialSearchText(PartyCombo.Text, TransactionEntryMasterHelpHelper.ResolveComboMasterId(PartyCombo)),
                         TransactionEntryMasterHelpHelper.ResolveComboMasterId(PartyCombo),
-                        "Party", quickFilters, "Party", preferredMinWidth: "1000");
+                        "Party", quickFilters, "Party", preferredPartyAccountGroupCode: "1000");
                     if (selected != null)
                     {
                         TransactionEntryMasterHelpHelper.ApplyComboSelection(PartyCombo, selected.Id, selected.Name);
@@ -2011,7 +2011,7 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            TransactionEntryPostSaveHelper.TryPreviewDocument("PurchaseChallan", _currentDocumentId, owner: this);
+            TransactionEntryPostSaveHelper.TryPreviewDocument("PurchaseChallan", _currentDocumentId, context: this);
         }
 
         private async void Export_Click(object sender, RoutedEventArgs e)
@@ -2406,7 +2406,7 @@ namespace ObtaVex.Windows
                 docId,
                 docNoSnapshot,
                 docAmountSnapshot,
-                allowCreateNew: true,
+                isPurchaseBill: true,
                 this);
         }
 

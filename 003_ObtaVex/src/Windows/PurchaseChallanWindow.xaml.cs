@@ -83,7 +83,7 @@ namespace ObtaVex.Windows
                         .Apply(
                             TransactionListPartyFilter.ApplyPartyIdsOrDateRange(
                                     db.PurchaseChallans
-                                    .AsNoTracking(), c => c.PartyId, c => c.ChallanDate, partyIds, range.FromDate, range.ToDate),
+                                    .AsNoTracking(), c => c.PartyId, c => c.ChallanDate, partyIds, range.From, range.To),
                             c => c.DocumentSeriesId,
                             ListStorageKey)
                         .OrderByDescending(c => c.ChallanDate)
@@ -254,8 +254,8 @@ namespace ObtaVex.Windows
             // The selected challan only seeds the party in the conversion dialog; with nothing
             // selected the seed is null and the dialog starts unfiltered.
             var seedPartyId = challan?.PartyId;
-            var dialog = new ChallanConversionWindow(selectPurchases: false, tryPickSinglePurchase: false,
-                tryPickSingleSales: false, seedPartyId)
+            var dialog = new ChallanConversionWindow(isSalesMode: false, isSalesReturnMode: false,
+                isPurchaseReturnMode: false, seedPartyId)
             {
                 Owner = this
             };

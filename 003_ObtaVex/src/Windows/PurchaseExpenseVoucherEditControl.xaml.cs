@@ -144,7 +144,7 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
     {
         VoucherNoText.Text = voucher.VoucherNo;
         DateText.Text = DateEntryService.ToDisplayString(voucher.VoucherDate);
-        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, voucher.DocumentSeriesId, lockWhenSet: true);
+        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, voucher.DocumentSeriesId, isEditMode: true);
         PartyCombo.SelectedValue = voucher.PartyId;
         GSTApplicableCheck.IsChecked = voucher.IsGSTApplicable;
         RCMCheck.IsChecked = voucher.IsRCM;
@@ -395,8 +395,8 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
             _currentDocumentId > 0 ? _currentDocumentId : _existing?.Id ?? 0,
             _existing?.VoucherNo ?? VoucherNoText.Text?.Trim(),
             _existing?.NetAmount ?? 0m,
-            showMessageWhenUnavailable: true,
-            ownerWindow: this);
+            isPurchaseBill: true,
+            context: this);
     }
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)

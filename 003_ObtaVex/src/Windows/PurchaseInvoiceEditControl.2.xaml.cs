@@ -25,18 +25,18 @@ public partial class PurchaseInvoiceEditControl : UserControl, ITransactionEntry
     {
         var settings = TransactionEntrySettingsService.GetSettings("PurchaseInvoice");
 
-        SetHeaderFieldVisible(BillTypeLabel, BillTypeCombo, settings.HeaderFields.IsFieldVisible("BillType"));
-        SetHeaderFieldVisible(DueDateLabel, DueDateText, settings.HeaderFields.IsFieldVisible("DueDate"));
-        TransactionEntryLiveSettings.SetHeaderFieldVisible(DateLabel, InvoiceDateText, settings.HeaderFields.IsFieldVisible("Date"));
+        SetHeaderFieldVisible(BillTypeLabel, BillTypeCombo, IsHeaderFieldVisible("BillType", settings.HeaderFields));
+        SetHeaderFieldVisible(DueDateLabel, DueDateText, IsHeaderFieldVisible("DueDate", settings.HeaderFields));
+        TransactionEntryLiveSettings.SetHeaderFieldVisible(DateLabel, InvoiceDateText, IsHeaderFieldVisible("Date", settings.HeaderFields));
 
         // The bill row stays visible while either of its two fields is visible, and collapses only
         // when both are hidden.
-        var billRowVisible = settings.HeaderFields.IsFieldVisible("BillType")
-            || settings.HeaderFields.IsFieldVisible("DueDate");
+        var billRowVisible = IsHeaderFieldVisible("BillType", settings.HeaderFields)
+            || IsHeaderFieldVisible("DueDate", settings.HeaderFields);
         BillPanel.Visibility = billRowVisible ? Visibility.Visible : Visibility.Collapsed;
 
-        var billNoVisible = settings.HeaderFields.IsFieldVisible("PartyBillNo");
-        var billDateVisible = settings.HeaderFields.IsFieldVisible("PartyBillDate");
+        var billNoVisible = IsHeaderFieldVisible("PartyBillNo", settings.HeaderFields);
+        var billDateVisible = IsHeaderFieldVisible("PartyBillDate", settings.HeaderFields);
         // The party bill label serves both the number and the date, so it stays visible while
         // either one is.
         var billDetailsVisible = billNoVisible || billDateVisible;
@@ -45,19 +45,19 @@ public partial class PurchaseInvoiceEditControl : UserControl, ITransactionEntry
         PartyBillDateLabel.Visibility = billDateVisible ? Visibility.Visible : Visibility.Collapsed;
         PartyBillDateText.Visibility = billDateVisible ? Visibility.Visible : Visibility.Collapsed;
 
-        var orderNoVisible = settings.HeaderFields.IsFieldVisible("OrderNo");
-        var orderDateVisible = settings.HeaderFields.IsFieldVisible("OrderDate");
+        var orderNoVisible = IsHeaderFieldVisible("OrderNo", settings.HeaderFields);
+        var orderDateVisible = IsHeaderFieldVisible("OrderDate", settings.HeaderFields);
         OrderNoLabel.Visibility = (orderNoVisible || orderDateVisible) ? Visibility.Visible : Visibility.Collapsed;
         OrderNoText.Visibility = orderNoVisible ? Visibility.Visible : Visibility.Collapsed;
         OrderDateText.Visibility = orderDateVisible ? Visibility.Visible : Visibility.Collapsed;
 
-        var transportVisible = settings.HeaderFields.IsFieldVisible("Transport");
+        var transportVisible = IsHeaderFieldVisible("Transport", settings.HeaderFields);
         SetHeaderFieldVisible(TransportLabel, TransportCombo, transportVisible);
         OtherPanel.Visibility = transportVisible ? Visibility.Visible : Visibility.Collapsed;
 
         // Remarks are only ever hidden here, never shown again, so a live change that turns
         // Remarks back on does not bring them back.
-        if (!settings.HeaderFields.IsFieldVisible("Remarks"))
+        if (!IsHeaderFieldVisible("Remarks", settings.HeaderFields))
         {
             RemarksLabel.Visibility = Visibility.Collapsed;
             RemarksPanel.Visibility = Visibility.Collapsed;
@@ -356,33 +356,39 @@ public partial class PurchaseInvoiceEditControl : UserControl, ITransactionEntry
         {
             var fromDrafts = new List<BillSettlementHistoryLine>();
             fromDrafts.AddRange(_creditAdjustments
-                .Where(AdjustmentLineDto.IncludesInBillSettlementHistory)
-                .Select(d => new BillSettlementHistoryLine(
-                    d.TransactionType == AdjustmentTransactionType.DebitNote
-                        ? TransactionType.PurchaseDebitNote
-                        : TransactionType.PurchaseCreditNote,
-                    d.DocumentNumber,
-                    d.DocumentDate,
-                    "Cr",
-                    d.NetTotal)));
+                .Where(d => d.AdjustedAmount > 0)
+                .Select(d => new BillSettlementHistoryLine
+                {
+                    SettlementType = "Credit Note",
+                    DocumentNo = d.CreditNoteNo,
+                    DocumentDate = d.CreditNoteDate,
+                    Amount = d.AdjustedAmount,
+                    SourceDocumentId = d.CreditNoteId,
+                    DocumentKind = BillSettlementDocumentKind.CreditNote,
+                    IsUnsaved = true
+                }));
             fromDrafts.AddRange(_debitAdjustments
-                .Where(AdjustmentLineDto.IncludesInBillSettlementHistory)
-                .Select(d => new BillSettlementHistoryLine(
-                    TransactionType.PurchaseDebitNote,
-                    d.DocumentNumber,
-                    d.DocumentDate,
-                    "Dr",
-                    d.NetTotal)));
+                .Where(d => d.AdjustedAmount > 0)
+                .Select(d => new BillSettlementHistoryLine
+                {
+                    SettlementType = "Debit Note",
+                    DocumentNo = d.DebitNoteNo,
+                    DocumentDate = d.DebitNoteDate,
+                    Amount = d.AdjustedAmount,
+                    SourceDocumentId = d.DebitNoteId,
+                    DocumentKind = BillSettlementDocumentKind.DebitNote,
+                    IsUnsaved = true
+                }));
             draftLines = fromDrafts;
         }
 
         await BillSettlementPanel.RefreshAsync(
             billNo: billNo!,
-            includeCurrentDraftLine: true,
-            currentDraftNetTotal: netTotal,
+            isPurchaseBill: true,
+            billAmount: netTotal,
             draftLines: draftLines,
             partyId: PartyCombo.SelectedValue as int? ?? _purchaseInvoice?.PartyId,
-            purchaseInvoiceId: _purchaseInvoice?.Id is > 0 ? _purchaseInvoice.Id : null);
+            documentId: _purchaseInvoice?.Id is > 0 ? _purchaseInvoice.Id : null);
     }
 
     private void OnPurchaseMarginSettingsChanged()

@@ -194,7 +194,7 @@ namespace ObtaVex.Windows
 
                 var selected = selectorService.ShowSelectionWindow(
                     title: "Select Series",
-                    dataSource: list.Cast<object>(),
+                    items: list.Cast<object>(),
                     columns: seriesColumns) as DocumentSeries;
 
                 if (selected != null)

@@ -24,7 +24,7 @@ namespace ObtaVex.Windows
         /// invoice settles. With promptIfEmpty false, no notice is shown when there is nothing to
         /// settle, but a missing supplier is still reported.
         /// </summary>
-        private async Task SettlePurchaseReturnChallanClaimsAsync(bool promptIfEmpty)
+        private async Task OpenPurchaseReturnChallanClaimPickerAsync(bool promptIfEmpty)
         {
             // The combo selection is preferred over the stored invoice, so a supplier changed but
             // not yet saved is the one used.
@@ -117,7 +117,7 @@ namespace ObtaVex.Windows
             }
         }
 
-        private async void SaveButton_Click(object sender, RoutedEventArgs e)
+        private async void Save_Click(object sender, RoutedEventArgs e)
         {
             // This guard stops a second click from starting another save while one is still
             // running. The flag is cleared in finally.
@@ -151,11 +151,11 @@ namespace ObtaVex.Windows
                 {
                     // Credit notes are adjusted before debit notes, and both before claim
                     // settlement. Each step sees the state left by the one before.
-                    await PendingCreditNoteAdjustHelper.TryPromptAndAdjustPurchaseAsync(_databaseManager, _transactionEngine, partyId, _currentDocumentId, netTotal, RefreshAfterCreditNoteAdjustmentAsync);
+                    await PendingCreditNoteAdjustHelper.TryPromptAndAdjustPurchaseAsync(_databaseManager, _transactionEngine, partyId, _currentDocumentId, netTotal, RefreshCreditAdjustmentsAsync);
                 }
                 if (settings.PromptAdjustPendingDebitNotes)
                 {
-                    await PendingCreditNoteAdjustHelper.TryPromptAndAdjustPurchaseDebitAsync(_databaseManager, _transactionEngine, partyId, _currentDocumentId, netTotal, RefreshAfterDebitNoteAdjustmentAsync);
+                    await PendingCreditNoteAdjustHelper.TryPromptAndAdjustPurchaseDebitAsync(_databaseManager, _transactionEngine, partyId, _currentDocumentId, netTotal, RefreshDebitAdjustmentsAsync);
                 }
                 if (settings.PromptSettlePurchaseReturnChallanClaims)
                 {

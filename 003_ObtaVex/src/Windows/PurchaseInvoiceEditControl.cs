@@ -153,9 +153,9 @@ namespace ObtaVex.Windows
                     AddNewItemRow();
                     ShowProductHelpForRow((_itemViewModels?.Count ?? 1) - 1);
                 },
-                enterCommitsEdit: true,
-                deferColumnAdvanceWhileEditing: false,
-                allowFreeColumnAdvance: !StockBillingSettings.HasLineQtyOrFree(item.Qty, item.FreeQty));
+                requireBatch: true,
+                openBatchHelpWhenEmpty: false,
+                reopenProductHelp: !StockBillingSettings.HasLineQtyOrFree(item.Qty, item.FreeQty));
         }
 
         private void ItemsGrid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
@@ -361,12 +361,12 @@ namespace ObtaVex.Windows
                 var item = rowIndex >= 0 && rowIndex < _itemViewModels.Count ? _itemViewModels[rowIndex] : null;
                 var selected = ss.ShowEntityHelp<Product>(
                     title: "Select Product",
-                    baseQuery: q => q.Where(p => p.IsActive).OrderBy(p => p.ItemName),
-                    initialSearch: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(item?.ProductName, item?.ProductId > 0 ? item?.ProductId : null),
-                    selectedId: TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(item?.ProductId, "Product"),
-                    tableName: "Product",
+                    filter: q => q.Where(p => p.IsActive).OrderBy(p => p.ItemName),
+                    initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(item?.ProductName, item?.ProductId > 0 ? item?.ProductId : null),
+                    initialSelectedId: TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(item?.ProductId, "Product"),
+                    settingsKey: "Product",
                     quickFilters: quickFilters,
-                    moduleKey: "Product",
+                    masterEditKey: "Product",
                     includes: new[] { "Tax" });
                 if (selected != null)
                 {
@@ -398,7 +398,7 @@ namespace ObtaVex.Windows
                         // Batch defaults are applied after the product fields, with
                         // applyPurchaseRate enabled, so they can replace the Rate set from the
                         // product's purchase rate.
-                        PurchaseBatchEntry.Apply(itemVm, PurchaseBatchEntry.Load(_databaseManager, fresh.Id, null), applyPurchaseRate: true);
+                        PurchaseBatchEntry.Apply(itemVm, PurchaseBatchEntry.Load(_databaseManager, fresh.Id, null), includeDiscounts: true);
 
                         SafeRefreshGrid();
                         UpdateSerialNumbers();
@@ -466,10 +466,10 @@ namespace ObtaVex.Windows
                     batches, item.BatchNo, item.ProductId);
                 var result = ss.ShowSelectionWindow(
                     InventoryLabelSettings.SelectBatchTitle, batches.Cast<object>(),
-                    selectedId: batchSelectedId,
+                    initialSelectedId: batchSelectedId,
                     quickFilters: batchQuickFilters,
-                    itemType: typeof(StockBatch), tableName: "StockBatch",
-                    formFactoryKey: $"StockBatch_{item.ProductId}");
+                    entityType: typeof(StockBatch), settingsKey: "StockBatch",
+                    selectionMemoryKey: $"StockBatch_{item.ProductId}");
 
                 if (result is StockBatch selected)
                 {

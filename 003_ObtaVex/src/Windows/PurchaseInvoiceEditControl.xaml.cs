@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
-using ObtaVex.Constants;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
@@ -9,11 +8,7 @@ using ObtaVex.Models.Enums;
 using ObtaVex.Printing;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Transactions;
-using ObtaVex.Services.Upload;
-using ObtaVex.Message;
 using ObtaVex.ViewModels;
-using ObtaVex.Windows.Printing;
 using System.Collections.ObjectModel;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Controls;
@@ -32,9 +27,6 @@ using Keyboard = System.Windows.Input.Keyboard;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Key = System.Windows.Input.Key;
 using FlowDirection = System.Windows.FlowDirection;
-using MessageBox = ObtaVex.Message.GaltarelMessagebox;
-using MessageBoxButton = ObtaVex.Message.GaltarelMessagebox.Button;
-using MessageBoxImage = ObtaVex.Message.GaltarelMessagebox.Icon;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -45,7 +37,6 @@ using DataGridRow = System.Windows.Controls.DataGridRow;
 using DataGridCell = System.Windows.Controls.DataGridCell;
 using DataGridCellInfo = System.Windows.Controls.DataGridCellInfo;
 using DataGridComboBoxColumn = System.Windows.Controls.DataGridComboBoxColumn;
-using DataGridSelectionChangedEventArgs = System.Windows.Controls.DataGridSelectionChangedEventArgs;
 using DataGridTextColumn = System.Windows.Controls.DataGridTextColumn;
 using DataObject = System.Windows.DataObject;
 using DragDropEffects = System.Windows.DragDropEffects;
@@ -137,7 +128,7 @@ namespace ObtaVex.Windows
                     i.Mrp, i.SaleRate1, i.SaleRate2, i.SaleRate3, i.SaleRate4,
                     i.SchemeQty, i.SchemeFreeQty, i.GivenSchemeSaleQty, i.GivenSchemeFreeQty,
                     i.SchemeApplicationMode, i.IsSchemeClaim, i.SchemeDiscountAmount,
-                    IsReplacement: i.IsReplacement))
+                    isReplacement: i.IsReplacement))
                 .ToList();
 
             var payload = new PurchaseInvoiceEntryDraftPayload
@@ -152,7 +143,7 @@ namespace ObtaVex.Windows
                 PartyBillNo = PartyBillNoText.Text,
                 PartyBillDateText = PartyBillDateText.Text,
                 DueDateText = DueDateText.Text,
-                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.CreditBill,
+                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.Credit,
                 OrderNo = OrderNoText.Text,
                 OrderDateText = OrderDateText.Text,
                 Transport = TransportCombo.Text,

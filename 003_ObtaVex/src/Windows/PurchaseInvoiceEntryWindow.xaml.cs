@@ -1,18 +1,13 @@
 using Microsoft.Win32;
 using Npgsql;
-using ObtaVex.Helpers;
-using ObtaVex.Messages;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.DTOs.EntryDrafts;
-using ObtaVex.Models.DTOs.Mobile;
 using ObtaVex.Models.Enums;
 using ObtaVex.Printing;
 using ObtaVex.Services;
-using ObtaVex.Services.EntryDrafts;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.ViewModels;
-using ObtaVex.ViewModels.Entries;
 using ClosedXML.Excel;
 using QRCoder;
 using System.Collections.Generic;
@@ -140,7 +135,7 @@ namespace ObtaVex.Windows
                     // The adjustment line stores a positive amount and carries the direction in
                     // Sign; for example, -12.50 becomes Amount 12.50 with Sign Reduction.
                     adjustmentLine.Amount = Math.Abs(dto.Adjustment);
-                    adjustmentLine.Sign = dto.Adjustment < 0 ? LevySign.Reduction : LevySign.Addition;
+                    adjustmentLine.Sign = dto.Adjustment < 0 ? LevySign.Subtract : LevySign.Add;
                 }
             }
 

@@ -144,7 +144,7 @@ public partial class PurchaseInvoiceWindow : MasterListWindowBase
                     UpdateListStatus("Purchase invoice created successfully");
                     FocusListSearch();
                 },
-                onCancelRequested: FocusListSearch),
+                onCloseCallback: FocusListSearch),
             (control, draft) =>
             {
                 if (control is PurchaseInvoiceEditControl pi)
@@ -190,7 +190,7 @@ public partial class PurchaseInvoiceWindow : MasterListWindowBase
                     UpdateListStatus("Purchase invoice updated successfully");
                     FocusListSearch();
                 },
-                onCancelRequested: FocusListSearch);
+                onCloseCallback: FocusListSearch);
 
             OpenEntryWindow($"Edit Purchase Invoice - {purchaseInvoice.InvoiceNo}", editControl);
         }

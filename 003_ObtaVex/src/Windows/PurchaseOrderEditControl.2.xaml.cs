@@ -19,7 +19,6 @@ using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.ViewModels;
 using ObtaVex.Printing;
-using ObtaVex.Windows.HelpForms;
 
 namespace ObtaVex.Windows
 {
@@ -170,7 +169,7 @@ namespace ObtaVex.Windows
             // Divisions reload without filling defaults so the saved division selection of an
             // existing order is kept.
             if (_purchaseOrder?.PartyId > 0)
-                ReloadSupplierDivisions(fillDefaults: false,
+                ReloadSupplierDivisions(autoFocusIfMapped: false,
                     StockAdjustmentFilterIds.FromCsv(_purchaseOrder.CompanyDivisionIds, _purchaseOrder.CompanyDivisionId));
             // Auto-suggest is enabled only now so that loading the order does not trigger
             // suggestions.

@@ -1,4 +1,3 @@
-using ObtaVex.Commands;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -12,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ObtaVex.Services.Manufacturing;
 using WpfText = System.Windows.Documents;
 using WpfGraphics = System.Windows.Media;
 using WpfData = System.Windows.Data;
@@ -362,7 +360,7 @@ namespace ObtaVex.Windows
                         OrderDateText, DueDateText, partyId, Master);
                     ApplyPartyDefaultBillType(partyId);
                     await ValidatePartyCreditOnSelectionAsync(partyId);
-                    ReloadSupplierDivisions(restoreDefaultChecks: true);
+                    ReloadSupplierDivisions(autoFocusIfMapped: true);
                 }
                 else
                 {
@@ -580,7 +578,7 @@ namespace ObtaVex.Windows
                     e,
                     ItemsGrid,
                     row,
-                    productNeedsBatchHelp: r => r >= 0 && r < (_itemViewModels?.Count ?? 0) && _itemViewModels[r].ProductId > 0,
+                    rowHasProduct: r => r >= 0 && r < (_itemViewModels?.Count ?? 0) && _itemViewModels[r].ProductId > 0,
                     showProductHelp: ShowProductHelpForRow,
                     showBatchHelp: ShowBatchHelpForRow);
                 return;
@@ -668,9 +666,9 @@ namespace ObtaVex.Windows
                     AddNewItemRow();
                     ShowProductHelpForRow((_itemViewModels?.Count ?? 1) - 1);
                 },
-                productReplacesBlankLine: false,
-                showBatchHelpAfterNewProduct: false,
-                canAddRow: !StockBillingSettings.HasLineQtyOrFree(vm.Qty, vm.FreeQty));
+                requireBatch: false,
+                openBatchHelpWhenEmpty: false,
+                reopenProductHelp: !StockBillingSettings.HasLineQtyOrFree(vm.Qty, vm.FreeQty));
         }
 
         /// <summary>

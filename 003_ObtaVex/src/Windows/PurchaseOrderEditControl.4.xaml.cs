@@ -319,7 +319,7 @@ namespace ObtaVex.Windows
                     // skipConfirm avoids a prompt when divisions are reloaded after a pick. When
                     // the supplier has mapped divisions, the header does not advance, so focus can
                     // stay on division selection.
-                    ReloadSupplierDivisions(skipConfirm: true);
+                    ReloadSupplierDivisions(autoFocusIfMapped: true);
                     if (!_supplierHasMappedDivisions)
                         TransactionEntryMasterHelpHelper.AdvanceHeaderAfterMasterPick(
                             PartyCombo,

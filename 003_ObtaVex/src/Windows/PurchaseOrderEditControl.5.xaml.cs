@@ -187,7 +187,7 @@ namespace ObtaVex.Windows
             PeriodToText.Text = DateEntryService.ToDisplayString(order.PeriodTo);
             // Divisions are rebuilt from the stored list, and the single division id is passed as
             // well for orders that carry only that.
-            ReloadSupplierDivisions(preserveSelection: false, StockAdjustmentFilterIds.FromCsv(order.CompanyDivisionIds, order.CompanyDivisionId));
+            ReloadSupplierDivisions(autoFocusIfMapped: false, StockAdjustmentFilterIds.FromCsv(order.CompanyDivisionIds, order.CompanyDivisionId));
             _itemViewModels?.Clear();
             if (_itemViewModels != null)
             {

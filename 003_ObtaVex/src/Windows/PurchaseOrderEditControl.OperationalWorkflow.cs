@@ -254,8 +254,8 @@ namespace ObtaVex.Windows
                 PartyCombo.Text = string.Empty;
             }
             BillTypeCombo.ItemsSource = Enum.GetValues(typeof(BillType));
-            // An unset bill type defaults to CreditBill.
-            BillTypeCombo.SelectedItem = order.BillType != default ? order.BillType : BillType.CreditBill;
+            // An unset bill type defaults to Credit.
+            BillTypeCombo.SelectedItem = order.BillType != default ? order.BillType : BillType.Credit;
 
             // A salesman id that is null or not positive clears the combo.
             if (order.SalesmanId is > 0)
@@ -284,7 +284,7 @@ namespace ObtaVex.Windows
             RatioText.Text = (order.SuggestRatio > 0 ? order.SuggestRatio : 1.5m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
             PeriodFromText.Text = DateEntryService.ToDisplayString(order.PeriodFrom);
             PeriodToText.Text = DateEntryService.ToDisplayString(order.PeriodTo);
-            ReloadSupplierDivisions(applySelection: false, previousSelectedIds: StockAdjustmentFilterIds.FromCsv(order.CompanyDivisionIds, order.CompanyDivisionId));
+            ReloadSupplierDivisions(autoFocusIfMapped: false, preferredDivisionIds: StockAdjustmentFilterIds.FromCsv(order.CompanyDivisionIds, order.CompanyDivisionId));
 
             EnsureShipToHost();
             if (_isEditMode)

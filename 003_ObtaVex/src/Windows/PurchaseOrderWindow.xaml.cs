@@ -119,7 +119,7 @@ namespace ObtaVex.Windows
             }
             // Closed and cancelled orders are refused here; open and partial ones pass through to
             // the editor.
-            if (selected.Status is OrderStatus.Closed or OrderStatus.Cancelled)
+            if (selected.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show($"Order status is {selected.StatusFlag} — only open/partial pending orders can be edited.",
                     EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -499,7 +499,7 @@ namespace ObtaVex.Windows
             var selected = masterHelp.ShowEntityHelp<Party>("Select Supplier",
                 query => query.Where(p => p.IsActive).OrderBy(p => p.Name),
                 TransactionEntryMasterHelpHelper.ResolveInitialSearchText(PartyCombo.Text, currentPartyId),
-                currentPartyId, "Party", width: "1000");
+                currentPartyId, "Party", preferredPartyAccountGroupCode: "1000");
             if (selected is null) return;
             TransactionEntryMasterHelpHelper.ApplyComboSelection(PartyCombo, selected.Id, selected.Name);
             AutoHelpService.NotifyMasterSelected(PartyCombo);
@@ -870,7 +870,7 @@ namespace ObtaVex.Windows
                         (DateTime?)selected.ExpiryDate,
                         (decimal)selected.IssueQty,
                         (decimal)selected.Rate,
-                        PurchaseReturnSourceDisposition.CustomerRtsPool,
+                        PurchaseReturnSourceDisposition.FromCustomerRtsPool,
                         supplierPoolId: (int)selected.PoolEntryId);
                 }
             }
@@ -917,7 +917,7 @@ namespace ObtaVex.Windows
                         (DateTime?)selected.ExpiryDate,
                         (decimal)selected.IssueQty,
                         (decimal)selected.Rate,
-                        PurchaseReturnSourceDisposition.SelfExpiryPool,
+                        PurchaseReturnSourceDisposition.FromSelfExpiryPool,
                         selfExpiryPoolId: (int)selected.PoolEntryId);
                 }
             }
@@ -1045,7 +1045,7 @@ namespace ObtaVex.Windows
         {
             if (!await EnsureDocumentSavedForActionAsync("preview")) return;
             TransactionEntryPostSaveHelper.TryPreviewDocument(
-                "PurchaseReturnChallan", _currentDocumentId, owner: this);
+                "PurchaseReturnChallan", _currentDocumentId, context: this);
         }
 
         private async void Export_Click(object? sender, RoutedEventArgs e)
@@ -1201,7 +1201,7 @@ namespace ObtaVex.Windows
                 // Only genuine returns get the batch check; pool lines carry the batch picked from
                 // the pool, and manual lines are recorded without stock, so neither is forced to
                 // have one.
-                if (line.SourceDisposition == PurchaseReturnSourceDisposition.NormalGenuine)
+                if (line.SourceDisposition == PurchaseReturnSourceDisposition.GenuinePurchaseReturn)
                 {
                     // This runs before the blank-batch test so a product with a single batch gets
                     // it filled in rather than rejected. The filled value is written back onto the
@@ -1300,8 +1300,8 @@ namespace ObtaVex.Windows
                 _currentDocumentId > 0 ? _currentDocumentId : (_challan?.Id ?? 0),
                 _challan?.ChallanNo ?? ChallanNoText.Text?.Trim(),
                 _challan?.NetTotal ?? decimal.Zero,
-                saveFirstWhenUnsaved: true,
-                owner: this);
+                isPurchaseBill: true,
+                context: this);
         }
 
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)

@@ -73,8 +73,8 @@ namespace ObtaVex.Windows
                             c => c.PartyId,
                             c => c.ChallanDate,
                             partyIds,
-                            range.FromDate,
-                            range.ToDate),
+                            range.From,
+                            range.To),
                         c => c.DocumentSeriesId,
                         ListStorageKey)
                         .OrderByDescending(c => c.ChallanDate)
@@ -111,13 +111,13 @@ namespace ObtaVex.Windows
                 "New Purchase Return Challan",
                 () => new PurchaseReturnChallanEditControl(
                     null, _databaseManager, _transactionEngine, false,
-                    onSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus("Purchase return challan saved");
                         FocusListSearch();
                     },
-                    onCancel: FocusListSearch),
+                    onCloseCallback: FocusListSearch),
                 (control, draft) =>
                 {
                     if (control is PurchaseReturnChallanEditControl editControl)
@@ -152,13 +152,13 @@ namespace ObtaVex.Windows
 
                 var editControl = new PurchaseReturnChallanEditControl(
                     challan, _databaseManager, _transactionEngine, true,
-                    onSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus("Purchase return challan updated");
                         FocusListSearch();
                     },
-                    onCancel: FocusListSearch);
+                    onCloseCallback: FocusListSearch);
                 OpenEntryWindow($"Edit Purchase Return Challan - {challan.ChallanNo}", editControl);
             }
             catch (Exception ex)
@@ -234,10 +234,10 @@ namespace ObtaVex.Windows
             // no selection the party is null and the dialog opens unfiltered.
             var selectedPartyId = GetSelectedItem<PurchaseReturnChallan>()?.PartyId;
             var dialog = new ChallanConversionWindow(
-                isDebitNote: true,
-                isSalesReturn: false,
-                expectPurchaseReturnBill: true,
-                partyId: selectedPartyId)
+                isSalesMode: true,
+                isSalesReturnMode: false,
+                isPurchaseReturnMode: true,
+                initialPartyId: selectedPartyId)
             {
                 Owner = this
             };

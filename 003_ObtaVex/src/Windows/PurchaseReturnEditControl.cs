@@ -960,7 +960,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
                     row.ExpiryDate,
                     row.IssueQty,
                     row.Rate,
-                    Models.Enums.PurchaseReturnSourceDisposition.CustomerReturnToStock,
+                    Models.Enums.PurchaseReturnSourceDisposition.FromCustomerRtsPool,
                     supplierPoolId: row.PoolEntryId,
                     selfExpiryPoolId: null);
             }
@@ -1012,7 +1012,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
                     row.ExpiryDate,
                     row.IssueQty,
                     row.Rate,
-                    Models.Enums.PurchaseReturnSourceDisposition.SelfExpiryToSupplier,
+                    Models.Enums.PurchaseReturnSourceDisposition.FromSelfExpiryPool,
                     supplierPoolId: null,
                     selfExpiryPoolId: row.PoolEntryId);
             }
@@ -1433,7 +1433,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
         // The amount comes only from the note passed in, so a new entry opens postings with 0.
         var amount = _debitNote?.NetAmount ?? 0m;
         global::ObtaVex.Services.TransactionAccountPostingLauncher.TryOpenForDocument(
-            DocumentType.PurchaseReturn,
+            DocumentType.DebitNote,
             documentId,
             title,
             amount,

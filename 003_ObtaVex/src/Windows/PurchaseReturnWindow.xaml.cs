@@ -68,8 +68,8 @@ namespace ObtaVex.Windows
                             dn => dn.PartyId,
                             dn => dn.NoteDate,
                             partyIds,
-                            range.FromDate,
-                            range.ToDate),
+                            range.From,
+                            range.To),
                         dn => dn.DocumentSeriesId, ListStorageKey)
                     .OrderByDescending(dn => dn.NoteDate).ThenByDescending(dn => dn.Id).ToList();
                 // Display fields such as the party are filled from the master database after the

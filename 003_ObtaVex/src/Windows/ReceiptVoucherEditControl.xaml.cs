@@ -193,7 +193,7 @@ public partial class ReceiptVoucherEditControl : UserControl
         var party = await master.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partyId);
         // Parties that are not bill-wise, or that are missing, have no bills to allocate, so the
         // grid is cleared instead of left stale.
-        if (party is null || party.BalanceType != BalanceType.BillWise)
+        if (party is null || party.BalanceType != BalanceType.BillToBill)
         {
             _billAllocations.Clear();
             return;
@@ -223,7 +223,7 @@ public partial class ReceiptVoucherEditControl : UserControl
 
             using var master = _databaseManager.GetMasterContext();
             var party = await master.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partyId);
-            if (party is null || party.BalanceType != BalanceType.BillWise)
+            if (party is null || party.BalanceType != BalanceType.BillToBill)
             {
                 _billAllocations.Clear();
                 return;
@@ -431,7 +431,7 @@ public partial class ReceiptVoucherEditControl : UserControl
         TransactionEntryPostSaveHelper.TryPreviewDocument(
             "Receipt",
             _existing?.Id ?? _lastSavedDocumentId,
-            owner: this);
+            context: this);
     }
 
     private void Export_Click(object sender, RoutedEventArgs e)

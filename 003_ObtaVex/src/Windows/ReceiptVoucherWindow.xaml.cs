@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;

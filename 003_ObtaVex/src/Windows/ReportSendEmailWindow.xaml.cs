@@ -70,7 +70,7 @@ public partial class ReportSendEmailWindow : Window
 
         // Whole-report mode shows free-entry recipient fields on every tab, and split modes show
         // per-slice lists instead; exactly one of each pair is visible.
-        if (_plan.Mode == ReportDeliveryMode.WholeReport)
+        if (_plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             WholeRecipientsPanel.Visibility = Visibility.Visible;
             SplitRecipientsPanel.Visibility = Visibility.Collapsed;
@@ -185,7 +185,7 @@ public partial class ReportSendEmailWindow : Window
     private void SendWhatsApp()
     {
         // Only whole-report sends need a typed name; split sends take names from their slices.
-        if (_plan.Mode == ReportDeliveryMode.WholeReport)
+        if (_plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             if (string.IsNullOrWhiteSpace(ManualWhatsAppNameTextBox.Text))
             {
@@ -242,7 +242,7 @@ public partial class ReportSendEmailWindow : Window
 
         // Exactly one of manual recipients or selected slice keys is set; the other is left null
         // so the orchestrator can tell the modes apart.
-        if (_plan.Mode == ReportDeliveryMode.WholeReport)
+        if (_plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             manualRecipients = MultiEmailService.ParseList(ManualRecipientsTextBox.Text);
         }
@@ -272,7 +272,7 @@ public partial class ReportSendEmailWindow : Window
         IReadOnlyList<string>? selectedSliceKeys = null;
         string? manualPhone = null;
 
-        if (_plan.Mode == ReportDeliveryMode.WholeReport)
+        if (_plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             manualPhone = ManualWhatsAppPhoneTextBox.Text.Trim();
         }
@@ -291,10 +291,10 @@ public partial class ReportSendEmailWindow : Window
             Summary = _context.Summary,
             Message = WhatsAppMessageTextBox.Text,
             ManualPhone = manualPhone,
-            ManualRecipientName = _plan.Mode == ReportDeliveryMode.WholeReport
+            ManualRecipientName = _plan.Mode == ReportDeliveryMode.WholeDocument
                 ? ManualWhatsAppNameTextBox.Text.Trim()
                 : null,
-            ManualRecipientCity = _plan.Mode == ReportDeliveryMode.WholeReport
+            ManualRecipientCity = _plan.Mode == ReportDeliveryMode.WholeDocument
                 ? ManualWhatsAppCityTextBox.Text.Trim()
                 : null,
             SelectedSliceKeys = selectedSliceKeys,
@@ -307,7 +307,7 @@ public partial class ReportSendEmailWindow : Window
         IReadOnlyList<string>? selectedSliceKeys = null;
         string? manualChatId = null;
 
-        if (_plan.Mode == ReportDeliveryMode.WholeReport)
+        if (_plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             manualChatId = ManualTelegramChatIdTextBox.Text.Trim();
         }

@@ -326,9 +326,9 @@ namespace ObtaVex.Windows
             MasterSaveReturnHelper.AfterSuccessfulSave(
                 successMessage,
                 CloseChildWindow,
-                focusMasterGridFieldSelector: null,
-                onSaveCallback: _onSaveCallback,
-                savedMasterId: GetSavedMasterId());
+                returnToParent: null,
+                returnToParentWithId: _onSaveCallback,
+                savedId: GetSavedMasterId());
         }
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace ObtaVex.Windows
             // group separators, so commas are stripped first; if parsing fails, net stays 0 and
             // validation runs against zero.
             decimal.TryParse(NetTotalText.Text?.Replace(",", ""), out var net);
-            PaymentPanel.SyncNetTotal(net, autoCompleteModeAmounts: false);
+            PaymentPanel.SyncNetTotal(net, resetToCashFirst: false);
 
             if (!PaymentPanel.TryValidate(out var error))
             {

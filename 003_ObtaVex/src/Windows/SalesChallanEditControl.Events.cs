@@ -46,7 +46,7 @@ namespace ObtaVex.Windows
             // Created once per control. Later settings changes call ApplyEntrySettings again; the
             // direct call after it applies the current settings now.
             _liveSettings ??= new ObtaVex.Services.TransactionEntryLiveSettings(
-                ObtaVex.Services.TransactionEntrySettingsService.ScreenSalesChallan,
+                ObtaVex.Services.TransactionEntryScreenRegistry.SalesChallan,
                 ApplyEntrySettings);
             ApplyEntrySettings();
             WireKeyboardNavigation();
@@ -381,7 +381,7 @@ namespace ObtaVex.Windows
         private void ApplySeriesNavigationRules(List<DocumentSeries> seriesList)
         {
             var seriesField = TransactionEntrySettingsService.GetSettings(
-                    TransactionEntrySettingsService.ScreenSalesChallan)
+                    TransactionEntryScreenRegistry.SalesChallan)
                 .HeaderFields.FirstOrDefault(f => f.Key == "Series");
 
             if (seriesList.Count <= 1)
@@ -397,7 +397,7 @@ namespace ObtaVex.Windows
         private void ApplyEntrySettings()
         {
             var s = ObtaVex.Services.TransactionEntrySettingsService.GetSettings(
-                TransactionEntrySettingsService.ScreenSalesChallan);
+                TransactionEntryScreenRegistry.SalesChallan);
 
             // A header field missing from settings counts as visible.
             bool ShowHeader(string key)
@@ -483,7 +483,7 @@ namespace ObtaVex.Windows
                 : Visibility.Collapsed;
 
             _editableGridColumns = TransactionEntryUiHelper.RebuildEditableLineColumnKeys(
-                ItemsGrid, TransactionEntrySettingsService.ScreenSalesChallan, EntryGridSettingsKey);
+                ItemsGrid, TransactionEntryScreenRegistry.SalesChallan, EntryGridSettingsKey);
             // An empty rebuilt list falls back to the default editable columns so Enter and Tab
             // navigation always have a target.
             if (_editableGridColumns.Length == 0)
@@ -503,7 +503,7 @@ namespace ObtaVex.Windows
 
         private void FilterLevyLinesBySettings()
         {
-            const string screenKey = TransactionEntrySettingsService.ScreenSalesChallan;
+            const string screenKey = TransactionEntryScreenRegistry.SalesChallan;
             // The levy grid's own setting is excluded from the hidden set; a line stays only if it
             // is not hidden and is on the screen's default list.
             var hidden = TransactionEntrySettingsService.GetSettings(screenKey).FooterFields
@@ -1143,7 +1143,7 @@ namespace ObtaVex.Windows
             ItemsGrid.ItemsSource = _itemViewModels;
             _editableGridColumns = ObtaVex.Services.TransactionEntryUiHelper.RebuildEditableLineColumnKeys(
                 ItemsGrid,
-                ObtaVex.Services.TransactionEntrySettingsService.ScreenSalesChallan,
+                ObtaVex.Services.TransactionEntryScreenRegistry.SalesChallan,
                 "SalesChallanEdit");
             if (_editableGridColumns.Length == 0)
                 _editableGridColumns = new[] { "Batch", "Expiry", "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%" };
@@ -1548,7 +1548,7 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     IsAutoFullSchemeEnabled(),
                     Window.GetWindow(this),
-                    forceFreePrompt: true))
+                    allowClaimPrompt: true))
                 return;
 
             if (TransactionEntryItemGridNavigationHelper.TryHandlePreviewKeyDown(
@@ -1682,9 +1682,9 @@ namespace ObtaVex.Windows
                 ShowBatchHelpForRow,
                 FocusGridCell,
                 addNewRow,
-                allowAddRowFromProductColumn: true,
-                allowAddRowFromLastColumn: true,
-                forceFreePrompt: !StockBillingSettings.HasLineQtyOrFree(
+                requireBatch: true,
+                openBatchHelpWhenEmpty: true,
+                reopenProductHelp: !StockBillingSettings.HasLineQtyOrFree(
                     item.Qty,
                     item.FreeQty));
         }
@@ -1735,7 +1735,7 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     IsAutoFullSchemeEnabled(),
                     Window.GetWindow(this),
-                    forceFreePrompt: true);
+                    allowClaimPrompt: true);
             }
         }
 
@@ -1799,7 +1799,7 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     Window.GetWindow(this),
                     RecalculateTotals,
-                    forceFreePrompt: true))
+                    allowClaimPrompt: true))
                 return;
             if (colHeader == "Product" || item.ProductId > 0)
                 _partyProductOrderHost?.OnItemsChanged();
@@ -1816,7 +1816,7 @@ namespace ObtaVex.Windows
         /// </summary>
         private static bool IsAutoFullSchemeEnabled() =>
             TransactionEntrySettingsService.GetSettings(
-                    ObtaVex.Services.TransactionEntrySettingsService.ScreenSalesInvoice)
+                    ObtaVex.Services.TransactionEntrySettingsService.SalesInvoiceScreen)
                 .AutoFullSchemeEnabled;
         private void ShowProductHelpForRow(int rowIndex)
         {
@@ -1933,14 +1933,14 @@ namespace ObtaVex.Windows
             if (item.ProductId == 0)
                 return;
 
-            // Expired batches are included so they appear in the list; picking one is blocked by
-            // the expiry check below.
+            // The sales-billing batch list, negative-stock batches included; picking an expired
+            // batch is blocked by the expiry check below.
             var stockBatches = _salesEntryDataBridge.GetStockBatchesForProduct(
                 item.ProductId,
-                includeExpired: true,
-                newerThanMonths: null,
-                requirePositiveStock: true,
-                onlyConsumerLocal: false);
+                allowNegative: true,
+                productSnapshot: null,
+                forSalesBilling: true,
+                includeLocked: false);
             // With no stock, a batch is created only when negative billing is allowed. A created
             // batch still goes through the expiry check.
             if (stockBatches.Count == 0)
@@ -2395,7 +2395,7 @@ namespace ObtaVex.Windows
                 return;
 
             ObtaVex.Services.TransactionEntryPostSaveHelper.TryPreviewDocument(
-                ObtaVex.Services.TransactionEntrySettingsService.ScreenSalesChallan,
+                ObtaVex.Services.TransactionEntryScreenRegistry.SalesChallan,
                 _currentDocumentId,
                 null,
                 true,
@@ -2523,7 +2523,7 @@ namespace ObtaVex.Windows
             OrderDateText.Text = string.Empty;
             RemarksText.Text = string.Empty;
             BillTypeCombo.SelectedItem = BillType.Credit;
-            _shipToHost?.Clear(prefillParty: true, focusFirst: false);
+            _shipToHost?.Clear(sameAsBill: true, keepCheckbox: false);
 
             var date = DateTime.Today;
             var year = GetActiveYearInfo();
@@ -2782,8 +2782,8 @@ namespace ObtaVex.Windows
                 documentId,
                 documentNo,
                 net,
-                allowPostingWithoutDocument: false,
-                host: this);
+                isPurchaseBill: false,
+                context: this);
         }
 
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)

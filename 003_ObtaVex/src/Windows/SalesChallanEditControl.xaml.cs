@@ -13,8 +13,6 @@ using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
 using ObtaVex.Services;
-using ObtaVex.Services.PartyCredit;
-using GstRateTableEntry = ObtaVex.Services.GstSlabMasterService.GstRateTableEntry;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.ViewModels;
 using ObtaVex.Windows;

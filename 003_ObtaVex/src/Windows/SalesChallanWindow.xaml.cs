@@ -55,15 +55,15 @@ namespace ObtaVex.Windows
                 // opened for the first time may lack newer columns.
                 TransactionDatabaseSchemaUpgrader.EnsureUpToDate(context);
                 var partyIds = TransactionListPartyFilter.ResolvePartyIds(ListStorageKey, masterContext);
-                var challans = context.SalesChallans
-                    .AsNoTracking()
-                    .ApplyPartyIdsOrDateRange(
-                        c => c.PartyId,
-                        c => c.ChallanDate,
-                        partyIds,
-                        range.Start,
-                        range.End)
-                    .Apply(c => c.DocumentSeriesId, ListStorageKey)
+                var challans = TransactionListSeriesFilter.Apply(
+                        TransactionListPartyFilter.ApplyPartyIdsOrDateRange(
+                            context.SalesChallans.AsNoTracking(),
+                            c => c.PartyId,
+                            c => c.ChallanDate,
+                            partyIds,
+                            range.From,
+                            range.To),
+                        c => c.DocumentSeriesId, ListStorageKey)
                     .OrderByDescending(c => c.ChallanDate)
                     .ThenByDescending(c => c.Id)
                     .ToList();
@@ -85,15 +85,15 @@ namespace ObtaVex.Windows
                     // the grid shows statuses as written by the sync. Any change to the first
                     // query must be mirrored here, or the refreshed list will differ from the one
                     // that was synced.
-                    challans = context.SalesChallans
-                        .AsNoTracking()
-                        .ApplyPartyIdsOrDateRange(
-                            c => c.PartyId,
-                            c => c.ChallanDate,
-                            partyIds,
-                            range.Start,
-                            range.End)
-                        .Apply(c => c.DocumentSeriesId, ListStorageKey)
+                    challans = TransactionListSeriesFilter.Apply(
+                            TransactionListPartyFilter.ApplyPartyIdsOrDateRange(
+                                context.SalesChallans.AsNoTracking(),
+                                c => c.PartyId,
+                                c => c.ChallanDate,
+                                partyIds,
+                                range.From,
+                                range.To),
+                            c => c.DocumentSeriesId, ListStorageKey)
                         .OrderByDescending(c => c.ChallanDate)
                         .ThenByDescending(c => c.Id)
                         .ToList();
@@ -129,7 +129,7 @@ namespace ObtaVex.Windows
                     null,
                     _databaseManager,
                     _transactionEngine,
-                    isReadOnly: false,
+                    isEditMode: false,
                     () =>
                     {
                         LoadListData();
@@ -184,13 +184,13 @@ namespace ObtaVex.Windows
                     }
                 }
 
-                // An existing challan always opens read-only from this list. Only new challans get
-                // an editable control.
+                // An existing challan opens in edit mode from this list; only new challans open as
+                // a new entry.
                 var control = new SalesChallanEditControl(
                     challan,
                     _databaseManager,
                     _transactionEngine,
-                    isReadOnly: true,
+                    isEditMode: true,
                     () =>
                     {
                         LoadListData();
@@ -270,10 +270,10 @@ namespace ObtaVex.Windows
             var partyId = selected?.PartyId;
 
             var dialog = new ChallanConversionWindow(
-                isSalesDashboard: true,
-                isPurchaseDashboard: false,
-                chargesExpenseLedgerSetupMode: false,
-                preferredPartyId: partyId)
+                isSalesMode: true,
+                isSalesReturnMode: false,
+                isPurchaseReturnMode: false,
+                initialPartyId: partyId)
             {
                 Owner = this
             };

@@ -397,14 +397,14 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     _transactionEngine,
                     isEditMode: false,
-                    onTransactionSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus(_retailMode ? "Retail pharmacy sale created successfully" : "Sales invoice created successfully");
                         FocusListSearch();
                     },
-                    onEntryClosed: FocusListSearch,
-                    retailMode: _retailMode),
+                    onCloseCallback: FocusListSearch,
+                    isRetailMode: _retailMode),
                 (control, draft) =>
                 {
                     if (control is SalesInvoiceEditControl edit)
@@ -464,14 +464,14 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     _transactionEngine,
                     isEditMode: true,
-                    onTransactionSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus("Sales invoice updated successfully");
                         FocusListSearch();
                     },
-                    onEntryClosed: FocusListSearch,
-                    retailMode: _retailMode);
+                    onCloseCallback: FocusListSearch,
+                    isRetailMode: _retailMode);
 
                 OpenEntryWindow($"Edit {EntityDisplayName} - {salesInvoice.InvoiceNo}", editControl);
             }

@@ -250,7 +250,7 @@ namespace ObtaVex.Windows
             }
         }
         // Saves the invoice, then runs the credit-note prompt and the post-save actions.
-        private async void SaveItemAndAfterSavePreviewAsync()
+        private async void Save_Click(object sender, RoutedEventArgs e)
         {
             // This guards against re-entry while a save is already running, since async void
             // handlers can be triggered again before the first one finishes.
@@ -278,20 +278,20 @@ namespace ObtaVex.Windows
                     {
                         await ObtaVex.Services.PendingCreditNoteAdjustHelper.TryPromptAndAdjustSalesAsync(
                             _databaseManager, _transactionEngine, partyId, _currentDocumentId, saveInvoiceNet,
-                            OnCashPartyInvoiceSaved);
+                            LoadDataImpl);
                     }
                     ObtaVex.Services.TransactionEntryPostSaveHelper.AfterSuccessfulSave(new ObtaVex.Services.TransactionEntryPostSaveActions
                     {
                         ScreenKey = SettingsScreenKey,
                         DocumentId = _currentDocumentId,
                         SuccessMessage = _isRetailMode ? "Retail pharmacy sale saved successfully." : "Sales invoice saved successfully.",
-                        OnListRefresh = () => OnListRefreshRequired(),
+                        OnListRefresh = () => TriggerAfterSaveActions(),
                         OnClose = CloseChildWindow,
                         OnResetForNew = ResetForNewEntry,
                         PrintRequested = PrintAfterSaveCheck?.IsChecked == true,
                         EmailRequested = EmailAfterSaveCheck?.IsChecked == true,
                         WhatsAppRequested = WhatsAppAfterSaveCheck?.IsChecked == true,
-                        WhatsApp = _isRetailMode ? (docId => OnWhatsAppRequested(docId)) : null,
+                        WhatsApp = _isRetailMode ? (docId => BuildRetailWhatsAppDocument(docId)) : null,
                         TelegramRequested = TelegramAfterSaveCheck?.IsChecked == true
                     });
                 }

@@ -204,7 +204,7 @@ namespace ObtaVex.Windows
 
             if (_itemViewModels != null &&
                 TransactionEntryFocusShortcuts.TryFocusItemRowByAltDigit(e, _itemViewModels.Count,
-                    row => ActivateItemRow(row, focusQty: false, "Product")))
+                    row => ActivateItemRow(row, openHelps: false, "Product")))
                 return;
 
             // When Alt is held, WPF reports Key.System and puts the real key in SystemKey.
@@ -521,10 +521,10 @@ namespace ObtaVex.Windows
                 }
 
                 var conversionDlg = new ChallanConversionWindow(
-                    customerMode: true,
-                    isReturnChallan: isReturnChallan,
-                    forSalesReturn: false,
-                    partyId: partyId)
+                    isSalesMode: true,
+                    isSalesReturnMode: isReturnChallan,
+                    isPurchaseReturnMode: false,
+                    initialPartyId: partyId)
                 {
                     Owner = Window.GetWindow(this)
                 };

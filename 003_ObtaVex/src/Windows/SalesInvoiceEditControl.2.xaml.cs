@@ -219,9 +219,9 @@ namespace ObtaVex.Windows
                     "Select Retail Patient",
                     q => q.Where(p => p.IsActive).OrderBy(p => p.Name).ThenBy(p => p.Code),
                     initialSearchText: seed,
-                    selectedId: _selectedRetailPatientId,
-                    keyName: "RetailPatient",
-                    buttonRowTemplate: "RetailPatient");
+                    initialSelectedId: _selectedRetailPatientId,
+                    settingsKey: "RetailPatient",
+                    masterEditKey: "RetailPatient");
                 if (result == null) return;
                 // The full record is reloaded by id, presumably so that the default doctor comes
                 // with it. The picker row is used only if the reload finds nothing.
@@ -252,9 +252,9 @@ namespace ObtaVex.Windows
                     },
                     initialSearchText: restrictToIds is { Count: > 0 } ? string.Empty :
                         (_selectedRetailDoctorId > 0 ? string.Empty : DoctorNameText.Text),
-                    selectedId: _selectedRetailDoctorId,
-                    keyName: "RetailDoctor",
-                    buttonRowTemplate: "RetailDoctor");
+                    initialSelectedId: _selectedRetailDoctorId,
+                    settingsKey: "RetailDoctor",
+                    masterEditKey: "RetailDoctor");
                 if (result == null) return;
                 ApplyRetailDoctor(result);
             }
@@ -409,8 +409,8 @@ namespace ObtaVex.Windows
                     "Select Retail Patient",
                     q => q.Where(p => ids.Contains(p.Id)).OrderBy(p => p.Name).ThenBy(p => p.Code),
                     initialSearchText: string.Empty,
-                    selectedId: _selectedRetailPatientId,
-                    keyName: "RetailPatientDuplicateMatch");
+                    initialSelectedId: _selectedRetailPatientId,
+                    settingsKey: "RetailPatientDuplicateMatch");
             }
             finally { _isHelpWindowOpen = false; }
         }

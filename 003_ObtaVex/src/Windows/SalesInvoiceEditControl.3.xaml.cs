@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Controls;
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
@@ -97,7 +96,7 @@ namespace ObtaVex.Windows
                 // Copied lines are new sale lines. Their source links are cleared and they are
                 // never return lines, so the new bill does not point at the old invoice's items or
                 // challan. Serial numbers restart at 1.
-                var vm = new SalesInvoiceItemViewModel(item, _databaseManager, allowDirectBatchCommit: true)
+                var vm = new SalesInvoiceItemViewModel(item, _databaseManager, ratesIncludeTax: true)
                 {
                     SerialNo = ++serial,
                     SourceItemId = null,
@@ -455,35 +454,32 @@ namespace ObtaVex.Windows
             // parses as 0.
             decimal.TryParse(NetTotalText.Text, out var bill);
             IEnumerable<BillSettlementHistoryLine>? pendingBillLines = null;
-            // Unsaved credit adjustments that affect the bill total are shown as pending lines,
-            // but only while the entry is dirty. Credit entries are given a negative signed
-            // amount.
+            // Unsaved credit adjustments are shown as pending lines, but only while the entry is
+            // dirty.
             if (_entryDirty && _creditAdjustments.Count > 0)
             {
                 pendingBillLines = _creditAdjustments
-                    .Where(x => x.AffectsBillTotal)
-                    .Select(x => new BillSettlementHistoryLine(
-                        x.Mode,
-                        x.DebitCredit,
-                        x.LevyType,
-                        x.Amount,
-                        string.Equals(x.DebitCredit, "Credit", StringComparison.OrdinalIgnoreCase) ? -x.Amount : x.Amount,
-                        x.ChequeDate.HasValue ? $"Chq {x.ChequeNo} {x.ChequeDate.Value:dd-MM-yy}" : x.ReferenceNo,
-                        x.ChequeStatus,
-                        string.IsNullOrWhiteSpace(x.ChequeBank)
-                            ? x.BankPartyName
-                            : $"{x.BankPartyName}, {x.ChequeBank}".Trim(' ', ','),
-                        PrintStatus: "Taxable",
-                        Remarks: "Pending save"));
+                    .Where(x => x.AdjustedAmount > 0)
+                    .Select(x => new BillSettlementHistoryLine
+                    {
+                        SettlementType = "Credit Note",
+                        DocumentNo = x.CreditNoteNo,
+                        DocumentDate = x.CreditNoteDate,
+                        Amount = x.AdjustedAmount,
+                        SourceDocumentId = x.CreditNoteId,
+                        DocumentKind = BillSettlementDocumentKind.CreditNote,
+                        IsUnsaved = true
+                    })
+                    .ToList();
             }
 
             await BillSettlementPanel.RefreshAsync(
                 billRef,
-                isReturn: false,
+                isPurchaseBill: false,
                 bill,
                 pendingBillLines,
                 partyId: PartyCombo.SelectedValue as int? ?? _salesInvoice?.PartyId,
-                transactionId: _salesInvoice?.Id > 0 ? _salesInvoice.Id : null);
+                documentId: _salesInvoice?.Id > 0 ? _salesInvoice.Id : null);
         }
 
         /// <summary>

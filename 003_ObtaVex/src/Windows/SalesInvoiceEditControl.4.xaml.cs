@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Log;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
 using ObtaVex.Models.DTOs;
@@ -167,7 +166,7 @@ namespace ObtaVex.Windows
                 return;
 
             var allowed = await PartyCreditControlService.ValidatePartySelectionAsync(
-                _databaseManager, _accountingEngine, partyId, promptWhenOverLimit: true);
+                _databaseManager, _accountingEngine, partyId, isSalesEntry: true);
 
             if (allowed)
                 return;

@@ -221,16 +221,16 @@ namespace ObtaVex.Windows
                         "Select Series",
                         allSeries.Cast<object>(),
                         displayColumns,
-                        excludedTables: null,
-                        existingSelectedId: null,
+                        initialSelectedId: null,
+                        masterEditKey: null,
                         quickFilters: null,
                         initialSearchText: null,
-                        onRefreshRequested: null,
-                        addModalType: null,
-                        addModalEntityIdParameter: null,
-                        onAddNewItem: null,
-                        addButtonText: null,
-                        getSelectedIdFn: null) as DocumentSeries;
+                        reloadItems: null,
+                        entityType: null,
+                        settingsKey: null,
+                        onItemDoubleClickDetails: null,
+                        selectionMemoryKey: null,
+                        createStockBatch: null) as DocumentSeries;
 
                     if (selected != null)
                     {

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.VisualBasic;
-using ObtaVex.Commands;
 using ObtaVex.Data;
-using ObtaVex.Helpers;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
@@ -11,8 +9,6 @@ using ObtaVex.Printing.Contracts;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.ViewModels;
 using ObtaVex.Services;
-using ObtaVex.Setup;
-using ObtaVex.Constants;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -286,7 +286,7 @@ namespace ObtaVex.Windows
             DispatchThroughCombo.Text = string.Empty;
             TransportCombo.Text = string.Empty;
             SalesmanCombo.SelectedValue = null;
-            ClearShipToFields(importShipTo: true, useSameAsParty: false);
+            ClearShipToFields(sameAsBill: true, keepCheckbox: false);
             ChallanNoText.Text = string.Empty;
             ChallanDateText.Text = string.Empty;
             OrderNoText.Text = string.Empty;
@@ -401,7 +401,7 @@ namespace ObtaVex.Windows
             ChallanDateText.Text = DateEntryService.ToDisplayString(invoice.ChallanDate);
             OrderNoText.Text = invoice.OrderNo ?? "";
             OrderDateText.Text = DateEntryService.ToDisplayString(invoice.OrderDate);
-            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, invoice.DocumentSeriesId, setCurrentNumber: true);
+            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, invoice.DocumentSeriesId, isEditMode: true);
             RemarksText.Text = invoice.Remarks ?? "";
 
             _selectedRetailPatientId = invoice.RetailPatientId;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using ObtaVex.Data.Setup;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Printing;
@@ -176,7 +175,7 @@ namespace ObtaVex.Windows
                     _accountingEngine,
                     partyId,
                     netAmount,
-                    forceContinueOnOverLimit: true) is false)
+                    isSalesEntry: true) is false)
             {
                 return false;
             }
@@ -203,7 +202,7 @@ namespace ObtaVex.Windows
                 // discount.
                 foreach (var item in validItems)
                     if (discountChoices.Any(choice =>
-                        choice.ProductId == item.ProductId && choice.Choice != PartyDiscountSaveChoice.None))
+                        choice.ProductId == item.ProductId && choice.Choice != PartyDiscountSaveChoice.DontStore))
                     {
                         item.AcceptSystemDiscount();
                     }
@@ -431,7 +430,7 @@ namespace ObtaVex.Windows
                 return new List<PartyDiscountChoiceRow>();
 
             // Rows set to None are dropped, so the caller only sees choices to store.
-            return window.Rows.Where(row => row.Choice != PartyDiscountSaveChoice.None).ToList();
+            return window.Rows.Where(row => row.Choice != PartyDiscountSaveChoice.DontStore).ToList();
         }
 
         private bool StoreDiscountChoices(

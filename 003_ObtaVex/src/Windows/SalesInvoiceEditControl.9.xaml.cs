@@ -58,6 +58,13 @@ namespace ObtaVex.Windows
             return field?.IsVisible ?? true;
         }
 
+        /// <summary>The configured header elements and the ordered list built from them.</summary>
+        private struct ConfiguredElementState
+        {
+            public ICollection<UIElement?> configured;
+            public List<UIElement?> result;
+        }
+
         private static void AddConfiguredElement(UIElement? field, ref ConfiguredElementState state)
         {
             // Only configured elements are added, each at most once, so repeated calls keep the

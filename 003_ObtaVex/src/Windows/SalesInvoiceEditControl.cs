@@ -5,10 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Resources;
-using ObtaVex.Commands;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.EntryDrafts;
 using System.Windows.Input;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
@@ -69,7 +67,7 @@ public partial class SalesInvoiceEditControl : UserControl, ITransactionEntryDra
         // line is applied; retail keeps what ApplyPartyOrderLine set.
         if (!_isRetailMode)
         {
-            ApplyWholesaleRates(row, row.ProductSnapshot);
+            ApplyWholesaleRates(row, row.ProductSnapshot, null);
             ApplyWholesaleDiscount(row, row.ProductSnapshot);
         }
         RefreshFooterSummary();
@@ -238,6 +236,7 @@ public partial class SalesInvoiceEditControl : UserControl, ITransactionEntryDra
     private void ApplyEntrySettings()
     {
         var settings = TransactionEntrySettingsService.GetSettings(SettingsScreenKey);
+        static bool Visible(string key, TransactionEntrySettings s) => RetailHeaderFieldVisible(key, s.HeaderFields);
         bool showChallanNo = Visible("ChallanNo", settings);
         bool showChallanDate = Visible("ChallanDate", settings);
         bool showChallan = showChallanNo || showChallanDate;

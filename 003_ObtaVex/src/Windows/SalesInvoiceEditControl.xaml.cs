@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ObtaVex.Data;
-using ObtaVex.Dialogs;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.DTOs.EntryDrafts;
@@ -15,9 +14,7 @@ using ObtaVex.Printing;
 using ObtaVex.Printing.Contracts;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Retail;
 using ObtaVex.ViewModels;
-using ObtaVex.Windows.Reports;
 using Microsoft.EntityFrameworkCore;
 
 namespace ObtaVex.Windows
@@ -172,8 +169,8 @@ namespace ObtaVex.Windows
                         i.SchemeQty, i.SchemeFreeQty, i.GivenSchemeSaleQty, i.GivenSchemeFreeQty,
                         i.SchemeApplicationMode, i.IsSchemeClaim, i.SchemeDiscountAmount,
                         i.ClaimFreeQty, i.SchemeDespatchFreeQty,
-                        unitName: i.UnitName,
-                        isSpecialBatch: false);
+                        unit: i.UnitName,
+                        isReplacement: false);
                     // Source links are set after mapping so lines brought in from a challan keep
                     // their origin when the draft is restored.
                     line.SourceItemId = i.SourceItemId;

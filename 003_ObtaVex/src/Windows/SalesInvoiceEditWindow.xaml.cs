@@ -97,7 +97,7 @@ namespace ObtaVex.Windows
                 var returnChallansTask = conversion.GetPendingSalesReturnChallans(partyId);
                 var ordersTask = conversion.GetPendingSalesOrders(partyId);
                 var creditsTask = osService.GetOutstandingSalesReturnCreditsAsync(
-                    partyId, excludeDocumentId: excludeCreditNoteId);
+                    partyId, excludeSalesInvoiceId: excludeCreditNoteId);
                 var osTask = osService.GetReceivableBillsAsync(partyId);
 
                 // All five queries are started before awaiting so they run together; reading
@@ -120,8 +120,8 @@ namespace ObtaVex.Windows
                 TransactionEntryPartyPendingBadgeHelper.Apply(
                     BtnAdjustCN, "CN", creditsTask.Result.Count,
                     "Adjust Credit Note",
-                    emphasize: creditCarried > 0m,
-                    tooltipSuffix: $"Credit Notes adjusted: ₹ {creditCarried:N2}");
+                    highlightLocalActivity: creditCarried > 0m,
+                    localActivityToolTip: $"Credit Notes adjusted: ₹ {creditCarried:N2}");
                 TransactionEntryPartyPendingBadgeHelper.Apply(
                     BtnOutstanding, "OS", osTask.Result.Count,
                     "Outstanding");
@@ -142,8 +142,8 @@ namespace ObtaVex.Windows
             decimal creditCarried = _creditAdjustments.Sum(a => a.AdjustedAmount);
             TransactionEntryPartyPendingBadgeHelper.Apply(
                 BtnAdjustCN, "CN", 0, "Adjust Credit Note",
-                emphasize: creditCarried > 0m,
-                tooltipSuffix: creditCarried > 0m
+                highlightLocalActivity: creditCarried > 0m,
+                localActivityToolTip: creditCarried > 0m
                     ? $"Credit Notes adjusted: ₹ {creditCarried:N2}" : null);
             TransactionEntryPartyPendingBadgeHelper.Clear(BtnOutstanding, "OS", "Outstanding");
         }
@@ -183,36 +183,17 @@ namespace ObtaVex.Windows
                 : _salesInvoice?.NetTotal ?? 0;
 
             TransactionAccountPostingLauncher.TryOpenForDocument(
-                ObtaVex.Models.DocumentType.TaxInvoice,
+                ObtaVex.Models.DocumentType.SalesInvoice,
                 docId,
                 billNo,
                 billNetTotal,
-                postDateOnlyWhenOpenDateSpecified: false,
-                postingSource: this);
+                isPurchaseBill: false,
+                context: this);
         }
 
         private void BtnLedger_Click(object sender, RoutedEventArgs e)
         {
             OpenAccountPostings();
-        }
-
-        private async void BtnAdjustCN_Click(object sender, RoutedEventArgs e)
-        {
-            if (PartyCombo.SelectedValue is not int partyId || partyId <= 0)
-            {
-                ToastNotificationService.ShowWarning(
-                    "Select a party first.", this, autoClose: true);
-                return;
-            }
-            int docId = _currentDocumentId > 0 ? _currentDocumentId : (_salesInvoice?.Id ?? 0);
-            // The net total is passed as a delegate so the window reads the live figure each time,
-            // and the shared adjustment list is handed over for the window to change in place.
-            var win = new SalesInvoiceAdjustCNWindow(_databaseManager, docId, partyId,
-                CalculateCurrentNetTotal,
-                _creditAdjustments);
-            win.Owner = Window.GetWindow(this);
-            win.ShowDialog();
-            await RefreshPartyPendingBadgesAsync();
         }
 
         private decimal CalculateCurrentNetTotal()

@@ -686,16 +686,16 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                         .Where(x => x.DispatchThrough != null && x.DispatchThrough != "")
                         .OrderByDescending(x => x.Id)
                         .Select(x => x.DispatchThrough),
-                    limit: 300,
-                    maxCharacters: 50);
+                    scan: 300,
+                    keep: 50);
 
                 _transportHistory = RecentDocumentText.LatestDistinct(
                     yearCtx.SalesOrders.AsNoTracking()
                         .Where(x => x.Transport != null && x.Transport != "")
                         .OrderByDescending(x => x.Id)
                         .Select(x => x.Transport),
-                    limit: 300,
-                    maxCharacters: 50);
+                    scan: 300,
+                    keep: 50);
             }
 
             using (Master())
@@ -1841,7 +1841,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 IsAutoFullSchemeEnabled(),
                 Window.GetWindow(this),
                 null,
-                resolveLineClaimQty: true))
+                allowClaimPrompt: true))
         {
             return;
         }
@@ -1923,14 +1923,14 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
             ShowProductHelpForRow,
             ShowBatchHelpForRow,
             FocusGridCell,
-            addNextRow: () =>
+            addNewRowAndOpenProductHelp: () =>
             {
                 AddNewItemRow();
                 ShowProductHelpForRow((_itemViewModels?.Count ?? 1) - 1);
             },
             openBatchHelpWhenEmpty: false,
-            includePartySelectedInBatchCheck: true,
-            allowNewRowWithoutBatch: !StockBillingSettings.HasLineQtyOrFree(row.Qty, row.FreeQty));
+            requireBatch: true,
+            reopenProductHelp: !StockBillingSettings.HasLineQtyOrFree(row.Qty, row.FreeQty));
     }
 
     private void ItemsGrid_BeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
@@ -1972,7 +1972,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 IsAutoFullSchemeEnabled(),
                 Window.GetWindow(this),
                 null,
-                resolveLineClaimQty: true);
+                allowClaimPrompt: true);
         }
     }
 
@@ -2018,7 +2018,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 _databaseManager,
                 Window.GetWindow(this),
                 RecalculateTotals,
-                isChallanSourced: false))
+                allowClaimPrompt: false))
         {
             return;
         }
@@ -2058,14 +2058,14 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 var selected = selectionService.ShowEntityHelp<Product>(
                     "Select Product",
                     q => q.Where(p => p.IsActive).OrderBy(p => p.ItemName),
-                    initialSearch: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
+                    initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
                         currentItem?.ProductName,
                         currentItem is { ProductId: > 0 } ? currentItem.ProductId : (int?)null),
                     initialSelectedId: TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(
                         currentItem?.ProductId),
-                    entityTypeKey: "Product",
+                    settingsKey: "Product",
                     quickFilters: filters,
-                    helpGridSettingsKey: "Product");
+                    masterEditKey: "Product");
 
                 if (selected is Product prod)
                 {
@@ -2145,10 +2145,10 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
 
         var batches = _salesEntryDataBridge.GetStockBatchesForProduct(
             item.ProductId,
-            includeZero: true,
-            partyId: null,
-            showAllBatches: false,
-            includeExpired: false);
+            allowNegative: true,
+            productSnapshot: null,
+            forSalesBilling: false,
+            includeLocked: false);
         // With no stock batches the user may still type batch and qty by hand.
         if (batches.Count == 0)
         {
@@ -2170,9 +2170,9 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                     InventoryLabelSettings.SelectBatchTitle,
                     batches,
                     quickFilters: filters,
-                    entityTypeKey: nameof(StockBatch),
-                    entityTypeHint: typeof(StockBatch),
-                    helpGridSettingsKey: $"StockBatch_{item.ProductId}",
+                    settingsKey: nameof(StockBatch),
+                    entityType: typeof(StockBatch),
+                    selectionMemoryKey: $"StockBatch_{item.ProductId}",
                     initialSelectedId: TransactionEntryMasterHelpHelper.ResolveStockBatchHelpSelectedId(
                         batches,
                         item.BatchNo,
@@ -2284,12 +2284,12 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 var selected = selectionService.ShowEntityHelp<Salesman>(
                     "Select Salesman",
                     q => q.Where(s => s.IsActive).OrderBy(s => s.Name),
-                    initialSearch: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
+                    initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
                         SalesmanCombo.Text,
                         salesmanId),
                     initialSelectedId: salesmanId,
-                    entityTypeKey: "Salesman",
-                    helpGridSettingsKey: "Salesman") as Salesman;
+                    settingsKey: "Salesman",
+                    masterEditKey: "Salesman") as Salesman;
 
                 if (selected != null)
                 {
@@ -2493,7 +2493,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
     {
         if (!await EnsureDocumentSavedForActionAsync("preview"))
             return;
-        TransactionEntryPostSaveHelper.TryPreviewDocument("SalesOrder", _currentDocumentId, hostWindow: this);
+        TransactionEntryPostSaveHelper.TryPreviewDocument("SalesOrder", _currentDocumentId, context: this);
     }
 
     private async void Export_Click(object sender, RoutedEventArgs e)
@@ -2605,7 +2605,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         OrderDateText.Text = string.Empty;
         RemarksText.Text = string.Empty;
         BillTypeCombo.SelectedItem = BillType.Credit;
-        _shipToHost?.Clear(resetCheckbox: true);
+        _shipToHost?.Clear(sameAsBill: true);
         var today = DateTime.Today;
         var fyInfo = GetActiveYearInfo();
         var defaultDate = fyInfo != null ? new DateTime(fyInfo.EndYear, 3, 31) : today;

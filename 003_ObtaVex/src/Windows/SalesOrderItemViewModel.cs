@@ -402,10 +402,10 @@ namespace ObtaVex.Windows
                 if (SalesSchemeApplicationService.TryParseSchemeInput(value, out var sale, out var free))
                 {
                     var normalized = SalesSchemeApplicationService.NormalizeScheme(sale, free);
-                    GivenSchemeSaleQty = normalized.saleQty;
-                    GivenSchemeFreeQty = normalized.freeQty;
-                    SchemeQty = normalized.saleQty;
-                    SchemeFreeQty = normalized.freeQty;
+                    GivenSchemeSaleQty = normalized.Sale;
+                    GivenSchemeFreeQty = normalized.Free;
+                    SchemeQty = normalized.Sale;
+                    SchemeFreeQty = normalized.Free;
                 }
             }
         }

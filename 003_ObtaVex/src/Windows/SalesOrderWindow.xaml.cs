@@ -127,7 +127,7 @@ namespace ObtaVex.Windows
 
             // Editing is blocked only for cancelled or closed orders, while deletion below needs
             // exactly Open. A partially fulfilled order can therefore be edited but not deleted.
-            if (order.Status is OrderStatus.Cancelled or OrderStatus.Closed)
+            if (order.Status is OrderStatus.Cancelled or OrderStatus.FullyFulfilled)
             {
                 MessageBox.Show($"Order status is {order.StatusFlag} — only open/partial pending orders can be edited.",
                     EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -1307,12 +1307,12 @@ namespace ObtaVex.Windows
                 LineContextItemClosingText,
                 LineContextBatchClosingText,
                 snapshot,
-                itemName: item.ProductName,
+                productName: item.ProductName,
                 pack: item.Pack,
-                schemeText: schemeText,
+                schemeDisplay: schemeText,
                 division: division,
-                itemClosingText: TransactionEntrySummaryHelper.FormatClosingQty(rates.ItemClosingQty),
-                batchClosingText: TransactionEntrySummaryHelper.FormatBatchClosingQty(rates));
+                itemClosingDisplay: TransactionEntrySummaryHelper.FormatClosingQty(rates.ItemClosingQty),
+                batchClosingDisplay: TransactionEntrySummaryHelper.FormatBatchClosingQty(rates));
             TransactionEntryUiHelper.ApplyFooterSummaryPanel(
                 SummaryCompanyText,
                 SummaryMrpText,
@@ -2081,9 +2081,9 @@ namespace ObtaVex.Windows
                     TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(
                         currentItem?.ProductId,
                         "Product"),
-                    EntityName: "Product",
-                    QuickFilters: quickFilters,
-                    EntityKey: "Product");
+                    settingsKey: "Product",
+                    quickFilters: quickFilters,
+                    masterEditKey: "Product");
 
                 if (result != null)
                 {
@@ -2158,7 +2158,7 @@ namespace ObtaVex.Windows
 
             var products = _salesEntryDataBridge.GetStockBatchesForProduct(
                 item.ProductId,
-                includeZeroCurrentQty: true);
+                allowNegative: true);
             // With no batches, the user is told to type the batch and focus goes to the Batch
             // cell.
             if (products.Count == 0)
@@ -2302,8 +2302,8 @@ namespace ObtaVex.Windows
                     static q => q.Where(s => s.IsActive).OrderBy(s => s.Name),
                     TransactionEntryMasterHelpHelper.ResolveInitialSearchText(SalesmanCombo.Text, selectedSalesmanId),
                     selectedSalesmanId,
-                    EntityName: "Salesman",
-                    EntityKey: "Salesman");
+                    settingsKey: "Salesman",
+                    masterEditKey: "Salesman");
                 if (result != null)
                 {
                     TransactionEntryMasterHelpHelper.ApplyComboSelection(SalesmanCombo, result.Id, result.Name);
@@ -2508,7 +2508,7 @@ namespace ObtaVex.Windows
             TransactionEntryPostSaveHelper.TryPrintDocument(
                 TransactionEntryDraftScreenKeys.SalesQuotation,
                 _currentDocumentId,
-                verifyPrintWorked: true);
+                showMessages: true);
         }
 
         private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -2518,8 +2518,8 @@ namespace ObtaVex.Windows
             TransactionEntryPostSaveHelper.TryPreviewDocument(
                 TransactionEntryDraftScreenKeys.SalesQuotation,
                 _currentDocumentId,
-                verifyPrintWorked: true,
-                owner: this);
+                showMessages: true,
+                context: this);
         }
 
         private async void Export_Click(object sender, RoutedEventArgs e)
@@ -3122,7 +3122,7 @@ namespace ObtaVex.Windows
             // Conversion needs a saved quotation, not one that was Completed or Cancelled when
             // this screen was opened.
             if (_salesQuotation?.Id is not > 0 ||
-                _salesQuotation.Status is OrderStatus.Completed or OrderStatus.Cancelled)
+                _salesQuotation.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show("Save the quotation first and ensure it has pending quantity to convert.",
                     "Convert to Invoice", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -120,7 +120,7 @@ namespace ObtaVex.Windows
             }
 
             // Open and partial quotations can be edited; converted and cancelled ones cannot.
-            if (selected.Status is OrderStatus.converted or OrderStatus.cancelled)
+            if (selected.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show($"Quotation status is {selected.StatusFlag} — only open/partial quotations can be edited.", EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -193,7 +193,7 @@ namespace ObtaVex.Windows
 
             // Deletion is stricter than editing: a partial quotation can be edited but not
             // deleted.
-            if (selected.Status != OrderStatus.open)
+            if (selected.Status != OrderStatus.Open)
             {
                 MessageBox.Show("Only open quotations can be deleted.", EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -246,7 +246,7 @@ namespace ObtaVex.Windows
 
             // The same status check as editing applies, so partial quotations can still be
             // converted.
-            if (selected.Status is OrderStatus.converted or OrderStatus.cancelled)
+            if (selected.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show($"Quotation status is {selected.StatusFlag} — cannot convert.", EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -298,7 +298,7 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            if (selected.Status is OrderStatus.converted or OrderStatus.cancelled)
+            if (selected.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show($"Quotation status is {selected.StatusFlag} — cannot convert.", EntityDisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

@@ -1173,8 +1173,8 @@ namespace ObtaVex.Windows
                 if (selectionService.ShowSelectionWindow(
                         "Select Series",
                         seriesList.Cast<object>(),
-                        masterId: "DocumentSeries",
-                        masterType: typeof(DocumentSeriesEntity)) is DocumentSeriesEntity selected)
+                        settingsKey: "DocumentSeries",
+                        entityType: typeof(DocumentSeriesEntity)) is DocumentSeriesEntity selected)
                 {
                     SeriesCombo.SelectedValue = selected.Id;
                     GenerateChallanNumber();
@@ -1293,7 +1293,7 @@ namespace ObtaVex.Windows
                 docId,
                 docNo,
                 net,
-                ownerWindow: this);
+                context: this);
         }
 
         /// <summary>
@@ -1493,9 +1493,9 @@ namespace ObtaVex.Windows
                     AddNewItemRow();
                     ShowProductHelpForRow((_itemViewModels?.Count ?? 1) - 1);
                 },
-                openHelpWhenNoProduct: true,
-                suppressSameRowBatchHelp: true,
-                allowHelpReopen: !StockBillingSettings.HasLineQtyOrFree(line.ReturnQty, line.FreeQty));
+                requireBatch: true,
+                openBatchHelpWhenEmpty: true,
+                reopenProductHelp: !StockBillingSettings.HasLineQtyOrFree(line.ReturnQty, line.FreeQty));
         }
 
         private void ItemsGrid_BeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
@@ -1697,7 +1697,7 @@ namespace ObtaVex.Windows
                         targetRow?.ProductId,
                         "Product"),
                     "Product",
-                    masterId: "Product");
+                    masterEditKey: "Product");
                 if (selected == null)
                 {
                     // If the user cancels, focus goes back to the row's product cell. For an index
@@ -1801,10 +1801,10 @@ namespace ObtaVex.Windows
 
                 var stockBatches = _salesEntryDataBridge.GetStockBatchesForProduct(
                     item.ProductId,
-                    excludeStock: false,
-                    expiryFilter: null,
-                    branchWiseStock: false,
-                    hidePriceDiffBatches: false);
+                    allowNegative: false,
+                    productSnapshot: null,
+                    forSalesBilling: false,
+                    includeLocked: false);
                 var pickList = SalesReturnLookupService.BuildBatchPickList(soldBatches, stockBatches);
                 if (pickList.Count == 0)
                 {
@@ -1843,11 +1843,11 @@ namespace ObtaVex.Windows
                 if (selectionService.ShowSelectionWindow(
                         InventoryLabelSettings.SelectBatchTitle + " (Enter=select, Double-click=bill detail for sold)",
                         pickList.Cast<object>(),
-                        preSearchText: string.IsNullOrWhiteSpace(item.BatchNo) ? null : item.BatchNo.Trim(),
+                        initialSearchText: string.IsNullOrWhiteSpace(item.BatchNo) ? null : item.BatchNo.Trim(),
                         quickFilters: quickFilters,
-                        masterType: typeof(ReturnBatchPickOption),
-                        masterId: $"ReturnBatch_{item.ProductId}",
-                        onDetailDoubleClick: detailItem =>
+                        entityType: typeof(ReturnBatchPickOption),
+                        selectionMemoryKey: $"ReturnBatch_{item.ProductId}",
+                        onItemDoubleClickDetails: detailItem =>
                         {
                             if (detailItem is not ReturnBatchPickOption pick || !pick.IsSold || partyId <= 0)
                                 return;
@@ -1978,8 +1978,8 @@ namespace ObtaVex.Windows
             selectionService.ShowSelectionWindow(
                 title,
                 lines.Cast<object>(),
-                masterType: typeof(SoldInvoiceLineDetail),
-                masterId: "SoldInvoiceLineDetail");
+                entityType: typeof(SoldInvoiceLineDetail),
+                settingsKey: "SoldInvoiceLineDetail");
         }
 
         private void InsertNewRowAndOpenProductHelp()

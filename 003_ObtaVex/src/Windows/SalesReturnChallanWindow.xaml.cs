@@ -58,8 +58,8 @@ public partial class SalesReturnChallanWindow : MasterListWindowBase
                         c => c.PartyId,
                         c => c.ChallanDate,
                         partyIds,
-                        range.FromDate,
-                        range.ToDate),
+                        range.From,
+                        range.To),
                     c => c.DocumentSeriesId,
                     ListStorageKey)
                 .OrderByDescending(c => c.ChallanDate)
@@ -215,7 +215,7 @@ public partial class SalesReturnChallanWindow : MasterListWindowBase
         // With no row selected the party id is null, and the conversion dialog opens without a
         // preset party.
         var partyId = GetSelectedItem<SalesReturnChallan>()?.PartyId;
-        var dialog = new ChallanConversionWindow(salesReturnMode: true, lockParty: true, partyId: partyId)
+        var dialog = new ChallanConversionWindow(isSalesReturnMode: true, isSalesMode: true, initialPartyId: partyId)
         {
             Owner = this
         };

@@ -20,10 +20,8 @@ using ObtaVex;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
-using ObtaVex.Reports;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.Navigation;
 using ObtaVex.Services.Printing;
 using ObtaVex.ViewModels;
 using QRCoder;
@@ -41,29 +39,29 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
         var settings = TransactionEntrySettingsService.GetSettings(SettingsScreenKey);
 
         // --- Header: Bill Ref (Doc) block ---
-        TransactionEntryLiveSettings.SetHeaderFieldVisible(SeriesLabel, SeriesCombo, settings.IsVisible("Series"));
-        TransactionEntryLiveSettings.SetHeaderFieldVisible(NoteNoLabel, NoteNoText, settings.IsVisible("NoteNo"));
-        TransactionEntryLiveSettings.SetHeaderFieldVisible(DateLabel, NoteDateText, settings.IsVisible("Date"));
+        TransactionEntryLiveSettings.SetHeaderFieldVisible(SeriesLabel, SeriesCombo, IsFieldVisible(new EntrySettings(settings), "Series"));
+        TransactionEntryLiveSettings.SetHeaderFieldVisible(NoteNoLabel, NoteNoText, IsFieldVisible(new EntrySettings(settings), "NoteNo"));
+        TransactionEntryLiveSettings.SetHeaderFieldVisible(DateLabel, NoteDateText, IsFieldVisible(new EntrySettings(settings), "Date"));
         // The Bill Ref border collapses only when all three of its fields are hidden; one visible
         // field keeps the whole block shown.
-        var docBlockVisible = settings.IsVisible("Series") ||
-                              settings.IsVisible("NoteNo") ||
-                              settings.IsVisible("Date");
+        var docBlockVisible = IsFieldVisible(new EntrySettings(settings), "Series") ||
+                              IsFieldVisible(new EntrySettings(settings), "NoteNo") ||
+                              IsFieldVisible(new EntrySettings(settings), "Date");
         DocBlockBorder.Visibility = docBlockVisible ? Visibility.Visible : Visibility.Collapsed;
 
         // --- Header: Party block ---
-        PartyBlockBorder.Visibility = settings.IsVisible("Party") ? Visibility.Visible : Visibility.Collapsed;
+        PartyBlockBorder.Visibility = IsFieldVisible(new EntrySettings(settings), "Party") ? Visibility.Visible : Visibility.Collapsed;
 
         // Retail mode swaps the reference, other and info blocks for the patient panel and gives
         // the party block all remaining header width.
         if (_isRetailMode)
         {
-            var showPatientCode = settings.IsVisible("PatientCode");
-            var showPatientMobile = settings.IsVisible("PatientMobile");
-            var showPatientName = settings.IsVisible("PatientName");
-            var showPatientPlace = settings.IsVisible("PatientPlace");
-            var showPatientEmail = settings.IsVisible("PatientEmail");
-            var showDoctorName = settings.IsVisible("DoctorName");
+            var showPatientCode = IsFieldVisible(new EntrySettings(settings), "PatientCode");
+            var showPatientMobile = IsFieldVisible(new EntrySettings(settings), "PatientMobile");
+            var showPatientName = IsFieldVisible(new EntrySettings(settings), "PatientName");
+            var showPatientPlace = IsFieldVisible(new EntrySettings(settings), "PatientPlace");
+            var showPatientEmail = IsFieldVisible(new EntrySettings(settings), "PatientEmail");
+            var showDoctorName = IsFieldVisible(new EntrySettings(settings), "DoctorName");
 
             SetHeaderFieldVisible(PatientCodeLabel, PatientCodeText, showPatientCode);
             SetHeaderFieldVisible(PatientMobileLabel, PatientMobileText, showPatientMobile);
@@ -94,17 +92,17 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
         {
             // Only non-retail notes carry a reason and a source invoice reference, so these fields
             // are toggled here and not in retail mode.
-            TransactionEntryLiveSettings.SetHeaderFieldVisible(ReasonLabel, ReasonText, settings.IsVisible("Reason"));
-            TransactionEntryLiveSettings.SetHeaderFieldVisible(SourceInvoiceLabel, SourceInvoiceNoText, settings.IsVisible("SourceInvoiceNo"));
-            TransactionEntryLiveSettings.SetHeaderFieldVisible(SourceInvoiceDateLabel, SourceInvoiceDateText, settings.IsVisible("SourceInvoiceDate"));
-            var refsBlockVisible = settings.IsVisible("Reason") ||
-                                   settings.IsVisible("SourceInvoiceNo") ||
-                                   settings.IsVisible("SourceInvoiceDate");
+            TransactionEntryLiveSettings.SetHeaderFieldVisible(ReasonLabel, ReasonText, IsFieldVisible(new EntrySettings(settings), "Reason"));
+            TransactionEntryLiveSettings.SetHeaderFieldVisible(SourceInvoiceLabel, SourceInvoiceNoText, IsFieldVisible(new EntrySettings(settings), "SourceInvoiceNo"));
+            TransactionEntryLiveSettings.SetHeaderFieldVisible(SourceInvoiceDateLabel, SourceInvoiceDateText, IsFieldVisible(new EntrySettings(settings), "SourceInvoiceDate"));
+            var refsBlockVisible = IsFieldVisible(new EntrySettings(settings), "Reason") ||
+                                   IsFieldVisible(new EntrySettings(settings), "SourceInvoiceNo") ||
+                                   IsFieldVisible(new EntrySettings(settings), "SourceInvoiceDate");
             RefsBlockBorder.Visibility = refsBlockVisible ? Visibility.Visible : Visibility.Collapsed;
         }
 
         // --- Footer: Remarks ---
-        if (!settings.IsVisible("Remarks"))
+        if (!IsFieldVisible(new EntrySettings(settings), "Remarks"))
         {
             // Remarks are only ever hidden here; nothing in this method shows them again once a
             // setting has collapsed them.

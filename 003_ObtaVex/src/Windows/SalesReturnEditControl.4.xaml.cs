@@ -9,8 +9,6 @@ using ObtaVex.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
-using ObtaVex.Helpers;
-using ObtaVex.Messages;
 using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.ViewModels;

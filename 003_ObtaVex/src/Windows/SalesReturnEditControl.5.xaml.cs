@@ -543,7 +543,7 @@ namespace ObtaVex.Windows
                 SettingsScreenKey,
                 _currentDocumentId,
                 null,
-                forceDialog: true);
+                showMessages: true);
         }
 
         private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -555,8 +555,8 @@ namespace ObtaVex.Windows
                 SettingsScreenKey,
                 _currentDocumentId,
                 null,
-                forceDialog: true,
-                owner: this);
+                showMessages: true,
+                context: this);
         }
 
         private async void Export_Click(object sender, RoutedEventArgs e)
@@ -700,7 +700,7 @@ namespace ObtaVex.Windows
             {
                 ApplyDefaultRetailCashParty();
                 ApplyDefaultRetailDoctor();
-                EnsureRetailPaymentPanel(force: true);
+                EnsureRetailPaymentPanel(resetToCashFirst: true);
             }
             UpdatePartyInfoDisplay();
             _entryDirty = false;

@@ -1,4 +1,3 @@
-using ObtaVex.Dialogs;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -12,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Helpers;
 using ObtaVex.Controls;
 using Npgsql;
 using Dapper;
@@ -21,7 +19,7 @@ namespace ObtaVex.Windows
 {
     public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraftProvider, ITransactionPostingSource
     {
-        private async void SaveEntryAsync()
+        private async void Save_Click(object sender, RoutedEventArgs e)
         {
             // Guards against re-entry: a second Save (double click or shortcut) while the first is
             // still awaiting returns at once instead of writing the return twice.

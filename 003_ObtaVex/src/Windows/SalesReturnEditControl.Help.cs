@@ -243,9 +243,9 @@ public partial class SalesReturnEditControl
             var selected = selSvc.ShowSelectionWindow(
                 InventoryLabelSettings.SelectBatchTitle + " (Enter=select, Double-click=bill detail for sold)",
                 options.Cast<object>(),
-                requestedKey: string.IsNullOrWhiteSpace(item.BatchNo) ? null : item.BatchNo.Trim(),
+                initialSearchText: string.IsNullOrWhiteSpace(item.BatchNo) ? null : item.BatchNo.Trim(),
                 quickFilters: quickFilters,
-                onShowDetail: detailItem =>
+                onItemDoubleClickDetails: detailItem =>
                 {
                     // Bill detail opens only for sold batches in party mode; in retail mode
                     // partyId is zero, so double-click does nothing there.
@@ -256,8 +256,8 @@ public partial class SalesReturnEditControl
                         await ShowSoldInvoiceDetailsForBatchAsync(partyId, item.ProductId, pick.BatchNo, item.ProductName),
                         DispatcherPriority.Background);
                 },
-                columnsType: typeof(ReturnBatchPickOption),
-                columnsTypeKey: $"ReturnBatch_{item.ProductId}") as ReturnBatchPickOption;
+                entityType: typeof(ReturnBatchPickOption),
+                selectionMemoryKey: $"ReturnBatch_{item.ProductId}") as ReturnBatchPickOption;
 
             if (selected != null)
             {
@@ -357,8 +357,8 @@ public partial class SalesReturnEditControl
         var theme = new ThemeService();
         using var selectionContext = CreateSelectionContext();
         var selSvc = new MasterSelectionService(selectionContext, theme);
-        selSvc.ShowSelectionWindow(subtitle, lines.Cast<object>(), columnsType: typeof(SoldInvoiceLineDetail),
-            columnsTypeKey: "SoldInvoiceLineDetail");
+        selSvc.ShowSelectionWindow(subtitle, lines.Cast<object>(), entityType: typeof(SoldInvoiceLineDetail),
+            settingsKey: "SoldInvoiceLineDetail");
     }
 
     private void InsertNewRowAndOpenProductHelp()

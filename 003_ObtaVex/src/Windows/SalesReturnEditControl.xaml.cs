@@ -11,16 +11,10 @@ using System.Windows.Threading;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.GstInput;
-using ObtaVex.Models.PartyInbox;
 using ObtaVex.Models.Enums;
 using ObtaVex.Services;
-using ObtaVex.Services.Importing.StockReconciliation;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.ViewModels;
-using ObtaVex.ViewModels.Interfaces;
-using ObtaVex.Services.TabSessions;
-using ObtaVex.Services.UI;
 using Microsoft.Win32;
 using ObtaVex.Models.DTOs.EntryDrafts;
 
@@ -292,10 +286,10 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
                 payload.Items.Select(line =>
                 {
                     // A missing or unrecognised disposition name from the draft falls back to
-                    // FreshSale instead of failing the whole restore.
+                    // Salable instead of failing the whole restore.
                     if (!Enum.TryParse<SalesReturnDisposition>(line.Disposition, out var disposition))
                     {
-                        disposition = SalesReturnDisposition.FreshSale;
+                        disposition = SalesReturnDisposition.Salable;
                     }
 
                     var vm = new SalesReturnItemViewModel
@@ -490,15 +484,15 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
         {
             if (!string.IsNullOrWhiteSpace(PatientCodeText.Text))
             {
-                ResolveRetailPatient(RetailPatientLookupField.Code, PatientCodeText.Text, showValidation: false);
+                ResolveRetailPatient(RetailPatientLookupField.Code, PatientCodeText.Text, allowPicker: false);
             }
             else if (!string.IsNullOrWhiteSpace(PatientMobileText.Text))
             {
-                ResolveRetailPatient(RetailPatientLookupField.Mobile, PatientMobileText.Text, showValidation: false);
+                ResolveRetailPatient(RetailPatientLookupField.Mobile, PatientMobileText.Text, allowPicker: false);
             }
             else if (!string.IsNullOrWhiteSpace(PatientNameText.Text))
             {
-                ResolveRetailPatient(RetailPatientLookupField.Name, PatientNameText.Text, showValidation: false);
+                ResolveRetailPatient(RetailPatientLookupField.Name, PatientNameText.Text, allowPicker: false);
             }
         }
 

@@ -14,10 +14,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using ObtaVex.Controls;
 using ObtaVex.Data;
-using ObtaVex.Data.Masters;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.PharmaX;
 using ObtaVex.Printing.Contracts;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
@@ -380,7 +378,7 @@ namespace ObtaVex.Windows
                 GetCurrentRowIndex,
                 ApplyHistoryRowToLine,
                 EntryHistoryContext.SalesOrReturn,
-                settingsScreenKey: SettingsScreenKey);
+                screenKey: SettingsScreenKey);
 
             // With a party already picked, as when a saved note is opened, the panel loads at once
             // instead of waiting for a party change.

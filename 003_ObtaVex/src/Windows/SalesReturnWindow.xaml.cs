@@ -12,8 +12,6 @@ using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
-using ObtaVex.Windows.Helpers;
-using ObtaVex.Shell;
 
 namespace ObtaVex.Windows
 {
@@ -104,8 +102,8 @@ namespace ObtaVex.Windows
                                 cn => cn.PartyId,
                                 cn => cn.NoteDate,
                                 partyIdsFilter,
-                                range.FromDate,
-                                range.ToDate),
+                                range.From,
+                                range.To),
                             cn => cn.DocumentSeriesId,
                             ListStorageKey)
                         .OrderByDescending(cn => cn.NoteDate)

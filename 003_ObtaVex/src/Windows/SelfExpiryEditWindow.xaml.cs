@@ -307,11 +307,11 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            _entryMode = choice == ThreeChoiceDialog.Choice.Option1
-                ? StockAdjustmentEntryMode.ManualEntry
+            _entryMode = choice == ThreeChoiceDialog.Choice.Primary
+                ? StockAdjustmentEntryMode.Manual
                 : StockAdjustmentEntryMode.AutoGenerate;
             _modeChosen = true;
-            EntryModeText.Text = _entryMode == StockAdjustmentEntryMode.ManualEntry ? "Manual" : "Auto Fetch";
+            EntryModeText.Text = _entryMode == StockAdjustmentEntryMode.Manual ? "Manual" : "Auto Fetch";
         }
 
         private void ApplyModeUi()
@@ -409,7 +409,7 @@ namespace ObtaVex.Windows
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             AddLineButton.Visibility = HeaderVisible("AddLine") &&
-                                       _entryMode == StockAdjustmentEntryMode.ManualEntry && !_isEditMode
+                                       _entryMode == StockAdjustmentEntryMode.Manual && !_isEditMode
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             FilterBlockBorder.Visibility = HeaderVisible("Company") ||
@@ -520,7 +520,7 @@ namespace ObtaVex.Windows
         {
             // In manual mode an empty grid has nothing to focus, so leaving the header opens the
             // product picker instead.
-            if (_items.Count == 0 && !_isEditMode && _entryMode == StockAdjustmentEntryMode.ManualEntry)
+            if (_items.Count == 0 && !_isEditMode && _entryMode == StockAdjustmentEntryMode.Manual)
             {
                 AddManualLine();
                 return;
@@ -553,7 +553,7 @@ namespace ObtaVex.Windows
                     FocusGridCell,
                     () =>
                     {
-                        if (_entryMode == StockAdjustmentEntryMode.ManualEntry && !_isEditMode)
+                        if (_entryMode == StockAdjustmentEntryMode.Manual && !_isEditMode)
                         {
                             AddManualLine();
                         }
@@ -576,7 +576,7 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            if (e.Key == Key.F1 && _entryMode == StockAdjustmentEntryMode.ManualEntry && !_isEditMode)
+            if (e.Key == Key.F1 && _entryMode == StockAdjustmentEntryMode.Manual && !_isEditMode)
             {
                 e.Handled = true;
                 AddManualLine();
@@ -848,7 +848,7 @@ namespace ObtaVex.Windows
         {
             // _isHelpWindowOpen stops F1, Enter and the Add Line button from opening a second
             // selection window while one is already showing.
-            if (_isEditMode || _entryMode != StockAdjustmentEntryMode.ManualEntry || _isHelpWindowOpen)
+            if (_isEditMode || _entryMode != StockAdjustmentEntryMode.Manual || _isHelpWindowOpen)
             {
                 return;
             }
@@ -873,10 +873,10 @@ namespace ObtaVex.Windows
                 // stock comes in through Fetch instead.
                 var batches = _salesEntryDataBridge.GetStockBatchesForProduct(
                     selected.Id,
-                    inStockOnly: true,
-                    mrp: null,
-                    includeZeroStock: false,
-                    includeExpired: false);
+                    allowNegative: true,
+                    productSnapshot: null,
+                    forSalesBilling: false,
+                    includeLocked: false);
 
                 StockBatch? batch = null;
                 // A single batch is taken without prompting. No batch at all aborts with a message
@@ -892,8 +892,8 @@ namespace ObtaVex.Windows
                         batches.Cast<object>(),
                         quickFilters: StockBatchHelpSettings.CreateQuickFilters(),
                         entityType: typeof(StockBatch),
-                        entityTypeName: "StockBatch",
-                        settingsKey: $"StockBatch_{selected.Id}") as StockBatch;
+                        settingsKey: "StockBatch",
+                        selectionMemoryKey: $"StockBatch_{selected.Id}") as StockBatch;
                     if (batch == null)
                     {
                         return;
@@ -1112,7 +1112,7 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            TransactionEntryPostSaveHelper.TryPrintDocument("SelfExpiryEntry", _currentDocumentId, null, silent: true);
+            TransactionEntryPostSaveHelper.TryPrintDocument("SelfExpiryEntry", _currentDocumentId, null, showMessages: true);
         }
 
         private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -1126,8 +1126,8 @@ namespace ObtaVex.Windows
                 "SelfExpiryEntry",
                 _currentDocumentId,
                 null,
-                silent: true,
-                ownerWindow: this);
+                showMessages: true,
+                context: this);
         }
 
         private async void Export_Click(object sender, RoutedEventArgs e)

@@ -400,7 +400,7 @@ namespace ObtaVex.Windows
             var selectedBusinessMode = (BusinessModeCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
             // An unparsable or missing tag is saved as RetailMedical.
             if (!Enum.TryParse(selectedBusinessMode, true, out ClientBusinessMode businessMode))
-                businessMode = ClientBusinessMode.RetailMedical;
+                businessMode = ClientBusinessMode.Retail;
             ClientBusinessProfileService.Save(businessMode);
 
             if (_settingsService != null)

@@ -244,7 +244,7 @@ namespace ObtaVex.Windows
                         UpdateStatus("State created successfully");
                         FocusDataGrid();
                     },
-                    onCancelCallback: () => {
+                    onCloseCallback: () => {
                         FocusDataGrid();
                     }
                 );
@@ -303,7 +303,7 @@ namespace ObtaVex.Windows
                         UpdateStatus("State updated successfully");
                         FocusDataGrid();
                     },
-                    onCancelCallback: () => {
+                    onCloseCallback: () => {
                         FocusDataGrid();
                     }
                 );

@@ -297,7 +297,7 @@ namespace ObtaVex.Windows
                 return;
             }
 
-            _entryMode = choice == ThreeChoiceDialog.Choice.First
+            _entryMode = choice == ThreeChoiceDialog.Choice.Primary
                 ? StockAdjustmentEntryMode.Manual
                 : StockAdjustmentEntryMode.AutoGenerate;
             _modeChosen = true;
@@ -555,18 +555,18 @@ namespace ObtaVex.Windows
             StockFilterCombo.ItemsSource = new List<FilterOption>
             {
                 new() { Value = (int)StockAdjustmentQtyFilter.All, Label = "All" },
-                new() { Value = (int)StockAdjustmentQtyFilter.NonZero, Label = "Stock ≠ 0" },
+                new() { Value = (int)StockAdjustmentQtyFilter.NotZero, Label = "Stock ≠ 0" },
                 new() { Value = (int)StockAdjustmentQtyFilter.Negative, Label = "Stock < 0" },
                 new() { Value = (int)StockAdjustmentQtyFilter.Positive, Label = "Stock > 0" },
-                new() { Value = (int)StockAdjustmentQtyFilter.ZeroOnly, Label = "Stock = 0" }
+                new() { Value = (int)StockAdjustmentQtyFilter.Zero, Label = "Stock = 0" }
             };
             StockFilterCombo.SelectedIndex = 0;
 
             BatchLifeCombo.ItemsSource = new List<FilterOption>
             {
                 new() { Value = (int)StockAdjustmentBatchFilter.All, Label = "All batches" },
-                new() { Value = (int)StockAdjustmentBatchFilter.ExpiredOnly, Label = "Expired" },
-                new() { Value = (int)StockAdjustmentBatchFilter.LiveOnly, Label = "Live" }
+                new() { Value = (int)StockAdjustmentBatchFilter.Expired, Label = "Expired" },
+                new() { Value = (int)StockAdjustmentBatchFilter.Live, Label = "Live" }
             };
             BatchLifeCombo.SelectedIndex = 0;
 
@@ -827,7 +827,7 @@ namespace ObtaVex.Windows
 
                 var batches = _salesEntryDataBridge.GetStockBatchesForProduct(
                     selected.Id,
-                    includeZeroStock: true);
+                    allowNegative: true);
                 // One batch is taken without asking; none stops with a message, so a line is never
                 // added without a batch.
                 StockBatch? batch = null;
@@ -931,7 +931,7 @@ namespace ObtaVex.Windows
             var header = e.Column.Header?.ToString() ?? string.Empty;
             if (header is "RackQty" or "Rack Qty" or "Rate")
             {
-                TransactionFieldInputHelper.PrepareGridEditorTextBox(tb, selectAll: false);
+                TransactionFieldInputHelper.PrepareGridEditorTextBox(tb, isDateColumn: false);
             }
         }
 
@@ -1117,7 +1117,7 @@ namespace ObtaVex.Windows
             TransactionEntryPostSaveHelper.TryPreviewDocument(
                 TransactionEntryDraftScreenKeys.StockAdjustment,
                 _currentDocumentId,
-                owner: this);
+                context: this);
         }
 
         private async void Export_Click(object sender, RoutedEventArgs e)

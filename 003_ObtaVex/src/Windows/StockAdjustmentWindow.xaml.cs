@@ -138,13 +138,13 @@ namespace ObtaVex.Windows
                     _databaseManager,
                     _transactionEngine,
                     false,
-                    onSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus("Stock adjustment saved");
                         FocusListSearch();
                     },
-                    onFocusListSearch: FocusListSearch),
+                    onCloseCallback: FocusListSearch),
                 (control, draft) =>
                 {
                     // The restorer receives the base control type, so the draft is restored only
@@ -178,13 +178,13 @@ namespace ObtaVex.Windows
                 }
 
                 var control = new StockAdjustmentEditControl(entry, _databaseManager, _transactionEngine, true,
-                    onSaved: () =>
+                    onSaveCallback: () =>
                     {
                         LoadListData();
                         UpdateListStatus("Stock adjustment updated");
                         FocusListSearch();
                     },
-                    onFocusListSearch: FocusListSearch);
+                    onCloseCallback: FocusListSearch);
 
                 OpenEntryWindow($"Edit Stock Adjustment - {entry.EntryNo}", control);
             }

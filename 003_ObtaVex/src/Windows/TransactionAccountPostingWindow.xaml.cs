@@ -46,7 +46,7 @@ namespace ObtaVex.Windows
             // Adjustments appear only for purchase or sales documents that carry a bill number.
             // The tab is hidden otherwise, even when postings exist.
             var showAdjustments = !string.IsNullOrWhiteSpace(_request.BillNo)
-                && _request.DocumentType is DocumentType.Purchase or DocumentType.Sales;
+                && _request.DocumentType is DocumentType.PurchaseInvoice or DocumentType.SalesInvoice;
             if (!showAdjustments)
             {
                 AdjustmentsTab.Visibility = System.Windows.Visibility.Collapsed;

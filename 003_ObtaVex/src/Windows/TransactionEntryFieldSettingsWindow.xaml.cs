@@ -187,9 +187,9 @@ public partial class TransactionEntryFieldSettingsWindow : Window
         // These range patterns depend on the declaration order of TransactionEntryProfile.
         // Reordering the enum changes which tabs appear.
         var showMarginPreview = profile is >= TransactionEntryProfile.PurchaseInvoice
-            and <= TransactionEntryProfile.OpeningBalance;
+            and <= TransactionEntryProfile.PurchaseOrder;
         var showPartyOrderHistory = isRetailInvoice
-            || profile is >= TransactionEntryProfile.SalesInvoice and <= TransactionEntryProfile.RetailSalesReturn;
+            || profile is >= TransactionEntryProfile.SalesInvoice and <= TransactionEntryProfile.SalesQuotation;
 
         RetailSettingsTab.Visibility = isRetailInvoice ? Visibility.Visible : Visibility.Collapsed;
         PurchaseMarginTab.Visibility = showMarginPreview ? Visibility.Visible : Visibility.Collapsed;

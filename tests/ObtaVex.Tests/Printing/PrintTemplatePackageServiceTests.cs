@@ -63,7 +63,7 @@ public sealed class PrintTemplatePackageServiceTests : IDisposable
 
         Assert.False(result.IsValid);
         Assert.Equal(
-            ["manifest.document-type", "manifest.minimum-app-version", "element.binding"],
+            ["manifest.unsupportedDocumentType", "manifest.minimumAppVersion", "layout.unknownBinding"],
             result.Issues.Where(issue => issue.Severity == PrintTemplateIssueSeverity.Error).Select(issue => issue.Code));
     }
 
@@ -76,7 +76,7 @@ public sealed class PrintTemplatePackageServiceTests : IDisposable
         var result = _packages.Validate(manifest, layout, null);
 
         Assert.True(result.IsValid);
-        Assert.Contains(result.Issues, issue => issue.Code == "element.outside-band");
+        Assert.Contains(result.Issues, issue => issue.Code == "layout.elementOverflow");
     }
 
     [Fact]
@@ -85,13 +85,13 @@ public sealed class PrintTemplatePackageServiceTests : IDisposable
         var escaping = Path.Combine(_folder, "escaping.ptprint");
         using (var archive = ZipFile.Open(escaping, ZipArchiveMode.Create))
             archive.CreateEntry("../manifest.json");
-        Assert.Contains(_packages.Validate(escaping).Issues, issue => issue.Code == "package.unsafe-path");
+        Assert.Contains(_packages.Validate(escaping).Issues, issue => issue.Code == "package.unsafePath");
         Assert.Throws<InvalidDataException>(() => _packages.Read(escaping));
 
         var (manifest, layout) = Template(PrintDocumentType.SalesInvoice);
         var crowded = Path.Combine(_folder, "crowded.ptprint");
         _packages.Write(crowded, manifest, layout, new Dictionary<string, byte[]> { ["a.png"] = [1], ["b.png"] = [2] });
         var result = _packages.Validate(crowded, new PrintTemplateValidationOptions { MaximumEntryCount = 3 });
-        Assert.Equal("package.too-many-entries", Assert.Single(result.Issues).Code);
+        Assert.Equal("package.tooManyEntries", Assert.Single(result.Issues).Code);
     }
 }

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using ObtaVex.Models.Enums;
-using ObtaVex.Services.Runtime;
-using ObtaVex.Services.Library;
-using ObtaVex.Services.Transactions;
 
 namespace ObtaVex.Models.DTOs;
 

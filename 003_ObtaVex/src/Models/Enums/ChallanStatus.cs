@@ -7,5 +7,6 @@ public enum ChallanStatus
 {
     Open = 0,
     PartiallyConverted = 1,
-    Converted = 2
+    Converted = 2,
+    Cancelled = 3
 }

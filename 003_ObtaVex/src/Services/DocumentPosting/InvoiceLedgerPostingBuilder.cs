@@ -234,7 +234,7 @@ public sealed class InvoiceLedgerPostingBuilder
         {
             PostSignedLevy(postings, postingDate, voucherType, voucherId, voucherNo,
                 "TCS", levyAccounts,
-                isReturn ? SystemLedgerRole.TcsTdsReceivableAccount : SystemLedgerRole.TcsTdsRecoverableAccount,
+                isReturn ? SystemLedgerRole.TcsReceivableAccount : SystemLedgerRole.TcsPayableAccount,
                 levies.Tcs, narration, isSalesSide: true, isReturn: isReturn);
         }
 
@@ -356,7 +356,7 @@ public sealed class InvoiceLedgerPostingBuilder
         {
             PostSignedLevy(postings, postingDate, voucherType, voucherId, voucherNo,
                 "TCS", levyAccounts,
-                isReturn ? SystemLedgerRole.TcsTdsRecoverableAccount : SystemLedgerRole.TcsTdsReceivableAccount,
+                isReturn ? SystemLedgerRole.TcsPayableAccount : SystemLedgerRole.TcsReceivableAccount,
                 levies.Tcs, narration, isSalesSide: false, isReturn: isReturn);
         }
 

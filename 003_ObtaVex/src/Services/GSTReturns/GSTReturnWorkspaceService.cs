@@ -5,8 +5,6 @@ using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
-using ObtaVex.Models.Transactions;
-using ObtaVex.Services.Returns;
 
 namespace ObtaVex.Services.GSTReturns;
 

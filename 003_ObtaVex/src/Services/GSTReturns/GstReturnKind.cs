@@ -8,5 +8,6 @@ public enum GstReturnKind
     Gstr2,
     Gstr4Annual,
     Gstr9,
-    Gstr4Quarterly
+    Gstr4Quarterly,
+    Gstr9C
 }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace ObtaVex.Services.GSTReturns;
 
 /// <summary>Official government filing templates under <c>Config/GST/Templates/</c>.</summary>

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using ObtaVex.Data;
 using ObtaVex.Models.DTOs;
@@ -64,4 +65,39 @@ public interface IDatabaseManager
     /// Raised after <see cref="SwitchActiveYear"/> completes (UI banners, header labels).
     /// </summary>
     event EventHandler<FinancialYearInfo>? ActiveYearChanged;
+
+    /// <summary>
+    /// Ids of every row of one master list, active or not, for bulk selection. Read through
+    /// <see cref="GetMasterContext"/>, so every manager answers from its own master database.
+    /// </summary>
+    async Task<List<int>> GetMasterEntityIds(BulkMasterKind kind)
+    {
+        await using var master = GetMasterContext();
+        return kind switch
+        {
+            BulkMasterKind.Party => await master.Parties.AsNoTracking().Select(p => p.Id).ToListAsync(),
+            BulkMasterKind.Product => await master.Products.AsNoTracking().Select(p => p.Id).ToListAsync(),
+            BulkMasterKind.LedgerAccountGroup => await master.LedgerAccountGroups.AsNoTracking().Select(g => g.Id).ToListAsync(),
+            BulkMasterKind.LedgerGroup => await master.LedgerGroups.AsNoTracking().Select(g => g.Id).ToListAsync(),
+            BulkMasterKind.Area => await master.Areas.AsNoTracking().Select(a => a.Id).ToListAsync(),
+            BulkMasterKind.City => await master.Cities.AsNoTracking().Select(c => c.Id).ToListAsync(),
+            BulkMasterKind.State => await master.States.AsNoTracking().Select(s => s.Id).ToListAsync(),
+            BulkMasterKind.Root => await master.Roots.AsNoTracking().Select(r => r.Id).ToListAsync(),
+            BulkMasterKind.Category => await master.Categories.AsNoTracking().Select(c => c.Id).ToListAsync(),
+            BulkMasterKind.Salesman => await master.Salesmen.AsNoTracking().Select(s => s.Id).ToListAsync(),
+            BulkMasterKind.DeliveryMan => await master.DeliveryMen.AsNoTracking().Select(d => d.Id).ToListAsync(),
+            BulkMasterKind.Transport => await master.Transports.AsNoTracking().Select(t => t.Id).ToListAsync(),
+            BulkMasterKind.CompanyDivision => await master.CompanyDivisions.AsNoTracking().Select(d => d.Id).ToListAsync(),
+            BulkMasterKind.MainCompany => await master.MainCompanies.AsNoTracking().Select(c => c.Id).ToListAsync(),
+            BulkMasterKind.ItemGroup => await master.ItemGroups.AsNoTracking().Select(g => g.Id).ToListAsync(),
+            BulkMasterKind.ItemCategory => await master.ItemCategories.AsNoTracking().Select(c => c.Id).ToListAsync(),
+            BulkMasterKind.DrugSalt => await master.DrugSalts.AsNoTracking().Select(d => d.Id).ToListAsync(),
+            BulkMasterKind.DrugSchedule => await master.DrugSchedules.AsNoTracking().Select(d => d.Id).ToListAsync(),
+            BulkMasterKind.HSN => await master.HSNs.AsNoTracking().Select(h => h.Id).ToListAsync(),
+            BulkMasterKind.Tax => await master.Taxes.AsNoTracking().Select(t => t.Id).ToListAsync(),
+            BulkMasterKind.RetailPatient => await master.RetailPatients.AsNoTracking().Select(p => p.Id).ToListAsync(),
+            BulkMasterKind.RetailDoctor => await master.RetailDoctors.AsNoTracking().Select(d => d.Id).ToListAsync(),
+            _ => new List<int>()
+        };
+    }
 }

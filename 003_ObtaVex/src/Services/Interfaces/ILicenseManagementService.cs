@@ -18,22 +18,22 @@ public interface ILicenseManagementService
     /// Each extension returns a success flag, the new expiry and a message for the user instead of
     /// throwing.
     /// </summary>
-    Task<(bool success, DateTime trialExpiryNew, string message)> ExtendTrialAsync();
-    Task<(bool success, DateTime gracePeriodExpiryNew, string message)> ExtendGracePeriodAsync();
-    Task<(bool success, DateTime licenseExpiryNew, string message)> ApplyVendorSecretExtensionAsync();
-    Task<(bool success, string message)> ActivateOnlineAsync(string clientCode, string activationKey);
-    Task<(bool success, string message)> ValidateOnlineAsync();
+    Task<(bool Success, DateTime NewExpiry, string Message)> ExtendTrialAsync();
+    Task<(bool Success, DateTime NewGraceEnd, string Message)> ExtendGracePeriodAsync();
+    Task<(bool Success, DateTime NewExpiry, string Message)> ApplyVendorSecretExtensionAsync();
+    Task<(bool Success, string Message)> ActivateOnlineAsync(string clientCode, string activationKey);
+    Task<(bool Success, string Message)> ValidateOnlineAsync();
     Task<IReadOnlyList<DeliveryUsageSnapshot>> GetDeliveryUsageAsync();
     /// <summary>Periodic online validation. Returns message when a call was attempted.</summary>
-    Task<(bool success, bool attempted, string message)> EnsurePeriodicOnlineValidationAsync();
-    Task<(bool success, DateTime licenseExpiryNew, string message)> ApplyRenewalCodeAsync(string code);
+    Task<(bool Attempted, bool Valid, string Message)> EnsurePeriodicOnlineValidationAsync();
+    Task<(bool Success, DateTime NewExpiry, string Message)> ApplyRenewalCodeAsync(string code);
     Task ActivateLicenseAsync(string clientName, string licenseKey, string edition);
     Task UpdateLicenseSettingsAsync(LicenseSettings settings);
     /// <summary>
     /// Login is checked against the user and the machine id, so session counts are kept per
     /// machine.
     /// </summary>
-    Task<(bool canLogin, string message)> CanUserLoginAsync(int userId, string machineId);
+    Task<(bool Allowed, string Message)> CanUserLoginAsync(int userId, string? machineId);
     /// <summary>
     /// excludeMachineId leaves out the caller's own machine, so a re-login is not counted twice.
     /// </summary>

@@ -1,5 +1,4 @@
 using System.Windows.Documents;
-using ObtaVex.Enums;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
 using Size = System.Windows.Size;

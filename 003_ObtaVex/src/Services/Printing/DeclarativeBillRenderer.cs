@@ -31,9 +31,9 @@ public sealed class DeclarativeBillRenderer
         {
             throw new InvalidOperationException($"Template '{package.Manifest.Name}' does not support {data.DocumentType}.");
         }
-        // A template marked Both accepts any trade mode. Otherwise the template's mode must match
+        // A template marked Any accepts any trade mode. Otherwise the template's mode must match
         // the bill's.
-        if (package.Manifest.TradeMode != PrintTradeMode.Both && package.Manifest.TradeMode != data.TradeMode)
+        if (package.Manifest.TradeMode != PrintTradeMode.Any && package.Manifest.TradeMode != data.TradeMode)
         {
             throw new InvalidOperationException($"Template '{package.Manifest.Name}' does not support {data.TradeMode} mode.");
         }
@@ -166,13 +166,13 @@ public sealed class DeclarativeBillRenderer
             }
             FrameworkElement? visual = element.Type switch
             {
-                PrintElementType.StaticText => CreateText(element, element.Text),
+                PrintElementType.Text => CreateText(element, element.Text),
                 PrintElementType.Field => CreateText(element, FormatValue(ResolveValue(data, element.Binding), element.Format)),
                 PrintElementType.PageNumber => CreateText(element, $"Page {pageIndex + 1} of {pageCount}"),
                 PrintElementType.Rectangle => CreateRectangle(element),
                 PrintElementType.Line => CreateLine(element),
                 PrintElementType.Image => CreateImage(element, package, ResolveValue(data, element.Binding)),
-                PrintElementType.Qr => CreateQrCode(element, ResolveValue(data, element.Binding)),
+                PrintElementType.QrCode => CreateQrCode(element, ResolveValue(data, element.Binding)),
                 PrintElementType.Table when ReferenceEquals(element, itemTable) => CreateTable(element, pageLines, rowCapacity),
                 _ => null
             };
@@ -413,7 +413,7 @@ public sealed class DeclarativeBillRenderer
     {
         var minimum = ToDip(element.HeightMm);
         // Non-text elements always keep exactly their template height.
-        if (element.Type is not (PrintElementType.StaticText or PrintElementType.Field or PrintElementType.PageNumber))
+        if (element.Type is not (PrintElementType.Text or PrintElementType.Field or PrintElementType.PageNumber))
         {
             return minimum;
         }
@@ -534,12 +534,12 @@ public sealed class DeclarativeBillRenderer
     {
         var size = page.Size switch
         {
-            PrintPaperSize.A4Portrait => (210m, 297m),
-            PrintPaperSize.A5Landscape => (148m, 210m),
+            PrintPaperSize.A4 => (210m, 297m),
+            PrintPaperSize.A5 => (148m, 210m),
             PrintPaperSize.Letter => (215.9m, 279.4m),
             PrintPaperSize.Legal => (215.9m, 355.6m),
-            PrintPaperSize.Thermal58 => (58m, 500m),
-            PrintPaperSize.Thermal80 => (80m, 500m),
+            PrintPaperSize.Thermal58Mm => (58m, 500m),
+            PrintPaperSize.Thermal80Mm => (80m, 500m),
             PrintPaperSize.Custom => (page.CustomWidthMm ?? 210m, page.CustomHeightMm ?? 297m),
             _ => (210m, 297m)
         };
@@ -550,7 +550,7 @@ public sealed class DeclarativeBillRenderer
         }
         // The half-page height applies only to A4 portrait. Because it runs after the orientation
         // swap, it always overrides the final height.
-        if (page.Portion == PrintPagePortion.TopHalf && page.Size == PrintPaperSize.A4Portrait)
+        if (page.Portion == PrintPagePortion.HalfPage && page.Size == PrintPaperSize.A4)
         {
             size.Item2 = 148.5m;
         }

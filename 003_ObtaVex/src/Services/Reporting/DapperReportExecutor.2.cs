@@ -16,7 +16,7 @@ public sealed partial class DapperReportExecutor
     /// Despite the name, this serves all seven daily summary keys, purchases, returns, receipts,
     /// payments and the combined view included.
     /// </summary>
-    public async Task<List<DailySalesSummaryRow>> ExecuteDailySalesSummaryAsync(
+    public async Task<List<DailySalesSummaryRow>> LoadDailyDateSummaryAsync(
         string reportKey,
         ReportQueryParameters parameters,
         CancellationToken cancellationToken = default)
@@ -76,7 +76,7 @@ public sealed partial class DapperReportExecutor
     /// Rows come from the same stock row shape as batch stock, so both share one mapper; only the
     /// expiry cutoff differs.
     /// </summary>
-    public async IAsyncEnumerable<ReportDisplayRow> StreamExpiredStockDetailAsync(
+    public async IAsyncEnumerable<ReportDisplayRow> StreamExpiredStockAsync(
         ReportQueryParameters parameters,
         DateTime expiryUpto,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -86,53 +86,6 @@ public sealed partial class DapperReportExecutor
         await foreach (var row in StreamQueryAsync<StockReportSqlRow>(sql, queryParameters, cancellationToken))
         {
             yield return MapStockReportRow(row);
-        }
-    }
-
-    public async IAsyncEnumerable<ReportDisplayRow> StreamDailyInvoiceDetailAsync(
-        ReportQueryParameters parameters,
-        [EnumeratorCancellation] CancellationToken cancellationToken = default)
-    {
-        var (sql, queryParameters) = DailyInvoiceDetailSqlBuilder.BuildQuery(parameters);
-
-        await foreach (var row in StreamQueryAsync<InvoiceDetailSqlRow>(sql, queryParameters, cancellationToken))
-        {
-            // Invoice detail fills only the cash amount; both bill counts and the credit amount
-            // are always zero.
-            yield return new ReportDisplayRow
-            {
-                BillNumber = row.BillNumber,
-                Date = row.Date,
-                PartyOrUnitName = row.PartyOrUnitName,
-                CashBillCount = 0,
-                CashAmount = row.EntryType == "Salesreturn" ? -row.Total : row.Total,
-                CreditBillCount = 0,
-                CreditAmount = 0d
-            };
-        }
-    }
-
-    public async IAsyncEnumerable<ReportDisplayRow> StreamInvoiceDetailAsync(
-        ReportQueryParameters parameters,
-        [EnumeratorCancellation] CancellationToken cancellationToken = default)
-    {
-        var (sql, queryParameters) = InvoiceDetailSqlBuilder.BuildQuery(parameters);
-
-        await foreach (var row in StreamQueryAsync<InvoiceDetailSqlRow>(sql, queryParameters, cancellationToken))
-        {
-            yield return new ReportDisplayRow
-            {
-                BillNumber = row.BillNumber,
-                Date = row.Date,
-                PartyOrUnitName = row.PartyOrUnitName,
-                CashBillCount = 0,
-                CashAmount = Math.Round(
-                    row.Total,
-                    parameters.Preferences.SaveDecimalPoints,
-                    MidpointRounding.AwayFromZero),
-                CreditBillCount = 0,
-                CreditAmount = 0d
-            };
         }
     }
 }

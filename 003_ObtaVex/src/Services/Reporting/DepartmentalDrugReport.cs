@@ -2,7 +2,6 @@ using Dapper;
 
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
-using ObtaVex.Helpers;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
 using System.Data;

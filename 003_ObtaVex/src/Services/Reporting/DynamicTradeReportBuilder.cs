@@ -59,7 +59,7 @@ public sealed class DynamicTradeReportBuilder
 
     internal static IEnumerable<Source> Sources(ReportRunOptions o)
     {
-        bool bills = o.DynamicTrade.Documents != TradeDocuments.ChallansOnly, challans = o.DynamicTrade.Documents != TradeDocuments.BillsOnly;
+        bool bills = o.DynamicTrade.Documents != TradeDocuments.ChallansOnly, challans = o.DynamicTrade.Documents != TradeDocuments.Bills;
         if (o.IncludeSales)
         {
             if (bills) yield return new Source("SalesInvoices", "SalesInvoiceItems", "SalesInvoiceId", "InvoiceDate", "InvoiceNo", "Sale", 1, SalesInvoice: true);

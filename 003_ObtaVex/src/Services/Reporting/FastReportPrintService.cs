@@ -68,7 +68,7 @@ public sealed class FastReportPrintService : IReportPrintService
             printerSettings.PreferLandscapeWhenNeeded,
             runOptions,
             printContextName,
-            reportMarginMm: printerSettings.ReportMarginMm,
+            marginMmOverride: printerSettings.ReportMarginMm,
             dataFontScale: printerSettings.ReportDataFontScale,
             headerFontScale: printerSettings.ReportHeaderFontScale);
 

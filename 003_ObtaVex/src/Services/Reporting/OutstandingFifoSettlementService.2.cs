@@ -35,7 +35,7 @@ public sealed partial class OutstandingFifoSettlementService
             throw new InvalidOperationException(
                 "FIFO apply requires today's active financial year. "
                 + "A historical as-of preview can omit later bill settlements.");
-        var selection = await ResolvePartyIdsAsync(preview.GroupId, preview.AccountId, token);
+        var selection = await LoadPartySelectionAsync(preview.AccountId, preview.GroupId, token);
         var partyIds = selection.Ids;
         using var year = _manager.GetUnfilteredYearContext();
         // Serializable isolation keeps the future-dated checks, the rebuild and the inserts
@@ -66,7 +66,7 @@ public sealed partial class OutstandingFifoSettlementService
 
         // The plan is rebuilt inside the same transaction from current data; only this rebuilt
         // copy is saved, never the links passed in.
-        var fresh = await BuildAsync(year, writableYear, preview.Payable,
+        var fresh = await PlanAsync(writableYear, year, preview.Payable,
             preview.GroupId, preview.AccountId, preview.AsOfDate, selection, token);
         // Comparing the parties and the link list item by item means any change in bill, voucher
         // or amount, or in their order, rejects the save instead of saving a different settlement

@@ -9,7 +9,7 @@ namespace ObtaVex.Services.Reporting;
 public sealed partial class OutstandingFifoSettlementService
 {
     public async Task<OutstandingFifoPlan> PlanAsync(FinancialYearReportScope fy, YearDbContext year, bool payable,
-        int? groupId, int? accountId, DateTime asOf, OutstandingReportParties parties, CancellationToken token)
+        int? groupId, int? accountId, DateTime asOf, PartySelection parties, CancellationToken token)
     {
         // Caps the as-of date at the year end and converts it to an exclusive bound one day later.
         // For example, an as-of date past a year ending on 31 Mar gives an endExclusive of 1 Apr,
@@ -100,7 +100,7 @@ public sealed partial class OutstandingFifoSettlementService
                     OutstandingFifoSource.Payment, 0)).ToListAsync(token)
             : new List<FifoVoucher>();
         var vouchers = receiptVouchers.Concat(paymentVouchers)
-            .Concat(await LoadOpenCreditNotesAsync(year, fy, endExclusive, payable, parties.OpenBalanceIds, ambiguousSkipMessages, token))
+            .Concat(await LoadCreditNoteVouchersAsync(fy, endExclusive, year, payable, parties.OpenBalanceIds, ambiguousSkipMessages, token))
             .OrderBy(v => v.Date).ThenBy(v => v.Source == OutstandingFifoSource.CreditNote).ThenBy(v => v.Id).ToList();
         // voucherCount has no ledger-posting filter, but the loaded lists do. The difference is
         // the number of vouchers dropped for lacking a matching party posting.

@@ -19,15 +19,15 @@ public sealed partial class OutstandingFifoSettlementService
         return fy;
     }
 
-    private sealed record PartySelection(int[] Ids, HashSet<int> OpenBalanceIds);
+    public sealed record PartySelection(int[] Ids, HashSet<int> OpenBalanceIds);
 
     public async Task<OutstandingFifoPlan> PreviewAsync(bool payable, int? groupId, int? accountId, DateTime asOf, CancellationToken token = default)
     {
         FinancialYearReportScope fy = EnsureWritableYear();
-        PartySelection parties = await ResolvePartyIdsAsync(groupId, accountId, token);
+        PartySelection parties = await LoadPartySelectionAsync(accountId, groupId, token);
         using YearDbContext year = _manager.GetUnfilteredYearContext();
         // asOf is cut to its date so any time of day on the same day gives the same plan.
-        return await BuildAsync(year, fy, payable, groupId, accountId, asOf.Date, parties, token);
+        return await PlanAsync(fy, year, payable, groupId, accountId, asOf.Date, parties, token);
     }
 
     private static OutstandingFifoPlan EmptyPlan(FinancialYearReportScope fy, bool payable, int? groupId, int? accountId, DateTime asOf, PartySelection parties)

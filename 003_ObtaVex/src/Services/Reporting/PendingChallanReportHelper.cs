@@ -97,10 +97,10 @@ public static class PendingChallanReportHelper
     /// Sums pending quantity, prorated free quantity and prorated amount per product. A null or
     /// empty productIds covers every product.
     /// </summary>
-    public static async Task<Dictionary<int, (decimal PendingQty, decimal PendingFree, decimal PendingAmount)>> GetPendingSalesByProductAsync(
+    public static async Task<Dictionary<int, (decimal Qty, decimal Free, decimal Amount)>> GetPendingSalesByProductAsync(
         YearDbContext year, DateTime from, DateTime to, IReadOnlyList<int>? productIds = null)
     {
-        var map = new Dictionary<int, (decimal PendingQty, decimal PendingFree, decimal PendingAmount)>();
+        var map = new Dictionary<int, (decimal Qty, decimal Free, decimal Amount)>();
         var q = year.SalesChallanItems.AsNoTracking()
             .Where(i => i.PendingQty > 0);
         if (productIds != null && productIds.Count > 0)
@@ -121,7 +121,7 @@ public static class PendingChallanReportHelper
                 cur = (0, 0, 0);
             // Each product key accumulates across all of its pending lines and challans, so the
             // map holds one entry per product.
-            map[r.ProductId] = (cur.PendingQty + out_, cur.PendingFree + r.FreeQty * ratio, cur.PendingAmount + r.Amount * ratio);
+            map[r.ProductId] = (cur.Qty + out_, cur.Free + r.FreeQty * ratio, cur.Amount + r.Amount * ratio);
         }
         return map;
     }
@@ -129,10 +129,10 @@ public static class PendingChallanReportHelper
     /// <summary>
     /// Purchase counterpart of the per-product sales totals, with the same filters and proration.
     /// </summary>
-    public static async Task<Dictionary<int, (decimal PendingQty, decimal PendingFree, decimal PendingAmount)>> GetPendingPurchaseByProductAsync(
+    public static async Task<Dictionary<int, (decimal Qty, decimal Free, decimal Amount)>> GetPendingPurchaseByProductAsync(
         YearDbContext year, DateTime from, DateTime to, IReadOnlyList<int>? productIds = null)
     {
-        var map = new Dictionary<int, (decimal PendingQty, decimal PendingFree, decimal PendingAmount)>();
+        var map = new Dictionary<int, (decimal Qty, decimal Free, decimal Amount)>();
         var q = year.PurchaseChallanItems.AsNoTracking()
             .Where(i => i.PendingQty > 0);
         if (productIds != null && productIds.Count > 0)
@@ -151,7 +151,7 @@ public static class PendingChallanReportHelper
             var ratio = r.Qty > 0 ? out_ / r.Qty : 1m;
             if (!map.TryGetValue(r.ProductId, out var cur))
                 cur = (0, 0, 0);
-            map[r.ProductId] = (cur.PendingQty + out_, cur.PendingFree + r.FreeQty * ratio, cur.PendingAmount + r.Amount * ratio);
+            map[r.ProductId] = (cur.Qty + out_, cur.Free + r.FreeQty * ratio, cur.Amount + r.Amount * ratio);
         }
         return map;
     }

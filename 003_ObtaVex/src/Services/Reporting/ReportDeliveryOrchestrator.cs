@@ -529,7 +529,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
         // An @username the resolver cannot map is passed on unchanged as the chat target.
         if (manual.StartsWith('@'))
         {
-            return _telegramChatResolver.ResolveChatId(null, manual) ?? manual;
+            return _telegramChatResolver.ResolveChatId(null, manual, null) ?? manual;
         }
 
         var digits = new string(manual.Where(char.IsDigit).ToArray());
@@ -552,7 +552,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
 
         // Any other text is offered to the resolver both as a chat ID and as a username, and is
         // used raw if neither matches.
-        return _telegramChatResolver.ResolveChatId(manual, manual) ?? manual;
+        return _telegramChatResolver.ResolveChatId(manual, manual, null) ?? manual;
     }
 
     private ReportTelegramSendResult SendTelegramSlice(
@@ -602,8 +602,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
                 recipients,
                 request.Subject,
                 body,
-                new[] { tempPdf },
-                isHtml: true);
+                new[] { tempPdf });
 
             if (result.Success)
             {

@@ -1,3 +1,4 @@
+using System.IO;
 using MailKit.Net.Smtp;
 using MimeKit;
 using ObtaVex.Models.DTOs;

@@ -216,7 +216,7 @@ public sealed class ReportFastReportDocumentBuilder
             {
                 for (int i = 0; i < visibleColumns.Count; i++)
                 {
-                    dataRow[$"Col{i}"] = ReportBindingHelper.FormatCellValue(row, visibleColumns[i], i, isFirst: i == 0);
+                    dataRow[$"Col{i}"] = ReportBindingHelper.FormatCellValue(row, visibleColumns[i], i, isFirstColumn: i == 0);
                 }
             }
 

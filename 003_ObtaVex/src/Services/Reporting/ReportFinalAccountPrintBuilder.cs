@@ -72,8 +72,7 @@ public static class ReportFinalAccountPrintBuilder
         List<ProfitLossEntry> pl = items.OfType<ProfitLossEntry>().ToList();
         return FinalAccountTFormBuilder.BuildTradingOrProfitLoss(
             pl.Where(e => string.Equals(e.Side, "Debit", StringComparison.OrdinalIgnoreCase)),
-            pl.Where(e => string.Equals(e.Side, "Credit", StringComparison.OrdinalIgnoreCase)),
-            expandHeads: true);
+            pl.Where(e => string.Equals(e.Side, "Credit", StringComparison.OrdinalIgnoreCase)));
     }
 
     private static void AppendFormatCaption(FlowDocument document, string reportKey, ReportRunOptions options)

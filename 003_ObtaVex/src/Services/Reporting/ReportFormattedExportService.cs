@@ -119,7 +119,7 @@ public sealed class ReportFormattedExportService
                 // The heading and total text comes from the first visible column only, so this
                 // path assumes at least one visible column exists. With no visible columns,
                 // visible[0] throws.
-                var labelText = ReportBindingHelper.FormatCellValue(row, visible[0], 0, withSuffix: true);
+                var labelText = ReportBindingHelper.FormatCellValue(row, visible[0], 0, isFirstColumn: true);
                 var labelCell = ws.Cell(r, 1);
                 labelCell.Value = labelText;
                 labelCell.Style.Font.Bold = true;
@@ -226,9 +226,9 @@ public sealed class ReportFormattedExportService
         string outputPath)
     {
         var builder = new ReportFastReportDocumentBuilder();
-        // The PDF is always laid out in landscape. Firm details and run options are not passed
-        // here, so the PDF has no firm header or subtitle.
-        using var report = builder.BuildReport(title, rows, columns, summary, landscape: true);
+        // Landscape is used wherever the columns need it. Firm details and run options are not
+        // passed here, so the PDF has no firm header or subtitle.
+        using var report = builder.BuildReport(title, rows, columns, summary, preferLandscapeWhenNeeded: true);
         report.Prepare();
         using var pdfExport = new PDFSimpleExport();
         report.Export(pdfExport, outputPath);

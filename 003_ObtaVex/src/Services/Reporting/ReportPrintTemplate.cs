@@ -11,5 +11,7 @@ public enum ReportPrintTemplate
     StockDivisionStatement,
     StockSalesStatement,
     HierarchicalSales,
-    FinalAccountDetailed
+    FinalAccountDetailed,
+    ProductFinalBalance,
+    LocationFinalBalance
 }

@@ -93,7 +93,7 @@ public sealed class ReportQueryService : IReportQueryService
             // The flag is true only for SupplierOutstanding; the same value is passed to the
             // opposite-entry loader so both halves use the same side.
             var sort = string.Equals(reportKey, "SupplierOutstanding", StringComparison.OrdinalIgnoreCase);
-            await foreach (var row in _executor.StreamOutstandingAsync(parameters, sort, cancellationToken, true))
+            await foreach (var row in _executor.StreamOutstandingAsync(parameters, sort, true, cancellationToken))
                 yield return row;
             // Opposite entries (unsettled receipts or payments) follow the bills only when the
             // bills-only option is off, so they always come after every bill row in the stream.

@@ -262,6 +262,27 @@ public sealed partial class ReportRecipientSplitter : IReportRecipientSplitter
     }
 
     /// <summary>
+    /// City of each division's supplier: the primary active supplier mapping, else the one with the
+    /// lowest display order. Divisions without a supplier city are absent from the result.
+    /// </summary>
+    private static Dictionary<int, string> LoadDivisionSupplierCities(MasterDbContext master, IEnumerable<int> divisionIds)
+    {
+        var ids = divisionIds.Distinct().ToList();
+        var rows = master.CompanyDivisionSuppliers.AsNoTracking()
+            .Where(m => m.IsActive && ids.Contains(m.CompanyDivisionId))
+            .Join(master.Parties.AsNoTracking(), m => m.PartyId, p => p.Id, (m, p) => new { m.CompanyDivisionId, m.IsPrimary, m.DisplayOrder, p.CityId })
+            .Join(master.Cities.AsNoTracking(), x => x.CityId, c => (int?)c.Id, (x, c) => new { x.CompanyDivisionId, x.IsPrimary, x.DisplayOrder, City = c.Name })
+            .ToList();
+
+        return rows
+            .Where(r => !string.IsNullOrWhiteSpace(r.City))
+            .GroupBy(r => r.CompanyDivisionId)
+            .ToDictionary(
+                g => g.Key,
+                g => g.OrderByDescending(r => r.IsPrimary).ThenBy(r => r.DisplayOrder).First().City);
+    }
+
+    /// <summary>
     /// Returns the first non-blank candidate trimmed, e.g. (null, "  ", " 98 ") gives "98"; all
     /// blank gives null.
     /// </summary>

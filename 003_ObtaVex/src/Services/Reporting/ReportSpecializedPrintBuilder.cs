@@ -17,7 +17,7 @@ public static class ReportSpecializedPrintBuilder
     {
         var template = ReportPrintLayoutCatalog.GetTemplate(reportKey);
         // Generic templates never get an intro line.
-        if (template == ReportPrintTemplate.Generic)
+        if (template == ReportPrintTemplate.StandardGrid)
         {
             return;
         }

@@ -195,7 +195,7 @@ public static class ReportStockSalesStatementPrintBuilder
                 ReportStructuredPrintHelper.Qty(qty.ClosingQty)
             };
 
-        ReportStructuredPrintHelper.AddRow(table, cells, false, nearExpiry ? NearExpiryBrush : null, alignRight: TextAlignment.Right);
+        ReportStructuredPrintHelper.AddRow(table, cells, false, nearExpiry ? NearExpiryBrush : null, align: TextAlignment.Right);
     }
 
     private static void AddTotalRow(Table table, CoreModels.ReportDisplayRow qty, CoreModels.ReportDisplayRow? amt, CoreModels.StockSalesStatementOptions stmt, string label)
@@ -239,7 +239,7 @@ public static class ReportStockSalesStatementPrintBuilder
                 ReportStructuredPrintHelper.Qty(qty.ClosingQty)
             };
 
-        ReportStructuredPrintHelper.AddRow(table, qCells, true, TotalBrush, alignRight: TextAlignment.Right);
+        ReportStructuredPrintHelper.AddRow(table, qCells, true, TotalBrush, align: TextAlignment.Right);
         if (amt is not null)
         {
             string[] aCells = stmt.BatchWise
@@ -266,7 +266,7 @@ public static class ReportStockSalesStatementPrintBuilder
                     ReportStructuredPrintHelper.Amt(amt.PurchaseReturnQty),
                     ReportStructuredPrintHelper.Amt(amt.ClosingAmount)
                 };
-            ReportStructuredPrintHelper.AddRow(table, aCells, true, TotalBrush, alignRight: TextAlignment.Right);
+            ReportStructuredPrintHelper.AddRow(table, aCells, true, TotalBrush, align: TextAlignment.Right);
         }
     }
 

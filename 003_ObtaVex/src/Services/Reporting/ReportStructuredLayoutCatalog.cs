@@ -143,7 +143,7 @@ public static class ReportStructuredLayoutCatalog
         // leading one.
         var partyFirst = CompanySalesLayoutHelper.IsPartyFirst(lay);
 
-        if (runOptions.DetailMode == CompanySalesDetailMode.Detail)
+        if (runOptions.DetailMode == ReportDetailMode.Detail)
         {
             // Without grouping, the detail grid carries both party and item columns on every row.
             if (!hasGroups)

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
-using ObtaVex.Services.Reporting.Models;
 
 namespace ObtaVex.Services.Reporting;
 

@@ -33,7 +33,7 @@ public static partial class StockMovementReportBuilder
     /// outward and free, so a row's net effect is InwardQty minus OutwardQty, with FreeQty reported
     /// separately.
     /// </summary>
-    private sealed class MovementEvent
+    public sealed class MovementEvent
     {
         public DateTime Date { get; init; }
 
@@ -65,6 +65,51 @@ public static partial class StockMovementReportBuilder
         public string? Remark { get; init; }
 
         public int SortLine { get; init; }
+    }
+
+    /// <summary>
+    /// Purchase invoice lines carried from a challan are left out, because their stock was
+    /// already counted from the challan. Paid and free units both count as inward.
+    /// </summary>
+    private static async Task<decimal> SumPurchaseInvoiceInwardBeforeAsync(YearDbContext yearCtx, int productId, DateTime beforeDate,
+        MovementQueryScope scope,
+        string? batchNo = null)
+    {
+        var q = PurchaseInvoiceLinesBefore(yearCtx, productId, beforeDate, scope, batchNo);
+        return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
+    }
+
+    private static async Task<int> CountPurchaseInvoiceLinesBeforeAsync(YearDbContext yearCtx, int productId, DateTime beforeDate,
+        MovementQueryScope scope,
+        string? batchNo = null)
+    {
+        return await PurchaseInvoiceLinesBefore(yearCtx, productId, beforeDate, scope, batchNo).CountAsync();
+    }
+
+    private static IQueryable<PurchaseInvoiceItem> PurchaseInvoiceLinesBefore(YearDbContext yearCtx, int productId, DateTime beforeDate,
+        MovementQueryScope scope,
+        string? batchNo)
+    {
+        var q = yearCtx.PurchaseInvoiceItems.AsNoTracking()
+            .Where(i => i.ProductId == productId && i.SourceChallanNo == null && i.PurchaseInvoice.InvoiceDate.Date < beforeDate.Date
+                        && i.PurchaseInvoice.FinancialYearId == scope.ActiveFyId && i.PurchaseInvoice.InvoiceDate.Date >= scope.FyStart
+                        && i.PurchaseInvoice.InvoiceDate.Date <= scope.FyEnd);
+        if (batchNo != null)
+            q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
+        return q;
+    }
+
+    private static async Task<decimal> SumPurchaseChallanInwardBeforeAsync(YearDbContext yearCtx, int productId, DateTime beforeDate,
+        MovementQueryScope scope,
+        string? batchNo = null)
+    {
+        var q = yearCtx.PurchaseChallanItems.AsNoTracking()
+            .Where(i => i.ProductId == productId && i.PurchaseChallan.ChallanDate.Date < beforeDate.Date
+                        && i.PurchaseChallan.FinancialYearId == scope.ActiveFyId && i.PurchaseChallan.ChallanDate.Date >= scope.FyStart
+                        && i.PurchaseChallan.ChallanDate.Date <= scope.FyEnd && !i.PurchaseChallan.IsDeleted && !i.IsDeleted);
+        if (batchNo != null)
+            q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
+        return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
     }
 
     private static async Task<int> CountPurchaseChallanLinesBeforeAsync(YearDbContext yearCtx, int productId, DateTime beforeDate,

@@ -1,14 +1,7 @@
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Shared;
-using ObtaVex.Services.Analytics;
-using ObtaVex.Services.Navigation;
-using ObtaVex.Services.Pricing;
 using ObtaVex.Services.Reporting;
-using ObtaVex.Services.Sales;
-using ObtaVex.Services.Start;
-using ObtaVex.Services.Stock;
-using ObtaVex.Services.Support;
 using Microsoft.EntityFrameworkCore;
 
 namespace ObtaVex.Services.Reporting;

@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
-using ObtaVex.Services.Inventory;
 
 namespace ObtaVex.Services.Reporting;
 

@@ -98,17 +98,17 @@ public static partial class StockMovementReportBuilder
         var openingBalance = await ComputeOpeningBalanceAsync(yearCtx, productId, periodFrom, scope);
 
         var events = new List<MovementEvent>();
-        events.AddRange(await LoadPurchaseInvoiceEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadPurchaseChallanEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadSalesInvoiceEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadSalesChallanEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadCreditNoteEventsAsync(yearCtx, productId, fromDate, toDate, scope, returnChallanItemIdSet));
-        events.AddRange(await LoadSalesReturnChallanEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadDebitNoteEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadPurchaseReturnChallanEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadStockAdjustmentEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadStockEntryEventsAsync(yearCtx, productId, fromDate, toDate, scope));
-        events.AddRange(await LoadSelfExpiryEventsAsync(yearCtx, productId, fromDate, toDate, scope));
+        events.AddRange(await LoadInwardAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await BuildPurchaseInwardAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await LoadMovementSalesAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await LoadSalesChallanOutwardAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await BuildSalesReturnInwardAsync(yearCtx, productId, scope, fromDate, toDate, returnChallanItemIdSet));
+        events.AddRange(await LoadMovementSalesReturnAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await BuildPurchaseReturnOutwardAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await LoadPurchaseReturnOutwardChallansAsync(yearCtx, productId, scope, fromDate, toDate));
+        events.AddRange(await CollectAdjustmentEventsAsync(productId, scope, fromDate, toDate, yearCtx));
+        events.AddRange(await CollectStockEntryEventsAsync(productId, scope, fromDate, toDate, yearCtx));
+        events.AddRange(await LoadMovementSelfExpiryAsync(yearCtx, productId, scope, fromDate, toDate));
 
         // Party zero or below means the event has no party; such rows get a null party name and
         // are left out of the master lookup.

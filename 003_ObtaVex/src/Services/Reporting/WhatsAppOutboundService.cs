@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using ObtaVex.Models.DTOs;
 using ObtaVex.MobileContracts;
-using ObtaVex.Services.Commerce;
 
 namespace ObtaVex.Services.Reporting;
 

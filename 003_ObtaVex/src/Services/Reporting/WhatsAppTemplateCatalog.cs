@@ -29,7 +29,7 @@ public static class WhatsAppTemplateCatalog
     public static string ForReport(string reportKey)
         => string.Equals(reportKey, "Ledger", StringComparison.OrdinalIgnoreCase)
             ? "obtavex_party_ledger_v2"
-            : ObtaVex.Services.Reporting.ReportKeys.IsOutstanding(reportKey)
+            : ObtaVex.Services.ReportKeys.IsOutstanding(reportKey)
                 ? "obtavex_outstanding_statement_v2"
                 : "obtavex_report_v2";
 }

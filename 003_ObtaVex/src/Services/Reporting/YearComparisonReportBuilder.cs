@@ -541,7 +541,7 @@ public sealed class YearComparisonReportBuilder
                 // The true argument is passed unchanged to StreamOutstandingAsync. The closing
                 // summary line describes the outstanding basis used.
                 await foreach (ReportDisplayRow r in executor.StreamOutstandingAsync(p, isPayable,
-                    default, true))
+                    true, default))
                     facts.Add(new FinancialFact(year.FinancialYearId, r.PartyId, string.Empty,
                         r.PartyName ?? string.Empty, isPayable ? "Payable" : "Receivable",
                         r.OutstandingAmount, 0));

@@ -55,7 +55,7 @@ namespace ObtaVex.Views.Reports
             {
                 // Double-clicks on the scroll bar are ignored so that scrolling does not open a
                 // document.
-                if (Utilities.DataGridInputHelper.IsClickOnScrollBar(args.OriginalSource))
+                if (ObtaVex.Utilities.DataGridInputHelper.IsClickOnScrollBar(args.OriginalSource))
                     return;
                 DrillSelectedRow();
             };

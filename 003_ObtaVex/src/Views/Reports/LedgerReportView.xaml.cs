@@ -30,8 +30,8 @@ namespace ObtaVex.Views.Reports
             // The pickers are seeded here, so the fallbacks in GenerateForCurrentPartyAsync apply
             // only if the user clears a date.
             var range = FinancialYearReportScope.GetDefaultDateRangeOrCalendar();
-            FromDatePicker.SelectedDate = range.From;
-            ToDatePicker.SelectedDate = range.To;
+            FromDatePicker.SelectedDate = range.FromDate;
+            ToDatePicker.SelectedDate = range.ToDate;
 
             // Grid handlers are attached in Loaded. If the control is loaded more than once, they
             // are attached again, and one Enter press triggers several drills.

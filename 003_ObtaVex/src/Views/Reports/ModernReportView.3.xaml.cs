@@ -9,10 +9,7 @@ using System.Windows.Threading;
 using ClosedXML.Excel;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
-using ObtaVex.Database;
-using ObtaVex.Helpers;
 using ObtaVex.Models.DTOs;
-using ObtaVex.Models.Entities;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
@@ -563,7 +560,7 @@ public partial class ModernReportView
                 };
                 if (column.DataType == typeof(decimal) || column.DataType == typeof(double))
                 {
-                    ObtaVex.Services.GridColumnAlignmentHelper.ApplyToTextColumn(wpfColumn, typeof(decimal), column.ColumnName, isRowKeyColumn: false, starWidth: null, numericFormat: "N2");
+                    ObtaVex.Services.GridColumnAlignmentHelper.ApplyToTextColumn(wpfColumn, typeof(decimal), column.ColumnName, stringFormat: "N2");
                 }
                 else
                 {

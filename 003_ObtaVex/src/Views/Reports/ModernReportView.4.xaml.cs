@@ -11,7 +11,6 @@ using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
-using ObtaVex.Views.Masters;
 using ObtaVex.Windows;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -12,7 +12,6 @@ using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
-using ObtaVex.ViewModels.Reports;
 using ObtaVex.Windows;
 
 namespace ObtaVex.Views.Reports;

@@ -25,14 +25,6 @@ public partial class ModernReportView
     private static readonly SolidColorBrush FinalAccountInactiveBrush = CreateFrozenBrush(255, 243, 196);
     private static readonly SolidColorBrush FinalAccountFocusBorder = CreateFrozenBrush(230, 126, 34);
 
-    private enum ReportRowNavigation
-    {
-        First,
-        Previous,
-        Next,
-        Last
-    }
-
     /// <summary>
     /// A row counts as visible unless the user has hidden it explicitly, so rows are visible by
     /// default.

@@ -14,7 +14,6 @@ using ObtaVex.Data;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Views.Admin;
 using ClosedXML.Excel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;

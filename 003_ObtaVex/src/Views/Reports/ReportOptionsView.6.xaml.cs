@@ -8,7 +8,6 @@ using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
-using ObtaVex.Services.ModelSettings;
 using ObtaVex.Services.Reporting;
 using WpfMessageBox = System.Windows.MessageBox;
 

@@ -19,8 +19,8 @@ public partial class ReportOptionsView : UserControl
     /// Both the splitter and column-chooser columns start at zero width, so the column chooser is
     /// hidden until the Columns button opens it.
     /// </summary>
-    internal ColumnDefinition ColumnsSplitterColumn = new();
-    internal ColumnDefinition ColumnsPanelColumn = new();
+    internal System.Windows.Controls.ColumnDefinition ColumnsSplitterColumn = new();
+    internal System.Windows.Controls.ColumnDefinition ColumnsPanelColumn = new();
     internal StackPanel FilterStack = new();
     internal TextBlock PeriodHeader = new();
     internal YearComparisonOptionsPanel ComparisonPanel = new();
@@ -332,7 +332,7 @@ public partial class ReportOptionsView : UserControl
         Grid.SetColumn(ColumnsPanel, 2);
 
         var body = new Grid();
-        body.ColumnDefinitions.Add(new ColumnDefinition());
+        body.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
         body.ColumnDefinitions.Add(ColumnsSplitterColumn);
         body.ColumnDefinitions.Add(ColumnsPanelColumn);
         Fill(body, optionsScroll, ColumnsSplitter, ColumnsPanel);

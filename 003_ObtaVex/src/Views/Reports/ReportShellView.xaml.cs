@@ -86,7 +86,7 @@ public partial class ReportShellView : UserControl
             _reportKey,
             options,
             onClose:    CloseParentMdiWindow,
-            onBackToOptions: ShowOptions);  // returns to filter page
+            onOptions: ShowOptions);  // returns to filter page
 
         PageHost.Content = _reportView;
 
@@ -118,12 +118,11 @@ public partial class ReportShellView : UserControl
     // ── Walk visual tree up to find our MDI child window and close it ──
     private void CloseParentMdiWindow()
     {
-        // Walks up from this control until it finds a window of either MDI child type; if neither
-        // is found, nothing is closed.
+        // Walks up from this control until it finds the MDI child window; if none is found,
+        // nothing is closed.
         DependencyObject? p = this;
         while (p != null)
         {
-            if (p is MdiChildWindow mdi) { mdi.Close(); return; }
             if (p is Windows.MDIChildWindow w) { w.Close(); return; }
             // The logical parent is preferred, and the visual parent is used when there is no
             // logical one, so the walk can continue through templated content.

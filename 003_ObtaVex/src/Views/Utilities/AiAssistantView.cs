@@ -344,7 +344,7 @@ public sealed class AiAssistantView : UserControl
         var db = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
         var edit = new SalesOrderEditControl(null, db,
             App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>(),
-            allowTransactions: false);
+            isEditMode: false);
         edit.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow("Review AI Sales Order", edit);
         return true;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Dapper;
-using ObtaVex.Helpers;
 
 namespace ObtaVex.Views.Utilities
 {

@@ -42,7 +42,7 @@ public partial class UserActivityLogView : UserControl
             list.Add(new UserFilterOption { Id = null, Username = "(All users)" });
         try
         {
-            using var master = Views.TenantListHelper.GetMaster();
+            using var master = MasterDbContextFactory.Create();
             var users = master.AppUsers
                 .AsNoTracking()
                 .OrderBy(u => u.Username)

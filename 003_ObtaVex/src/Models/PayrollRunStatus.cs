@@ -1,0 +1,8 @@
+namespace ObtaVex.Models;
+
+public enum PayrollRunStatus
+{
+    Draft = 0,
+    Posted = 1,
+    Cancelled = 2
+}

@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace ObtaVex.Models;
+
+/// <summary>
+/// Delivery route master; the table and the Party column keep the name Root (Roots, RootId).
+/// </summary>
+public class Root
+{
+    public int Id { get; set; }
+    [Required, MaxLength(50)] public string Code { get; set; } = string.Empty;
+    [Required, MaxLength(200)] public string Name { get; set; } = string.Empty;
+    [MaxLength(50)] public string? LegacyCode { get; set; }
+    [MaxLength(500)] public string? Description { get; set; }
+    public bool IsActive { get; set; } = true;
+    public DateTime CreatedDate { get; set; } = DateTime.Now;
+    public DateTime? ModifiedDate { get; set; }
+}
