@@ -296,10 +296,10 @@ namespace ObtaVex
                 // settings are passed as null.
                 ClientDatabaseSetupService.SaveDatabaseName(
                     dbName,
-                    includeConnectionPassword: null,
-                    databasePort: null,
-                    databaseUser: null,
-                    databasePassword: null,
+                    host: null,
+                    port: null,
+                    username: null,
+                    password: null,
                     businessMode: businessMode);
             }
 
@@ -544,7 +544,7 @@ namespace ObtaVex
                             ServiceHostConfigReader.ShouldStartWithWindows(), out _);
                         ShortcutInstallerService.TryEnsureServiceHostDesktopShortcut(out _);
                         if (ServiceHostConfigReader.ShouldAutoStartWithMainApp())
-                            ServiceHostProcessLauncher.TryStartServiceHost(showWindowsIfStarting: true, minimizeOnDemand: true);
+                            ServiceHostProcessLauncher.TryStartServiceHost(withTray: true, silentIfMissing: true);
                     }
                 }
                 catch { }

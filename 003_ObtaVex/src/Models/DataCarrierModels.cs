@@ -3,6 +3,9 @@ using ObtaVex.Models.Enums;
 
 namespace ObtaVex.Models;
 
+/// <summary>
+/// Saved grid preferences of a screen (default search field and such).
+/// </summary>
 public class GridViewPreferences
 {
     public string? DefaultSearchField { get; set; }
@@ -195,6 +198,9 @@ public class EnvelopePrintLayoutSettings
     public EnvelopeFormatLayout? ToOnly { get; set; }
 }
 
+/// <summary>
+/// One pending sales order line.
+/// </summary>
 public class PendingOrderReportItem
 {
     public decimal Amount { get; set; }
@@ -211,6 +217,9 @@ public class PendingOrderReportItem
     public string Status { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One pending challan line.
+/// </summary>
 public class PendingChallanReportItem
 {
     public decimal Amount { get; set; }
@@ -227,6 +236,9 @@ public class PendingChallanReportItem
     public string Status { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Ordered against supplied quantity of one order line.
+/// </summary>
 public class OrderFulfillmentSummaryItem
 {
     public int CancelledOrders { get; set; }

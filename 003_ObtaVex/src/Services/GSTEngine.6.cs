@@ -216,6 +216,33 @@ namespace ObtaVex.Services
             result.InterestPayable = 0;
 
             return result;
+
+            // One outward note, split the way sales invoices are: a party without a GSTIN is
+            // inter-state only when its state differs from the firm's.
+            void AccumulateOutwardSupply(ref decimal taxableTotal, ref decimal igst, ref decimal cgst, ref decimal sgst,
+                int partyId, decimal taxable, decimal gst, decimal sign)
+            {
+                taxableTotal += sign * taxable;
+                partyLookup.TryGetValue(partyId, out var party);
+                bool isInterState = party == null || string.IsNullOrWhiteSpace(party.GSTIN)
+                    ? (party?.StateId.HasValue == true && firmStateId.HasValue
+                        ? party.StateId.Value != firmStateId.Value
+                        : false)
+                    : IsInterStateTransaction(party.GSTIN, firmGstin);
+                if (isInterState) igst += sign * gst;
+                else { cgst += sign * gst / 2; sgst += sign * gst / 2; }
+            }
+
+            // One inward note's GST into ITC, split the way purchases are: without a GSTIN it is
+            // intra-state.
+            void AccumulateItc(int partyId, decimal gst, decimal sign)
+            {
+                partyLookup.TryGetValue(partyId, out var party);
+                bool isInterState = party != null && !string.IsNullOrWhiteSpace(party.GSTIN)
+                                    && IsInterStateTransaction(party.GSTIN, firmGstin);
+                if (isInterState) itcIGST += sign * gst;
+                else { itcCGST += sign * gst / 2; itcSGST += sign * gst / 2; }
+            }
         }
     }
 }

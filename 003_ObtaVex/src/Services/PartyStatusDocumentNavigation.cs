@@ -195,9 +195,9 @@ public static class PartyStatusDocumentNavigation
             // MDI window that hosts this control. The null check covers a close callback raised
             // before the assignment completes.
             editControl = new PurchaseReturnEditControl(note, db, engine,
-                loadReadOnly: true,
-                onSaved: () => { },
-                onClose: () =>
+                isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);
@@ -240,17 +240,17 @@ public static class PartyStatusDocumentNavigation
                 DocumentType.Receipt,
                 db,
                 engine,
-                onSaved: () => { },
-                onClose: () =>
+                onSaveCallback: () => { },
+                onCloseCallback: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);
                 },
-                loadDraft: false,
-                receipt: voucher,
-                payment: null,
-                preferredSeriesId: voucher.DocumentSeriesId,
-                preferredSalesmanId: voucher.SalesmanId);
+                isCombinedMode: false,
+                editReceipt: voucher,
+                editPayment: null,
+                seriesId: voucher.DocumentSeriesId,
+                salesmanId: voucher.SalesmanId);
             // The voucher is also passed to the constructor. This call fills the control before
             // the window that hosts it is created.
             editControl.LoadReceiptForEdit(voucher);
@@ -289,17 +289,17 @@ public static class PartyStatusDocumentNavigation
                 DocumentType.Payment,
                 db,
                 engine,
-                onSaved: () => { },
-                onClose: () =>
+                onSaveCallback: () => { },
+                onCloseCallback: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);
                 },
-                loadDraft: false,
-                receipt: null,
-                payment: voucher,
-                preferredSeriesId: voucher.DocumentSeriesId,
-                preferredSalesmanId: voucher.SalesmanId);
+                isCombinedMode: false,
+                editReceipt: null,
+                editPayment: voucher,
+                seriesId: voucher.DocumentSeriesId,
+                salesmanId: voucher.SalesmanId);
             // This mirrors the receipt path and fills the control before it is hosted.
             editControl.LoadPaymentForEdit(voucher);
 
@@ -352,9 +352,9 @@ public static class PartyStatusDocumentNavigation
             }
 
             // The control is opened read-only. Its onSaved and onClose callbacks are no-ops here.
-            var editControl = new SalesChallanEditControl(challan, db, engine, loadReadOnly: true,
-                onSaved: () => { },
-                onClose: () => { });
+            var editControl = new SalesChallanEditControl(challan, db, engine, isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () => { });
 
             MainWindow.CreateChildEditWindow($"Sales Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -389,9 +389,9 @@ public static class PartyStatusDocumentNavigation
                 challan.Party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == challan.PartyId);
             }
 
-            var editControl = new PurchaseChallanEditControl(challan, db, loadReadOnly: true,
-                onSaved: () => { },
-                onClose: () => { });
+            var editControl = new PurchaseChallanEditControl(challan, db, isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () => { });
 
             MainWindow.CreateChildEditWindow($"Purchase Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -427,9 +427,9 @@ public static class PartyStatusDocumentNavigation
                 challan.Party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == challan.PartyId);
             }
 
-            var editControl = new SalesReturnChallanEditControl(challan, db, engine, loadReadOnly: true,
-                onSaved: () => { },
-                onClose: () => { });
+            var editControl = new SalesReturnChallanEditControl(challan, db, engine, isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () => { });
 
             MainWindow.CreateChildEditWindow($"Sales Return Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -466,9 +466,9 @@ public static class PartyStatusDocumentNavigation
             }
 
             PurchaseReturnChallanEditControl? editControl = null;
-            editControl = new PurchaseReturnChallanEditControl(challan, db, engine, loadReadOnly: true,
-                onSaved: () => { },
-                onClose: () =>
+            editControl = new PurchaseReturnChallanEditControl(challan, db, engine, isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);

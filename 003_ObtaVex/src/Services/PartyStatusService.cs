@@ -398,7 +398,7 @@ public sealed class PartyStatusService
             PartyName = party.Name,
             PrintName = party.PrintName,
             AccountGroupName = party.LedgerAccountGroup?.Name ?? string.Empty,
-            BalanceTypeLabel = party.BalanceType == BalanceType.BillByBill ? "Bill-to-Bill" : "On Account",
+            BalanceTypeLabel = party.BalanceType == BalanceType.BillToBill ? "Bill-to-Bill" : "On Account",
             ClosingBalance = closingBalance,
             TotalSales = lifetimeSales,
             TotalPurchase = lifetimePurchase,

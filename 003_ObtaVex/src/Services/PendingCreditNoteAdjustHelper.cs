@@ -84,7 +84,7 @@ namespace ObtaVex.Services
                 PendingAmount = c.PendingAmount
             }).ToList();
 
-            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, autoAllocate: true)
+            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, isCreditNote: true)
             {
                 Owner = Application.Current?.MainWindow,
                 Title = "Adjust Pending Credit Notes"
@@ -193,7 +193,7 @@ namespace ObtaVex.Services
                 PendingAmount = c.PendingAmount
             }).ToList();
 
-            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, autoAllocate: true)
+            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, isCreditNote: true)
             {
                 Owner = Application.Current?.MainWindow,
                 Title = "Adjust Pending Credit Notes"
@@ -293,7 +293,7 @@ namespace ObtaVex.Services
             }).ToList();
 
             // autoAllocate is false for debit notes, while both credit-note paths pass true.
-            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, autoAllocate: false)
+            var picker = new CnDnAdjustmentPickerWindow(partyName, rem, sources, isCreditNote: false)
             {
                 Owner = Application.Current?.MainWindow,
                 Title = "Adjust Pending Debit Notes"

@@ -51,10 +51,10 @@ namespace ObtaVex.Services
 
             var openingBatches = _salesEntryDataBridge.GetStockBatchesForProduct(
                 productId,
-                requirePositiveQty: true,
-                parentProduct: product,
-                excludePrescriptionRequired: false,
-                includeBatchesWithoutSlots: true).ToList();
+                allowNegative: false,
+                productSnapshot: product,
+                forSalesBilling: false,
+                includeLocked: true).ToList();
             // Batches with both closing quantities at zero are dropped even though positive
             // quantity was requested. Batches with no expiry sort last, and equal expiries fall
             // back to batch number order.

@@ -148,7 +148,7 @@ public sealed class PurchaseBillImportService
         // Re-extraction would replace lines that a purchase invoice already used or is being built
         // from, so these states are refused.
         if (import.Status is PurchaseBillImportStatus.Transferred or
-            PurchaseBillImportStatus.ClaimedForPurchase)
+            PurchaseBillImportStatus.InPurchaseEntry)
             throw new InvalidOperationException(
                 "Transferred or currently claimed imports cannot be re-extracted.");
         if (import.SourceDocument == null || import.SourceDocument.Length == 0)
@@ -359,13 +359,13 @@ public sealed class PurchaseBillImportService
         existing.ModifiedDate = DateTime.Now;
         // Both branches set the status the same way; the ready and claimed branch also clears the
         // claim, so the import must pass MarkReady again before transfer.
-        if (existing.Status is PurchaseBillImportStatus.ReadyForPurchase or PurchaseBillImportStatus.ClaimedForPurchase)
+        if (existing.Status is PurchaseBillImportStatus.ReadyForPurchase or PurchaseBillImportStatus.InPurchaseEntry)
         {
             // Editing a ready or claimed import sends it back for review and
             // releases the claim.
             existing.Status = existing.Items.Any(item => item.ProductId is not > 0)
                 ? PurchaseBillImportStatus.NeedsReview
-                : PurchaseBillImportStatus.ExtractionPending;
+                : PurchaseBillImportStatus.Imported;
             existing.ClaimedBy = null;
             existing.ClaimedDate = null;
         }
@@ -374,7 +374,7 @@ public sealed class PurchaseBillImportService
             // Any line left unpaired forces NeedsReview.
             existing.Status = existing.Items.Any(item => item.ProductId is not > 0)
                 ? PurchaseBillImportStatus.NeedsReview
-                : PurchaseBillImportStatus.ExtractionPending;
+                : PurchaseBillImportStatus.Imported;
         }
         year.SaveChanges();
         // The caller's draft is updated in place so the screen shows the saved status and totals
@@ -464,7 +464,7 @@ public sealed class PurchaseBillImportService
         // unpaired; otherwise it is ExtractionPending.
         import.Status = import.Items.Any(HasMeaningfulLine) && import.Items.Any(item => item.ProductId is not > 0)
             ? PurchaseBillImportStatus.NeedsReview
-            : PurchaseBillImportStatus.ExtractionPending;
+            : PurchaseBillImportStatus.Imported;
     }
 
     public void MarkReady(PurchaseBillImport draft)
@@ -537,7 +537,7 @@ public sealed class PurchaseBillImportService
         var import = year.PurchaseBillImports.Include(item => item.Items).Single(item => item.Id == importId);
         // Deleting the import also removes its items only if the model cascades; Items are loaded
         // so EF can track them.
-        if (import.Status is PurchaseBillImportStatus.Transferred or PurchaseBillImportStatus.ClaimedForPurchase)
+        if (import.Status is PurchaseBillImportStatus.Transferred or PurchaseBillImportStatus.InPurchaseEntry)
             throw new InvalidOperationException("Transferred or currently claimed imports cannot be deleted.");
         year.PurchaseBillImports.Remove(import);
         year.SaveChanges();

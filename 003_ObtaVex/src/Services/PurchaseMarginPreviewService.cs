@@ -163,7 +163,7 @@ public static class PurchaseMarginPreviewService
 
         // A Regular retailer with GST-inclusive MRP compares the inclusive price directly against
         // NPR, without stripping GST as the general path would.
-        if (retailerGst == GstStatus.Regular && mrpTax == MrpTaxTreatment.MrpInclusive)
+        if (retailerGst == GstStatus.Regular && mrpTax == MrpTaxTreatment.Inclusive)
             return BuildMarginLine(purchaseLandingUnit, sellPrint, qty, "RTL pharmacy (Sale/MRP incl vs NPR)");
 
         var (comparisonSell, basisNote) = ResolveRetailerSellUnit(sellPrint, gstRate, retailerGst, mrpTax);
@@ -213,7 +213,7 @@ public static class PurchaseMarginPreviewService
         if (mrp <= 0)
             return (0m, string.Empty);
 
-        if (mrpTax == MrpTaxTreatment.MrpInclusive)
+        if (mrpTax == MrpTaxTreatment.Inclusive)
         {
             if (retailerGst == GstStatus.Regular && gstRate > 0)
             {

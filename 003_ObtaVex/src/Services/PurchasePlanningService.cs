@@ -99,7 +99,7 @@ public static class PurchasePlanningService
             .Select(x => x.party).Distinct().ToList();
     }
 
-    public static List<(int Id, int ProductId, decimal Qty)> Pending(
+    public static List<(int IndentId, int ProductId, decimal Qty)> Pending(
         IDatabaseManager manager, int supplierId, List<int> divisionIds, int excludingOrderId = 0)
     {
         using var year = manager.GetUnfilteredYearContext();

@@ -26,7 +26,7 @@ public sealed class PurchaseReturnChallanClaimQueryService
         // even when the excluded invoice's settlements would reopen it.
         var challans = await db.PurchaseReturnChallans
             .AsNoTracking()
-            .Where(c => c.PartyId == partyId && c.ClaimStatus != PurchaseReturnChallanClaimStatus.FullySettled)
+            .Where(c => c.PartyId == partyId && c.ClaimStatus != PurchaseReturnChallanClaimStatus.Full)
             .OrderBy(c => c.ChallanDate)
             .ThenBy(c => c.ChallanNo)
             .ToListAsync();

@@ -131,7 +131,7 @@ public static partial class ReportCatalogService
         // calculation path.
         var options = LegacyOptions("ProductProfit", filter);
         options.DetailMode = ReportDetailMode.Summary;
-        return await ProfitReport(engine, options);
+        return await BuildProfitReportResultAsync(engine, options);
     }
 
     private static async Task<ReportScreenResult> DayBook(IReportEngine engine, ReportFilter filter)

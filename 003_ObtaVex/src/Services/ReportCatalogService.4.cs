@@ -120,20 +120,6 @@ namespace ObtaVex.Services
             };
         }
 
-        /// <summary>GST analysis rows of one side and grouping, with the taxable and GST totals.</summary>
-        private static async Task<ReportScreenResult> GstAnalytical(IReportEngine engine, ReportRunOptions runOptions,
-            GstAnalyticalSide side, GstAnalyticalKind kind, string title)
-        {
-            var rows = await engine.GenerateGstAnalyticalReport(side, kind, runOptions);
-            return new ReportScreenResult
-            {
-                Items = rows,
-                ExportData = rows,
-                ExportSheetName = title,
-                Summary = Summary($"Rows: {rows.Count}", $"Taxable: ₹ {rows.Sum(r => r.TaxableAmount):N2}", $"GST: ₹ {rows.Sum(r => r.GSTAmount):N2}")
-            };
-        }
-
         private static System.Collections.Generic.List<ReportSummaryLine> Summary(params string[] lines) =>
             lines.Select(l => new ReportSummaryLine { Text = l }).ToList();
     }

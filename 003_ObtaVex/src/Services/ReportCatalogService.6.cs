@@ -88,7 +88,7 @@ namespace ObtaVex.Services
             // The optional Type column goes first, so the Date column is first only when the entry
             // type is left out.
             if (includeEntryType)
-                list.Add(Col("Type", nameof(DailySalesSummaryRow.EntryType), 120, isStar: true));
+                list.Add(Col("Type", nameof(DailySalesSummaryRow.EntryType), 120, stretch: true));
             list.AddRange(new[]
             {
                 Col("Date", nameof(DailySalesSummaryRow.Date), 100, "dd-MM-yyyy"),
@@ -108,7 +108,7 @@ namespace ObtaVex.Services
         /// </summary>
         private static IReadOnlyList<ReportColumnDefinition> GstTaxWiseColumns() => Cols(
             Col("Type", "EntryType", 90), Col("Doc No", "DocumentNo", 110), Col("Date", "DocumentDate", 105, "dd-MM-yyyy"),
-            Col("Party", "PartyName", 160, isStar: true), Col("City", "City", 100),
+            Col("Party", "PartyName", 160, stretch: true), Col("City", "City", 100),
             Col("GSTIN", "GSTIN", 120), Col("Rate %", "GSTRate", 70, "N2"), Col("Docs", "InvoiceCount", 60, "N0"),
             Col("Qty", "Qty", 80, "N2"), Col("Taxable", "TaxableAmount", 100, "N2"),
             Col("CGST", "CGSTAmount", 90, "N2"), Col("SGST", "SGSTAmount", 90, "N2"),
@@ -118,14 +118,14 @@ namespace ObtaVex.Services
         private static IReadOnlyList<ReportColumnDefinition> GstHsnWiseColumns() => Cols(
             Col("HSN", "HSNCode", 90), Col("Description", "Description", 140), Col("UQC", "UQC", 60),
             Col("Type", "EntryType", 90), Col("Doc No", "DocumentNo", 110), Col("Date", "DocumentDate", 105, "dd-MM-yyyy"),
-            Col("Party", "PartyName", 140, isStar: true), Col("City", "City", 100), Col("Product", "ProductName", 140),
+            Col("Party", "PartyName", 140, stretch: true), Col("City", "City", 100), Col("Product", "ProductName", 140),
             Col("Rate %", "GSTRate", 70, "N2"), Col("Qty", "Qty", 80, "N2"), Col("Docs", "InvoiceCount", 60, "N0"),
             Col("Taxable", "TaxableAmount", 100, "N2"), Col("CGST", "CGSTAmount", 90, "N2"),
             Col("SGST", "SGSTAmount", 90, "N2"), Col("IGST", "IGSTAmount", 90, "N2"), Col("GST", "GSTAmount", 90, "N2"),
             Col("Invoice Value", "InvoiceValue", 110, "N2"));
 
         private static IReadOnlyList<ReportColumnDefinition> GstPartyWiseColumns() => Cols(
-            Col("GSTIN", "GSTIN", 120), Col("Party", "PartyName", 180, isStar: true), Col("City", "City", 100),
+            Col("GSTIN", "GSTIN", 120), Col("Party", "PartyName", 180, stretch: true), Col("City", "City", 100),
             Col("Type", "EntryType", 90), Col("Doc No", "DocumentNo", 110), Col("Date", "DocumentDate", 105, "dd-MM-yyyy"),
             Col("Docs", "InvoiceCount", 60, "N0"), Col("Rate %", "GSTRate", 70, "N2"), Col("Taxable", "TaxableAmount", 100, "N2"),
             Col("CGST", "CGSTAmount", 90, "N2"), Col("SGST", "SGSTAmount", 90, "N2"), Col("IGST", "IGSTAmount", 90, "N2"),
@@ -137,25 +137,25 @@ namespace ObtaVex.Services
         /// </summary>
         private static IReadOnlyList<ReportColumnDefinition> GstRegisterColumns() => Cols(
             Col("Type", "EntryType", 90), Col("Doc No", "DocumentNo", 110), Col("Date", "DocumentDate", 105, "dd-MM-yyyy"),
-            Col("Party", "PartyName", 170, isStar: true), Col("City", "City", 100),
+            Col("Party", "PartyName", 170, stretch: true), Col("City", "City", 100),
             Col("GSTIN", "GSTIN", 120), Col("POS", "PlaceOfSupply", 90), Col("Rate %", "GSTRate", 70, "N2"),
             Col("Taxable", "TaxableAmount", 100, "N2"), Col("CGST", "CGSTAmount", 90, "N2"),
             Col("SGST", "SGSTAmount", 90, "N2"), Col("IGST", "IGSTAmount", 90, "N2"),
             Col("GST", "GSTAmount", 90, "N2"), Col("Invoice Value", "NetTotal", 110, "N2"));
 
         /// <summary>
-        /// Width is in pixels unless isStar is set; a star column takes the leftover space, with
+        /// Width is in pixels unless stretch is set; a star column takes the leftover space, with
         /// width acting as its weight.
         /// </summary>
         private static ReportColumnDefinition Col(string header, string path, double width,
-            string? format = null, bool isStar = false) =>
+            string? format = null, bool stretch = false) =>
             new()
             {
                 Header = header,
                 BindingPath = path,
                 StringFormat = format,
                 Width = width,
-                IsStarWidth = isStar
+                IsStarWidth = stretch
             };
 
         /// <summary>

@@ -11,7 +11,7 @@ public partial class ReportEngine : IReportEngine
     /// Returns at most 20 alerts: up to 10 batches expiring after today and within three months,
     /// then up to 10 active products under their minimum. Expiry alerts always come first.
     /// </summary>
-    public async Task<List<DashboardAlert>> GetAlertsAsync()
+    public async Task<List<DashboardAlert>> GenerateDashboardAlerts()
     {
         var alerts = new List<DashboardAlert>();
         var yearDb = GetYearCtx();

@@ -16,7 +16,7 @@ namespace ObtaVex.Services
         /// year context, and parties and products from the master context. The queries are awaited
         /// one after another.
         /// </summary>
-        public async Task<DashboardKPIs?> GetDashboardKPIsAsync()
+        public async Task<DashboardKPIs?> GenerateDashboardKPIs()
         {
             var yearCtx = GetYearCtx();
             var masterCtx = GetMasterCtx();

@@ -300,7 +300,7 @@ public static class ReportNavigationService
         ModernReportLauncher.OpenReport(
             request.ReportKey,
             defs,
-            autoRun: true,
+            runImmediately: true,
             titleOverride: $"{ReportCatalogService.GetRequired(request.ReportKey).Title} — {groupName}");
         return true;
     }
@@ -336,7 +336,7 @@ public static class ReportNavigationService
 
         // The title shows the valuation date as dd-MM-yyyy, for example "Stock Valuation —
         // 31-03-2024".
-        ModernReportLauncher.OpenReport("StockValuation", defs, autoRun: true, titleOverride: $"Stock Valuation — {defs.Filter.ToDate:dd-MM-yyyy}");
+        ModernReportLauncher.OpenReport("StockValuation", defs, runImmediately: true, titleOverride: $"Stock Valuation — {defs.Filter.ToDate:dd-MM-yyyy}");
         return true;
     }
 
@@ -369,7 +369,7 @@ public static class ReportNavigationService
         defs.StockValueBasis = currentOptions?.StockValueBasis ?? ReportValuationBasis.Npr;
         defs.StockValueIncludeGst = currentOptions?.StockValueIncludeGst ?? false;
 
-        ModernReportLauncher.OpenReport(targetReport, defs, autoRun: true, titleOverride: ReportCatalogService.GetRequired(targetReport).Title);
+        ModernReportLauncher.OpenReport(targetReport, defs, runImmediately: true, titleOverride: ReportCatalogService.GetRequired(targetReport).Title);
         return true;
     }
 
@@ -546,9 +546,9 @@ public static class ReportNavigationService
                 voucher,
                 dbManager,
                 txEngine,
-                dialogHostHandlesClose: true,
-                onSaved: () => { },
-                onCancelled: () => { });
+                isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () => { });
 
             MainWindow.CreateChildEditWindow($"Journal - {voucher.VoucherNo}", editControl);
             return true;
@@ -578,7 +578,7 @@ public static class ReportNavigationService
             // handled.
             if (note == null) return ShowMissingVoucher("Account credit note");
 
-            var editControl = new AccountCreditNoteEditControl(dbManager, note, onSaved: () => { }, onCancelled: () => { });
+            var editControl = new AccountCreditNoteEditControl(dbManager, note, onSaveCallback: () => { }, onCloseCallback: () => { });
             MainWindow.CreateChildEditWindow($"Account Credit Note - {note.NoteNo}", editControl);
             return true;
         }
@@ -600,7 +600,7 @@ public static class ReportNavigationService
                 .FirstOrDefault(n => n.Id == noteId);
             if (note == null) return ShowMissingVoucher("Account debit note");
 
-            var editControl = new AccountDebitNoteEditControl(dbManager, note, onSaved: () => { }, onCancelled: () => { });
+            var editControl = new AccountDebitNoteEditControl(dbManager, note, onSaveCallback: () => { }, onCloseCallback: () => { });
             MainWindow.CreateChildEditWindow($"Account Debit Note - {note.NoteNo}", editControl);
             return true;
         }
@@ -622,7 +622,7 @@ public static class ReportNavigationService
                 .FirstOrDefault(v => v.Id == voucherId);
             if (voucher == null) return ShowMissingVoucher("Purchase expense voucher");
 
-            var editControl = new PurchaseExpenseVoucherEditControl(dbManager, voucher, onSaved: () => { }, onCancelled: () => { });
+            var editControl = new PurchaseExpenseVoucherEditControl(dbManager, voucher, onSaveCallback: () => { }, onCloseCallback: () => { });
             MainWindow.CreateChildEditWindow($"Purchase Expense - {voucher.VoucherNo}", editControl);
             return true;
         }
@@ -720,8 +720,8 @@ public static class ReportNavigationService
                 return;
             }
 
-            var editControl = new StockAdjustmentEditControl(entry, dbManager, txEngine, dialogHostHandlesClose: true,
-                onSaved: () => { }, onCancelled: () => { });
+            var editControl = new StockAdjustmentEditControl(entry, dbManager, txEngine, isEditMode: true,
+                onSaveCallback: () => { }, onCloseCallback: () => { });
             // The child window is created only when the application's main window is MainWindow.
             // Otherwise nothing opens and no message is shown.
             if (Application.Current.MainWindow is MainWindow)
@@ -802,9 +802,9 @@ public static class ReportNavigationService
                 return false;
             }
 
-            var editControl = new PurchaseInvoiceEditControl(invoice, dbManager, dialogHostHandlesClose: true,
-                onSaved: () => { },
-                onCancelled: () => { });
+            var editControl = new PurchaseInvoiceEditControl(invoice, dbManager, isEditMode: true,
+                onSaveCallback: () => { },
+                onCloseCallback: () => { });
 
             MainWindow.CreateChildEditWindow($"Purchase Invoice - {invoice.InvoiceNo}", editControl);
             return true;
@@ -885,13 +885,13 @@ public static class ReportNavigationService
                 DocumentType.Receipt,
                 dbManager,
                 txEngine,
-                onSaved: () => { },
-                onCancelled: () => { if (editControl != null) MdiNavigationHelper.CloseHostingMdi(editControl); },
-                showWithDialogHost: false,
-                existingReceipt: receipt,
-                existingPayment: null,
-                selectedSeries: receipt.DocumentSeriesId,
-                selectedSalesman: receipt.SalesmanId);
+                onSaveCallback: () => { },
+                onCloseCallback: () => { if (editControl != null) MdiNavigationHelper.CloseHostingMdi(editControl); },
+                isCombinedMode: false,
+                editReceipt: receipt,
+                editPayment: null,
+                seriesId: receipt.DocumentSeriesId,
+                salesmanId: receipt.SalesmanId);
             // The receipt is loaded into the control after construction, even though it was also
             // passed in as existingReceipt.
             editControl.LoadReceiptForEdit(receipt);
@@ -928,13 +928,13 @@ public static class ReportNavigationService
                 DocumentType.Payment,
                 dbManager,
                 txEngine,
-                onSaved: () => { },
-                onCancelled: () => { if (editControl != null) MdiNavigationHelper.CloseHostingMdi(editControl); },
-                showWithDialogHost: false,
-                existingReceipt: null,
-                existingPayment: payment,
-                selectedSeries: payment.DocumentSeriesId,
-                selectedSalesman: payment.SalesmanId);
+                onSaveCallback: () => { },
+                onCloseCallback: () => { if (editControl != null) MdiNavigationHelper.CloseHostingMdi(editControl); },
+                isCombinedMode: false,
+                editReceipt: null,
+                editPayment: payment,
+                seriesId: payment.DocumentSeriesId,
+                salesmanId: payment.SalesmanId);
             // Mirrors the receipt path: the payment is loaded into the control after construction.
             editControl.LoadPaymentForEdit(payment);
 

@@ -59,7 +59,7 @@ public static class ReportResultBuilder
                 continue;
             }
 
-            if (lastInvoice != null && (row.RowKind == ReportRowKind.BalanceForward || row.RowKind == ReportRowKind.TransactionSubRow))
+            if (lastInvoice != null && row.RowKind == ReportRowKind.BillAdjustment)
             {
                 if (!settlements.TryGetValue(lastInvoice, out var items))
                     settlements[lastInvoice] = items = new List<ReportDisplayRow>();
@@ -176,7 +176,7 @@ public static class ReportResultBuilder
                 foreach (var row in groupRows)
                 {
                     row.Level = levelIndex + 1;
-                    if (display == ReportGroupDisplay.Column)
+                    if (display == ReportGroupDisplay.Inline)
                         row.GroupLabel = grp.Key;
                 }
 

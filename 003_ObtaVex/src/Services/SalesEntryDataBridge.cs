@@ -68,7 +68,7 @@ public class SalesEntryDataBridge : ISalesEntryDataBridge
 
         // Inactive batches are hidden only when the global picker setting excludes locked masters
         // and the caller has not asked to include them.
-        if (!includeLocked && MasterLockService.PickerBehavior == MasterPickerBehavior.ExcludeLocked)
+        if (!includeLocked && MasterLockService.PickerBehavior == LockedPickerBehavior.HideLocked)
             query = query.Where(sb => sb.IsActive);
 
         // Latest expiry comes first.

@@ -2,6 +2,9 @@ using ObtaVex.Models.Enums;
 
 namespace ObtaVex.Services;
 
+/// <summary>
+/// Per-screen layout of the entry history panel.
+/// </summary>
 public class TransactionEntryHistoryUserSettings
 {
     public TransactionEntryHistoryDisplayMode DisplayMode { get; set; }

@@ -54,6 +54,8 @@ public sealed partial class StockSalesStatementBuilder
 
     private readonly partial struct BatchKey : IEquatable<BatchKey>
     {
+        private readonly string akjh;
+
         public string BatchNo
         {
             get => akjh;
@@ -91,7 +93,7 @@ public sealed partial class StockSalesStatementBuilder
             // Hash mixes product id and batch number consistently with Equals, which compares the
             // same two fields with the default comparers, so batch number matching is
             // case-sensitive.
-            return EqualityComparer<int>.Default.GetHashCode(akjg) * -1521134295
+            return EqualityComparer<int>.Default.GetHashCode(ProductId) * -1521134295
                 + EqualityComparer<string>.Default.GetHashCode(akjh);
         }
 
@@ -99,7 +101,7 @@ public sealed partial class StockSalesStatementBuilder
 
         public bool Equals(BatchKey other)
         {
-            return EqualityComparer<int>.Default.Equals(akjg, other.akjg)
+            return EqualityComparer<int>.Default.Equals(ProductId, other.ProductId)
                 && EqualityComparer<string>.Default.Equals(akjh, other.akjh);
         }
 

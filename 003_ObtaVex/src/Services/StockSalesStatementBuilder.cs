@@ -495,4 +495,175 @@ public sealed partial class StockSalesStatementBuilder
 
         return false;
     }
+
+    /// <summary>
+    /// The column config shared by alternative column names: the first key with a saved config,
+    /// else the default config of the first key.
+    /// </summary>
+    private static StockStatementColumnConfig ResolveQtyFreeConfig(StockSalesStatementOptions stmt, string[] keys)
+    {
+        foreach (var key in keys)
+        {
+            if (stmt.ColumnConfigs != null && stmt.ColumnConfigs.TryGetValue(key, out var config) && config != null)
+                return config;
+        }
+
+        return stmt.GetColumnConfig(keys.Length > 0 ? keys[0] : string.Empty);
+    }
+
+    private static void ApplyColumnQty(
+        ReportDisplayRow row,
+        StockSalesStatementOptions stmt,
+        string key,
+        decimal physical,
+        decimal free,
+        Action<ReportDisplayRow, decimal, decimal> assign)
+        => ApplyColumnQty(row, stmt, physical, free, assign, new[] { key });
+
+    /// <summary>
+    /// Physical quantities include free units. QtyOnly shows the billed part alone, QtyPlusFree the
+    /// whole physical quantity in one figure, and QtyAndFreeSeparate the billed part and the free
+    /// part in their own columns. Example: 12 physical with 2 free shows 10, 12, or 10 + 2.
+    /// </summary>
+    private static void ApplyColumnQty(
+        ReportDisplayRow row,
+        StockSalesStatementOptions stmt,
+        decimal physical,
+        decimal free,
+        Action<ReportDisplayRow, decimal, decimal> assign,
+        string[] keys)
+    {
+        switch (ResolveQtyFreeConfig(stmt, keys).QtyMode)
+        {
+            case StockQtyDisplayMode.QtyOnly:
+                assign(row, physical - free, 0m);
+                break;
+            case StockQtyDisplayMode.QtyAndFreeSeparate:
+                assign(row, physical - free, free);
+                break;
+            default:
+                assign(row, physical, 0m);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Values a column: the main quantity at the column's value basis and the free quantity at the
+    /// column's free amount basis.
+    /// </summary>
+    private static void AssignAmountPair(
+        StockSalesStatementOptions stmt,
+        string key,
+        decimal qty,
+        decimal freeQty,
+        Product product,
+        ReportValuationBasis basis,
+        Action<decimal, decimal> assign)
+    {
+        var config = stmt.GetColumnConfig(key);
+        var main = qty * ResolveProductRate(product, basis, stmt);
+        var free = freeQty * ResolveProductRate(product, config.FreeAmountBasis, stmt);
+        assign(main, free);
+    }
+
+    private static decimal AmountForColumn(
+        StockSalesStatementOptions stmt,
+        string key,
+        decimal qty,
+        decimal freeQty,
+        Product product,
+        ReportValuationBasis basis)
+    {
+        decimal amount = 0m;
+        AssignAmountPair(stmt, key, qty, freeQty, product, basis, (main, free) => amount = main + free);
+        return amount;
+    }
+
+    /// <summary>
+    /// On an amount row the quantity columns show money. A column whose quantity and free figures
+    /// are both still empty takes its amount total.
+    /// </summary>
+    private static void CopyAmountValuesToDisplayQtyColumns(ReportDisplayRow row)
+    {
+        if (row.OpeningQty == 0m && row.OpeningFreeQty == 0m) row.OpeningQty = row.OpeningAmount;
+        if (row.ReceivedQty == 0m && row.ReceivedFreeQty == 0m) row.ReceivedQty = row.ReceivedAmount;
+        if (row.DespatchQty == 0m && row.DespatchFreeQty == 0m) row.DespatchQty = row.DespatchAmount;
+        if (row.AdjustedQty == 0m && row.AdjustedFreeQty == 0m) row.AdjustedQty = row.AdjustedAmount;
+        if (row.ClosingQty == 0m && row.ClosingFreeQty == 0m) row.ClosingQty = row.ClosingAmount;
+        if (row.OrderQty == 0m) row.OrderQty = row.OrderAmount;
+    }
+
+    /// <summary>
+    /// Groups the statement by company or division when the hierarchy asks for it (a heading row
+    /// or an inline label per group, and a group total when division totals are on), then adds
+    /// the grand total. Amount lines stay only when ShowAmountLines is set; totals still read them.
+    /// </summary>
+    private static List<ReportDisplayRow> ApplyGrouping(
+        List<ReportDisplayRow> flatRows,
+        StockSalesStatementOptions stmt,
+        ReportGroupDisplay groupDisplay,
+        List<ReportGroupLevel> groupHierarchy)
+    {
+        var amtLookup = new Dictionary<(int productId, string batchKey, int divisionId), ReportDisplayRow>();
+        foreach (var amountRow in flatRows.Where(r => r.StatementLineType == "Amt"))
+            amtLookup.TryAdd((amountRow.ProductId, amountRow.BatchNo ?? string.Empty, amountRow.CompanyDivisionId), amountRow);
+
+        var visibleRows = stmt.ShowAmountLines
+            ? flatRows
+            : flatRows.Where(r => r.StatementLineType != "Amt").ToList();
+        var result = new List<ReportDisplayRow>();
+
+        Func<ReportDisplayRow, string>? groupKey = null;
+        foreach (var level in groupHierarchy)
+        {
+            if (level == ReportGroupLevel.Company)
+            {
+                groupKey = r => r.CompanyName ?? string.Empty;
+                break;
+            }
+
+            if (level == ReportGroupLevel.Division)
+            {
+                groupKey = r => r.CompanyDivisionName ?? string.Empty;
+                break;
+            }
+        }
+
+        if (groupKey == null)
+        {
+            result.AddRange(visibleRows);
+        }
+        else
+        {
+            foreach (var group in visibleRows.GroupBy(groupKey))
+            {
+                var label = string.IsNullOrWhiteSpace(group.Key) ? "(No Division)" : group.Key;
+                if (groupDisplay == ReportGroupDisplay.Heading)
+                {
+                    result.Add(new ReportDisplayRow
+                    {
+                        RowKind = ReportRowKind.DivisionHeading,
+                        GroupLabel = label,
+                        ProductName = label,
+                        CompanyDivisionId = group.Select(r => r.CompanyDivisionId).FirstOrDefault(),
+                        CompanyDivisionName = group.Select(r => r.CompanyDivisionName).FirstOrDefault(),
+                        CompanyName = group.Select(r => r.CompanyName).FirstOrDefault()
+                    });
+                }
+                else
+                {
+                    foreach (var row in group)
+                        row.GroupLabel = label;
+                }
+
+                result.AddRange(group);
+                if (stmt.ShowDivisionGrandTotalQty)
+                    result.AddRange(SumRows(group, amtLookup, stmt, $"{label} Total", ReportRowKind.SubTotal));
+            }
+        }
+
+        if (stmt.ShowGrandTotal)
+            result.AddRange(SumRows(flatRows, amtLookup, stmt, "Grand Total", ReportRowKind.GrandTotal));
+        return result;
+    }
 }

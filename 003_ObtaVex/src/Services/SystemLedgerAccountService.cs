@@ -166,10 +166,10 @@ namespace ObtaVex.Services
                 var partyOk = context.Parties.Any(a => a.Id == setting.PartyId && a.IsActive);
                 if (partyOk) continue;
 
-                // A role with no default mapping yields a default tuple whose Code is null, so the
+                // A role with no default mapping yields a default tuple whose LedgerCode is null, so the
                 // setting is left unchanged.
                 var code = MasterSeedData.DefaultSystemLedgerMappings
-                    .FirstOrDefault(m => m.Role == setting.Role).Code;
+                    .FirstOrDefault(m => m.Role == setting.Role).LedgerCode;
                 // The default account must itself be active; if not, the broken mapping stays as
                 // it is.
                 if (string.IsNullOrEmpty(code) || !partyMap.TryGetValue(code, out var fixedId)) continue;

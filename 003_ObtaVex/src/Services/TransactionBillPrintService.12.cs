@@ -154,6 +154,7 @@ public sealed partial class TransactionBillPrintService
     const double WholesaleGridFont = 9.8;
     const double WholesaleTaxGridHeaderFont = 9.6;
     const double WholesaleTaxRowHeight = 16;
+    const double WholesaleGridRowHeight = 15;
     /// <summary>Marks the filler grids that FitWholesaleHalfPageFooter may stretch.</summary>
     static readonly object WholesaleStretchTag = new();
     static readonly Brush FirmNameBrush = new SolidColorBrush(Color.FromRgb(26, 74, 122));

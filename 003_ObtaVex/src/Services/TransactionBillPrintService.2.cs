@@ -241,8 +241,9 @@ public sealed partial class TransactionBillPrintService
             // it is zero when the product is missing, so the printed MRP can differ from the MRP
             // at purchase.
             products.TryGetValue(item.ProductId, out var product);
-            // No per-slot discounts are passed, only the aggregate Discount. The scheme
-            // application mode is fixed at zero.
+            // No per-slot discounts are passed, only the aggregate discount: the gross Qty × Rate
+            // less the taxable Amount stored on the line. The scheme application mode is fixed at
+            // zero.
             return BuildBillLine(
                 product,
                 item.ProductId,
@@ -258,7 +259,7 @@ public sealed partial class TransactionBillPrintService
                 0m,
                 0m,
                 0m,
-                item.Discount,
+                item.Qty * item.Rate - item.Amount,
                 item.GSTRate,
                 item.GSTAmount,
                 item.Amount,

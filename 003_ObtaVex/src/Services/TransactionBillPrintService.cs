@@ -12,6 +12,7 @@ using WpfPrintDialog = System.Windows.Controls.PrintDialog;
 using WpfPrintQueue = System.Printing.PrintQueue;
 using WpfPrintTicket = System.Printing.PrintTicket;
 using Dapper;
+using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
@@ -445,6 +446,147 @@ namespace ObtaVex.Services
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight
             };
             return paragraph;
+        }
+
+        /// <summary>
+        /// Wholesale bill on the top half of an A4 sheet: firm and party header, a fixed-height item
+        /// grid (padded to WholesaleHalfPageItemRows, returns under their own heading), the GST
+        /// summary by rate beside the totals, and the grand total. The tax and total bands are
+        /// stretch grids, so FitWholesaleHalfPageFooter can grow them to fill the half page.
+        /// </summary>
+        private static FlowDocument BuildA4PortraitHalfPageWholesaleDocument(
+            FirmPrintDetails firm,
+            string documentTitle,
+            string documentNo,
+            DateTime documentDate,
+            Party party,
+            IReadOnlyList<BillPrintLine> lines,
+            decimal grossAmount,
+            decimal discount,
+            decimal gstAmount,
+            decimal netTotal,
+            decimal netPayable,
+            DocumentPrintHeader? header,
+            IReadOnlyList<SalesInvoiceCreditAdjustment> creditAdjustments)
+        {
+            var document = CreateBaseDocument(DocumentPrintFormat.A4PortraitHalfPageWholesale);
+            document.PagePadding = WholesaleHalfPagePadding;
+
+            // Firm on the left; document and party on the right.
+            var headerTable = WholesaleTable(1.15, 0.85);
+            var headerGroup = new TableRowGroup();
+            var headerRow = new TableRow();
+            headerRow.Cells.Add(BuildWholesaleFirmCell(firm));
+            var docCell = WholesaleCell(TextAlignment.Left, WholesaleFirmTintBrush,
+                WholesaleParagraph(documentTitle, 12, FontWeights.Bold, TextAlignment.Center),
+                WholesaleParagraph(LabeledPrintValue("No:", documentNo) + "    " + LabeledPrintValue("Date:", documentDate.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)), 9.4, FontWeights.SemiBold),
+                WholesaleParagraph(FirstNonEmpty(header?.PatientName, party?.PrintName, party?.Name), WholesaleGridHeaderFont, FontWeights.Bold));
+            AddFirmLine(docCell, JoinNonEmpty(party?.AddressLine1, party?.AddressLine2, party?.AddressLine3, party?.City?.Name, party?.PinCode), 9.0);
+            AddFirmLine(docCell, JoinNonEmpty(
+                string.IsNullOrWhiteSpace(party?.GSTIN) ? null : "GSTIN: " + party!.GSTIN,
+                string.IsNullOrWhiteSpace(party?.Mobile) ? null : "Mobile: " + party!.Mobile), 9.0, FontWeights.SemiBold);
+            AddFirmLine(docCell, string.IsNullOrWhiteSpace(party?.DrugLicenseNumber) ? null : "DL No: " + party!.DrugLicenseNumber, 9.0);
+            headerRow.Cells.Add(docCell);
+            headerGroup.Rows.Add(headerRow);
+            headerTable.RowGroups.Add(headerGroup);
+            document.Blocks.Add(headerTable);
+
+            // Item grid.
+            string[] headings = ["Sr", "Item", "Pack", "Batch", "Exp", "Qty", "Free", "MRP", "Rate", "Disc", "GST%", "Amount"];
+            TextAlignment[] alignments =
+            [
+                TextAlignment.Right, TextAlignment.Left, TextAlignment.Left, TextAlignment.Left, TextAlignment.Left,
+                TextAlignment.Right, TextAlignment.Right, TextAlignment.Right, TextAlignment.Right, TextAlignment.Right,
+                TextAlignment.Right, TextAlignment.Right
+            ];
+            var items = WholesaleTable(0.35, 2.6, 0.6, 0.8, 0.55, 0.5, 0.5, 0.65, 0.65, 0.7, 0.45, 0.85);
+            var itemGroup = new TableRowGroup();
+            var headingRow = new TableRow();
+            for (var index = 0; index < headings.Length; index++)
+                headingRow.Cells.Add(WholesaleItemGridCell(headings[index], alignments[index], header: true));
+            itemGroup.Rows.Add(headingRow);
+
+            var serial = 1;
+            AppendLinesWithReturnSection(
+                itemGroup,
+                lines,
+                line =>
+                {
+                    string[] values =
+                    [
+                        (serial++).ToString(CultureInfo.InvariantCulture),
+                        line.Description,
+                        line.Pack ?? string.Empty,
+                        line.Batch ?? string.Empty,
+                        InventoryLabelSettings.ShowExpiry ? line.Expiry : string.Empty,
+                        FormatQty(line.Qty),
+                        FormatFreeColumn(line),
+                        WholesaleMoney(line.Mrp),
+                        WholesaleMoney(line.Rate),
+                        BuildWholesaleDiscountDisplay(line),
+                        FormatPercent(line.GstRate),
+                        WholesaleMoney(line.LineTotal)
+                    ];
+                    var row = new TableRow();
+                    for (var index = 0; index < values.Length; index++)
+                        row.Cells.Add(WholesaleItemGridCell(values[index], alignments[index], bold: index == values.Length - 1));
+                    return row;
+                },
+                () => CreateSectionHeadingRow("Return Items", headings.Length, WholesaleGridHeaderFont));
+            for (var index = lines.Count; index < WholesaleHalfPageItemRows; index++)
+            {
+                var row = new TableRow();
+                for (var column = 0; column < headings.Length; column++)
+                    row.Cells.Add(WholesaleItemGridCell(string.Empty, alignments[column]));
+                itemGroup.Rows.Add(row);
+            }
+            items.RowGroups.Add(itemGroup);
+            document.Blocks.Add(items);
+
+            // GST summary by rate on the left, totals and grand total on the right.
+            var interstate = header?.IsInterState ?? IsInterstateGst(firm.GstNo, party?.GSTIN ?? string.Empty);
+            var taxTable = WholesaleTable(1, 1, 1, 1);
+            var taxGroup = new TableRowGroup();
+            AddWholesaleTaxRow(taxGroup, "GST%", interstate ? ["Taxable", "IGST", "Total"] : ["Taxable", "CGST", "SGST"], bold: true);
+            foreach (var rate in lines.Where(l => !l.IsReturnLine).GroupBy(l => l.GstRate).OrderBy(g => g.Key))
+            {
+                var taxable = rate.Sum(l => l.TaxableAmount);
+                var tax = rate.Sum(l => l.GstAmount);
+                AddWholesaleTaxRow(taxGroup, FormatPercent(rate.Key), interstate
+                    ? [WholesaleMoney(taxable), WholesaleMoney(tax), WholesaleMoney(taxable + tax)]
+                    : [WholesaleMoney(taxable), WholesaleMoney(rate.Sum(l => l.Cgst)), WholesaleMoney(rate.Sum(l => l.Sgst))]);
+            }
+            var stretchRow = new TableRow();
+            var stretchCell = WholesaleStretchCell(CreateBottomAnchoredLabel("E. & O.E.", 8.6, FontWeights.Normal, WholesaleTaxValueTintBrush, TextAlignment.Left));
+            stretchCell.ColumnSpan = 4;
+            stretchRow.Cells.Add(stretchCell);
+            taxGroup.Rows.Add(stretchRow);
+            taxTable.RowGroups.Add(taxGroup);
+
+            var totalsTable = WholesaleTable(1.05, 0.75);
+            var totalsGroup = new TableRowGroup();
+            AddWholesaleTotalRow(totalsGroup, "Gross Amount", grossAmount);
+            AddWholesaleTotalRow(totalsGroup, "Discount", discount);
+            AddWholesaleTotalRow(totalsGroup, "GST", gstAmount);
+            AddWholesaleTotalRow(totalsGroup, "Net Total", netTotal, bold: true);
+            foreach (var adjustment in creditAdjustments.Where(a => a.AdjustedAmount > 0m))
+                AddWholesaleTotalRow(totalsGroup, LabeledPrintValue("Less CN", adjustment.CreditNoteNo), adjustment.AdjustedAmount);
+            var grandRow = new TableRow();
+            var grandCell = WholesaleStretchCell(CreateGrandTotalBlock(netPayable));
+            grandCell.ColumnSpan = 2;
+            grandRow.Cells.Add(grandCell);
+            totalsGroup.Rows.Add(grandRow);
+            totalsTable.RowGroups.Add(totalsGroup);
+
+            var footer = WholesaleTable(1.25, 0.75);
+            var footerGroup = new TableRowGroup();
+            var footerRow = new TableRow();
+            footerRow.Cells.Add(new TableCell(taxTable) { Padding = new Thickness(0) });
+            footerRow.Cells.Add(new TableCell(totalsTable) { Padding = new Thickness(0) });
+            footerGroup.Rows.Add(footerRow);
+            footer.RowGroups.Add(footerGroup);
+            document.Blocks.Add(footer);
+            return document;
         }
 
         private static string WholesaleMoney(decimal value)

@@ -220,16 +220,16 @@ public sealed class TransactionBillTelegramService
             // Values starting with @ are treated as usernames. If the resolver returns null, the
             // raw @handle is sent as is.
             if (manual.StartsWith('@'))
-                return _chatResolver.ResolveChatId(null, manual) ?? manual;
+                return _chatResolver.ResolveChatId(null, manual, null) ?? manual;
 
             // Digits are taken from anywhere in the input, so "+91 98765-43210" becomes
             // "919876543210". Five or more digits are treated as a chat id or phone number; fewer
             // digits fall through to the raw text.
             var digits = new string(manual.Where(char.IsDigit).ToArray());
             if (digits.Length >= 5)
-                return _chatResolver.ResolveChatId(digits) ?? digits;
+                return _chatResolver.ResolveChatId(digits, null, digits) ?? digits;
 
-            return _chatResolver.ResolveChatId(manual, manual) ?? manual;
+            return _chatResolver.ResolveChatId(manual, manual, null) ?? manual;
         }
 
         if (partyId <= 0)

@@ -101,7 +101,7 @@ public static class TransactionEntryUiHelper
                 textColumn,
                 isNumeric ? typeof(decimal) : typeof(string),
                 header,
-                format: isNumeric ? "N2" : null);
+                stringFormat: isNumeric ? "N2" : null);
         }
     }
 

@@ -66,8 +66,8 @@ public static class TransactionListBillLauncher
         if (!TryResolve(listStorageKey, selectedRow, owner, out var screenKey, out var documentId))
             return;
 
-        // The owner is used only for messages; printing runs with no parent and silent.
-        TransactionEntryPostSaveHelper.TryPrintDocument(screenKey, documentId, parent: null, silent: true);
+        // The owner is used only for messages; printing itself shows none.
+        TransactionEntryPostSaveHelper.TryPrintDocument(screenKey, documentId, showMessages: false);
     }
 
     public static void TryPreview(string listStorageKey, object? selectedRow, DependencyObject? context = null)
@@ -76,7 +76,7 @@ public static class TransactionListBillLauncher
         if (!TryResolve(listStorageKey, selectedRow, owner, out var screenKey, out var documentId))
             return;
 
-        TransactionEntryPostSaveHelper.TryPreviewDocument(screenKey, documentId, parent: null, silent: true, context: context);
+        TransactionEntryPostSaveHelper.TryPreviewDocument(screenKey, documentId, showMessages: false, context: context);
     }
 
     public static void TryWhatsApp(string listStorageKey, object? selectedRow, DependencyObject? context = null)
@@ -113,7 +113,7 @@ public static class TransactionListBillLauncher
 
             var sender = App.Services.GetRequiredService<TransactionBillWhatsAppService>();
             // The recipient comes from the document, and the user is not asked.
-            var result = sender.WhatsAppDocument(screenKey, documentId, promptRecipient: false);
+            var result = sender.WhatsAppDocument(screenKey, documentId);
             MessageBox.Show(owner, result.Success ? result.InfoMessage ?? "WhatsApp sent." : result.ErrorMessage ?? "WhatsApp failed.",
                 "WhatsApp", MessageBoxButton.OK, result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
@@ -133,7 +133,7 @@ public static class TransactionListBillLauncher
         try
         {
             var sender = App.Services.GetRequiredService<TransactionBillTelegramService>();
-            var result = sender.TelegramDocument(screenKey, documentId, promptRecipient: null);
+            var result = sender.TelegramDocument(screenKey, documentId);
             MessageBox.Show(owner, result.Success ? result.InfoMessage ?? "Telegram sent." : result.ErrorMessage ?? "Telegram failed.",
                 "Telegram", MessageBoxButton.OK, result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }

@@ -99,8 +99,8 @@ namespace ObtaVex.Services
             if (fyScope != null)
             {
                 var clamped = fyScope.ClampDateRange(from, to);
-                from = clamped.From;
-                to = clamped.To;
+                from = clamped.FromDate;
+                to = clamped.ToDate;
             }
 
             // Guards against an inverted range if clamping moves the ends past each other.

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 

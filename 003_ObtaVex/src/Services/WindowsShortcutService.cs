@@ -91,6 +91,13 @@ internal static partial class WindowsShortcutService
         return iconIndex == 0 && string.Equals(buffer.ToString(), target, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>The Windows shell's ShellLink COM class (CLSID_ShellLink).</summary>
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink
+    {
+    }
+
     /// <summary>
     /// The members must stay in vtable order; COM calls them by slot, not by name, so reordering
     /// calls the wrong method.

@@ -945,7 +945,7 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
             RenumberLines();
         }
 
-        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo);
+        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo, string.Empty);
 
         if (LinesGrid.CurrentItem is MultiVoucherLineItem line)
         {

@@ -610,12 +610,12 @@ namespace ObtaVex.Windows
         }
 
         /// <summary>
-        /// Applies the fixed Dr/Cr default for the selected account group: a trading
-        /// party defaults to Dr, every other group to Cr.
+        /// Applies the fixed balance-type default for the selected account group: a trading
+        /// party defaults to bill-to-bill, every other group to on-account.
         /// </summary>
         private void ApplyDefaultBalanceTypeForSelectedGroup()
         {
-            BalanceTypeCombo.SelectedItem = IsTradingPartySelected() ? BalanceType.Dr : BalanceType.Cr;
+            BalanceTypeCombo.SelectedItem = IsTradingPartySelected() ? BalanceType.BillToBill : BalanceType.OnAccount;
         }
 
         // The General-tab form content lives in the Grid that holds BalanceTypeCombo.
@@ -1485,7 +1485,7 @@ namespace ObtaVex.Windows
             party.DeliveryManId = DeliveryManCombo.SelectedValue as int?;
             party.BalanceType = BalanceTypeCombo.SelectedItem is BalanceType balanceType 
                 ? balanceType 
-                : BalanceType.Dr;
+                : BalanceType.BillToBill;
             party.DefaultBillType = BillTypeCombo.SelectedItem is BillType billType 
                 ? billType 
                 : BillType.Credit;

@@ -79,7 +79,7 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
     {
         VoucherNoText.Text = voucher.VoucherNo;
         VoucherDateText.Text = DateEntryService.ToDisplayString(voucher.VoucherDate);
-        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, voucher.DocumentSeriesId);
+        TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, voucher.DocumentSeriesId, isEditMode: true);
         PartyCombo.SelectedValue = voucher.PartyId;
         AmountText.Text = voucher.Amount.ToString("N2");
         DiscountText.Text = voucher.DiscountReceived.ToString("N2");
@@ -137,7 +137,7 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
         if (_existing == null)
             PreviewVoucherNumber();
 
-        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo);
+        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo, string.Empty);
 
         if (PartyCombo.SelectedValue is int pid && pid > 0)
             _ = ReloadBillsIfBillToBillAsync(pid);

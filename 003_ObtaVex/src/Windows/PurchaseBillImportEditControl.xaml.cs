@@ -261,8 +261,8 @@ namespace ObtaVex.Windows
             _import.PartyBillNo = PartyBillNoText.Text;
             _import.PartyBillDate = PartyBillDatePicker.SelectedDate;
             _import.DueDate = DueDatePicker.SelectedDate;
-            // With no valid selection the bill type falls back to GST.
-            _import.BillType = BillTypeCombo.SelectedItem is BillType billType ? billType : BillType.GST;
+            // With no valid selection the bill type falls back to Credit.
+            _import.BillType = BillTypeCombo.SelectedItem is BillType billType ? billType : BillType.Credit;
             _import.Transport = TransportText.Text;
             _import.Remarks = RemarksText.Text;
             // Unparsable or empty amount text is stored as 0 (see ParseDecimal). A typo therefore

@@ -310,9 +310,9 @@ namespace ObtaVex.Windows
             LevyGridEditorHelper.ApplyEditingChrome(LevyLinesGrid);
             TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(
                 ItemsGrid,
-                "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "Disc Amt", "EPR", "NPR",
+                ["Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "Disc Amt", "EPR", "NPR",
                 "GST%", "GST Amt", "MRP", "Sale Rate", "WSL Margin %", "WSL Margin Amt", "RTL Margin %",
-                "RTL Margin Amt", "Amount");
+                "RTL Margin Amt", "Amount"]);
             // Created once; ApplyEntrySettings is passed as the callback so setting changes
             // re-apply live.
             _liveSettings ??= new TransactionEntryLiveSettings("PurchaseChallan", ApplyEntrySettings);
@@ -1422,7 +1422,7 @@ namespace ObtaVex.Windows
             }
             else if (header is "Qty" or "MRP" or "Free" or "Rate" or "GST%" or "Disc1%" or "Disc2%" or "Disc4%" or "Disc Rs" or "Sale Rate")
             {
-                TransactionFieldInputHelper.PrepareGridEditorTextBox(box);
+                TransactionFieldInputHelper.PrepareGridEditorTextBox(box, isDateColumn: false);
                 if (header == "Qty")
                 {
                     if (e.Row.Item is PurchaseChallanItemViewModel qtyRow)

@@ -50,7 +50,7 @@ namespace ObtaVex.Windows
                 PartyBillNo = string.IsNullOrWhiteSpace(PartyBillNoText.Text) ? null : PartyBillNoText.Text.Trim(),
                 PartyBillDate = partyBillDate,
                 DueDate = dueDate,
-                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.GSTInvoice,
+                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.Credit,
                 OrderNo = string.IsNullOrWhiteSpace(OrderNoText.Text) ? null : OrderNoText.Text.Trim(),
                 OrderDate = orderDate,
                 Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),

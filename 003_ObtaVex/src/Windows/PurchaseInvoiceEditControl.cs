@@ -215,7 +215,7 @@ namespace ObtaVex.Windows
             switch (header)
             {
                 case "Qty" or "MRP" or "Free" or "Rate" or "GST%" or "Disc1%" or "Disc2%" or "Disc4%" or "Disc Rs" or "Sale Rate":
-                    TransactionFieldInputHelper.PrepareGridEditorTextBox(tb);
+                    TransactionFieldInputHelper.PrepareGridEditorTextBox(tb, isDateColumn: false);
                     if (header == "Qty" && e.Row.Item is PurchaseInvoiceItemViewModel qtyPrep)
                         SalesSchemeGridHelper.CaptureQtyEditBaseline(qtyPrep, qtyPrep.Qty);
                     if (header == "Free" && e.Row.Item is PurchaseInvoiceItemViewModel freePrep)

@@ -144,8 +144,8 @@ namespace ObtaVex.Windows
             TransactionEntryUiHelper.ApplyHeaderLayout(this);
             TransactionEntryUiHelper.ApplyBoldColumnHeaders(ItemsGrid);
             TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(ItemsGrid,
-                "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%",
-                "GST Amt", "MRP", "Margin%", "Amount");
+                ["Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%",
+                "GST Amt", "MRP", "Margin%", "Amount"]);
             // Loaded can fire more than once when the control is re-parented; the live settings
             // watcher is created only once and disposed in Unloaded.
             if (_liveSettings == null)

@@ -23,7 +23,7 @@ namespace ObtaVex.Windows
             var key = ObtaVex.Services.TransactionEntryLineGridColumns.GetColumnKeyOrHeader(e.Column);
             if (key == "Batch" && e.Row.Item is PurchaseOrderItemViewModel batchLine && batchLine.ProductId > 0)
             {
-                var batches = _salesEntryDataBridge.GetStockBatchesForProduct(batchLine.ProductId);
+                var batches = _salesEntryDataBridge.GetStockBatchesForProduct(batchLine.ProductId, true);
                 var rowIdx = e.Row.GetIndex();
                 // Batch editing shows suggestions from stock only when the line already has a
                 // product. rowIdx is captured now because the row container may be recycled before
@@ -208,7 +208,7 @@ namespace ObtaVex.Windows
             if (rowIdx < 0 || rowIdx >= _itemViewModels.Count) return;
             var item = _itemViewModels[rowIdx];
             if (item.ProductId == 0) return;
-            var batches = _salesEntryDataBridge.GetStockBatchesForProduct(item.ProductId);
+            var batches = _salesEntryDataBridge.GetStockBatchesForProduct(item.ProductId, true);
             // An empty batch list opens no window. Focus goes back to the Batch cell so the values
             // can be typed in.
             if (batches.Count == 0)

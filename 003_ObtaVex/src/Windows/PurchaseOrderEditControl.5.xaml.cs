@@ -178,7 +178,7 @@ namespace ObtaVex.Windows
             BillTypeCombo.SelectedItem = (BillType)((int)order.BillType == 0 ? (int)BillType.Credit : (int)order.BillType);
             DispatchThroughCombo.Text = order.DispatchThrough ?? "";
             TransportCombo.Text = order.Transport ?? "";
-            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, order.DocumentSeriesId);
+            TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, order.DocumentSeriesId, _isEditMode);
             RemarksText.Text = order.Remarks ?? "";
             // A stored ratio of zero or less falls back to the default 1.5, the same value a new
             // entry starts with.
@@ -289,7 +289,7 @@ namespace ObtaVex.Windows
             {
                 OrderDate = orderDate,
                 PartyId = partyId,
-                CompanyDivisionId = DivisionPick.SelectedIds.FirstOrDefault() is var d && d > 0 ? d : null,
+                CompanyDivisionId = DivisionPick.SelectedIds.FirstOrDefault() is var d && d > 0 ? d : 0,
                 CompanyDivisionIds = DivisionPick.SelectedIds.Where(id => id > 0).Distinct().ToList(),
                 SuggestRatio = TryReadRatio() ?? 1.5m,
                 PeriodFrom = TryReadPeriodDate(PeriodFromText),

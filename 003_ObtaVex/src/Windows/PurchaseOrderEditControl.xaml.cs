@@ -195,7 +195,7 @@ namespace ObtaVex.Windows
                 var previousAutoSuggest = _allowAutoSuggest;
                 _allowAutoSuggest = false;
                 // Drafts that have no division list fall back to the single CompanyDivisionId.
-                ReloadSupplierDivisions(preferredDivisionIds:
+                ReloadSupplierDivisions(autoFocusIfMapped: false, preferredDivisionIds:
                     payload.CompanyDivisionIds is { Count: > 0 }
                         ? payload.CompanyDivisionIds
                         : StockAdjustmentFilterIds.FromCsv(null, payload.CompanyDivisionId));

@@ -65,7 +65,7 @@ namespace ObtaVex.Windows
                 TotalInvoicesText.Text = invoices.Count.ToString();
                 // Only the quantity total needs the invoice ids; the per-row counts above are
                 // queried separately. A null sum over no items shows as zero.
-                TotalQtyText.Text = (year.PurchaseInvoiceItems.Where(i => invoiceIds.Contains(i.PurchaseInvoiceId)).Sum(i => i.Qty) ?? 0).ToString("N0");
+                TotalQtyText.Text = (year.PurchaseInvoiceItems.Where(i => invoiceIds.Contains(i.PurchaseInvoiceId)).Sum(i => (decimal?)i.Qty) ?? 0).ToString("N0");
                 // Totals come from the raw decimals, not from the formatted strings shown in the
                 // grid, so they are not affected by the N2 rounding of each row.
                 SubTotalText.Text = invoices.Sum(p => p.SubTotal).ToString("N2");

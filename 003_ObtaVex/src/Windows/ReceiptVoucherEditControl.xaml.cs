@@ -179,7 +179,7 @@ public partial class ReceiptVoucherEditControl : UserControl
         if (_existing is null)
             PreviewVoucherNumber();
 
-        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo);
+        TransactionEntryUiHelper.ApplySeriesEffectHint(StatusTextBlock, SeriesCombo, string.Empty);
 
         // The series decides the stock-only bill scope, so changing it reloads the bills of a
         // bill-wise party.

@@ -42,7 +42,7 @@ namespace ObtaVex.Windows
             TransactionEntryUiHelper.ApplyHeaderLayout(this);
             TransactionEntryUiHelper.ApplyBoldColumnHeaders(ItemsGrid);
             TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(ItemsGrid,
-                "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%", "GST Amt", "MRP", "Margin%", "Amount");
+                ["Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%", "GST Amt", "MRP", "Margin%", "Amount"]);
             // Created once per control. Later settings changes call ApplyEntrySettings again; the
             // direct call after it applies the current settings now.
             _liveSettings ??= new ObtaVex.Services.TransactionEntryLiveSettings(

@@ -81,7 +81,6 @@ namespace ObtaVex.Windows
                     Qty                    = i.Qty,
                     FreeQty                = i.FreeQty,
                     ConversionFactor       = ProductUnitConversionService.NormalizeFactor(i.ConversionFactor),
-                    ConversionInter        = i.ConversionInter,
                     Rate                   = i.Rate,
                     Discount1              = i.Discount1,
                     Discount2              = i.Discount2,

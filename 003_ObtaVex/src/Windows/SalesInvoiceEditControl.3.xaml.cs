@@ -403,7 +403,7 @@ namespace ObtaVex.Windows
             TransactionEntryUiHelper.ApplyBoldColumnHeaders(LevyLinesGrid);
             LevyGridEditorHelper.ApplyEditingChrome(LevyLinesGrid);
             TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(ItemsGrid,
-                "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%", "GST Amt", "MRP", "Margin%", "Amount");
+                ["Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%", "GST Amt", "MRP", "Margin%", "Amount"]);
 
             // The live settings watcher is created only once, even if Loaded fires more than once.
             // ApplyEntrySettings runs again here so the settings are applied after the layout

@@ -252,7 +252,7 @@ namespace ObtaVex.Windows
 
             InvoiceDateText.Text = DateEntryService.ToDisplayString(dto.InvoiceDate);
             if (dto.DocumentSeriesId.HasValue)
-                TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, dto.DocumentSeriesId);
+                TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, dto.DocumentSeriesId, isEditMode: true);
             TransportCombo.Text = dto.Transport ?? string.Empty;
             DispatchThroughCombo.Text = dto.DispatchThrough ?? string.Empty;
             RemarksText.Text = dto.Remarks ?? string.Empty;

@@ -372,8 +372,8 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         TransactionEntryUiHelper.ApplyHeaderLayout(this);
         ObtaVex.Services.TransactionEntryUiHelper.ApplyBoldColumnHeaders(ItemsGrid);
         ObtaVex.Services.TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(ItemsGrid,
-            "Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%",
-            "GST Amt", "MRP", "Margin%", "Amount");
+            ["Qty", "Free", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "GST%",
+            "GST Amt", "MRP", "Margin%", "Amount"]);
         // Live settings are created once; Loaded can fire again after the control is re-parented,
         // and a second instance would double the settings callbacks.
         if (_liveSettings == null)

@@ -376,8 +376,8 @@ namespace ObtaVex.Windows
             LevyGridEditorHelper.ApplyEditingChrome(LevyLinesGrid);
             TransactionEntryUiHelper.ApplyEntryGridColumnAlignment(
                 ItemsGrid,
-                "Qty", "Free", "MRP", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "Disc Amt",
-                "EPR", "NPR", "GST%", "GST Amt", "Sale Rate", "Margin%", "Amount", "Net");
+                ["Qty", "Free", "MRP", "Rate", "Disc1%", "Disc2%", "Disc4%", "Disc Rs", "Disc Amt",
+                "EPR", "NPR", "GST%", "GST Amt", "Sale Rate", "Margin%", "Amount", "Net"]);
             // The live-settings watcher is created only once, because Loaded can fire again when
             // the control is re-hosted. ApplyEntrySettings still runs every time so that the
             // visibility and tab order are current.

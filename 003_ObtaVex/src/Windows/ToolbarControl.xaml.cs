@@ -465,7 +465,7 @@ namespace ObtaVex.Windows
         /// <summary>
         /// Set button text and shortcut (optional)
         /// </summary>
-        public void SetButtonPresentation(string buttonId, string label, string shortcut)
+        public void SetButtonPresentation(string buttonId, string label, string shortcut = "")
         {
             if (!TryGetButton(buttonId, out var button))
                 return;

@@ -153,6 +153,9 @@ public class GSTR2Aoupl
     public GSTR2AouplPart PartA { get; set; } = new();
 }
 
+/// <summary>
+/// Part A of the GSTR-2 documents-issued section.
+/// </summary>
 public class GSTR2AouplPart
 {
     public List<GSTR2DocumentSeries> DocumentSeries { get; set; } = new();

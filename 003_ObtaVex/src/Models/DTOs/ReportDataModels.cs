@@ -2,6 +2,9 @@ using ObtaVex.Models.Enums;
 
 namespace ObtaVex.Models.DTOs;
 
+/// <summary>
+/// Transfer object for saving a sales order.
+/// </summary>
 public class SalesOrderDto
 {
     public int? DocumentSeriesId { get; set; }
@@ -22,6 +25,9 @@ public class SalesOrderDto
     public string? Transport { get; set; }
 }
 
+/// <summary>
+/// Transfer object for saving a sales quotation.
+/// </summary>
 public class SalesQuotationDto
 {
     public int? DocumentSeriesId { get; set; }
@@ -41,6 +47,9 @@ public class SalesQuotationDto
     public DateTime? ValidUntilDate { get; set; }
 }
 
+/// <summary>
+/// Transfer object for saving a purchase order.
+/// </summary>
 public class PurchaseOrderDto
 {
     public int CompanyDivisionId { get; set; }
@@ -64,6 +73,9 @@ public class PurchaseOrderDto
     public string? Transport { get; set; }
 }
 
+/// <summary>
+/// Transfer object for saving a purchase return challan.
+/// </summary>
 public class PurchaseReturnChallanDto
 {
     public DateTime ChallanDate { get; set; } = DateTime.Now;
@@ -76,6 +88,9 @@ public class PurchaseReturnChallanDto
     public string? Remarks { get; set; }
 }
 
+/// <summary>
+/// One line of a purchase return challan entry.
+/// </summary>
 public class PurchaseReturnChallanItemDto
 {
     public string? BatchNo { get; set; }
@@ -94,6 +109,9 @@ public class PurchaseReturnChallanItemDto
     public int? SourceSupplierPoolEntryId { get; set; }
 }
 
+/// <summary>
+/// Transfer object for saving a stock adjustment entry.
+/// </summary>
 public class StockAdjustmentEntryDto
 {
     public StockAdjustmentBatchFilter BatchFilter { get; set; }
@@ -111,6 +129,9 @@ public class StockAdjustmentEntryDto
     public StockAdjustmentQtyFilter StockQtyFilter { get; set; }
 }
 
+/// <summary>
+/// One counted batch line of a stock adjustment entry.
+/// </summary>
 public class StockAdjustmentEntryItemDto
 {
     public string? BatchNo { get; set; }
@@ -125,6 +146,9 @@ public class StockAdjustmentEntryItemDto
 
 }
 
+/// <summary>
+/// A stock batch offered for counting on the stock adjustment screen.
+/// </summary>
 public class StockAdjustmentCandidateDto
 {
     public string BatchNo { get; set; } = string.Empty;
@@ -142,6 +166,9 @@ public class StockAdjustmentCandidateDto
     public decimal SystemQty { get; set; }
 }
 
+/// <summary>
+/// Which stock batches the stock adjustment screen loads for counting.
+/// </summary>
 public class StockAdjustmentFetchCriteria
 {
     public DateTime AsOfDate { get; set; }
@@ -153,6 +180,9 @@ public class StockAdjustmentFetchCriteria
     public StockAdjustmentQtyFilter StockQtyFilter { get; set; }
 }
 
+/// <summary>
+/// Transfer object for saving a self expiry entry.
+/// </summary>
 public class SelfExpiryEntryDto
 {
     public int? CompanyDivisionId { get; set; }
@@ -166,6 +196,9 @@ public class SelfExpiryEntryDto
     public string? Remarks { get; set; }
 }
 
+/// <summary>
+/// One batch line of a self-expiry entry.
+/// </summary>
 public class SelfExpiryEntryItemDto
 {
     public decimal AvailableQty { get; set; }
@@ -177,6 +210,9 @@ public class SelfExpiryEntryItemDto
     public decimal Rate { get; set; }
 }
 
+/// <summary>
+/// An expired or expiring batch offered for the self-expiry entry.
+/// </summary>
 public class SelfExpiryCandidateDto
 {
     public decimal AvailableQty { get; set; }
@@ -190,6 +226,9 @@ public class SelfExpiryCandidateDto
     public decimal Rate { get; set; }
 }
 
+/// <summary>
+/// One payment mode line (cash, card, UPI ...) of a retail bill.
+/// </summary>
 public class RetailPaymentLineDto
 {
     public decimal Amount { get; set; }
@@ -199,6 +238,9 @@ public class RetailPaymentLineDto
     public int SlotIndex { get; set; }
 }
 
+/// <summary>
+/// Line totals and footer levies handed to the footer calculator.
+/// </summary>
 public class FooterCalculationInput
 {
     public LevyDocumentScope DocumentScope { get; set; }
@@ -210,6 +252,9 @@ public class FooterCalculationInput
     public decimal LineTaxableTotal { get; set; }
 }
 
+/// <summary>
+/// Footer totals of a document: discounts, levies, GST, rounding and net total.
+/// </summary>
 public class FooterCalculationResult
 {
     public decimal Adjustment { get; set; }
@@ -228,6 +273,9 @@ public class FooterCalculationResult
     public decimal TotalGst { get; set; }
 }
 
+/// <summary>
+/// Taxable, GST and net amount of one line item.
+/// </summary>
 public class LineItemAmountResult
 {
     public decimal GSTAmount { get; set; }
@@ -235,6 +283,9 @@ public class LineItemAmountResult
     public decimal TaxableAmount { get; set; }
 }
 
+/// <summary>
+/// One footer levy line after its amount and GST are worked out.
+/// </summary>
 public class ComputedLevyLine
 {
     public decimal Amount { get; set; }
@@ -250,6 +301,9 @@ public class ComputedLevyLine
     public LevySign Sign { get; set; }
 }
 
+/// <summary>
+/// Settings of the month-wise statement.
+/// </summary>
 public class MonthwiseReportOptions
 {
     public bool IncludeChallanDocuments { get; set; }
@@ -258,6 +312,9 @@ public class MonthwiseReportOptions
     public MonthwiseRowDimension RowDimension { get; set; }
 }
 
+/// <summary>
+/// The month-wise statement grid and its summary lines.
+/// </summary>
 public class MonthwiseReportResult
 {
     public System.Data.DataTable GridData { get; set; }
@@ -266,6 +323,9 @@ public class MonthwiseReportResult
     public List<ReportSummaryLine> Summary { get; set; } = new();
 }
 
+/// <summary>
+/// One month total of one party/product/area combination, read for the month-wise statement.
+/// </summary>
 public class MonthwiseFactRow
 {
     public decimal Amount { get; set; }
@@ -293,6 +353,9 @@ public class MonthwiseFactRow
     public string SalesmanName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Layout of the dynamic trade report: groups, rows, measures and period columns.
+/// </summary>
 public class DynamicTradeReportOptions
 {
     public string Contains { get; set; } = string.Empty;
@@ -311,6 +374,9 @@ public class DynamicTradeReportOptions
     public int TopRows { get; set; }
 }
 
+/// <summary>
+/// One document line read for the dynamic trade report.
+/// </summary>
 public class DynamicTradeFact
 {
     public int AreaId { get; set; }
@@ -338,6 +404,9 @@ public class DynamicTradeFact
     public decimal Taxable { get; set; }
 }
 
+/// <summary>
+/// GSTR-1 return data for a period.
+/// </summary>
 public class GSTR1Data
 {
     public List<GSTR1B2BInvoice> B2B { get; set; } = new();
@@ -356,6 +425,9 @@ public class GSTR1Data
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// GSTR-2 (inward supplies) return data for a period.
+/// </summary>
 public class GSTR2Data
 {
     public GSTR2Aoupl AOupl { get; set; } = new();
@@ -367,6 +439,9 @@ public class GSTR2Data
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// GSTR-3B summary return data for a period.
+/// </summary>
 public class GSTR3BData
 {
     public GSTR3BITC EligibleITC { get; set; } = new();
@@ -385,6 +460,9 @@ public class GSTR3BData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// One invoice to a registered party (GSTR-1 B2B).
+/// </summary>
 public class GSTR1B2BInvoice
 {
     public decimal CGSTAmount { get; set; }
@@ -402,6 +480,9 @@ public class GSTR1B2BInvoice
     public decimal TaxableAmount { get; set; }
 }
 
+/// <summary>
+/// One large inter-state invoice to an unregistered party (GSTR-1 B2CL).
+/// </summary>
 public class GSTR1B2CLargeInvoice
 {
     public decimal CessAmount { get; set; }
@@ -417,6 +498,9 @@ public class GSTR1B2CLargeInvoice
 
 }
 
+/// <summary>
+/// Small B2C supplies totalled per place of supply and rate (GSTR-1 B2CS).
+/// </summary>
 public class GSTR1B2CSmallEntry
 {
     public decimal CessAmount { get; set; }
@@ -431,6 +515,9 @@ public class GSTR1B2CSmallEntry
 
 }
 
+/// <summary>
+/// Documents issued in one series (GSTR-1 table 13).
+/// </summary>
 public class GSTR1DocumentSummary
 {
     public int Cancelled { get; set; }
@@ -442,6 +529,9 @@ public class GSTR1DocumentSummary
     public int TotalIssued { get; set; }
 }
 
+/// <summary>
+/// One supplier invoice line of the GSTR-2 B2B reconciliation.
+/// </summary>
 public class GSTR2B2BEntry
 {
     public decimal AdditionalITC { get; set; }
@@ -473,6 +563,9 @@ public class GSTR2B2BEntry
 
 }
 
+/// <summary>
+/// One credit or debit note from a supplier (GSTR-2).
+/// </summary>
 public class GSTR2CreditDebitNote
 {
     public decimal CgstAmount { get; set; }
@@ -502,6 +595,9 @@ public class GSTR2CreditDebitNote
     public decimal VariationRoundOff { get; set; }
 }
 
+/// <summary>
+/// Taxable value and tax heads of one GSTR-3B supply table row.
+/// </summary>
 public class GSTR3BSupplyDetail
 {
     public decimal CentralTax { get; set; }
@@ -515,6 +611,9 @@ public class GSTR3BSupplyDetail
 
 }
 
+/// <summary>
+/// GST split of one amount into CGST/SGST or IGST.
+/// </summary>
 public class GSTResult
 {
     public decimal CGSTAmount { get; set; }
@@ -528,6 +627,9 @@ public class GSTResult
     public decimal TotalTax { get; set; }
 }
 
+/// <summary>
+/// One HSN/SAC line of the HSN summary.
+/// </summary>
 public class HSNSummaryRow
 {
     public decimal CGSTAmount { get; set; }
@@ -548,6 +650,9 @@ public class HSNSummaryRow
     public string UQC { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the GST analytical reports.
+/// </summary>
 public class GstAnalyticalRow
 {
     public decimal CGSTAmount { get; set; }
@@ -575,6 +680,9 @@ public class GstAnalyticalRow
     public string UQC { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Result of the ledger report.
+/// </summary>
 public class LedgerReportData
 {
     public int AccountId { get; set; }
@@ -591,6 +699,9 @@ public class LedgerReportData
     public decimal TotalDebit { get; set; }
 }
 
+/// <summary>
+/// Result of the cash bank book report.
+/// </summary>
 public class CashBankBookReportData
 {
     public string AccountType { get; set; } = string.Empty;
@@ -601,6 +712,9 @@ public class CashBankBookReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// Result of the day book report.
+/// </summary>
 public class DayBookReportData
 {
     public DateTime FromDate { get; set; }
@@ -610,6 +724,9 @@ public class DayBookReportData
     public decimal TotalDebit { get; set; }
 }
 
+/// <summary>
+/// Result of the sales register report.
+/// </summary>
 public class SalesRegisterReportData
 {
     public List<SalesRegisterEntry> Entries { get; set; } = new();
@@ -626,6 +743,9 @@ public class SalesRegisterReportData
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// Result of the purchase register report.
+/// </summary>
 public class PurchaseRegisterReportData
 {
     public List<PurchaseRegisterEntry> Entries { get; set; } = new();
@@ -636,6 +756,9 @@ public class PurchaseRegisterReportData
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// Result of the outstanding report.
+/// </summary>
 public class OutstandingReportData
 {
     public DateTime AsOfDate { get; set; }
@@ -648,6 +771,9 @@ public class OutstandingReportData
     public string Type { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the stock valuation report.
+/// </summary>
 public class StockValuationRow
 {
     public string? BatchNo { get; set; }
@@ -667,6 +793,9 @@ public class StockValuationRow
     public string ValuationBasis { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the expiry stock report.
+/// </summary>
 public class ExpiryStockRow
 {
     public string BatchNo { get; set; } = string.Empty;
@@ -717,6 +846,9 @@ public class ExpiryStockRow
     }
 }
 
+/// <summary>
+/// One row of the non moving stock report.
+/// </summary>
 public class NonMovingStockRow
 {
     public int BatchNumber { get; set; }
@@ -737,6 +869,9 @@ public class NonMovingStockRow
     public decimal StockValue { get; set; }
 }
 
+/// <summary>
+/// One row of the negative stock report.
+/// </summary>
 public class NegativeStockRow
 {
     public string BatchNo { get; set; } = string.Empty;
@@ -772,6 +907,9 @@ public class NegativeStockRow
     }
 }
 
+/// <summary>
+/// One row of the daily sales summary report.
+/// </summary>
 public class DailySalesSummaryRow
 {
     public decimal CashAmount { get; set; }
@@ -784,6 +922,9 @@ public class DailySalesSummaryRow
     public int TotalBillCount => CashBillCount + CreditBillCount;
 }
 
+/// <summary>
+/// One row of the stock summary report.
+/// </summary>
 public class StockSummaryRow
 {
     public decimal ClosingQty { get; set; }
@@ -800,6 +941,9 @@ public class StockSummaryRow
     public string ProductName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the stock movement report.
+/// </summary>
 public class StockMovementRow
 {
     public decimal Amount { get; set; }
@@ -819,6 +963,9 @@ public class StockMovementRow
     public string Remark { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Headline figures shown on the dashboard.
+/// </summary>
 public class DashboardKPIs
 {
     public int ActivePartyCount { get; set; }
@@ -845,6 +992,9 @@ public class DashboardKPIs
     public decimal TotalReceivable { get; set; }
 }
 
+/// <summary>
+/// One alert shown on the dashboard.
+/// </summary>
 public class DashboardAlert
 {
     public string AlertType { get; set; } = string.Empty;
@@ -855,6 +1005,9 @@ public class DashboardAlert
     public string Title { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Grouping order of the company-wise sales report.
+/// </summary>
 public enum CompanySalesLayout
 {
     CompanyItemParty,
@@ -863,6 +1016,9 @@ public enum CompanySalesLayout
     PartyItem
 }
 
+/// <summary>
+/// One row of the batch stock detail report.
+/// </summary>
 public class BatchStockDetailRow
 {
     public decimal AdjustedQty { get; set; }
@@ -891,6 +1047,9 @@ public class BatchStockDetailRow
     public decimal SoldQty { get; set; }
 }
 
+/// <summary>
+/// One row of the min stock alert report.
+/// </summary>
 public class MinStockAlertRow
 {
     public decimal ClosingQty { get; set; }
@@ -905,6 +1064,9 @@ public class MinStockAlertRow
     public decimal Shortage { get; set; }
 }
 
+/// <summary>
+/// One row of the moving item report.
+/// </summary>
 public class MovingItemRow
 {
     public decimal AvgStock { get; set; }
@@ -917,6 +1079,9 @@ public class MovingItemRow
     public decimal TurnoverRatio { get; set; }
 }
 
+/// <summary>
+/// One row of a top-N report (parties or products by amount).
+/// </summary>
 public class TopNRow
 {
     public string Code { get; set; } = string.Empty;
@@ -931,6 +1096,9 @@ public class TopNRow
     public int TransactionCount { get; set; }
 }
 
+/// <summary>
+/// One row of the salesman performance report.
+/// </summary>
 public class SalesmanPerformanceRow
 {
     public int Id { get; set; }
@@ -942,6 +1110,9 @@ public class SalesmanPerformanceRow
     public int TransactionCount { get; set; }
 }
 
+/// <summary>
+/// One row of the extra scheme claim report.
+/// </summary>
 public class ExtraSchemeClaimRow
 {
     public string BatchNo { get; set; } = string.Empty;
@@ -970,6 +1141,9 @@ public class ExtraSchemeClaimRow
     public int SourceSalesInvoiceItemId { get; set; }
 }
 
+/// <summary>
+/// Result of the company summary report.
+/// </summary>
 public class CompanySummaryReportData
 {
     public List<CompanySummaryEntry> Entries { get; set; } = new();
@@ -979,6 +1153,9 @@ public class CompanySummaryReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// Result of the party summary report.
+/// </summary>
 public class PartySummaryReportData
 {
     public List<PartySummaryEntry> Entries { get; set; } = new();
@@ -988,6 +1165,9 @@ public class PartySummaryReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// Result of the product summary report.
+/// </summary>
 public class ProductSummaryReportData
 {
     public List<ProductSummaryEntry> Entries { get; set; } = new();
@@ -997,6 +1177,9 @@ public class ProductSummaryReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// Result of the area summary report.
+/// </summary>
 public class AreaSummaryReportData
 {
     public List<AreaSummaryEntry> Entries { get; set; } = new();
@@ -1005,6 +1188,9 @@ public class AreaSummaryReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// Result of the bill pending report.
+/// </summary>
 public class BillPendingReportData
 {
     public DateTime AsOfDate { get; set; }
@@ -1013,6 +1199,9 @@ public class BillPendingReportData
     public string Type { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the daily item sale stock report.
+/// </summary>
 public class DailyItemSaleStockRow
 {
     public string CompanyName { get; set; } = string.Empty;
@@ -1032,6 +1221,9 @@ public class DailyItemSaleStockRow
     public decimal SuggestedOrderQty { get; set; }
 }
 
+/// <summary>
+/// One row of the drug license expiry report.
+/// </summary>
 public class DrugLicenseExpiryRow
 {
     public int DaysToExpiry { get; set; }
@@ -1043,6 +1235,9 @@ public class DrugLicenseExpiryRow
     public string PartyName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Result of the due date payable report.
+/// </summary>
 public class DueDatePayableReportData
 {
     public DateTime AsOfDate { get; set; }
@@ -1050,6 +1245,9 @@ public class DueDatePayableReportData
     public decimal TotalPayable { get; set; }
 }
 
+/// <summary>
+/// Result of the monthly sales comparison report.
+/// </summary>
 public class MonthlySalesComparisonReportData
 {
     public int CurrentYear { get; set; }
@@ -1060,6 +1258,9 @@ public class MonthlySalesComparisonReportData
     public decimal PreviousYearTotal { get; set; }
 }
 
+/// <summary>
+/// Result of the party confirmation report.
+/// </summary>
 public class PartyConfirmationReportData
 {
     public DateTime AsOfDate { get; set; }
@@ -1071,6 +1272,9 @@ public class PartyConfirmationReportData
     public List<LedgerEntry> Transactions { get; set; } = new();
 }
 
+/// <summary>
+/// One row of the pending purchase return challan claim report.
+/// </summary>
 public class PendingPurchaseReturnChallanClaimRow
 {
     public decimal AllocatedAmount { get; set; }
@@ -1090,6 +1294,9 @@ public class PendingPurchaseReturnChallanClaimRow
     public decimal WrittenOffAmount { get; set; }
 }
 
+/// <summary>
+/// One row of the pending scheme claim report.
+/// </summary>
 public class PendingSchemeClaimRow
 {
     public decimal AllocatedAmount { get; set; }
@@ -1107,6 +1314,9 @@ public class PendingSchemeClaimRow
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// One row of the product profit report.
+/// </summary>
 public class ProductProfitRow
 {
     public decimal GrossProfit { get; set; }
@@ -1119,6 +1329,9 @@ public class ProductProfitRow
     public decimal TotalSalesQty { get; set; }
 }
 
+/// <summary>
+/// Result of the purchase return register report.
+/// </summary>
 public class PurchaseReturnRegisterReportData
 {
     public List<PurchaseReturnEntry> Entries { get; set; } = new();
@@ -1129,6 +1342,9 @@ public class PurchaseReturnRegisterReportData
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// Result of the quotation register report.
+/// </summary>
 public class QuotationRegisterReportData
 {
     public List<QuotationRegisterEntry> Entries { get; set; } = new();
@@ -1139,6 +1355,9 @@ public class QuotationRegisterReportData
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// Result of the rate comparison report.
+/// </summary>
 public class RateComparisonReportData
 {
     public List<RateComparisonEntry> Entries { get; set; } = new();
@@ -1146,6 +1365,9 @@ public class RateComparisonReportData
     public string ProductName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Result of the sales return register report.
+/// </summary>
 public class SalesReturnRegisterReportData
 {
     public List<SalesReturnEntry> Entries { get; set; } = new();
@@ -1156,6 +1378,9 @@ public class SalesReturnRegisterReportData
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// Result of the salesman summary report.
+/// </summary>
 public class SalesmanSummaryReportData
 {
     public List<SalesmanSummaryEntry> Entries { get; set; } = new();
@@ -1164,6 +1389,9 @@ public class SalesmanSummaryReportData
     public DateTime ToDate { get; set; }
 }
 
+/// <summary>
+/// One bill read by the sales register SQL.
+/// </summary>
 public class SalesRegisterSqlRow
 {
     public string AreaName { get; set; } = string.Empty;
@@ -1193,6 +1421,9 @@ public class SalesRegisterSqlRow
     public decimal SubTotal { get; set; }
 }
 
+/// <summary>
+/// Current number and next preview of one document series counter.
+/// </summary>
 public class DocumentCounterStatusDto
 {
     public int CounterId { get; set; }
@@ -1205,6 +1436,9 @@ public class DocumentCounterStatusDto
     public string SeriesLabel { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// A database backup file and its size.
+/// </summary>
 public class BackupInfo
 {
     public DateTime CreatedDate { get; set; }
@@ -1215,6 +1449,9 @@ public class BackupInfo
     public string SizeDisplay { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// A product suggested for a purchase order, with its sales and closing stock.
+/// </summary>
 public class PurchaseOrderSuggestLine
 {
     public decimal ClosingQty { get; set; }
@@ -1236,6 +1473,9 @@ public class PurchaseOrderSuggestLine
     public decimal SalesQty { get; set; }
 }
 
+/// <summary>
+/// Products and the rate change to apply to them in bulk.
+/// </summary>
 public class RateUpdateRequest
 {
     public RateUpdateMode Mode { get; set; }
@@ -1244,6 +1484,9 @@ public class RateUpdateRequest
     public decimal Value { get; set; }
 }
 
+/// <summary>
+/// One product line of the stock and sales statement as read from stock.
+/// </summary>
 public class StockMovementReport
 {
     public decimal AddlStk { get; set; }
@@ -1273,6 +1516,9 @@ public class StockMovementReport
     public string SourceType { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the ledger report.
+/// </summary>
 public class LedgerEntry
 {
     public decimal CreditAmount { get; set; }
@@ -1286,6 +1532,9 @@ public class LedgerEntry
     public string VoucherType { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the day book report.
+/// </summary>
 public class DayBookEntry
 {
     public string AccountName { get; set; } = string.Empty;
@@ -1298,6 +1547,9 @@ public class DayBookEntry
     public string VoucherType { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// The day book lines of one voucher.
+/// </summary>
 public class DayBookGroup
 {
     public List<DayBookEntry> Entries { get; set; } = new();
@@ -1306,6 +1558,9 @@ public class DayBookGroup
     public string VoucherType { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the cash bank report.
+/// </summary>
 public class CashBankEntry
 {
     public string CashBankAccountName { get; set; } = string.Empty;
@@ -1321,6 +1576,9 @@ public class CashBankEntry
     public string VoucherType { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the outstanding report.
+/// </summary>
 public class OutstandingEntry
 {
     public int AgeDays { get; set; }
@@ -1337,6 +1595,9 @@ public class OutstandingEntry
 
 }
 
+/// <summary>
+/// One line of the sales register report.
+/// </summary>
 public class SalesRegisterEntry
 {
     public decimal Discount { get; set; }
@@ -1350,6 +1611,9 @@ public class SalesRegisterEntry
     public decimal SubTotal { get; set; }
 }
 
+/// <summary>
+/// One line of the purchase register report.
+/// </summary>
 public class PurchaseRegisterEntry
 {
     public decimal Discount { get; set; }
@@ -1363,6 +1627,9 @@ public class PurchaseRegisterEntry
     public decimal SubTotal { get; set; }
 }
 
+/// <summary>
+/// One line of the bill pending report.
+/// </summary>
 public class BillPendingEntry
 {
     public string AccountGroup { get; set; } = string.Empty;
@@ -1381,6 +1648,9 @@ public class BillPendingEntry
     public string RouteName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the product summary report.
+/// </summary>
 public class ProductSummaryEntry
 {
     public string Pack { get; set; } = string.Empty;
@@ -1391,6 +1661,9 @@ public class ProductSummaryEntry
     public decimal TotalQty { get; set; }
 }
 
+/// <summary>
+/// One line of the party summary report.
+/// </summary>
 public class PartySummaryEntry
 {
     public int InvoiceCount { get; set; }
@@ -1401,6 +1674,9 @@ public class PartySummaryEntry
     public decimal TotalNet { get; set; }
 }
 
+/// <summary>
+/// One line of the company summary report.
+/// </summary>
 public class CompanySummaryEntry
 {
     public string CompanyName { get; set; } = string.Empty;
@@ -1409,6 +1685,9 @@ public class CompanySummaryEntry
     public decimal TotalQty { get; set; }
 }
 
+/// <summary>
+/// One line of the area summary report.
+/// </summary>
 public class AreaSummaryEntry
 {
     public string AreaName { get; set; } = string.Empty;
@@ -1417,6 +1696,9 @@ public class AreaSummaryEntry
     public decimal TotalAmount { get; set; }
 }
 
+/// <summary>
+/// One line of the salesman summary report.
+/// </summary>
 public class SalesmanSummaryEntry
 {
     public int InvoiceCount { get; set; }
@@ -1426,6 +1708,9 @@ public class SalesmanSummaryEntry
     public decimal TotalAmount { get; set; }
 }
 
+/// <summary>
+/// One line of the sales return report.
+/// </summary>
 public class SalesReturnEntry
 {
     public decimal Amount { get; set; }
@@ -1439,6 +1724,9 @@ public class SalesReturnEntry
     public string Reason { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the purchase return report.
+/// </summary>
 public class PurchaseReturnEntry
 {
     public decimal Amount { get; set; }
@@ -1452,6 +1740,9 @@ public class PurchaseReturnEntry
     public string Reason { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One line of the quotation register report.
+/// </summary>
 public class QuotationRegisterEntry
 {
     public decimal GSTAmount { get; set; }
@@ -1466,6 +1757,9 @@ public class QuotationRegisterEntry
     public DateTime? ValidUntilDate { get; set; }
 }
 
+/// <summary>
+/// One line of the rate comparison report.
+/// </summary>
 public class RateComparisonEntry
 {
     public decimal Discount1 { get; set; }
@@ -1479,6 +1773,9 @@ public class RateComparisonEntry
     public decimal Rate { get; set; }
 }
 
+/// <summary>
+/// One line of the monthly sales comparison report.
+/// </summary>
 public class MonthlySalesComparisonEntry
 {
     public decimal CurrentYearAmount { get; set; }
@@ -1489,6 +1786,9 @@ public class MonthlySalesComparisonEntry
     public decimal PreviousYearAmount { get; set; }
 }
 
+/// <summary>
+/// One line of the due date payable report.
+/// </summary>
 public class DueDatePayableEntry
 {
     public decimal Amount { get; set; }
@@ -1500,6 +1800,9 @@ public class DueDatePayableEntry
     public string PartyName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the sales register report.
+/// </summary>
 public class SalesRegisterReportRow
 {
     public decimal Amount { get; set; }
@@ -1507,6 +1810,9 @@ public class SalesRegisterReportRow
     public string SeriesName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One row of the sales return register report.
+/// </summary>
 public class SalesReturnRegisterReportRow
 {
     public decimal Amount { get; set; }
@@ -1514,6 +1820,9 @@ public class SalesReturnRegisterReportRow
     public string SeriesName { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One input tax credit line gathered with GSTR-1.
+/// </summary>
 public class GSTR1ITCEntry
 {
     public decimal CGSTAmount { get; set; }
@@ -1528,6 +1837,9 @@ public class GSTR1ITCEntry
     public decimal TaxableAmount { get; set; }
 }
 
+/// <summary>
+/// One line of a sales order entry.
+/// </summary>
 public class SalesOrderItemDto
 {
     public string? BatchNo { get; set; }
@@ -1560,6 +1872,9 @@ public class SalesOrderItemDto
     public decimal SchemeQty { get; set; }
 }
 
+/// <summary>
+/// One line of a purchase order entry.
+/// </summary>
 public class PurchaseOrderItemDto
 {
     public string? BatchNo { get; set; }
@@ -1592,6 +1907,9 @@ public class PurchaseOrderItemDto
     public decimal SchemeQty { get; set; }
 }
 
+/// <summary>
+/// One line of a sales quotation entry.
+/// </summary>
 public class SalesQuotationItemDto
 {
     public string? BatchNo { get; set; }
@@ -1633,6 +1951,9 @@ public class GSTR2HSNSummaryRow
     public decimal GSTRate { get; set; }
 }
 
+/// <summary>
+/// One flattened day book line shown in the grid.
+/// </summary>
 public class DayBookGridRow
 {
     public string AccountName { get; set; } = string.Empty;

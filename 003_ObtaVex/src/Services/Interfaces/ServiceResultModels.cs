@@ -3,6 +3,9 @@ using ObtaVex.Models.Enums;
 
 namespace ObtaVex.Services.Interfaces;
 
+/// <summary>
+/// Licence state of this installation as reported by the licence service.
+/// </summary>
 public class LicenseStatus
 {
     public int ActiveSessions { get; set; }
@@ -27,6 +30,9 @@ public class LicenseStatus
     public int TrialExtensionsUsed { get; set; }
 }
 
+/// <summary>
+/// One user session counted against the licence.
+/// </summary>
 public class LicenseActiveSessionInfo
 {
     public string FullName { get; set; } = string.Empty;
@@ -36,6 +42,9 @@ public class LicenseActiveSessionInfo
     public string Username { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// Outcome of closing a financial year and carrying balances forward.
+/// </summary>
 public class YearEndResult
 {
     public string? ErrorMessage { get; set; }
@@ -47,12 +56,18 @@ public class YearEndResult
     public List<string> Warnings { get; } = new();
 }
 
+/// <summary>
+/// Outcome of a data migration.
+/// </summary>
 public class MigrationResult
 {
     public string Message { get; set; } = string.Empty;
     public bool Success { get; set; }
 }
 
+/// <summary>
+/// Whether a migration source can be used.
+/// </summary>
 public class MigrationValidationResult
 {
     public bool IsValid { get; set; }
@@ -63,6 +78,9 @@ public class MigrationValidationResult
 /// </summary>
 public sealed record ChequeBookAvailability(ChequeBook Book, int UsedLeaves, string? NextLeaf);
 
+/// <summary>
+/// Text lines read by OCR from a purchase bill image.
+/// </summary>
 public class PurchaseBillOcrResult
 {
     public List<PurchaseBillOcrLine> Lines { get; set; } = new();
@@ -72,6 +90,9 @@ public class PurchaseBillOcrResult
     public bool Success { get; set; }
 }
 
+/// <summary>
+/// One OCR text line with its bounding box and words.
+/// </summary>
 public class PurchaseBillOcrLine
 {
     public double Bottom { get; set; }

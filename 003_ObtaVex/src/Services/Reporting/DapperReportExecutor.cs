@@ -154,7 +154,7 @@ public sealed partial class DapperReportExecutor
         yield return new ReportDisplayRow
         {
             RowKind = ReportRowKind.Data,
-            PartyId = parameters.PartyId,
+            PartyId = parameters.PartyId ?? 0,
             PartyName = opening.PartyName,
             DocumentDate = parameters.FromDate,
             EntryType = "Opening",

@@ -32,7 +32,7 @@ public sealed class LedgerBillAdjustmentExpander
 
             // Only Normal rows are expanded, so adjustment and other row kinds added earlier are
             // never looked up again.
-            if (row.RowKind != ReportRowKind.Normal ||
+            if (row.RowKind != ReportRowKind.Data ||
                 string.IsNullOrWhiteSpace(row.DocumentNo) ||
                 !TryResolveBillKind(row.EntryType, out bool isPurchase))
             {

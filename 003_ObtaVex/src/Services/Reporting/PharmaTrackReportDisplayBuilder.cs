@@ -47,9 +47,9 @@ public static class PharmaTrackReportDisplayBuilder
         bool showCompanyHeading = groupDisplay == ReportGroupDisplay.Heading;
         bool showSubHeadings = subGroupDisplay == ReportGroupDisplay.Heading;
 
-        // Any mode other than DetailWise gets the summary layout; the layout only decides whether
+        // Any mode other than Detail gets the summary layout; the layout only decides whether
         // items or parties come first.
-        if (detailMode != ReportDetailMode.DetailWise)
+        if (detailMode != ReportDetailMode.Detail)
             return CompanySalesLayoutHelper.IsItemFirst(layout)
                 ? BuildSalesSummaryItemParty(flatRows, groupByDivision, groupByItem, showCompanyHeading, showSubHeadings)
                 : BuildSalesSummaryPartyItem(flatRows, groupByDivision, groupByItem, showCompanyHeading, showSubHeadings);
@@ -77,7 +77,7 @@ public static class PharmaTrackReportDisplayBuilder
                 continue;
             }
 
-            if (row.RowKind == ReportRowKind.DetailLine)
+            if (row.RowKind == ReportRowKind.Data)
             {
                 // This check is case-sensitive, unlike the OrdinalIgnoreCase checks below, so only
                 // an exact "Amt" line is hidden when amount lines are switched off.
@@ -122,7 +122,7 @@ public static class PharmaTrackReportDisplayBuilder
                     // division id, so it counts across every company that shares that id, not just
                     // rows under this heading.
                     var itemCount = source.Count(r =>
-                        r.RowKind == ReportRowKind.DetailLine
+                        r.RowKind == ReportRowKind.Data
                         && r.StatementLineType == "Qty"
                         && r.CompanyDivisionId == row.CompanyDivisionId);
                     // A division id of zero or less has no code and is shown as a dash, e.g.

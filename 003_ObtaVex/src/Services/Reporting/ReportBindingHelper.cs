@@ -51,7 +51,7 @@ internal static class ReportBindingHelper
             return true;
 
         return row is ReportDisplayRow display
-            && display.RowKind is ReportRowKind.GroupHeading or ReportRowKind.SubHeading;
+            && display.RowKind is ReportRowKind.GroupHeading or ReportRowKind.DivisionHeading;
     }
 
     public static bool IsBlankSpacerRow(object? row) =>
@@ -63,7 +63,7 @@ internal static class ReportBindingHelper
             return true;
 
         return row is ReportDisplayRow display
-            && display.RowKind is ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DaySummary;
+            && display.RowKind is ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DateTotal;
     }
 
     public static string GetSectionLabel(object? row)
@@ -159,7 +159,7 @@ internal static class ReportBindingHelper
         // Heading rows put their label only in the product column or the first column and leave
         // every other cell empty.
         if (row is ReportDisplayRow {
-                RowKind: ReportRowKind.GroupHeading or ReportRowKind.SubHeading } display2)
+                RowKind: ReportRowKind.GroupHeading or ReportRowKind.DivisionHeading } display2)
         {
             var isProductColumn = string.Equals(column.BindingPath, nameof(ReportDisplayRow.ProductName), StringComparison.OrdinalIgnoreCase);
             if (isProductColumn || isFirstColumn)
@@ -177,7 +177,7 @@ internal static class ReportBindingHelper
 
         // Total rows show their computed value where present; an empty label cell in the product
         // or first column falls back to the group, product or party name.
-        if (row is ReportDisplayRow { RowKind: ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DaySummary } totals)
+        if (row is ReportDisplayRow { RowKind: ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DateTotal } totals)
         {
             if (value != null && !IsEmptyValue(value))
                 return FormatObject(value, FormatForColumn(column));
@@ -315,7 +315,7 @@ internal static class ReportBindingHelper
         if (row is ReportDisplayRow display && display.RowKind == ReportRowKind.BlankSpacer)
             return string.Empty;
 
-        if (row is ReportDisplayRow { RowKind: ReportRowKind.GroupHeading or ReportRowKind.SubHeading } display2)
+        if (row is ReportDisplayRow { RowKind: ReportRowKind.GroupHeading or ReportRowKind.DivisionHeading } display2)
         {
             var isProductColumn = string.Equals(
                 column.BindingPath,
@@ -334,7 +334,7 @@ internal static class ReportBindingHelper
 
         var value = GetRawValue(row, column.BindingPath);
 
-        if (row is ReportDisplayRow { RowKind: ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DaySummary } totals)
+        if (row is ReportDisplayRow { RowKind: ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DateTotal } totals)
         {
             if (value != null && !IsEmptyValue(value))
                 return ToExportScalar(value, column)!;

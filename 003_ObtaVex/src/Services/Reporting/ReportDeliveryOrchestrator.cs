@@ -481,13 +481,13 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
                 message,
                 tempPdf,
                 pdfFileName,
-                parameters: parameters,
+                templateBodyParameters: parameters,
                 allowManualFallback: request.AllowManualFallback,
-                idempotencyKey: request.DeliveryKey is null
+                deliveryId: request.DeliveryKey is null
                     ? null
                     : WhatsAppDeliveryIdentity.Create(request.DeliveryKey + "|" + sliceTitle + "|" + phoneDigits),
-                templateName: WhatsAppTemplateCatalog.ForReport(request.ReportKey),
-                documentParameters: documentParameters);
+                sharedTemplateName: WhatsAppTemplateCatalog.ForReport(request.ReportKey),
+                sharedTemplateBodyParameters: documentParameters);
             // This flag is read again here instead of using the value captured at the start of the
             // batch, so the log wording could differ from the summary if the setting changes
             // during the run.

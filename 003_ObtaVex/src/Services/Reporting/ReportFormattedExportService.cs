@@ -111,8 +111,8 @@ public sealed class ReportFormattedExportService
                 continue;
             }
 
-            var isSummaryRow = row is ReportDisplayRow { RowKind: ReportRowKind.GroupTotal or ReportRowKind.GrandTotal or ReportRowKind.SubtotalLine };
-            var isLayoutRow = row is ReportDisplayRow { RowKind: ReportRowKind.GroupHeading or ReportRowKind.SubgroupHeading };
+            var isSummaryRow = row is ReportDisplayRow { RowKind: ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DateTotal };
+            var isLayoutRow = row is ReportDisplayRow { RowKind: ReportRowKind.GroupHeading or ReportRowKind.DivisionHeading };
 
             if (isLayoutRow || isSummaryRow)
             {

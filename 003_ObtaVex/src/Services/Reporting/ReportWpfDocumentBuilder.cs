@@ -200,7 +200,7 @@ public sealed class ReportWpfDocumentBuilder
         foreach (var item in rows)
         {
             var isGroupHeading = item is ReportDisplayRow heading &&
-                                 heading.RowKind is ReportRowKind.GroupHeading or ReportRowKind.SubgroupHeading;
+                                 heading.RowKind is ReportRowKind.GroupHeading or ReportRowKind.DivisionHeading;
             // Spacer rows span the whole table with no border; with no label they use a 4-unit
             // font as a thin gap, with a label an 8-unit grey caption.
             if (item is ReportDisplayRow spacerRow && spacerRow.RowKind == ReportRowKind.BlankSpacer)
@@ -221,7 +221,7 @@ public sealed class ReportWpfDocumentBuilder
                 continue;
             }
             var isSummaryRow = item is ReportDisplayRow r &&
-                               r.RowKind is ReportRowKind.GroupSubtotal or ReportRowKind.GrandTotal or ReportRowKind.SummaryLine;
+                               r.RowKind is ReportRowKind.SubTotal or ReportRowKind.GrandTotal or ReportRowKind.DateTotal;
             var row2 = new TableRow();
             // Headings and totals become one bold cell spanning every column, with its text taken
             // from the first column. Group headings are blue, subgroup headings green, the grand

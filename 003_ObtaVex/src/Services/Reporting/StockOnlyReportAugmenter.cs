@@ -231,7 +231,7 @@ public static class StockOnlyReportAugmenter
         {
             // Only real ledger lines count as already posted. Memo rows added earlier in this call
             // are never matched here.
-            if (row.RowKind != ReportRowKind.Line)
+            if (row.RowKind != ReportRowKind.Data)
                 continue;
             // Matching on a trimmed, case-insensitive number alone ignores the entry type. So an
             // SK document whose number equals any real line's number is skipped.
@@ -268,7 +268,7 @@ public static class StockOnlyReportAugmenter
         foreach (var r in rows)
         {
             // Memo rows before the first real row keep whatever RunningBalance they already had.
-            if (r.RowKind == ReportRowKind.Line)
+            if (r.RowKind == ReportRowKind.Data)
             {
                 // BalanceIsDebit=true → positive; false → negative.
                 signed = r.BalanceIsDebit ? r.RunningBalance : -r.RunningBalance;

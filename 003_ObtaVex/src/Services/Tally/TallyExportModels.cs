@@ -2,6 +2,9 @@ using ObtaVex.Models.Enums;
 
 namespace ObtaVex.Services.Tally;
 
+/// <summary>
+/// What to export to Tally and for which period.
+/// </summary>
 public class TallyExportOptions
 {
     public bool AlterExistingMasters { get; set; }

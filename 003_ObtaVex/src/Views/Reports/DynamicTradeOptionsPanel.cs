@@ -248,7 +248,7 @@ public sealed class DynamicTradeOptionsPanel : UserControl
         GroupHeadings = _headings.IsChecked == true, Subtotals = _subtotals.IsChecked == true, GrandTotal = _grand.IsChecked == true,
         RowTotals = _rowTotals.IsChecked == true, HideZeroRows = _zero.IsChecked == true, Descending = _descending.IsChecked == true,
         Contains = _search.Text.Trim(), TopRows = int.TryParse(_topRows.Text, out var top) ? top : -1,
-        RankBy = _rank.SelectedValue as TradeMeasure? ?? TradeMeasure.NetValue
+        RankBy = _rank.SelectedValue as TradeMeasure? ?? TradeMeasure.NetAmount
     };
 
     private void RefreshPreview()

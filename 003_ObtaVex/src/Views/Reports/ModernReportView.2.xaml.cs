@@ -156,9 +156,7 @@ namespace ObtaVex.Views.Reports
         {
             if (item is ReportDisplayRow displayRow)
             {
-                return displayRow.RowKind is ReportRowKind.Detail
-                    or ReportRowKind.LineItem
-                    or ReportRowKind.Transaction;
+                return displayRow.RowKind is ReportRowKind.Data;
             }
 
             if (item is FinalAccountTFormRow tFormRow)

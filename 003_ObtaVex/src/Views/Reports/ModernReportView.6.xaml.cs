@@ -202,7 +202,7 @@ public partial class ModernReportView : UserControl
             return;
         }
 
-        if (displayRow.RowKind != ReportRowKind.Bill)
+        if (displayRow.RowKind != ReportRowKind.Data)
         {
             return;
         }

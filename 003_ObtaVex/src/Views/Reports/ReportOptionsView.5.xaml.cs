@@ -153,7 +153,7 @@ public partial class ReportOptionsView : UserControl
             IncludeGstCdn = !_profile.SupportsGstSupplySections || IncludeGstCdnCheck.IsChecked == true,
             BillTypeFilter = BillTypeCashRadio.IsChecked == true ? ReportBillTypeFilter.Cash
                 : BillTypeCreditRadio.IsChecked == true ? ReportBillTypeFilter.Credit
-                : ReportBillTypeFilter.All,
+                : ReportBillTypeFilter.Both,
             PartyScope = partyScope,
             PartyIds = selectedPartyIds,
             SelectedPartyName = selectedPartyIds.Count == 1
@@ -178,7 +178,7 @@ public partial class ReportOptionsView : UserControl
             TaxIds = TaxPick.SelectedIds.ToList(),
             DrugSaltIds = DrugSaltPick.SelectedIds.ToList(),
             ActiveOnly = !_profile.SupportsActiveOnlyFilter || ActiveOnlyCheck.IsChecked == true,
-            DetailMode = SummaryModeRadio.IsChecked == true ? ReportDetailMode.Summary : ReportDetailMode.Detailed,
+            DetailMode = SummaryModeRadio.IsChecked == true ? ReportDetailMode.Summary : ReportDetailMode.Detail,
             GroupHierarchy = BuildGroupHierarchyFromUi(),
             GroupDisplay = ResolveMainGroupDisplay(),
             SubGroupDisplay = ResolveSubGroupDisplay(),
@@ -186,16 +186,16 @@ public partial class ReportOptionsView : UserControl
             ShowMonthTotals = MonthTotalsCheck.IsChecked == true,
             ShowBillAdjustments = ShowBillAdjustmentsCheck.IsChecked == true,
             OutstandingPartyOrder = OutstandingPartyOrderCombo.SelectedIndex == 1
-                ? OutstandingPartyOrder.PartyWise
-                : OutstandingPartyOrder.DateWise,
+                ? OutstandingPartyOrder.PartyNameAZ
+                : OutstandingPartyOrder.CustomSequence,
             OutstandingPrintLayout = OutstandingPrintLayoutCombo.SelectedIndex == 1
-                ? OutstandingPrintLayout.PartyWise
-                : OutstandingPrintLayout.DateWise,
+                ? OutstandingPrintLayout.A4TwoColumn
+                : OutstandingPrintLayout.CurrentStatement,
             OutstandingBillsOnly = OutstandingBillsOnlyCheck.IsChecked == true,
             ShowGrandTotal = GrandTotalCheck.IsChecked == true,
-            SaleValueBasis = SaleValueBasisCombo.SelectedItem is ReportValuationBasis vb ? vb : ReportValuationBasis.NetSales,
-            SaleAmountMode = SaleAmountModeCombo.SelectedValue is StockSaleValueMode sm ? sm : StockSaleValueMode.PurchaseValue,
-            StockValueBasis = StockValueBasisCombo.SelectedItem is ReportValuationBasis svb ? svb : ReportValuationBasis.PurchaseAverage,
+            SaleValueBasis = SaleValueBasisCombo.SelectedItem is ReportValuationBasis vb ? vb : ReportValuationBasis.SaleRate,
+            SaleAmountMode = SaleAmountModeCombo.SelectedValue is StockSaleValueMode sm ? sm : StockSaleValueMode.PtrLessDisc,
+            StockValueBasis = StockValueBasisCombo.SelectedItem is ReportValuationBasis svb ? svb : ReportValuationBasis.Npr,
             StockValueIncludeGst = _profile.SupportsStockValueIncludeGst && StockValueIncludeGstCheck.IsChecked == true,
             IncludeClosingStock = !_profile.SupportsClosingStock || IncludeClosingStockCheck.IsChecked == true,
             ShowZeroFinalAccountHeads = ShowZeroHeadsOption.IsChecked == true,

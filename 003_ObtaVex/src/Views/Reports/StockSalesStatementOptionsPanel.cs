@@ -175,7 +175,7 @@ public partial class StockSalesStatementOptionsPanel : UserControl
                 : StockDespatchDisplayMode.NetSales,
             OpeningValueBasis = OpeningRateCombo.SelectedItem is ReportValuationBasis o
                 ? o
-                : ReportValuationBasis.PurchaseRatePlusTax,
+                : ReportValuationBasis.Epr,
             ReceivedValueBasis = ReceivedRateCombo.SelectedItem is ReportValuationBasis r
                 ? r
                 : ReportValuationBasis.PurchaseRate,
@@ -187,7 +187,7 @@ public partial class StockSalesStatementOptionsPanel : UserControl
                 : ReportValuationBasis.PurchaseRate,
             ClosingValueBasis = ClosingRateCombo.SelectedItem is ReportValuationBasis c
                 ? c
-                : ReportValuationBasis.PurchaseRateNetTax,
+                : ReportValuationBasis.Npr,
             StatementCycleDay = GetSelectedStatementCycleDay(),
             IncludePendingChallan = IncludePendingChallanCheck.IsChecked == true,
             // Column configs always read from the dynamic row controls (qty modes combos exist for every column).
