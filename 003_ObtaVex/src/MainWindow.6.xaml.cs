@@ -335,7 +335,47 @@ namespace ObtaVex
         #endregion
         #region Reports - Data Export
 
-        private void DataExport_Click(object sender, RoutedEventArgs e) => OpenWindowOrPlaceholder("Data Export (Excel)");
+        /// <summary>
+        /// Exports the active product and party masters to two Excel files in a chosen folder.
+        /// </summary>
+        private async void DataExport_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog
+            {
+                Title = "Select folder to export product and party masters into"
+            };
+            if (dialog.ShowDialog() != true)
+                return;
+
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                var exporter = new ExcelExportService(App.Services.GetRequiredService<IDatabaseManager>());
+                var stamp = DateTime.Now.ToString("yyyyMMdd_HHmm");
+                var productFile = await exporter.ExportProductMaster(
+                    System.IO.Path.Combine(dialog.FolderName, $"ProductMaster_{stamp}.xlsx"));
+                var partyFile = await exporter.ExportPartyMaster(
+                    System.IO.Path.Combine(dialog.FolderName, $"PartyMaster_{stamp}.xlsx"));
+                MessageBox.Show(
+                    $"Exported:\n{productFile}\n{partyFile}",
+                    "Data Export (Excel)",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+                UpdateStatusMessage("Data exported to Excel.");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Export failed: " + ex.Message,
+                    "Data Export (Excel)",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
 
         #endregion
 

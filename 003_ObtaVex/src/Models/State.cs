@@ -16,6 +16,8 @@ public class State
     /// </summary>
     [MaxLength(10)]
     public string? GSTCode { get; set; }
+    /// <summary>Set for a union territory; GSTR-2 gives a supplier there without a GSTIN a UIN_ identifier.</summary>
+    public bool IsUnionTerritory { get; set; }
     public bool IsActive { get; set; } = true;
     public DateTime CreatedDate { get; set; } = DateTime.Now;
     public DateTime? ModifiedDate { get; set; }

@@ -45,15 +45,15 @@ public sealed partial class DashboardAnalyticsService
             .Select(g => new { Id = g.Key, Qty = g.Sum(i => i.Qty + i.FreeQty) })
             .OrderByDescending(g => g.Qty).Take(8).ToListAsync();
         var products = await ProductNamesAsync(master, items.Select(r => r.Id));
-        var s = new DashboardReportScope(d, d, SvType: null, MobileDisplayFilter: false, BillType: ReportBillTypeFilter.Both);
-        var monthScope = new DashboardReportScope(month, d, SvType: null, MobileDisplayFilter: false, BillType: ReportBillTypeFilter.Both);
+        var s = new DashboardReportScope(d, d, BillType: ReportBillTypeFilter.Both);
+        var monthScope = new DashboardReportScope(month, d, BillType: ReportBillTypeFilter.Both);
         var (from, to, chartLabel) = ChartWindow(fyStart, asOf, chartPeriod);
         // The bar chart window comes from ChartWindow and is applied on top of bills, so its
         // totals also never fall before fyStart or after the cut-off day.
         decimal prevBought = await bills.Where(i => i.InvoiceDate >= from && i.InvoiceDate < to).SumAsync(i => (decimal?)i.NetTotal) ?? 0;
         var prevReturns = await year.DebitNotes.AsNoTracking().Where(n => n.IsPurchaseReturn && n.NoteDate >= from && n.NoteDate < to)
             .SumAsync(n => (decimal?)n.NetAmount) ?? 0;
-        var daily = await DailyPurchaseTotalsAsync(year, pos.StockOnlyPurchaseSeriesIds, fyStart, asOf, 14);
+        var daily = await GetDailyPurchaseAsync(year, asOf, fyStart, pos.StockOnlyPurchaseSeriesIds, 14);
         // Recent returns cover the whole year up to the cut-off. Id breaks ties between notes on
         // the same date so the 12 rows come out in a stable order.
         var optionalRows = await year.DebitNotes.AsNoTracking()
@@ -65,19 +65,19 @@ public sealed partial class DashboardAnalyticsService
             [
                 Money(today ? "Bought today" : "Bought on cut-off", bought, "Purchase invoices · excluding stock-only", "PurchaseRegister", s),
                 Money(today ? "Bought this month" : "Bought cut-off month", mtd, "Gross invoices, before return notes", "PurchaseRegister", monthScope),
-                Money(today ? "Net MTD" : "Net cut-off month", mtd - returned, "Bought minus purchase returns", "PurchaseRegister", monthScope with { MobileDisplayFilter = true }),
-                Money("FY bought", fy, $"{invoices:N0} invoices", "PurchaseRegister", new DashboardReportScope(fyStart, d, SvType: null, MobileDisplayFilter: false, BillType: ReportBillTypeFilter.Both)),
-                Money(today ? "Purchase returns MTD" : "Returns cut-off month", returned, "Debit notes", "PurchaseReturnRegister", monthScope with { MobileDisplayFilter = null })
+                Money(today ? "Net MTD" : "Net cut-off month", mtd - returned, "Bought minus purchase returns", "PurchaseRegister", monthScope with { IncludePurchaseReturn = true }),
+                Money("FY bought", fy, $"{invoices:N0} invoices", "PurchaseRegister", new DashboardReportScope(fyStart, d, BillType: ReportBillTypeFilter.Both)),
+                Money(today ? "Purchase returns MTD" : "Returns cut-off month", returned, "Debit notes", "PurchaseReturnRegister", monthScope with { IncludePurchaseReturn = null })
             ],
-            Ranking("Top suppliers", "FY invoice net", "PartyWisePurchase", parties.Select(r => new DashboardRank(names.GetValueOrDefault(r.Id), r.Amount))),
-            Ranking("Most received items", "FY primary + free quantity", "ProductWisePurchase", items.Select(r => new DashboardRank(products.GetValueOrDefault(r.Id), r.Qty))),
+            Ranking("Top suppliers", "FY invoice net", "PartyWisePurchase", parties.Select(r => new DashboardRank(names.GetValueOrDefault(r.Id) ?? $"#{r.Id}", Currency(r.Amount)))),
+            Ranking("Most received items", "FY primary + free quantity", "ProductWisePurchase", items.Select(r => new DashboardRank(products.GetValueOrDefault(r.Id) ?? $"#{r.Id}", $"{r.Qty:N2}"))),
             "Purchase invoices and returns are separate; net MTD deducts return notes.", null),
             [
                 Chart("Bought · last 14 days", "Daily purchase invoice net", DashboardChartKind.Line, daily, "PurchaseRegister"),
                 Chart($"Bought vs returns · {chartLabel}", "Invoice net vs debit notes", DashboardChartKind.Bar,
                     [new("Bought", prevBought, "PurchaseRegister"), new("Returns", prevReturns, "PurchaseReturnRegister")], "PurchaseRegister")
             ],
-            optionalRows.Select(r => new DashboardDetailRow(r.NoteNo, r.NoteDate, returnNames.GetValueOrDefault(r.PartyId),
-                r.NetAmount, "PurchaseReturnRegister", "Purchase return", null)).ToList(), "Recent purchase returns", true);
+            optionalRows.Select(r => new DashboardDetailRow(r.NoteNo, $"{r.NoteDate:dd-MMM} · {returnNames.GetValueOrDefault(r.PartyId)}",
+                Currency(r.NetAmount), "Purchase return", "PurchaseReturnRegister")).ToList(), "Recent purchase returns", true);
     }
 }

@@ -55,7 +55,7 @@ public sealed partial class DashboardAnalyticsService
         var doctorNames = await master.RetailDoctors.AsNoTracking().Where(d => doctorIds.Contains(d.Id)).ToDictionaryAsync(d => d.Id, d => d.Name);
         var billedLabel = asOfDay == DateTime.Today ? "Billed today" : "Billed on cut-off";
         var monthLabel = asOfDay == DateTime.Today ? "Billed this month" : "Billed cut-off month";
-        var chartPoints = await DailyRetailTotalsAsync(year, fyStart, asOf, 14);
+        var chartPoints = await GetDailySalesAsync(year, asOf, fyStart, 14);
         var (chartFrom, chartEnd, periodLabel) = ChartWindow(fyStart, asOf, chartPeriod);
         // This total covers only cash bills dated inside the chart window, and it counts lines
         // even where a bill's total nets to zero. It can therefore differ from the FY pending
@@ -81,7 +81,7 @@ public sealed partial class DashboardAnalyticsService
             [
                 Chart("Retail billed · 14 days", "Daily retail invoice net", DashboardChartKind.Line, chartPoints, "RetailSalesInvoice"),
                 Chart($"Pending tender · {periodLabel}", "Cash Pending-slot total in chart period", DashboardChartKind.Bar, [new("Pending", pendingInChart, "RetailSalesInvoice"), new("FY pending bills", (decimal)pendingBills, "RetailSalesInvoice")], "RetailSalesInvoice")
-            ], pending.Select(g => new DashboardDetailRow(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), Money(g.Pending))).ToList(), "Cash bills with Pending tender", true);
+            ], pending.Select(g => new DashboardDetailRow(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), "Pending tender", Currency(g.Pending), "Cash bill")).ToList(), "Cash bills with Pending tender", true);
         return data;
     }
 }

@@ -77,7 +77,7 @@ public sealed partial class DashboardAnalyticsService
         var chartCredit = await chartBills.Where(i => i.BillType == BillType.Credit).SumAsync(i => (decimal?)i.NetTotal) ?? 0m;
         // Fourteen daily points ending at the as-of date, loaded separately with the same
         // stock-only exclusion.
-        var daily = await DailySalesTotalsAsync(year, stockOnly.StockOnlySalesSeriesIds, fyStart, asOf, 14);
+        var daily = await GetDailyNetSalesAsync(year, asOf, 14, fyStart, stockOnly.StockOnlySalesSeriesIds);
         var credits = await bills.Where(i => i.BillType == BillType.Credit).OrderByDescending(i => i.NetTotal).Take(12).Select(i => new { i.InvoiceNo, i.InvoiceDate, i.PartyId, i.NetTotal }).ToListAsync();
         var creditNames = await PartyNamesAsync(master, credits.Select(b => b.PartyId));
         return WithVisuals(Data("Sales", asOf, new DashboardMetric[] {
@@ -89,13 +89,13 @@ public sealed partial class DashboardAnalyticsService
             Money("Cash bills FY", cash, "Header bill type", "SalesRegister", fyScope with { BillType = ReportBillTypeFilter.Cash }),
             Money(usesMonthToDate ? "Sales returns MTD" : "Returns cut-off month", returns, "Credit notes", "SalesReturnRegister", monthReturnScope)
         },
-        Ranking("Top customers", "FY billed, before return notes", "PartyWiseSales", customers.Select(r => new DashboardRank(r.Id, names.TryGetValue(r.Id, out var n) ? n : $"#{r.Id}", r.Amount, null))),
-        Ranking("Top items", "FY line net, includes merged return lines", "ProductWiseSales", products.Select(r => new DashboardRank(r.Id, itemNames.TryGetValue(r.Id, out var n) ? n : $"#{r.Id}", r.Amount, null))),
+        Ranking("Top customers", "FY billed, before return notes", "PartyWiseSales", customers.Select(r => new DashboardRank(names.TryGetValue(r.Id, out var n) ? n : $"#{r.Id}", Currency(r.Amount)))),
+        Ranking("Top items", "FY line net, includes merged return lines", "ProductWiseSales", products.Select(r => new DashboardRank(itemNames.TryGetValue(r.Id, out var n) ? n : $"#{r.Id}", Currency(r.Amount)))),
         "Bill-level and item-line totals can differ due to footer charges/rounding. FY and month are scoped to the selected year.", null),
         new[] { Chart("Billed · last 14 days", "Daily invoice net · excluding stock-only", DashboardChartKind.Line, daily, "SalesRegister"),
                 Chart($"Cash vs credit · {chartLabel}", "Header bill type in selected chart period", DashboardChartKind.Bar,
                     new[] { new DashboardChartPoint("Cash", chartCash, "SalesRegister"), new DashboardChartPoint("Credit", chartCredit, "SalesRegister") }, "SalesRegister") },
-        credits.Select(b => new DashboardDetailRow(b.InvoiceDate.ToString("dd-MMM-yyyy"), creditNames.TryGetValue(b.PartyId, out var n) ? n : $"#{b.PartyId}", b.InvoiceNo, "SalesRegister", b.NetTotal)).ToList(), "Largest credit bills (FY)", true);
+        credits.Select(b => new DashboardDetailRow(b.InvoiceDate.ToString("dd-MMM-yyyy"), creditNames.TryGetValue(b.PartyId, out var n) ? n : $"#{b.PartyId}", Currency(b.NetTotal), b.InvoiceNo, "SalesRegister")).ToList(), "Largest credit bills (FY)", true);
     }
 
 }

@@ -21,7 +21,7 @@ public sealed partial class DashboardAnalyticsService
             // Products with no name entry fall back to an id label rather than failing.
             var ps = names.GetValueOrDefault(b.ProductId, $"Item #{b.ProductId}");
             var exp = b.ExpiryDate is DateTime d ? d.ToString("dd MMM yyyy") : "—";
-            return new DashboardRank($"{ps} · {b.BatchNo}", $"Exp {exp} · qty {b.Qty:N2}", "NearExpiry", b.ExpiryDate);
+            return new DashboardRank($"{ps} · {b.BatchNo}", $"Exp {exp} · qty {b.Qty:N2}", "NearExpiry");
         }));
         // Rows arrive ordered by ClosingQty minus MinStock ascending, so the most negative gap
         // comes first; for example 2 against a minimum of 50 (gap -48) precedes 10 against 20 (gap
@@ -43,7 +43,7 @@ public sealed partial class DashboardAnalyticsService
                 // cutoff, so the "Later" and "No expiry" branches apply only if that filter
                 // changes.
                 var band = b.ExpiryDate is DateTime e ? e < asOf ? "Expired" : e <= d30 ? "0–30 days" : e <= cutoff ? $"To {(cutoff - asOf).Days}d" : "Later" : "No expiry";
-                return new DashboardDetailRow($"{p} · {b.BatchNo}", $"{band} · qty {b.Qty:N2}", "NearExpiry", b.ExpiryDate);
+                return new DashboardDetailRow($"{p} · {b.BatchNo}", $"{band} · qty {b.Qty:N2}", b.ExpiryDate is DateTime x ? x.ToString("dd MMM yyyy") : "—", "Near expiry", "NearExpiry");
             })], "Near-expiry / expired batches", false);
     }
 }

@@ -102,8 +102,8 @@ public sealed partial class DashboardAnalyticsService
         using var year = _databaseManager.GetActiveYearContext();
         // Invoices in stock-only series are excluded from the sales sparkline.
         var stockOnly = StockOnlySeriesHelper.Load(year);
-        var salesDays = await DailySalesTotalsAsync(year, stockOnly.StockOnlySalesSeriesIds, scope.FyStartDate, asOf, 7);
-        var collections = await DailyReceiptTotalsAsync(year, scope.FyStartDate, asOf, 7);
+        var salesDays = await GetDailyNetSalesAsync(year, asOf, 7, scope.FyStartDate, stockOnly.StockOnlySalesSeriesIds);
+        var collections = await GetDailyCollectionAsync(year, asOf, scope.FyStartDate, 7);
         return (
             Chart("Sales · 7 days", "Invoice net · excluding stock-only", DashboardChartKind.Line, salesDays, "SalesRegister"),
             Chart("Collections · 7 days", "Receipt voucher net", DashboardChartKind.Line, collections, "DailyReceiptSummary"));

@@ -25,12 +25,12 @@ public sealed partial class DashboardAnalyticsService
         var issAmt = await chqAll.Where(c => c.Direction == ChequeDirection.Issued && c.Status == ChequeStatus.Open).SumAsync(c => (decimal?)c.Amount) ?? 0;
         var dueQ = chqAll.Where(c => c.Status == ChequeStatus.Open);
         var due = await dueQ.Select(c => new { c.Id, c.ChequeNo, c.ChequeDate, c.MaturityDate, c.Amount, c.PartyId, c.Direction }).ToListAsync();
-        // DueOn sees only the open status, cheque date and maturity date, copied into a throwaway
+        // IsReady sees only the open status, cheque date and maturity date, copied into a throwaway
         // instrument because the projection is anonymous. The filter and the ordering both run in
         // memory, so every open cheque is loaded first. Ordering uses the maturity date and falls
         // back to the cheque date, and the cap of fifteen limits the detail rows and the "Due /
         // ready today" count alike.
-        var dueRows = due.Where(c => DueOn(new ChequeInstrument { Status = ChequeStatus.Open, ChequeDate = c.ChequeDate, MaturityDate = c.MaturityDate }, DateOnly.FromDateTime(asOf))).OrderBy(c => c.MaturityDate ?? c.ChequeDate).Take(15).ToList();
+        var dueRows = due.Where(c => ChequeMaturityRules.IsReady(new ChequeInstrument { Status = ChequeStatus.Open, ChequeDate = c.ChequeDate, MaturityDate = c.MaturityDate }, asOf)).OrderBy(c => c.MaturityDate ?? c.ChequeDate).Take(15).ToList();
         var depositCount = await year.BankDepositSlips.AsNoTracking().CountAsync();
         // Names are looked up only for the listed rows. A party with no name shows as "#" plus its
         // id.
@@ -49,7 +49,7 @@ public sealed partial class DashboardAnalyticsService
                 Number("Deposit slips", depositCount, "All slips in year DB", "BankDepositSlip", null),
                 Number("Deposited status", depCount, "Awaiting clear / already deposited", "ChequeRegister", null)
             ],
-            Ranking("Ready instruments", "Open cheques whose maturity has arrived", "ChequeRegister", dueRows.Take(8).Select(c => new DashboardRank((c.ChequeNo.Length > 0 ? c.ChequeNo.Trim() : "#" + c.Id) + " · " + names.GetValueOrDefault(c.PartyId, "#" + c.PartyId), Currency(c.Amount), "Amount", ChequeCsv("Ready", c.Id, c.PartyId, c.Direction, c.Amount, c.MaturityDate ?? c.ChequeDate, c.MaturityDate ?? c.ChequeDate)))),
+            Ranking("Ready instruments", "Open cheques whose maturity has arrived", "ChequeRegister", dueRows.Take(8).Select(c => new DashboardRank((c.ChequeNo.Length > 0 ? c.ChequeNo.Trim() : "#" + c.Id) + " · " + names.GetValueOrDefault(c.PartyId, "#" + c.PartyId), Currency(c.Amount), "ChequeRegister"))),
             Ranking("Direction mix", "Open amount by direction", "ChequeRegister",
             [
                 new("Received open", Currency(recAmt), "ChequeRegister"),
@@ -60,6 +60,6 @@ public sealed partial class DashboardAnalyticsService
 [
                 Chart("Open cheque amounts", "Received vs issued (open only)", DashboardChartKind.Bar, [ new("Received", recAmt, "ChequeRegister"), new("Issued", issAmt, "ChequeRegister") ], "ChequeRegister"),
                 Chart("Cheque counts", "Open / ready / deposited", DashboardChartKind.Bar, [ new("Open", openCount, "ChequeRegister"), new("Ready", dueRows.Count, "ChequeRegister"), new("Deposited", depCount, "ChequeRegister") ], "ChequeRegister")
-            ], dueRows.Select(c => new DashboardDetailRow((c.ChequeNo.Length > 0 ? c.ChequeNo.Trim() : "#" + c.Id) + " · " + names.GetValueOrDefault(c.PartyId, "#" + c.PartyId), Currency(c.Amount), c.Direction.ToString(), "ChequeRegister", ChequeCsv("Ready · " + (c.ChequeNo.Length > 0 ? c.ChequeNo.Trim() : "#" + c.Id), c.Id, c.PartyId, c.Direction, c.Amount, c.MaturityDate ?? c.ChequeDate, c.MaturityDate ?? c.ChequeDate), DateOnly.FromDateTime(c.MaturityDate ?? c.ChequeDate))).ToList(), "Due / ready cheques", false);
+            ], dueRows.Select(c => new DashboardDetailRow((c.ChequeNo.Length > 0 ? c.ChequeNo.Trim() : "#" + c.Id) + " · " + names.GetValueOrDefault(c.PartyId, "#" + c.PartyId), $"{c.Direction} · {(c.MaturityDate ?? c.ChequeDate):dd MMM yyyy}", Currency(c.Amount), "Ready", "ChequeRegister")).ToList(), "Due / ready cheques", false);
     }
 }

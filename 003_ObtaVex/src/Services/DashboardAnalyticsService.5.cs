@@ -110,7 +110,7 @@ namespace ObtaVex.Services
                     .ToHashSet();
 
             var recentNames = await PartyNamesAsync(master, recent.Select(r => r.PartyId));
-            var dailyCollections = await DailyReceiptTotalsAsync(year, fyStart, asOf, 14);
+            var dailyCollections = await GetDailyCollectionAsync(year, asOf, fyStart, 14);
 
             var metrics = new[]
             {
@@ -133,7 +133,7 @@ namespace ObtaVex.Services
                     topParties.Select(p => new DashboardRank(
                         names.GetValueOrDefault(p.Id, $"Party #{p.Id}"),
                         Currency(p.Amount),
-                        DashboardReportExportPresets.DailyReceiptSummary))),
+                        "DailyReceiptSummary"))),
                 Ranking("Debtor balance bands", "Live master ClosingBalance buckets",
                     "CustomerOutstanding",
                     debtorBands.Select(b => new DashboardRank(b.Item1, Currency(b.Item2),
@@ -152,15 +152,12 @@ namespace ObtaVex.Services
 
             // A receipt with no allocation is labelled "Advance" / "on account"; any allocation at
             // all marks it "Adjusted", even if only part of the amount was allocated.
-            var table = recent.Select(r => new DashboardDetailRow
-            {
-                Primary = $"{r.VoucherNo} · {Text(recentNames.GetValueOrDefault(r.PartyId, $"Party #{r.PartyId}"))}",
-                Secondary = $"{r.VoucherDate:dd-MMM} · {(recentAdjusted.Contains(r.Id) ? "adjusted" : "on account")}",
-                Amount = Currency(r.NetAmount),
-                Status = recentAdjusted.Contains(r.Id) ? "Adjusted" : "Advance",
-                StatusTone = recentAdjusted.Contains(r.Id) ? "good" : "caution",
-                SourcePresetKey = DashboardReportExportPresets.DailyReceiptSummary,
-            }).ToList();
+            var table = recent.Select(r => new DashboardDetailRow(
+                $"{r.VoucherNo} · {recentNames.GetValueOrDefault(r.PartyId, $"Party #{r.PartyId}")}",
+                $"{r.VoucherDate:dd-MMM} · {(recentAdjusted.Contains(r.Id) ? "adjusted" : "on account")}",
+                Currency(r.NetAmount),
+                recentAdjusted.Contains(r.Id) ? "Adjusted" : "Advance",
+                "DailyReceiptSummary")).ToList();
 
             return WithVisuals(Data("Collections", asOf, metrics, rankings[0], rankings[1],
                     "Collections use receipt NetAmount (after discount). Debtor bands are live party balances, not bill-ageing days.",

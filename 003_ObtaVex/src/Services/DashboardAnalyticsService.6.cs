@@ -81,9 +81,8 @@ public sealed partial class DashboardAnalyticsService
                         new DashboardRank("e-Invoice", eInvoicePending.ToString("N0"), "SaleGstRegister"),
                         new DashboardRank("e-Way", eWayPending.ToString("N0"), "SaleGstRegister"),
                     }),
-                limitation:
                 "Outbox status is a workflow indicator only — not proof of portal filing. Open Sales Invoice / e-Way screens to act on documents.",
-                freshness: $"Active FY compliance outbox · as at {asOf:dd MMM yyyy}"),
+                $"Active FY compliance outbox · as at {asOf:dd MMM yyyy}"),
             [
                 Chart("Queue by status", "Outbox row counts", DashboardChartKind.Bar,
                     byStatus.Select(s => new DashboardChartPoint(s.Status, s.Count, "SaleGstRegister")),
@@ -123,15 +122,14 @@ public sealed partial class DashboardAnalyticsService
         var from = asOf.Date.AddDays(1 - days);
         if (from < fyStart) from = fyStart;
 
-        var rows = await year.SaleInvoices.AsNoTracking()
-            .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end
-                        && i.BillingStatus != "Cancelled" && i.BillingStatus != "Draft")
+        var rows = await year.SalesInvoices.AsNoTracking()
+            .Where(i => i.InvoiceDate >= from && i.InvoiceDate < end)
             .GroupBy(i => i.InvoiceDate.Date)
             .Select(g => new
             {
                 Day = g.Key,
-                Total = g.Sum(x => x.NetAmount),
-                StockOnly = g.Sum(x => stockOnlySeriesIds.Contains(x.SeriesId) ? x.NetAmount : 0m),
+                Total = g.Sum(x => x.NetTotal),
+                StockOnly = g.Sum(x => x.DocumentSeriesId.HasValue && stockOnlySeriesIds.Contains(x.DocumentSeriesId.Value) ? x.NetTotal : 0m),
             })
             .OrderBy(r => r.Day)
             .ToListAsync();

@@ -31,14 +31,14 @@ public sealed partial class DashboardAnalyticsService
             .Where(i => i.InvoiceDate >= month && i.InvoiceDate < end);
         // SumAsync returns null when no rows match. The "?? 0m" turns an empty month into zero
         // instead of null.
-        var salesOutput = await salesMonth.SumAsync(i => i.GSTAmount) ?? 0m;
-        var purchaseInput = await purchasesMonth.SumAsync(i => i.GSTAmount) ?? 0m;
+        var salesOutput = await salesMonth.SumAsync(i => (decimal?)i.GSTAmount) ?? 0m;
+        var purchaseInput = await purchasesMonth.SumAsync(i => (decimal?)i.GSTAmount) ?? 0m;
         // Sales returns lower output and purchase returns lower input. They are subtracted when
         // the cards are built, not here, so the chart totals leave them out.
-        var creditOutput = await year.CreditNotes.AsNoTracking().Where(n => n.IsSalesReturn && n.NoteDate >= month && n.NoteDate < end).SumAsync(n => n.GSTAmount) ?? 0m;
-        var debitInput = await year.DebitNotes.AsNoTracking().Where(n => n.IsPurchaseReturn && n.NoteDate >= month && n.NoteDate < end).SumAsync(n => n.GSTAmount) ?? 0m;
-        var periodSalesOut = await sales.SumAsync(i => i.GSTAmount) ?? 0m;
-        var periodPurchIn = await purchases.SumAsync(i => i.GSTAmount) ?? 0m;
+        var creditOutput = await year.CreditNotes.AsNoTracking().Where(n => n.IsSalesReturn && n.NoteDate >= month && n.NoteDate < end).SumAsync(n => (decimal?)n.GSTAmount) ?? 0m;
+        var debitInput = await year.DebitNotes.AsNoTracking().Where(n => n.IsPurchaseReturn && n.NoteDate >= month && n.NoteDate < end).SumAsync(n => (decimal?)n.GSTAmount) ?? 0m;
+        var periodSalesOut = await sales.SumAsync(i => (decimal?)i.GSTAmount) ?? 0m;
+        var periodPurchIn = await purchases.SumAsync(i => (decimal?)i.GSTAmount) ?? 0m;
 
         // Account debit/credit notes carry their own GST (their line items do
         // not) — include them on both sides of the indicator.

@@ -100,7 +100,8 @@ public sealed partial class DashboardAnalyticsService
 
         // Net vouchers is receipts minus payments over the same month window, so it can be
         // negative.
-        var d = Data("Accounts", asOf,
+        DashboardMetric[] metrics =
+        [
             Money("Debit balances", debtor, "All active parties; live master",
                 "CustomerOutstanding"),
             Money("Credit balances", creditor, "All active parties; live master",
@@ -117,21 +118,20 @@ public sealed partial class DashboardAnalyticsService
             Number("Account heads with balance",
                 topHeadRows.Count(h => h.Balance != 0),
                 "Live sum of party ClosingBalance by head",
-                actionId: accountHeadActionId));
+                accountHeadActionId)
+        ];
 
         // Credit rankings negate the balance so the values display as positive. Head details show
         // the absolute balance, and the sign appears only through Nature.
-        return WithVisuals(d,
-            [
+        return WithVisuals(Data("Accounts", asOf, metrics,
                 Ranking("Top debit balances", "Current account balances", "CustomerOutstanding",
                     topDebtors.Select(p => new DashboardRank(
                         p.Name, Currency(p.ClosingBalance), "CustomerOutstanding"))),
                 Ranking("Top credit balances", "Current account balances", "SupplierOutstanding",
                     topCreditors.Select(p => new DashboardRank(
-                        p.Name, Currency(-p.ClosingBalance), "SupplierOutstanding")))
-            ],
+                        p.Name, Currency(-p.ClosingBalance), "SupplierOutstanding"))),
             "Party debit/credit and account-head totals are live master ClosingBalance snapshots (not FY Trial Balance as-of). Voucher totals use NetAmount after discounts. Head chart uses Account Nature from Masters → Account Heads.",
-            $"Live master balances · active FY vouchers through {asOf:dd MMM yyyy}",
+            $"Live master balances · active FY vouchers through {asOf:dd MMM yyyy}"),
             [
                 Chart("Balances by account nature",
                     "Live party ClosingBalance summed under each Nature",
@@ -156,6 +156,6 @@ public sealed partial class DashboardAnalyticsService
                     Currency(Math.Abs(h.Balance)),
                     "CustomerOutstanding"))
                 .ToList(),
-            detailHeading: "Top account heads");
+            detailTitle: "Top account heads");
     }
 }

@@ -60,17 +60,16 @@ public sealed partial class DashboardAnalyticsService
                 detail = $"{total:N0} records";
             }
 
-            // Inactive is clamped at zero, so a status count larger than the total can never yield
-            // a negative value. For example, total 120 and active 95 give inactive 25, and a
-            // failed status count gives active null and inactive 120 - 0 = 120.
-            rows.Add(new DashboardMasterStat(name, group, total, active, Math.Max(0, total - (active ?? 0)), detail, actionId));
+            // The row derives Inactive from Total and Active. For example, total 120 and active 95
+            // give inactive 25, and a failed status count gives active null and no inactive count.
+            rows.Add(new DashboardMasterStat(group, name, total, active, actionId));
         }
         // Use this for masters with no status field. Active is null and inactive is 0, so the row
         // is left out of the inactive ranking and the status chart.
         async Task AddCountOnly<T>(string group, string name, IQueryable<T> q, string actionId = null)
         {
             var total = await q.CountAsync();
-            rows.Add(new DashboardMasterStat(name, group, total, null, 0, $"{total:N0} records", actionId));
+            rows.Add(new DashboardMasterStat(group, name, total, null, actionId));
         }
 
         await Add("Catalog", "Products", master.Products.AsNoTracking().Select(x => x.IsActive), "ProductMaster");
@@ -121,11 +120,11 @@ public sealed partial class DashboardAnalyticsService
         // every figure on this section comes from one pass of counts.
         var data = Data("Master Statistics", today,
             [
-                Number("Master types", total, "Business directories listed below"),
+                Number("Master types", total, "Business directories listed below", null),
                 Number("Products", products.Total, $"{products.ActiveDisplay} active", "ProductMaster"),
                 Number("Parties", parties.Total, $"{parties.ActiveDisplay} active", "PartyMaster"),
                 Number("Divisions", divisions.Total, $"{divisions.ActiveDisplay} active", "CompanyDivisionMaster"),
-                Number("Inactive / closed", rows.Sum(x => x.Inactive), "Across masters with tracked status")
+                Number("Inactive / closed", rows.Sum(x => x.Inactive), "Across masters with tracked status", null)
             ],
             Ranking("Largest directories", "Current shared master records", null,
                 largest.Select(x => new DashboardRank(x.Name, x.Total.ToString("N0"), x.ActionId)).ToList()),
@@ -146,83 +145,6 @@ public sealed partial class DashboardAnalyticsService
                     new DashboardChartPoint("Inactive", rows.Sum(x => x.Inactive))
                 ])
         ]);
-    }
-
-    private static async Task<List<DashboardChartPoint>> DailySalesTotalsAsync(YearDbContext year, HashSet<int> stockOnlySeriesIds, DateTime fyStart, DateTime asOf, int days)
-    {
-        // With no series ids the IN list would be empty, which is invalid SQL, so an empty series
-        // is returned instead.
-        if (stockOnlySeriesIds.Count == 0) return [];
-        await using var cmd = year.Database.GetDbConnection().CreateCommand();
-        // The window ends at asOf and spans exactly days dates. For example, 3 days ending 3 Apr
-        // start on 1 Apr.
-        var from = asOf.Date - TimeSpan.FromDays(days - 1);
-        // Series ids are joined into the SQL text as ints, not bound as parameters. Credit and
-        // Debit return types subtract from the daily total.
-        cmd.CommandText = $@"SELECT h.""Date"", COALESCE(SUM(CASE WHEN h.""ReturnType"" IN ('Credit','Debit') THEN -i.""NetAmount"" ELSE i.""NetAmount"" END),0) FROM ""SalesInvoiceItems"" i JOIN ""SalesInvoices"" h ON h.""Guid""=i.""HeaderGuid"" WHERE h.""Rejected""=false AND h.""Hold""=false AND h.""DocumentSeriesId"" IN ({string.Join(",", stockOnlySeriesIds)}) AND h.""Date"" BETWEEN @from AND @asOf GROUP BY h.""Date"" ORDER BY h.""Date""";
-        TxContext.Add(cmd, "@from", from); TxContext.Add(cmd, "@asOf", asOf);
-        await year.Database.OpenConnectionAsync();
-        var rows = new Dictionary<DateTime, decimal>();
-        await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync()) rows[r.GetDateTime(0).Date] = r.GetDecimal(1);
-        // The fill step adds a zero point for every date in the window that has no rows.
-        return FillDailyPoints(from, asOf, rows.Select(x => (x.Key, x.Value)), null);
-    }
-
-    private static async Task<List<DashboardChartPoint>> DailyPurchaseTotalsAsync(YearDbContext year, HashSet<int> stockOnlySeriesIds, DateTime fyStart, DateTime asOf, int days)
-    {
-        if (stockOnlySeriesIds.Count == 0) return [];
-        await using var cmd = year.Database.GetDbConnection().CreateCommand();
-        var from = asOf.Date - TimeSpan.FromDays(days - 1);
-        cmd.CommandText = $@"SELECT h.""Date"", COALESCE(SUM(i.""NetAmount""),0) FROM ""PurchaseInvoiceItems"" i JOIN ""PurchaseInvoices"" h ON h.""Guid""=i.""HeaderGuid"" WHERE h.""Rejected""=false AND h.""Hold""=false AND h.""DocumentSeriesId"" IN ({string.Join(",", stockOnlySeriesIds)}) AND h.""Date"" BETWEEN @from AND @asOf GROUP BY h.""Date"" ORDER BY h.""Date""";
-        TxContext.Add(cmd, "@from", from); TxContext.Add(cmd, "@asOf", asOf);
-        await year.Database.OpenConnectionAsync();
-        var rows = new Dictionary<DateTime, decimal>();
-        await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync()) rows[r.GetDateTime(0).Date] = r.GetDecimal(1);
-        return FillDailyPoints(from, asOf, rows.Select(x => (x.Key, x.Value)), null);
-    }
-
-    private static async Task<List<DashboardChartPoint>> DailyReceiptTotalsAsync(YearDbContext year, DateTime fyStart, DateTime asOf, int days)
-    {
-        await using var cmd = year.Database.GetDbConnection().CreateCommand();
-        var from = asOf.Date - TimeSpan.FromDays(days - 1);
-        // An empty filter adds no clause, so the query never ends with a dangling AND.
-        var filter = DashboardDocumentScope.TransactionWhereSql(nameof(SalesInvoice));
-        cmd.CommandText = @"SELECT ""VoucherDate"", COALESCE(SUM(ABS(""Amount"")),0) FROM ""Transactions"" WHERE ""VoucherDate"" BETWEEN @from AND @asOf AND ""Amount"" > 0 AND ""Flag"" IN ('CASHDEBIT','CASHCREDIT')" + (filter.Length == 0 ? "" : " AND " + filter) + @" GROUP BY ""VoucherDate"" ORDER BY ""VoucherDate""";
-        TxContext.Add(cmd, "@from", from); TxContext.Add(cmd, "@asOf", asOf);
-        await year.Database.OpenConnectionAsync();
-        var rows = new Dictionary<DateTime, decimal>();
-        await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync()) rows[r.GetDateTime(0).Date] = r.GetDecimal(1);
-        return FillDailyPoints(from, asOf, rows.Select(x => (x.Key, x.Value)), null);
-    }
-
-    private static async Task<List<DashboardChartPoint>> DailyPaymentTotalsAsync(YearDbContext year, DateTime fyStart, DateTime asOf, int days)
-    {
-        await using var cmd = year.Database.GetDbConnection().CreateCommand();
-        var from = asOf.Date - TimeSpan.FromDays(days - 1);
-        var filter = DashboardDocumentScope.TransactionWhereSql(nameof(SalesInvoice));
-        cmd.CommandText = @"SELECT ""VoucherDate"", COALESCE(SUM(ABS(""Amount"")),0) FROM ""Transactions"" WHERE ""VoucherDate"" BETWEEN @from AND @asOf AND ""Amount"" > 0 AND ""Flag"" IN ('CASHDEBIT','CASHCREDIT')" + (filter.Length == 0 ? "" : " AND " + filter) + @" GROUP BY ""VoucherDate"" ORDER BY ""VoucherDate""";
-        TxContext.Add(cmd, "@from", from); TxContext.Add(cmd, "@asOf", asOf);
-        await year.Database.OpenConnectionAsync();
-        var rows = new Dictionary<DateTime, decimal>();
-        await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync()) rows[r.GetDateTime(0).Date] = r.GetDecimal(1);
-        return FillDailyPoints(from, asOf, rows.Select(x => (x.Key, x.Value)), null);
-    }
-
-    private static async Task<List<DashboardChartPoint>> DailyRetailTotalsAsync(YearDbContext year, DateTime fyStart, DateTime asOf, int days)
-    {
-        await using var cmd = year.Database.GetDbConnection().CreateCommand();
-        var from = asOf.Date - TimeSpan.FromDays(days - 1);
-        cmd.CommandText = @"SELECT h.""Date"", COALESCE(SUM(CASE WHEN h.""ReturnType"" IN ('Credit','Debit') THEN -i.""NetAmount"" ELSE i.""NetAmount"" END),0) FROM ""RetailInvoiceItems"" i JOIN ""RetailInvoices"" h ON h.""Guid""=i.""HeaderGuid"" WHERE h.""Date"" BETWEEN @from AND @asOf GROUP BY h.""Date"" ORDER BY h.""Date""";
-        TxContext.Add(cmd, "@from", from); TxContext.Add(cmd, "@asOf", asOf);
-        await year.Database.OpenConnectionAsync();
-        var rows = new Dictionary<DateTime, decimal>();
-        await using var r = await cmd.ExecuteReaderAsync();
-        while (await r.ReadAsync()) rows[r.GetDateTime(0).Date] = r.GetDecimal(1);
-        return FillDailyPoints(from, asOf, rows.Select(x => (x.Key, x.Value)), null);
     }
 
     private static List<DashboardChartPoint> FillDailyPoints(DateTime from, DateTime to, IEnumerable<(DateTime date, decimal value)> rows, string actionId)

@@ -56,8 +56,8 @@ namespace ObtaVex.Services
                     .GroupBy(i => (
                         HSNCode: i.HSNCode ?? "UNASSIGNED",
                         GSTRate: i.GSTRate,
-                        Description: (i.Description ?? "").Trim(),
-                        UQC: (i.UQC ?? "").Trim().ToUpper()
+                        Description: (productDict.TryGetValue(i.ProductId, out var pd) && pd.HSNId.HasValue && hsns.TryGetValue(pd.HSNId.Value, out var hsn) ? hsn.Description ?? "" : "").Trim(),
+                        UQC: (productDict.TryGetValue(i.ProductId, out var pu) ? pu.PrimaryUnit ?? "" : "").Trim().ToUpper()
                     ))
                     .Select(g => (
                         Key: (g.Key.HSNCode, g.Key.GSTRate),

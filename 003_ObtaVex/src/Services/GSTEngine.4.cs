@@ -104,19 +104,19 @@ public partial class GSTEngine : IGSTEngine
             {
                 // Linear search keeps one entry per (place, rate) pair; an empty place from a
                 // missing party still forms its own group.
-                var entry = b2cSmallList.FirstOrDefault(x => x.PlaceOfSupply == place && x.GSTRate == line.rate);
+                var entry = b2cSmallList.FirstOrDefault(x => x.PlaceOfSupply == place && x.GSTRate == line.key);
                 if (entry == null)
                 {
-                    entry = new GSTR1B2CSmallEntry { PlaceOfSupply = place, GSTRate = line.rate };
+                    entry = new GSTR1B2CSmallEntry { PlaceOfSupply = place, GSTRate = line.key };
                     b2cSmallList.Add(entry);
                 }
                 entry.TaxableAmount += line.taxable;
-                if (isInter) entry.IGSTAmount += line.gst;
+                if (isInter) entry.IGSTAmount += line.igst;
                 else
                 {
                     // Intra-state tax is split evenly, e.g. 180 GST gives 90 CGST and 90 SGST.
-                    entry.CGSTAmount += line.gst / 2m;
-                    entry.SGSTAmount += line.gst / 2m;
+                    entry.CGSTAmount += line.igst / 2m;
+                    entry.SGSTAmount += line.igst / 2m;
                 }
             }
         }

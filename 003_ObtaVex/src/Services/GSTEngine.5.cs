@@ -100,11 +100,11 @@ namespace ObtaVex.Services
                         InvoiceDate = transaction.InvoiceDate,
                         InvoiceValue = transaction.NetTotal,
                         PlaceOfSupply = placeOfSupply,
-                        GstRate = sp.Rate,
-                        TaxableValue = sp.Taxable,
-                        IgstPaid = isInterState ? sp.Tax : Decimal.Zero,
-                        CgstPaid = (isInterState ? Decimal.Zero : sp.Tax / 2m),
-                        SgstPaid = (isInterState ? Decimal.Zero : sp.Tax / 2m),
+                        GstRate = sp.key,
+                        TaxableValue = sp.taxable,
+                        IgstPaid = isInterState ? sp.igst : Decimal.Zero,
+                        CgstPaid = (isInterState ? Decimal.Zero : sp.igst / 2m),
+                        SgstPaid = (isInterState ? Decimal.Zero : sp.igst / 2m),
                         CessPaid = Decimal.Zero // Not applicable in pharma
                     });
                 }
@@ -126,7 +126,7 @@ namespace ObtaVex.Services
                     // A note with no rate of its own takes the first split's rate; with the
                     // zero-rate fallback row that is 0, and for a mixed-slab bill it is whichever
                     // slab came first, not the slab the note relates to.
-                    decimal noteGstRate = levyLine.GstRate > 0m ? levyLine.GstRate : (invSplits.FirstOrDefault().Rate);
+                    decimal noteGstRate = levyLine.GstRate > 0m ? levyLine.GstRate : (invSplits.FirstOrDefault().key);
                     gstr2Data.CreditDebitNotes.Add(new GSTR2CreditDebitNote
                     {
                         NoteType = isSupplierCreditNote ? "Credit" : "Debit",
@@ -291,11 +291,11 @@ namespace ObtaVex.Services
                         InvoiceDate = v.VoucherDate,
                         InvoiceValue = v.NetAmount,
                         PlaceOfSupply = placeOfSupply,
-                        GstRate = sp.Rate,
-                        TaxableValue = sp.Taxable,
-                        IgstPaid = isInterState ? sp.Tax : Decimal.Zero,
-                        CgstPaid = (isInterState ? Decimal.Zero : sp.Tax / 2m),
-                        SgstPaid = (isInterState ? Decimal.Zero : sp.Tax / 2m),
+                        GstRate = sp.key,
+                        TaxableValue = sp.taxable,
+                        IgstPaid = isInterState ? sp.igst : Decimal.Zero,
+                        CgstPaid = (isInterState ? Decimal.Zero : sp.igst / 2m),
+                        SgstPaid = (isInterState ? Decimal.Zero : sp.igst / 2m),
                         CessPaid = Decimal.Zero
                     });
                 }
@@ -303,7 +303,7 @@ namespace ObtaVex.Services
 
             // The HSN summary is built from the filtered invoice list and the account notes and
             // vouchers loaded above, but purchase-return debit notes are not passed in.
-            gstr2Data.HSNSummary = await BuildPurchaseHsnSummary(masterContext, purchaseTransactions, firmGstin, supplierAccountCreditNotes, supplierAccountDebitNotes, purchaseExpenseVouchers);
+            gstr2Data.HSNSummary = await GetHSNSummaryAsync(masterContext, purchaseTransactions, supplierAccountCreditNotes, supplierAccountDebitNotes, purchaseExpenseVouchers, firmGstin);
 
             return gstr2Data;
         }

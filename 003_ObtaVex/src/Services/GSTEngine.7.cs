@@ -46,9 +46,9 @@ namespace ObtaVex.Services
             var stockOnly = StockOnlySeriesHelper.Load(yearDb);
 
             // Sales invoices are per-year — query from year DB
-            var invoiceItems = await yearDb.SalesInvoices
-                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate)
-                .FilterSalesInvoices(stockOnly.StockOnlySalesSeriesIds, false)
+            var invoiceItems = await StockOnlySeriesHelper.FilterSalesInvoices(yearDb.SalesInvoices
+                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate),
+                stockOnly.StockOnlySalesSeriesIds, false)
                 .SelectMany(si => si.Items, (si, item) => new
                 {
                     item.ProductId,
@@ -85,7 +85,7 @@ namespace ObtaVex.Services
                     {
                         productHsnLookup.TryGetValue(x.ProductId, out var productHsn);
                         int? hsnId = productHsn?.HSNId;
-                        string code = hsnId.HasValue && hsnLookup.TryGetValue(hsnId.Value, out var h) ? h.HSNCode : "UNKNOWN";
+                        string code = hsnId.HasValue && hsnLookup.TryGetValue(hsnId.Value, out var h) ? h.Code : "UNKNOWN";
                         return new { Code = code, x.GSTRate, HSNId = hsnId, PrimaryUnit = productHsn?.PrimaryUnit };
                     })
                     .Select(g => (Key: (g.Key.Code, g.Key.GSTRate),
@@ -225,6 +225,91 @@ namespace ObtaVex.Services
             }
 
             return result;
+
+            // Adds one HSN/rate part to its (HSN, rate, IGST) row, creating the row on first use.
+            // Intra-state tax is split evenly between CGST and SGST.
+            void AddOrUpdateRow_InvoiceHsn(string code, string? description, string uqc, decimal gstRate,
+                bool registered, bool isIgst, decimal qty, decimal taxable, decimal gst)
+            {
+                var key = (code, gstRate, isIgst);
+                if (!rows.TryGetValue(key, out var row))
+                {
+                    row = new HSNSummaryRow
+                    {
+                        HSNCode = code,
+                        Description = description,
+                        UQC = uqc,
+                        GSTRate = gstRate,
+                        Rate = gstRate,
+                        RegisteredSupply = registered
+                    };
+                    rows[key] = row;
+                }
+                row.TotalQuantity += qty;
+                row.TaxableValue += taxable;
+                if (isIgst)
+                    row.IGSTAmount += gst;
+                else
+                {
+                    row.CGSTAmount += gst / 2m;
+                    row.SGSTAmount += gst / 2m;
+                }
+            }
+
+            // Resolves a product's HSN entry and unit from the master lookups.
+            (string Code, string? Description, string Uqc) ResolveProductHsn(int productId)
+            {
+                productHsnLookup.TryGetValue(productId, out var productHsn);
+                int? hsnId = productHsn?.HSNId;
+                if (hsnId.HasValue && hsnLookup.TryGetValue(hsnId.Value, out var h))
+                    return (h.Code, h.Description, productHsn?.PrimaryUnit ?? "NOS");
+                return ("UNKNOWN", null, productHsn?.PrimaryUnit ?? "NOS");
+            }
+
+            // Spreads a note's header taxable value and GST over its lines grouped by HSN and
+            // rate, with the sign of the caller (-1 reduces the rows, +1 adds to them). Lines
+            // take their code from hsnLookup when the note carries codes per line, else from
+            // the product.
+            void AccumulateAccountNoteRows(int party, decimal taxable, decimal month, decimal sign,
+                IEnumerable<(int ProductId, decimal GSTRate, decimal GSTAmount, decimal Qty)> lineGst,
+                IEnumerable<string>? hsnLookup)
+            {
+                string? gstin = partyGstinLookup.TryGetValue(party, out string? _g) ? _g : null;
+                bool registered = !string.IsNullOrWhiteSpace(gstin) && gstin.Length >= 2;
+                bool isIgst = registered && IsInterStateTransaction(gstin!, firmGstin);
+
+                var lines = lineGst.ToList();
+                var codes = hsnLookup?.ToList();
+                var groups = lines
+                    .Select((l, i) =>
+                    {
+                        var resolved = codes != null && i < codes.Count
+                            ? (Code: codes[i], Description: (string?)null, Uqc: "NOS")
+                            : ResolveProductHsn(l.ProductId);
+                        return (resolved.Code, resolved.Description, resolved.Uqc, l.GSTRate, l.GSTAmount, l.Qty);
+                    })
+                    .GroupBy(x => (x.Code, x.GSTRate))
+                    .Select(g => (Key: g.Key, GSTAmount: g.Sum(x => x.GSTAmount), Qty: g.Sum(x => x.Qty),
+                                  Description: g.First().Description, Uqc: g.First().Uqc))
+                    .ToList();
+
+                decimal headerTaxable = Math.Abs(taxable) * sign;
+                decimal headerGst = Math.Abs(month) * sign;
+                if (groups.Count == 0)
+                {
+                    if (headerTaxable != 0 || headerGst != 0)
+                        AddOrUpdateRow_InvoiceHsn("UNKNOWN", null, "NOS", 0m, registered, isIgst, 0m, headerTaxable, headerGst);
+                    return;
+                }
+
+                var parts = AllocateHeader(groups.Select(g => (g.Key, g.GSTAmount * sign)).ToList(), headerTaxable, headerGst);
+                foreach (var g in groups)
+                {
+                    var a = parts.First(x => x.Key.Code == g.Key.Code && x.Key.GSTRate == g.Key.GSTRate);
+                    AddOrUpdateRow_InvoiceHsn(g.Key.Code, g.Description, g.Uqc, g.Key.GSTRate, registered, isIgst,
+                        g.Qty * sign, a.Taxable, a.Gst);
+                }
+            }
         }
     }
 }

@@ -118,24 +118,26 @@ namespace ObtaVex.Services
             var firmInfo = await masterContext.MainFirms.AsNoTracking().FirstOrDefaultAsync();
             firm = firmInfo?.GSTNo ?? firm;
             gstr1.FirmGSTIN = firm;
+            var parties = await LoadGstParties(masterContext);
 
-            var year = _dbManager.GetYearContext();
+            var year = _dbManager.GetActiveYearContext();
             var salesInvoices = await year.SalesInvoices
-
-                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate && !si.IsCancelled)
+                .Include(si => si.Items)
+                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate)
                 .OrderBy(si => si.InvoiceDate)
                 .ThenBy(si => si.Id)
                 .ToListAsync();
 
             var creditNotes = await year.CreditNotes
-
-                .Where(cn => cn.NoteDate >= fromDate && cn.NoteDate <= toDate && !cn.IsCancelled)
+                .Include(cn => cn.Items)
+                .Where(cn => cn.NoteDate >= fromDate && cn.NoteDate <= toDate)
                 .ToListAsync();
 
             var customerDebitNotes = await year.AccountDebitNotes
                 .AsNoTracking()
-                .Where(n => n.IsActive && n.DebitType == "Customer" &&
-                            n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Include(n => n.Items)
+                .Where(n => n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .ToListAsync();
 
             // Exclude stock-only sales invoice series (e.g. Adjustment ADJ0000/I4-...) from GSTR-1
@@ -147,19 +149,20 @@ namespace ObtaVex.Services
                 // A sale with no party GSTIN is always treated as intra-state here, so B2C large
                 // below only ever sees invoices that have a GSTIN, and those have already gone to
                 // B2B.
-                var isInterState = !string.IsNullOrEmpty(invoice.PartyGSTIN) && IsInterStateTransaction(invoice.PartyGSTIN, firm);
+                var party = parties.GetValueOrDefault(invoice.PartyId);
+                var isInterState = !string.IsNullOrEmpty(party.GSTIN) && IsInterStateTransaction(party.GSTIN, firm);
                 var gstPct = GetDominantGSTRate(invoice.Items);
                 var cgst = GetTotalCGST(invoice.Items);
                 var sgst = GetTotalSGST(invoice.Items);
                 var igst = GetTotalIGST(invoice.Items);
 
-                var pos = GetPlaceOfSupply(invoice.StateId, masterContext);
+                var pos = GetPlaceOfSupply(party.StateId, masterContext);
 
                 // Any GSTIN of two or more characters marks the buyer as registered, and the
                 // invoice goes to B2B split by rate.
-                if (!string.IsNullOrWhiteSpace(invoice.PartyGSTIN) && invoice.PartyGSTIN.Length >= 2)
+                if (!string.IsNullOrWhiteSpace(party.GSTIN) && party.GSTIN.Length >= 2)
                 {
-                    AddRateLines(invoice, isInterState, invoice.PartyGSTIN, invoice.PartyName, pos, gstr1.B2B, gstr1.B2CLarge, true);
+                    AddRateLines(invoice, isInterState, party.GSTIN, party.Name ?? "", pos, gstr1.B2B, gstr1.B2CLarge, true);
                 }
                 else if (invoice.NetTotal > B2CLargeThreshold && isInterState)
                 {
@@ -196,12 +199,14 @@ namespace ObtaVex.Services
                 // Looked up once per note with the same result each time, and only needed for
                 // unregistered notes in AddGstr1Note.
                 var firmState = await masterContext.MainFirms.AsNoTracking().Select(f => f.StateId).FirstOrDefaultAsync();
-                AddGstr1Note(gstr1, cn.PartyGSTIN, cn.PartyName, cn.StateId, firm, firmState, masterContext, cn.NoteNo, cn.NoteDate, "C", NoteGstTaxable(cn), cn.GSTAmount, cn.NetTotal, cn.GSTRate, null);
+                var cp = parties.GetValueOrDefault(cn.PartyId);
+                AddGstr1Note(gstr1, cp.GSTIN, cp.Name, cp.StateId, firm, firmState, masterContext, cn.NoteNo, cn.NoteDate, "C", NoteGstTaxable(cn), cn.GSTAmount, cn.NetAmount, GetDominantRate(cn.Items?.Select(i => i.GSTRate)), null);
             }
             foreach (var dn in customerDebitNotes)
             {
                 var firmState = await masterContext.MainFirms.AsNoTracking().Select(f => f.StateId.HasValue ? f.StateId.Value : (int?)null).FirstOrDefaultAsync();
-                AddGstr1Note(gstr1, dn.PartyGSTIN, dn.PartyName, dn.StateId, firm, firmState, masterContext, dn.NoteNo, dn.DebitDate, "D", NoteGstTaxable(dn), dn.GSTAmount, dn.NetTotal, dn.GSTRate, null);
+                var dp = parties.GetValueOrDefault(dn.PartyId);
+                AddGstr1Note(gstr1, dn.PartyGSTIN ?? dp.GSTIN, dp.Name, dp.StateId, firm, firmState, masterContext, dn.NoteNo, dn.NoteDate, "D", dn.SubTotal, dn.TotalGSTAmount, dn.NetAmount, GetDominantRate(dn.Items?.Select(i => i.GSTRate)), null);
             }
 
             // Must run after both note loops have filled CreditDebitNotes and after the sales loop
@@ -210,38 +215,37 @@ namespace ObtaVex.Services
 
             // --- Input GST (from purchases and expenses) ---
             var purchases = await year.PurchaseInvoices
-
-                .Where(pi => pi.BillDate >= fromDate && pi.BillDate <= toDate && !pi.IsCancelled)
-                .OrderBy(pi => pi.BillDate)
+                .Where(pi => pi.InvoiceDate >= fromDate && pi.InvoiceDate <= toDate)
+                .OrderBy(pi => pi.InvoiceDate)
                 .ThenBy(pi => pi.Id)
                 .ToListAsync();
             // Exclude stock-only purchase series (Opening ST/OPB/OPS, Adjustment Type ADJ/I4/ADJ-/I4-) from GSTR-2/3B/HSN
             ExcludeStockOnlyPurchases(year, purchases);
 
-            var purchaseRPs = await year.PurchaseReturns
-                .Where(pr => pr.ReturnDate >= fromDate && pr.ReturnDate <= toDate && !pr.IsCancelled)
+            var purchaseRPs = await year.DebitNotes
+                .Where(pr => pr.NoteDate >= fromDate && pr.NoteDate <= toDate)
                 .ToListAsync();
 
             var supplierCredits = await year.AccountCreditNotes
-                .Where(n => n.IsActive && n.CreditType == "Supplier" &&
-                            n.CreditDate >= fromDate && n.CreditDate <= toDate)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             var supplierDebits = await year.AccountDebitNotes
-                .Where(n => n.IsActive && n.DebitType == "Supplier" &&
-                            n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
 
             foreach (var pi in purchases)
             {
-                var isInterState = !string.IsNullOrEmpty(pi.PartyGSTIN) && IsInterStateTransaction(pi.PartyGSTIN, firm);
+                var supplier = parties.GetValueOrDefault(pi.PartyId);
+                var isInterState = !string.IsNullOrEmpty(supplier.GSTIN) && IsInterStateTransaction(supplier.GSTIN, firm);
+                var (piIgst, piCgst, piSgst) = SplitPurchaseGst(pi, isInterState);
 
-                // A blank value counts as Available. A non-blank value that is not an enum name
-                // makes Enum.Parse throw and aborts the whole report.
-                var itcAvailability = string.IsNullOrEmpty(pi.ITCAvailability)
-                    ? ITCAvailabilityStatus.Available
-                    : Enum.Parse<ITCAvailabilityStatus>(pi.ITCAvailability);
+                // This data model keeps no ITC availability on a purchase, so every purchase
+                // counts as Available.
+                var itcAvailability = ITCAvailabilityStatus.Available;
 
                 var isBlockedCredit = itcAvailability == ITCAvailabilityStatus.Blocked;
 
@@ -250,36 +254,36 @@ namespace ObtaVex.Services
                 if (!isBlockedCredit)
                 {
                     // --- ITC (B2B) ---
-                    if (!string.IsNullOrEmpty(pi.PartyGSTIN))
+                    if (!string.IsNullOrEmpty(supplier.GSTIN))
                     {
                         gstr1.ITCEntries.Add(new GSTR1ITCEntry
                         {
                             Section = "A",
-                            GSTIN = pi.PartyGSTIN,
-                            PartyName = pi.PartyName,
-                            InvoiceNo = pi.BillNo,
-                            InvoiceDate = pi.BillDate,
+                            GSTIN = supplier.GSTIN,
+                            PartyName = supplier.Name ?? "",
+                            InvoiceNo = pi.InvoiceNo,
+                            InvoiceDate = pi.InvoiceDate,
                             TaxableAmount = pi.SubTotal,
-                            CGSTAmount = pi.CGSTAmount,
-                            SGSTAmount = pi.SGSTAmount,
-                            IGSTAmount = pi.IGSTAmount,
+                            CGSTAmount = piCgst,
+                            SGSTAmount = piSgst,
+                            IGSTAmount = piIgst,
                             ITCAvailability = itcAvailability.ToString()
                         });
                     }
-                    else if (pi.IGSTAmount > 0)
+                    else if (piIgst > 0)
                     {
                         // --- ITC (B2BUR) ---
                         gstr1.ITCEntries.Add(new GSTR1ITCEntry
                         {
                             Section = "F",
                             GSTIN = "",
-                            PartyName = pi.PartyName,
-                            InvoiceNo = pi.BillNo,
-                            InvoiceDate = pi.BillDate,
+                            PartyName = supplier.Name ?? "",
+                            InvoiceNo = pi.InvoiceNo,
+                            InvoiceDate = pi.InvoiceDate,
                             TaxableAmount = pi.SubTotal,
-                            CGSTAmount = pi.CGSTAmount,
-                            SGSTAmount = pi.SGSTAmount,
-                            IGSTAmount = pi.IGSTAmount,
+                            CGSTAmount = piCgst,
+                            SGSTAmount = piSgst,
+                            IGSTAmount = piIgst,
                             ITCAvailability = itcAvailability.ToString()
                         });
                     }
@@ -288,17 +292,17 @@ namespace ObtaVex.Services
                 {
                     // --- Blocked credit — ITC 17(5) ---
                     if (isInterState)
-                        gstr1.ITC17_5_I = (gstr1.ITC17_5_I ?? 0) + pi.IGSTAmount;
+                        gstr1.ITC17_5_I = (gstr1.ITC17_5_I ?? 0) + piIgst;
                     else
                     {
-                        gstr1.ITC17_5_CS = (gstr1.ITC17_5_CS ?? 0) + pi.CGSTAmount + pi.SGSTAmount;
+                        gstr1.ITC17_5_CS = (gstr1.ITC17_5_CS ?? 0) + piCgst + piSgst;
                     }
                 }
 
                 // --- GSTR-3B ---
                 if (isInterState)
                 {
-                    gstr1.GSTR3B.ImportsIGST += pi.IGSTAmount;
+                    gstr1.GSTR3B.ImportsIGST += piIgst;
                     // Taxable value here is SubTotal less Discount, without OtherCharges, unlike
                     // InvoiceGstTaxable.
                     gstr1.GSTR3B.ImportsTaxableValue += pi.SubTotal - pi.Discount;
@@ -306,8 +310,8 @@ namespace ObtaVex.Services
                 else
                 {
                     gstr1.GSTR3B.IntraStateSuppliesTaxableValue += pi.SubTotal - pi.Discount;
-                    gstr1.GSTR3B.IntraStateSuppliesCGST += pi.CGSTAmount;
-                    gstr1.GSTR3B.IntraStateSuppliesSGST += pi.SGSTAmount;
+                    gstr1.GSTR3B.IntraStateSuppliesCGST += piCgst;
+                    gstr1.GSTR3B.IntraStateSuppliesSGST += piSgst;
                 }
             }
 
@@ -316,20 +320,21 @@ namespace ObtaVex.Services
                 // The availability is fixed to Available, so every purchase return produces an ITC
                 // row.
                 var itcAvailability = ITCAvailabilityStatus.Available;
+                var prParty = parties.GetValueOrDefault(pr.PartyId);
                 var isBlockedReturn = itcAvailability == ITCAvailabilityStatus.Blocked;
                 if (!isBlockedReturn)
                 {
                     // Returns without a supplier GSTIN go to section F, the rest to section A.
                     // Amounts are negated because a return reduces ITC.
-                    var rowType = !string.IsNullOrWhiteSpace(pr.PartyGSTIN) ? "B2B" : "B2BUR";
+                    var rowType = !string.IsNullOrWhiteSpace(prParty.GSTIN) ? "B2B" : "B2BUR";
                     gstr1.ITCEntries.Add(new GSTR1ITCEntry
                     {
                         Section = rowType == "B2B" ? "A" : "F",
-                        GSTIN = pr.PartyGSTIN,
-                        PartyName = pr.PartyName,
-                        InvoiceNo = pr.ReturnNo,
-                        InvoiceDate = pr.ReturnDate,
-                        TaxableAmount = -(pr.SubTotal - pr.Discount),
+                        GSTIN = prParty.GSTIN,
+                        PartyName = prParty.Name ?? "",
+                        InvoiceNo = pr.NoteNo,
+                        InvoiceDate = pr.NoteDate,
+                        TaxableAmount = -NoteGstTaxable(pr),
                         CGSTAmount = -(pr.GSTAmount / 2),
                         SGSTAmount = -(pr.GSTAmount / 2),
                         IGSTAmount = 0,
@@ -338,7 +343,7 @@ namespace ObtaVex.Services
                 }
                 // Returns always reduce the intra-state totals, with GST split in half, whatever
                 // the supplier state.
-                gstr1.GSTR3B.IntraStateSuppliesTaxableValue -= pr.SubTotal - pr.Discount;
+                gstr1.GSTR3B.IntraStateSuppliesTaxableValue -= NoteGstTaxable(pr);
                 gstr1.GSTR3B.IntraStateSuppliesCGST -= pr.GSTAmount / 2;
                 gstr1.GSTR3B.IntraStateSuppliesSGST -= pr.GSTAmount / 2;
             }
@@ -351,18 +356,18 @@ namespace ObtaVex.Services
                 {
                     Section = "B",
                     GSTIN = note.PartyGSTIN,
-                    PartyName = note.PartyName,
+                    PartyName = parties.GetValueOrDefault(note.PartyId).Name ?? "",
                     InvoiceNo = note.NoteNo,
-                    InvoiceDate = note.CreditDate,
-                    TaxableAmount = -NoteGstTaxable(note),
-                    CGSTAmount = -(note.GSTAmount / 2),
-                    SGSTAmount = -(note.GSTAmount / 2),
+                    InvoiceDate = note.NoteDate,
+                    TaxableAmount = -note.SubTotal,
+                    CGSTAmount = -(note.TotalGSTAmount / 2),
+                    SGSTAmount = -(note.TotalGSTAmount / 2),
                     IGSTAmount = 0,
                     ITCAvailability = ITCAvailabilityStatus.Available.ToString()
                 });
-                gstr1.GSTR3B.IntraStateSuppliesTaxableValue -= NoteGstTaxable(note);
-                gstr1.GSTR3B.IntraStateSuppliesCGST -= note.GSTAmount / 2;
-                gstr1.GSTR3B.IntraStateSuppliesSGST -= note.GSTAmount / 2;
+                gstr1.GSTR3B.IntraStateSuppliesTaxableValue -= note.SubTotal;
+                gstr1.GSTR3B.IntraStateSuppliesCGST -= note.TotalGSTAmount / 2;
+                gstr1.GSTR3B.IntraStateSuppliesSGST -= note.TotalGSTAmount / 2;
             }
             foreach (var note in supplierDebits)
             {
@@ -370,18 +375,18 @@ namespace ObtaVex.Services
                 {
                     Section = "B",
                     GSTIN = note.PartyGSTIN,
-                    PartyName = note.PartyName,
+                    PartyName = parties.GetValueOrDefault(note.PartyId).Name ?? "",
                     InvoiceNo = note.NoteNo,
-                    InvoiceDate = note.DebitDate,
-                    TaxableAmount = NoteGstTaxable(note),
-                    CGSTAmount = note.GSTAmount / 2,
-                    SGSTAmount = note.GSTAmount / 2,
+                    InvoiceDate = note.NoteDate,
+                    TaxableAmount = note.SubTotal,
+                    CGSTAmount = note.TotalGSTAmount / 2,
+                    SGSTAmount = note.TotalGSTAmount / 2,
                     IGSTAmount = 0,
                     ITCAvailability = ITCAvailabilityStatus.Available.ToString()
                 });
-                gstr1.GSTR3B.IntraStateSuppliesTaxableValue += NoteGstTaxable(note);
-                gstr1.GSTR3B.IntraStateSuppliesCGST += note.GSTAmount / 2;
-                gstr1.GSTR3B.IntraStateSuppliesSGST += note.GSTAmount / 2;
+                gstr1.GSTR3B.IntraStateSuppliesTaxableValue += note.SubTotal;
+                gstr1.GSTR3B.IntraStateSuppliesCGST += note.TotalGSTAmount / 2;
+                gstr1.GSTR3B.IntraStateSuppliesSGST += note.TotalGSTAmount / 2;
             }
 
             // Outward totals are summed from the finished B2B, B2C large and B2C small lists, so
@@ -400,7 +405,7 @@ namespace ObtaVex.Services
                                                 gstr1.B2CSmall.Sum(x => x.SGSTAmount);
 
             // --- Document Series Summary ---
-            gstr1.DocumentSeriesSummary = GenerateDocumentSeriesSummary(salesInvoices, creditNotes, customerDebitNotes.Where(n => !string.IsNullOrWhiteSpace(n.NoteNo)).Select(n => n.NoteNo).ToList(), purchaseRPs.Where(pr => !string.IsNullOrWhiteSpace(pr.ReturnNo)).Select(pr => pr.ReturnNo).ToList());
+            gstr1.DocumentSeriesSummary = GenerateDocumentSeriesSummary(salesInvoices, creditNotes, customerDebitNotes.Where(n => !string.IsNullOrWhiteSpace(n.NoteNo)).Select(n => n.NoteNo).ToList(), purchaseRPs.Where(pr => !string.IsNullOrWhiteSpace(pr.NoteNo)).Select(pr => pr.NoteNo).ToList());
 
             return gstr1;
         }
@@ -419,23 +424,25 @@ namespace ObtaVex.Services
 
             gstr3B.FirmGSTIN = firm;
 
-            var year = _dbManager!.GetYearContext();
+            await using var masterContext = _dbManager!.GetMasterContext();
+            var parties = await LoadGstParties(masterContext);
+            var year = _dbManager.GetActiveYearContext();
             var salesInvoices = await year.SalesInvoices
-
-                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate && !si.IsCancelled)
+                .Include(si => si.Items)
+                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate)
                 .OrderBy(si => si.InvoiceDate)
                 .ThenBy(si => si.Id)
                 .ToListAsync();
 
             var creditNotes = await year.CreditNotes
-
-                .Where(cn => cn.NoteDate >= fromDate && cn.NoteDate <= toDate && !cn.IsCancelled)
+                .Where(cn => cn.NoteDate >= fromDate && cn.NoteDate <= toDate)
                 .ToListAsync();
 
             // --- Outward Supplies (Model 3.1a) ---
             foreach (var invoice in salesInvoices)
             {
-                var isInterState = !string.IsNullOrEmpty(invoice.PartyGSTIN) && IsInterStateTransaction(invoice.PartyGSTIN, firm);
+                var partyGstin = parties.GetValueOrDefault(invoice.PartyId).GSTIN;
+                var isInterState = !string.IsNullOrEmpty(partyGstin) && IsInterStateTransaction(partyGstin, firm);
 
                 // Taxable value includes OtherCharges and subtracts Discount, matching
                 // InvoiceGstTaxable.
@@ -454,7 +461,8 @@ namespace ObtaVex.Services
             {
                 gstr3B.OutwardSupplies.TaxableValue -= NoteGstTaxable(cn);
                 // A note without a GSTIN is treated as intra-state and split in half.
-                if (cn.PartyGSTIN != null && IsInterStateTransaction(cn.PartyGSTIN, firm!))
+                var cnGstin = parties.GetValueOrDefault(cn.PartyId).GSTIN;
+                if (cnGstin != null && IsInterStateTransaction(cnGstin, firm!))
                     gstr3B.OutwardSupplies.IGSTAmount -= cn.GSTAmount;
                 else
                 {
@@ -465,61 +473,61 @@ namespace ObtaVex.Services
 
             var customerDebitNotes = await year.AccountDebitNotes
                 .AsNoTracking()
-                .Where(n => n.IsActive && n.DebitType == "Customer" &&
-                            n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Where(n => n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .ToListAsync();
             foreach (var dn in customerDebitNotes)
             {
-                gstr3B.OutwardSupplies.TaxableValue += NoteGstTaxable(dn);
+                gstr3B.OutwardSupplies.TaxableValue += dn.SubTotal;
                 if (dn.PartyGSTIN != null && IsInterStateTransaction(dn.PartyGSTIN, firm!))
-                    gstr3B.OutwardSupplies.IGSTAmount += dn.GSTAmount;
+                    gstr3B.OutwardSupplies.IGSTAmount += dn.TotalGSTAmount;
                 else
                 {
-                    gstr3B.OutwardSupplies.CGSTAmount += dn.GSTAmount / 2;
-                    gstr3B.OutwardSupplies.SGSTAmount += dn.GSTAmount / 2;
+                    gstr3B.OutwardSupplies.CGSTAmount += dn.TotalGSTAmount / 2;
+                    gstr3B.OutwardSupplies.SGSTAmount += dn.TotalGSTAmount / 2;
                 }
             }
 
             // --- Eligible ITC Model (Model 3.1b) ---
             var purchases = await year.PurchaseInvoices
-
-                .Where(pi => pi.BillDate >= fromDate && pi.BillDate <= toDate && !pi.IsCancelled)
-                .OrderBy(pi => pi.BillDate)
+                .Where(pi => pi.InvoiceDate >= fromDate && pi.InvoiceDate <= toDate)
+                .OrderBy(pi => pi.InvoiceDate)
                 .ThenBy(pi => pi.Id)
                 .ToListAsync();
             ExcludeStockOnlyPurchases(year, purchases);
 
             foreach (var pi in purchases)
             {
-                var isInterState = !string.IsNullOrEmpty(pi.PartyGSTIN) && IsInterStateTransaction(pi.PartyGSTIN, firm);
-                var itcAvailability = string.IsNullOrEmpty(pi.ITCAvailability)
-                    ? ITCAvailabilityStatus.Available
-                    : Enum.Parse<ITCAvailabilityStatus>(pi.ITCAvailability);
+                var supplierGstin = parties.GetValueOrDefault(pi.PartyId).GSTIN;
+                var isInterState = !string.IsNullOrEmpty(supplierGstin) && IsInterStateTransaction(supplierGstin, firm);
+                var (piIgst, piCgst, piSgst) = SplitPurchaseGst(pi, isInterState);
+                // This data model keeps no ITC availability on a purchase, so every purchase
+                // counts as Available.
+                var itcAvailability = ITCAvailabilityStatus.Available;
 
                 // Blocked credit goes to the not-available bucket with all three heads, and is
                 // never taken away from eligible ITC.
                 if (itcAvailability == ITCAvailabilityStatus.Blocked)
                 {
                     // Blocked under Section 17(5) → goes to 4D
-                    gstr3B.NotAvailableITC.IGSTAmount += pi.IGSTAmount;
-                    gstr3B.NotAvailableITC.CGSTAmount += pi.CGSTAmount;
-                    gstr3B.NotAvailableITC.SGSTAmount += pi.SGSTAmount;
+                    gstr3B.NotAvailableITC.IGSTAmount += piIgst;
+                    gstr3B.NotAvailableITC.CGSTAmount += piCgst;
+                    gstr3B.NotAvailableITC.SGSTAmount += piSgst;
                 }
                 else
                 {
                     if (isInterState)
-                        gstr3B.EligibleITC.IGSTAmount += pi.IGSTAmount;
+                        gstr3B.EligibleITC.IGSTAmount += piIgst;
                     else
                     {
-                        gstr3B.EligibleITC.CGSTAmount += pi.CGSTAmount;
-                        gstr3B.EligibleITC.SGSTAmount += pi.SGSTAmount;
+                        gstr3B.EligibleITC.CGSTAmount += piCgst;
+                        gstr3B.EligibleITC.SGSTAmount += piSgst;
                     }
                 }
             }
 
-            var purchaseRPs = await year.PurchaseReturns
-
-                .Where(pr => pr.ReturnDate >= fromDate && pr.ReturnDate <= toDate && !pr.IsCancelled)
+            var purchaseRPs = await year.DebitNotes
+                .Where(pr => pr.NoteDate >= fromDate && pr.NoteDate <= toDate)
                 .ToListAsync();
             // Purchase returns and supplier credits always reduce CGST and SGST by half each,
             // never IGST.
@@ -530,25 +538,25 @@ namespace ObtaVex.Services
             }
 
             var supplierCreditsR3B = await year.AccountCreditNotes
-                .Where(n => n.IsActive && n.CreditType == "Supplier" &&
-                            n.CreditDate >= fromDate && n.CreditDate <= toDate)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var cn in supplierCreditsR3B)
             {
-                gstr3B.EligibleITC.CGSTAmount -= cn.GSTAmount / 2;
-                gstr3B.EligibleITC.SGSTAmount -= cn.GSTAmount / 2;
+                gstr3B.EligibleITC.CGSTAmount -= cn.TotalGSTAmount / 2;
+                gstr3B.EligibleITC.SGSTAmount -= cn.TotalGSTAmount / 2;
             }
 
             var supplierDebitsR3B = await year.AccountDebitNotes
-                .Where(n => n.IsActive && n.DebitType == "Supplier" &&
-                            n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var dn in supplierDebitsR3B)
             {
-                gstr3B.EligibleITC.CGSTAmount += dn.GSTAmount / 2;
-                gstr3B.EligibleITC.SGSTAmount += dn.GSTAmount / 2;
+                gstr3B.EligibleITC.CGSTAmount += dn.TotalGSTAmount / 2;
+                gstr3B.EligibleITC.SGSTAmount += dn.TotalGSTAmount / 2;
             }
 
             // --- Tax Liability (= Output Supplies - Eligible ITC) ---
@@ -570,95 +578,106 @@ namespace ObtaVex.Services
             gstr2.FirmGSTIN = firm;
 
             await using var masterContext = _dbManager!.GetMasterContext();
-            var year = _dbManager.GetYearContext();
+            var parties = await LoadGstParties(masterContext);
+            var year = _dbManager.GetActiveYearContext();
 
             var purchases = await year.PurchaseInvoices
-                .Where(pi => pi.BillDate >= fromDate && pi.BillDate <= toDate && !pi.IsCancelled)
-                .OrderBy(pi => pi.BillDate).ThenBy(pi => pi.Id)
+                .Include(pi => pi.Items)
+                .Where(pi => pi.InvoiceDate >= fromDate && pi.InvoiceDate <= toDate)
+                .OrderBy(pi => pi.InvoiceDate).ThenBy(pi => pi.Id)
                 .ToListAsync();
             ExcludeStockOnlyPurchases(year, purchases);
 
             foreach (var pi in purchases)
             {
-                var supplierGstin = pi.PartyGSTIN ?? "";
+                var supplier = parties.GetValueOrDefault(pi.PartyId);
+                var supplierGstin = supplier.GSTIN ?? "";
                 // Only a purchase without a supplier GSTIN gets a substitute identifier, and only
                 // when its state is a union territory. Otherwise the GSTIN stays empty.
                 if (string.IsNullOrWhiteSpace(supplierGstin))
                 {
-                    var state = pi.StateId != null
-                        ? await masterContext.States.FindAsync(pi.StateId.Value)
+                    var state = supplier.StateId != null
+                        ? await masterContext.States.FindAsync(supplier.StateId.Value)
                         : null;
                     if (state?.IsUnionTerritory == true)
-                        supplierGstin = $"UIN_{state.GstNo}󏿰";
+                        supplierGstin = $"UIN_{state.GSTCode}󏿰";
                 }
 
+                var (piIgst, piCgst, piSgst) = SplitPurchaseGst(pi, !string.IsNullOrEmpty(supplier.GSTIN) && IsInterStateTransaction(supplier.GSTIN, firm));
                 gstr2.B2B.Add(new GSTR2B2BInvoice
                 {
                     GSTIN = supplierGstin,
-                    PartyName = pi.PartyName,
-                    InvoiceNo = pi.BillNo,
-                    InvoiceDate = pi.BillDate,
+                    PartyName = supplier.Name ?? "",
+                    InvoiceNo = pi.InvoiceNo,
+                    InvoiceDate = pi.InvoiceDate,
                     TaxableAmount = InvoiceGstTaxable(pi),
-                    GSTAmount = pi.CGSTAmount + pi.SGSTAmount + pi.IGSTAmount,
-                    CGSTAmount = pi.CGSTAmount,
-                    SGSTAmount = pi.SGSTAmount,
-                    IGSTAmount = pi.IGSTAmount,
+                    GSTAmount = piCgst + piSgst + piIgst,
+                    CGSTAmount = piCgst,
+                    SGSTAmount = piSgst,
+                    IGSTAmount = piIgst,
                     InvoiceValue = pi.NetTotal,
                     GSTRate = GetDominantRate(pi.Items.Select(i => i.GSTRate)),
-                    PlaceOfSupply = GetPlaceOfSupply(pi.StateId, masterContext),
+                    PlaceOfSupply = GetPlaceOfSupply(supplier.StateId, masterContext),
                     InvoiceType = "Regular",
-                    ITCEligible = pi.ITCAvailability == "Available"
+                    // This data model keeps no ITC availability on a purchase: every purchase is Available.
+                    ITCEligible = true
                 });
             }
 
-            var purchaseReturns = await year.PurchaseReturns
-                .Where(pr => pr.ReturnDate >= fromDate && pr.ReturnDate <= toDate && !pr.IsCancelled)
+            var purchaseReturns = await year.DebitNotes
+                .Include(pr => pr.Items)
+                .Where(pr => pr.NoteDate >= fromDate && pr.NoteDate <= toDate)
                 .ToListAsync();
             // Purchase returns are negated and reported as debit notes. Supplier credit notes are
             // also reported as debit notes and supplier debit notes as credit notes.
             foreach (var pr in purchaseReturns)
-                AddSupplierAccountNote(gstr2, pr.PartyGSTIN, pr.StateId, firm, masterContext, "DebitNote", pr.ReturnNo, pr.ReturnDate, -InvoiceGstTaxable(pr), -(pr.CGSTAmount + pr.SGSTAmount + pr.IGSTAmount), -pr.NetTotal, pr.GSTRate, null);
+                AddSupplierAccountNote(gstr2, parties.GetValueOrDefault(pr.PartyId).GSTIN ?? "", parties.GetValueOrDefault(pr.PartyId).StateId, firm, masterContext, "DebitNote", pr.NoteNo, pr.NoteDate, -NoteGstTaxable(pr), -pr.GSTAmount, -pr.NetAmount, GetDominantRate(pr.Items?.Select(i => i.GSTRate)), null);
 
             var supplierCredits = await year.AccountCreditNotes
-                .Where(n => n.IsActive && n.CreditType == "Supplier" && n.CreditDate >= fromDate && n.CreditDate <= toDate)
+                .Include(n => n.Items)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable && n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var note in supplierCredits)
-                AddSupplierAccountNote(gstr2, note.PartyGSTIN, note.StateId, firm, masterContext, "DebitNote", note.NoteNo, note.CreditDate, -NoteGstTaxable(note), -note.GSTAmount, -note.NetTotal, note.GSTRate, note.OriginalReferenceDocumentNo);
+                AddSupplierAccountNote(gstr2, note.PartyGSTIN ?? parties.GetValueOrDefault(note.PartyId).GSTIN ?? "", parties.GetValueOrDefault(note.PartyId).StateId, firm, masterContext, "DebitNote", note.NoteNo, note.NoteDate, -note.SubTotal, -note.TotalGSTAmount, -note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.Reference);
 
             var supplierDebits = await year.AccountDebitNotes
-                .Where(n => n.IsActive && n.DebitType == "Supplier" && n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Include(n => n.Items)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable && n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var note in supplierDebits)
-                AddSupplierAccountNote(gstr2, note.PartyGSTIN, note.StateId, firm, masterContext, "CreditNote", note.NoteNo, note.DebitDate, NoteGstTaxable(note), note.GSTAmount, note.NetTotal, note.GSTRate, note.OriginalReferenceDocumentNo);
+                AddSupplierAccountNote(gstr2, note.PartyGSTIN ?? parties.GetValueOrDefault(note.PartyId).GSTIN ?? "", parties.GetValueOrDefault(note.PartyId).StateId, firm, masterContext, "CreditNote", note.NoteNo, note.NoteDate, note.SubTotal, note.TotalGSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.Reference);
 
             var customerCreditNotes = await year.CreditNotes
                 .Include(note => note.OriginalSalesInvoice)
-                .Where(n => n.NoteDate >= fromDate && n.NoteDate <= toDate && !n.IsCancelled)
+                .Include(note => note.Items)
+                .Where(n => n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var note in customerCreditNotes)
             {
                 // Customer-side notes are added only when the party has a GSTIN.
                 // AddSupplierAccountNote also drops any GSTIN shorter than two characters.
-                if (!string.IsNullOrWhiteSpace(note.PartyGSTIN))
-                    AddSupplierAccountNote(gstr2, note.PartyGSTIN, note.StateId, firm, masterContext, "CreditNote", note.NoteNo, note.NoteDate, NoteGstTaxable(note), note.GSTAmount, note.NetTotal, note.GSTRate, note.OriginalSalesInvoice?.InvoiceNo);
+                var np = parties.GetValueOrDefault(note.PartyId);
+                if (!string.IsNullOrWhiteSpace(np.GSTIN))
+                    AddSupplierAccountNote(gstr2, np.GSTIN, np.StateId, firm, masterContext, "CreditNote", note.NoteNo, note.NoteDate, NoteGstTaxable(note), note.GSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.OriginalSalesInvoice?.InvoiceNo);
             }
 
             var customerDebitNotes = await year.AccountDebitNotes
-                .Include(note => note.OriginalSaleInvoice)
-                .Where(n => n.IsActive && n.DebitType == "Customer" && n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Include(note => note.Items)
+                .Where(n => n.IsForCustomer && n.IsGSTApplicable && n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             foreach (var note in customerDebitNotes)
             {
+                var np = parties.GetValueOrDefault(note.PartyId);
                 if (!string.IsNullOrWhiteSpace(note.PartyGSTIN))
-                    AddSupplierAccountNote(gstr2, note.PartyGSTIN, note.StateId, firm, masterContext, "DebitNote", note.NoteNo, note.DebitDate, NoteGstTaxable(note), note.GSTAmount, note.NetTotal, note.GSTRate, note.OriginalSaleInvoice?.InvoiceNo);
+                    AddSupplierAccountNote(gstr2, note.PartyGSTIN, np.StateId, firm, masterContext, "DebitNote", note.NoteNo, note.NoteDate, note.SubTotal, note.TotalGSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.Reference);
             }
 
             // --- HSN Summary ---
-            var hsnGroups = new Dictionary<string, GSTR2HSNSummaryRow>();
+            var hsnGroups = new Dictionary<string, HSNSummaryRow>();
 
             // The dictionary is never filled, so the HSN summary in this report is always empty.
             gstr2.HSNSummary = hsnGroups.Values.OrderBy(r => r.HSNCode).ThenBy(r => r.GSTRate).ToList();
@@ -669,9 +688,9 @@ namespace ObtaVex.Services
             {
                 gstr2.AOupl.PartA.DocumentSeries.Add(new GSTR2DocumentSeries
                 {
-                    Prefix = purchases[0].BillNo,
-                    FromNumber = purchases[0].BillNo,
-                    ToNumber = purchases[^1].BillNo,
+                    Prefix = purchases[0].InvoiceNo,
+                    FromNumber = purchases[0].InvoiceNo,
+                    ToNumber = purchases[^1].InvoiceNo,
                     TotalIssued = purchases.Count,
                     NetIssued = purchases.Count
                 });
@@ -715,12 +734,14 @@ namespace ObtaVex.Services
                 return rows;
 
             await using var masterContext = _dbManager!.GetMasterContext();
-            var year = _dbManager.GetYearContext();
+            var parties = await LoadGstParties(masterContext);
+            var hsnCodes = await masterContext.HSNs.AsNoTracking().ToDictionaryAsync(h => h.Id, h => h.Code);
+            var year = _dbManager.GetActiveYearContext();
             var salesInvoices = await year.SalesInvoices
 
                 .Include(si => si.Items)
                 .ThenInclude(si => si.Product)
-                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate && !si.IsCancelled)
+                .Where(si => si.InvoiceDate >= fromDate && si.InvoiceDate <= toDate)
                 .OrderBy(si => si.InvoiceDate)
                 .ThenBy(si => si.Id)
                 .ToListAsync();
@@ -736,21 +757,22 @@ namespace ObtaVex.Services
 
             foreach (var inv in salesInvoices)
             {
-                                var isInterState = !string.IsNullOrEmpty(inv.PartyGSTIN) && IsInterStateTransaction(inv.PartyGSTIN, firm);
+                                var partyGstin = parties.GetValueOrDefault(inv.PartyId).GSTIN;
+                var isInterState = !string.IsNullOrEmpty(partyGstin) && IsInterStateTransaction(partyGstin, firm);
                 foreach (var it in inv.Items)
                 {
-                   var key = keyOf(it.ProductId, it.GSTCode, it.GSTRate);
+                   var key = keyOf(it.ProductId, it.HSNCode ?? "", it.GSTRate);
                    // The tax applied is the line's own stored IGST, or CGST plus SGST, chosen by
                    // the invoice's state. It is then re-split in half for intra-state sales.
-                   var applied = (isInterState ? it.IGSTAmount : it.CGSTAmount + it.SGSTAmount);   // tax on the LINE
+                   var applied = (isInterState ? it.IgstAmount : it.CgstAmount + it.SgstAmount);   // tax on the LINE
                                        if (!groups.TryGetValue(key, out var g))
                    { var p = it.Product;
                      // The description and unit come from the product when it is loaded, and
                      // otherwise from the line. The rate is fixed by the first line in the group.
-                     g = (p?.HSNCode, p?.Name ?? it.ProductName, p?.Unit ?? it.Unit, it.GSTRate, 0, 0, 0, 0);
+                     g = (p?.HSNId != null ? hsnCodes.GetValueOrDefault(p.HSNId.Value) : it.HSNCode, p?.ItemName ?? "", p?.PrimaryUnit, it.GSTRate, 0, 0, 0, 0);
                      groups[key] = g; }
-                   // taxable = the line's GST-taxable amount.
-                   g.taxable += it.GSTTaxableAmount;
+                   // taxable = the line's GST-taxable amount (the line amount holds taxable value plus GST).
+                   g.taxable += it.Amount - it.GSTAmount;
                                        if (isInterState) g.igst += applied;
                    else { g.cgst += applied / 2; g.sgst += applied / 2; }
                    // The tuple is a value copy, so it has to be written back after each change.
@@ -776,32 +798,35 @@ namespace ObtaVex.Services
             var purchaseInvoices = await year.PurchaseInvoices
                 .Include(pi => pi.Items)
                 .ThenInclude(i => i.Product)
-                .Where(pi => pi.BillDate >= fromDate && pi.BillDate <= toDate && !pi.IsCancelled)
-                .OrderBy(pi => pi.BillDate)
+                .Where(pi => pi.InvoiceDate >= fromDate && pi.InvoiceDate <= toDate)
+                .OrderBy(pi => pi.InvoiceDate)
                 .ThenBy(pi => pi.Id)
                 .ToListAsync();
             ExcludeStockOnlyPurchases(year, purchaseInvoices);
 
             var supplierCredits = await year.AccountCreditNotes
-                .Where(n => n.IsActive && n.CreditType == "Supplier" &&
-                            n.CreditDate >= fromDate && n.CreditDate <= toDate)
+                .Include(n => n.Items)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             var supplierDebits = await year.AccountDebitNotes
-                .Where(n => n.IsActive && n.DebitType == "Supplier" &&
-                            n.DebitDate >= fromDate && n.DebitDate <= toDate)
+                .Include(n => n.Items)
+                .Where(n => !n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .AsNoTracking()
                 .ToListAsync();
             var purchaseExpenses = await year.PurchaseExpenseVouchers
                 .Include(e => e.Items)
-                .ThenInclude(i => i.Product)
-                .Include(e => e.MultipleExpenses)
-                .Where(e => !e.IsCancelled &&
-                            e.ExpenseDate >= fromDate && e.ExpenseDate <= toDate)
+                .Where(e => e.VoucherDate >= fromDate && e.VoucherDate <= toDate)
                 .ToListAsync();
                         // Purchase rows are built separately and then merged into the sales rows
                         // by HSN code and rate.
-                        var purchaseHsn = await BuildPurchaseHsnSummary(masterContext, purchaseInvoices, firm, supplierCredits, supplierDebits, purchaseExpenses);
+                        // GetHSNSummaryAsync fills the GSTRate/IGST/CGST/SGST names of the row; the
+                        // merge below reads Rate/IntegratedTax/CentralTax/StateTax.
+                        var purchaseHsn = (await GetHSNSummaryAsync(masterContext, purchaseInvoices, supplierCredits, supplierDebits, purchaseExpenses, firm))
+                            .Select(r => { r.Rate = r.GSTRate; r.IntegratedTax = r.IGSTAmount; r.CentralTax = r.CGSTAmount; r.StateTax = r.SGSTAmount; return r; })
+                            .ToList();
 
             // Walks the purchase rows from the end and merges each into a sales row with the same
             // HSN code and rate, otherwise appends it. Matching uses only HSN and rate, so
@@ -825,124 +850,6 @@ namespace ObtaVex.Services
             }
 
             return rows.OrderBy(r => r.HSNCode).ThenBy(r => r.Rate).ToList();
-        }
-
-        // ─── mirror supplier Bill + supp Credit/Debit into GSTR-2 HSN ───
-        private async Task<List<HSNSummaryRow>> BuildPurchaseHsnSummary(MasterDbContext masterContext, List<PurchaseInvoice> purchases, string? firmGstin, IEnumerable<AccountCreditNote> supplierCredits, IEnumerable<AccountDebitNote> supplierDebits, IEnumerable<PurchaseExpenseVoucher>? purchaseExpenses)
-        {
-            // classify by product.Type: braded Goods/Service → products ; non-branded ServiceExpense → expenses
-            var prodIds = purchases.SelectMany(p => p.Items).Where(i => i.ProductId != null).Select(i => i.ProductId!.Value).Concat(supplierCredits.Where(c => c.ProductId != null).Select(c => c.ProductId!.Value)).Concat(supplierDebits.Where(d => d.ProductId != null).Select(d => d.ProductId!.Value)).Distinct().ToList();
-            var brandProducts = new Dictionary<int, Product>();  // Inventory Kinds (Stock toggle / Service)
-            // Products are loaded with their Brand in a single query. The rest of the method reads
-            // only this dictionary, and an id that is not found leaves p as null.
-            if (prodIds.Count > 0) brandProducts = await masterContext.Products.AsNoTracking().Include(p => p.Brand).Where(p => prodIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id);
-
-            var groups = new Dictionary<string, (string? hsn, string? unit, decimal rate, decimal taxable, decimal igst, decimal cgst, decimal sgst)>();
-            void Add(string? key, string? hsn, string? unit, decimal rate, decimal taxable, decimal igst, decimal cgst, decimal sgst, string? toggle = null)
-            {
-                // Only the Inventory Kinds — Stock or Service — are valid GSTR-2 goods/services rows.
-                // Expenses (Trading/Manufacturing) are never a stock Product; they live on the expense voucher
-                // (PurchaseExpense*), so a "Trading Expenses"-toggle Stock row belongs in the Bill HSN, not here.
-                if (toggle != null &&
-                    !string.Equals(toggle, "Stock", StringComparison.OrdinalIgnoreCase) &&
-                    !string.Equals(toggle, "Service", StringComparison.OrdinalIgnoreCase))
-                    return;
-                // A null key creates a fresh group that is never stored. The write-back on the
-                // next line then indexes the dictionary with null, which throws.
-                if (key == null || !groups.TryGetValue(key, out var g)) { g = (hsn, unit, rate, 0, 0, 0, 0); if (key != null) groups[key] = g; }
-                g.taxable += taxable; g.igst += igst; g.cgst += cgst; g.sgst += sgst; groups[key] = g;
-            }
-            foreach (var inv in purchases)
-            {
-                // A purchase without a GSTIN counts as intra-state, because
-                // IsInterStateTransaction returns false for empty input.
-                var inter = IsInterStateTransaction(inv.PartyGSTIN, firmGstin);
-                foreach (var it in inv.Items)
-                {
-                    // A line without a product looks up id 0, which leaves p null, so the line is
-                    // not branded and not a service.
-                    brandProducts.TryGetValue(it.ProductId ?? 0, out var p); int? brand = p?.BrandId;
-                    bool braded = brand != null, isSvc = p?.IsService == true;
-
-                    // braded Stock/Service → products-side HSN ; Trading Expenses/Direct Expenses → expense-side export rows
-                    if (braded)
-                        Add($"B|{brand}|{it.GSTRate}", p?.Brand?.HSNCode, it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0m, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2);
-                    else if (!isSvc)
-                        Add($"P|{it.ProductId}|{it.GSTRate}", p?.HSNCode, it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0m, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2, p?.Toggle);
-                        // non-branded Service → expense table export (ExpNeed)
-                        else { var (eh, eu) = it.ProductId != null ? (p?.HSNCode, p?.Unit) : (GstHsnMigrationService.GuessDefaultHsnForLegacyUnknownLine(it.GSTCode, it.GSTRate, it.ProductName), (string?)null);
-                                Add($"P|{it.ProductId}|{it.GSTRate}", eh, eu ?? it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0m, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2, p?.Toggle); }
-                }
-            }
-            foreach (var cn in supplierCredits)
-            {
-                var inter = IsInterStateTransaction(cn.PartyGSTIN, firmGstin);
-                brandProducts.TryGetValue(cn.ProductId ?? 0, out var p); int? brand = p?.BrandId;
-                bool braded = brand != null, isSvc = p?.IsService == true;
-                // Supplier credits go in with negative taxable value and tax, so they net against
-                // the bill rows under the same key.
-                if (braded) Add($"B|{brand}|{cn.GSTRate}", p?.Brand?.HSNCode, cn.Unit, cn.GSTRate, -NoteGstTaxable(cn), inter ? -cn.GSTAmount : 0, inter ? 0 : -cn.GSTAmount / 2, inter ? 0 : -cn.GSTAmount / 2);
-                else if (!isSvc) Add($"P|{cn.ProductId}|{cn.GSTRate}", p?.HSNCode, cn.Unit, cn.GSTRate, -NoteGstTaxable(cn), inter ? -cn.GSTAmount : 0, inter ? 0 : -cn.GSTAmount / 2, inter ? 0 : -cn.GSTAmount / 2);
-                else { var (eh, eu) = cn.ProductId != null ? (p?.HSNCode, p?.Unit) : (GstHsnMigrationService.GuessDefaultHsnForLegacyUnknownLine(cn.GSTCode, cn.GSTRate, cn.Particulars), (string?)null);
-                        Add($"P|{cn.ProductId}|{cn.GSTRate}", eh, eu ?? cn.Unit, cn.GSTRate, -NoteGstTaxable(cn), inter ? -cn.GSTAmount : 0, inter ? 0 : -cn.GSTAmount / 2, inter ? 0 : -cn.GSTAmount / 2); }
-            }
-            foreach (var dn in supplierDebits)
-            {
-                var inter = IsInterStateTransaction(dn.PartyGSTIN, firmGstin);
-                brandProducts.TryGetValue(dn.ProductId ?? 0, out var p); int? brand = p?.BrandId;
-                bool braded = brand != null, isSvc = p?.IsService == true;
-                if (braded) Add($"B|{brand}|{dn.GSTRate}", p?.Brand?.HSNCode, dn.Unit, dn.GSTRate, NoteGstTaxable(dn), inter ? dn.GSTAmount : 0, inter ? 0 : dn.GSTAmount / 2, inter ? 0 : dn.GSTAmount / 2);
-                else if (!isSvc) Add($"P|{dn.ProductId}|{dn.GSTRate}", p?.HSNCode, dn.Unit, dn.GSTRate, NoteGstTaxable(dn), inter ? dn.GSTAmount : 0, inter ? 0 : dn.GSTAmount / 2, inter ? 0 : dn.GSTAmount / 2);
-                else { var (eh, eu) = dn.ProductId != null ? (p?.HSNCode, p?.Unit) : (GstHsnMigrationService.GuessDefaultHsnForLegacyUnknownLine(dn.GSTCode, dn.GSTRate, dn.Particulars), (string?)null);
-                        Add($"P|{dn.ProductId}|{dn.GSTRate}", eh, eu ?? dn.Unit, dn.GSTRate, NoteGstTaxable(dn), inter ? dn.GSTAmount : 0, inter ? 0 : dn.GSTAmount / 2, inter ? 0 : dn.GSTAmount / 2); }
-            }
-
-            // Purchase Expense — separate business line, folded into the same HSN/SAC bucket
-            // as Bills/Brands (Trading Expenses, Direct Expenses, Service Expense — all go to GSTR-2)
-            if (purchaseExpenses != null)
-            {
-                foreach (var ev in purchaseExpenses)
-                {
-                    var inter = IsInterStateTransaction(ev.PartyGSTIN, firmGstin);
-                    foreach (var it in ev.Items)
-                    {
-                        // Disabled toggle / not checked for return = skipped from GSTR-2 (no ITC expected)
-                        if (it.IncludeInGstr2 != true) continue;
-
-                        // Resolve the Product (stock/service side) — a branded one takes the Brand HSN.
-                        brandProducts.TryGetValue(it.ProductId ?? 0, out var p);
-                        int? brand = p?.BrandId;
-                        // A null product also counts as an expense, so any line without a product
-                        // reaches the expense branch and is skipped before the untagged-charge
-                        // branch below.
-                        var isExpense = !string.Equals(p?.Toggle, "Stock", StringComparison.OrdinalIgnoreCase) &&
-                                        !string.Equals(p?.Toggle, "Service", StringComparison.OrdinalIgnoreCase);
-                        if (brand != null)
-                            Add($"B|{brand}|{it.GSTRate}", p?.Brand?.HSNCode, it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2);
-                        else if (isExpense)
-                        {
-                            // Expense items are recorded on the expense voucher (PurchaseExpense*), not the
-                            // Purchase Bill, so they feed ONLY that export. Keeping them out of the Bill groups
-                            // here stops the same expense being counted a second time in GSTR-2.
-                        }
-                        else if (it.ProductId != null)
-                            Add($"P|{it.ProductId}|{it.GSTRate}", p?.HSNCode, it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2, p?.Toggle);
-                        else
-                        {
-                            // Untagged historical charges (HSN/Description on MultipleExpense only): guess SAC like Sales NM-linked lines.
-                            var gHsn = GstHsnMigrationService.GuessDefaultHsnForLegacyUnknownLine(GstHsnMigrationService.NormalizeDisplayedGstCode(it.GSTCode, it.GSTRate), it.GSTRate, it.Description ?? "");
-
-                            Add($"P|{it.ProductId}|{it.GSTRate}", gHsn, it.Unit, it.GSTRate, it.TaxableValue, inter ? it.GSTAmount : 0, inter ? 0 : it.GSTAmount / 2, inter ? 0 : it.GSTAmount / 2);
-                        }
-                    }
-                }
-            }
-
-            var result = new List<HSNSummaryRow>();
-            // Every purchase row is labelled "Goods", whatever its product kind.
-            foreach (var (k, v) in groups)
-                result.Add(new HSNSummaryRow { HSNCode = v.hsn ?? "", Description = "Goods", Rate = v.rate, TaxableValue = v.taxable, IntegratedTax = v.igst, CentralTax = v.cgst, StateTax = v.sgst, UQC = !string.IsNullOrWhiteSpace(v.unit) ? v.unit! : "NOS-NUMBERS" });
-            return result;
         }
 
         private decimal GetDominantGSTRate(List<SalesInvoiceItem> items)
@@ -1189,6 +1096,25 @@ namespace ObtaVex.Services
                 entry.TaxableAmount += sign * note.TaxableAmount; entry.CGSTAmount += sign * note.CGSTAmount; entry.SGSTAmount += sign * note.SGSTAmount; entry.IGSTAmount += sign * note.IGSTAmount;
             }
         }
+
+        /// <summary>
+        /// Party GSTIN, name and state by id. Transactions carry only the party id, so the GST
+        /// reports read these from the master parties.
+        /// </summary>
+        private static async Task<Dictionary<int, (string? GSTIN, string? Name, int? StateId)>> LoadGstParties(MasterDbContext masterContext)
+        {
+            return (await masterContext.Parties.AsNoTracking()
+                    .Select(p => new { p.Id, p.GSTIN, p.Name, p.StateId })
+                    .ToListAsync())
+                .ToDictionary(p => p.Id, p => ((string?)p.GSTIN, (string?)p.Name, p.StateId));
+        }
+
+        /// <summary>
+        /// A purchase keeps one GST total; it is IGST for an inter-state supplier and an even
+        /// CGST/SGST split otherwise.
+        /// </summary>
+        private static (decimal Igst, decimal Cgst, decimal Sgst) SplitPurchaseGst(PurchaseInvoice invoice, bool isInterState)
+            => isInterState ? (invoice.GSTAmount, 0m, 0m) : (0m, invoice.GSTAmount / 2, invoice.GSTAmount / 2);
 
         private static void ExcludeStockOnlySales(YearDbContext year, List<SalesInvoice> invoices)
         {

@@ -493,6 +493,43 @@ public sealed class PurchaseBillImportService
     }
 
     /// <summary>
+    /// Claims a ready import for one purchase entry. The status moves from ReadyForPurchase to
+    /// InPurchaseEntry in a single conditional update, so of two sessions claiming at once only
+    /// one succeeds; false means the import is not (or no longer) ready.
+    /// </summary>
+    public bool ClaimForPurchase(int importId)
+    {
+        using var year = _databaseManager.GetActiveYearContext();
+        var username = UserAuthorization.Session?.CurrentUsername ?? Environment.UserName;
+        var now = DateTime.Now;
+        var claimed = year.PurchaseBillImports
+            .Where(item => item.Id == importId && item.Status == PurchaseBillImportStatus.ReadyForPurchase)
+            .ExecuteUpdate(setters => setters
+                .SetProperty(item => item.Status, PurchaseBillImportStatus.InPurchaseEntry)
+                .SetProperty(item => item.ClaimedBy, username)
+                .SetProperty(item => item.ClaimedDate, now)
+                .SetProperty(item => item.ModifiedDate, now));
+        return claimed == 1;
+    }
+
+    /// <summary>
+    /// Gives a claim back: an import still in purchase entry returns to ReadyForPurchase. A
+    /// transferred or otherwise changed import is left as it is.
+    /// </summary>
+    public void ReleasePurchaseClaim(int importId)
+    {
+        using var year = _databaseManager.GetActiveYearContext();
+        var now = DateTime.Now;
+        year.PurchaseBillImports
+            .Where(item => item.Id == importId && item.Status == PurchaseBillImportStatus.InPurchaseEntry)
+            .ExecuteUpdate(setters => setters
+                .SetProperty(item => item.Status, PurchaseBillImportStatus.ReadyForPurchase)
+                .SetProperty(item => item.ClaimedBy, (string?)null)
+                .SetProperty(item => item.ClaimedDate, (DateTime?)null)
+                .SetProperty(item => item.ModifiedDate, now));
+    }
+
+    /// <summary>
     /// No status check is made here, so any import, including a rejected one, can be marked
     /// transferred.
     /// </summary>

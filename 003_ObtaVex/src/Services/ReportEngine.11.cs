@@ -130,16 +130,13 @@ namespace ObtaVex.Services
             {
                 ProductId = b.ProductId,
                 ProductName = products.TryGetValue(b.ProductId, out var name) ? name : $"Product #{b.ProductId}",
-                BatchNo = b.BatchNo ?? b.BatchCode,
+                BatchNo = b.BatchNo,
                 ExpiryDate = b.ExpiryDate,
                 OpeningQty = b.OpeningQty,
                 ReceivedQty = b.ReceivedQty,
-                SalesReturnInQty = b.SalesReturnInQty,
-                SoldQty = b.SoldQty,
-                PurchaseReturnOutQty = b.PurchaseReturnOutQty,
-                AdjustedQty = b.AdjustedQty,
+                SoldQty = b.DespatchedQty,
                 ClosingQty = b.ClosingQty,
-                LastTransactionDate = b.LastTransactionDate,
+                LastTransactionDate = b.ModifiedDate ?? b.CreatedDate,
             }).ToList();
         }
     }

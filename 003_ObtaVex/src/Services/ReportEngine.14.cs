@@ -31,8 +31,8 @@ namespace ObtaVex.Services
             return batches.Select(b => new ExpiryStockRow(
                 products.TryGetValue(b.ProductId, out var p) ? p.Code : "",
                 products.TryGetValue(b.ProductId, out var p2) ? p2.ItemName : "",
-                b.BatchNo, b.ExpiryDate, b.ClosingQty, b.Rate, b.MRP,
-                b.ClosingQty * b.Rate)).ToList();
+                b.BatchNo, b.ExpiryDate, b.ClosingQty, b.PurchaseRate, b.MRP,
+                b.ClosingQty * b.PurchaseRate)).ToList();
         }
 
         /// <summary>

@@ -47,10 +47,9 @@ namespace ObtaVex.Services
                 ProductCode = products.TryGetValue(b.ProductId, out var p) ? p.Code : "",
                 ProductName = products.TryGetValue(b.ProductId, out var p2) ? p2.ItemName : "",
                 BatchNo     = b.BatchNo,
-                GRN_No      = b.GRN_No,
                 Quantity    = b.ClosingQty,
-                Rate        = b.Rate,
-                CostValue   = b.ClosingCostValue(),
+                Rate        = b.PurchaseRate,
+                CostValue   = b.ClosingQty * b.PurchaseRate,
             }).ToList();
         }
 
@@ -74,10 +73,9 @@ namespace ObtaVex.Services
                 ProductCode = products.TryGetValue(b.ProductId, out var p) ? p.Code : "",
                 ProductName = products.TryGetValue(b.ProductId, out var p2) ? p2.ItemName : "",
                 BatchNo     = b.BatchNo,
-                GRN_No      = b.GRN_No,
                 Quantity    = b.ClosingQty,
-                Rate        = b.Rate,
-                CostValue   = b.ClosingCostValue(),
+                Rate        = b.PurchaseRate,
+                CostValue   = b.ClosingQty * b.PurchaseRate,
             }).ToList();
         }
     }

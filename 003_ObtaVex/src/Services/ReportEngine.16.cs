@@ -57,8 +57,7 @@ namespace ObtaVex.Services
                     return new NonMovingStockRow
                     {
                         ProductName = p.ItemName,
-                        BatchNumber = p.BatchNumber ?? "-",
-                        ExpiryDate = p.ExpiryDate,
+                        BatchNumber = "-",
                         CompanyName = p.CompanyDivision?.MainCompany?.Name ?? "-",
                         RackLocation = p.Rack ?? "-",
                         ClosingQty = p.ClosingQty,

@@ -11,60 +11,6 @@ namespace ObtaVex.Services
     /// </summary>
     public partial class ReportEngine : IReportEngine
     {
-        public async Task<SalesRegisterReportData> GetSalesRegisterAsync(DateTime from, DateTime to)
-        {
-            // Invoices live in the financial-year database and series names in master, so two
-            // contexts are used and the names are looked up separately rather than joined.
-            await using var yearCtx = GetYearCtx();
-            await using var masterCtx = GetMasterCtx();
-
-            // Both ends of the range are inclusive. If the dates carry a time, a `to` of midnight
-            // leaves out invoices later that same day.
-            var salesRows = await yearCtx.SalesInvoices.AsNoTracking()
-                .Where(s => s.InvoiceDate >= from && s.InvoiceDate <= to && s.IsActive)
-                .GroupBy(s => s.BillSeriesId)
-                .Select(g => new { BillSeriesId = g.Key, Amount = g.Sum(s => s.NetTotal), Count = g.Count() })
-                .ToListAsync();
-
-            var salesReturnRows = await yearCtx.SalesReturns.AsNoTracking()
-                .Where(r => r.ReturnDate >= from && r.ReturnDate <= to && r.IsActive)
-                .GroupBy(r => r.BillSeriesId)
-                .Select(g => new { BillSeriesId = g.Key, Amount = g.Sum(r => r.NetTotal), Count = g.Count() })
-                .ToListAsync();
-
-            // The two lists are merged so that a series that has only returns in the range still
-            // gets its name resolved.
-            var seriesIds = salesRows.Select(s => s.BillSeriesId)
-                .Concat(salesReturnRows.Select(s => s.BillSeriesId))
-                .Distinct()
-                .ToList();
-
-            var seriesMap = await masterCtx.BillSeries.AsNoTracking()
-                .Where(s => seriesIds.Contains(s.Id))
-                .Select(s => new { s.Id, s.Series })
-                .ToDictionaryAsync(s => s.Id, s => s.Series ?? "");
-
-            return new SalesRegisterReportData
-            {
-                Rows = salesRows.Select(s => new SalesRegisterReportRow
-                {
-                    SeriesName = seriesMap.TryGetValue(s.BillSeriesId, out var sn) ? sn : "—",
-                    Amount = s.Amount,
-                    BillCount = s.Count
-                }).OrderBy(r => r.SeriesName).ToList(),
-                ReturnRows = salesReturnRows.Select(r => new SalesReturnRegisterReportRow
-                {
-                    SeriesName = seriesMap.TryGetValue(r.BillSeriesId, out var sn) ? sn : "—",
-                    Amount = r.Amount,
-                    BillCount = r.Count
-                }).OrderBy(r => r.SeriesName).ToList(),
-                SalesTotal = salesRows.Sum(s => s.Amount),
-                SalesReturnTotal = salesReturnRows.Sum(r => r.Amount),
-                SalesBillCount = salesRows.Sum(s => s.Count),
-                SalesReturnBillCount = salesReturnRows.Sum(r => r.Count)
-            };
-        }
-
         /// <summary>
         /// Sales-team performance: totals rung on each salesman's invoices in the date
         /// range, by header (not line) amounts so the numbers reconcile with the bills

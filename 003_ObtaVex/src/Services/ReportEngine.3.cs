@@ -171,6 +171,36 @@ namespace ObtaVex.Services
         }
 
         /// <summary>
+        /// Supplier of each product's latest purchase in this year (latest bill date, then id),
+        /// with the party's mobile. Products never bought this year are absent.
+        /// </summary>
+        private static async Task<Dictionary<int, (string Name, string Mobile)>> LoadLastSupplierByProductAsync(
+            YearDbContext yearCtx, MasterDbContext masterCtx, List<int> productIds)
+        {
+            if (productIds.Count == 0)
+                return new Dictionary<int, (string Name, string Mobile)>();
+
+            var purchases = await (from item in yearCtx.PurchaseInvoiceItems.AsNoTracking()
+                                   join inv in yearCtx.PurchaseInvoices.AsNoTracking()
+                                       on item.PurchaseInvoiceId equals inv.Id
+                                   where productIds.Contains(item.ProductId)
+                                   select new { item.ProductId, inv.PartyId, inv.InvoiceDate, inv.Id })
+                .ToListAsync();
+            var lastPartyByProduct = purchases
+                .GroupBy(x => x.ProductId)
+                .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.InvoiceDate).ThenByDescending(x => x.Id).First().PartyId);
+
+            var partyIds = lastPartyByProduct.Values.Distinct().ToList();
+            var parties = await masterCtx.Parties.AsNoTracking()
+                .Where(p => partyIds.Contains(p.Id))
+                .ToDictionaryAsync(p => p.Id, p => (p.Name, p.Mobile ?? string.Empty));
+
+            return lastPartyByProduct
+                .Where(kv => parties.ContainsKey(kv.Value))
+                .ToDictionary(kv => kv.Key, kv => parties[kv.Value]);
+        }
+
+        /// <summary>
         /// Totals invoice net amounts per salesman, sorted by amount descending. Invoices without a
         /// salesman are left out.
         /// </summary>

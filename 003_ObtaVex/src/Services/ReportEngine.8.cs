@@ -34,25 +34,25 @@ namespace ObtaVex.Services
                 .Select(g => new
                 {
                     SalesmanId = g.Key,
-                    TotalSales = g.Sum(x => x.TotalAmount),
-                    TotalGST = g.Sum(x => x.TotalGST),
+                    TotalSales = g.Sum(x => x.NetTotal),
+                    TotalGST = g.Sum(x => x.GSTAmount),
                     Count = g.Count()
                 })
                 .OrderByDescending(r => r.TotalSales)
                 .ToListAsync();
 
             var smIds = data.Select(d => d.SalesmanId).ToList();
-            // Names are looked up in Parties by SalesmanId. Ids with no match show as "Unknown"
-            // instead of being dropped.
-            var parties = await masterCtx.Parties
+            // Names are looked up in Salesmen by SalesmanId. Ids with no match, and invoices
+            // without a salesman, show as "Unknown" instead of being dropped.
+            var parties = await masterCtx.Salesmen
                 .AsNoTracking()
                 .Where(p => smIds.Contains(p.Id))
                 .ToDictionaryAsync(p => p.Id, p => p.Name);
 
             return data.Select(d => new SalesmanPerformanceRow
             {
-                Id = d.SalesmanId,
-                Name = parties.GetValueOrDefault(d.SalesmanId) ?? "Unknown",
+                Id = d.SalesmanId ?? 0,
+                Name = (d.SalesmanId is int sid ? parties.GetValueOrDefault(sid) : null) ?? "Unknown",
                 TotalSales = d.TotalSales,
                 TotalGST = d.TotalGST,
                 TransactionCount = d.Count
@@ -148,8 +148,8 @@ namespace ObtaVex.Services
                 .Select(g => new
                 {
                     PartyId = g.Key,
-                    TotalAmount = g.Sum(x => x.TotalAmount),
-                    TotalGST = g.Sum(x => x.TotalGST),
+                    TotalAmount = g.Sum(x => x.NetTotal),
+                    TotalGST = g.Sum(x => x.GSTAmount),
                     Count = g.Count()
                 })
                 .OrderByDescending(r => r.TotalAmount)

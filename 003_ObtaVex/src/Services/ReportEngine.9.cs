@@ -133,78 +133,6 @@ namespace ObtaVex.Services
                 filter.PartyIds = new List<int>(options.PartyIds);
         }
 
-        // Remarks + dispatch enrichment
-
-        private async Task EnrichSalesRowsWithRemarksAndDispatch(List<ReportDisplayRow> rows)
-        {
-            // Only data rows for sales with a positive document id take part. EntryType is matched
-            // case-insensitively, so "sale" and "SALE" count too.
-            var invoiceIds = rows.Where(r => r.RowKind == ReportRowKind.Data
-                                          && r.DocumentId is > 0
-                                          && string.Equals(r.EntryType, "Sale",
-                                                 StringComparison.OrdinalIgnoreCase))
-                                 .Select(r => r.DocumentId!.Value)
-                                 .Distinct()
-                                 .ToList();
-            // Returning here avoids opening a database connection when there is nothing to enrich.
-            if (invoiceIds.Count == 0) return;
-
-            await using var conn = new NpgsqlConnection(_databaseManager.GetCurrentConnectionString());
-            await conn.OpenAsync();
-
-            const string remarkSql = @"
-                SELECT si.id              AS doc_id,
-                       itm.product_id     AS product_id,
-                       si.remarks         AS remarks
-                  FROM sales_invoices si
-                  JOIN sales_invoice_items itm ON itm.sales_invoice_id = si.id
-                 WHERE si.id = ANY(@ids)";
-
-            await using (var cmd = new NpgsqlCommand(remarkSql, conn))
-            {
-                // Npgsql sends the list as an integer array, which is what ANY(@ids) expects.
-                cmd.Parameters.AddWithValue("ids", invoiceIds);
-                await using var rdr = await cmd.ExecuteReaderAsync();
-                // The key is (invoice id, product id). Remarks come from the invoice header, so
-                // every product key of one invoice carries the same text. Repeated lines of one
-                // product collapse to a single entry.
-                var map = new Dictionary<(int, long), string?>();
-                while (await rdr.ReadAsync())
-                {
-                    var docId = rdr.GetInt32(0);
-                    var pid = rdr.GetInt64(1);
-                    var remarks = rdr.IsDBNull(2) ? null : rdr.GetString(2);
-                    map[(docId, pid)] = remarks;
-                }
-
-                foreach (var r in rows)
-                {
-                    if (r.RowKind != ReportRowKind.Data || r.DocumentId is not > 0) continue;
-                    if (!string.Equals(r.EntryType, "Sale",
-                            StringComparison.OrdinalIgnoreCase)) continue;
-                    // ProductId is widened to long to match the product_id column read with
-                    // GetInt64 above.
-                    var key = (r.DocumentId.Value, (long)r.ProductId);
-                    // A row with no match gets null, so any remark it held before is cleared.
-                    r.Remarks = map.TryGetValue(key, out var rem) ? rem : null;
-                }
-            }
-
-            // Dispatch status uses the same (invoice id, product id) key. Any pair the service
-            // does not return is shown as pending.
-            var statusMap = await _databaseManager.GetDispatchStatusForBillsAsync(invoiceIds);
-            foreach (var r in rows)
-            {
-                if (r.RowKind != ReportRowKind.Data || r.DocumentId is not > 0) continue;
-                if (!string.Equals(r.EntryType, "Sale",
-                        StringComparison.OrdinalIgnoreCase)) continue;
-                var key = (r.DocumentId.Value, (long)r.ProductId);
-                r.DispatchStatus = statusMap.TryGetValue(key, out var s)
-                    ? s
-                    : DispatchStatusService.StatusPending;
-            }
-        }
-
         // Bill Details (Sales) helpers
 
         private sealed record BillPartyLabel(
@@ -229,12 +157,12 @@ namespace ObtaVex.Services
                 .Where(p => partyIds.Contains(p.Id))
                 .ToListAsync();
 
-            var maps = await master.PartyMaps.AsNoTracking()
-                .Where(m => partyIds.Contains(m.PartyId))
-                .ToListAsync();
+            // Area, route and account group are kept on the party itself.
+            var maps = parties.Select(p => new { PartyId = p.Id, AreaId = p.AreaId ?? 0, RouteId = p.RootId ?? 0, AccountGroupId = p.LedgerAccountGroupId ?? 0 })
+                .ToList();
 
             // Ids of zero or below mean "not set" and are never looked up.
-            var cityIds = parties.Where(p => p.CityId > 0).Select(p => p.CityId)
+            var cityIds = parties.Where(p => p.CityId > 0).Select(p => p.CityId!.Value)
                 .Distinct().ToList();
 
             var areaIds = maps.Where(m => m.AreaId > 0).Select(m => m.AreaId)
@@ -249,9 +177,9 @@ namespace ObtaVex.Services
                 .Where(c => cityIds.Contains(c.Id)).ToListAsync();
             var areas = areaIds.Count == 0 ? [] : await master.Areas.AsNoTracking()
                 .Where(a => areaIds.Contains(a.Id)).ToListAsync();
-            var routes = routeIds.Count == 0 ? [] : await master.Routes.AsNoTracking()
+            var routes = routeIds.Count == 0 ? [] : await master.Roots.AsNoTracking()
                 .Where(r => routeIds.Contains(r.Id)).ToListAsync();
-            var groups = groupIds.Count == 0 ? [] : await master.PartyAccountGroups.AsNoTracking()
+            var groups = groupIds.Count == 0 ? [] : await master.LedgerAccountGroups.AsNoTracking()
                 .Where(g => groupIds.Contains(g.Id)).ToListAsync();
 
             var partyById = parties.ToDictionary(p => p.Id);
@@ -259,8 +187,6 @@ namespace ObtaVex.Services
             var areaById = areas.ToDictionary(a => a.Id, a => a.Name);
             var routeById = routes.ToDictionary(r => r.Id, r => r.Name);
             var groupById = groups.ToDictionary(g => g.Id, g => g.Name);
-            // If a party has several map rows, only the first one returned supplies area, route
-            // and account group.
             var mapByParty = maps.GroupBy(m => m.PartyId).ToDictionary(g => g.Key, g => g.First());
 
             var result = new Dictionary<int, BillPartyLabel>();
@@ -273,7 +199,7 @@ namespace ObtaVex.Services
                     continue;
                 }
 
-                var city = party.CityId > 0 && cityById.TryGetValue(party.CityId, out var c)
+                var city = party.CityId is int cityId && cityId > 0 && cityById.TryGetValue(cityId, out var c)
                     ? c : null;
 
                 // A party with no map row still keeps its city.
@@ -307,89 +233,36 @@ namespace ObtaVex.Services
         }
 
         /// <summary>
-        /// Resolves each product through its head. If the head has a parent head, the parent's id
-        /// and name become the division and the head's name becomes the company. Example: a product
-        /// under head 7 "Acme", whose parent is 3 "Cardio", gives DivisionId 3, DivisionName
-        /// "Cardio" and CompanyName "Acme".
+        /// Resolves each product through its company division: the division's id and name become
+        /// the division and its main company's name becomes the company. Example: a product in
+        /// division 3 "Cardio" of company "Acme" gives DivisionId 3, DivisionName "Cardio" and
+        /// CompanyName "Acme".
         /// </summary>
         private async Task<Dictionary<int, ProductDivisionInfo>> GetProductDivisionMap(
             MasterDbContext masterCtx, List<int> productIds)
         {
             var products = await masterCtx.Products.AsNoTracking()
+                .Include(p => p.CompanyDivision).ThenInclude(d => d!.MainCompany)
                 .Where(p => productIds.Contains(p.Id))
                 .ToListAsync();
-
-            var companyHeads = products
-                .Where(p => p.HeadId is > 0)
-                .Select(p => p.HeadId!.Value)
-                .Distinct()
-                .ToList();
-
-            // When no product has a head, every product found is marked "Unclassified" with
-            // division 0, and the head lookups are skipped.
-            if (companyHeads.Count == 0)
-                return products.ToDictionary(p => p.Id, _ => new ProductDivisionInfo
-                {
-                    DivisionId = 0,
-                    DivisionName = "Unclassified",
-                    CompanyName = "Unclassified"
-                });
-
-            var heads = await masterCtx.Heads.AsNoTracking()
-                .Where(h => companyHeads.Contains(h.Id))
-                .ToListAsync();
-
-            var divisionCompanies = heads.Where(h => h.ParentId is > 0)
-                .Select(h => h.ParentId!.Value)
-                .Distinct()
-                .ToList();
-
-            var divisions = divisionCompanies.Count == 0
-                ? new List<Head>()
-                : await masterCtx.Heads.AsNoTracking()
-                    .Where(h => divisionCompanies.Contains(h.Id))
-                    .ToListAsync();
-
-            // The ids collected here are parents of the product heads. They are looked up in the
-            // same Heads table.
-            var divisionNameById = divisions.ToDictionary(h => h.Id, h => h.Name);
-
-            var headToInfo = new Dictionary<int, ProductDivisionInfo>();
-            foreach (var head in heads)
-            {
-                if (head.ParentId is > 0 && divisionNameById.TryGetValue(head.ParentId.Value, out var divName))
-                {
-                    headToInfo[head.Id] = new ProductDivisionInfo
-                    {
-                        DivisionId = head.ParentId.Value,
-                        DivisionName = divName,
-                        CompanyName = head.Name
-                    };
-                }
-                else
-                {
-                    // A head with no parent, or whose parent was not found, is its own division
-                    // name. DivisionId is then 0.
-                    headToInfo[head.Id] = new ProductDivisionInfo
-                    {
-                        DivisionId = 0,
-                        DivisionName = head.Name,
-                        CompanyName = head.Name
-                    };
-                }
-            }
 
             var result = new Dictionary<int, ProductDivisionInfo>();
             foreach (var p in products)
             {
-                if (p.HeadId is > 0 && headToInfo.TryGetValue(p.HeadId.Value, out var info))
+                if (p.CompanyDivisionId is > 0 && p.CompanyDivision != null)
                 {
-                    result[p.Id] = info;
+                    result[p.Id] = new ProductDivisionInfo
+                    {
+                        DivisionId = p.CompanyDivisionId.Value,
+                        DivisionName = p.CompanyDivision.Name,
+                        // A division whose company is missing is its own company name.
+                        CompanyName = p.CompanyDivision.MainCompany?.Name ?? p.CompanyDivision.Name
+                    };
                 }
                 else
                 {
-                    // A product with no head, or with a head id missing from Heads, becomes
-                    // "Unclassified".
+                    // A product with no division, or with a division id missing from the master,
+                    // becomes "Unclassified".
                     result[p.Id] = new ProductDivisionInfo
                     {
                         DivisionId = 0,
@@ -402,16 +275,17 @@ namespace ObtaVex.Services
         }
 
         /// <summary>
-        /// Loads every party and every party map with no filter, so the cost grows with the whole
-        /// master data. SalesmanName is filled from the route name of the party's first map row.
+        /// Loads every party with no filter, so the cost grows with the whole master data.
+        /// SalesmanName is filled from the name of the party's route.
         /// </summary>
         private async Task<Dictionary<int, PartyMeta>> LoadPartyMeta(MasterDbContext masterCtx)
         {
             var parties = await masterCtx.Parties.AsNoTracking().ToListAsync();
-            var cityIds = parties.Where(p => p.CityId > 0).Select(p => p.CityId).Distinct().ToList();
+            var cityIds = parties.Where(p => p.CityId > 0).Select(p => p.CityId!.Value).Distinct().ToList();
             var areaIds = new List<int>();
             var routeIds = new List<int>();
-            var maps = await masterCtx.PartyMaps.AsNoTracking().ToListAsync();
+            // Area and route are kept on the party itself.
+            var maps = parties.Select(p => new { PartyId = p.Id, AreaId = p.AreaId ?? 0, RouteId = p.RootId ?? 0 }).ToList();
             foreach (var m in maps)
             {
                 // Ids may repeat here. They serve only as query filters, so repeats do not change
@@ -423,7 +297,7 @@ namespace ObtaVex.Services
                 .Where(c => cityIds.Contains(c.Id)).ToListAsync();
             var areas = areaIds.Count == 0 ? [] : await masterCtx.Areas.AsNoTracking()
                 .Where(a => areaIds.Contains(a.Id)).ToListAsync();
-            var routes = routeIds.Count == 0 ? [] : await masterCtx.Routes.AsNoTracking()
+            var routes = routeIds.Count == 0 ? [] : await masterCtx.Roots.AsNoTracking()
                 .Where(r => routeIds.Contains(r.Id)).ToListAsync();
 
             var cityById = cities.ToDictionary(c => c.Id, c => c.Name);
@@ -437,7 +311,7 @@ namespace ObtaVex.Services
                 string? cityName = null;
                 string? areaName = null;
                 string? salesmanName = null;
-                if (p.CityId > 0 && cityById.TryGetValue(p.CityId, out var c)) cityName = c;
+                if (p.CityId is int cityId && cityId > 0 && cityById.TryGetValue(cityId, out var c)) cityName = c;
                 if (mapByParty.TryGetValue(p.Id, out var map))
                 {
                     if (map.AreaId > 0 && areaById.TryGetValue(map.AreaId, out var a)) areaName = a;
@@ -466,8 +340,8 @@ namespace ObtaVex.Services
         }
 
         /// <summary>
-        /// The company and division a product resolves to. DivisionId is 0 when no parent division
-        /// was found.
+        /// The company and division a product resolves to. DivisionId is 0 when the product has no
+        /// division.
         /// </summary>
         private sealed class ProductDivisionInfo
         {

@@ -116,10 +116,10 @@ public partial class ReportEngine : IReportEngine
 
         if (filter.IncludePendingChallan)
         {
-            // Passing a null partyId fetches pending amounts for all parties. Unlike the invoices
+            // Passing null partyIds fetches pending amounts for all parties. Unlike the invoices
             // above, this call is not given the stock-only series choice.
             var pending = await PendingChallanReportHelper.GetPendingSalesAmountByPartyAsync(
-                yearCtx, filter.FromDate, filter.ToDate, partyId: null);
+                yearCtx, filter.FromDate, filter.ToDate, partyIds: null);
 
             foreach (var (partyId, amount) in pending)
             {

@@ -465,7 +465,7 @@ public sealed partial class TransactionBillPrintService
     }
 
     private static bool IsTradeFullPageFormat(DocumentPrintFormat format)
-        => format is DocumentPrintFormat.GeneralTradeFullPage or DocumentPrintFormat.QuotationFullPage;
+        => format is DocumentPrintFormat.GeneralTradeFullPage or DocumentPrintFormat.GenerateTradeFullPage;
 
     private static FlowDocument BuildTradeFullPageDocument(
         FirmPrintDetails firm,

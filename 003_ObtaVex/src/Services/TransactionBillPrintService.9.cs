@@ -311,7 +311,7 @@ public sealed partial class TransactionBillPrintService
     {
         // Only the three retail-style formats get extra inset; every other format returns 0 for
         // every column.
-        if (format is not (DocumentPrintFormat.HalfA4Retail or DocumentPrintFormat.HalfA4RetailWellness or DocumentPrintFormat.HalfA4Cosmetic))
+        if (format is not (DocumentPrintFormat.HalfA4RetailClean or DocumentPrintFormat.HalfA4RetailWellness or DocumentPrintFormat.HalfA4RetailSavings))
         {
             return 0;
         }

@@ -489,12 +489,12 @@ public sealed partial class TransactionBillPrintService
     }
 
     private static bool IsAdditionalHalfA4TradeFormat(DocumentPrintFormat format) => format
-        is DocumentPrintFormat.HalfPageCompact
-        or DocumentPrintFormat.HalfPageSplit
-        or DocumentPrintFormat.HalfPageStandard
-        or DocumentPrintFormat.HalfPageWide
-        or DocumentPrintFormat.HalfPageRetail
-        or DocumentPrintFormat.HalfPageClassic;
+        is DocumentPrintFormat.HalfA4WholesaleTradePro
+        or DocumentPrintFormat.HalfA4WholesaleGstPro
+        or DocumentPrintFormat.HalfA4WholesaleDispatch
+        or DocumentPrintFormat.HalfA4RetailClean
+        or DocumentPrintFormat.HalfA4RetailWellness
+        or DocumentPrintFormat.HalfA4RetailSavings;
 
     private static FlowDocument BuildAdditionalHalfA4TradeDocument(
         FirmPrintDetails firm,

@@ -222,14 +222,10 @@ namespace ObtaVex.Services
             => string.IsNullOrWhiteSpace(value) ? label : label + " " + value.Trim();
 
         /// <summary>
-        /// Names a set of formats that receive the wholesale half-page layout. The set includes
-        /// full A4 and A5 page formats as well as the half-page ones.
+        /// Names the formats that receive the wholesale half-page layout.
         /// </summary>
         internal static bool IsHalfPageFormat(DocumentPrintFormat format)
-            => format == DocumentPrintFormat.A4LandscapeHalfPage
-               || format == DocumentPrintFormat.A4PortraitHalfPageWholesale
-               || format is DocumentPrintFormat.A5Commercial or DocumentPrintFormat.A5Portrait or DocumentPrintFormat.A5Landscape
-                   or DocumentPrintFormat.A4Portrait or DocumentPrintFormat.A4Landscape or DocumentPrintFormat.A5PortraitWholesale;
+            => format == DocumentPrintFormat.A4PortraitHalfPageWholesale;
 
         /// <summary>
         /// Gives every tagged stretch grid in the document one shared height, so that the totals

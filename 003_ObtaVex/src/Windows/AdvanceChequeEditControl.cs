@@ -55,7 +55,7 @@ public partial class AdvanceChequeEditControl : UserControl
         _model = existing ?? new ChequeInstrument
         {
             Direction = direction,
-            Purpose = blankGiven ? ChequePurpose.BlankSecurity : ChequePurpose.PostDated,
+            Purpose = blankGiven ? ChequePurpose.BlankSecurity : ChequePurpose.Advance,
             Status = ChequeStatus.Open,
             ChequeDate = DateTime.Today
         };
@@ -396,7 +396,7 @@ public partial class AdvanceChequeEditControl : UserControl
             // An empty favouring box falls back to the party's print name.
             _model.FavouringName = string.IsNullOrWhiteSpace(FavouringBox.Text) ? _model.PartyName : FavouringBox.Text.Trim();
             _model.Remark = RemarkBox.Text;
-            _model.Purpose = blank ? ChequePurpose.BlankSecurity : ChequePurpose.PostDated;
+            _model.Purpose = blank ? ChequePurpose.BlankSecurity : ChequePurpose.Advance;
             _model.Direction = _direction;
             if (_direction == ChequeDirection.Issued && _model.OurBankLedgerId is { } bankId and > 0)
             {

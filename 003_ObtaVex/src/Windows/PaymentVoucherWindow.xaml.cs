@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Models;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 

@@ -917,7 +917,7 @@ namespace ObtaVex.Windows
                             i.DiscountAmount,
                             i.GSTAmount,
                             i.FreeQty,
-                            (i.Discount1, i.Discount2, i.Discount3, i.Discount4, i.GSTRate, i.Mrp))),
+                            i.Discount1, i.Discount2, i.Discount3, i.Discount4, i.GSTRate, i.Mrp)),
                     _lastFooterResult.OtherChargesGst,
                     _lastIsInterState);
 

@@ -520,12 +520,12 @@ namespace ObtaVex.Windows
                 int? partyHelpInitialId = TransactionEntryMasterHelpHelper.ResolveComboMasterId(PartyCombo);
                 var partySelected = ss.ShowEntityHelp<Party>("Select Supplier",
                     q => PartyListQueryHelper.BuildHelpQuery(q, sundryCreditorsOnly: true).Where(p => p.LedgerAccountGroup != null && p.LedgerAccountGroup.Code == "1000"),
-                    initialSearch: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(PartyCombo.Text, partyHelpInitialId),
+                    initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(PartyCombo.Text, partyHelpInitialId),
                     partyHelpInitialId,
                     "Party",
                     quickFilters: quickFilters,
-                    moduleKey: "Party",
-                    partyGroupCode: "1000",
+                    masterEditKey: "Party",
+                    preferredPartyAccountGroupCode: "1000",
                     includes: PartyListQueryHelper.HelpIncludes);
                 if (partySelected != null)
                 {

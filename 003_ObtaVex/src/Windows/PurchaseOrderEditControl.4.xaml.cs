@@ -310,8 +310,8 @@ namespace ObtaVex.Windows
                     "Party",
                     quickFilters,
                     "Party",
-                    accountGroupCode: "1000",
-                    includeProperties: PartyListQueryHelper.HelpIncludes);
+                    preferredPartyAccountGroupCode: "1000",
+                    includes: PartyListQueryHelper.HelpIncludes);
                 if (selected != null)
                 {
                     TransactionEntryMasterHelpHelper.ApplyComboSelection(PartyCombo, selected.Id, selected.Name);

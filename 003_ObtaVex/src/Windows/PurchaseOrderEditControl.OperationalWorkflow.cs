@@ -434,7 +434,7 @@ namespace ObtaVex.Windows
                 item.Qty, item.Rate, item.Discount3, item.Discount1, item.Discount2, item.Discount4,
                 item.Discount, item.GSTAmount, item.MarginPercent, company, item.Mrp, _lastIsInterState);
             var rates = TransactionEntrySummaryHelper.ResolveLineRateDetails(
-                _databaseManager, item.ProductId, item.BatchNo, item.NetPurchaseRate, item.NetPurchaseRate);
+                _databaseManager, item.ProductId, item.BatchNo, item.NetPurchaseRate, item.NetPurchaseRate, 0m, 0m);
             TransactionEntrySummaryHelper.ApplyRateFields(snapshot, rates);
             var purchSchemeText = item.ProductId > 0
                 ? SalesSchemeApplicationService.BuildLineContextSchemeText(
@@ -468,7 +468,7 @@ namespace ObtaVex.Windows
             {
                 snapshot = TransactionEntrySummaryHelper.ForSalesBill(
                     _itemViewModels.Where(i => i.ProductId > 0).Select(i => (i.Qty, i.Rate, i.NetPurchaseRate, i.Discount1, i.Discount2, i.Discount4, i.Discount3,
-                        (i.Discount, i.GSTAmount))),
+                        i.Discount, i.GSTAmount)),
                     _lastFooterResult.OtherChargesGst,
                     _lastIsInterState);
             }

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
@@ -304,7 +305,7 @@ namespace ObtaVex.Windows
         private bool _isHelpWindowOpen;
         private decimal _partyDiscount1;
         private decimal _partyDiscount2;
-        private readonly TransactionFooterCalculator _footerCalculator = new();
+        private readonly TransactionFooterCalculator _footerCalculator = App.Services.GetRequiredService<TransactionFooterCalculator>();
         private FooterCalculationResult? _lastFooterResult;
         private bool _lastIsInterState;
         private int _lastItemsGridRowIndex;

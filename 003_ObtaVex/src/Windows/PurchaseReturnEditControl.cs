@@ -635,7 +635,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
         }
 
         var details = global::ObtaVex.Services.TransactionEntrySummaryHelper.ResolveLineRateDetails(
-            _databaseManager, item.ProductId, item.BatchNo, item.Rate, item.Rate);
+            _databaseManager, item.ProductId, item.BatchNo, item.Rate, item.Rate, 0m, 0m);
         var snap = new global::ObtaVex.Services.EntryLineSummarySnapshot { IsLineScope = true };
         global::ObtaVex.Services.TransactionEntryUiHelper.ApplyLineContextBar(
             LineContextItemText, LineContextPackText, LineContextCompanyText, LineContextSchemeText, SummaryScopeText,

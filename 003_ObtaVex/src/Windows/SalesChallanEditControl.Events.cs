@@ -930,7 +930,8 @@ namespace ObtaVex.Windows
                 item.BatchNo,
                 item.NetPurchaseRate,
                 item.NetPurchaseRate,
-                0);
+                0m,
+                0m);
             TransactionEntrySummaryHelper.ApplyRateFields(snapshot, rates);
             var scheme = item.ProductId > 0
                 ? SalesSchemeApplicationService.BuildLineContextSchemeText(
@@ -2383,10 +2384,10 @@ namespace ObtaVex.Windows
                 return;
 
             ObtaVex.Services.TransactionEntryPostSaveHelper.TryPrintDocument(
-                TransactionEntryScreenLayoutStore.ScreenSalesChallan,
+                TransactionEntryDraftScreenKeys.SalesChallan,
                 _currentDocumentId,
-                initialCopies: null,
-                stackCopiesVertically: true);
+                print: null,
+                showMessages: true);
         }
 
         private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -2408,7 +2409,7 @@ namespace ObtaVex.Windows
                 return;
 
             var result = App.Services.GetRequiredService<ObtaVex.Services.TransactionBillExportService>()
-                .ExportWithDialog(TransactionEntryScreenLayoutStore.ScreenSalesChallan, _currentDocumentId);
+                .ExportWithDialog(TransactionEntryDraftScreenKeys.SalesChallan, _currentDocumentId);
             if (!result.Success && !string.Equals(result.ErrorMessage, "Export cancelled.", StringComparison.OrdinalIgnoreCase))
                 MessageBox.Show(result.ErrorMessage ?? "Export failed.", "Export", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
@@ -2509,7 +2510,7 @@ namespace ObtaVex.Windows
         {
             ObtaVex.Services.TransactionEntryPostSaveHelper.ApplyPrintCheckboxDefault(
                 PrintAfterSaveCheck,
-                TransactionEntryScreenLayoutStore.ScreenSalesChallan);
+                TransactionEntryDraftScreenKeys.SalesChallan);
             // Tracking is suppressed so clearing the fields does not make a new entry dirty at
             // once.
             _suppressDirtyTracking = true;

@@ -1270,7 +1270,9 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
             item.ProductId,
             item.BatchNo,
             item.NetPurchaseRate,
-            item.NetPurchaseRate);
+            item.NetPurchaseRate,
+            0m,
+            0m);
         TransactionEntrySummaryHelper.ApplyRateFields(snapshot, rates);
         var schemeText = item.ProductId > 0
             ? SalesSchemeApplicationService.BuildLineContextSchemeText(
@@ -1329,7 +1331,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
             snapshot = TransactionEntrySummaryHelper.ForSalesBill(
                 _itemViewModels.Where(i => i.ProductId > 0).Select(i =>
                     (i.Qty, i.Rate, i.NetPurchaseRate, i.Discount1, i.Discount2, i.Discount4, i.Discount3,
-                        (i.Discount, i.GSTAmount))),
+                        i.Discount, i.GSTAmount)),
                 _lastFooterResult.OtherChargesGst,
                 _lastIsInterState);
         }
@@ -2239,15 +2241,15 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 var selectedParty = selectionService.ShowEntityHelp<Party>(
                     "Select Party",
                     q => PartyListQueryHelper.BuildHelpQuery(q, showWithBalance: true, selectedPartyId: null),
-                    initialSearch: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
+                    initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
                         PartyCombo.Text,
                         partyId),
                     initialSelectedId: partyId,
-                    entityTypeKey: "Party",
+                    settingsKey: "Party",
                     quickFilters: filters,
-                    helpGridSettingsKey: "Party",
-                    defaultOrderColumn: "2000",
-                    queryIncludes: PartyListQueryHelper.HelpIncludes) as Party;
+                    masterEditKey: "Party",
+                    preferredPartyAccountGroupCode: "2000",
+                    includes: PartyListQueryHelper.HelpIncludes) as Party;
 
                 if (selectedParty != null)
                 {

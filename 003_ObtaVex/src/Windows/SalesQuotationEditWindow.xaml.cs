@@ -1282,7 +1282,9 @@ namespace ObtaVex.Windows
                 item.ProductId,
                 item.BatchNo,
                 item.NetPurchaseRate,
-                item.NetPurchaseRate);
+                item.NetPurchaseRate,
+                0m,
+                0m);
             TransactionEntrySummaryHelper.ApplyRateFields(snapshot, rates);
             var schemeText = item.ProductId > 0
                 ? SalesSchemeApplicationService.BuildLineContextSchemeText(
@@ -1346,7 +1348,8 @@ namespace ObtaVex.Windows
                         i.Discount2,
                         i.Discount4,
                         i.Discount3,
-                        (i.Discount, i.GSTAmount))),
+                        i.Discount,
+                        i.GSTAmount)),
                     _lastFooterResult.OtherChargesGst,
                     _lastIsInterState);
 
@@ -2257,11 +2260,11 @@ namespace ObtaVex.Windows
                     q => PartyListQueryHelper.BuildHelpQuery(q, activeOnly: true),
                     TransactionEntryMasterHelpHelper.ResolveInitialSearchText(PartyCombo.Text, selectedPartyId),
                     selectedPartyId,
-                    EntityName: "Party",
-                    QuickFilters: quickFilters,
-                    EntityKey: "Party",
-                    Width: "2000",
-                    Includes: PartyListQueryHelper.HelpIncludes);
+                    settingsKey: "Party",
+                    quickFilters: quickFilters,
+                    masterEditKey: "Party",
+                    preferredPartyAccountGroupCode: "2000",
+                    includes: PartyListQueryHelper.HelpIncludes);
 
                 if (result != null)
                 {

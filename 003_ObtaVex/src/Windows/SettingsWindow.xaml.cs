@@ -398,7 +398,7 @@ namespace ObtaVex.Windows
             _themeService.SetSettings(settings);
 
             var selectedBusinessMode = (BusinessModeCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
-            // An unparsable or missing tag is saved as RetailMedical.
+            // An unparsable or missing tag is saved as Retail.
             if (!Enum.TryParse(selectedBusinessMode, true, out ClientBusinessMode businessMode))
                 businessMode = ClientBusinessMode.Retail;
             ClientBusinessProfileService.Save(businessMode);

@@ -356,7 +356,7 @@ public partial class TransactionEntryFieldSettingsWindow : Window
         {
             var hist = TransactionEntryHistoryPreferencesService.Get(_screenKey);
             hist.DisplayMode = mode;
-            hist.PanelHeight = height;
+            hist.PanelHeight = (int)height;
             // AlwaysOn forces the panel expanded. Switching back to Collapsible leaves Expanded as
             // it was.
             if (mode == TransactionEntryHistoryDisplayMode.AlwaysOn)
@@ -364,7 +364,7 @@ public partial class TransactionEntryFieldSettingsWindow : Window
             hist.PartyOrderPanelAutoOn = PartyOrderPanelAutoOnCheck.IsChecked == true;
             // A width under 280, or text that does not parse, keeps the stored width.
             if (double.TryParse(PartyOrderPanelWidthText.Text, out var partyW) && partyW >= 280)
-                hist.PartyOrderPanelWidth = partyW;
+                hist.PartyOrderPanelWidth = (int)partyW;
             // The years are clamped to 1 to 10 with a fallback of 3. For example, 15 becomes 10,
             // while 0 or "abc" becomes 3.
             if (int.TryParse(ItemHistoryYearsText.Text, out var histYears) && histYears > 0)

@@ -7,5 +7,6 @@ public enum ComparisonPeriodMode
 {
     SamePeriod = 0,
     FullYear = 1,
-    CustomPeriod = 2
+    CustomPeriod = 2,
+    Ytd = 3
 }

@@ -851,14 +851,14 @@ public class ExpiryStockRow
 /// </summary>
 public class NonMovingStockRow
 {
-    public int BatchNumber { get; set; }
+    public string BatchNumber { get; set; } = string.Empty;
     public decimal ClosingQty { get; set; }
     public int CompanyDivisionId { get; set; }
     public string? CompanyDivisionName { get; set; }
     public string? CompanyName { get; set; }
     public int DaysSinceLastMovement { get; set; }
     public DateTime ExpiryDate { get; set; }
-    public DateTime LastSaleDate { get; set; }
+    public DateTime? LastSaleDate { get; set; }
     public DateTime LastTransactionDate { get; set; }
     public decimal MRP { get; set; }
     public decimal MRPValue { get; set; }

@@ -41,9 +41,8 @@ namespace ObtaVex.Services.GSTReturns
                     // start year, so a request naming a year that no longer matches fails here
                     // instead of reading the wrong database.
                     var info = manager.GetAvailableYears().Single(y => y.FinancialYearId == request.FinancialYearId && y.StartYear == request.StartYear);
-                    // Every context below comes from this scope, which is disposed when the task
-                    // ends.
-                    using var scope = new GstReturnYearScope(manager, info);
+                    // Every context below comes from this scope, which pins reads to the requested year.
+                    var scope = new GstReturnYearScope(manager, info);
                     var gst = new GSTEngine(scope, firm);
                     // Moves the end to the last tick of the To day, so invoices timestamped during
                     // that day still pass the inclusive upper bound.

@@ -49,7 +49,7 @@ internal static class InvoiceDetailRegisterDisplay
 
         foreach (var row in rows)
         {
-            if (row.RowKind != ReportDisplayRowKind.Header)
+            if (row.RowKind != ReportRowKind.Data)
                 continue;
 
             var entryType = row.EntryType ?? string.Empty;

@@ -137,7 +137,7 @@ public sealed class MonthwiseReportBuilder
         // Both flags are true for any mode other than the two single-measure modes, which adds a
         // Qty and an Amt column for each month.
         var showQty = monthwise.MeasureMode != MonthwiseMeasureMode.AmountOnly;
-        var showAmt = monthwise.MeasureMode != MonthwiseMeasureMode.QuantityOnly;
+        var showAmt = monthwise.MeasureMode != MonthwiseMeasureMode.QtyOnly;
 
         foreach (var month in months)
         {
@@ -255,7 +255,7 @@ public sealed class MonthwiseReportBuilder
         if (monthwise.MeasureMode != MonthwiseMeasureMode.AmountOnly)
             lines.Add(new ReportSummaryLine { Text = $"Total Qty: {facts.Sum(f => f.Qty):N2}" });
 
-        if (monthwise.MeasureMode != MonthwiseMeasureMode.QuantityOnly)
+        if (monthwise.MeasureMode != MonthwiseMeasureMode.QtyOnly)
             lines.Add(new ReportSummaryLine { Text = $"Total Amt: {facts.Sum(f => f.Amount):N2}" });
 
         return lines;

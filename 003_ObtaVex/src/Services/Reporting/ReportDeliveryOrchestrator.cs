@@ -74,7 +74,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
         var skipped = 0;
         var failed = 0;
 
-        if (plan.Mode == ReportDeliveryMode.Multiple)
+        if (plan.Mode != ReportDeliveryMode.WholeDocument)
         {
             HashSet<string>? selectedKeys = request.SelectedSliceKeys?.ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -162,10 +162,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
         var skipped = 0;
         var failed = 0;
 
-        // The check here is for Single, while the email path checks for Multiple, so any other
-        // mode takes the split branch for Telegram and WhatsApp but the whole-report branch for
-        // email.
-        if (plan.Mode == ReportDeliveryMode.Single)
+        if (plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             ReportDeliverySlice? slice = plan.Slices.FirstOrDefault();
             // In single mode the manual chat ID wins over the party on the first slice. An empty
@@ -257,7 +254,7 @@ public sealed class ReportDeliveryOrchestrator : IReportDeliveryOrchestrator
             countryCode = "91";
         }
 
-        if (plan.Mode == ReportDeliveryMode.Single)
+        if (plan.Mode == ReportDeliveryMode.WholeDocument)
         {
             ReportDeliverySlice? slice = plan.Slices.FirstOrDefault();
             var phone = ResolveWhatsAppPhone(slice, request.ManualPhone, countryCode);

@@ -184,9 +184,9 @@ public sealed class ReportPrinterSettingsService : IReportPrinterSettingsService
 
         // Retail invoices only allow the three retail layouts. Any other defined format is also
         // replaced.
-        if (settings.RetailSalesInvoiceFormat is not (DocumentPrintFormat.CompactRetailA5
-            or DocumentPrintFormat.ThermalReceiptRetail
-            or DocumentPrintFormat.HalfA4RetailClean))
+        if (settings.RetailSalesInvoiceFormat is not (DocumentPrintFormat.HalfA4RetailClean
+            or DocumentPrintFormat.HalfA4RetailWellness
+            or DocumentPrintFormat.HalfA4RetailSavings))
         {
             settings.RetailSalesInvoiceFormat = DocumentPrintFormat.HalfA4RetailClean;
         }

@@ -124,9 +124,8 @@ public static partial class StockMovementReportBuilder
         StockMovementReportBuilder.MovementQueryScope scope,
         DateTime fromDate, DateTime toDate)
     {
-        // Items and headers must both be in the active FY. Only invoice headers with no
-        // SourceChallanNo are taken. This differs from purchases, where the same check is made on
-        // the item.
+        // Items and headers must both be in the active FY. Only invoice lines with no
+        // SourceChallanNo are taken, as for purchases.
         var invoices = await yearCtx.SalesInvoiceItems
             .AsNoTracking()
             .Where(item => item.ProductId == productId && item.FinancialYearId == scope.ActiveFyId)
@@ -134,7 +133,7 @@ public static partial class StockMovementReportBuilder
                 item => item.SalesInvoiceId, inv => inv.Id,
                 (item, inv) => new { item, inv })
             .Where(x => x.inv.FinancialYearId == scope.ActiveFyId
-                     && x.inv.SourceChallanNo == null
+                     && x.item.SourceChallanNo == null
                      && x.inv.InvoiceDate >= fromDate && x.inv.InvoiceDate <= toDate)
             .ToListAsync();
 

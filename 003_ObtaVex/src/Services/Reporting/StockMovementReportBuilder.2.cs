@@ -106,7 +106,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.PurchaseChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.PurchaseChallan.ChallanDate.Date < beforeDate.Date
                         && i.PurchaseChallan.FinancialYearId == scope.ActiveFyId && i.PurchaseChallan.ChallanDate.Date >= scope.FyStart
-                        && i.PurchaseChallan.ChallanDate.Date <= scope.FyEnd && !i.PurchaseChallan.IsDeleted && !i.IsDeleted);
+                        && i.PurchaseChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
@@ -116,13 +116,12 @@ public static partial class StockMovementReportBuilder
         MovementQueryScope scope,
         string? batchNo = null)
     {
-        // This filter covers the day before beforeDate, the active FY id and bounds, and leaves
-        // out deleted headers and lines. Every Sum/Count pair repeats the same filter, so a change
+        // This filter covers the day before beforeDate and the active FY id and bounds. Every Sum/Count pair repeats the same filter, so a change
         // to one must be copied to its partner.
         var q = yearCtx.PurchaseChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.PurchaseChallan.ChallanDate.Date < beforeDate.Date
                         && i.PurchaseChallan.FinancialYearId == scope.ActiveFyId && i.PurchaseChallan.ChallanDate.Date >= scope.FyStart
-                        && i.PurchaseChallan.ChallanDate.Date <= scope.FyEnd && !i.PurchaseChallan.IsDeleted && !i.IsDeleted);
+                        && i.PurchaseChallan.ChallanDate.Date <= scope.FyEnd);
         // A null batchNo means every batch. A non-null value matches after both sides map null to
         // "", so an empty batch filter also picks up lines whose BatchNo is null, and the reverse.
         if (batchNo != null)
@@ -140,7 +139,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesInvoiceItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesInvoice.InvoiceDate.Date < beforeDate.Date
                         && i.SalesInvoice.FinancialYearId == scope.ActiveFyId && i.SalesInvoice.InvoiceDate.Date >= scope.FyStart
-                        && i.SalesInvoice.InvoiceDate.Date <= scope.FyEnd && !i.SalesInvoice.IsDeleted && !i.IsDeleted);
+                        && i.SalesInvoice.InvoiceDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         // Casting to decimal? makes SumAsync return null on an empty set instead of failing, and
@@ -158,7 +157,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesInvoiceItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesInvoice.InvoiceDate.Date < beforeDate.Date
                         && i.SalesInvoice.FinancialYearId == scope.ActiveFyId && i.SalesInvoice.InvoiceDate.Date >= scope.FyStart
-                        && i.SalesInvoice.InvoiceDate.Date <= scope.FyEnd && !i.SalesInvoice.IsDeleted && !i.IsDeleted);
+                        && i.SalesInvoice.InvoiceDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.CountAsync();
@@ -172,7 +171,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesChallan.ChallanDate.Date < beforeDate.Date
                         && i.SalesChallan.FinancialYearId == scope.ActiveFyId && i.SalesChallan.ChallanDate.Date >= scope.FyStart
-                        && i.SalesChallan.ChallanDate.Date <= scope.FyEnd && !i.SalesChallan.IsDeleted && !i.IsDeleted);
+                        && i.SalesChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
@@ -186,7 +185,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesChallan.ChallanDate.Date < beforeDate.Date
                         && i.SalesChallan.FinancialYearId == scope.ActiveFyId && i.SalesChallan.ChallanDate.Date >= scope.FyStart
-                        && i.SalesChallan.ChallanDate.Date <= scope.FyEnd && !i.SalesChallan.IsDeleted && !i.IsDeleted);
+                        && i.SalesChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.CountAsync();
@@ -201,8 +200,8 @@ public static partial class StockMovementReportBuilder
         // quantities will disagree.
         var q = yearCtx.CreditNoteItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.CreditNote.NoteDate.Date < beforeDate.Date
-                        && i.CreditNote.FinancialYearId == scope.ActiveFyId && i.CreditNote.NoteDate.Date >= scope.FyStart
-                        && i.CreditNote.NoteDate.Date <= scope.FyEnd && !i.CreditNote.IsDeleted && !i.IsDeleted
+                        && i.CreditNote.NoteDate.Date >= scope.FyStart
+                        && i.CreditNote.NoteDate.Date <= scope.FyEnd
                         && (i.SourceItemId == null || !returnChallanItemIdSet.Contains(i.SourceItemId.Value)));
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
@@ -217,8 +216,8 @@ public static partial class StockMovementReportBuilder
         // count matches the summed quantity.
         var q = yearCtx.CreditNoteItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.CreditNote.NoteDate.Date < beforeDate.Date
-                        && i.CreditNote.FinancialYearId == scope.ActiveFyId && i.CreditNote.NoteDate.Date >= scope.FyStart
-                        && i.CreditNote.NoteDate.Date <= scope.FyEnd && !i.CreditNote.IsDeleted && !i.IsDeleted
+                        && i.CreditNote.NoteDate.Date >= scope.FyStart
+                        && i.CreditNote.NoteDate.Date <= scope.FyEnd
                         && (i.SourceItemId == null || !returnChallanItemIdSet.Contains(i.SourceItemId.Value)));
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
@@ -233,7 +232,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesReturnChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesReturnChallan.ChallanDate.Date < beforeDate.Date
                         && i.SalesReturnChallan.FinancialYearId == scope.ActiveFyId && i.SalesReturnChallan.ChallanDate.Date >= scope.FyStart
-                        && i.SalesReturnChallan.ChallanDate.Date <= scope.FyEnd && !i.SalesReturnChallan.IsDeleted && !i.IsDeleted);
+                        && i.SalesReturnChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
@@ -247,7 +246,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SalesReturnChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SalesReturnChallan.ChallanDate.Date < beforeDate.Date
                         && i.SalesReturnChallan.FinancialYearId == scope.ActiveFyId && i.SalesReturnChallan.ChallanDate.Date >= scope.FyStart
-                        && i.SalesReturnChallan.ChallanDate.Date <= scope.FyEnd && !i.SalesReturnChallan.IsDeleted && !i.IsDeleted);
+                        && i.SalesReturnChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.CountAsync();
@@ -260,8 +259,8 @@ public static partial class StockMovementReportBuilder
         // Debit note lines are outward and include FreeQty.
         var q = yearCtx.DebitNoteItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.DebitNote.NoteDate.Date < beforeDate.Date
-                        && i.DebitNote.FinancialYearId == scope.ActiveFyId && i.DebitNote.NoteDate.Date >= scope.FyStart
-                        && i.DebitNote.NoteDate.Date <= scope.FyEnd && !i.DebitNote.IsDeleted && !i.IsDeleted);
+                        && i.DebitNote.NoteDate.Date >= scope.FyStart
+                        && i.DebitNote.NoteDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.Select(i => (decimal?)(i.Qty + i.FreeQty)).SumAsync() ?? 0;
@@ -274,8 +273,8 @@ public static partial class StockMovementReportBuilder
         // This keeps the same filter as SumDebitNoteOutwardBeforeAsync.
         var q = yearCtx.DebitNoteItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.DebitNote.NoteDate.Date < beforeDate.Date
-                        && i.DebitNote.FinancialYearId == scope.ActiveFyId && i.DebitNote.NoteDate.Date >= scope.FyStart
-                        && i.DebitNote.NoteDate.Date <= scope.FyEnd && !i.DebitNote.IsDeleted && !i.IsDeleted);
+                        && i.DebitNote.NoteDate.Date >= scope.FyStart
+                        && i.DebitNote.NoteDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.CountAsync();
@@ -288,7 +287,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.PurchaseReturnChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.PurchaseReturnChallan.ChallanDate.Date < beforeDate.Date
                         && i.PurchaseReturnChallan.FinancialYearId == scope.ActiveFyId && i.PurchaseReturnChallan.ChallanDate.Date >= scope.FyStart
-                        && i.PurchaseReturnChallan.ChallanDate.Date <= scope.FyEnd && !i.PurchaseReturnChallan.IsDeleted && !i.IsDeleted);
+                        && i.PurchaseReturnChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         // Only Qty is summed here, while sales, challan, note and sales-return lines add FreeQty.
@@ -304,7 +303,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.PurchaseReturnChallanItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.PurchaseReturnChallan.ChallanDate.Date < beforeDate.Date
                         && i.PurchaseReturnChallan.FinancialYearId == scope.ActiveFyId && i.PurchaseReturnChallan.ChallanDate.Date >= scope.FyStart
-                        && i.PurchaseReturnChallan.ChallanDate.Date <= scope.FyEnd && !i.PurchaseReturnChallan.IsDeleted && !i.IsDeleted);
+                        && i.PurchaseReturnChallan.ChallanDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => (i.BatchNo ?? "") == (batchNo ?? ""));
         return await q.CountAsync();
@@ -313,14 +312,11 @@ public static partial class StockMovementReportBuilder
     private static async Task<decimal> SumStockAdjustmentSignedBeforeAsync(YearDbContext yearCtx, int productId,
         DateTime beforeDate, MovementQueryScope scope, string? batchNo = null)
     {
-        // Header and line deletion flags are both checked; a line survives only if neither is
-        // deleted.
         var q = yearCtx.StockAdjustmentEntryItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.StockAdjustmentEntry.EntryDate.Date < beforeDate.Date
                         && i.StockAdjustmentEntry.FinancialYearId == scope.ActiveFyId
                         && i.StockAdjustmentEntry.EntryDate.Date >= scope.FyStart
-                        && i.StockAdjustmentEntry.EntryDate.Date <= scope.FyEnd
-                        && !i.StockAdjustmentEntry.IsDeleted && !i.IsDeleted);
+                        && i.StockAdjustmentEntry.EntryDate.Date <= scope.FyEnd);
         // Unlike the sales, purchase, note and return queries, this is a plain equality. A ""
         // filter does not match rows whose BatchNo is null, so opening figures per batch can
         // differ for unbatched lines.
@@ -340,8 +336,7 @@ public static partial class StockMovementReportBuilder
             .Where(i => i.ProductId == productId && i.StockAdjustmentEntry.EntryDate.Date < beforeDate.Date
                         && i.StockAdjustmentEntry.FinancialYearId == scope.ActiveFyId
                         && i.StockAdjustmentEntry.EntryDate.Date >= scope.FyStart
-                        && i.StockAdjustmentEntry.EntryDate.Date <= scope.FyEnd
-                        && !i.StockAdjustmentEntry.IsDeleted && !i.IsDeleted);
+                        && i.StockAdjustmentEntry.EntryDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => i.BatchNo == batchNo);
         return await q.CountAsync();
@@ -350,12 +345,11 @@ public static partial class StockMovementReportBuilder
     private static async Task<decimal> SumStockEntrySignedBeforeAsync(YearDbContext yearCtx, int productId,
         DateTime beforeDate, MovementQueryScope scope, string? batchNo = null)
     {
-        // Stock entries carry their own date, FY id and deletion flag, with no header, so only one
-        // IsDeleted check applies.
+        // Stock entries carry their own date and FY id, with no header.
         var q = yearCtx.StockEntries.AsNoTracking()
             .Where(i => i.ProductId == productId && i.EntryDate.Date < beforeDate.Date
                         && i.FinancialYearId == scope.ActiveFyId && i.EntryDate.Date >= scope.FyStart
-                        && i.EntryDate.Date <= scope.FyEnd && !i.IsDeleted);
+                        && i.EntryDate.Date <= scope.FyEnd);
         // This is plain equality like the adjustment filter, so null and "" batches stay distinct
         // here.
         if (batchNo != null)
@@ -372,7 +366,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.StockEntries.AsNoTracking()
             .Where(i => i.ProductId == productId && i.EntryDate.Date < beforeDate.Date
                         && i.FinancialYearId == scope.ActiveFyId && i.EntryDate.Date >= scope.FyStart
-                        && i.EntryDate.Date <= scope.FyEnd && !i.IsDeleted);
+                        && i.EntryDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => i.BatchNo == batchNo);
         return await q.CountAsync();
@@ -385,7 +379,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SelfExpiryEntryItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SelfExpiryEntry.EntryDate.Date < beforeDate.Date
                         && i.SelfExpiryEntry.FinancialYearId == scope.ActiveFyId && i.SelfExpiryEntry.EntryDate.Date >= scope.FyStart
-                        && i.SelfExpiryEntry.EntryDate.Date <= scope.FyEnd && !i.SelfExpiryEntry.IsDeleted && !i.IsDeleted);
+                        && i.SelfExpiryEntry.EntryDate.Date <= scope.FyEnd);
         // This is plain equality, so null and "" batches stay distinct, unlike the sales and
         // return queries.
         if (batchNo != null)
@@ -401,8 +395,7 @@ public static partial class StockMovementReportBuilder
         var q = yearCtx.SelfExpiryEntryItems.AsNoTracking()
             .Where(i => i.ProductId == productId && i.SelfExpiryEntry.EntryDate.Date < beforeDate.Date
                         && i.SelfExpiryEntry.FinancialYearId == scope.ActiveFyId && i.SelfExpiryEntry.EntryDate.Date >= scope.FyStart
-                        && i.SelfExpiryEntry.EntryDate.Date <= scope.FyEnd
-                        && !i.SelfExpiryEntry.IsDeleted && !i.IsDeleted);
+                        && i.SelfExpiryEntry.EntryDate.Date <= scope.FyEnd);
         if (batchNo != null)
             q = q.Where(i => i.BatchNo == batchNo);
         return await q.CountAsync();

@@ -96,10 +96,10 @@ public static partial class StockMovementReportBuilder
         DateTime fromDate, DateTime toDate,
         HashSet<int>? returnChallanItemIdSet = null)
     {
-        // Only lines whose disposition is GenuineSalesReturn count as stock coming back. Both enum
+        // Only lines whose disposition is Salable count as stock coming back. Both enum
         // sides are cast to int so the comparison runs as a plain integer match in the query.
         var rows = await yearCtx.CreditNoteItems.AsNoTracking()
-            .Where(item => item.ProductId == productId && (int)item.ReturnDisposition == (int)SalesReturnDisposition.GenuineSalesReturn)
+            .Where(item => item.ProductId == productId && (int)item.ReturnDisposition == (int)SalesReturnDisposition.Salable)
             .Join(yearCtx.CreditNotes.AsNoTracking(),
                 item => item.CreditNoteId,
                 note => note.Id,

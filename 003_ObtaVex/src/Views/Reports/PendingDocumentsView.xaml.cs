@@ -95,14 +95,14 @@ namespace ObtaVex.Views.Reports
                     // The direction radio buttons are read only here. Changing Sales/Purchase has
                     // no effect until the next Generate.
                     _viewModel.SelectedReportType = RbSales.IsChecked == true 
-                        ? ReportType.PendingChallansSales 
-                        : ReportType.PendingChallansPurchase;
+                        ? ReportType.PendingSalesChallans 
+                        : ReportType.PendingPurchaseChallans;
                 }
                 else if (RbPendingOrders.IsChecked == true)
                 {
                     _viewModel.SelectedReportType = RbSales.IsChecked == true 
-                        ? ReportType.PendingOrdersSales 
-                        : ReportType.PendingOrdersPurchase;
+                        ? ReportType.PendingSalesOrders 
+                        : ReportType.PendingPurchaseOrders;
                 }
                 else if (RbFulfillmentSummary.IsChecked == true)
                 {
