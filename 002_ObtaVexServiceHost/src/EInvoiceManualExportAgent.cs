@@ -354,9 +354,8 @@ public sealed class EInvoiceManualExportAgent
             work.LockedUntilUtc = now.AddMinutes(10);
             work.AttemptCount++;
 
-            var result = await builder.BuildGenerateIrnJsonAsync(
+            var result = await builder.BuildSalesInvoiceAsync(
                     work.DocumentId,
-                    work.CreatedByUserName,
                     cancellationToken)
                 .ConfigureAwait(false);
 
@@ -365,8 +364,8 @@ public sealed class EInvoiceManualExportAgent
                 await TryFailOutboxAsync(
                         year,
                         work.Id,
-                        result.ErrorCode ?? "validation",
-                        result.ErrorMessage ?? "Validation failed.",
+                        "validation",
+                        ValidationMessage(result.Errors),
                         false,
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -514,25 +513,22 @@ public sealed class EInvoiceManualExportAgent
         work.LockedUntilUtc = now.AddMinutes(10);
         work.AttemptCount++;
 
+        // The IRN cancellation request (Irn, CnlRsn, CnlRem) was built when the work was queued
+        // and is stored on the row.
         var result = work.Operation == "GenerateEInvoice"
-            ? await builder.BuildGenerateIrnJsonAsync(
+            ? await builder.BuildSalesInvoiceAsync(
                     work.DocumentId,
-                    work.CreatedByUserName,
                     cancellationToken)
                 .ConfigureAwait(false)
-            : await builder.BuildCancelIrnJsonAsync(
-                    work.DocumentId,
-                    work.CreatedByUserName,
-                    cancellationToken)
-                .ConfigureAwait(false);
+            : FromStoredRequest(work, (ok, json, errors) => new EInvoiceJsonBuildResult(ok, json, errors, Array.Empty<string>(), string.Empty));
 
         if (!result.IsValid)
         {
             await TryFailOutboxAsync(
                     year,
                     work.Id,
-                    result.ErrorCode ?? "validation",
-                    result.ErrorMessage ?? "Validation failed.",
+                    "validation",
+                    ValidationMessage(result.Errors),
                     false,
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -738,55 +734,28 @@ public sealed class EInvoiceManualExportAgent
             item.LockedUntilUtc = now.AddMinutes(10);
             item.AttemptCount++;
 
+            // Both generate operations build their JSON from the saved invoice. The other operations
+            // carry the request entered in the e-Way Bill window, stored on the row when it was
+            // queued.
             var result = item.Operation == "GenerateEWayBill"
-                ? await ewayBuilder.BuildGenerateByIrnJsonAsync(
+                ? await ewayBuilder.BuildGenerateByIrnAsync(
                         item.DocumentId,
-                        item.CreatedByUserName,
                         cancellationToken)
                     .ConfigureAwait(false)
                 : item.Operation == "GenerateEWayBillPortalUpload"
-                    ? await ewayBuilder.BuildGenerateByPortalUploadJsonAsync(
+                    ? await ewayBuilder.BuildPortalBulkUploadAsync(
                             item.DocumentId,
-                            item.CreatedByUserName,
                             cancellationToken)
                         .ConfigureAwait(false)
-                    : item.Operation == "UpdateEWayBillPartB"
-                    ? await ewayBuilder.BuildUpdatePartBJsonAsync(
-                            item.DocumentId,
-                            item.CreatedByUserName,
-                            cancellationToken)
-                        .ConfigureAwait(false)
-                    : item.Operation == "UpdateEWayBillTransporter"
-                    ? await ewayBuilder.BuildUpdateTransporterJsonAsync(
-                            item.DocumentId,
-                            item.CreatedByUserName,
-                            cancellationToken)
-                        .ConfigureAwait(false)
-                    : item.Operation == "ExtendEWayBill"
-                    ? await ewayBuilder.BuildExtendValidityJsonAsync(
-                            item.DocumentId,
-                            item.CreatedByUserName,
-                            cancellationToken)
-                        .ConfigureAwait(false)
-                    : item.Operation == "CancelEWayBill"
-                    ? await ewayBuilder.BuildCancelEWayBillJsonAsync(
-                            item.DocumentId,
-                            item.CreatedByUserName,
-                            cancellationToken)
-                        .ConfigureAwait(false)
-                    : await ewayBuilder.BuildCloseEWayBillJsonAsync(
-                            item.DocumentId,
-                            item.CreatedByUserName,
-                            cancellationToken)
-                        .ConfigureAwait(false);
+                    : FromStoredRequest(item, (ok, json, errors) => new EWayBillJsonBuildResult(ok, json, errors, Array.Empty<string>(), string.Empty));
 
             if (!result.IsValid)
             {
                 await TryFailOutboxAsync(
                         year,
                         item.Id,
-                        result.ErrorCode ?? "validation",
-                        result.ErrorMessage ?? "Validation failed.",
+                        "validation",
+                        ValidationMessage(result.Errors),
                         true,
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -859,7 +828,7 @@ public sealed class EInvoiceManualExportAgent
             outbox.Status = "Failed";
             outbox.LastErrorCode = code;
             // The queue row keeps up to 2000 characters of the error, and the invoice's e-Way
-            // error keeps up to 1000.
+            // error keeps up to 500.
             outbox.LastErrorMessage = message.Truncate(2000);
             ClearLock(outbox);
 
@@ -964,6 +933,18 @@ public sealed class EInvoiceManualExportAgent
         }
 
         await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private static T FromStoredRequest<T>(GstComplianceOutbox work, Func<bool, string, IReadOnlyList<string>, T> create)
+    {
+        return string.IsNullOrWhiteSpace(work.RequestJson)
+            ? create(false, null!, new[] { $"Queued {work.Operation} work #{work.Id} carries no request JSON." })
+            : create(true, work.RequestJson, Array.Empty<string>());
+    }
+
+    private static string ValidationMessage(IReadOnlyList<string> errors)
+    {
+        return errors.Count == 0 ? "Validation failed." : string.Join("; ", errors);
     }
 
     private static bool IsJsonObject(string json)

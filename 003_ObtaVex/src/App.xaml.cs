@@ -25,7 +25,7 @@ namespace ObtaVex
             FocusCue.Register();
         }
 
-        public static IServiceProvider Services { get; private set; }
+        public static IServiceProvider Services { get => AppServiceProvider.Current!; private set => AppServiceProvider.Current = value; }
 
         private void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs args)
         {

@@ -55,7 +55,7 @@ public static class AccountingVoucherEntrySupport
     {
         // Resolves the database manager from the app container; the year context argument is not
         // used to compute the number.
-        var dm = App.Services.GetRequiredService<IDatabaseManager>();
+        var dm = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
         var docNum = new DocumentNumberService(dm);
         // Unlike the preview, this asks for the next number rather than peeking, and any exception
         // propagates to the caller.

@@ -14,7 +14,7 @@ public static class ActiveContextDisplayHelper
     {
         try
         {
-            var firmCtx = App.Services.GetRequiredService<IFirmContextService>();
+            var firmCtx = AppServiceProvider.Current.GetRequiredService<IFirmContextService>();
             var firm = firmCtx.GetActiveFirm();
             var firmName = string.IsNullOrWhiteSpace(firm?.Name)
                 ? "Configure Main Firm Master"
@@ -27,7 +27,7 @@ public static class ActiveContextDisplayHelper
                 firmName.IndexOf(city, StringComparison.OrdinalIgnoreCase) < 0)
                 firmName += ", " + city;
 
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
             var years = db.GetAvailableYears();
             // The year is chosen in this order: the database manager's active id, then the year
             // flagged IsActive, then the first year listed. The label falls back when the list is

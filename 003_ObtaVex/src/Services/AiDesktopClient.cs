@@ -67,7 +67,7 @@ public sealed partial class AiDesktopClient
         // Up to 366 days is allowed so a full leap-year range passes. A range ending before it
         // starts is rejected. Only dates are compared, so times of day are ignored.
         if (to.Date < from.Date || (to.Date - from.Date).TotalDays > 366) throw new ArgumentException("Choose a date range of no more than one year.");
-        var db = App.Services.GetRequiredService<IDatabaseManager>();
+        var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
         var activeYear = db.GetAvailableYears().FirstOrDefault(y => y.FinancialYearId == db.ActiveFinancialYearId)
             ?? throw new InvalidOperationException("Select an active financial year before asking a report question.");
         var reportScope = new AiReportContextGuard(session, activeYear.FinancialYearId, askingFirm);
@@ -215,7 +215,7 @@ public sealed partial class AiDesktopClient
     {
         // The captured session must still match the current user id and token. A sign-out makes
         // both null and fails the check.
-        var session=App.Services?.GetService<UserSessionContext>();reportScope.Session.EnsureCurrent(session?.CurrentUser?.Id,session?.SessionToken);
+        var session=AppServiceProvider.Current?.GetService<UserSessionContext>();reportScope.Session.EnsureCurrent(session?.CurrentUser?.Id,session?.SessionToken);
         EnsureShopOptIn(x=>x.ReportEnabled,"Ask Reports");
         // The scope guard also compares the role, the active financial year id and the firm label
         // captured at the start, so switching any of them cancels the request.
@@ -242,7 +242,7 @@ public sealed partial class AiDesktopClient
         var session=CaptureSession();
         EnsureShopOptIn(x=>x.ReportEnabled,"Books AI analysis");
         if(!UserAuthorization.CanViewReports)throw new UnauthorizedAccessException("Your role cannot view reports.");
-        var db=App.Services.GetRequiredService<IDatabaseManager>();
+        var db=AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
         var firm=ActiveContextDisplayHelper.GetDisplayLabels().Firm;
         var context=new AiReportContextGuard(session,db.ActiveFinancialYearId,firm);
         // Only a snapshot taken today is accepted, so the analysis never describes a stale day.
@@ -338,9 +338,9 @@ public sealed partial class AiDesktopClient
         UserAuthorization.EnsureCanCreateTransactions("purchase bills");return Task.CompletedTask;
     }
     private static AiSessionGuard CaptureSession()
-    {var session=App.Services?.GetService<UserSessionContext>();return AiSessionGuard.Capture(session?.CurrentUser?.Id,session?.SessionToken);}
+    {var session=AppServiceProvider.Current?.GetService<UserSessionContext>();return AiSessionGuard.Capture(session?.CurrentUser?.Id,session?.SessionToken);}
     private static void EnsureCurrentSession(AiSessionGuard session)
-    {var current=App.Services?.GetService<UserSessionContext>();session.EnsureCurrent(current?.CurrentUser?.Id,current?.SessionToken);}
+    {var current=AppServiceProvider.Current?.GetService<UserSessionContext>();session.EnsureCurrent(current?.CurrentUser?.Id,current?.SessionToken);}
     private static Task VerifyFeatureAccessAsync(AiSessionGuard session,Func<AiPilotSettings,bool> enabled,string feature,bool requireCreate=false)
     {
         EnsureCurrentSession(session);EnsureShopOptIn(enabled,feature);

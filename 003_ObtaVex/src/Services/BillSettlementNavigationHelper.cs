@@ -50,7 +50,7 @@ public static class BillSettlementNavigationHelper
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
             using var ctx = dbManager.GetActiveYearContext();
             var cn = ctx.CreditNotes.AsNoTracking().FirstOrDefault(c => c.Id == creditNoteId);
             // Sales returns are left to the sales return path, and returning false lets the switch

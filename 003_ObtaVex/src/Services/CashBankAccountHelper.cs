@@ -23,7 +23,7 @@ public static class CashBankAccountHelper
     {
         // When no service is passed and none is registered, only the group lookups below decide
         // the result.
-        systemLedger ??= App.Services?.GetService<ISystemLedgerAccountService>();
+        systemLedger ??= AppServiceProvider.Current?.GetService<ISystemLedgerAccountService>();
 
         var ids = new HashSet<int>();
         var voucherIds = voucherDestinationIds?.Where(id => id > 0).ToHashSet() ?? [];
@@ -134,7 +134,7 @@ public static class CashBankAccountHelper
         // Any failure from the system ledger falls back to matching by name, code or group.
         try
         {
-            systemLedger ??= App.Services?.GetService<ISystemLedgerAccountService>();
+            systemLedger ??= AppServiceProvider.Current?.GetService<ISystemLedgerAccountService>();
             if (systemLedger != null)
                 return partyId == systemLedger.GetPartyId(SystemLedgerRole.CashAccount);
         }

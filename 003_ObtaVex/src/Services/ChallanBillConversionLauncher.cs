@@ -10,8 +10,8 @@ public static class ChallanBillConversionLauncher
 {
     public static void OpenSalesInvoiceFromConversion(SalesInvoiceDto dto, Action? onClose = null)
     {
-        var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
-        var engine = App.Services.GetRequiredService<ITransactionEngine>();
+        var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+        var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
         // The null first argument opens a new document, so saving creates a fresh invoice that is
         // not linked to the source challan.
         var child = new SalesInvoiceEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose, isRetailMode: false);
@@ -23,7 +23,7 @@ public static class ChallanBillConversionLauncher
 
     public static void OpenPurchaseInvoiceFromConversion(PurchaseInvoiceDto dto, Action? onClose = null)
     {
-        var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
+        var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
         // Unlike the other three, this control takes no transaction engine.
         var child = new PurchaseInvoiceEditControl(null, dbManager, false, onClose, onCloseCallback: onClose);
         child.ApplyFromConversionDto(dto);
@@ -37,8 +37,8 @@ public static class ChallanBillConversionLauncher
 
     public static void OpenSalesReturnFromConversion(SalesReturnDto dto, Action? onClose = null)
     {
-        var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
-        var engine = App.Services.GetRequiredService<ITransactionEngine>();
+        var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+        var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
         var child = new SalesReturnEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose, isRetailMode: false);
         child.ApplyFromConversionDto(dto);
         MainWindow.CreateChildEditWindow("New Sales Return (from Return Challan)", child);
@@ -46,8 +46,8 @@ public static class ChallanBillConversionLauncher
 
     public static void OpenPurchaseReturnFromConversion(PurchaseReturnDto dto, Action? onClose = null)
     {
-        var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
-        var engine = App.Services.GetRequiredService<ITransactionEngine>();
+        var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+        var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
         var child = new PurchaseReturnEditControl(null, dbManager, engine, false, onClose, onCloseCallback: onClose);
         child.ApplyFromConversionDto(dto);
         MainWindow.CreateChildEditWindow("New Purchase Return (from Return Challan)", child);

@@ -12,7 +12,7 @@ internal static class ClientCodeDisplayHelper
     {
         try
         {
-            var svc = App.Services.GetRequiredService<ILicenseManagementService>();
+            var svc = AppServiceProvider.Current.GetRequiredService<ILicenseManagementService>();
             var settings = await svc.GetLicenseSettingsAsync();
             return string.IsNullOrWhiteSpace(settings.ClientCode)
                 ? "Not registered"

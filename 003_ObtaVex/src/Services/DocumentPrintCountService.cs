@@ -51,7 +51,7 @@ public static class DocumentPrintCountService
 
         try
         {
-            var databaseManager = App.Services?.GetService(typeof(IDatabaseManager)) as IDatabaseManager;
+            var databaseManager = AppServiceProvider.Current?.GetService(typeof(IDatabaseManager)) as IDatabaseManager;
             if (databaseManager == null) return;
             using var context = databaseManager.GetActiveYearContext();
             // COALESCE keeps rows whose PrintCount is null countable; without it, null + 1 stays

@@ -38,7 +38,7 @@ namespace ObtaVex.Services
         /// every check reads as off.
         /// </summary>
         private static ISettingsService? Settings =>
-            App.Services?.GetService<ISettingsService>();
+            AppServiceProvider.Current?.GetService<ISettingsService>();
 
         /// <summary>
         /// Any kind other than Edit maps to the Delete keys, and the same holds for HashKey and

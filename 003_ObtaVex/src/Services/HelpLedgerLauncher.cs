@@ -100,7 +100,7 @@ public static class HelpLedgerLauncher
             return product.ItemName;
         try
         {
-            using MasterDbContext masterCtx = App.Services.GetRequiredService<IDatabaseManager>().GetMasterContext();
+            using MasterDbContext masterCtx = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>().GetMasterContext();
             var entity = masterCtx.Products.Find(productId);
             return entity?.ItemName ?? $"Product #{productId}";
         }

@@ -39,7 +39,7 @@ public static class HomeScreenTicker
     /// unknown non-blank value is kept as it is, trimmed.
     /// </summary>
     public static string CurrentMode =>
-        App.Services?.GetService<ISettingsService>()?.GetSetting(SettingKey, ExpiredAndNear) is { } mode
+        AppServiceProvider.Current?.GetService<ISettingsService>()?.GetSetting(SettingKey, ExpiredAndNear) is { } mode
         && !string.IsNullOrWhiteSpace(mode)
             ? mode.Trim()
             : ExpiredAndNear;
@@ -50,7 +50,7 @@ public static class HomeScreenTicker
     /// </summary>
     public static double CurrentSpeedPixelsPerSecond()
     {
-        var speed = App.Services?.GetService<ISettingsService>()
+        var speed = AppServiceProvider.Current?.GetService<ISettingsService>()
             ?.GetSetting(SpeedSettingKey, SpeedNormal);
         if (string.Equals(speed, SpeedSlow, StringComparison.OrdinalIgnoreCase))
             return 40.0;
@@ -79,7 +79,7 @@ public static class HomeScreenTicker
 
         try
         {
-            var manager = App.Services?.GetService<IDatabaseManager>();
+            var manager = AppServiceProvider.Current?.GetService<IDatabaseManager>();
             if (manager == null)
                 return "Home strip is waiting for the database.";
 
@@ -271,7 +271,7 @@ public static class HomeScreenTicker
 
     private static string ReadCustomMessage()
     {
-        var raw = App.Services?.GetService<ISettingsService>()
+        var raw = AppServiceProvider.Current?.GetService<ISettingsService>()
             ?.GetSetting(MessageSettingKey, "") ?? "";
         var message = raw.Replace('\r', ' ').Replace('\n', ' ').Trim();
         // Runs of spaces are collapsed repeatedly until only single spaces remain, so the message

@@ -367,13 +367,13 @@ public static class InventoryLabelSettings
     {
         try
         {
-            var settings = App.Services?.GetService<ISettingsService>();
+            var settings = AppServiceProvider.Current?.GetService<ISettingsService>();
             if (settings != null)
                 return settings;
         }
         catch
         {
-            // App.Services unavailable during some print/export paths.
+            // AppServiceProvider.Current unavailable during some print/export paths.
         }
 
         try

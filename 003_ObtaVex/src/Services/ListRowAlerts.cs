@@ -43,7 +43,7 @@ public sealed class ListRowAlerts
 
         try
         {
-            var dbManager = App.Services?.GetService(typeof(ObtaVex.Services.Interfaces.IDatabaseManager))
+            var dbManager = AppServiceProvider.Current?.GetService(typeof(ObtaVex.Services.Interfaces.IDatabaseManager))
                             as ObtaVex.Services.Interfaces.IDatabaseManager;
 
             if (dbManager == null)
@@ -140,7 +140,7 @@ public sealed class ListRowAlerts
     /// <summary>Reads the managed setting; the listed fallback covers an unreadable store.</summary>
     public static int ReadExpiryDays()
     {
-        var stored = App.Services?
+        var stored = AppServiceProvider.Current?
             .GetService(typeof(ObtaVex.Services.Interfaces.ISettingsService))
             is ObtaVex.Services.Interfaces.ISettingsService settings
             ? settings.GetSetting(ExpiryDaysSetting, DefaultExpiryDays.ToString())

@@ -201,8 +201,8 @@ namespace ObtaVex.Services
                 case "LedgerAccount":
                     // These services come from the application container. They are not created per
                     // screen and are not tied to editContext.
-                    var ledgerAccountService = App.Services.GetRequiredService<LedgerAccountService>();
-                    var systemLedgerAccountService = App.Services.GetRequiredService<ISystemLedgerAccountService>();
+                    var ledgerAccountService = AppServiceProvider.Current.GetRequiredService<LedgerAccountService>();
+                    var systemLedgerAccountService = AppServiceProvider.Current.GetRequiredService<ISystemLedgerAccountService>();
                     MainWindow.CreateChildEditWindow(
                         "New Ledger Account",
                         new LedgerAccountMasterEditControl(editContext, theme, codes, ledgerAccountService, systemLedgerAccountService, null,
@@ -458,8 +458,8 @@ namespace ObtaVex.Services
                             savedId => NotifySavedWithId(savedId)));
                     break;
                 case "LedgerAccount":
-                    var ledgerAccountService = App.Services.GetRequiredService<LedgerAccountService>();
-                    var systemLedgerAccountService = App.Services.GetRequiredService<ISystemLedgerAccountService>();
+                    var ledgerAccountService = AppServiceProvider.Current.GetRequiredService<LedgerAccountService>();
+                    var systemLedgerAccountService = AppServiceProvider.Current.GetRequiredService<ISystemLedgerAccountService>();
                     // Ledger accounts are read from the Parties set, along with their account
                     // group.
                     var ledgerAccount = editContext.Parties

@@ -238,7 +238,7 @@ public static class MasterListWindowHelper
 
         try
         {
-            var exporter = new ExcelExportService(App.Services.GetRequiredService<IDatabaseManager>());
+            var exporter = new ExcelExportService(AppServiceProvider.Current.GetRequiredService<IDatabaseManager>());
             // With no explicit type the first row's type sets the columns.
             itemType ??= items[0].GetType();
             exporter.ExportToExcel(items, itemType, formTitle, saveFileDialog.FileName);
@@ -268,7 +268,7 @@ public static class MasterListWindowHelper
 
         try
         {
-            var exporter = new ExcelExportService(App.Services.GetRequiredService<IDatabaseManager>());
+            var exporter = new ExcelExportService(AppServiceProvider.Current.GetRequiredService<IDatabaseManager>());
             var selectedItem = grid.DataGrid.SelectedItem;
             itemType ??= selectedItem.GetType();
             exporter.ExportToExcel(new List<object> { selectedItem }, itemType, formTitle, tempPath);

@@ -934,7 +934,7 @@ public partial class MasterSelectionService
                 {
                     dialog.EnableMasterEdit("StockBatch", () =>
                     {
-                        using var ctx = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>()
+                        using var ctx = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>()
                             .GetActiveYearContext();
                         var batches = ctx.StockBatches.AsNoTracking()
                             .Where(b => productIds.Contains(b.ProductId) && b.StockType == "Primary")

@@ -49,7 +49,7 @@ public static class ModernReportLauncher
     {
         if (payable is null)
         {
-            using var db = App.Services.GetRequiredService<IDatabaseManager>().GetMasterContext();
+            using var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>().GetMasterContext();
             var groupCode = db.Parties
                 .AsNoTracking()
                 .Where(p => p.Id == partyId)

@@ -38,7 +38,7 @@ public static class MultiVoucherSettings
         try
         {
             return int.TryParse(
-                App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ISettingsService>()
+                AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ISettingsService>()
                     .GetSetting(key, string.Empty),
                 out var value)
                 ? value
@@ -57,7 +57,7 @@ public static class MultiVoucherSettings
     {
         try
         {
-            App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ISettingsService>()
+            AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ISettingsService>()
                 .SetSetting(key, value.ToString());
         }
         catch
@@ -70,7 +70,7 @@ public static class MultiVoucherSettings
     {
         try
         {
-            var service = App.Services
+            var service = AppServiceProvider.Current
                 .GetRequiredService<ObtaVex.Services.Interfaces.ISettingsService>();
             // Any service or parse failure falls back to the default, so voucher entry never fails
             // on settings.

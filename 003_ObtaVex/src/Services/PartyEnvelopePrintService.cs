@@ -16,7 +16,7 @@ public static class PartyEnvelopePrintService
     /// <returns>True when the print window was opened.</returns>
     public static bool TryPrintEnvelope(int partyId)
     {
-        using var master = App.Services.GetRequiredService<IDatabaseManager>().GetMasterContext();
+        using var master = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>().GetMasterContext();
         var party = master.Parties.AsNoTracking()
             .Include(p => p.City)
             .Include(p => p.Area)
@@ -34,7 +34,7 @@ public static class PartyEnvelopePrintService
         try
         {
             // If firm details cannot be loaded, printing goes on without a return address.
-            firm = App.Services.GetRequiredService<IFirmContextService>().GetPrintDetails();
+            firm = AppServiceProvider.Current.GetRequiredService<IFirmContextService>().GetPrintDetails();
         }
         catch
         {

@@ -94,7 +94,7 @@ public static class PartyStatusDocumentNavigation
             return false;
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
             // This check must run before any query. GetActiveYearContext reads whichever year is
             // active now, so a summary built for another year would otherwise look its ids up in
             // the wrong year's tables.
@@ -163,8 +163,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             // Entities read through this context become detached once it is disposed at the end of
             // the method.
@@ -219,8 +219,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             using var year = db.GetActiveYearContext();
             // Bill allocations are loaded eagerly for the same reason the note items are, since
@@ -270,8 +270,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             using var year = db.GetActiveYearContext();
             var voucher = year.PaymentVouchers
@@ -318,8 +318,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             using var year = db.GetActiveYearContext();
             var challan = year.SalesChallans
@@ -371,7 +371,7 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
 
             using var year = db.GetActiveYearContext();
             var challan = year.PurchaseChallans
@@ -408,8 +408,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             using var year = db.GetActiveYearContext();
             var challan = year.SalesReturnChallans
@@ -446,8 +446,8 @@ public static class PartyStatusDocumentNavigation
     {
         try
         {
-            var db = App.Services.GetRequiredService<IDatabaseManager>();
-            var engine = App.Services.GetRequiredService<ITransactionEngine>();
+            var db = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var engine = AppServiceProvider.Current.GetRequiredService<ITransactionEngine>();
 
             using var year = db.GetActiveYearContext();
             var challan = year.PurchaseReturnChallans

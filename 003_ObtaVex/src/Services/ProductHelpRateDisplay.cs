@@ -30,7 +30,7 @@ public static class ProductHelpRateDisplay
         IDatabaseManager? database;
         try
         {
-            database = App.Services?.GetService<IDatabaseManager>();
+            database = AppServiceProvider.Current?.GetService<IDatabaseManager>();
         }
         catch
         {

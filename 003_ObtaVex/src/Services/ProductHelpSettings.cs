@@ -171,7 +171,7 @@ public static class ProductHelpSettings
         {
             // Any failure resolving the service is treated like an absent service so the default
             // mode still applies.
-            return App.Services?.GetService(typeof(ISettingsService)) as ISettingsService;
+            return AppServiceProvider.Current?.GetService(typeof(ISettingsService)) as ISettingsService;
         }
         catch
         {

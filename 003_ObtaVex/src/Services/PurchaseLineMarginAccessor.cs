@@ -10,7 +10,7 @@ public static class PurchaseLineMarginAccessor
     /// Resolves to null when the container is not built yet or has no registration. The GST status
     /// then falls back to Regular.
     /// </summary>
-    private static IFirmContextService? FirmContext => App.Services?.GetService<IFirmContextService>();
+    private static IFirmContextService? FirmContext => AppServiceProvider.Current?.GetService<IFirmContextService>();
 
     /// <summary>
     /// Packs a UI row into preview input. The firm's GST status is read again on every call, so a

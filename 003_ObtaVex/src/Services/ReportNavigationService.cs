@@ -527,8 +527,8 @@ public static class ReportNavigationService
         {
             // Services are resolved from the application container on each call. The voucher is
             // read from the active year's context, which is disposed when this method returns.
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
             using var context = dbManager.GetActiveYearContext();
             var voucher = context.JournalVouchers
                 .Include(v => v.Items)
@@ -569,7 +569,7 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
             using var context = dbManager.GetActiveYearContext();
             var note = context.AccountCreditNotes
                 .Include(n => n.Items)
@@ -593,7 +593,7 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
             using var context = dbManager.GetActiveYearContext();
             var note = context.AccountDebitNotes
                 .Include(n => n.Items)
@@ -615,7 +615,7 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
             using var context = dbManager.GetActiveYearContext();
             var voucher = context.PurchaseExpenseVouchers
                 .Include(v => v.Items)
@@ -706,8 +706,8 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
             using var context = dbManager.GetActiveYearContext();
             // The adjustment is loaded without tracking, unlike the other vouchers here.
             var entry = context.StockAdjustmentEntries
@@ -737,9 +737,9 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
-            var salesData = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ISalesEntryDataBridge>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var salesData = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ISalesEntryDataBridge>();
             // The invoice comes from the sales data bridge, while its party and products live in
             // the master database and are attached below.
             var invoice = salesData.LoadSalesInvoiceWithItems(invoiceId);
@@ -789,7 +789,7 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
             using var context = dbManager.GetActiveYearContext();
             var invoice = context.PurchaseInvoices
                 .Include(pi => pi.Items)
@@ -820,8 +820,8 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
 
             CreditNote? note;
             // The year context is disposed before the master context opens, so only one context is
@@ -865,8 +865,8 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
             using var context = dbManager.GetActiveYearContext();
             var receipt = context.ReceiptVouchers
                 .Include(v => v.BillAllocations)
@@ -910,8 +910,8 @@ public static class ReportNavigationService
     {
         try
         {
-            var dbManager = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
-            var txEngine = App.Services.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.IDatabaseManager>();
+            var txEngine = AppServiceProvider.Current.GetRequiredService<ObtaVex.Services.Interfaces.ITransactionEngine>();
             using var context = dbManager.GetActiveYearContext();
             var payment = context.PaymentVouchers
                 .Include(v => v.BillAllocations)

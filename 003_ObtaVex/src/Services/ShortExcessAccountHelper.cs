@@ -14,7 +14,7 @@ public static class ShortExcessAccountHelper
     {
         try
         {
-            var systemLedgers = App.Services.GetRequiredService<ISystemLedgerAccountService>();
+            var systemLedgers = AppServiceProvider.Current.GetRequiredService<ISystemLedgerAccountService>();
             systemLedgers.EnsureDefaults();
             return systemLedgers.GetPartyId(SystemLedgerRole.AdjustmentAccount);
         }

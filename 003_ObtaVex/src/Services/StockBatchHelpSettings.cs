@@ -78,7 +78,7 @@ public static class StockBatchHelpSettings
     {
         try
         {
-            return App.Services?.GetService<ISettingsService>();
+            return AppServiceProvider.Current?.GetService<ISettingsService>();
         }
         catch
         {

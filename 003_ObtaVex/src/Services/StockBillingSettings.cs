@@ -70,7 +70,7 @@ public static class StockBillingSettings
     {
         try
         {
-            return App.Services?.GetService<ISettingsService>();
+            return AppServiceProvider.Current?.GetService<ISettingsService>();
         }
         catch
         {

@@ -128,7 +128,7 @@ public static class TransactionAccountPostingLauncher
                 return;
             }
 
-            var dbManager = App.Services.GetRequiredService<IDatabaseManager>();
+            var dbManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
             var window = new TransactionAccountPostingWindow(dbManager, request);
             WindowOwnerHelper.ApplyOwner(window, context);
             // Not awaited; errors during load are shown by LoadAndShowAsync, since they would not

@@ -264,7 +264,7 @@ public sealed partial class TransactionBillPrintService
         BillPrintResult result;
         if (bundle.ImportedPaginator != null)
         {
-            var printService = App.Services.GetRequiredService<ReportWpfPrintService>();
+            var printService = AppServiceProvider.Current.GetRequiredService<ReportWpfPrintService>();
             var printResult = printService.Print(bundle.ImportedPaginator, bundle.Description, bundle.ImportedPageSize);
             // Cancelling is reported as a failure and returns early, so the print count is not
             // incremented.
@@ -301,7 +301,7 @@ public sealed partial class TransactionBillPrintService
             // Preview always lays out against full A4 bounds. Half-page formats are still capped
             // at half the A4 height inside ApplyBillPageLayout.
             ApplyBillPageLayout(document, format, A4WidthDip, A4HeightDip);
-            var printService = App.Services.GetRequiredService<ReportWpfPrintService>();
+            var printService = AppServiceProvider.Current.GetRequiredService<ReportWpfPrintService>();
             var result = printService.ShowFlowDocumentPreview(document, description, context);
             return result.Success ? BillPrintResult.Ok() : BillPrintResult.Fail(result.Message ?? "Preview failed.");
         }

@@ -119,7 +119,7 @@ namespace ObtaVex.Services
             if (bundle.ImportedPaginator != null && bundle.ImportedPageSize is { } pageSize)
             {
                 var previewDoc = new FlowDocument { PageWidth = pageSize.Width, PageHeight = pageSize.Height };
-                var pr = App.Services.GetRequiredService<ReportWpfPrintService>()
+                var pr = AppServiceProvider.Current.GetRequiredService<ReportWpfPrintService>()
                     .ShowPreview(previewDoc, bundle.ImportedPaginator, bundle.Description, context);
                 return pr.Success ? BillPrintResult.Ok() : BillPrintResult.Fail(pr.Message ?? "Preview failed.");
             }

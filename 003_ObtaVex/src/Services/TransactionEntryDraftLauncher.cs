@@ -18,7 +18,7 @@ public static class TransactionEntryDraftLauncher
     /// </summary>
     public static void RestoreDraft(TransactionEntryDraftEnvelope draft, Window? owner = null)
     {
-        var databaseManager = App.Services.GetRequiredService<IDatabaseManager>();
+        var databaseManager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
 
         switch (draft.ScreenKey)
         {
@@ -114,7 +114,7 @@ public static class TransactionEntryDraftLauncher
         var editControl = new SalesInvoiceEditControl(
             null,
             databaseManager,
-            App.Services.GetRequiredService<ITransactionEngine>(),
+            AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(),
             false,
             null,
             null,
@@ -126,7 +126,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenSalesChallan(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new SalesChallanEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new SalesChallanEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -134,7 +134,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenSalesOrder(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new SalesOrderEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new SalesOrderEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -142,7 +142,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenPurchaseOrder(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new PurchaseOrderEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new PurchaseOrderEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -150,7 +150,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenSalesQuotation(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new SalesQuotationEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new SalesQuotationEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -158,7 +158,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenPurchaseReturn(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new PurchaseReturnEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new PurchaseReturnEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -166,7 +166,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenPurchaseReturnChallan(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new PurchaseReturnChallanEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new PurchaseReturnChallanEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -178,7 +178,7 @@ public static class TransactionEntryDraftLauncher
         var editControl = new SalesReturnEditControl(
             null,
             databaseManager,
-            App.Services.GetRequiredService<ITransactionEngine>(),
+            AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(),
             false,
             null,
             null,
@@ -190,7 +190,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenSalesReturnChallan(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new SalesReturnChallanEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new SalesReturnChallanEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -198,7 +198,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenStockAdjustment(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new StockAdjustmentEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new StockAdjustmentEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }
@@ -206,7 +206,7 @@ public static class TransactionEntryDraftLauncher
     private static void OpenSelfExpiry(IDatabaseManager databaseManager,
         TransactionEntryDraftEnvelope draft)
     {
-        var editControl = new SelfExpiryEditControl(null, databaseManager, App.Services.GetRequiredService<ITransactionEngine>(), false, null, null);
+        var editControl = new SelfExpiryEditControl(null, databaseManager, AppServiceProvider.Current.GetRequiredService<ITransactionEngine>(), false, null, null);
         editControl.RestoreDraft(draft);
         MasterListWindowHelper.OpenEditWindow(draft.ScreenTitle, editControl, null);
     }

@@ -42,7 +42,7 @@ public static class TransactionEntryDraftService
     {
         try
         {
-            var session = App.Services?.GetService<UserSessionContext>();
+            var session = AppServiceProvider.Current?.GetService<UserSessionContext>();
             var name = session?.CurrentUsername;
             // The dash is treated as having no signed-in user, so the operating-system account
             // name is used instead.

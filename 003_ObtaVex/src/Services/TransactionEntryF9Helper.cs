@@ -82,7 +82,7 @@ public static class TransactionEntryF9Helper
             if (productId is not > 0) return;
 
             var years = GetItemHistoryYears();
-            var history = App.Services.GetRequiredService<ICrossYearHistoryService>();
+            var history = AppServiceProvider.Current.GetRequiredService<ICrossYearHistoryService>();
             var productName = getProductName() ?? $"Product #{productId}";
 
             // The active window is preferred so the dialog is owned by the entry screen; the main

@@ -161,7 +161,7 @@ public static class TransactionEntryPostSaveHelper
             // The preview delegate replaces the service lookup when supplied. With the default,
             // the screen key and context are captured and the service is resolved only when
             // previewing.
-            var result = (preview ?? (id => App.Services.GetRequiredService<TransactionBillPrintService>()
+            var result = (preview ?? (id => AppServiceProvider.Current.GetRequiredService<TransactionBillPrintService>()
                 .PreviewByScreen(screenKey, id, context))).Invoke(documentId);
             if (!result.Success && showMessages)
                 MessageBox.Show(result.ErrorMessage ?? "Preview failed.", "Print Preview",
@@ -191,7 +191,7 @@ public static class TransactionEntryPostSaveHelper
 
         try
         {
-            var result = (print ?? (id => App.Services.GetRequiredService<TransactionBillPrintService>()
+            var result = (print ?? (id => AppServiceProvider.Current.GetRequiredService<TransactionBillPrintService>()
                 .PrintByScreen(screenKey, id))).Invoke(documentId);
             // A "Print cancelled." result means the user closed the print dialog, so it produces
             // no warning. The match ignores case but must otherwise be exact.
@@ -237,7 +237,7 @@ public static class TransactionEntryPostSaveHelper
             if (actions.Export is not null)
                 result = actions.Export(actions.DocumentId);
             else
-                result = App.Services.GetRequiredService<TransactionBillExportService>()
+                result = AppServiceProvider.Current.GetRequiredService<TransactionBillExportService>()
                     .ExportWithDialog(actions.ScreenKey, actions.DocumentId);
 
             // Cancelling the export dialog reports "Export cancelled.", which is not shown as a
@@ -264,7 +264,7 @@ public static class TransactionEntryPostSaveHelper
             if (actions.Email is not null)
                 result = actions.Email(actions.DocumentId);
             else
-                result = App.Services.GetRequiredService<TransactionBillEmailService>()
+                result = AppServiceProvider.Current.GetRequiredService<TransactionBillEmailService>()
                     .EmailDocument(actions.ScreenKey, actions.DocumentId);
 
             if (!result.Success && actions.ShowMessages)
@@ -288,7 +288,7 @@ public static class TransactionEntryPostSaveHelper
             if (actions.WhatsApp is not null)
                 result = actions.WhatsApp(actions.DocumentId);
             else
-                result = App.Services.GetRequiredService<TransactionBillWhatsAppService>()
+                result = AppServiceProvider.Current.GetRequiredService<TransactionBillWhatsAppService>()
                     .WhatsAppDocument(actions.ScreenKey, actions.DocumentId, false);
 
             if (!result.Success && actions.ShowMessages)
@@ -317,7 +317,7 @@ public static class TransactionEntryPostSaveHelper
             if (actions.Telegram is not null)
                 result = actions.Telegram(actions.DocumentId);
             else
-                result = App.Services.GetRequiredService<TransactionBillTelegramService>()
+                result = AppServiceProvider.Current.GetRequiredService<TransactionBillTelegramService>()
                     .TelegramDocument(actions.ScreenKey, actions.DocumentId, null);
 
             if (!result.Success && actions.ShowMessages)

@@ -95,7 +95,7 @@ public static class TransactionListBillLauncher
 
         try
         {
-            var whatsApp = App.Services.GetRequiredService<Reporting.IWhatsAppOutboundService>();
+            var whatsApp = AppServiceProvider.Current.GetRequiredService<Reporting.IWhatsAppOutboundService>();
             // Without automatic sending the user must confirm manual delivery; any answer other
             // than Yes cancels quietly.
             if (!whatsApp.IsAutomaticConfigured
@@ -111,7 +111,7 @@ public static class TransactionListBillLauncher
                 return;
             }
 
-            var sender = App.Services.GetRequiredService<TransactionBillWhatsAppService>();
+            var sender = AppServiceProvider.Current.GetRequiredService<TransactionBillWhatsAppService>();
             // The recipient comes from the document, and the user is not asked.
             var result = sender.WhatsAppDocument(screenKey, documentId);
             MessageBox.Show(owner, result.Success ? result.InfoMessage ?? "WhatsApp sent." : result.ErrorMessage ?? "WhatsApp failed.",
@@ -132,7 +132,7 @@ public static class TransactionListBillLauncher
 
         try
         {
-            var sender = App.Services.GetRequiredService<TransactionBillTelegramService>();
+            var sender = AppServiceProvider.Current.GetRequiredService<TransactionBillTelegramService>();
             var result = sender.TelegramDocument(screenKey, documentId);
             MessageBox.Show(owner, result.Success ? result.InfoMessage ?? "Telegram sent." : result.ErrorMessage ?? "Telegram failed.",
                 "Telegram", MessageBoxButton.OK, result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);

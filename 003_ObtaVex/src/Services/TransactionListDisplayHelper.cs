@@ -653,7 +653,7 @@ public static class TransactionListDisplayHelper
     {
         try
         {
-            return App.Services.GetService<IDatabaseManager>()?.GetActiveYearContext();
+            return AppServiceProvider.Current.GetService<IDatabaseManager>()?.GetActiveYearContext();
         }
         catch
         {

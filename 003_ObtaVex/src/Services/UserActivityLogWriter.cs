@@ -40,9 +40,9 @@ public static class UserActivityLogWriter
             IDatabaseManager? dbm = null;
             try
             {
-                // App.Services may be null (e.g. before the container is built); the financial
+                // AppServiceProvider.Current may be null (e.g. before the container is built); the financial
                 // year then stays null and a factory context is used instead.
-                dbm = App.Services?.GetService(typeof(IDatabaseManager)) as IDatabaseManager;
+                dbm = AppServiceProvider.Current?.GetService(typeof(IDatabaseManager)) as IDatabaseManager;
                 if (dbm is not null)
                 {
                     fyId = dbm.ActiveFinancialYearId;

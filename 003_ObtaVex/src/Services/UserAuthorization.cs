@@ -14,7 +14,7 @@ namespace ObtaVex.Services
         /// permission below reads false, so access is refused by default.
         /// </summary>
         public static UserSessionContext? Session
-            => App.Services?.GetService<UserSessionContext>();
+            => AppServiceProvider.Current?.GetService<UserSessionContext>();
 
         public static bool IsLoggedIn => Session?.IsLoggedIn ?? false;
         public static bool CanManageUsers => Session?.CanManageUsers ?? false;

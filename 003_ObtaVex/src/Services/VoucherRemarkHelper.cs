@@ -21,7 +21,7 @@ namespace ObtaVex.Services
         {
             try
             {
-                var raw = App.Services!.GetRequiredService<Services.Interfaces.ISettingsService>()
+                var raw = AppServiceProvider.Current!.GetRequiredService<Services.Interfaces.ISettingsService>()
                     .GetSetting(PresetsSettingKey, string.Empty);
                 if (string.IsNullOrWhiteSpace(raw))
                     return DefaultPresets;

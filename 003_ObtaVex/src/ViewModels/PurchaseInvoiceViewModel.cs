@@ -421,8 +421,8 @@ namespace ObtaVex.ViewModels
         private string GetFirmGstin()
         {
             // The firm context is fetched from the global container on each call rather than
-            // injected, so App.Services must be built before any line amount is computed.
-            return App.Services.GetRequiredService<IFirmContextService>().GetActiveFirmGstin();
+            // injected, so AppServiceProvider.Current must be built before any line amount is computed.
+            return AppServiceProvider.Current.GetRequiredService<IFirmContextService>().GetActiveFirmGstin();
         }
 
         // ── Totals ────────────────────────────────────────────────────────────

@@ -467,7 +467,7 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
     private string? GetFirmGstin()
     {
         // Resolved from the global service provider on each call rather than injected.
-        return App.Services.GetRequiredService<IFirmContextService>().GetActiveFirmGstin();
+        return AppServiceProvider.Current.GetRequiredService<IFirmContextService>().GetActiveFirmGstin();
     }
 
     private void RecalculateTotals()

@@ -10,10 +10,15 @@ namespace ObtaVex.Tests.Data;
 /// <summary>
 /// A fresh, uniquely named PostgreSQL database that the startup bootstrap has run on once; it is
 /// dropped when the tests are done. The schema upgraders remember per process that they have run,
-/// so every test of the class works on this one database.
+/// so every test class that needs the database shares this one through the "PostgreSQL" collection.
 /// </summary>
 public sealed class BootstrappedDatabase : IAsyncLifetime
 {
+    private IServiceProvider? _services;
+
+    /// <summary>003's services joined as App.ConfigureServices joins them, started on first use.</summary>
+    public IServiceProvider Services => _services ??= ObtaVex.Tests.Jobs.JobServices.Start();
+
     private const string ConnectionVariable = "PHARMA_DB_CONNECTION";
 
     private readonly string _serverConnection =
@@ -51,7 +56,11 @@ public sealed class BootstrappedDatabase : IAsyncLifetime
     }
 }
 
-public sealed class PostgreSqlBootstrapServiceTests : IClassFixture<BootstrappedDatabase>
+[CollectionDefinition("PostgreSQL")]
+public sealed class PostgreSqlCollection : ICollectionFixture<BootstrappedDatabase>;
+
+[Collection("PostgreSQL")]
+public sealed class PostgreSqlBootstrapServiceTests
 {
     private readonly BootstrappedDatabase _database;
 

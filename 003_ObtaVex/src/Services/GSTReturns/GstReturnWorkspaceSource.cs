@@ -24,15 +24,15 @@ namespace ObtaVex.Services.GSTReturns
 
         public static GstReturnWorkspaceSource Create()
         {
-            var manager = App.Services.GetRequiredService<IDatabaseManager>();
-            var firm = App.Services.GetRequiredService<IFirmContextService>();
+            var manager = AppServiceProvider.Current.GetRequiredService<IDatabaseManager>();
+            var firm = AppServiceProvider.Current.GetRequiredService<IFirmContextService>();
             return new GstReturnWorkspaceSource
             {
                 Years = manager.GetAvailableYears(),
                 ActiveYearId = manager.ActiveFinancialYearId,
                 Gstin = firm.GetActiveFirmGstin() ?? "",
                 FirmName = firm.GetActiveFirm()?.Name ?? "",
-                Export = App.Services.GetRequiredService<IGstrReturnExportService>(),
+                Export = AppServiceProvider.Current.GetRequiredService<IGstrReturnExportService>(),
                 Load = request => Task.Run(async () =>
                 {
                     // Validation runs before any database work, so a bad period fails fast.

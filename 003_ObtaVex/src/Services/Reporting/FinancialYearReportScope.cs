@@ -52,7 +52,7 @@ public sealed class FinancialYearReportScope
         {
             // Any failure, including a missing service provider or the empty-years exception from
             // Resolve, is swallowed and reported as null.
-            return Resolve(App.Services.GetRequiredService<IDatabaseManager>());
+            return Resolve(AppServiceProvider.Current.GetRequiredService<IDatabaseManager>());
         }
         catch
         {
