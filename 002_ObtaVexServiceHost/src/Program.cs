@@ -6,6 +6,8 @@ using ObtaVex.Services;
 using ObtaVex.Services.Reporting;
 using ObtaVex.Services.Updates;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ObtaVex.Tests")]
+
 namespace ObtaVex.ServiceHost;
 
 internal static class Program

@@ -83,6 +83,7 @@ namespace ObtaVex
                 services.AddSingleton<PayrollService>();
                 services.AddSingleton<PurchaseDifferenceService>();
                 services.AddSingleton<NocCertificateService>();
+                services.AddSingleton<AuditTrailService>();
                 services.AddSingleton<IBulkMaintenanceEngine, BulkMaintenanceEngine>();
                 services.AddSingleton<IChequeBankingEngine, ChequeBankingEngine>();
                 services.AddSingleton<ICrossYearHistoryService, CrossYearHistoryService>();

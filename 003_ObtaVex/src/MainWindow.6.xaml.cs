@@ -564,7 +564,7 @@ namespace ObtaVex
             string clientCode = "";
             try
             {
-                var license = App.Services.GetService<LicenseManagementService>();
+                var license = App.Services.GetService<ILicenseManagementService>();
                 if (license != null)
                     clientCode = (await license.GetLicenseSettingsAsync()).ClientCode ?? "";
             }

@@ -24,5 +24,6 @@ namespace ObtaVex.Models
         [MaxLength(100)] public string? LastErrorCode { get; set; }
         [MaxLength(2000)] public string? LastErrorMessage { get; set; }
         public string? RequestJson { get; set; }
+        public string? ExportedFilePath { get; set; }
     }
 }

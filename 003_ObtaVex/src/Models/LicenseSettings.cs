@@ -62,24 +62,24 @@ public class LicenseSettings : INotifyPropertyChanged
     public string Edition { get => _edition; set { _edition = value; OnPropertyChanged(nameof(Edition)); } }
     public int MaxUsers { get => _maxUsers; set { _maxUsers = value; OnPropertyChanged(nameof(MaxUsers)); } }
     public int MaxConcurrentUsers { get => _maxConcurrentUsers; set { _maxConcurrentUsers = value; OnPropertyChanged(nameof(MaxConcurrentUsers)); } }
-    public string ClientName { get => _clientName; set { _clientName = value; OnPropertyChanged(nameof(ClientName)); } }
-    public string ClientCode { get => _clientCode; set { _clientCode = value; OnPropertyChanged(nameof(ClientCode)); } }
-    public string MachineId { get => _machineId; set { _machineId = value; OnPropertyChanged(nameof(MachineId)); } }
-    public string LicenseKey { get => _licenseKey; set { _licenseKey = value; OnPropertyChanged(nameof(LicenseKey)); } }
+    public string? ClientName { get => _clientName; set { _clientName = value; OnPropertyChanged(nameof(ClientName)); } }
+    public string? ClientCode { get => _clientCode; set { _clientCode = value; OnPropertyChanged(nameof(ClientCode)); } }
+    public string? MachineId { get => _machineId; set { _machineId = value; OnPropertyChanged(nameof(MachineId)); } }
+    public string? LicenseKey { get => _licenseKey; set { _licenseKey = value; OnPropertyChanged(nameof(LicenseKey)); } }
     public bool WhatsAppEnabled { get => _whatsAppEnabled; set { _whatsAppEnabled = value; OnPropertyChanged(nameof(WhatsAppEnabled)); } }
     public DateTime IssueDate { get => _issueDate; set { _issueDate = value; OnPropertyChanged(nameof(IssueDate)); } }
     public DateTime ExpiresOn { get => _expiresOn; set { _expiresOn = value; OnPropertyChanged(nameof(ExpiresOn)); } }
     public DateTime? RenewalDate { get => _renewalDate; set { _renewalDate = value; OnPropertyChanged(nameof(RenewalDate)); } }
-    public string RenewalCode { get => _renewalCode; set { _renewalCode = value; OnPropertyChanged(nameof(RenewalCode)); } }
+    public string? RenewalCode { get => _renewalCode; set { _renewalCode = value; OnPropertyChanged(nameof(RenewalCode)); } }
     public bool IsTrial { get => _isTrial; set { _isTrial = value; OnPropertyChanged(nameof(IsTrial)); } }
     public int TrialExtensions { get => _trialExtensions; set { _trialExtensions = value; OnPropertyChanged(nameof(TrialExtensions)); } }
     public DateTime? GracePeriodEnd { get => _gracePeriodEnd; set { _gracePeriodEnd = value; OnPropertyChanged(nameof(GracePeriodEnd)); } }
     public int GraceExtensions { get => _graceExtensions; set { _graceExtensions = value; OnPropertyChanged(nameof(GraceExtensions)); } }
     public DateTime? LastValidatedOnline { get => _lastValidatedOnline; set { _lastValidatedOnline = value; OnPropertyChanged(nameof(LastValidatedOnline)); } }
     public bool IsOnlineActivation { get => _isOnlineActivation; set { _isOnlineActivation = value; OnPropertyChanged(nameof(IsOnlineActivation)); } }
-    public string CreatedBy { get => _createdBy; set { _createdBy = value; OnPropertyChanged(nameof(CreatedBy)); } }
+    public string? CreatedBy { get => _createdBy; set { _createdBy = value; OnPropertyChanged(nameof(CreatedBy)); } }
     public DateTime CreatedDate { get => _createdDate; set { _createdDate = value; OnPropertyChanged(nameof(CreatedDate)); } }
-    public string ModifiedBy { get => _modifiedBy; set { _modifiedBy = value; OnPropertyChanged(nameof(ModifiedBy)); } }
+    public string? ModifiedBy { get => _modifiedBy; set { _modifiedBy = value; OnPropertyChanged(nameof(ModifiedBy)); } }
     public DateTime ModifiedDate { get => _modifiedDate; set { _modifiedDate = value; OnPropertyChanged(nameof(ModifiedDate)); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;

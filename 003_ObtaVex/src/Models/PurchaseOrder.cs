@@ -17,11 +17,11 @@ namespace ObtaVex.Models
         public int PartyId { get; set; }
 
         /// <summary>
-        /// A single division id and a string list of ids are both kept; the list is non-nullable
-        /// but starts out null.
+        /// A single division id and a string list of ids are both kept; the list is null when no
+        /// division is chosen.
         /// </summary>
         public int? CompanyDivisionId { get; set; }
-        public string CompanyDivisionIds { get; set; }
+        public string? CompanyDivisionIds { get; set; }
 
         /// <summary>
         /// Optional date range the order covers.

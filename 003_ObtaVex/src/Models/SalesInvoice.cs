@@ -56,6 +56,11 @@ namespace ObtaVex.Models
         public string? Remarks { get; set; }
         public DateTime CreatedDate { get; set; } = DateTime.Now;
 
+        // e-Invoice / e-Way Bill work counters and the last e-Invoice error, kept by ServiceHost.
+        public int EInvoiceAttemptCount { get; set; }
+        public int EWayBillAttemptCount { get; set; }
+        [MaxLength(500)] public string? EInvoiceError { get; set; }
+
         // Navigation
         public virtual Party Party { get; set; } = null!;
         public virtual Salesman? Salesman { get; set; }

@@ -510,6 +510,9 @@ namespace ObtaVex.Services
         private static string? LocatePostgreSqlTool(string toolFileName)
         {
             var candidates = new List<string>();
+            // Off Windows the tools carry no .exe suffix.
+            if (!OperatingSystem.IsWindows())
+                toolFileName = Path.GetFileNameWithoutExtension(toolFileName);
 
             var envOverride = Environment.GetEnvironmentVariable("PHARMA_POSTGRES_BIN");
             if (!string.IsNullOrWhiteSpace(envOverride))
@@ -523,11 +526,12 @@ namespace ObtaVex.Services
             foreach (var baseDir in new[]
                      {
                          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
+                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                         OperatingSystem.IsWindows() ? null : "/usr/lib"
                      }.Where(path => !string.IsNullOrWhiteSpace(path))
                       .Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                var postgresRoot = Path.Combine(baseDir, "PostgreSQL");
+                var postgresRoot = Path.Combine(baseDir!, OperatingSystem.IsWindows() ? "PostgreSQL" : "postgresql");
                 try
                 {
                     if (!Directory.Exists(postgresRoot))
@@ -552,7 +556,7 @@ namespace ObtaVex.Services
                 .Select(dir => dir.Trim().Trim('"')));
 
             // Earlier entries win: the PHARMA_POSTGRES_BIN override, then bundled folders, then
-            // Program Files installs, then PATH; duplicates are checked once.
+            // Program Files (or /usr/lib/postgresql) installs, then PATH; duplicates are checked once.
             foreach (var dir in candidates.Where(dir => !string.IsNullOrWhiteSpace(dir)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 try

@@ -165,7 +165,7 @@ public sealed partial class OutstandingBillService
         // Server-side grouping: only one row per bill travels across the wire
         return await year.BillAllocations
             .AsNoTracking()
-            .Where(a => a.PartyId == partyId
+            .Where(a => a.BillPartyId == partyId
                      && (excludeReceiptVoucherId == null
                          || a.ReceiptVoucherId != excludeReceiptVoucherId)
                      && (excludePaymentVoucherId == null

@@ -808,7 +808,7 @@ public sealed class PayrollService
         }
 
         string? code = master.LedgerAccountGroups.AsNoTracking().Where(g => g.Id == groupId.Value).Select(g => g.Code).FirstOrDefault();
-        return string.Equals(code, "1600", StringComparison.OrdinalIgnoreCase) ? PaymentMode.Cash : PaymentMode.NEFT;
+        return string.Equals(code, "1700", StringComparison.OrdinalIgnoreCase) ? PaymentMode.Cash : PaymentMode.NEFT;
     }
 
     private static string NextPayrollNo(YearDbContext year, int payYear, int payMonth)

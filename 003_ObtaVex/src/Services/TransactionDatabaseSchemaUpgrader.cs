@@ -511,6 +511,8 @@ ALTER TABLE {schema}.""PurchaseReturnChallanItems""
 
 ALTER TABLE {schema}.""GstComplianceOutbox""
     ADD COLUMN IF NOT EXISTS ""RequestJson"" text;
+ALTER TABLE {schema}.""GstComplianceOutbox""
+    ADD COLUMN IF NOT EXISTS ""ExportedFilePath"" text;
 
 ALTER TABLE {schema}.""GstComplianceOutbox""
     ALTER COLUMN ""ProviderTransactionId"" TYPE text;
@@ -580,6 +582,12 @@ ALTER TABLE {schema}.""SalesInvoices""
     ADD COLUMN IF NOT EXISTS ""EwayShipToStateCode"" integer;
 ALTER TABLE {schema}.""SalesInvoices""
     ADD COLUMN IF NOT EXISTS ""EwayLastError"" character varying(500);
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EInvoiceAttemptCount"" integer NOT NULL DEFAULT 0;
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EWayBillAttemptCount"" integer NOT NULL DEFAULT 0;
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EInvoiceError"" character varying(500);
 
 UPDATE {schema}.""SalesInvoices""
     SET ""EwayTransactionType"" = 1

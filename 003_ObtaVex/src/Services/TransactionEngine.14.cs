@@ -200,10 +200,10 @@ namespace ObtaVex.Services
                             lineTotal += gross + gst;
                             continue;
                         }
-                        // Example: source line of 10 units worth 1000 plus 120 GST; converting 4
-                        // units adds round(1120 × 0.4) = 448.
+                        // Example: source line of 10 units worth 1120 including 120 GST (Amount
+                        // already holds the GST); converting 4 units adds round(1120 × 0.4) = 448.
                         var lineFraction = item.Qty / src.Qty;
-                        lineTotal += Math.Round((src.Amount + src.GSTAmount) * lineFraction, 2);
+                        lineTotal += Math.Round(src.Amount * lineFraction, 2);
                     }
 
                     if (lineTotal <= 0)

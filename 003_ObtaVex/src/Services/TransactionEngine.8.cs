@@ -401,6 +401,7 @@ namespace ObtaVex.Services
                 ToLocation = dto.ToBatch,
                 Remarks = dto.Remarks,
                 TransferDate = dto.TransferDate,
+                FinancialYearId = GetCurrentFinancialYear().Id,
             };
 
             using var context = _databaseManager.GetActiveYearContext();

@@ -285,10 +285,12 @@ public partial class TransactionEngine : ITransactionEngine
         // if a later line fails.
         foreach (var item in dto.Items)
         {
-            await _stockEngine.IncreaseStockAsync(
-                item.ProductId, item.BatchNo,
+            await _stockEngine.ProcessPurchaseInwardAsync(
+                item.ProductId, item.BatchNo, item.ExpiryDate,
                 ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor),
-                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor));
+                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor),
+                item.Rate, item.Discount1, item.Discount2, item.Discount3, item.Discount4,
+                item.Mrp, item.SaleRate1, item.SaleRate2, item.SaleRate3, item.SaleRate4);
         }
 
         // Latest purchase rates are refreshed once for all lines, after every batch has been
@@ -354,10 +356,12 @@ public partial class TransactionEngine : ITransactionEngine
 
         foreach (var item in dto.Items)
         {
-            await _stockEngine.IncreaseStockAsync(
-                item.ProductId, item.BatchNo,
+            await _stockEngine.ProcessPurchaseInwardAsync(
+                item.ProductId, item.BatchNo, item.ExpiryDate,
                 ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor),
-                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor));
+                ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor),
+                item.Rate, item.Discount1, item.Discount2, item.Discount3, item.Discount4,
+                item.Mrp, item.SaleRate1, item.SaleRate2, item.SaleRate3, item.SaleRate4);
         }
 
         await _stockEngine.RefreshLatestPurchaseRatesAsync(affectedRateProductIds);

@@ -31,6 +31,7 @@ public partial class ReportTelegramSettingsWindow : Window
         _settingsService.SaveSettings(new ReportTelegramSettings
         {
             BotToken = BotTokenTextBox.Text.Trim(),
+            ApiBaseUrl = _settingsService.GetSettings().ApiBaseUrl,
         });
 
         SettingsSaved = true;
@@ -47,6 +48,7 @@ public partial class ReportTelegramSettingsWindow : Window
         _settingsService.SaveSettings(new ReportTelegramSettings
         {
             BotToken = BotTokenTextBox.Text.Trim(),
+            ApiBaseUrl = _settingsService.GetSettings().ApiBaseUrl,
         });
 
         var target = ResolveTestTarget(TestChatIdTextBox.Text);
@@ -66,6 +68,7 @@ public partial class ReportTelegramSettingsWindow : Window
         _settingsService.SaveSettings(new ReportTelegramSettings
         {
             BotToken = BotTokenTextBox.Text.Trim(),
+            ApiBaseUrl = _settingsService.GetSettings().ApiBaseUrl,
         });
 
         var result = _telegramChatResolver.SyncContactsFromBot();

@@ -1,10 +1,14 @@
 using System;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Models;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services;
 using ObtaVex.Data;
+using ObtaVex.ViewModels;
 
 namespace ObtaVex.Windows
 {
@@ -13,13 +17,35 @@ namespace ObtaVex.Windows
         private readonly IDatabaseManager _databaseManager;
         private MasterDbContext? _masterContext;
         private FinancialYearService? _financialYearService;
+        private readonly StockTransferViewModel _viewModel;
 
         public StockTransferWindow()
         {
             InitializeComponent();
             _databaseManager = App.Services.GetRequiredService<IDatabaseManager>();
             InitializeDatabase();
+            _viewModel = new StockTransferViewModel(App.Services.GetRequiredService<ITransactionEngine>(),
+                App.Services.GetRequiredService<IDocumentSeriesService>(), _databaseManager);
+            DataContext = _viewModel;
+            using var ctx = _databaseManager.GetMasterContext();
+            ProductCombo.ItemsSource = ctx.Products.AsNoTracking().Where(p => p.IsActive).OrderBy(p => p.ItemName).ToList();
         }
+
+        private void ProductCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ProductCombo.SelectedItem is not Product product) return;
+            _viewModel.SetProduct(product);
+            using var ctx = _databaseManager.GetActiveYearContext();
+            FromBatchCombo.ItemsSource = ctx.StockBatches.AsNoTracking()
+                .Where(b => b.ProductId == product.Id && b.ClosingQty > 0).OrderBy(b => b.BatchNo).ToList();
+        }
+
+        private void FromBatchCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (FromBatchCombo.SelectedItem is StockBatch batch) _viewModel.SetFromBatch(batch);
+        }
+
+        private void ToBatchText_TextChanged(object sender, TextChangedEventArgs e) => _viewModel?.SetToBatchManual(ToBatchText.Text);
 
         private void InitializeDatabase()
         {

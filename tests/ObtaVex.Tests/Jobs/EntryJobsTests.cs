@@ -47,9 +47,11 @@ public sealed class EntryJobsTests
         Assert.Equal(purchase.NetTotal, purchasePostings.Where(p => p.PartyId == supplier).Sum(p => p.CreditAmount));
         Assert.Equal(purchasePostings.Sum(p => p.DebitAmount), purchasePostings.Sum(p => p.CreditAmount));
 
+        // The series the Sales Invoice screen preselects; its delete resyncs that series' counter.
+        var series = _services.GetRequiredService<ISalesEntryDataBridge>().GetSalesInvoiceSeries()[0].Id;
         var sale = new SalesInvoiceDto
         {
-            InvoiceDate = today, PartyId = customer,
+            InvoiceDate = today, PartyId = customer, DocumentSeriesId = series,
             Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = today.AddYears(2),
                 Qty = 4, Rate = 80, GSTRate = 12, Mrp = 100 }],
         };
@@ -75,7 +77,8 @@ public sealed class EntryJobsTests
     }
 
     // Jobs: SalesReturn (save: salable stock back, customer credited; delete: undone),
-    // PurchaseReturn (save: stock out to the supplier, supplier debited).
+    // PurchaseReturn (save: stock out to the supplier, supplier debited); CreditNote and DebitNote
+    // open these same windows from their own menu items.
     [Fact]
     public async Task SalesAndPurchaseReturn_SaveAndDelete_MoveStockAndLedger()
     {
@@ -225,9 +228,9 @@ public sealed class EntryJobsTests
     internal static async Task<(int Customer, int Supplier, int Product)> CreateMastersAsync(string tag)
     {
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
-        int? Group(string name) => master.LedgerAccountGroups.Where(g => g.Name == name).Select(g => (int?)g.Id).FirstOrDefault();
-        var customer = new Party { Code = $"C-{tag}", Name = $"Customer {tag}", LedgerAccountGroupId = Group("Sundry Debtors") };
-        var supplier = new Party { Code = $"S-{tag}", Name = $"Supplier {tag}", LedgerAccountGroupId = Group("Sundry Creditors") };
+        int? Group(string code) => master.LedgerAccountGroups.Where(g => g.Code == code).Select(g => (int?)g.Id).FirstOrDefault();
+        var customer = new Party { Code = $"C-{tag}", Name = $"Customer {tag}", LedgerAccountGroupId = Group("2000") }; // Sundry Debtors
+        var supplier = new Party { Code = $"S-{tag}", Name = $"Supplier {tag}", LedgerAccountGroupId = Group("1000") }; // Sundry Creditors
         var product = new Product { Code = $"I-{tag}", ItemName = $"Item {tag}", TaxId = master.Taxes.Where(t => t.Rate == 12m).Select(t => (int?)t.Id).FirstOrDefault() };
         master.AddRange(customer, supplier, product);
         await master.SaveChangesAsync();

@@ -402,6 +402,24 @@ public class DynamicTradeFact
     public int RouteId { get; set; }
     public int SalesmanId { get; set; }
     public decimal Taxable { get; set; }
+    public string Area { get; set; } = string.Empty;
+    public string Batch { get; set; } = string.Empty;
+    public string City { get; set; } = string.Empty;
+    public string Division { get; set; } = string.Empty;
+    public string Document { get; set; } = string.Empty;
+    public string Expiry { get; set; } = string.Empty;
+    public string GSTIN { get; set; } = string.Empty;
+    public string HSN { get; set; } = string.Empty;
+    public string ItemCategory { get; set; } = string.Empty;
+    public string ItemGroup { get; set; } = string.Empty;
+    public string MainCompany { get; set; } = string.Empty;
+    public string Pack { get; set; } = string.Empty;
+    public string Party { get; set; } = string.Empty;
+    public string PartyCode { get; set; } = string.Empty;
+    public string Product { get; set; } = string.Empty;
+    public string ProductCode { get; set; } = string.Empty;
+    public string Route { get; set; } = string.Empty;
+    public string Salesman { get; set; } = string.Empty;
 }
 
 /// <summary>

@@ -110,6 +110,9 @@ public class ReportTelegramSettings
 {
     public string BotToken { get; set; } = string.Empty;
 
+    /// <summary>Address of the Bot API server; the bot's calls go to {ApiBaseUrl}/bot{token}/{method}.</summary>
+    public string ApiBaseUrl { get; set; } = "https://api.telegram.org";
+
     public bool IsConfigured => !string.IsNullOrWhiteSpace(BotToken);
 }
 

@@ -49,9 +49,9 @@ namespace ObtaVex.Services.GSTReturns
                     var end = request.To.Date.AddDays(1).AddTicks(-1);
                     // Each return is computed only for the kinds that use it; skipped ones pass
                     // null to the builder.
-                    var gstr1 = request.Kind is GstReturnKind.Gstr1 or GstReturnKind.Gstr3B or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR1(request.From, end) : null;
-                    var gstr2 = request.Kind is GstReturnKind.Gstr2 or GstReturnKind.Gstr3B or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR2(request.From, end) : null;
-                    var gstr3b = request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR3B(request.From, end) : null;
+                    var gstr1 = request.Kind is GstReturnKind.Gstr1 or GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR1(request.From, end) : null;
+                    var gstr2 = request.Kind is GstReturnKind.Gstr2 or GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR2(request.From, end) : null;
+                    var gstr3b = request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR3B(request.From, end) : null;
                     var workspace = GstReturnWorkspaceBuilder.Build(request, gstr1, gstr2, gstr3b);
                     if (request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C)
                     {

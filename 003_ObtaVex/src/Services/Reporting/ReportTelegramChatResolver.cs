@@ -85,7 +85,7 @@ public sealed class ReportTelegramChatResolver : IReportTelegramChatResolver
 
         try
         {
-            var url = $"https://api.telegram.org/bot{settings.BotToken}/getUpdates";
+            var url = $"{settings.ApiBaseUrl.TrimEnd('/')}/bot{settings.BotToken}/getUpdates";
             // Calls block on the async result, so the caller waits for the whole HTTP round trip.
             var response = HttpClient.GetAsync(url).GetAwaiter().GetResult();
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -160,7 +160,7 @@ public sealed class ReportTelegramChatResolver : IReportTelegramChatResolver
 
         try
         {
-            var url = $"https://api.telegram.org/bot{settings.BotToken}/getChat?chat_id=@{Uri.EscapeDataString(handle)}";
+            var url = $"{settings.ApiBaseUrl.TrimEnd('/')}/bot{settings.BotToken}/getChat?chat_id=@{Uri.EscapeDataString(handle)}";
             var response = HttpClient.GetAsync(url).GetAwaiter().GetResult();
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode)

@@ -48,7 +48,7 @@ public sealed class ReportTelegramService : IReportTelegramService
             // The whole file is read into memory and sent under its own file name.
             form.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "document", Path.GetFileName(filePath));
 
-            var url = $"https://api.telegram.org/bot{settings.BotToken}/sendDocument";
+            var url = $"{settings.ApiBaseUrl.TrimEnd('/')}/bot{settings.BotToken}/sendDocument";
             var response = HttpClient.PostAsync(url, form).GetAwaiter().GetResult();
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
@@ -87,7 +87,7 @@ public sealed class ReportTelegramService : IReportTelegramService
             form.Add(new StringContent(chatId.Trim()), "chat_id");
             form.Add(new StringContent(text), "text");
 
-            var url = $"https://api.telegram.org/bot{settings.BotToken}/sendMessage";
+            var url = $"{settings.ApiBaseUrl.TrimEnd('/')}/bot{settings.BotToken}/sendMessage";
             var response = HttpClient.PostAsync(url, form).GetAwaiter().GetResult();
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 

@@ -24,7 +24,8 @@ public sealed class ReportTelegramSettingsService : IReportTelegramSettingsServi
     {
         return new ReportTelegramSettings
         {
-            BotToken = _settings.BotToken
+            BotToken = _settings.BotToken,
+            ApiBaseUrl = _settings.ApiBaseUrl
         };
     }
 
@@ -32,7 +33,8 @@ public sealed class ReportTelegramSettingsService : IReportTelegramSettingsServi
     {
         _settings = new ReportTelegramSettings
         {
-            BotToken = settings.BotToken?.Trim() ?? string.Empty
+            BotToken = settings.BotToken?.Trim() ?? string.Empty,
+            ApiBaseUrl = string.IsNullOrWhiteSpace(settings.ApiBaseUrl) ? new ReportTelegramSettings().ApiBaseUrl : settings.ApiBaseUrl.Trim()
         };
         Persist();
     }

@@ -1,0 +1,362 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Services;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.Services.Reporting;
+
+namespace ObtaVex.ServiceHost;
+
+/// <summary>
+/// Provider-API mode of the e-Invoice cycle. Pending GenerateEInvoice / CancelEInvoice queue rows
+/// are sent to the WhiteBooks provider of the saved WhiteBooks settings (the active profile; the
+/// ServiceHost API base URL and GSTIN override it when set). The IRN and acknowledgement that come
+/// back are written onto the invoice and the row; a transient failure puts the row back in the
+/// queue until the policy's retry count is used up.
+/// </summary>
+internal sealed class WhiteBooksProviderAgent
+{
+    private readonly EInvoiceAutomationSettings _settings;
+    private readonly string _workerId =
+        $"{Environment.MachineName}:{Environment.ProcessId}:{Guid.NewGuid():N}";
+
+    public WhiteBooksProviderAgent(EInvoiceAutomationSettings settings)
+    {
+        _settings = settings;
+    }
+
+    public async Task<string> RunOnceAsync(EInvoiceProcessOptions options, CancellationToken cancellationToken)
+    {
+        if (!options.ProcessEInvoice || options.ImportResponsesOnly)
+        {
+            return "e-Invoice WhiteBooks: no e-Invoice work requested.";
+        }
+
+        HeadlessReportServiceBootstrap.EnsureInitialized();
+        var runtime = new WhiteBooksProviderSettingsService().LoadForServiceHost();
+        var profile = runtime.Profile;
+        var policy = runtime.Settings.Operations;
+        var baseUrl = (string.IsNullOrWhiteSpace(_settings.ApiBaseUrl) ? profile.BaseUrl : _settings.ApiBaseUrl)
+            .Trim().TrimEnd('/');
+        var gstin = string.IsNullOrWhiteSpace(_settings.Gstin) ? profile.Gstin : _settings.Gstin.Trim();
+
+        var db = HeadlessReportServiceBootstrap.GetRequiredService<IDatabaseManager>();
+        var firm = HeadlessReportServiceBootstrap.GetRequiredService<IFirmContextService>();
+        var builder = new EInvoiceJsonService(db, firm, _settings.EnforceThirtyDayReportingLimit);
+
+        await using var year = db.GetActiveYearContext();
+        var now = DateTime.UtcNow;
+        var selected = options.OutboxIds?.ToHashSet();
+        var query = year.GstComplianceOutbox
+            .Where(x => x.Operation == "GenerateEInvoice" || x.Operation == "CancelEInvoice")
+            .Where(x => x.Status == "Pending" || x.Status == "Processing" && x.LockedUntilUtc < now
+                || selected != null && (x.Status == "Failed" || x.Status == "ValidationFailed"))
+            .Where(x => x.NextAttemptUtc == null || x.NextAttemptUtc <= now);
+        if (selected != null)
+        {
+            query = query.Where(x => selected.Contains(x.Id));
+        }
+
+        var work = await query.OrderBy(x => x.CreatedUtc)
+            .Take(selected?.Count ?? policy.BatchSize)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        if (work.Count == 0)
+        {
+            return "e-Invoice WhiteBooks: no pending e-Invoice work.";
+        }
+
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(policy.TimeoutSeconds) };
+        // Every call carries the Authentication parameters of the e-Invoice rules as headers; the
+        // token from the authentication call is added for the document calls.
+        var headers = runtime.Settings.EInvoiceParameters
+            .Where(rule => rule.Category == "Authentication" || rule.ApiParameter == "irp")
+            .ToDictionary(rule => rule.ApiParameter, rule => ResolveParameter(rule, runtime, gstin));
+        var auth = await SendAsync(http, HttpMethod.Get, baseUrl + profile.EInvoiceAuthenticationPath, headers, null, cancellationToken)
+            .ConfigureAwait(false);
+        var token = auth.IsSuccess ? ReadData(auth.Body, "AuthToken") : null;
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            // Nothing was sent for the documents, so the rows stay as they are for the next cycle.
+            var authMessage = $"e-Invoice WhiteBooks authentication failed: {auth.ErrorCode} {auth.Message}".TrimEnd();
+            ServiceHostLog.Warn(authMessage);
+            return authMessage;
+        }
+
+        headers["auth-token"] = token;
+        int generated = 0, cancelled = 0, retrying = 0, failed = 0;
+        foreach (var item in work)
+        {
+            item.Status = "Processing";
+            item.LockedBy = _workerId;
+            item.LockedUntilUtc = now.AddMinutes(10);
+            item.AttemptCount++;
+            var isCancel = item.Operation == "CancelEInvoice";
+            var invoice = await year.SalesInvoices.FirstOrDefaultAsync(x => x.Id == item.DocumentId, cancellationToken)
+                .ConfigureAwait(false);
+            if (invoice == null)
+            {
+                Fail(item, null, "document", $"Sales invoice {item.DocumentId} was not found.", isCancel);
+                failed++;
+                await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+
+            invoice.EInvoiceAttemptCount++;
+            string? json;
+            if (isCancel)
+            {
+                json = string.IsNullOrWhiteSpace(item.RequestJson) ? null : item.RequestJson;
+                if (json == null)
+                {
+                    Fail(item, invoice, "validation", $"Queued {item.Operation} work #{item.Id} carries no request JSON.", true);
+                }
+            }
+            else
+            {
+                var build = await builder.BuildSalesInvoiceAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
+                json = build.IsValid ? build.Json : null;
+                if (json == null)
+                {
+                    Fail(item, invoice, "validation",
+                        build.Errors.Count == 0 ? "Validation failed." : string.Join("; ", build.Errors), false);
+                }
+            }
+
+            if (json == null)
+            {
+                failed++;
+                await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                continue;
+            }
+
+            var path = isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
+            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, headers, json, cancellationToken)
+                .ConfigureAwait(false);
+            if (result.IsSuccess)
+            {
+                var irn = ReadData(result.Body, "Irn");
+                if (isCancel)
+                {
+                    invoice.EInvoiceStatus = "Cancelled";
+                    item.ProviderTransactionId = irn ?? invoice.Irn;
+                    cancelled++;
+                }
+                else
+                {
+                    invoice.Irn = irn;
+                    invoice.AckNo = ReadData(result.Body, "AckNo");
+                    invoice.AckDate = ParseProviderDate(ReadData(result.Body, "AckDt"));
+                    invoice.EInvoiceSignedInvoice = ReadData(result.Body, "SignedInvoice");
+                    invoice.EInvoiceSignedQr = ReadData(result.Body, "SignedQRCode");
+                    invoice.EInvoiceStatus = "Completed";
+                    var ewayBillNo = ReadData(result.Body, "EwbNo");
+                    if (!string.IsNullOrWhiteSpace(ewayBillNo))
+                    {
+                        invoice.EwayBillNo = ewayBillNo;
+                        invoice.EwayBillDate = ParseProviderDate(ReadData(result.Body, "EwbDt")) ?? invoice.EwayBillDate;
+                        invoice.EwayValidUpto = ParseProviderDate(ReadData(result.Body, "EwbValidTill")) ?? invoice.EwayValidUpto;
+                        invoice.EwayBillStatus = "Completed";
+                    }
+
+                    item.ProviderTransactionId = irn;
+                    generated++;
+                }
+
+                invoice.EInvoiceError = null;
+                item.Status = "Completed";
+                item.CompletedUtc = DateTime.UtcNow;
+                item.NextAttemptUtc = null;
+                item.LastErrorCode = null;
+                item.LastErrorMessage = null;
+                item.LockedBy = null;
+                item.LockedUntilUtc = null;
+            }
+            else if (result.IsTransient && item.AttemptCount <= policy.MaxRetryCount)
+            {
+                // Retries are counted by the row's attempts: the first try plus MaxRetryCount more.
+                item.Status = "Pending";
+                item.NextAttemptUtc = DateTime.UtcNow.AddSeconds(policy.RetryDelaySeconds);
+                item.LastErrorCode = result.ErrorCode;
+                item.LastErrorMessage = (result.Message ?? string.Empty).Truncate(2000);
+                item.LockedBy = null;
+                item.LockedUntilUtc = null;
+                invoice.EInvoiceError = $"{result.ErrorCode}: {result.Message}".Truncate(500);
+                retrying++;
+            }
+            else
+            {
+                Fail(item, invoice, result.ErrorCode, result.Message ?? "The provider refused the request.", isCancel);
+                failed++;
+            }
+
+            await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        }
+
+        var summary = $"e-Invoice WhiteBooks: IRN generated={generated}, cancelled={cancelled}, retry pending={retrying}, failed={failed}";
+        ServiceHostLog.Info(summary);
+        return summary;
+    }
+
+    private static void Fail(GstComplianceOutbox item, SalesInvoice? invoice, string? code, string message, bool isCancel)
+    {
+        item.Status = "Failed";
+        item.LastErrorCode = code;
+        item.LastErrorMessage = message.Truncate(2000);
+        item.LockedBy = null;
+        item.LockedUntilUtc = null;
+        if (invoice == null)
+        {
+            return;
+        }
+
+        invoice.EInvoiceStatus = isCancel ? "CancellationFailed" : "Failed";
+        invoice.EInvoiceError = $"{code}: {message}".Truncate(500);
+    }
+
+    private static string ResolveParameter(
+        WhiteBooksParameterRule rule,
+        WhiteBooksProviderRuntimeConfiguration runtime,
+        string gstin)
+    {
+        var credentials = runtime.Credentials;
+        return rule.Source switch
+        {
+            "Credentials.RegisteredEmail" => credentials.RegisteredEmail,
+            "Credentials.Username" => credentials.Username,
+            "Credentials.Password" => credentials.Password,
+            "Credentials.ClientId" => credentials.ClientId,
+            "Credentials.ClientSecret" => credentials.ClientSecret,
+            "Profile.Gstin" => gstin,
+            "Profile.EInvoiceIpAddress" => runtime.Profile.ResolveEInvoiceIpAddress(),
+            _ when rule.ApiParameter == "irp" && !string.IsNullOrWhiteSpace(runtime.Profile.Irp) => runtime.Profile.Irp,
+            _ => rule.DefaultValue
+        };
+    }
+
+    /// <summary>
+    /// Network failures, timeouts, 408, 429 and 5xx answers are transient. Any other answer counts
+    /// only when its status_cd is "1"; otherwise its error list (status_desc) is the failure.
+    /// </summary>
+    private static async Task<WhiteBooksApiResult> SendAsync(
+        HttpClient http,
+        HttpMethod method,
+        string url,
+        IReadOnlyDictionary<string, string> headers,
+        string? json,
+        CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        foreach (var (name, value) in headers)
+        {
+            request.Headers.TryAddWithoutValidation(name, value ?? string.Empty);
+        }
+
+        if (json != null)
+        {
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        }
+
+        HttpResponseMessage response;
+        try
+        {
+            response = await http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return new WhiteBooksApiResult(false, true, 0, null, "network", ex.Message);
+        }
+
+        using (response)
+        {
+            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            var code = (int)response.StatusCode;
+            if (code is 408 or 429 || code >= 500)
+            {
+                return new WhiteBooksApiResult(false, true, response.StatusCode, body, code.ToString(CultureInfo.InvariantCulture),
+                    $"Provider answered HTTP {code}.");
+            }
+
+            try
+            {
+                using var doc = JsonDocument.Parse(body);
+                var root = doc.RootElement;
+                var status = root.TryGetProperty("status_cd", out var statusCode) ? statusCode.ToString() : null;
+                if (response.IsSuccessStatusCode && status == "1")
+                {
+                    return new WhiteBooksApiResult(true, false, response.StatusCode, body, null, null);
+                }
+
+                var (errorCode, message) = ReadErrors(root.TryGetProperty("status_desc", out var desc) ? desc.ToString() : null);
+                return new WhiteBooksApiResult(false, false, response.StatusCode, body,
+                    errorCode ?? code.ToString(CultureInfo.InvariantCulture), message ?? $"Provider answered HTTP {code}.");
+            }
+            catch (JsonException)
+            {
+                return new WhiteBooksApiResult(false, false, response.StatusCode, body, code.ToString(CultureInfo.InvariantCulture),
+                    $"Provider answered HTTP {code} without JSON.");
+            }
+        }
+    }
+
+    /// <summary>
+    /// status_desc is either plain text or a JSON list of {ErrorCode, ErrorMessage}; codes are
+    /// joined with commas and messages with " | ".
+    /// </summary>
+    private static (string? Code, string? Message) ReadErrors(string? description)
+    {
+        if (string.IsNullOrWhiteSpace(description) || !description.TrimStart().StartsWith('['))
+        {
+            return (null, description);
+        }
+
+        using var doc = JsonDocument.Parse(description);
+        var codes = new List<string>();
+        var messages = new List<string>();
+        foreach (var item in doc.RootElement.EnumerateArray())
+        {
+            if (item.TryGetProperty("ErrorCode", out var code))
+            {
+                codes.Add(code.ToString());
+            }
+
+            if (item.TryGetProperty("ErrorMessage", out var message))
+            {
+                messages.Add(message.ToString());
+            }
+        }
+
+        return (codes.Count == 0 ? null : string.Join(",", codes).Truncate(100),
+            messages.Count == 0 ? null : string.Join(" | ", messages));
+    }
+
+    private static string? ReadData(string? body, string name)
+    {
+        if (string.IsNullOrWhiteSpace(body))
+        {
+            return null;
+        }
+
+        using var doc = JsonDocument.Parse(body);
+        if (!doc.RootElement.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object
+            || !data.TryGetProperty(name, out var value) || value.ValueKind == JsonValueKind.Null)
+        {
+            return null;
+        }
+
+        return value.ValueKind == JsonValueKind.String ? value.GetString() : value.ToString();
+    }
+
+    private static DateTime? ParseProviderDate(string? value)
+    {
+        return DateTime.TryParseExact(value, new[] { "yyyy-MM-dd HH:mm:ss", "dd/MM/yyyy hh:mm:ss tt", "dd/MM/yyyy HH:mm:ss" },
+            CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)
+            ? parsed
+            : null;
+    }
+}

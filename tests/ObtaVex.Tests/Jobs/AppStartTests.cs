@@ -1,0 +1,82 @@
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using ObtaVex.Data;
+using ObtaVex.Tests.Data;
+using Xunit;
+
+namespace ObtaVex.Tests.Jobs;
+
+/// <summary>003's start (issue 8): App's service registrations and MainWindow's menu.</summary>
+[Collection("PostgreSQL")]
+public sealed class AppStartTests
+{
+    private readonly BootstrappedDatabase _database;
+
+    public AppStartTests(BootstrappedDatabase database) => _database = database;
+
+    // App.ConfigureServices: every service App registers is built from the container on the bootstrapped
+    // database. Without the WPF runtime (tests) the services that draw or navigate with WPF cannot load:
+    // the bill export/e-mail/WhatsApp/Telegram services (built on the WPF-only TransactionBillPrintService
+    // that App adds through the callback) and the MDI navigation; those are named, and nothing else may fail.
+    [Fact]
+    public void AppServiceRegistrations_EveryRegisteredServiceResolves()
+    {
+        _ = _database.Services; // App's start-up steps have run on this database
+        IServiceCollection? registrations = null;
+        var provider = AppServiceRegistrations.ConfigureServices(
+            YearDbContextFactory.CreateMasterOptions(), YearDbContextFactory.CreateOptions(), s => registrations = s);
+
+        var failures = new List<string>();
+        var wpfOnly = new List<string>();
+        foreach (var serviceType in registrations!.Select(d => d.ServiceType).Distinct())
+        {
+            try { Assert.NotNull(provider.GetRequiredService(serviceType)); }
+            catch (Exception ex) when (ex.GetBaseException() is FileNotFoundException { FileName: { } file }
+                                       && (file.StartsWith("Presentation") || file.StartsWith("WindowsBase")))
+            { wpfOnly.Add(serviceType.Name); }
+            catch (Exception ex) { failures.Add($"{serviceType.FullName}: {ex.GetBaseException().Message}"); }
+        }
+
+        Assert.True(registrations.Count > 90, registrations.Count.ToString());
+        Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
+        Assert.Equal(["INavigationService", "TransactionBillEmailService", "TransactionBillExportService",
+            "TransactionBillTelegramService", "TransactionBillWhatsAppService"], wpfOnly.Order());
+        (provider as IDisposable)?.Dispose();
+    }
+
+    // Jobs: About, Calculator, CascadeWindows, TileHorizontal, TileVertical, CloseAllWindows, Exit,
+    // MainToolbarButton, KeyboardShortcuts (a fixed list in its window), MenuSearch (its catalog is the WPF
+    // menu itself): jobs that are only a window, each a menu item whose handler exists; and every *_Click
+    // handler in MainWindow*.cs is a menu item in MainWindow.xaml and every Click= there has its handler.
+    [Fact]
+    public void MainWindowMenu_HoldsAMenuItemForEveryClickHandler()
+    {
+        var src = Path.Combine(RepoRoot(), "003_ObtaVex", "src");
+        var handlers = Directory.GetFiles(src, "MainWindow*.cs")
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"void\s+(\w+_Click)\s*\("))
+            .Select(m => m.Groups[1].Value).ToHashSet();
+        var xaml = File.ReadAllText(Path.Combine(src, "MainWindow.xaml"));
+        var menuClicks = Regex.Matches(xaml, @"<MenuItem\b[^>]*?\bClick=""(\w+)""")
+            .Select(m => m.Groups[1].Value).ToHashSet();
+        var allClicks = Regex.Matches(xaml, @"\bClick=""(\w+)""").Select(m => m.Groups[1].Value).ToHashSet();
+
+        Assert.True(handlers.Count > 200);
+        Assert.Empty(handlers.Except(menuClicks));
+        Assert.Empty(allClicks.Except(handlers));
+        foreach (var job in new[] { "About", "Calculator", "CascadeWindows", "TileHorizontal", "TileVertical",
+                     "CloseAllWindows", "Exit", "MainToolbarButton", "KeyboardShortcuts", "MenuSearch" })
+            Assert.Contains(job + "_Click", menuClicks);
+    }
+
+    private static string RepoRoot([CallerFilePath] string sourceFile = "")
+    {
+        foreach (var start in new[] { Path.GetDirectoryName(sourceFile), AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+        {
+            for (var dir = start is null ? null : new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "ObtaVex.sln")))
+                    return dir.FullName;
+        }
+        throw new DirectoryNotFoundException("ObtaVex.sln not found above the tests.");
+    }
+}

@@ -1,0 +1,208 @@
+using System.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Services;
+using ObtaVex.Services.GSTReturns;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.Tests.Data;
+using Xunit;
+
+namespace ObtaVex.Tests.Jobs;
+
+/// <summary>
+/// GST (jobs.md, part 003): the GST return screen's workspace and exports (GstReturnWorkspaceSource, as
+/// GstReturnFilingWindow loads it), GSTR-2B reconciliation, the compliance calendar, the WhiteBooks
+/// provider settings rule and the e-Invoice / e-Way Bill JSON of a saved sales invoice.
+/// </summary>
+[Collection("PostgreSQL")]
+public sealed class GstJobsTests
+{
+    private const string FirmGstin = "27AABCU9603R1ZN", CustomerGstin = "27AAPFU0939F1ZV", SupplierGstin = "27AAACS1234A1Z2";
+    private readonly IServiceProvider _services;
+
+    public GstJobsTests(BootstrappedDatabase database) => _services = database.Services;
+
+    // Jobs: GSTR1, GSTR2, GSTR3B, GSTR4Quarterly, GSTR4Annual, GSTR9 (books workspace of the saved sale and
+    // purchase, the books workpaper and the JSON exports; the official Excel exports fill the government
+    // templates under Config/GST/Templates, which are not shipped), GstComplianceCalendar (GSTR-1 due the
+    // 11th and GSTR-3B the 20th of the next month).
+    [Fact]
+    public async Task GstReturns_CarryTheSavedSaleAndPurchase_AndExport()
+    {
+        var d = await SaveRegisteredDocumentsAsync("GR");
+        var source = GstReturnWorkspaceSource.Create();
+        Assert.Equal(FirmGstin, source.Gstin);
+        var year = source.Years.Single(y => y.FinancialYearId == source.ActiveYearId);
+        var monthIndex = (DateTime.Today.Month + 8) % 12;
+        GstReturnRequest Request(GstReturnKind kind, GstReturnPeriodMode mode, int index)
+        {
+            var (from, to) = GstReturnPeriod.Resolve(year.StartYear, mode, index);
+            return new GstReturnRequest(kind, year.FinancialYearId, year.StartYear, from, to);
+        }
+
+        var gstr1 = await source.Load(Request(GstReturnKind.Gstr1, GstReturnPeriodMode.Monthly, monthIndex));
+        Assert.True(Holds(gstr1, d.InvoiceNo), "GSTR-1 lacks the saved B2B invoice");
+        Assert.Contains(gstr1.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo && r.GSTIN == CustomerGstin && r.InvoiceValue == 392m);
+        var gstr2 = await source.Load(Request(GstReturnKind.Gstr2, GstReturnPeriodMode.Monthly, monthIndex));
+        Assert.True(Holds(gstr2, SupplierGstin), "GSTR-2 lacks the saved purchase");
+        var gstr3b = await source.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex));
+        Assert.True(Holds(gstr3b, d.Supplier), "GSTR-3B supplier purchases lack the saved purchase");
+        Assert.True(gstr3b.Gstr3B!.OutwardSupplies.TaxableValue >= 350m);
+        var quarterly = await source.Load(Request(GstReturnKind.Gstr4Quarterly, GstReturnPeriodMode.Quarterly, monthIndex / 3));
+        Assert.True(Holds(quarterly, SupplierGstin), "GSTR-4 quarterly lacks the saved purchase");
+        var gstr9 = await source.Load(Request(GstReturnKind.Gstr9, GstReturnPeriodMode.Annual, 0));
+        Assert.True(Holds(gstr9, SupplierGstin), "GSTR-9 lacks the saved purchase");
+        Assert.Contains(gstr9.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo);
+        var gstr4 = await source.Load(Request(GstReturnKind.Gstr4Annual, GstReturnPeriodMode.Annual, 0));
+        Assert.True(Holds(gstr4, SupplierGstin), "GSTR-4 annual lacks the saved purchase");
+
+        var dir = Directory.CreateTempSubdirectory("gst-jobs-").FullName;
+        try
+        {
+            gstr1.ExportWorkbook(Path.Combine(dir, "gstr1-workpaper.xlsx"), source.Gstin, source.FirmName);
+            using (var book = new ClosedXML.Excel.XLWorkbook(Path.Combine(dir, "gstr1-workpaper.xlsx")))
+                Assert.Contains(book.Worksheets.SelectMany(w => w.CellsUsed()), c => c.GetString() == d.InvoiceNo);
+            await source.Export.ExportGstr1JsonAsync(gstr1.Gstr1!, Path.Combine(dir, "gstr1.json"), source.Gstin);
+            Assert.Contains(d.InvoiceNo, await File.ReadAllTextAsync(Path.Combine(dir, "gstr1.json")));
+            await source.Export.ExportGstr3BJsonAsync(gstr3b.Gstr3B!, Path.Combine(dir, "gstr3b.json"), source.Gstin);
+            Assert.Contains(FirmGstin, await File.ReadAllTextAsync(Path.Combine(dir, "gstr3b.json")));
+            gstr2.ExportWorkbook(Path.Combine(dir, "gstr2.xlsx"), source.Gstin, source.FirmName);
+            using (var book = new ClosedXML.Excel.XLWorkbook(Path.Combine(dir, "gstr2.xlsx")))
+                Assert.Contains(book.Worksheets.SelectMany(w => w.CellsUsed()), c => c.GetString() == SupplierGstin);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+
+        var firm = _services.GetRequiredService<IFirmContextService>().GetActiveFirm()!;
+        var calendar = new GstComplianceCalendarService();
+        var entries = calendar.Build(firm, calendar.GetFirmSettings(calendar.Load(), firm), DateTime.Today, 12);
+        var next = DateTime.Today.AddMonths(1);
+        Assert.Contains(entries, e => e.ReturnName == "GSTR-1" && e.DueDate == new DateTime(next.Year, next.Month, 11));
+        Assert.Contains(entries, e => e.ReturnName == "GSTR-3B" && e.DueDate == new DateTime(next.Year, next.Month, 20));
+    }
+
+    // Jobs: GSTR2BReconciliation (a portal GSTR-2B file naming the saved purchase is matched, another
+    // document is portal-only), WhiteBooksProviderSettings (refused to a user who is not SuperAdmin).
+    [Fact]
+    public async Task Gstr2BReconciliation_MatchesThePortalFile_AndWhiteBooksSettingsNeedSuperAdmin()
+    {
+        var d = await SaveRegisteredDocumentsAsync("GB");
+        var file = Path.Combine(Path.GetTempPath(), $"gstr2b-{Guid.NewGuid():N}.json");
+        var date = DateTime.Today.ToString("dd-MM-yyyy");
+        await File.WriteAllTextAsync(file, System.Text.Json.JsonSerializer.Serialize(new
+        {
+            data = new
+            {
+                rtnprd = DateTime.Today.ToString("MMyyyy"),
+                docdata = new
+                {
+                    b2b = new[] { new { ctin = SupplierGstin, inv = new[]
+                    {
+                        new { inum = d.PurchaseNo, dt = date, val = d.PurchaseNet, txval = 920m, cgst = 55.2m, sgst = 55.2m, igst = 0m },
+                        new { inum = "GB-ONLY-9", dt = date, val = 500m, txval = 446.43m, cgst = 26.79m, sgst = 26.78m, igst = 0m },
+                    } } },
+                },
+            },
+        }));
+        try
+        {
+            var result = await new Gstr2BReconciliationService(_services.GetRequiredService<IDatabaseManager>())
+                .ReconcileAsync(file, DateTime.Today, DateTime.Today);
+            Assert.Contains(result.Rows, r => r.InvoiceNo == d.PurchaseNo && r.Status == "Matched");
+            Assert.Contains(result.Rows, r => r.InvoiceNo == "GB-ONLY-9" && r.Status == "PortalOnly");
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+
+        var session = _services.GetRequiredService<UserSessionContext>();
+        Assert.False(session.IsSuperAdmin);
+        var settings = _services.GetRequiredService<WhiteBooksProviderSettingsService>();
+        Assert.Throws<UnauthorizedAccessException>(() => settings.Save(WhiteBooksProviderSettings.CreateDefault(), new WhiteBooksCredentialBundle(), session));
+    }
+
+    // Jobs: e-Invoice / e-Way Bill JSON export from a saved sales invoice (the IRP JSON and the portal
+    // bulk e-Way JSON carry both GSTINs, the item's HSN and quantity and the invoice value).
+    [Fact]
+    public async Task SavedSalesInvoice_BuildsEInvoiceAndEWayBillJson()
+    {
+        var d = await SaveRegisteredDocumentsAsync("GE");
+        var manager = _services.GetRequiredService<IDatabaseManager>();
+        var firm = _services.GetRequiredService<IFirmContextService>();
+        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
+        {
+            // The e-Way part A as the e-Way Bill screen records it on the invoice.
+            await year.SalesInvoices.Where(i => i.Id == d.InvoiceId).ExecuteUpdateAsync(s => s
+                .SetProperty(i => i.EwayVehicleNo, "MH01AB1234").SetProperty(i => i.EwayDistanceKm, 12));
+        }
+
+        var einvoice = await new EInvoiceJsonService(manager, firm).BuildSalesInvoiceAsync(d.InvoiceId);
+        Assert.True(einvoice.IsValid, string.Join("; ", einvoice.Errors));
+        foreach (var text in new[] { FirmGstin, CustomerGstin, "30049099", d.InvoiceNo, "392" })
+            Assert.Contains(text, einvoice.Json);
+
+        var eway = await new EWayBillJsonService(manager, firm).BuildPortalBulkUploadAsync(d.InvoiceId);
+        Assert.True(eway.IsValid, string.Join("; ", eway.Errors));
+        foreach (var text in new[] { FirmGstin, CustomerGstin, "30049099", d.InvoiceNo, "392" })
+            Assert.Contains(text, eway.Json);
+    }
+
+    private sealed record Registered(string InvoiceNo, int InvoiceId, string Supplier, string PurchaseNo, decimal PurchaseNet);
+
+    /// <summary>
+    /// The report documents of <see cref="ReportFamiliesJobsTests.SaveDocumentsAsync"/> with GSTINs, addresses and a
+    /// state on the firm, customer and supplier and an HSN on the product, all set before the bills are saved.
+    /// </summary>
+    private async Task<Registered> SaveRegisteredDocumentsAsync(string tag)
+    {
+        await JobServices.SignInAsync(_services);
+        var masters = _services.GetRequiredService<IMasterModule>();
+        int stateId;
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            var state = await master.States.FirstOrDefaultAsync(s => s.GSTCode == "27");
+            if (state is null)
+            {
+                state = new State { Code = "MH27", Name = "Maharashtra", GSTCode = "27" };
+                master.States.Add(state);
+                await master.SaveChangesAsync();
+            }
+            if (!await master.HSNs.AnyAsync(h => h.Code == "30049099"))
+            {
+                master.HSNs.Add(new HSN { Code = "30049099", Description = "Medicaments" });
+                await master.SaveChangesAsync();
+            }
+            var firm = (await masters.GetAllActiveAsync<MainFirm>()).FirstOrDefault()
+                       ?? await masters.CreateAsync(new MainFirm { Code = "JT", Name = "Jobs Test Pharma" });
+            firm.GSTNo = FirmGstin;
+            firm.AddressLine1 = "1 Market Road";
+            firm.Pin = "400001";
+            firm.StateId = state.Id;
+            await masters.UpdateAsync(firm);
+            _services.GetRequiredService<IFirmContextService>().InvalidateCache();
+            stateId = state.Id;
+        }
+
+        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, tag, async master =>
+        {
+            var hsn = await master.HSNs.Where(h => h.Code == "30049099").Select(h => h.Id).FirstAsync();
+            await master.Parties.Where(p => p.Code == $"C-{tag}").ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, CustomerGstin)
+                .SetProperty(p => p.AddressLine1, "2 Station Road").SetProperty(p => p.PinCode, "400002").SetProperty(p => p.StateId, stateId));
+            await master.Parties.Where(p => p.Code == $"S-{tag}").ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, SupplierGstin)
+                .SetProperty(p => p.AddressLine1, "3 Depot Lane").SetProperty(p => p.PinCode, "400003").SetProperty(p => p.StateId, stateId));
+            await master.Products.Where(p => p.Code == $"I-{tag}").ExecuteUpdateAsync(s => s.SetProperty(p => p.HSNId, hsn));
+        });
+        await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
+        var purchase = await year.PurchaseInvoices.AsNoTracking().SingleAsync(p => p.PartyId == d.SupplierId);
+        return new Registered(d.InvoiceNo, d.InvoiceId, d.Supplier, purchase.InvoiceNo, purchase.NetTotal);
+    }
+
+    /// <summary>Any cell of any section of the return's workspace shows the text.</summary>
+    private static bool Holds(GstReturnWorkspace workspace, string text) =>
+        workspace.Sections.Any(s => s.Table.Rows.Cast<DataRow>().Any(r => r.ItemArray.Any(v => v?.ToString() == text)));
+}

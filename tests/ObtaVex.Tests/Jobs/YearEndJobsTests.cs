@@ -1,0 +1,128 @@
+using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
+using ObtaVex.Services;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.Tests.Data;
+using Xunit;
+
+namespace ObtaVex.Tests.Jobs;
+
+/// <summary>
+/// Year end and the financial year master (jobs.md, part 003) on a database of their own: the close
+/// rewrites every stock batch and makes the next year the active one, which the other tests on the
+/// shared database rely on. The class stays in the "PostgreSQL" collection so nothing runs beside it
+/// while the connection points elsewhere.
+/// </summary>
+[Collection("PostgreSQL")]
+public sealed class YearEndJobsTests
+{
+    private const string ConnectionVariable = "PHARMA_DB_CONNECTION";
+    private readonly BootstrappedDatabase _shared;
+
+    public YearEndJobsTests(BootstrappedDatabase database) => _shared = database;
+
+    // Jobs: FinancialYearMaster (a new year saved in the master is provisioned (its year context opens, empty) and listed;
+    // the active year stays), YearEndProcess (closing the active year opens the next one as active, the old
+    // one read-only; closing stock becomes the new year's opening; party balances become opening balances).
+    [Fact]
+    public async Task FinancialYearMasterAndYearEnd_OnOwnDatabase_CarryStockAndBalancesIntoNewActiveYear()
+    {
+        var sharedServices = _shared.Services;
+        var previousConnection = Environment.GetEnvironmentVariable(ConnectionVariable);
+        var server = new NpgsqlConnectionStringBuilder(previousConnection) { Database = "postgres" }.ConnectionString;
+        var databaseName = "obtavex_test_ye_" + Guid.NewGuid().ToString("N")[..12];
+        try
+        {
+            Environment.SetEnvironmentVariable(ConnectionVariable,
+                new NpgsqlConnectionStringBuilder(previousConnection) { Database = databaseName }.ConnectionString);
+            // The schema upgraders remember in a static field, for no database in particular, that they ran;
+            // forget it so the bootstrap brings this database to the same schema as the shared one.
+            foreach (var upgrader in new[] { typeof(MasterDatabaseSchemaUpgrader), typeof(TransactionDatabaseSchemaUpgrader) })
+                upgrader.GetField("_appliedVersionInSession", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, -1);
+            await BootstrappedDatabase.BootstrapAsync();
+            var services = JobServices.Start();
+            await JobServices.SignInAsync(services);
+            var db = services.GetRequiredService<IDatabaseManager>();
+            var closing = db.GetAvailableYears().Single(y => y.IsActive);
+
+            // Financial Year Master: New proposes the year before the earliest one; Save stores it and
+            // provisions its year (SaveFinancialYearsAsync); the active year is left as it was.
+            var prior = new FinancialYear
+            {
+                Name = $"{closing.StartYear - 1}-{closing.StartYear}", StartYear = closing.StartYear - 1, EndYear = closing.StartYear,
+                StartDate = new DateTime(closing.StartYear - 1, 4, 1), EndDate = new DateTime(closing.StartYear, 3, 31),
+            };
+            await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            {
+                master.FinancialYears.Add(prior);
+                await master.SaveChangesAsync();
+            }
+            await db.CreateYearDatabase(prior.StartYear, prior.EndYear);
+            db.InvalidateYearsCache();
+            Assert.Contains(db.GetAvailableYears(), y => y.FinancialYearId == prior.Id && !y.IsActive);
+            Assert.Equal(closing.FinancialYearId, db.ActiveFinancialYearId);
+            await using (var priorYear = db.GetYearContext(prior.StartYear, prior.EndYear))
+                Assert.False(await priorYear.SalesInvoices.AnyAsync());
+
+            // A purchase of 10 and a sale of 4 in the closing year.
+            var engine = services.GetRequiredService<ITransactionEngine>();
+            var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("YE");
+            var today = DateTime.Today;
+            var purchase = await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
+            {
+                InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-YE", PartyBillDate = today,
+                Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
+                    Qty = 10, Rate = 50, GSTRate = 12, Mrp = 100, SaleRate1 = 80 }],
+            });
+            var sale = await engine.SaveSalesInvoice(new SalesInvoiceDto
+            {
+                InvoiceDate = today, PartyId = customer,
+                Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
+                    Qty = 4, Rate = 80, GSTRate = 12, Mrp = 100 }],
+            });
+
+            // Year-End Process: Start hands the active year's bounds to the service, then Switch to new year.
+            var result = await services.GetRequiredService<IYearEndService>().PerformYearEnd(closing.StartYear, closing.EndYear);
+            Assert.True(result.Success, result.ErrorMessage);
+            await db.SwitchActiveYear(closing.EndYear, closing.EndYear + 1);
+
+            int newYearId;
+            await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            {
+                var years = await master.FinancialYears.AsNoTracking().ToListAsync();
+                var next = Assert.Single(years, y => y.StartYear == closing.EndYear && y.EndYear == closing.EndYear + 1);
+                Assert.True(next.IsActive);
+                Assert.Equal(new DateTime(closing.EndYear, 4, 1), next.StartDate);
+                var old = Assert.Single(years, y => y.Id == closing.FinancialYearId);
+                Assert.True(old.IsReadOnly);
+                Assert.False(old.IsActive);
+                newYearId = next.Id;
+            }
+            Assert.Equal(newYearId, db.ActiveFinancialYearId);
+
+            var batch = await EntryJobsTests.BatchAsync(product, "YE1");
+            Assert.Equal((6m, 0m, 0m, 6m), (batch.OpeningQty, batch.ReceivedQty, batch.DespatchedQty, batch.ClosingQty));
+            await using var year = db.GetYearContext(closing.EndYear, closing.EndYear + 1);
+            Assert.Equal(6m, (await year.ProductOpeningStocks.SingleAsync(s => s.ProductId == product)).TotalPrimaryQty);
+            var openings = await year.LedgerOpeningBalances.AsNoTracking().Where(b => b.PartyId == customer || b.PartyId == supplier).ToListAsync();
+            Assert.Contains(openings, b => b.PartyId == customer && b.IsDebit && b.OpeningAmount == sale.NetTotal);
+            Assert.Contains(openings, b => b.PartyId == supplier && !b.IsDebit && b.OpeningAmount == purchase.NetTotal);
+            Assert.All(openings, b => Assert.Equal(newYearId, b.FinancialYearId));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(ConnectionVariable, previousConnection);
+            AppServiceProvider.Current = sharedServices;
+            NpgsqlConnection.ClearAllPools();
+            await using var admin = new NpgsqlConnection(server);
+            await admin.OpenAsync();
+            await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{databaseName}\" WITH (FORCE)", admin);
+            await drop.ExecuteNonQueryAsync();
+        }
+    }
+}
