@@ -112,7 +112,8 @@ public sealed class ReportFamiliesJobsTests
 
     // Jobs: StockSummary, StockValuation, BatchWiseStock, NearExpiry, ExpiredStock, StockSalesStatement,
     // StockMovement, StockLedger (both IReportEngine.GenerateStockMovement), SlowFastMoving, ProductStatus,
-    // MinStockAlert (minimum 50 against 17 in stock: short by 33), NonMovingStock (an item bought, never sold: 4)
+    // MinStockAlert (minimum 50 against 17 in stock: short by 33), NonMovingStock (an item bought, never sold: 4),
+    // NegativeStock (that item's batch left at -2)
     // (batch 1: 20 in, 5 out, 1 back, 2 returned = 14; batch 2 of 3 expires in 5 days).
     [Fact]
     public async Task StockAndExpiryReports_ShowTheSavedBatches()
@@ -138,6 +139,9 @@ public sealed class ReportFamiliesJobsTests
                 Qty = 4, Rate = 40, GSTRate = 12, Mrp = 90, SaleRate1 = 70 }],
         });
         await CheckAsync("NonMovingStock", "Item RN", 4m);
+        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
+            await year.StockBatches.Where(b => b.ProductId == idle).ExecuteUpdateAsync(s => s.SetProperty(b => b.ClosingQty, -2m));
+        await CheckAsync("NegativeStock", "Item RN", -2m);
         var product = await new ProductStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<ISalesEntryDataBridge>()).LoadSnapshotAsync(d.ProductId);
         CheckObject("ProductStatus", product, 17m);
