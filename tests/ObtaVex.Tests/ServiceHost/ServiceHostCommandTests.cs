@@ -172,6 +172,86 @@ public sealed class ServiceHostCommandTests
         Assert.Equal(("Completed", issued.Irn, 1), (row.Status, row.ProviderTransactionId, row.AttemptCount));
     }
 
+    // Jobs (002): whatsapp-now (dry run: the WhatsApp report job runs over the saved sale, plans its
+    // recipients and is kept as done for today; Manual delivery is refused once the dry run is off).
+    // A real send goes through ReportDeliveryOrchestrator.SendReportWhatsApp, which asks with a WPF
+    // MessageBox and attaches a PDF from FastReportPrintService; neither loads off Windows.
+    [Fact]
+    public async Task WhatsAppNow_DryRun_PlansTheReportJobAndManualDeliveryIsRefused()
+    {
+        await SaveSaleAsync("SHA1", partyGstin: null);
+        var statePath = SharedInstallPaths.GetServiceHostWhatsAppStatePath();
+        File.Delete(statePath); // no WhatsApp report counts as sent today
+        void Settings(bool dryRun) => SaveSettings(s =>
+        {
+            (s.WhatsApp.Provider, s.WhatsApp.DryRun) = ("Manual", dryRun);
+            s.WhatsApp.Jobs = [new AutoEmailJobSettings { Enabled = true, ReportKey = "SalesRegister", UseDivisionCycle = false }];
+        });
+
+        Settings(dryRun: true);
+        var output = Run("whatsapp-now");
+
+        Assert.Contains("DRY RUN WhatsApp Sales Register: ", output);
+        Assert.Contains("SalesRegister: Dry run completed.", output);
+        var state = JsonSerializer.Deserialize<ServiceHostEmailState>(File.ReadAllText(statePath))!;
+        Assert.Contains(state.CompletedKeys, k => k.StartsWith("wa|SalesRegister|"));
+
+        Settings(dryRun: false);
+        Assert.Contains("Scheduled WhatsApp cannot use Manual delivery.", Run("whatsapp-now"));
+    }
+
+    // Jobs (002): process-queue --document-id=N --now (of two queued B2B sales only the named one is
+    // exported, as a bulk IRN file whose map lists its outbox row; the other stays pending). Its
+    // pieces are joined here as Program.RunProcessQueue joins them: that method cannot be JIT-compiled
+    // off Windows, as without --now it opens the WPF queue picker.
+    [Fact]
+    public async Task ProcessQueueNow_ExportsOnlyTheNamedInvoice()
+    {
+        var export = NewFolder();
+        SaveSettings(s =>
+        {
+            s.EInvoice.Enabled = true;
+            s.EInvoice.ProviderMode = "ManualJson";
+            s.EInvoice.ExportDirectory = export;
+        });
+        var (invoice, outboxId) = await QueueB2BInvoiceAsync("SHQ1");
+        var (_, otherOutboxId) = await QueueB2BInvoiceAsync("SHQ2");
+
+        var items = await EInvoiceManualExportAgent.ListPendingAsync(includeEInvoice: true, includeEWayBill: true, invoice.Id);
+        Assert.Equal(outboxId, Assert.Single(items).OutboxId);
+        using (var worker = new ServiceHostWorker(ServiceHostSettings.Load()))
+            worker.RunEInvoiceNow(new EInvoiceProcessOptions
+            {
+                OutboxIds = items.Select(p => p.OutboxId).ToList(),
+                ProcessEInvoice = items.Any(p => p.Category == "e-Invoice"),
+                ProcessEWayBill = items.Any(p => p.Category == "e-Way Bill")
+            });
+
+        var map = Assert.Single(Directory.GetFiles(export, "einvoice-bulk-*.outbox.tsv"));
+        Assert.Equal([$"{invoice.InvoiceNo}\t{invoice.Id}\t{outboxId}"], await File.ReadAllLinesAsync(map));
+        Assert.Contains(invoice.InvoiceNo, await File.ReadAllTextAsync(map.Replace(".outbox.tsv", ".json")));
+        Assert.Equal(("Exported", "Exported"), ((await OutboxAsync(outboxId)).Status, (await InvoiceAsync(invoice.Id)).EInvoiceStatus));
+        Assert.Equal("Pending", (await OutboxAsync(otherOutboxId)).Status);
+    }
+
+    // Jobs (002): --help (usage naming every command, exit 0); an unknown command is no error: like
+    // "run" it starts the console host, which exits 0 when a host already holds the single-instance mutex.
+    [Fact]
+    public void HelpPrintsUsage_AndAnUnknownCommandFallsToTheConsoleHost()
+    {
+        var help = Run("--help");
+        Assert.Contains("Usage:", help);
+        foreach (var command in new[] { "run", "backup-now", "email-now", "whatsapp-now", "sync-now", "einvoice-now",
+                     "process-queue [--document-id=N] [--now]", "settings", "restart", "status", "install-shortcuts" })
+            Assert.Contains("ObtaVex.ServiceHost.exe " + command, help);
+
+        using var runningHost = new Mutex(true, Program.SingleInstanceMutexName, out var created);
+        Assert.True(created);
+        var output = Run("frobnicate");
+        runningHost.ReleaseMutex();
+        Assert.Equal("ObtaVex background service is already running.", output.Trim());
+    }
+
     /// <summary>
     /// A B2B sale (firm and party with GSTIN, address, PIN and state; product with HSN) queued for
     /// IRN generation as the sales screen queues it after save.
@@ -235,14 +315,14 @@ public sealed class ServiceHostCommandTests
         ServiceHostSettings.Save(settings);
     }
 
-    private static string Run(string command)
+    private static string Run(params string[] args)
     {
         var previous = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
         try
         {
-            Assert.Equal(0, Program.Main([command]));
+            Assert.Equal(0, Program.Main(args));
         }
         finally
         {
