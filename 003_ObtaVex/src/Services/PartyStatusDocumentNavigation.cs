@@ -195,9 +195,9 @@ public static class PartyStatusDocumentNavigation
             // MDI window that hosts this control. The null check covers a close callback raised
             // before the assignment completes.
             editControl = new PurchaseReturnEditControl(note, db, engine,
-                isEditMode: true,
-                onSaveCallback: () => { },
-                onCloseCallback: () =>
+                loadReadOnly: true,
+                onSaved: () => { },
+                onClose: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);
@@ -352,9 +352,9 @@ public static class PartyStatusDocumentNavigation
             }
 
             // The control is opened read-only. Its onSaved and onClose callbacks are no-ops here.
-            var editControl = new SalesChallanEditControl(challan, db, engine, isEditMode: true,
-                onSaveCallback: () => { },
-                onCloseCallback: () => { });
+            var editControl = new SalesChallanEditControl(challan, db, engine, loadReadOnly: true,
+                onSaved: () => { },
+                onClose: () => { });
 
             MainWindow.CreateChildEditWindow($"Sales Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -389,9 +389,9 @@ public static class PartyStatusDocumentNavigation
                 challan.Party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == challan.PartyId);
             }
 
-            var editControl = new PurchaseChallanEditControl(challan, db, isEditMode: true,
-                onSaveCallback: () => { },
-                onCloseCallback: () => { });
+            var editControl = new PurchaseChallanEditControl(challan, db, loadReadOnly: true,
+                onSaved: () => { },
+                onClose: () => { });
 
             MainWindow.CreateChildEditWindow($"Purchase Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -427,9 +427,9 @@ public static class PartyStatusDocumentNavigation
                 challan.Party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == challan.PartyId);
             }
 
-            var editControl = new SalesReturnChallanEditControl(challan, db, engine, isEditMode: true,
-                onSaveCallback: () => { },
-                onCloseCallback: () => { });
+            var editControl = new SalesReturnChallanEditControl(challan, db, engine, loadReadOnly: true,
+                onSaved: () => { },
+                onClose: () => { });
 
             MainWindow.CreateChildEditWindow($"Sales Return Challan - {challan.ChallanNo}", editControl);
             return true;
@@ -466,9 +466,9 @@ public static class PartyStatusDocumentNavigation
             }
 
             PurchaseReturnChallanEditControl? editControl = null;
-            editControl = new PurchaseReturnChallanEditControl(challan, db, engine, isEditMode: true,
-                onSaveCallback: () => { },
-                onCloseCallback: () =>
+            editControl = new PurchaseReturnChallanEditControl(challan, db, engine, loadReadOnly: true,
+                onSaved: () => { },
+                onClose: () =>
                 {
                     if (editControl != null)
                         MdiNavigationHelper.CloseHostingMdi(editControl);

@@ -30,6 +30,7 @@ namespace ObtaVex.Windows
         private readonly PurchaseChallan? _purchaseChallan;
         private readonly IDatabaseManager _databaseManager;
         private bool _isEditMode;
+        private readonly bool _loadReadOnly;
         private readonly Action? _onSaveCallback;
         private readonly Action? _onCloseCallback;
         private ObservableCollection<PurchaseChallanItemViewModel>? _itemViewModels;
@@ -59,7 +60,8 @@ namespace ObtaVex.Windows
         /// Lookups and settings must be loaded before BindChallanToControls, because binding
         /// selects a series and previews the number from SeriesCombo.ItemsSource.
         /// </summary>
-        public PurchaseChallanEditControl(PurchaseChallan purchaseChallan, IDatabaseManager databaseManager, bool isEditMode = false, Action? onSaveCallback = null, Action? onCloseCallback = null)
+        public PurchaseChallanEditControl(PurchaseChallan purchaseChallan, IDatabaseManager databaseManager, bool isEditMode = false, Action? onSaveCallback = null, Action? onCloseCallback = null,
+            bool loadReadOnly = false, Action? onSaved = null, Action? onClose = null)
         {
             InitializeComponent();
             TransactionEntryPostSaveHelper.ApplyPrintCheckboxDefault(PrintAfterSaveCheck, "PurchaseChallan");
@@ -67,12 +69,15 @@ namespace ObtaVex.Windows
             // The database manager is required; the challan may be null for a new entry.
             _databaseManager = databaseManager ?? throw new ArgumentNullException(nameof(databaseManager));
             _transactionEngine = App.Services.GetRequiredService<ITransactionEngine>();
-            _isEditMode = isEditMode;
+            _isEditMode = isEditMode || loadReadOnly;
             // 0 means the document has not been saved yet; save, print and refresh all branch on
             // this value.
             _currentDocumentId = purchaseChallan?.Id ?? 0;
-            _onSaveCallback = onSaveCallback;
-            _onCloseCallback = onCloseCallback;
+            _onSaveCallback = onSaveCallback ?? onSaved;
+            _onCloseCallback = onCloseCallback ?? onClose;
+            // Opened read-only (Party Status drill-down): Save is hidden and ExecuteSaveAsync refuses.
+            _loadReadOnly = loadReadOnly;
+            EditToolbar.ShowSave = !loadReadOnly;
             _salesEntryDataBridge = App.Services.GetRequiredService<ISalesEntryDataBridge>();
             _footerCalculator = App.Services.GetRequiredService<TransactionFooterCalculator>();
 
@@ -2227,6 +2232,7 @@ namespace ObtaVex.Windows
 
         private async System.Threading.Tasks.Task<bool> ExecuteSaveAsync()
         {
+            if (_loadReadOnly) return false;
             if (!TryGetRequiredDate(ChallanDateText, "invoice date", out var invoiceDate))
             {
                 return false;

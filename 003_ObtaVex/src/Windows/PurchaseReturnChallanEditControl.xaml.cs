@@ -230,6 +230,7 @@ namespace ObtaVex.Windows
         private readonly IGSTEngine _gstEngine;
         private readonly PurchaseReturnPoolQueryService _poolQueryService;
         private bool _isEditMode;
+        private readonly bool _loadReadOnly;
         private int _currentDocumentId;
         private readonly Action? _onSaveCallback;
         private readonly Action? _onCloseCallback;
@@ -250,7 +251,8 @@ namespace ObtaVex.Windows
         private const string EntryGridSettingsKey = "PurchaseReturnChallanEdit";
 
         public PurchaseReturnChallanEditControl(PurchaseReturnChallan? challan, IDatabaseManager databaseManager,
-            ITransactionEngine transactionEngine, bool isEditMode = false, Action? onSaveCallback = null, Action? onCloseCallback = null)
+            ITransactionEngine transactionEngine, bool isEditMode = false, Action? onSaveCallback = null, Action? onCloseCallback = null,
+            bool loadReadOnly = false, Action? onSaved = null, Action? onClose = null)
         {
             InitializeComponent();
             TransactionEntryPostSaveHelper.ApplyPrintCheckboxDefault(PrintAfterSaveCheck,
@@ -262,10 +264,13 @@ namespace ObtaVex.Windows
             // App.Services must be built before this control is created.
             _gstEngine = App.Services!.GetRequiredService<IGSTEngine>();
             _poolQueryService = App.Services!.GetRequiredService<PurchaseReturnPoolQueryService>();
-            _isEditMode = isEditMode;
+            _isEditMode = isEditMode || loadReadOnly;
             _currentDocumentId = challan?.Id ?? 0;
-            _onSaveCallback = onSaveCallback;
-            _onCloseCallback = onCloseCallback;
+            _onSaveCallback = onSaveCallback ?? onSaved;
+            _onCloseCallback = onCloseCallback ?? onClose;
+            // Opened read-only (Party Status drill-down): Save is hidden and ExecuteSaveAsync refuses.
+            _loadReadOnly = loadReadOnly;
+            EditToolbar.ShowSave = !loadReadOnly;
             ItemsGrid.ItemsSource = _items;
         }
 
@@ -1174,6 +1179,7 @@ namespace ObtaVex.Windows
         /// </summary>
         private async Task<bool> ExecuteSaveAsync()
         {
+            if (_loadReadOnly) return false;
             if (PartyCombo.SelectedValue is not int partyId || partyId <= 0)
             {
                 MessageBox.Show("Please select a supplier.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -206,6 +206,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
     private readonly IGSTEngine _gstEngine;
     private readonly PurchaseReturnPoolQueryService _poolQueryService;
     private bool _isEditMode;
+    private readonly bool _loadReadOnly;
     private int _currentDocumentId;
     private readonly Action? _onSaveCallback;
     private readonly Action? _onCloseCallback;
@@ -241,7 +242,10 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
         ITransactionEngine transactionEngine,
         bool isEditMode = false,
         Action? onSaveCallback = null,
-        Action? onCloseCallback = null)
+        Action? onCloseCallback = null,
+        bool loadReadOnly = false,
+        Action? onSaved = null,
+        Action? onClose = null)
     {
         InitializeComponent();
         global::ObtaVex.Services.TransactionEntryPostSaveHelper.ApplyPrintCheckboxDefault(PrintAfterSaveCheck, "PurchaseReturn");
@@ -250,10 +254,13 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
         _transactionEngine = transactionEngine;
         _gstEngine = App.Services.GetRequiredService<IGSTEngine>();
         _poolQueryService = App.Services.GetRequiredService<ObtaVex.Services.PurchaseReturnPoolQueryService>();
-        _isEditMode = isEditMode;
+        _isEditMode = isEditMode || loadReadOnly;
         _currentDocumentId = debitNote?.Id ?? 0;
-        _onSaveCallback = onSaveCallback;
-        _onCloseCallback = onCloseCallback;
+        _onSaveCallback = onSaveCallback ?? onSaved;
+        _onCloseCallback = onCloseCallback ?? onClose;
+        // Opened read-only (Party Status drill-down): Save is hidden and ExecuteSaveAsync refuses.
+        _loadReadOnly = loadReadOnly;
+        EditToolbar.ShowSave = !loadReadOnly;
         ItemsGrid.ItemsSource = _items;
     }
 
@@ -1238,6 +1245,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
 
     private async Task<bool> ExecuteSaveAsync()
     {
+        if (_loadReadOnly) return false;
         if (PartyCombo.SelectedValue is not int partyId || partyId <= 0)
         {
             MessageBox.Show("Please select a supplier.", "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);

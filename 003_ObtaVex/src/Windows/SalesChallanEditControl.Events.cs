@@ -2607,6 +2607,7 @@ namespace ObtaVex.Windows
 
         private async Task<bool> ExecuteSaveAsync()
         {
+            if (_loadReadOnly) return false;
             // The date must parse and fall inside the active financial year; a failure leaves the
             // field for correction.
             if (!TransactionEntryUiHelper.TryValidateInvoiceDate(

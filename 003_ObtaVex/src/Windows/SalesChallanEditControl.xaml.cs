@@ -331,6 +331,7 @@ namespace ObtaVex.Windows
         private readonly IDocumentSeriesService _documentSeriesService;
         private readonly ISalesEntryDataBridge _salesEntryDataBridge;
         private bool _isEditMode;
+        private readonly bool _loadReadOnly;
         private int _currentDocumentId;
         private const string EntryGridSettingsKey = "SalesChallanEdit";
         private readonly Action? _onSaveCallback;
@@ -386,7 +387,10 @@ namespace ObtaVex.Windows
             ITransactionEngine transactionEngine,
             bool isEditMode = false,
             Action onSaveCallback = null,
-            Action onCloseCallback = null)
+            Action onCloseCallback = null,
+            bool loadReadOnly = false,
+            Action onSaved = null,
+            Action onClose = null)
         {
             // Must run first: every named control used below is created by InitializeComponent.
             InitializeComponent();
@@ -400,12 +404,15 @@ namespace ObtaVex.Windows
             _documentSeriesService = App.Services.GetRequiredService<IDocumentSeriesService>();
             _salesEntryDataBridge = App.Services.GetRequiredService<ISalesEntryDataBridge>();
             _footerCalculator = App.Services.GetRequiredService<ObtaVex.Services.TransactionFooterCalculator>();
-            _isEditMode = isEditMode;
+            _isEditMode = isEditMode || loadReadOnly;
             // A null challan, meaning a new entry, gives id 0, which the rest of the screen reads
             // as not yet saved.
             _currentDocumentId = salesChallan?.Id ?? 0;
-            _onSaveCallback = onSaveCallback;
-            _onCloseCallback = onCloseCallback;
+            _onSaveCallback = onSaveCallback ?? onSaved;
+            _onCloseCallback = onCloseCallback ?? onClose;
+            // Opened read-only (Party Status drill-down): Save is hidden and ExecuteSaveAsync refuses.
+            _loadReadOnly = loadReadOnly;
+            EditToolbar.ShowSave = !loadReadOnly;
 
             // Order matters: lookups fill the series list that binding reads, settings build the
             // header map, and the grid is set up last so its first recalculation sees the bound

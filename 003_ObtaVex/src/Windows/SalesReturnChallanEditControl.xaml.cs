@@ -277,6 +277,7 @@ namespace ObtaVex.Windows
         private readonly SalesReturnLookupService _lookupService;
         private readonly ISalesEntryDataBridge _salesEntryDataBridge;
         private bool _isEditMode;
+        private readonly bool _loadReadOnly;
         private int _currentDocumentId;
         private readonly Action? _onSaveCallback;
         private readonly Action? _onCloseCallback;
@@ -314,7 +315,10 @@ namespace ObtaVex.Windows
             ITransactionEngine transactionEngine,
             bool isEditMode = false,
             Action? onSaveCallback = null,
-            Action? onCloseCallback = null)
+            Action? onCloseCallback = null,
+            bool loadReadOnly = false,
+            Action? onSaved = null,
+            Action? onClose = null)
         {
             // InitializeComponent must run first because every following step touches named
             // controls.
@@ -327,12 +331,15 @@ namespace ObtaVex.Windows
             _lookupService = App.Services.GetRequiredService<SalesReturnLookupService>();
             _salesEntryDataBridge = App.Services.GetRequiredService<ISalesEntryDataBridge>();
             _footerCalculator = App.Services.GetRequiredService<TransactionFooterCalculator>();
-            _isEditMode = isEditMode;
+            _isEditMode = isEditMode || loadReadOnly;
             // 0 means a new, unsaved challan. Save, print and refresh all branch on this value
             // being greater than 0.
             _currentDocumentId = returnChallan?.Id ?? 0;
-            _onSaveCallback = onSaveCallback;
-            _onCloseCallback = onCloseCallback;
+            _onSaveCallback = onSaveCallback ?? onSaved;
+            _onCloseCallback = onCloseCallback ?? onClose;
+            // Opened read-only (Party Status drill-down): Save is hidden and ExecuteSaveAsync refuses.
+            _loadReadOnly = loadReadOnly;
+            EditToolbar.ShowSave = !loadReadOnly;
 
             // Order matters here. LoadHeaderLookups fills the series list and peeks the next
             // number. ApplyEntrySettings builds the header map used by navigation.
@@ -2727,6 +2734,7 @@ namespace ObtaVex.Windows
         }
         private async Task<bool> ExecuteSaveAsync()
         {
+            if (_loadReadOnly) return false;
             // The date must parse and fall within the active financial year before anything else
             // is checked.
             if (!TransactionEntryUiHelper.TryValidateInvoiceDate(
