@@ -31,11 +31,11 @@ public sealed partial class TransactionBillPrintService
         var header = new TableRow { Background = HeaderBackgroundBrush };
         // The minCharWidth values here must match the data cells below, column by column, so
         // header and body agree on width.
-        header.Cells.Add(GridDataCell("Sr", TextAlignment.Center, true, fontSize: type.GridHeaderFontSize, maxChars: 4));
-        header.Cells.Add(GridDataCell("Account", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, maxChars: 36));
-        header.Cells.Add(GridDataCell("Debit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, maxChars: 14));
-        header.Cells.Add(GridDataCell("Credit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, maxChars: 14));
-        header.Cells.Add(GridDataCell("Narration", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, maxChars: 28));
+        header.Cells.Add(GridDataCell("Sr", TextAlignment.Center, true, fontSize: type.GridHeaderFontSize, minCharWidth: 4));
+        header.Cells.Add(GridDataCell("Account", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, minCharWidth: 36));
+        header.Cells.Add(GridDataCell("Debit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, minCharWidth: 14));
+        header.Cells.Add(GridDataCell("Credit", TextAlignment.Right, true, fontSize: type.GridHeaderFontSize, minCharWidth: 14));
+        header.Cells.Add(GridDataCell("Narration", TextAlignment.Left, true, fontSize: type.GridHeaderFontSize, minCharWidth: 28));
         rows.Rows.Add(header);
         var sr = 1;
         // Lines are printed in Id order so the serial numbers stay stable between reprints.
@@ -51,11 +51,11 @@ public sealed partial class TransactionBillPrintService
             {
                 Cells =
                 {
-                    GridDataCell(sr.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 4),
-                    GridDataCell(account, TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 36),
-                    GridDataCell(line.DebitAmount > 0 ? FormatMoney(line.DebitAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, maxChars: 14),
-                    GridDataCell(line.CreditAmount > 0 ? FormatMoney(line.CreditAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, maxChars: 14),
-                    GridDataCell(line.Narration ?? string.Empty, TextAlignment.Left, fontSize: type.GridDataFontSize, maxChars: 28)
+                    GridDataCell(sr.ToString(CultureInfo.InvariantCulture), TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 4),
+                    GridDataCell(account, TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 36),
+                    GridDataCell(line.DebitAmount > 0 ? FormatMoney(line.DebitAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, minCharWidth: 14),
+                    GridDataCell(line.CreditAmount > 0 ? FormatMoney(line.CreditAmount) : string.Empty, TextAlignment.Right, fontSize: type.GridDataFontSize, minCharWidth: 14),
+                    GridDataCell(line.Narration ?? string.Empty, TextAlignment.Left, fontSize: type.GridDataFontSize, minCharWidth: 28)
                 }
             });
             sr++;

@@ -459,13 +459,16 @@ public sealed partial class TransactionBillPrintService
         bool isHeader = false,
         bool bold = false,
         double? fontSize = null,
-        int? maxChars = null)
+        int? maxChars = null,
+        int? minCharWidth = null)
     {
         var weight = isHeader || bold ? FontWeights.Bold : FontWeights.Normal;
         var size = fontSize ?? (isHeader ? 9D : 8.8D);
         // A hard character cap is applied before ellipsis trimming, so a cut header ends without
         // "..." while overflowing data still gets one.
         var content = maxChars is > 0 ? TruncateGridText(text, maxChars.Value) : (text ?? string.Empty);
+        // minCharWidth is a floor of about that many characters; longer text wraps, never cut.
+        var hasMinWidth = minCharWidth is > 0;
         var cell = new TableCell(new BlockUIContainer(new TextBlock
         {
             Text = content,
@@ -473,8 +476,9 @@ public sealed partial class TransactionBillPrintService
             FontWeight = weight,
             Foreground = DarkTextBrush,
             FontSize = size,
-            TextWrapping = TextWrapping.NoWrap,
-            TextTrimming = TextTrimming.CharacterEllipsis,
+            TextWrapping = hasMinWidth ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            TextTrimming = hasMinWidth ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+            MinWidth = hasMinWidth ? minCharWidth.GetValueOrDefault() * size * 0.55 : 0,
             Margin = new Thickness(0),
             Padding = new Thickness(0),
         }))
