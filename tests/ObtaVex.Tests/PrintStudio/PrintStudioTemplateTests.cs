@@ -68,6 +68,29 @@ public sealed class PrintStudioTemplateTests : IDisposable
         Assert.True(_packages.Validate(copy.Manifest, copy.Layout, null).IsValid);
     }
 
+    // Element and band editing: the designer edits the layout in place and lets Save and Preview through only when
+    // Validate passes (MainWindow Save_Click, Preview_Click); each error names the band, element or column that its
+    // check list selects (MainWindow.Behavior TryFindIssueTarget). The editing buttons themselves are WPF code (README).
+    [Fact]
+    public void BrokenEditsOfAStarterAreErrorsAtTheEditedBandElementAndColumn()
+    {
+        var (manifest, layout) = PrintStudioStarterCatalog.All[0].Create();
+        var header = layout.Bands[0];
+        var items = layout.Bands.Single(band => band.Type == PrintBandType.Items);
+        var table = items.Elements.Single(element => element.Type == PrintElementType.Table);
+        Assert.True(_packages.Validate(manifest, layout, null).IsValid);
+
+        header.HeightMm = 0;
+        header.Elements[0].LeftMm = -1;
+        table.Columns[0].WidthMm = 0;
+        items.Elements.Add(new PrintLayoutElement { Name = "Second table", Type = PrintElementType.Table });
+
+        Assert.Equal(
+            [("layout.bandHeight", header.Name), ("layout.elementBounds", $"{header.Name}/{header.Elements[0].Name}"),
+             ("layout.tableColumnWidth", $"{items.Name}/{table.Name}/Columns/{table.Columns[0].Header}"), ("layout.tableColumns", $"{items.Name}/Second table")],
+            _packages.Validate(manifest, layout, null).Issues.Where(issue => issue.Severity == PrintTemplateIssueSeverity.Error).Select(issue => (issue.Code, issue.Location)));
+    }
+
     [Fact]
     public void LetterheadFormatLeavesOffFirmDetailsAndShortensATooTallBlankTop()
     {
