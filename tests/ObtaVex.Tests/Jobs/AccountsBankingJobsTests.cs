@@ -102,7 +102,7 @@ public sealed class AccountsBankingJobsTests
         var to = today.AddDays(30);
         var interest = Assert.Single(await adjustments.CalculateInterestAsync(today, to, [customer]));
         Assert.Equal("Charge", interest.Side);
-        Assert.True(interest.Amount > 0);
+        Assert.Equal(101.92m, interest.Amount); // 10,000 Dr for 31 days at 12 % a year of 365 days
         await adjustments.PostInterestAsync(today, to, interest);
         await adjustments.PostInterestAsync(today, to, interest);
 

@@ -224,7 +224,10 @@ public sealed class EntryJobsTests
         Assert.Equal(before, await year.SalesInvoices.CountAsync());
     }
 
-    /// <summary>A customer, a supplier (Sundry Creditors) and a 12 % product, through the master module.</summary>
+    /// <summary>
+    /// A customer, a supplier (Sundry Creditors) and a 12 % product, added to a MasterDbContext as the party and
+    /// product master screens add them (PartyMasterEditControl, ProductMasterEditControl).
+    /// </summary>
     internal static async Task<(int Customer, int Supplier, int Product)> CreateMastersAsync(string tag)
     {
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());

@@ -31,16 +31,18 @@ public sealed class GstJobsTests
     [Fact]
     public async Task GstReturns_CarryTheSavedSaleAndPurchase_AndExport()
     {
-        var d = await SaveRegisteredDocumentsAsync("GR");
-        var source = GstReturnWorkspaceSource.Create();
-        Assert.Equal(FirmGstin, source.Gstin);
-        var year = source.Years.Single(y => y.FinancialYearId == source.ActiveYearId);
+        var before = GstReturnWorkspaceSource.Create();
+        var year = before.Years.Single(y => y.FinancialYearId == before.ActiveYearId);
         var monthIndex = (DateTime.Today.Month + 8) % 12;
         GstReturnRequest Request(GstReturnKind kind, GstReturnPeriodMode mode, int index)
         {
             var (from, to) = GstReturnPeriod.Resolve(year.StartYear, mode, index);
             return new GstReturnRequest(kind, year.FinancialYearId, year.StartYear, from, to);
         }
+        var outwardBefore = (await before.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex))).Gstr3B!.OutwardSupplies.TaxableValue;
+        var d = await SaveRegisteredDocumentsAsync("GR");
+        var source = GstReturnWorkspaceSource.Create();
+        Assert.Equal(FirmGstin, source.Gstin);
 
         var gstr1 = await source.Load(Request(GstReturnKind.Gstr1, GstReturnPeriodMode.Monthly, monthIndex));
         Assert.True(Holds(gstr1, d.InvoiceNo), "GSTR-1 lacks the saved B2B invoice");
@@ -49,7 +51,7 @@ public sealed class GstJobsTests
         Assert.True(Holds(gstr2, SupplierGstin), "GSTR-2 lacks the saved purchase");
         var gstr3b = await source.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex));
         Assert.True(Holds(gstr3b, d.Supplier), "GSTR-3B supplier purchases lack the saved purchase");
-        Assert.True(gstr3b.Gstr3B!.OutwardSupplies.TaxableValue >= 350m);
+        Assert.Equal(outwardBefore + 280m, gstr3b.Gstr3B!.OutwardSupplies.TaxableValue); // sale 350 less the return 70
         var quarterly = await source.Load(Request(GstReturnKind.Gstr4Quarterly, GstReturnPeriodMode.Quarterly, monthIndex / 3));
         Assert.True(Holds(quarterly, SupplierGstin), "GSTR-4 quarterly lacks the saved purchase");
         var gstr9 = await source.Load(Request(GstReturnKind.Gstr9, GstReturnPeriodMode.Annual, 0));
@@ -86,7 +88,8 @@ public sealed class GstJobsTests
     }
 
     // Jobs: GSTR2BReconciliation (a portal GSTR-2B file naming the saved purchase is matched, another
-    // document is portal-only), WhiteBooksProviderSettings (refused to a user who is not SuperAdmin).
+    // document is portal-only), WhiteBooksProviderSettings (refused to a user who is not SuperAdmin; a
+    // SuperAdmin's save is read back).
     [Fact]
     public async Task Gstr2BReconciliation_MatchesThePortalFile_AndWhiteBooksSettingsNeedSuperAdmin()
     {
@@ -123,7 +126,14 @@ public sealed class GstJobsTests
         var session = _services.GetRequiredService<UserSessionContext>();
         Assert.False(session.IsSuperAdmin);
         var settings = _services.GetRequiredService<WhiteBooksProviderSettingsService>();
-        Assert.Throws<UnauthorizedAccessException>(() => settings.Save(WhiteBooksProviderSettings.CreateDefault(), new WhiteBooksCredentialBundle(), session));
+        var saved = WhiteBooksProviderSettings.CreateDefault();
+        saved.Operations.TimeoutSeconds = 45;
+        Assert.Throws<UnauthorizedAccessException>(() => settings.Save(saved, new WhiteBooksCredentialBundle(), session));
+
+        await UtilitySettingsJobsTests.SignInSuperAdminAsync(_services, "jt_super_wb");
+        settings.Save(saved, new WhiteBooksCredentialBundle(), session);
+        Assert.Equal((45, "jt_super_wb"), (settings.Load(session).Operations.TimeoutSeconds, settings.Load(session).ModifiedByUsername));
+        await JobServices.SignInAsync(_services);
     }
 
     // Jobs: e-Invoice / e-Way Bill JSON export from a saved sales invoice (the IRP JSON and the portal

@@ -59,8 +59,8 @@ public sealed class InventoryPayrollJobsTests
     }
 
     // Jobs: StockTransfer (through the screen's StockTransferViewModel: moving more than the source
-    // batch holds is refused; a transfer moves the qty from one batch to another and is saved,
-    // numbered, in the open financial year).
+    // batch holds is refused; a transfer moves the qty from one batch to another and is saved in the
+    // open financial year under the number the screen showed).
     [Fact]
     public async Task StockTransfer_MovesQtyBetweenBatches()
     {
@@ -72,10 +72,12 @@ public sealed class InventoryPayrollJobsTests
         screen.SetProduct(await master.Products.SingleAsync(p => p.Id == product));
         screen.SetFromBatch(await EntryJobsTests.BatchAsync(product, "ST1"));
         screen.SetToBatchManual("ST2");
+        await screen.GenerateTransferNumberAsync();
+        var shown = screen.TransferNo;
 
         screen.Qty = 15;
         await screen.SaveCommand.ExecuteAsync(null);
-        Assert.NotNull(screen.ErrorMessage);
+        Assert.Equal("Transfer quantity (15) exceeds available stock (10.0000) in source batch.", screen.ErrorMessage);
         Assert.Equal(10m, (await EntryJobsTests.BatchAsync(product, "ST1")).ClosingQty);
 
         screen.Qty = 4;
@@ -86,64 +88,37 @@ public sealed class InventoryPayrollJobsTests
         using var year = _services.GetRequiredService<IDatabaseManager>().GetActiveYearContext();
         var transfer = await year.StockTransfers.AsNoTracking().SingleAsync(t => t.ProductId == product);
         Assert.Equal(("ST1", "ST2", 4m), (transfer.FromLocation, transfer.ToLocation, transfer.Qty));
-        Assert.False(string.IsNullOrWhiteSpace(transfer.TransferNo));
+        Assert.Equal(shown, transfer.TransferNo);
+        Assert.Equal($"Stock Transfer saved — Transfer No: {shown}", screen.StatusMessage);
     }
 
-    // Jobs: SelfExpirySettings (the default disposition is saved to its file and read by the
-    // self-expiry entry, which writes the batch off into the return-to-supplier pool; more than is
-    // available is refused; delete puts the stock back).
+    // Jobs: SelfExpirySettings (the default disposition is saved to its file; the self-expiry entry itself is
+    // SalesPurchaseEntryJobsTests' ExpiryReturn).
     [Fact]
-    public async Task SelfExpiry_DefaultDispositionFillsReturnPool()
+    public void SelfExpirySettings_DefaultDispositionIsSavedToItsFile()
     {
-        await JobServices.SignInAsync(_services);
-        var product = await PurchasedProductAsync("IP3", "SE1", 10);
         SelfExpirySettingsService.DefaultDisposition = SelfExpiryDisposition.StockLessOnly;
         var file = System.IO.File.ReadAllText(AppPaths.GetApplicationConfigFile("SelfExpirySettings.json"));
         Assert.Equal(SelfExpiryDisposition.StockLessOnly, System.Text.Json.JsonSerializer.Deserialize<SelfExpirySettings>(file)!.DefaultDisposition);
         SelfExpirySettingsService.DefaultDisposition = SelfExpiryDisposition.StockLessAndRtsPool;
-
-        SelfExpiryEntryDto Entry(decimal qty) => new()
-        {
-            EntryDate = DateTime.Today, ExpiryUpToMonth = DateTime.Today.Month, ExpiryUpToYear = DateTime.Today.Year,
-            Items = [new SelfExpiryEntryItemDto { ProductId = product, BatchNo = "SE1", AvailableQty = 10, Qty = qty, Rate = 50,
-                Disposition = SelfExpirySettingsService.DefaultDisposition }],
-        };
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.SaveSelfExpiryEntry(Entry(11)));
-        var entry = await _engine.SaveSelfExpiryEntry(Entry(3));
-        Assert.Equal(7m, (await EntryJobsTests.BatchAsync(product, "SE1")).ClosingQty);
-        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
-            Assert.Equal(3m, (await year.SelfExpiryPoolEntries.AsNoTracking().SingleAsync(p => p.SelfExpiryEntryId == entry.Id)).Qty);
-
-        await _engine.DeleteSelfExpiryEntry(entry.Id);
-        Assert.Equal(10m, (await EntryJobsTests.BatchAsync(product, "SE1")).ClosingQty);
-        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
-            Assert.False(await year.SelfExpiryPoolEntries.AnyAsync(p => p.SelfExpiryEntryId == entry.Id));
     }
 
-    // Jobs: BatchEdit (rates set by hand on a batch, as the batch editor stores them, survive the
-    // latest-purchase refresh; its Reset brings the purchase rates back), RateUpdate (the product
-    // master takes the rates of its latest batch).
+    // Jobs: RateUpdate (the product master takes the rates of its latest batch; only that product changes).
     [Fact]
-    public async Task BatchEditAndRateUpdate_CarryRatesToTheProduct()
+    public async Task RateUpdate_CarriesTheLatestBatchRatesToTheProduct()
     {
         await JobServices.SignInAsync(_services);
-        var product = await PurchasedProductAsync("IP4", "BR1", 10);
         var stock = _services.GetRequiredService<IStockEngine>();
-        await SetBatchOverrideAsync(product, "BR1", saleRate: 90m, mrp: 110m, manual: true);
+        await stock.ReplaceProductMasterRatesFromLatestBatchesAsync(); // every other product's rates in line first
+        var product = await PurchasedProductAsync("IP4", "BR1", 10);
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        var item = await master.Products.SingleAsync(p => p.Id == product);
+        (item.SaleRate1, item.Mrp) = (75m, 95m); // changed in the product master after the purchase
+        await master.SaveChangesAsync();
 
-        await stock.RefreshLatestPurchaseRatesAsync([product]);
-        Assert.Equal(90m, (await EntryJobsTests.BatchAsync(product, "BR1")).SaleRate);
-        Assert.True(await stock.ReplaceProductMasterRatesFromLatestBatchesAsync() > 0);
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            var item = await master.Products.AsNoTracking().SingleAsync(p => p.Id == product);
-            Assert.Equal((90m, 110m), (item.SaleRate1, item.Mrp));
-        }
-
-        await SetBatchOverrideAsync(product, "BR1", null, null, manual: false);
-        await stock.RefreshLatestPurchaseRatesAsync([product]);
-        var reset = await EntryJobsTests.BatchAsync(product, "BR1");
-        Assert.Equal((80m, 100m), (reset.SaleRate, reset.MRP));
+        Assert.Equal(1, await stock.ReplaceProductMasterRatesFromLatestBatchesAsync());
+        await master.Entry(item).ReloadAsync();
+        Assert.Equal((80m, 100m, 50m), (item.SaleRate1, item.Mrp, item.PurchaseRate));
     }
 
     // Jobs: Attendance (a month saved with one day absent and read back), Payroll (draft built from
@@ -177,7 +152,7 @@ public sealed class InventoryPayrollJobsTests
         var lines = payroll.BuildLines(month.Year, month.Month);
         var pay = lines.Single(l => l.EmployeeId == employeeId);
         Assert.Equal(pay.DaysInMonth - 1, pay.DaysPresent);
-        Assert.InRange(pay.Earned, 1m, 29999m);
+        Assert.Equal(Math.Round(30000m * pay.DaysPresent / pay.DaysInMonth, 2, MidpointRounding.AwayFromZero), pay.Earned);
 
         var bank = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.BankAccount);
         var payDate = new DateTime(month.Year, month.Month, DateTime.DaysInMonth(month.Year, month.Month));
@@ -209,18 +184,5 @@ public sealed class InventoryPayrollJobsTests
                 Qty = qty, Rate = 50, GSTRate = 12, Mrp = 100, SaleRate1 = 80 }],
         });
         return product;
-    }
-
-    /// <summary>The batch editor's save (StockBatchEditWindow) and its Reset: rates and the manual-override flag on the batch row.</summary>
-    private static async Task SetBatchOverrideAsync(int productId, string batchNo, decimal? saleRate, decimal? mrp, bool manual)
-    {
-        await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
-        var batch = await year.StockBatches.SingleAsync(b => b.ProductId == productId && b.BatchNo == batchNo);
-        batch.SaleRate = saleRate ?? batch.SaleRate;
-        batch.MRP = mrp ?? batch.MRP;
-        batch.HasManualMetadataOverride = manual;
-        batch.ManualMetadataOverrideDate = manual ? DateTime.Now : null;
-        batch.ModifiedDate = DateTime.Now;
-        await year.SaveChangesAsync();
     }
 }

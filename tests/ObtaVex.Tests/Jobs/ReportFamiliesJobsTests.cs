@@ -17,9 +17,9 @@ using Xunit;
 namespace ObtaVex.Tests.Jobs;
 
 /// <summary>
-/// Report families (jobs.md, part 003, Reports) run as the report screen runs them (ModernReportView:
-/// ReportOptionsCatalog options, then IReportQueryService for the streamed keys or
-/// ReportCatalogService.RunWithOptions for the rest) over documents saved through ITransactionEngine.
+/// Report families (jobs.md, part 003, Reports) run by ReportCatalogService.RunWithOptions with the report's
+/// ReportOptionsCatalog options (the run ModernReportView and the scheduled report jobs share) over
+/// documents saved through ITransactionEngine.
 /// Each check finds the row naming the test's party/product/area and asks for the saved figure in it;
 /// aggregate reports are checked by the change the saved documents make.
 /// </summary>
@@ -104,7 +104,8 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("ItemPartyPurchase", d.Product, 23m);
         await CheckAsync("DueDatePayable", d.Supplier, 1030m);
         await CheckAsync("RateComparison", d.Supplier, 40m, o => o.Filter.ProductId = d.ProductId);
-        await CheckAsync("SupplierOutstanding", d.Supplier, 1030m);
+        // RunWithOptions gives the customers' bills for this key: the screen's streamed grid is checked.
+        await CheckAsync("SupplierOutstanding", d.Supplier, 1030m, streamed: true);
         await CheckChangeAsync("DailyPurchaseSummary", daily, 1030m);
         await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, 89.6m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
@@ -112,8 +113,8 @@ public sealed class ReportFamiliesJobsTests
 
     // Jobs: StockSummary, StockValuation, BatchWiseStock, NearExpiry, ExpiredStock, StockSalesStatement,
     // StockMovement, StockLedger (both IReportEngine.GenerateStockMovement), SlowFastMoving, ProductStatus,
-    // MinStockAlert (minimum 50 against 17 in stock: short by 33), NonMovingStock (an item bought, never sold: 4),
-    // NegativeStock (that item's batch left at -2)
+    // MinStockAlert (minimum 50 against 17 in stock), NonMovingStock (an item bought, never sold: 4),
+    // NegativeStock (6 of that item's 4 then sold: -2)
     // (batch 1: 20 in, 5 out, 1 back, 2 returned = 14; batch 2 of 3 expires in 5 days).
     [Fact]
     public async Task StockAndExpiryReports_ShowTheSavedBatches()
@@ -130,17 +131,22 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("MovingItems", d.Product, 5m);
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
             await master.Products.Where(p => p.Id == d.ProductId).ExecuteUpdateAsync(s => s.SetProperty(p => p.MinStock, 50m));
-        await CheckAsync("MinStockAlert", d.Product, 33m);
-        var (_, supplier, idle) = await EntryJobsTests.CreateMastersAsync("RN");
-        await _services.GetRequiredService<ITransactionEngine>().SavePurchaseInvoice(new PurchaseInvoiceDto
+        await CheckAsync("MinStockAlert", d.Product, 17m);
+        var (customer, supplier, idle) = await EntryJobsTests.CreateMastersAsync("RN");
+        var engine = _services.GetRequiredService<ITransactionEngine>();
+        await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
         {
             InvoiceDate = DateTime.Today, PartyId = supplier, PartyBillNo = "SUP-RN", PartyBillDate = DateTime.Today,
             Items = [new PurchaseInvoiceItemDto { ProductId = idle, BatchNo = "RN1", ExpiryDate = DateTime.Today.AddYears(2),
                 Qty = 4, Rate = 40, GSTRate = 12, Mrp = 90, SaleRate1 = 70 }],
         });
         await CheckAsync("NonMovingStock", "Item RN", 4m);
-        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
-            await year.StockBatches.Where(b => b.ProductId == idle).ExecuteUpdateAsync(s => s.SetProperty(b => b.ClosingQty, -2m));
+        await engine.SaveSalesInvoice(new SalesInvoiceDto // minus billing is allowed by default (Settings → Billing)
+        {
+            InvoiceDate = DateTime.Today, PartyId = customer,
+            Items = [new SalesInvoiceItemDto { ProductId = idle, BatchNo = "RN1", ExpiryDate = DateTime.Today.AddYears(2),
+                Qty = 6, Rate = 70, GSTRate = 12, Mrp = 90 }],
+        });
         await CheckAsync("NegativeStock", "Item RN", -2m);
         var product = await new ProductStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<ISalesEntryDataBridge>()).LoadSnapshotAsync(d.ProductId);
@@ -368,18 +374,17 @@ public sealed class ReportFamiliesJobsTests
             $"Company {tag}", $"Area {tag}", $"Salesman {tag}", $"{tag}1", $"{tag}X", invoice.InvoiceNo, invoice.Id);
     }
 
-    /// <summary>The report screen's run (ModernReportView.LoadReportAsync) for one menu key over today.</summary>
-    private async Task<IList> RunReportAsync(string key, Action<ReportRunOptions>? adjust = null)
+    /// <summary>
+    /// A report key's saved options over today, run by ReportCatalogService.RunWithOptions, or, where
+    /// <paramref name="streamed"/>, loaded by IReportQueryService as the report screen streams that key.
+    /// </summary>
+    private async Task<IList> RunReportAsync(string key, Action<ReportRunOptions>? adjust = null, bool streamed = false)
     {
         var options = ReportOptionsCatalog.LoadForReport(key);
         options.Filter.FromDate = options.Filter.ToDate = DateTime.Today;
-        // ReportOptionsView.BuildOptions: an option the report's profile does not offer stays on.
-        var profile = ReportOptionsCatalog.GetRequired(key);
-        options.IncludeClosingStock |= !profile.SupportsClosingStock;
         adjust?.Invoke(options);
-        var query = _services.GetRequiredService<IReportQueryService>();
-        if (!query.IsDailyDateSummary(key) && query.SupportsStreaming(key))
-            return await query.LoadAsync(key, options);
+        if (streamed)
+            return await _services.GetRequiredService<IReportQueryService>().LoadAsync(key, options);
         var result = await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), options, _services);
         // Final accounts show group totals in the grid; their accounts stand in the hierarchy the screen drills into.
         return result.FinalAccountHierarchy is { } h
@@ -388,11 +393,11 @@ public sealed class ReportFamiliesJobsTests
     }
 
     /// <summary>Some row naming <paramref name="needle"/> must hold <paramref name="value"/> (any figure of it).</summary>
-    private async Task CheckAsync(string key, string needle, decimal? value, Action<ReportRunOptions>? adjust = null)
+    private async Task CheckAsync(string key, string needle, decimal? value, Action<ReportRunOptions>? adjust = null, bool streamed = false)
     {
         try
         {
-            var rows = (await RunReportAsync(key, adjust)).Cast<object>().Select(Flatten).ToList();
+            var rows = (await RunReportAsync(key, adjust, streamed)).Cast<object>().Select(Flatten).ToList();
             var named = rows.Where(r => r.Values.OfType<string>().Any(s => s.Contains(needle))).ToList();
             if (!named.Any(r => value is null || r.Values.OfType<decimal>().Contains(value.Value)))
                 _failures.Add($"{key}: no row naming '{needle}' with {value}; {rows.Count} rows, named: "

@@ -575,7 +575,7 @@ public sealed class SalesPurchaseEntryJobsTests
     }
 
     // Jobs: PurchaseExpenseVoucher (save: expense and input GST debited, supplier credited; edit:
-    // postings replaced; delete: postings removed).
+    // postings replaced; its delete is WPF code, followed by reading).
     [Fact]
     public async Task PurchaseExpenseVoucher_SaveEditDelete_PostsLedger()
     {
@@ -605,14 +605,5 @@ public sealed class SalesPurchaseEntryJobsTests
         postings = await PostingsAsync(saved.VoucherNo);
         Assert.Equal(590m, postings.Where(p => p.PartyId == supplier).Sum(p => p.CreditAmount));
         Assert.Equal(590m, postings.Sum(p => p.DebitAmount));
-
-        await using (var year = Year())
-        {
-            var voucher = await year.PurchaseExpenseVouchers.Include(v => v.Items).SingleAsync(v => v.Id == saved.Id);
-            await accounting.ReversePurchaseExpenseVoucherEntriesAsync(voucher);
-            year.PurchaseExpenseVouchers.Remove(voucher);
-            await year.SaveChangesAsync();
-        }
-        Assert.Empty(await PostingsAsync(saved.VoucherNo));
     }
 }

@@ -27,44 +27,24 @@ public sealed class UtilityJobsTests
         _services = database.Services;
     }
 
-    // Jobs: RecalculateStock (a wrong batch closing is rebuilt from the documents), TallyExport
-    // (masters and vouchers XML hold the saved party and invoice).
+    // Jobs: TallyExport (masters and vouchers XML hold the saved party and invoice: two vouchers more).
     [Fact]
-    public async Task RecalculateStockAndTallyExport_FollowTheSavedDocuments()
+    public async Task TallyExport_FollowsTheSavedDocuments()
     {
         await JobServices.SignInAsync(_services);
-        var engine = _services.GetRequiredService<ITransactionEngine>();
-        var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("U1");
-        var today = DateTime.Today;
-        await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
+        var options = new TallyExportOptions
         {
-            InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-U1", PartyBillDate = today,
-            Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "U1", ExpiryDate = today.AddYears(2),
-                Qty = 20, Rate = 40, GSTRate = 12, Mrp = 90, SaleRate1 = 70 }],
-        });
-        var invoice = await engine.SaveSalesInvoice(new SalesInvoiceDto
-        {
-            InvoiceDate = today, PartyId = customer,
-            Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "U1", ExpiryDate = today.AddYears(2),
-                Qty = 8, Rate = 70, GSTRate = 12, Mrp = 90 }],
-        });
-
-        await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
-        {
-            await year.StockBatches.Where(b => b.ProductId == product)
-                .ExecuteUpdateAsync(s => s.SetProperty(b => b.ClosingQty, 999m));
-        }
-        await _services.GetRequiredService<IStockEngine>().RecalculateAllStock();
-        Assert.Equal(12m, (await EntryJobsTests.BatchAsync(product, "U1")).ClosingQty);
-
-        var tally = await new TallyExportService(_services.GetRequiredService<IDatabaseManager>()).BuildAsync(new TallyExportOptions
-        {
-            FromDate = today, ToDate = today, CompanyName = "Jobs Test Pharma",
+            FromDate = DateTime.Today, ToDate = DateTime.Today, CompanyName = "Jobs Test Pharma",
             IncludeMasters = true, IncludeVouchers = true,
-        });
+        };
+        var tallyExport = new TallyExportService(_services.GetRequiredService<IDatabaseManager>());
+        var before = (await tallyExport.BuildAsync(options)).VoucherCount;
+        var (_, _, invoice) = await SaleAsync("U1");
+
+        var tally = await tallyExport.BuildAsync(options);
         Assert.Contains("Customer U1", tally.MastersXml);
         Assert.Contains(invoice.InvoiceNo, tally.VouchersXml);
-        Assert.True(tally.VoucherCount >= 2);
+        Assert.Equal(before + 2, tally.VoucherCount);
     }
 
     // Jobs: UserManagement (create, delete), Login (right password signs in, wrong password and a
@@ -87,19 +67,21 @@ public sealed class UtilityJobsTests
         Assert.False((await auth.AuthenticateAsync("jt_clerk", "Clerk#2026")).Success);
     }
 
-    // Jobs: RepostSalesLedgerPostings (an invoice whose postings were lost is posted again),
-    // RebuildStockAndBalances (wrong batch stock and party balance are rebuilt from the documents),
-    // RecalculateAccountBalances (the customer's closing balance is the invoice total again).
+    // Jobs: RepostSalesLedgerPostings (an invoice whose postings were lost is posted again; the purchase and
+    // the sale are two vouchers more to repost), RecalculateStock and RebuildStockAndBalances (wrong batch stock
+    // and party balance are rebuilt from the documents), RecalculateAccountBalances (the customer's closing
+    // balance is the invoice total again).
     [Fact]
     public async Task RepostAndRebuild_RestoreLostPostingsStockAndBalances()
     {
         await JobServices.SignInAsync(_services);
-        var (customer, product, invoice) = await SaleAsync("U3");
         var accounting = _services.GetRequiredService<IAccountingEngine>();
+        var reposted = await accounting.RepostAllInvoiceLedgerPostingsAsync();
+        var (customer, product, invoice) = await SaleAsync("U3");
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
             await year.LedgerPostings.Where(p => p.VoucherNo == invoice.InvoiceNo).ExecuteDeleteAsync();
 
-        Assert.True(await accounting.RepostAllInvoiceLedgerPostingsAsync() >= 1);
+        Assert.Equal(reposted + 2, await accounting.RepostAllInvoiceLedgerPostingsAsync());
         var postings = await EntryJobsTests.PostingsAsync(invoice.InvoiceNo);
         Assert.Equal(invoice.NetTotal, postings.Where(p => p.PartyId == customer).Sum(p => p.DebitAmount));
 

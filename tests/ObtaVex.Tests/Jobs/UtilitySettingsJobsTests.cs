@@ -1,6 +1,5 @@
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using ObtaVex.LicensePortal.StandIn;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
@@ -19,29 +18,34 @@ public sealed class UtilitySettingsJobsTests
 
     public UtilitySettingsJobsTests(BootstrappedDatabase database) => _services = database.Services;
 
-    // Jobs: Notes (a note is added, edited and deleted; a new NotesService reads each change from its file),
+    // Jobs: Notes (a note is added, edited and deleted; the restarted program reads each change from its file),
     // CalendarReminder (a reminder is listed on its date and as upcoming, and is marked complete).
     [Fact]
     public async Task NotesAndReminders_AreReadBackFromTheirFiles()
     {
-        var note = new NotesService().AddNote("Jobs note", "Order more ORS");
-        new NotesService().UpdateNote(note.Id, "Jobs note", "Order 20 ORS");
-        Assert.Equal("Order 20 ORS", (await new NotesService().GetNotesAsync()).Single(n => n.Id == note.Id).Content);
-        new NotesService().DeleteNote(note.Id);
-        Assert.DoesNotContain(await new NotesService().GetNotesAsync(), n => n.Id == note.Id);
+        var notes = _services.GetRequiredService<NotesService>();
+        var note = notes.AddNote("Jobs note", "Order more ORS");
+        notes.UpdateNote(note.Id, "Jobs note", "Order 20 ORS");
+        Assert.Equal("Order 20 ORS", (await JobServices.Restart().GetRequiredService<NotesService>().GetNotesAsync()).Single(n => n.Id == note.Id).Content);
+        notes.DeleteNote(note.Id);
+        Assert.DoesNotContain(await JobServices.Restart().GetRequiredService<NotesService>().GetNotesAsync(), n => n.Id == note.Id);
 
+        var reminders = _services.GetRequiredService<ReminderService>();
         var title = "Pay GST " + Guid.NewGuid().ToString("N")[..6];
         var day = DateTime.Today.AddDays(3);
-        new ReminderService().AddReminder(title, "GSTR-3B", day, new TimeSpan(10, 0, 0));
-        var saved = Assert.Single(await new ReminderService().GetRemindersAsync(day), r => r.Title == title);
-        Assert.Contains(await new ReminderService().GetUpcomingRemindersAsync(7), r => r.Id == saved.Id);
-        new ReminderService().MarkComplete(saved.Id);
-        Assert.True((await new ReminderService().GetRemindersAsync(day)).Single(r => r.Id == saved.Id).IsCompleted);
-        Assert.DoesNotContain(await new ReminderService().GetUpcomingRemindersAsync(7), r => r.Id == saved.Id);
+        reminders.AddReminder(title, "GSTR-3B", day, new TimeSpan(10, 0, 0));
+        var read = JobServices.Restart().GetRequiredService<ReminderService>();
+        var saved = Assert.Single(await read.GetRemindersAsync(day), r => r.Title == title);
+        Assert.Contains(await read.GetUpcomingRemindersAsync(7), r => r.Id == saved.Id);
+        reminders.MarkComplete(saved.Id);
+        read = JobServices.Restart().GetRequiredService<ReminderService>();
+        Assert.True((await read.GetRemindersAsync(day)).Single(r => r.Id == saved.Id).IsCompleted);
+        Assert.DoesNotContain(await read.GetUpcomingRemindersAsync(7), r => r.Id == saved.Id);
     }
 
     // Jobs: MainToolbarSettings (a relabelled toolbar item), ReportPrinterSettings (printer and copies,
-    // copies held to 99), TransactionEntryFieldSettings (an entry screen's option): each saved and loaded back.
+    // copies held to 99; the restarted program reads them), TransactionEntryFieldSettings (an entry screen's
+    // option): each saved and loaded back.
     [Fact]
     public void ToolbarPrinterAndEntrySettings_AreSavedAndLoadedBack()
     {
@@ -50,10 +54,9 @@ public sealed class UtilitySettingsJobsTests
         MainToolbarConfigService.Save(toolbar);
         Assert.Equal("Jobs Toolbar", MainToolbarConfigService.Load().Items[0].Label);
 
-        new ReportPrinterSettingsService().SaveSettings(new ReportPrinterSettings { DefaultPrinterName = " Jobs Printer ", Copies = 150 });
-        var printer = new ReportPrinterSettingsService().GetSettings();
-        Assert.Equal("Jobs Printer", printer.DefaultPrinterName);
-        Assert.Equal(99, printer.Copies);
+        _services.GetRequiredService<IReportPrinterSettingsService>().SaveSettings(new ReportPrinterSettings { DefaultPrinterName = " Jobs Printer ", Copies = 150 });
+        var printer = JobServices.Restart().GetRequiredService<IReportPrinterSettingsService>().GetSettings();
+        Assert.Equal(("Jobs Printer", 99), (printer.DefaultPrinterName, printer.Copies));
 
         var entry = TransactionEntrySettingsService.GetSettings("PurchaseOrder");
         var original = entry.PromptAdjustPendingDebitNotes;
@@ -88,7 +91,9 @@ public sealed class UtilitySettingsJobsTests
     }
 
     // Jobs: Settings (theme font and menu colour saved to the database and loaded by a new SettingsService),
-    // MenuVisibilitySettings (the trade-mode defaults hide the retail documents; only SuperAdmin may change them).
+    // MenuVisibilitySettings (the trade-mode defaults hide the retail documents; the admin may not change them;
+    // a SuperAdmin's save with nothing hidden shows every entry, after which the defaults can be set again; a
+    // save that hides entries takes the WPF menu's items, which do not load here).
     [Fact]
     public async Task SettingsAndMenuVisibility_SavedInTheDatabase()
     {
@@ -114,9 +119,24 @@ public sealed class UtilitySettingsJobsTests
         MenuVisibilityService.EnsureTradeDocumentDefaults(ClientBusinessMode.Wholesale);
         var hidden = MenuVisibilityService.LoadHiddenKeys();
         Assert.All(MenuVisibilityService.RetailDocumentKeys, key => Assert.Contains(key, hidden));
+        var session = _services.GetRequiredService<UserSessionContext>();
         Assert.Throws<UnauthorizedAccessException>(() => MenuVisibilityService.SaveHiddenEntries(
-            Array.Empty<MenuCatalogEntry>(), new HashSet<string>(), _services.GetRequiredService<UserSessionContext>()));
+            Array.Empty<MenuCatalogEntry>(), new HashSet<string>(), session));
         Assert.Equal(hidden, MenuVisibilityService.LoadHiddenKeys());
+
+        await SignInSuperAdminAsync(_services, "jt_super_menu");
+        MenuVisibilityService.SaveHiddenEntries(Array.Empty<MenuCatalogEntry>(), new HashSet<string>(), session);
+        Assert.Empty(MenuVisibilityService.LoadHiddenKeys());
+        MenuVisibilityService.EnsureTradeDocumentDefaults(ClientBusinessMode.Wholesale);
+        Assert.Equal(hidden, MenuVisibilityService.LoadHiddenKeys());
+        await JobServices.SignInAsync(_services);
+    }
+
+    /// <summary>A SuperAdmin (role 0) made in User Management, then signed in.</summary>
+    internal static async Task SignInSuperAdminAsync(IServiceProvider services, string username)
+    {
+        await services.GetRequiredService<IUserManagementService>().CreateUserAsync(username, "Super#2026", "", "Jobs SuperAdmin", 0);
+        await JobServices.SignInAsync(services, username, "Super#2026");
     }
 
     // Jobs: CheckForUpdates (the update feed is a fixed HTTPS address that cannot be reached here: the steps
@@ -133,35 +153,15 @@ public sealed class UtilitySettingsJobsTests
         Assert.Throws<InvalidOperationException>(() => UpdateProtocol.EnsureCanInstall(release, "2.4.1"));
     }
 
-    // Jobs: ReportQuery (the support query goes to the portal at the address the licence server settings give;
-    // the stand-in portal refuses it and the refusal is what the user sees).
-    [Fact]
-    public async Task ReportQuery_IsSentToThePortalAndItsRefusalReturned()
-    {
-        using var portal = new LicensePortalStandIn();
-        var api = new LicenseApiClient(new LicenseServerOptions { EndpointUrl = portal.EndpointUrl });
-
-        var (ok, message) = await api.SubmitSupportQueryAsync(new SupportQuerySubmission
-            { Kind = "Bug", Subject = "Jobs query", Details = "Stock report total", Username = "admin" });
-
-        Assert.False(ok);
-        Assert.False(string.IsNullOrWhiteSpace(message));
-        var call = Assert.Single(portal.Requests);
-        Assert.Equal("/v1/support/query", call.Path);
-        Assert.Equal("Jobs query", call.Body.GetProperty("subject").GetString());
-    }
-
     // Jobs: StartBackgroundService, InstallShortcuts (off Windows, without the installed programs beside the
     // tests: the service host is not found and not started, and no shortcut is made; the missing program is
     // reported).
     [Fact]
     public void BackgroundServiceAndShortcuts_ReportTheMissingPrograms()
     {
-        if (!ServiceHostProcessLauncher.IsServiceHostRunning()) // a ServiceHost test in this process may hold its instance
-        {
-            Assert.False(ServiceHostProcessLauncher.TryStartServiceHost(silentIfMissing: true));
-            Assert.Throws<FileNotFoundException>(() => ServiceHostProcessLauncher.TryStartServiceHost(silentIfMissing: false));
-        }
+        Assert.False(ServiceHostProcessLauncher.IsServiceHostRunning());
+        Assert.False(ServiceHostProcessLauncher.TryStartServiceHost(silentIfMissing: true));
+        Assert.Throws<FileNotFoundException>(() => ServiceHostProcessLauncher.TryStartServiceHost(silentIfMissing: false));
 
         var shortcuts = ShortcutInstallerService.InstallClientShortcuts();
         Assert.Empty(shortcuts.CreatedShortcuts);

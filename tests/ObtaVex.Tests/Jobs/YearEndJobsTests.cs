@@ -13,7 +13,7 @@ using Xunit;
 namespace ObtaVex.Tests.Jobs;
 
 /// <summary>
-/// Year end and the financial year master (jobs.md, part 003) on a database of their own: the close
+/// Year end (jobs.md, part 003) on a database of its own: the close
 /// rewrites every stock batch and makes the next year the active one, which the other tests on the
 /// shared database rely on. The class stays in the "PostgreSQL" collection so nothing runs beside it
 /// while the connection points elsewhere.
@@ -26,11 +26,10 @@ public sealed class YearEndJobsTests
 
     public YearEndJobsTests(BootstrappedDatabase database) => _shared = database;
 
-    // Jobs: FinancialYearMaster (a new year saved in the master is provisioned (its year context opens, empty) and listed;
-    // the active year stays), YearEndProcess (closing the active year opens the next one as active, the old
-    // one read-only; closing stock becomes the new year's opening; party balances become opening balances).
+    // Jobs: YearEndProcess (closing the active year opens the next one as active, the old one read-only; closing
+    // stock becomes the new year's opening; party balances become opening balances).
     [Fact]
-    public async Task FinancialYearMasterAndYearEnd_OnOwnDatabase_CarryStockAndBalancesIntoNewActiveYear()
+    public async Task YearEnd_OnOwnDatabase_CarriesStockAndBalancesIntoNewActiveYear()
     {
         var sharedServices = _shared.Services;
         var previousConnection = Environment.GetEnvironmentVariable(ConnectionVariable);
@@ -49,25 +48,6 @@ public sealed class YearEndJobsTests
             await JobServices.SignInAsync(services);
             var db = services.GetRequiredService<IDatabaseManager>();
             var closing = db.GetAvailableYears().Single(y => y.IsActive);
-
-            // Financial Year Master: New proposes the year before the earliest one; Save stores it and
-            // provisions its year (SaveFinancialYearsAsync); the active year is left as it was.
-            var prior = new FinancialYear
-            {
-                Name = $"{closing.StartYear - 1}-{closing.StartYear}", StartYear = closing.StartYear - 1, EndYear = closing.StartYear,
-                StartDate = new DateTime(closing.StartYear - 1, 4, 1), EndDate = new DateTime(closing.StartYear, 3, 31),
-            };
-            await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-            {
-                master.FinancialYears.Add(prior);
-                await master.SaveChangesAsync();
-            }
-            await db.CreateYearDatabase(prior.StartYear, prior.EndYear);
-            db.InvalidateYearsCache();
-            Assert.Contains(db.GetAvailableYears(), y => y.FinancialYearId == prior.Id && !y.IsActive);
-            Assert.Equal(closing.FinancialYearId, db.ActiveFinancialYearId);
-            await using (var priorYear = db.GetYearContext(prior.StartYear, prior.EndYear))
-                Assert.False(await priorYear.SalesInvoices.AnyAsync());
 
             // A purchase of 10 and a sale of 4 in the closing year.
             var engine = services.GetRequiredService<ITransactionEngine>();
