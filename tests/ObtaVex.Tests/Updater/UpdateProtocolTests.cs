@@ -17,7 +17,7 @@ public sealed class UpdateProtocolTests
     {
         Version = version,
         MinimumVersion = "1.0.0",
-        DownloadUrl = "https://obtavex-license.example/updates/obtavex/releases/setup-" + version + ".exe",
+        DownloadUrl = "https://updates.example/updates/obtavex/releases/setup-" + version + ".exe",
         Sha256 = Convert.ToHexString(SHA256.HashData(setup ?? [1])),
         Size = (setup ?? [1]).Length,
         RequiresMaintenance = maintenance,
@@ -42,6 +42,24 @@ public sealed class UpdateProtocolTests
         var tampered = Encoding.UTF8.GetString(Convert.FromBase64String(signed.Payload)).Replace("2.0.0", "9.0.0");
         var forged = JsonSerializer.Serialize(signed with { Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(tampered)) });
         Assert.Throws<InvalidDataException>(() => UpdateProtocol.Verify(forged, PublicKey));
+    }
+
+    [Fact]
+    public void OneSignedReleasePassesTheApplicationsAndTheUpdatersChecks()
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllBytes(path, [1]);
+            var envelope = Sign(Release());
+            var fetched = global::ObtaVex.Services.Updates.UpdateProtocol.Verify(envelope, PublicKey);
+            global::ObtaVex.Services.Updates.UpdateProtocol.EnsureCanInstall(fetched, "1.5.0");
+            global::ObtaVex.Services.Updates.UpdateProtocol.VerifyInstaller(path, fetched);
+            var installing = UpdateProtocol.Verify(envelope, PublicKey);
+            UpdateProtocol.EnsureCanInstall(installing, "1.5.0");
+            UpdateProtocol.VerifyInstaller(path, installing);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public sealed record SignedRelease(string Payload, string Signature);
 /// <summary>Cryptographic and file validation for desktop auto-updates.</summary>
 public static class UpdateProtocol
 {
-    public const string FeedUrl = "https://obtavex-license.example/updates/obtavex/stable.json";
+    public const string FeedUrl = "https://updates.example/updates/obtavex/stable.json";
     public const string PublicKeyResource = "ObtaVex.UpdatePublicKey.pem";
     private const string ReleasesPath = "/updates/obtavex/releases/";
 
