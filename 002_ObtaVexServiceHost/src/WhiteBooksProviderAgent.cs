@@ -13,14 +13,17 @@ using ObtaVex.Services.Reporting;
 namespace ObtaVex.ServiceHost;
 
 /// <summary>
-/// Provider-API mode of the e-Invoice cycle. Pending GenerateEInvoice / CancelEInvoice queue rows
-/// are sent to the WhiteBooks provider of the saved WhiteBooks settings (the active profile; the
-/// ServiceHost API base URL and GSTIN override it when set). The IRN and acknowledgement that come
-/// back are written onto the invoice and the row; a transient failure puts the row back in the
-/// queue until the policy's retry count is used up.
+/// Provider-API mode of the e-Invoice cycle. Pending GenerateEInvoice / CancelEInvoice queue rows,
+/// and GenerateEWayBillPortalUpload rows when e-Way Bill work is on, are sent to the WhiteBooks
+/// provider of the saved WhiteBooks settings (the active profile; the ServiceHost API base URL and
+/// GSTIN override it when set) while the provider is enabled there; with manual approval only the
+/// rows the operator picked are sent. The IRN, acknowledgement or e-Way Bill that come back are
+/// written onto the invoice and the row; a transient failure puts the row back in the queue until
+/// the policy's retry count is used up.
 /// </summary>
 internal sealed class WhiteBooksProviderAgent
 {
+    private const string EWayGenerate = "GenerateEWayBillPortalUpload";
     private readonly EInvoiceAutomationSettings _settings;
     private readonly string _workerId =
         $"{Environment.MachineName}:{Environment.ProcessId}:{Guid.NewGuid():N}";
@@ -32,7 +35,8 @@ internal sealed class WhiteBooksProviderAgent
 
     public async Task<string> RunOnceAsync(EInvoiceProcessOptions options, CancellationToken cancellationToken)
     {
-        if (!options.ProcessEInvoice || options.ImportResponsesOnly)
+        var eway = options.ProcessEWayBill && _settings.EWayBillEnabled;
+        if (!options.ProcessEInvoice && !eway || options.ImportResponsesOnly)
         {
             return "e-Invoice WhiteBooks: no e-Invoice work requested.";
         }
@@ -41,6 +45,17 @@ internal sealed class WhiteBooksProviderAgent
         var runtime = new WhiteBooksProviderSettingsService().LoadForServiceHost();
         var profile = runtime.Profile;
         var policy = runtime.Settings.Operations;
+        var selected = options.OutboxIds?.ToHashSet();
+        if (!runtime.Settings.Enabled)
+        {
+            return "e-Invoice WhiteBooks: the provider is switched off in the WhiteBooks settings; nothing was sent.";
+        }
+
+        if (policy.RequireManualApproval && selected == null)
+        {
+            return "e-Invoice WhiteBooks: manual approval is on; pick the rows to send in the GST Compliance Queue.";
+        }
+
         var baseUrl = (string.IsNullOrWhiteSpace(_settings.ApiBaseUrl) ? profile.BaseUrl : _settings.ApiBaseUrl)
             .Trim().TrimEnd('/');
         var gstin = string.IsNullOrWhiteSpace(_settings.Gstin) ? profile.Gstin : _settings.Gstin.Trim();
@@ -48,12 +63,13 @@ internal sealed class WhiteBooksProviderAgent
         var db = HeadlessReportServiceBootstrap.GetRequiredService<IDatabaseManager>();
         var firm = HeadlessReportServiceBootstrap.GetRequiredService<IFirmContextService>();
         var builder = new EInvoiceJsonService(db, firm, _settings.EnforceThirtyDayReportingLimit);
+        var ewayBuilder = new EWayBillJsonService(db, firm);
 
         await using var year = db.GetActiveYearContext();
         var now = DateTime.UtcNow;
-        var selected = options.OutboxIds?.ToHashSet();
         var query = year.GstComplianceOutbox
-            .Where(x => x.Operation == "GenerateEInvoice" || x.Operation == "CancelEInvoice")
+            .Where(x => options.ProcessEInvoice && (x.Operation == "GenerateEInvoice" || x.Operation == "CancelEInvoice")
+                || eway && x.Operation == EWayGenerate)
             .Where(x => x.Status == "Pending" || x.Status == "Processing" && x.LockedUntilUtc < now
                 || selected != null && (x.Status == "Failed" || x.Status == "ValidationFailed"))
             .Where(x => x.NextAttemptUtc == null || x.NextAttemptUtc <= now);
@@ -72,24 +88,40 @@ internal sealed class WhiteBooksProviderAgent
         }
 
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(policy.TimeoutSeconds) };
-        // Every call carries the Authentication parameters of the e-Invoice rules as headers; the
-        // token from the authentication call is added for the document calls.
-        var headers = runtime.Settings.EInvoiceParameters
-            .Where(rule => rule.Category == "Authentication" || rule.ApiParameter == "irp")
-            .ToDictionary(rule => rule.ApiParameter, rule => ResolveParameter(rule, runtime, gstin));
-        var auth = await SendAsync(http, HttpMethod.Get, baseUrl + profile.EInvoiceAuthenticationPath, headers, null, cancellationToken)
-            .ConfigureAwait(false);
-        var token = auth.IsSuccess ? ReadData(auth.Body, "AuthToken") : null;
-        if (string.IsNullOrWhiteSpace(token))
+        // Every call carries the Authentication parameters of its API's rules (e-Invoice or e-Way
+        // Bill) as headers; the token from that API's authentication call is added for the
+        // document calls.
+        var authMessage = string.Empty;
+        async Task<Dictionary<string, string>?> AuthenticateAsync(List<WhiteBooksParameterRule> rules, string path)
+        {
+            var parameters = rules
+                .Where(rule => rule.Category == "Authentication" || rule.ApiParameter == "irp")
+                .ToDictionary(rule => rule.ApiParameter, rule => ResolveParameter(rule, runtime, gstin));
+            var auth = await SendAsync(http, HttpMethod.Get, baseUrl + path, parameters, null, cancellationToken)
+                .ConfigureAwait(false);
+            var token = auth.IsSuccess ? ReadData(auth.Body, "AuthToken") : null;
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                authMessage = $"e-Invoice WhiteBooks authentication failed: {auth.ErrorCode} {auth.Message}".TrimEnd();
+                return null;
+            }
+
+            parameters["auth-token"] = token;
+            return parameters;
+        }
+
+        var headers = await AuthenticateAsync(runtime.Settings.EInvoiceParameters, profile.EInvoiceAuthenticationPath).ConfigureAwait(false);
+        var ewayHeaders = headers != null && work.Any(x => x.Operation == EWayGenerate)
+            ? await AuthenticateAsync(runtime.Settings.Parameters, profile.AuthenticationPath).ConfigureAwait(false)
+            : headers;
+        if (headers == null || ewayHeaders == null)
         {
             // Nothing was sent for the documents, so the rows stay as they are for the next cycle.
-            var authMessage = $"e-Invoice WhiteBooks authentication failed: {auth.ErrorCode} {auth.Message}".TrimEnd();
             ServiceHostLog.Warn(authMessage);
             return authMessage;
         }
 
-        headers["auth-token"] = token;
-        int generated = 0, cancelled = 0, retrying = 0, failed = 0;
+        int generated = 0, cancelled = 0, ewayGenerated = 0, retrying = 0, failed = 0;
         foreach (var item in work)
         {
             item.Status = "Processing";
@@ -97,6 +129,7 @@ internal sealed class WhiteBooksProviderAgent
             item.LockedUntilUtc = now.AddMinutes(10);
             item.AttemptCount++;
             var isCancel = item.Operation == "CancelEInvoice";
+            var isEWay = item.Operation == EWayGenerate;
             var invoice = await year.SalesInvoices.FirstOrDefaultAsync(x => x.Id == item.DocumentId, cancellationToken)
                 .ConfigureAwait(false);
             if (invoice == null)
@@ -107,7 +140,8 @@ internal sealed class WhiteBooksProviderAgent
                 continue;
             }
 
-            invoice.EInvoiceAttemptCount++;
+            if (isEWay) invoice.EWayBillAttemptCount++;
+            else invoice.EInvoiceAttemptCount++;
             string? json;
             if (isCancel)
             {
@@ -119,12 +153,15 @@ internal sealed class WhiteBooksProviderAgent
             }
             else
             {
-                var build = await builder.BuildSalesInvoiceAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
-                json = build.IsValid ? build.Json : null;
+                bool valid;
+                IReadOnlyList<string> errors;
+                if (isEWay) (valid, json, errors, _, _) = await ewayBuilder.BuildWhiteBooksDirectGenerateAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
+                else (valid, json, errors, _, _) = await builder.BuildSalesInvoiceAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
+                json = valid ? json : null;
                 if (json == null)
                 {
                     Fail(item, invoice, "validation",
-                        build.Errors.Count == 0 ? "Validation failed." : string.Join("; ", build.Errors), false);
+                        errors.Count == 0 ? "Validation failed." : string.Join("; ", errors), false);
                 }
             }
 
@@ -135,13 +172,22 @@ internal sealed class WhiteBooksProviderAgent
                 continue;
             }
 
-            var path = isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
-            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, headers, json, cancellationToken)
+            var path = isEWay ? profile.GeneratePath : isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
+            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, isEWay ? ewayHeaders : headers, json, cancellationToken)
                 .ConfigureAwait(false);
             if (result.IsSuccess)
             {
                 var irn = ReadData(result.Body, "Irn");
-                if (isCancel)
+                if (isEWay)
+                {
+                    invoice.EwayBillNo = ReadData(result.Body, "ewayBillNo");
+                    invoice.EwayBillDate = ParseProviderDate(ReadData(result.Body, "ewayBillDate"));
+                    invoice.EwayValidUpto = ParseProviderDate(ReadData(result.Body, "validUpto"));
+                    invoice.EwayBillStatus = "Completed";
+                    item.ProviderTransactionId = invoice.EwayBillNo;
+                    ewayGenerated++;
+                }
+                else if (isCancel)
                 {
                     invoice.EInvoiceStatus = "Cancelled";
                     item.ProviderTransactionId = irn ?? invoice.Irn;
@@ -168,7 +214,8 @@ internal sealed class WhiteBooksProviderAgent
                     generated++;
                 }
 
-                invoice.EInvoiceError = null;
+                if (isEWay) invoice.EwayLastError = null;
+                else invoice.EInvoiceError = null;
                 item.Status = "Completed";
                 item.CompletedUtc = DateTime.UtcNow;
                 item.NextAttemptUtc = null;
@@ -186,7 +233,9 @@ internal sealed class WhiteBooksProviderAgent
                 item.LastErrorMessage = (result.Message ?? string.Empty).Truncate(2000);
                 item.LockedBy = null;
                 item.LockedUntilUtc = null;
-                invoice.EInvoiceError = $"{result.ErrorCode}: {result.Message}".Truncate(500);
+                var error = $"{result.ErrorCode}: {result.Message}".Truncate(500);
+                if (isEWay) invoice.EwayLastError = error;
+                else invoice.EInvoiceError = error;
                 retrying++;
             }
             else
@@ -198,7 +247,7 @@ internal sealed class WhiteBooksProviderAgent
             await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        var summary = $"e-Invoice WhiteBooks: IRN generated={generated}, cancelled={cancelled}, retry pending={retrying}, failed={failed}";
+        var summary = $"e-Invoice WhiteBooks: IRN generated={generated}, cancelled={cancelled}, e-Way Bills generated={ewayGenerated}, retry pending={retrying}, failed={failed}";
         ServiceHostLog.Info(summary);
         return summary;
     }
@@ -212,6 +261,13 @@ internal sealed class WhiteBooksProviderAgent
         item.LockedUntilUtc = null;
         if (invoice == null)
         {
+            return;
+        }
+
+        if (item.Operation == EWayGenerate)
+        {
+            invoice.EwayBillStatus = "Failed";
+            invoice.EwayLastError = $"{code}: {message}".Truncate(500);
             return;
         }
 
@@ -233,6 +289,7 @@ internal sealed class WhiteBooksProviderAgent
             "Credentials.ClientId" => credentials.ClientId,
             "Credentials.ClientSecret" => credentials.ClientSecret,
             "Profile.Gstin" => gstin,
+            "Profile.IpAddress" => runtime.Profile.ResolveEWayBillIpAddress(),
             "Profile.EInvoiceIpAddress" => runtime.Profile.ResolveEInvoiceIpAddress(),
             _ when rule.ApiParameter == "irp" && !string.IsNullOrWhiteSpace(runtime.Profile.Irp) => runtime.Profile.Irp,
             _ => rule.DefaultValue

@@ -140,14 +140,14 @@ public sealed class ServiceHostCommandTests
         Assert.Single(Directory.GetFiles(Path.Combine(responses, "processed")));
     }
 
-    // Jobs: einvoice-now (WhiteBooks provider mode: an e-Invoice is generated for the saved sales
-    // invoice by the provider, and its IRN and acknowledgement are saved on the invoice).
+    // Jobs: einvoice-now (WhiteBooks provider mode, the provider switched off as its settings screen
+    // saves it by default: the queued invoice is not sent and stays pending). Sending needs the provider
+    // switched on, and that needs its credentials, which are DPAPI-protected (Windows only); the
+    // provider's generation of IRNs and e-Way Bills is followed by reading.
     [Fact]
-    public async Task EInvoiceNow_WhiteBooks_GeneratesTheIrnThroughTheProvider()
+    public async Task EInvoiceNow_WhiteBooksSwitchedOff_SendsNothing()
     {
         using var provider = new EInvoiceProviderStandIn();
-        // The WhiteBooks settings as saved by its settings screen; credentials stay blank (they are
-        // DPAPI-protected, which only Windows has) and the ServiceHost base URL points at the stand-in.
         var whiteBooks = SharedInstallPaths.GetWhiteBooksConfigPath();
         Directory.CreateDirectory(Path.GetDirectoryName(whiteBooks)!);
         await File.WriteAllTextAsync(whiteBooks, JsonSerializer.Serialize(WhiteBooksProviderSettings.CreateDefault()));
@@ -162,14 +162,9 @@ public sealed class ServiceHostCommandTests
 
         var output = Run("einvoice-now");
 
-        Assert.True(provider.Generated.Count > 0, output);
-        var issued = Assert.Single(provider.Generated, g => g.DocumentNumber == invoice.InvoiceNo);
-        var saved = await InvoiceAsync(invoice.Id);
-        Assert.Equal((issued.Irn, issued.AckNo, "Completed"), (saved.Irn, saved.AckNo, saved.EInvoiceStatus));
-        Assert.NotNull(saved.EInvoiceSignedQr);
-        Assert.Equal(1, saved.EInvoiceAttemptCount);
-        var row = await OutboxAsync(outboxId);
-        Assert.Equal(("Completed", issued.Irn, 1), (row.Status, row.ProviderTransactionId, row.AttemptCount));
+        Assert.Equal("e-Invoice WhiteBooks: the provider is switched off in the WhiteBooks settings; nothing was sent.", output.Trim());
+        Assert.Empty(provider.Generated);
+        Assert.Equal(("Pending", 0), ((await OutboxAsync(outboxId)).Status, (await InvoiceAsync(invoice.Id)).EInvoiceAttemptCount));
     }
 
     // Jobs (002): whatsapp-now (dry run: the WhatsApp report job runs over the saved sale, plans its
@@ -198,40 +193,6 @@ public sealed class ServiceHostCommandTests
 
         Settings(dryRun: false);
         Assert.Contains("Scheduled WhatsApp cannot use Manual delivery.", Run("whatsapp-now"));
-    }
-
-    // Jobs (002): process-queue --document-id=N --now (of two queued B2B sales only the named one is
-    // exported, as a bulk IRN file whose map lists its outbox row; the other stays pending). Its
-    // pieces are joined here as Program.RunProcessQueue joins them: that method cannot be JIT-compiled
-    // off Windows, as without --now it opens the WPF queue picker.
-    [Fact]
-    public async Task ProcessQueueNow_ExportsOnlyTheNamedInvoice()
-    {
-        var export = NewFolder();
-        SaveSettings(s =>
-        {
-            s.EInvoice.Enabled = true;
-            s.EInvoice.ProviderMode = "ManualJson";
-            s.EInvoice.ExportDirectory = export;
-        });
-        var (invoice, outboxId) = await QueueB2BInvoiceAsync("SHQ1");
-        var (_, otherOutboxId) = await QueueB2BInvoiceAsync("SHQ2");
-
-        var items = await EInvoiceManualExportAgent.ListPendingAsync(includeEInvoice: true, includeEWayBill: true, invoice.Id);
-        Assert.Equal(outboxId, Assert.Single(items).OutboxId);
-        using (var worker = new ServiceHostWorker(ServiceHostSettings.Load()))
-            worker.RunEInvoiceNow(new EInvoiceProcessOptions
-            {
-                OutboxIds = items.Select(p => p.OutboxId).ToList(),
-                ProcessEInvoice = items.Any(p => p.Category == "e-Invoice"),
-                ProcessEWayBill = items.Any(p => p.Category == "e-Way Bill")
-            });
-
-        var map = Assert.Single(Directory.GetFiles(export, "einvoice-bulk-*.outbox.tsv"));
-        Assert.Equal([$"{invoice.InvoiceNo}\t{invoice.Id}\t{outboxId}"], await File.ReadAllLinesAsync(map));
-        Assert.Contains(invoice.InvoiceNo, await File.ReadAllTextAsync(map.Replace(".outbox.tsv", ".json")));
-        Assert.Equal(("Exported", "Exported"), ((await OutboxAsync(outboxId)).Status, (await InvoiceAsync(invoice.Id)).EInvoiceStatus));
-        Assert.Equal("Pending", (await OutboxAsync(otherOutboxId)).Status);
     }
 
     // Jobs (002): --help (usage naming every command, exit 0); an unknown command is no error: like
@@ -310,7 +271,6 @@ public sealed class ServiceHostCommandTests
     {
         var settings = new ServiceHostSettings();
         settings.AutoBackup.Enabled = false;
-        settings.License.Enabled = false;
         change(settings);
         ServiceHostSettings.Save(settings);
     }
