@@ -70,16 +70,26 @@ public sealed class PrintTemplatePackageService
     {
         var json = PrintTemplateJson.CreateOptions(writeIndented: true);
         var temporaryPath = packagePath + ".tmp";
-        using (var archive = ZipFile.Open(temporaryPath, ZipArchiveMode.Create))
+        // A temporary file left by an earlier failed save would make Create refuse this one.
+        File.Delete(temporaryPath);
+        try
         {
-            WriteEntry(archive, ManifestEntry, JsonSerializer.SerializeToUtf8Bytes(manifest, json));
-            WriteEntry(archive, LayoutEntry, JsonSerializer.SerializeToUtf8Bytes(layout, json));
-            if (thumbnail is { Length: > 0 })
-                WriteEntry(archive, ThumbnailEntry, thumbnail);
-            foreach (var asset in assets ?? new Dictionary<string, byte[]>())
-                WriteEntry(archive, asset.Key.StartsWith(AssetFolder, StringComparison.OrdinalIgnoreCase) ? asset.Key : AssetFolder + asset.Key, asset.Value);
+            using (var archive = ZipFile.Open(temporaryPath, ZipArchiveMode.Create))
+            {
+                WriteEntry(archive, ManifestEntry, JsonSerializer.SerializeToUtf8Bytes(manifest, json));
+                WriteEntry(archive, LayoutEntry, JsonSerializer.SerializeToUtf8Bytes(layout, json));
+                if (thumbnail is { Length: > 0 })
+                    WriteEntry(archive, ThumbnailEntry, thumbnail);
+                foreach (var asset in assets ?? new Dictionary<string, byte[]>())
+                    WriteEntry(archive, asset.Key.StartsWith(AssetFolder, StringComparison.OrdinalIgnoreCase) ? asset.Key : AssetFolder + asset.Key, asset.Value);
+            }
+            File.Move(temporaryPath, packagePath, overwrite: true);
         }
-        File.Move(temporaryPath, packagePath, overwrite: true);
+        catch
+        {
+            File.Delete(temporaryPath);
+            throw;
+        }
     }
 
     private static void WriteEntry(ZipArchive archive, string name, byte[] bytes)

@@ -53,6 +53,19 @@ public sealed class PrintTemplatePackageServiceTests : IDisposable
     }
 
     [Fact]
+    public void TemporaryFileLeftByAFailedSaveDoesNotBlockTheNextSave()
+    {
+        var (manifest, layout) = Template(PrintDocumentType.SalesInvoice);
+        var path = Path.Combine(_folder, "bill.ptprint");
+        File.WriteAllText(path + ".tmp", "left by a failed save");
+
+        _packages.Write(path, manifest, layout);
+
+        Assert.Equal(manifest.TemplateId, _packages.Read(path).Manifest.TemplateId);
+        Assert.False(File.Exists(path + ".tmp"));
+    }
+
+    [Fact]
     public void UnsupportedDocumentTypeUnknownFieldAndNewerAppAreErrors()
     {
         var (manifest, layout) = Template(PrintDocumentType.Report);
