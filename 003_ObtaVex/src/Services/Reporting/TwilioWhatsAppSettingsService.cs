@@ -58,15 +58,8 @@ public sealed class TwilioWhatsAppSettingsService : ITwilioWhatsAppSettingsServi
 
     private void Persist()
     {
-        try
-        {
-            var path = GetSettingsFilePath();
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, JsonSerializer.Serialize(_settings, new JsonSerializerOptions { WriteIndented = true }));
-        }
-        catch
-        {
-            // settings are optional
-        }
+        var path = GetSettingsFilePath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(_settings, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
