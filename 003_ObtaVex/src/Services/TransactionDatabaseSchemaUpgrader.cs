@@ -511,8 +511,6 @@ ALTER TABLE {schema}.""PurchaseReturnChallanItems""
 
 ALTER TABLE {schema}.""GstComplianceOutbox""
     ADD COLUMN IF NOT EXISTS ""RequestJson"" text;
-ALTER TABLE {schema}.""GstComplianceOutbox""
-    ADD COLUMN IF NOT EXISTS ""ExportedFilePath"" text;
 
 ALTER TABLE {schema}.""GstComplianceOutbox""
     ALTER COLUMN ""ProviderTransactionId"" TYPE text;
@@ -582,12 +580,6 @@ ALTER TABLE {schema}.""SalesInvoices""
     ADD COLUMN IF NOT EXISTS ""EwayShipToStateCode"" integer;
 ALTER TABLE {schema}.""SalesInvoices""
     ADD COLUMN IF NOT EXISTS ""EwayLastError"" character varying(500);
-ALTER TABLE {schema}.""SalesInvoices""
-    ADD COLUMN IF NOT EXISTS ""EInvoiceAttemptCount"" integer NOT NULL DEFAULT 0;
-ALTER TABLE {schema}.""SalesInvoices""
-    ADD COLUMN IF NOT EXISTS ""EWayBillAttemptCount"" integer NOT NULL DEFAULT 0;
-ALTER TABLE {schema}.""SalesInvoices""
-    ADD COLUMN IF NOT EXISTS ""EInvoiceError"" character varying(500);
 
 UPDATE {schema}.""SalesInvoices""
     SET ""EwayTransactionType"" = 1
@@ -620,6 +612,14 @@ ALTER TABLE {schema}.""SalesInvoices""
     ALTER COLUMN ""EwayTransportDocumentDate"" TYPE timestamp without time zone
     USING CASE WHEN NULLIF(""EwayTransportDocumentDate""::text, '') IS NULL
         THEN NULL ELSE ""EwayTransportDocumentDate""::timestamp without time zone END;");
+            context.Database.ExecuteSqlRaw($@"ALTER TABLE {schema}.""GstComplianceOutbox""
+    ADD COLUMN IF NOT EXISTS ""ExportedFilePath"" text;
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EInvoiceAttemptCount"" integer NOT NULL DEFAULT 0;
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EWayBillAttemptCount"" integer NOT NULL DEFAULT 0;
+ALTER TABLE {schema}.""SalesInvoices""
+    ADD COLUMN IF NOT EXISTS ""EInvoiceError"" character varying(500);");
         }
         finally
         {
