@@ -6,7 +6,7 @@ public static class MasterDatabaseSchemaUpgrader
 {
     public static void EnsureUpToDate(Data.MasterDbContext context)
     {
-        const int version = 25;
+        const int version = 26;
         // The version is held in a static field, so the whole chain runs at most once per process
         // once it has finished. If any step throws, the field is not set and the next call repeats
         // every step. That is why each statement must tolerate an existing object, using IF NOT
@@ -299,6 +299,8 @@ UPDATE {schema}.""LedgerAccountGroups""
    SET ""FinancialStatement"" = 3
  WHERE ""Code"" IN ('1200', '1300', '2700', '2800', '3000')
    AND ""FinancialStatement"" = 2;");
+        context.Database.ExecuteSqlRaw($@"ALTER TABLE {schema}.""States""
+    ADD COLUMN IF NOT EXISTS ""IsUnionTerritory"" boolean NOT NULL DEFAULT false;");
 
         // Runs after the main script and before the other upgraders, so any schema it relies on is
         // already in place. Keep this order.

@@ -14,13 +14,13 @@ internal static class MasterSeedData
     {
         return
         [
-            new State { Code = "01", Name = "JAMMU AND KASHMIR", GSTCode = "01", IsActive = true, CreatedDate = now },
+            new State { Code = "01", Name = "JAMMU AND KASHMIR", GSTCode = "01", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "02", Name = "HIMACHAL PRADESH", GSTCode = "02", IsActive = true, CreatedDate = now },
             new State { Code = "03", Name = "PUNJAB", GSTCode = "03", IsActive = true, CreatedDate = now },
-            new State { Code = "04", Name = "CHANDIGARH", GSTCode = "04", IsActive = true, CreatedDate = now },
+            new State { Code = "04", Name = "CHANDIGARH", GSTCode = "04", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "05", Name = "UTTARAKHAND", GSTCode = "05", IsActive = true, CreatedDate = now },
             new State { Code = "06", Name = "HARYANA", GSTCode = "06", IsActive = true, CreatedDate = now },
-            new State { Code = "07", Name = "DELHI", GSTCode = "07", IsActive = true, CreatedDate = now },
+            new State { Code = "07", Name = "DELHI", GSTCode = "07", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "08", Name = "RAJASTHAN", GSTCode = "08", IsActive = true, CreatedDate = now },
             new State { Code = "09", Name = "UTTAR PRADESH", GSTCode = "09", IsActive = true, CreatedDate = now },
             new State { Code = "10", Name = "BIHAR", GSTCode = "10", IsActive = true, CreatedDate = now },
@@ -38,20 +38,20 @@ internal static class MasterSeedData
             new State { Code = "22", Name = "CHHATTISGARH", GSTCode = "22", IsActive = true, CreatedDate = now },
             new State { Code = "23", Name = "MADHYA PRADESH", GSTCode = "23", IsActive = true, CreatedDate = now },
             new State { Code = "24", Name = "GUJARAT", GSTCode = "24", IsActive = true, CreatedDate = now },
-            new State { Code = "25", Name = "DAMAN AND DIU", GSTCode = "25", IsActive = true, CreatedDate = now },
-            new State { Code = "26", Name = "DADRA AND NAGAR HAVELI", GSTCode = "26", IsActive = true, CreatedDate = now },
+            new State { Code = "25", Name = "DAMAN AND DIU", GSTCode = "25", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
+            new State { Code = "26", Name = "DADRA AND NAGAR HAVELI", GSTCode = "26", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "27", Name = "MAHARASHTRA", GSTCode = "27", IsActive = true, CreatedDate = now },
             new State { Code = "28", Name = "ANDHRA PRADESH", GSTCode = "28", IsActive = true, CreatedDate = now },
             new State { Code = "29", Name = "KARNATAKA", GSTCode = "29", IsActive = true, CreatedDate = now },
             new State { Code = "30", Name = "GOA", GSTCode = "30", IsActive = true, CreatedDate = now },
-            new State { Code = "31", Name = "LAKSHADWEEP", GSTCode = "31", IsActive = true, CreatedDate = now },
+            new State { Code = "31", Name = "LAKSHADWEEP", GSTCode = "31", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "32", Name = "KERALA", GSTCode = "32", IsActive = true, CreatedDate = now },
             new State { Code = "33", Name = "TAMIL NADU", GSTCode = "33", IsActive = true, CreatedDate = now },
-            new State { Code = "34", Name = "PUDUCHERRY", GSTCode = "34", IsActive = true, CreatedDate = now },
-            new State { Code = "35", Name = "ANDAMAN AND NICOBAR ISLANDS", GSTCode = "35", IsActive = true, CreatedDate = now },
+            new State { Code = "34", Name = "PUDUCHERRY", GSTCode = "34", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
+            new State { Code = "35", Name = "ANDAMAN AND NICOBAR ISLANDS", GSTCode = "35", IsUnionTerritory = true, IsActive = true, CreatedDate = now },
             new State { Code = "36", Name = "TELANGANA", GSTCode = "36", IsActive = true, CreatedDate = now },
             new State { Code = "37", Name = "ANDHRA PRADESH (NEW)", GSTCode = "37", IsActive = true, CreatedDate = now },
-            new State { Code = "38", Name = "LADAKH", GSTCode = "38", IsActive = true, CreatedDate = now }
+            new State { Code = "38", Name = "LADAKH", GSTCode = "38", IsUnionTerritory = true, IsActive = true, CreatedDate = now }
         ];
     }
 

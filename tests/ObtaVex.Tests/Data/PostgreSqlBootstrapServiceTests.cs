@@ -1,8 +1,12 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using ObtaVex.Data;
 using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
 using ObtaVex.Services;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.Tests.Jobs;
 using Xunit;
 
 namespace ObtaVex.Tests.Data;
@@ -81,19 +85,18 @@ public sealed class PostgreSqlBootstrapServiceTests
 
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
         {
-            var year = Assert.Single(await master.FinancialYears.ToListAsync());
-            Assert.True(year.IsActive);
-            Assert.Equal(4, year.StartDate.Month);
-            Assert.Equal(1, year.StartDate.Day);
-            Assert.InRange(DateTime.Today, year.StartDate, year.EndDate);
-            Assert.Equal(year.StartDate.AddYears(1).AddDays(-1), year.EndDate);
+            // Other tests add years, companies, divisions and states: the defaults are found by their codes.
+            var start = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
+            var year = await master.FinancialYears.SingleAsync(y => y.Name == $"{start.Year}-{start.Year + 1}");
+            Assert.Equal((true, start, start.AddYears(1).AddDays(-1)), (year.IsActive, year.StartDate, year.EndDate));
 
-            var company = Assert.Single(await master.MainCompanies.ToListAsync());
-            Assert.Equal("DEFAULT", company.Code);
-            var division = Assert.Single(await master.CompanyDivisions.ToListAsync());
+            var company = await master.MainCompanies.SingleAsync(c => c.Code == "DEFAULT");
+            var division = await master.CompanyDivisions.SingleAsync(d => d.Code == "DEFAULT");
             Assert.Equal(company.Id, division.MainCompanyId);
 
-            Assert.Equal(38, await master.States.CountAsync());
+            Assert.Equal(38, await master.States.CountAsync(s => s.Code == s.GSTCode));
+            Assert.Equal(["01", "04", "07", "25", "26", "31", "34", "35", "38"],
+                await master.States.Where(s => s.IsUnionTerritory).Select(s => s.Code).OrderBy(c => c).ToListAsync());
             var rates = await master.Taxes.Select(t => t.Rate).ToListAsync();
             Assert.Equal(new[] { 0m, 0m, 5m, 12m, 18m, 28m, 40m }, rates.OrderBy(r => r));
             Assert.True(await master.LedgerAccountGroups.AnyAsync(g => g.ParentGroupId != null));
@@ -106,6 +109,34 @@ public sealed class PostgreSqlBootstrapServiceTests
             Assert.Contains(sales, s => s.Prefix == "RS" && s.IsRetailSeries);
             Assert.Contains(sales, s => s.IsStockOnlyInvoice);
         }
+    }
+
+    // Jobs: GSTR2 (a purchase from a supplier without GSTIN in a union territory the bootstrap seeded
+    // is listed under the UIN_ identifier of that territory).
+    [Fact]
+    public async Task SeededUnionTerritory_GivesItsUnregisteredSupplierAUinInGstr2()
+    {
+        var services = _database.Services;
+        await JobServices.SignInAsync(services);
+        var (_, supplier, product) = await EntryJobsTests.CreateMastersAsync("UT");
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            (await master.MainFirms.OrderBy(f => f.Id).FirstAsync()).GSTNo = "27AABCU9603R1ZN";
+            (await master.Parties.SingleAsync(p => p.Id == supplier)).StateId = (await master.States.SingleAsync(s => s.Code == "04")).Id;
+            await master.SaveChangesAsync();
+        }
+
+        services.GetRequiredService<IFirmContextService>().InvalidateCache();
+        var today = DateTime.Today;
+        var purchase = await services.GetRequiredService<ITransactionEngine>().SavePurchaseInvoice(new PurchaseInvoiceDto
+        {
+            InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-UT", PartyBillDate = today,
+            Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "UT", ExpiryDate = today.AddYears(2),
+                Qty = 10, Rate = 40, GSTRate = 12, Mrp = 90, SaleRate1 = 70 }],
+        });
+
+        var gstr2 = await services.GetRequiredService<IGSTEngine>().GenerateGSTR2(today, today);
+        Assert.StartsWith("UIN_04", Assert.Single(gstr2.B2B, r => r.InvoiceNo == purchase.InvoiceNo).GSTIN);
     }
 
     [Fact]
