@@ -144,6 +144,9 @@ public partial class MainWindow : Window
             case "SalesmanMaster":
                 SalesmanMaster_Click(this, new RoutedEventArgs());
                 break;
+            case "EmployeeMaster":
+                EmployeeMaster_Click(this, new RoutedEventArgs());
+                break;
             case "CityMaster":
                 CityMaster_Click(this, new RoutedEventArgs());
                 break;
@@ -177,6 +180,12 @@ public partial class MainWindow : Window
             case "SchemeClaim":
                 SchemeClaim_Click(this, new RoutedEventArgs());
                 break;
+            case "Payroll":
+                Payroll_Click(this, new RoutedEventArgs());
+                break;
+            case "Attendance":
+                Attendance_Click(this, new RoutedEventArgs());
+                break;
             case "PurchaseInvoice":
                 PurchaseInvoice_Click(this, new RoutedEventArgs());
                 break;
@@ -195,6 +204,12 @@ public partial class MainWindow : Window
             case "StockTransfer":
                 StockTransfer_Click(this, new RoutedEventArgs());
                 break;
+            case "BatchEdit":
+                BatchEdit_Click(this, new RoutedEventArgs());
+                break;
+            case "RateUpdate":
+                RateUpdate_Click(this, new RoutedEventArgs());
+                break;
             case "ReceiptVoucher":
                 ReceiptVoucher_Click(this, new RoutedEventArgs());
                 break;
@@ -209,6 +224,9 @@ public partial class MainWindow : Window
                 break;
             case "CreditNote":
                 CreditNote_Click(this, new RoutedEventArgs());
+                break;
+            case "AccountAdjustment":
+                AccountAdjustment_Click(this, new RoutedEventArgs());
                 break;
             case "PurchaseReturnChallan":
                 PurchaseReturnChallan_Click(this, new RoutedEventArgs());
@@ -283,6 +301,15 @@ public partial class MainWindow : Window
                 break;
             case "Backup":
                 Backup_Click(this, new RoutedEventArgs());
+                break;
+            case "DataExport":
+                DataExport_Click(this, new RoutedEventArgs());
+                break;
+            case "TallyExport":
+                TallyExport_Click(this, new RoutedEventArgs());
+                break;
+            case "BulkTools":
+                BulkTools_Click(this, new RoutedEventArgs());
                 break;
             case "SwitchUser":
                 SwitchUser_Click(this, new RoutedEventArgs());

@@ -43,7 +43,7 @@ public static class MainToolbarConfigService
     private const string ConfigFileName = "MainToolbar.json";
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
-    /// <summary>Toolbar action ids by menu category; each id is a case of MainWindow's toolbar dispatch.</summary>
+    /// <summary>Toolbar action ids by menu category; each id is a case of MainWindow's toolbar dispatch or a report catalog key.</summary>
     private static readonly (string Category, string[] Ids)[] ActionIds =
     [
         ("Dashboards", ["Dashboard", "SalesDashboard", "PurchaseDashboard", "StockDashboard", "MastersDashboard", "PartiesDashboard",

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
+using ObtaVex.Services;
 using ObtaVex.Tests.Data;
 using Xunit;
 
@@ -47,17 +48,18 @@ public sealed class AppStartTests
 
     // Jobs: About, Calculator, CascadeWindows, TileHorizontal, TileVertical, CloseAllWindows, Exit,
     // MainToolbarButton, KeyboardShortcuts (a fixed list in its window), MenuSearch (its catalog is the WPF
-    // menu itself): jobs that are only a window, each a menu item whose handler exists; and every *_Click
-    // handler in MainWindow*.cs is a menu item in MainWindow.xaml and every Click= there has its handler.
+    // menu itself): jobs that are only a window, each a menu item (or, for the toolbar's buttons, a Click
+    // wired in code) whose handler exists; every *_Click handler in MainWindow*.cs is one of those and every
+    // Click= in MainWindow.xaml has its handler; every toolbar action is a case of InvokeToolbarAction or a report.
     [Fact]
     public void MainWindowMenu_HoldsAMenuItemForEveryClickHandler()
     {
         var src = Path.Combine(RepoRoot(), "003_ObtaVex", "src");
-        var handlers = Directory.GetFiles(src, "MainWindow*.cs")
-            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"void\s+(\w+_Click)\s*\("))
-            .Select(m => m.Groups[1].Value).ToHashSet();
+        var code = string.Concat(Directory.GetFiles(src, "MainWindow*.cs").Select(File.ReadAllText));
+        var handlers = Regex.Matches(code, @"void\s+(\w+_Click)\s*\(").Select(m => m.Groups[1].Value).ToHashSet();
         var xaml = File.ReadAllText(Path.Combine(src, "MainWindow.xaml"));
         var menuClicks = Regex.Matches(xaml, @"<MenuItem\b[^>]*?\bClick=""(\w+)""")
+            .Concat(Regex.Matches(code, @"\.Click\s*\+=\s*(\w+_Click)\b"))
             .Select(m => m.Groups[1].Value).ToHashSet();
         var allClicks = Regex.Matches(xaml, @"\bClick=""(\w+)""").Select(m => m.Groups[1].Value).ToHashSet();
 
@@ -67,6 +69,8 @@ public sealed class AppStartTests
         foreach (var job in new[] { "About", "Calculator", "CascadeWindows", "TileHorizontal", "TileVertical",
                      "CloseAllWindows", "Exit", "MainToolbarButton", "KeyboardShortcuts", "MenuSearch" })
             Assert.Contains(job + "_Click", menuClicks);
+        Assert.Empty(MainToolbarConfigService.GetActionCatalog().Keys.Where(id => id != "Separator"
+            && !code.Contains($"case \"{id}\":") && !ReportCatalogService.TryGet(id, out _)));
     }
 
     private static string RepoRoot([CallerFilePath] string sourceFile = "")
