@@ -454,8 +454,8 @@ public partial class MainWindow : Window
             && !groupLevels.Any(g => g == Models.DTOs.ReportGroupLevel.Product
                 || g == Models.DTOs.ReportGroupLevel.Item);
         options.DetailMode = groupedWithoutProduct
-            ? Models.DTOs.ReportDetailMode.Detail
-            : Models.DTOs.ReportDetailMode.Detail;
+            ? Models.DTOs.ReportDetailMode.Product
+            : Models.DTOs.ReportDetailMode.Bill;
         // These presets overwrite whatever display, date-total and grand-total values the saved
         // options held, so every profit menu entry opens with the same layout whatever the user
         // last saved.

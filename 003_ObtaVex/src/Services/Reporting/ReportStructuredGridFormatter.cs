@@ -37,7 +37,7 @@ internal static class ReportStructuredGridFormatter
         if (string.Equals(reportKey, "StockSalesStatement", StringComparison.OrdinalIgnoreCase))
             return runOptions.StockSalesStatement.BatchWise ? 3 : 1;
 
-        return runOptions.DetailMode == ReportDetailMode.Summary ? 2 : 4;
+        return runOptions.DetailMode == ReportDetailMode.BillWise ? 2 : 4;
     }
 
     public static void FormatSectionHeaderCells(
