@@ -31,7 +31,7 @@ public partial class Gstr2BReconciliationWindow : Window
             Filter = "GSTR-2B JSON (*.json)|*.json|All files (*.*)|*.*",
             Title = "Select GSTR-2B JSON"
         };
-        if (dialog.ShowDialog(this) == true)
+        if (dialog.ShowDialog(Window.GetWindow(ResultsGrid)) == true)
             JsonPathText.Text = dialog.FileName;
     }
 
@@ -85,7 +85,7 @@ public partial class Gstr2BReconciliationWindow : Window
             Filter = "Excel Files (*.xlsx)|*.xlsx",
             FileName = $"GSTR2B_Reconciliation_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx"
         };
-        if (dialog.ShowDialog(this) != true)
+        if (dialog.ShowDialog(Window.GetWindow(ResultsGrid)) != true)
             return;
 
         try

@@ -26,7 +26,7 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             _viewModel = new StockTransferViewModel(App.Services.GetRequiredService<ITransactionEngine>(),
                 App.Services.GetRequiredService<IDocumentSeriesService>(), _databaseManager);
-            DataContext = _viewModel;
+            ((FrameworkElement)Content).DataContext = _viewModel;
             using var ctx = _databaseManager.GetMasterContext();
             ProductCombo.ItemsSource = ctx.Products.AsNoTracking().Where(p => p.IsActive).OrderBy(p => p.ItemName).ToList();
         }
