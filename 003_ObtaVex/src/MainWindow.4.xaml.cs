@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         // The payroll service is resolved from the container and passed to the attendance control,
         // which is then hosted as a child edit window rather than through OpenWindow.
         var payrollService = App.Services.GetRequiredService<ObtaVex.Services.PayrollService>();
-        CreateChildEditWindow("Attendance", new ObtaVex.Windows.AttendanceEditControl(payrollService, null, null, null));
+        CreateChildEditWindow("Attendance", new ObtaVex.Windows.AttendanceEditControl(payrollService));
     }
 
     private void PurchaseInvoice_Click(object sender, RoutedEventArgs e)
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
 
     private void ChequePrinting_Click(object sender, RoutedEventArgs e)
     {
-        ObtaVex.Windows.ChequePrintWindow.ShowPrint(null);
+        ObtaVex.Windows.ChequePrintWindow.ShowPrint();
     }
 
     #endregion

@@ -34,7 +34,7 @@ public partial class AttendanceEditControl : UserControl
     private IReadOnlyList<PayrollMonthChoice> _months = Array.Empty<PayrollMonthChoice>();
     private readonly AttendanceSpanConverter _spanConverter = new();
 
-    public AttendanceEditControl(PayrollService payroll, int? year, int? month, Action<int, int> onSaved)
+    public AttendanceEditControl(PayrollService payroll, int? year = null, int? month = null, Action<int, int> onSaved = null)
     {
         InitializeComponent();
         _payroll = payroll;

@@ -43,7 +43,7 @@ public partial class ChequePrintWindow : Window
         UpdatePreview();
     }
 
-    public static void ShowPrint(ChequeInstrument? instrument)
+    public static void ShowPrint(ChequeInstrument? instrument = null)
     {
         // Cheques saved for blank security purposes open in blank mode. Every other purpose opens
         // as a full cheque.
