@@ -370,7 +370,7 @@ namespace ObtaVex.Services
 
         /// <summary>
         /// Rebuilds every invoice, return, receipt, payment and settlement row in the active year,
-        /// then appends journal rows. Returns the count of vouchers posted, not the count of rows.
+        /// then the journal rows. Returns the count of vouchers posted, not the count of rows.
         /// </summary>
         public async Task<int> RepostAllInvoiceLedgerPostingsAsync(IProgress<string>? progress = null)
         {
@@ -447,10 +447,9 @@ namespace ObtaVex.Services
             EmitProgress($"Payment load complete: {payments.Count} records");
 
             EmitProgress("Clearing existing voucher ledger postings...");
-            // Journal rows are not in this delete list, yet every journal is reposted further
-            // down, so each run adds another set of journal rows on top of the existing ones.
+            // Journal rows are deleted too, as every journal is reposted further down.
             var existingInvoicePostings = yearContext.LedgerPostings
-                .Where(p => (p.VoucherType == VoucherTypes.PurchaseInvoice || p.VoucherType == VoucherTypes.SalesInvoice || p.VoucherType == VoucherTypes.PurchaseReturn || p.VoucherType == VoucherTypes.SalesReturn || p.VoucherType == VoucherTypes.Receipt || p.VoucherType == VoucherTypes.Payment || p.VoucherType == VoucherTypes.Settlement)
+                .Where(p => (p.VoucherType == VoucherTypes.PurchaseInvoice || p.VoucherType == VoucherTypes.SalesInvoice || p.VoucherType == VoucherTypes.PurchaseReturn || p.VoucherType == VoucherTypes.SalesReturn || p.VoucherType == VoucherTypes.Receipt || p.VoucherType == VoucherTypes.Payment || p.VoucherType == VoucherTypes.Settlement || p.VoucherType == "Journal")
                                 && p.VoucherId != null)
                 .ToList();
 
@@ -821,6 +820,7 @@ namespace ObtaVex.Services
                         BatchNo = item.BatchNo,
                         Qty = item.Qty,
                         Rate = item.Rate,
+                        Discount = item.Qty * item.Rate - item.Amount,
                         Amount = item.Amount,
                         GSTRate = item.GSTRate,
                         GSTAmount = item.GSTAmount

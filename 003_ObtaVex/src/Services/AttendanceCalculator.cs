@@ -95,7 +95,7 @@ public static class AttendanceCalculator
     /// <summary>
     /// Counts used by payroll.
     /// PaidDays     = present bits inside the span.
-    /// WorkingDays  = span days that are not holidays.
+    /// WorkingDays  = days of the month that are not holidays.
     /// SpanDays     = every day from join to leave (or month end).
     /// </summary>
     public static Count Tally(DateTime joinDate, DateTime? leftDate, int year, int month, int holidayMask, int presentMask)
@@ -106,12 +106,11 @@ public static class AttendanceCalculator
         var days = DateTime.DaysInMonth(year, month);
         for (var day = 1; day <= days; day++)
         {
+            if (!IsHoliday(year, month, day, holidayMask))
+                working++;
             if (!InSpan(joinDate, leftDate, year, month, day))
                 continue;
             span++;
-            var holiday = IsHoliday(year, month, day, holidayMask);
-            if (!holiday)
-                working++;
             // Present bits count even on holidays, so PaidDays can exceed WorkingDays. Present
             // bits outside the span are ignored.
             if (HasDay(presentMask, day))
@@ -124,10 +123,8 @@ public static class AttendanceCalculator
     /// <summary>Days per month used to build the per-day wage for the month.</summary>
     public static int PayDivisor(Count count)
     {
-        // If the span has no working days, the span length is used instead, and never less than 1
-        // to avoid dividing by zero. For example, joining on a month's last day when it is a
-        // Sunday gives WorkingDays 0 and SpanDays 1, so the divisor is 1. With no span days at
-        // all, the divisor is still 1.
+        // If the month has no working days, the span length is used instead, and never less than
+        // 1 to avoid dividing by zero.
         return count.WorkingDays > 0 ? count.WorkingDays : Math.Max(count.SpanDays, 1);
     }
 

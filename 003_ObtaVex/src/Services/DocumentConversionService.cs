@@ -1451,14 +1451,14 @@ public class DocumentConversionService : IDocumentConversionService
     /// <summary>
     /// Reverses fulfillment status when invoice items are deleted or deducted.
     /// </summary>
-    public async Task ReverseOrderFulfillmentStatus(Dictionary<int, decimal> revertedQuantities, bool isSales)
+    public async Task ReverseOrderFulfillmentStatus(Dictionary<(int DocumentId, int ItemId), decimal> revertedQuantities, bool isSales)
     {
         if (revertedQuantities == null || revertedQuantities.Count == 0)
             return;
 
         using var context = _databaseManager.GetActiveYearContext();
 
-        var itemIds = revertedQuantities.Keys.ToList();
+        var itemIds = revertedQuantities.Keys.Select(k => k.ItemId).ToList();
 
         if (isSales)
         {
@@ -1481,7 +1481,7 @@ public class DocumentConversionService : IDocumentConversionService
             // afterwards therefore sees the reduced FulfilledQty.
             foreach (var item in items)
             {
-                if (revertedQuantities.TryGetValue(item.Id, out var revertedQty) && revertedQty > 0)
+                if (revertedQuantities.TryGetValue((item.SalesOrderId, item.Id), out var revertedQty) && revertedQty > 0)
                 {
                     // FulfilledQty is clamped at zero before PendingQty is derived from it. For
                     // example, with Qty 10, FulfilledQty 4 and a revert of 6, FulfilledQty becomes
@@ -1518,7 +1518,7 @@ public class DocumentConversionService : IDocumentConversionService
 
             foreach (var item in items)
             {
-                if (revertedQuantities.TryGetValue(item.Id, out var revertedQty) && revertedQty > 0)
+                if (revertedQuantities.TryGetValue((item.PurchaseOrderId, item.Id), out var revertedQty) && revertedQty > 0)
                 {
                     item.FulfilledQty -= revertedQty;
                     if (item.FulfilledQty < 0) item.FulfilledQty = 0;
@@ -1585,14 +1585,14 @@ public class DocumentConversionService : IDocumentConversionService
     /// <summary>
     /// Reverses fulfillment status of quotations when invoice items are deleted or deducted.
     /// </summary>
-    public async Task ReverseQuotationFulfillmentStatus(Dictionary<int, decimal> revertedQuantities)
+    public async Task ReverseQuotationFulfillmentStatus(Dictionary<(int DocumentId, int ItemId), decimal> revertedQuantities)
     {
         if (revertedQuantities == null || revertedQuantities.Count == 0)
             return;
 
         using var context = _databaseManager.GetActiveYearContext();
 
-        var itemIds = revertedQuantities.Keys.ToList();
+        var itemIds = revertedQuantities.Keys.Select(k => k.ItemId).ToList();
 
         var items = await context.SalesQuotationItems
             .Where(i => itemIds.Contains(i.Id))
@@ -1609,7 +1609,7 @@ public class DocumentConversionService : IDocumentConversionService
 
         foreach (var item in items)
         {
-            if (revertedQuantities.TryGetValue(item.Id, out var revertedQty) && revertedQty > 0)
+            if (revertedQuantities.TryGetValue((item.SalesQuotationId, item.Id), out var revertedQty) && revertedQty > 0)
             {
                 item.FulfilledQty -= revertedQty;
                 if (item.FulfilledQty < 0) item.FulfilledQty = 0;

@@ -216,8 +216,8 @@ public partial class TransactionEngine : ITransactionEngine
     }
 
     /// <summary>
-    /// Mirrors a debit note as a purchase invoice; footer levies, discount and rounding are not
-    /// carried over.
+    /// Mirrors a debit note as a purchase invoice with its line discounts; footer levies, footer
+    /// discount and rounding are not carried over.
     /// </summary>
     private static PurchaseInvoice BuildReversalPurchaseInvoice(DebitNote debitNote)
     {
@@ -243,6 +243,7 @@ public partial class TransactionEngine : ITransactionEngine
                     BatchNo = item.BatchNo,
                     Qty = item.Qty,
                     Rate = item.Rate,
+                    Discount = item.Qty * item.Rate - item.Amount,
                     Amount = item.NetAmount,
                     GSTRate = item.GSTAmount > 0 && item.Amount > 0 ? Math.Round(item.GSTAmount / item.Amount * 100, 2) : 0,
                     GSTAmount = item.GSTAmount

@@ -248,6 +248,11 @@ namespace ObtaVex.Services
                 // then 0 too, not the product's rate.
                 var gstRate = dto.TaxApplicable ? i.GSTRate : 0m;
                 decimal lineTaxable, lineGst, lineDiscount, lineNet;
+                // The lump discount can be replaced by the scheme discount, depending on the
+                // line's scheme application mode.
+                var mode = (ObtaVex.Models.Enums.SchemeApplicationMode)i.SchemeApplicationMode;
+                var d3 = SalesSchemeApplicationService.ResolveEffectiveLumpDiscount(
+                    i.Disc3, mode, i.SchemeDiscountAmount);
 
                 // Retail prices include tax, so taxable value is worked back from the rate. For
                 // example, 1 × 112 at 12% gives 100 taxable and 12 GST. Trade returns add GST on
@@ -255,7 +260,7 @@ namespace ObtaVex.Services
                 if (dto.IsRetailSale)
                 {
                     var incl = TaxInclusivePricingService.Calculate(
-                        i.Qty, i.Rate, i.DiscountAmount, i.Disc1, i.Disc2, gstRate);
+                        i.Qty, i.Rate, d3, i.Disc1, i.Disc2, gstRate);
                     lineTaxable  = incl.TaxableAmount;
                     lineGst      = incl.GstAmount;
                     lineDiscount = incl.TaxableDiscount;
@@ -263,17 +268,13 @@ namespace ObtaVex.Services
                 }
                 else
                 {
-                    // The lump discount can be replaced by the scheme discount, depending on the
-                    // line's scheme application mode.
-                    var mode = (ObtaVex.Models.Enums.SchemeApplicationMode)i.SchemeApplicationMode;
-                    var d3 = SalesSchemeApplicationService.ResolveEffectiveLumpDiscount(
-                        i.Disc3, mode, i.SchemeDiscountAmount);
                     var tx = ReturnPricingService.Calculate(new ReturnPricingInput
                     {
                         ReturnQty = i.Qty,
                         Rate = i.Rate,
                         Disc1Percent = i.Disc1,
                         Disc2Percent = i.Disc2,
+                        Disc4Percent = i.Disc4,
                         Disc3LumpSum = d3,
                         SchemeSaleQty = i.SchemeSaleQty,
                         SchemeFreeQty = i.SchemeFreeQty

@@ -31,22 +31,20 @@ public partial class TransactionEngine : ITransactionEngine
                 challanConversionMap, isSales: true);
         }
 
-        // Sales lines with a source item but no challan number came straight from an order, so
-        // both order and quotation fulfillment are reversed for them. Unlike the build maps, this
-        // filter keeps zero or negative quantities.
-        Dictionary<int, decimal> salesOrderQty = items
+        // Sales lines with a source item but no challan number came straight from an order or a
+        // quotation, so both are reversed for them, keyed by source document and item. Unlike the
+        // build maps, this filter keeps zero or negative quantities.
+        Dictionary<(int, int), decimal> salesOrderQty = items
             .Where(i => i.SourceItemId.HasValue
                         && !i.IsReturnLine
                         && string.IsNullOrWhiteSpace(i.SourceChallanNo))
-            .GroupBy(i => i.SourceItemId!.Value)
+            .GroupBy(i => (i.SourceDocumentId ?? 0, i.SourceItemId!.Value))
             .ToDictionary(g => g.Key, g => g.Sum(i => i.Qty));
 
         if (salesOrderQty.Count > 0)
         {
             await _documentConversionService.ReverseOrderFulfillmentStatus(
                 salesOrderQty, isSales: true);
-            // Receives the same order-item map as the order reversal above, keyed by the same
-            // source item ids.
             await _documentConversionService.ReverseQuotationFulfillmentStatus(salesOrderQty);
         }
 
@@ -80,11 +78,11 @@ public partial class TransactionEngine : ITransactionEngine
         }
 
         // Batch from a Purchase Order has no challan; reverse its fulfillment directly.
-        Dictionary<int, decimal> purchaseOrderQty = items
+        Dictionary<(int, int), decimal> purchaseOrderQty = items
             .Where(i => i.SourceItemId.HasValue
                         && i.Qty > 0
                         && string.IsNullOrWhiteSpace(i.SourceChallanNo))
-            .GroupBy(i => i.SourceItemId!.Value)
+            .GroupBy(i => (i.SourceDocumentId ?? 0, i.SourceItemId!.Value))
             .ToDictionary(g => g.Key, g => g.Sum(i => i.Qty));
 
         if (purchaseOrderQty.Count > 0)

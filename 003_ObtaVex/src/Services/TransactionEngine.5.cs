@@ -171,8 +171,10 @@ public partial class TransactionEngine : ITransactionEngine
         ApplySingleBatchMode(dto.Items);
         EnsureNoExpiredSalesBillingItems(dto.Items.Select(i => (i.ProductId, i.BatchNo, i.ExpiryDate)), dto.InvoiceDate);
 
-        // Restore stock from old items first; lines without a batch are skipped.
-        foreach (var oldItem in existing.Items.Where(SalesInvoiceItemNeedsStockOutward))
+        // Restore stock from old items first when their series moved stock, as delete does;
+        // lines without a batch are skipped.
+        var oldSeriesStock = (await GetDocumentSeriesEffectsAsync(existing.DocumentSeriesId, DocumentType.SalesInvoice)).StockEffect;
+        foreach (var oldItem in existing.Items.Where(i => oldSeriesStock && SalesInvoiceItemNeedsStockOutward(i)))
         {
             if (!string.IsNullOrEmpty(oldItem.BatchNo))
             {
@@ -232,6 +234,7 @@ public partial class TransactionEngine : ITransactionEngine
         // Update header fields
         existing.InvoiceDate = updated.InvoiceDate;
         existing.PartyId = updated.PartyId;
+        existing.IsInterState = updated.IsInterState;
         existing.SalesmanId = updated.SalesmanId;
         existing.DocumentSeriesId = updated.DocumentSeriesId;
         existing.IsRetailSale = updated.IsRetailSale;

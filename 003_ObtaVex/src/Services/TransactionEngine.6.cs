@@ -324,6 +324,7 @@ namespace ObtaVex.Services
 
             existing.InvoiceDate = replacement.InvoiceDate;
             existing.PartyId = replacement.PartyId;
+            existing.IsInterState = replacement.IsInterState;
             existing.DocumentSeriesId = replacement.DocumentSeriesId;
             existing.PartyBillNo = replacement.PartyBillNo;
             existing.PartyBillDate = replacement.PartyBillDate;

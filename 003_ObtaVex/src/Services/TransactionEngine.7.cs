@@ -169,13 +169,18 @@ public partial class TransactionEngine : ITransactionEngine
             decimal lineGst;
             decimal lineDiscount;
             decimal lineNet;
+            // The stored int is cast to the enum. The effective lump discount may come from the
+            // scheme discount amount rather than Disc3, depending on the mode.
+            var mode = (SchemeApplicationMode)item.SchemeApplicationMode;
+            var cnDisc3 = SalesSchemeApplicationService.ResolveEffectiveLumpDiscount(
+                item.Disc3, mode, item.SchemeDiscountAmount);
             // Retail rates include tax, so taxable and GST are split out of the rate. Trade rates
             // exclude tax, so GST is added on top of the taxable value, with the inter-state
             // split.
             if (dto.IsRetailSale)
             {
                 var totals = TaxInclusivePricingService.Calculate(
-                    item.Qty, item.Rate, item.DiscountAmount,
+                    item.Qty, item.Rate, cnDisc3,
                     item.Disc1, item.Disc2, item.GSTRate);
                 lineTaxable  = totals.TaxableAmount;
                 lineGst      = totals.GstAmount;
@@ -184,17 +189,13 @@ public partial class TransactionEngine : ITransactionEngine
             }
             else
             {
-                // The stored int is cast to the enum. The effective lump discount may come from
-                // the scheme discount amount rather than Disc3, depending on the mode.
-                var mode = (SchemeApplicationMode)item.SchemeApplicationMode;
-                var cnDisc3 = SalesSchemeApplicationService.ResolveEffectiveLumpDiscount(
-                    item.Disc3, mode, item.SchemeDiscountAmount);
                 var pricing = ReturnPricingService.Calculate(new ReturnPricingInput
                 {
                     ReturnQty      = item.Qty,
                     Rate           = item.Rate,
                     Disc1Percent   = item.Disc1,
                     Disc2Percent   = item.Disc2,
+                    Disc4Percent   = item.Disc4,
                     Disc3LumpSum   = cnDisc3,
                     SchemeSaleQty  = item.SchemeSaleQty,
                     SchemeFreeQty  = item.SchemeFreeQty
@@ -218,6 +219,8 @@ public partial class TransactionEngine : ITransactionEngine
                 Rate                 = item.Rate,
                 Discount1            = item.Disc1,
                 Discount2            = item.Disc2,
+                Discount3            = item.Disc3,
+                Discount4            = item.Disc4,
                 SchemeQty            = item.SchemeSaleQty,
                 SchemeFreeQty        = item.SchemeFreeQty,
                 SchemeApplicationMode = item.SchemeApplicationMode,
@@ -564,6 +567,8 @@ public partial class TransactionEngine : ITransactionEngine
         if (postAccounts)
             await RemoveLedgerPostingsAsync(context, "Receipt", voucher.Id);
 
+        // The previous parties are refreshed as well, so a party taken off the voucher loses its share.
+        var previousPartyIds = BuildCashBankVoucherPartyIds(voucher.PartyId, voucher.BankPartyId, voucher.ShortExcessPartyId);
         ApplyReceiptDto(voucher, dto);
         // Bill allocations are replaced wholesale rather than merged. Allocations that are not in
         // the DTO are dropped.
@@ -582,7 +587,7 @@ public partial class TransactionEngine : ITransactionEngine
                                          : null,
             partyIds:                postAccounts
                                          ? BuildCashBankVoucherPartyIds(
-                                               dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId)
+                                               dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId).Union(previousPartyIds).ToArray()
                                          : Array.Empty<int>(),
             stockRollbackActions:        null);
 

@@ -154,6 +154,8 @@ namespace ObtaVex.Services
                 .Include(p => p.BillAllocations)
                 .FirstOrDefaultAsync(p => p.Id == dto.Id.Value)
                 ?? throw new InvalidOperationException($"Payment voucher {dto.Id.Value} not found.");
+            // The previous parties are refreshed as well, so a party taken off the voucher loses its share.
+            var previousPartyIds = BuildCashBankVoucherPartyIds(voucher.PartyId, voucher.BankPartyId, voucher.ShortExcessPartyId);
 
             // A null series in the DTO keeps the voucher's current series. The series settings,
             // and so whether ledger work happens, come from the series the voucher ends up in.
@@ -199,7 +201,7 @@ namespace ObtaVex.Services
                 stockActions: null,
                 applyAccounts: seriesEffects.applyAccounts,
                 postLedger: seriesEffects.applyAccounts ? () => _accountingEngine.PostPaymentEntries(voucher) : null,
-                partyIds: seriesEffects.applyAccounts ? BuildCashBankVoucherPartyIds(dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId) : Array.Empty<int>());
+                partyIds: seriesEffects.applyAccounts ? BuildCashBankVoucherPartyIds(dto.PartyId, dto.BankPartyId, dto.ShortExcessPartyId).Union(previousPartyIds).ToArray() : Array.Empty<int>());
 
             if (seriesEffects.applyAccounts)
                 await TryLinkChequeFromPaymentAsync(voucher);
@@ -222,6 +224,18 @@ namespace ObtaVex.Services
 
             if (seriesEffects.applyAccounts)
                 await RemoveLedgerPostingsAsync(context, "Payment", voucher.Id);
+
+            // The cheque goes back to Open and unlinked, the state the payment's save took it from.
+            foreach (var cheque in await context.ChequeInstruments
+                         .Where(c => c.LinkedVoucherType == DocumentType.Payment && c.LinkedVoucherId == voucher.Id).ToListAsync())
+            {
+                cheque.Status = ChequeStatus.Open;
+                cheque.DepositedDate = cheque.ClearedDate = null;
+                cheque.LinkedVoucherType = null;
+                cheque.LinkedVoucherId = null;
+                cheque.LinkedVoucherNo = null;
+                cheque.ModifiedDate = DateTime.Now;
+            }
 
             context.BillAllocations.RemoveRange(voucher.BillAllocations);
             context.PaymentVouchers.Remove(voucher);

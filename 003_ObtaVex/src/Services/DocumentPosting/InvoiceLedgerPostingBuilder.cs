@@ -283,7 +283,7 @@ public sealed class InvoiceLedgerPostingBuilder
         var levyAccounts = LoadLevyLedgerAccounts();
         var postings = new List<LedgerPosting>();
 
-        var lineTaxable = ResolvePurchaseGoodsDebit(subTotal, discount, footerDiscount, levies.BillDiscount, items);
+        var lineTaxable = ResolvePurchaseGoodsDebit(subTotal, discount, footerDiscount, items);
         var goodsGst = items != null ? items.Sum(i => i.GSTAmount) : 0m;
         var invoiceGst = ResolveMergedGst(
             Math.Max(0m, goodsGst + levies.FreightGst),
@@ -530,7 +530,6 @@ public sealed class InvoiceLedgerPostingBuilder
         decimal subTotal,
         decimal discount,
         decimal footerDiscount,
-        decimal billDiscount,
         List<PurchaseInvoiceItem>? items)
     {
         var lineSum = SumPurchaseLineTaxableFromItems(items);
@@ -543,9 +542,9 @@ public sealed class InvoiceLedgerPostingBuilder
             lineSum = Math.Max(0m, subTotal - itemLevelBillDiscount);
         }
 
-        // The purchase goods debit is line value less the bill discount. Example: lines 1000 with
-        // bill discount 50 debit 950.
-        return Math.Round(Math.Max(0m, lineSum - billDiscount), 2);
+        // The purchase goods debit is the line value; the bill discount is credited on its own
+        // line. Example: lines 1000 with bill discount 50 debit 1000.
+        return Math.Round(Math.Max(0m, lineSum), 2);
     }
 
     private static decimal SumSalesLineTaxableFromItems(

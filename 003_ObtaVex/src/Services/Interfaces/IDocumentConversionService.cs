@@ -66,7 +66,7 @@ public interface IDocumentConversionService
     /// Undoes fulfilment recorded by UpdateOrderFulfillmentStatus; isSales picks sales or purchase
     /// orders.
     /// </summary>
-    Task ReverseOrderFulfillmentStatus(Dictionary<int, decimal> revertedQuantities, bool isSales);
+    Task ReverseOrderFulfillmentStatus(Dictionary<(int DocumentId, int ItemId), decimal> revertedQuantities, bool isSales);
     
     // Quotation -> Invoice/Order
     Task<SalesInvoiceDto> ConvertQuotationsToSalesInvoice(List<int> quotationIds, Dictionary<int, decimal>? itemQuantities = null);
@@ -76,7 +76,7 @@ public interface IDocumentConversionService
     /// </summary>
     Task<SalesOrderDto> ConvertQuotationsToSalesOrder(List<int> quotationIds, Dictionary<int, decimal>? itemQuantities = null);
     Task UpdateQuotationFulfillmentStatus(List<int> quotationIds, Dictionary<int, decimal> fulfilledQuantities);
-    Task ReverseQuotationFulfillmentStatus(Dictionary<int, decimal> revertedQuantities);
+    Task ReverseQuotationFulfillmentStatus(Dictionary<(int DocumentId, int ItemId), decimal> revertedQuantities);
     Task<List<SalesQuotation>> GetPendingSalesQuotations(int? partyId = null);
 
     // Pending Documents
