@@ -55,10 +55,10 @@ public sealed class PostingRulesTests
         });
 
     // Jobs: PurchaseInvoice (10 x 100 less a 50 bill discount: purchase at 1000, discount received 50),
-    // DebitNote (10 x 100 less 10 % at 12 %: purchase return at 900), CreditNote (Disc4 5 % carried:
-    // 950 + 114, the discount kept on the line), RetailSalesReturn (the discount the screen worked
-    // out is not taken twice: 180 + 21.60), Utilities (repost: a journal posted once, the debit note
-    // still at 900). No round off on any of them.
+    // DebitNote (10 x 100 less 10 % at 12 %: purchase return at 900), CreditNote (saved and edited:
+    // Disc4 5 % carried, 950 + 114, the discount kept on the line), RetailSalesReturn (saved and
+    // edited: the discount the screen worked out is not taken twice, 180 + 21.60), Utilities
+    // (repost: a journal posted once, the debit note still at 900). No round off on any of them.
     [Fact]
     public async Task BillAndReturnPostings_TakeEachDiscountOnce_AndRepostKeepsThem()
     {
@@ -87,19 +87,27 @@ public sealed class PostingRulesTests
                 Qty = 10, Rate = 100, Discount4 = 5, GSTRate = 12, Mrp = 150 }],
         });
         Assert.Equal((114m, 1064m), (sale.GSTAmount, sale.NetTotal));
-        var creditNote = await _engine.SaveSalesReturn(new SalesReturnDto
+        // Saved, then saved again from the return screen unchanged.
+        async Task<(CreditNote Saved, CreditNote Edited)> SaveAndEditAsync(SalesReturnDto dto)
+        {
+            var saved = await _engine.SaveSalesReturn(dto);
+            dto.Id = saved.Id;
+            return (saved, await _engine.UpdateSalesReturn(dto));
+        }
+        var (creditNote, editedNote) = await SaveAndEditAsync(new SalesReturnDto
         {
             NoteDate = Today, PartyId = customer, Reason = "Returned",
             Items = [new SalesReturnItemDto { ProductId = product, BatchNo = "PR1B", ExpiryDate = Today.AddYears(2),
                 Qty = 10, Rate = 100, Disc4 = 5, GSTRate = 12, Mrp = 150, ReturnDisposition = SalesReturnDisposition.Salable }],
         });
         Assert.Equal((950m, 114m, 5m), (creditNote.Amount, creditNote.GSTAmount, Assert.Single(creditNote.Items).Discount4));
+        Assert.Equal((950m, 114m), (editedNote.Amount, editedNote.GSTAmount));
         postings = await PostingsAsync(creditNote.NoteNo);
         Assert.Equal((-1064m, 0m), (Net(postings, customer), Net(postings, roundOff)));
 
         // DiscountAmount and NetAmount as the return screen fills them (SalesReturnEditControl): the
         // discount it worked out from Disc1, and the bill's total.
-        var retail = await _engine.SaveSalesReturn(new SalesReturnDto
+        var (retail, editedRetail) = await SaveAndEditAsync(new SalesReturnDto
         {
             NoteDate = Today, PartyId = customer, IsRetailSale = true, Reason = "Unused strip", NetAmount = 201.60m,
             DocumentSeriesId = _services.GetRequiredService<ISalesEntryDataBridge>().GetCreditNoteSeries(true)[0].Id,
@@ -107,7 +115,7 @@ public sealed class PostingRulesTests
             Items = [new SalesReturnItemDto { ProductId = product, BatchNo = "PR1B", ExpiryDate = Today.AddYears(2),
                 Qty = 2, Rate = 112, Disc1 = 10, DiscountAmount = 20, GSTRate = 12, Mrp = 150, ReturnDisposition = SalesReturnDisposition.Salable }],
         });
-        Assert.Equal((180m, 21.60m), (retail.Amount, retail.GSTAmount));
+        Assert.Equal((180m, 21.60m, 180m, 21.60m), (retail.Amount, retail.GSTAmount, editedRetail.Amount, editedRetail.GSTAmount));
         Assert.Equal(0m, Net(await PostingsAsync(retail.NoteNo), roundOff));
 
         var (debtor, creditor, _) = await CreateMastersAsync("PR1J");
@@ -219,9 +227,11 @@ public sealed class PostingRulesTests
             else order = await OrderAsync();
         }
 
+        // In the series the Sales Invoice screen preselects; the delete resyncs that series' counter.
         async Task<SalesInvoice> InvoiceAsync(SalesInvoiceDto dto)
         {
             dto.Items.ForEach(i => i.ExpiryDate ??= Today.AddYears(2));
+            dto.DocumentSeriesId = _services.GetRequiredService<ISalesEntryDataBridge>().GetSalesInvoiceSeries()[0].Id;
             return await _engine.SaveSalesInvoice(dto);
         }
         await InvoiceAsync(await conversion.ConvertOrdersToSalesInvoice([order.Id]));
