@@ -61,7 +61,8 @@ namespace ObtaVex.Services
                     ))
                     .Select(g => (
                         Key: (g.Key.HSNCode, g.Key.GSTRate),
-                        TaxableValue: g.Sum(x => x.GSTAmount),
+                        TaxableValue: g.Sum(x => x.Amount - x.GSTAmount),
+                        Gst: g.Sum(x => x.GSTAmount),
                         Quantity: g.Sum(x => x.Qty + x.FreeQty),
                         Description: g.Key.Description,
                         UQC: g.Key.UQC
@@ -72,7 +73,7 @@ namespace ObtaVex.Services
                 decimal invGstAmt = p.GSTAmount;
 
                 var parts = AllocateHeader(
-                    itemGroups.Select(x => (x.Key, x.TaxableValue)).ToList(),
+                    itemGroups.Select(x => (x.Key, x.TaxableValue, x.Gst)).ToList(),
                     invTaxable, invGstAmt);
 
                 // An invoice with no items still counts its header totals, booked under the
@@ -116,7 +117,7 @@ namespace ObtaVex.Services
                 decimal invGstAmt = Math.Abs(headerGst) * Math.Sign(sign != 0 ? sign : 1);
 
                 var parts = AllocateHeader(
-                    items.Select(x => ((x.Code, x.Rate), x.Gst)).ToList(),
+                    items.Select(x => ((x.Code, x.Rate), x.Taxable, x.Gst)).ToList(),
                     invTaxable, invGstAmt);
 
                 if (items.Count == 0)

@@ -99,7 +99,7 @@ public partial class GSTEngine : IGSTEngine
             // The header taxable and GST totals are spread across item rates, so entries follow
             // invoice totals rather than raw item sums.
             foreach (var line in SplitHeaderByRate(
-                (inv.Items ?? new List<SalesInvoiceItem>()).Select(i => (i.GSTRate, i.GSTAmount)),
+                (inv.Items ?? new List<SalesInvoiceItem>()).Select(i => (i.GSTRate, i.Amount - i.GSTAmount, i.GSTAmount)),
                 InvoiceGstTaxable(inv), inv.GSTAmount))
             {
                 // Linear search keeps one entry per (place, rate) pair; an empty place from a

@@ -80,7 +80,7 @@ namespace ObtaVex.Services
                 // from the header, so the splits must add back to InvoiceGstTaxable and
                 // transaction.GSTAmount.
                 var invSplits = SplitHeaderByRate(
-                    (transaction.Items ?? new List<PurchaseInvoiceItem>()).Select(i => (i.GSTRate, i.GSTAmount)),
+                    (transaction.Items ?? new List<PurchaseInvoiceItem>()).Select(i => (i.GSTRate, i.Amount - i.GSTAmount, i.GSTAmount)),
                     invoiceGstTaxable,
                     transaction.GSTAmount);
                 // When the items yield no split, the whole header taxable value and tax are
@@ -96,7 +96,7 @@ namespace ObtaVex.Services
                     gstr2Data.B2B.Add(new GSTR2B2BInvoice
                     {
                         SupplierGstin = party.GSTIN,
-                        InvoiceNo = transaction.InvoiceNo,
+                        InvoiceNo = transaction.PartyBillNo ?? transaction.InvoiceNo,
                         InvoiceDate = transaction.InvoiceDate,
                         InvoiceValue = transaction.NetTotal,
                         PlaceOfSupply = placeOfSupply,
@@ -275,7 +275,7 @@ namespace ObtaVex.Services
                 // Expense vouchers use SubTotal as the taxable base, so any non-taxable part of
                 // SubTotal is reported as taxable.
                 var vSplits = SplitHeaderByRate(
-                    (v.Items ?? new List<PurchaseExpenseVoucherItem>()).Select(i => (i.GSTRate, i.GSTAmount)),
+                    (v.Items ?? new List<PurchaseExpenseVoucherItem>()).Select(i => (i.GSTRate, i.TaxableAmount, i.GSTAmount)),
                     v.SubTotal,
                     v.TotalGSTAmount);
                 // Same zero-rate fallback as for invoices, so a voucher without usable items still

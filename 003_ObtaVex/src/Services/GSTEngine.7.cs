@@ -58,6 +58,7 @@ namespace ObtaVex.Services
                     HeaderGst = si.GSTAmount,
                     item.FreeQty,
                     item.GSTAmount,
+                    Taxable = item.Amount - item.GSTAmount,
                     item.GSTRate,
                     PartyId = si.PartyId
                 })
@@ -89,6 +90,7 @@ namespace ObtaVex.Services
                         return new { Code = code, x.GSTRate, HSNId = hsnId, PrimaryUnit = productHsn?.PrimaryUnit };
                     })
                     .Select(g => (Key: (g.Key.Code, g.Key.GSTRate),
+                                  Taxable: g.Sum(x => x.Taxable),
                                   GSTAmount: g.Sum(x => x.GSTAmount),
                                   Qty: g.Sum(x => x.Qty + x.FreeQty),
                                   g.Key.HSNId,
@@ -98,7 +100,7 @@ namespace ObtaVex.Services
                 // Header taxable (SubTotal - Discount + OtherCharges) and header GST are spread
                 // over the HSN/rate parts of this invoice, so header-level discounts and charges
                 // land in the summary rather than only line amounts.
-                var allocated = AllocateHeader(itemsWithGstInvoice.Select(p => (p.Key, p.GSTAmount)).ToList(),
+                var allocated = AllocateHeader(itemsWithGstInvoice.Select(p => (p.Key, p.Taxable, p.GSTAmount)).ToList(),
                     invoiceHeader.HeaderTaxable, invoiceHeader.HeaderGst);
 
                 foreach (var part in itemsWithGstInvoice)
@@ -132,7 +134,7 @@ namespace ObtaVex.Services
                     taxable: NoteGstTaxable(note),
                     month: note.GSTAmount,
                     sign: -1m,
-                    lineGst: (note.Items ?? new List<CreditNoteItem>()).Select(i => (i.ProductId, i.GSTRate, i.GSTAmount, i.Qty + i.FreeQty)),
+                    lineGst: (note.Items ?? new List<CreditNoteItem>()).Select(i => (i.ProductId, i.GSTRate, i.Amount, i.GSTAmount, i.Qty + i.FreeQty)),
                     hsnLookup: null);
             }
 
@@ -154,7 +156,7 @@ namespace ObtaVex.Services
                     month: note.TotalGSTAmount,
                     sign: -1m,
                     lineGst: (note.Items ?? new List<AccountCreditNoteItem>())
-                        .Select(i => (ProductId: 0, i.GSTRate, i.GSTAmount, i.Qty)),
+                        .Select(i => (ProductId: 0, i.GSTRate, i.TaxableAmount, i.GSTAmount, i.Qty)),
                     hsnLookup: (note.Items ?? new List<AccountCreditNoteItem>())
                         .Select(i => string.IsNullOrWhiteSpace(i.HSNCode) ? "UNKNOWN" : i.HSNCode));
             }
@@ -175,7 +177,7 @@ namespace ObtaVex.Services
                     month: note.TotalGSTAmount,
                     sign: 1m,
                     lineGst: (note.Items ?? new List<AccountDebitNoteItem>())
-                        .Select(i => (ProductId: 0, i.GSTRate, i.GSTAmount, i.Qty)),
+                        .Select(i => (ProductId: 0, i.GSTRate, i.TaxableAmount, i.GSTAmount, i.Qty)),
                     hsnLookup: (note.Items ?? new List<AccountDebitNoteItem>())
                         .Select(i => string.IsNullOrWhiteSpace(i.HSNCode) ? "UNKNOWN" : i.HSNCode));
             }
@@ -271,7 +273,7 @@ namespace ObtaVex.Services
             // take their code from hsnLookup when the note carries codes per line, else from
             // the product.
             void AccumulateAccountNoteRows(int party, decimal taxable, decimal month, decimal sign,
-                IEnumerable<(int ProductId, decimal GSTRate, decimal GSTAmount, decimal Qty)> lineGst,
+                IEnumerable<(int ProductId, decimal GSTRate, decimal Taxable, decimal GSTAmount, decimal Qty)> lineGst,
                 IEnumerable<string>? hsnLookup)
             {
                 string? gstin = partyGstinLookup.TryGetValue(party, out string? _g) ? _g : null;
@@ -286,10 +288,10 @@ namespace ObtaVex.Services
                         var resolved = codes != null && i < codes.Count
                             ? (Code: codes[i], Description: (string?)null, Uqc: "NOS")
                             : ResolveProductHsn(l.ProductId);
-                        return (resolved.Code, resolved.Description, resolved.Uqc, l.GSTRate, l.GSTAmount, l.Qty);
+                        return (resolved.Code, resolved.Description, resolved.Uqc, l.GSTRate, l.Taxable, l.GSTAmount, l.Qty);
                     })
                     .GroupBy(x => (x.Code, x.GSTRate))
-                    .Select(g => (Key: g.Key, GSTAmount: g.Sum(x => x.GSTAmount), Qty: g.Sum(x => x.Qty),
+                    .Select(g => (Key: g.Key, Taxable: g.Sum(x => x.Taxable), GSTAmount: g.Sum(x => x.GSTAmount), Qty: g.Sum(x => x.Qty),
                                   Description: g.First().Description, Uqc: g.First().Uqc))
                     .ToList();
 
@@ -302,7 +304,7 @@ namespace ObtaVex.Services
                     return;
                 }
 
-                var parts = AllocateHeader(groups.Select(g => (g.Key, g.GSTAmount * sign)).ToList(), headerTaxable, headerGst);
+                var parts = AllocateHeader(groups.Select(g => (g.Key, g.Taxable * sign, g.GSTAmount * sign)).ToList(), headerTaxable, headerGst);
                 foreach (var g in groups)
                 {
                     var a = parts.First(x => x.Key.Code == g.Key.Code && x.Key.GSTRate == g.Key.GSTRate);

@@ -146,15 +146,10 @@ namespace ObtaVex.Services
             // --- B2B, B2C Large, B2C Small, Credit/Debit Notes ---
             foreach (var invoice in salesInvoices)
             {
-                // A sale with no party GSTIN is always treated as intra-state here, so B2C large
-                // below only ever sees invoices that have a GSTIN, and those have already gone to
-                // B2B.
+                // An unregistered buyer is inter-state when its state id differs from the firm's;
+                // a missing state id on either side counts as intra-state.
                 var party = parties.GetValueOrDefault(invoice.PartyId);
-                var isInterState = !string.IsNullOrEmpty(party.GSTIN) && IsInterStateTransaction(party.GSTIN, firm);
-                var gstPct = GetDominantGSTRate(invoice.Items);
-                var cgst = GetTotalCGST(invoice.Items);
-                var sgst = GetTotalSGST(invoice.Items);
-                var igst = GetTotalIGST(invoice.Items);
+                var isInterState = !string.IsNullOrEmpty(party.GSTIN) ? IsInterStateTransaction(party.GSTIN, firm) : party.StateId != null && firmInfo?.StateId != null && party.StateId != firmInfo.StateId;
 
                 var pos = GetPlaceOfSupply(party.StateId, masterContext);
 
@@ -166,31 +161,24 @@ namespace ObtaVex.Services
                 }
                 else if (invoice.NetTotal > B2CLargeThreshold && isInterState)
                 {
-                    var b2cLargeInvoice = new GSTR1B2CLargeInvoice
-                    {
-                        InvoiceNo = invoice.InvoiceNo,
-                        InvoiceDate = invoice.InvoiceDate,
-                        PlaceOfSupply = pos,
-                        TaxableAmount = InvoiceGstTaxable(invoice),
-                        IGSTAmount = igst,
-                        InvoiceValue = invoice.NetTotal,
-                        GSTRate = gstPct
-                    };
-                    gstr1.B2CLarge.Add(b2cLargeInvoice);
+                    AddRateLines(invoice, true, "", "", pos, gstr1.B2B, gstr1.B2CLarge, false);
                 }
                 else
                 {
-                    // B2C small - unregistered buyer
-                    var existing = gstr1.B2CSmall.FirstOrDefault(x => x.PlaceOfSupply == pos && x.GSTRate == gstPct);
-                    if (existing == null)
+                    // B2C small - unregistered buyer, split by rate as B2B is
+                    foreach (var s in SplitHeaderByRate(invoice.Items.Select(i => (i.GSTRate, i.Amount - i.GSTAmount, i.GSTAmount)), InvoiceGstTaxable(invoice), invoice.GSTAmount))
                     {
-                        existing = new GSTR1B2CSmallEntry { PlaceOfSupply = pos, GSTRate = gstPct };
-                        gstr1.B2CSmall.Add(existing);
+                        var existing = gstr1.B2CSmall.FirstOrDefault(x => x.PlaceOfSupply == pos && x.GSTRate == s.key);
+                        if (existing == null)
+                        {
+                            existing = new GSTR1B2CSmallEntry { PlaceOfSupply = pos, GSTRate = s.key };
+                            gstr1.B2CSmall.Add(existing);
+                        }
+                        existing.TaxableAmount += s.taxable;
+                        existing.CGSTAmount += isInterState ? 0 : Math.Round(s.igst / 2, 2);
+                        existing.SGSTAmount += isInterState ? 0 : Math.Round(s.igst / 2, 2);
+                        existing.IGSTAmount += isInterState ? s.igst : 0;
                     }
-                    existing.TaxableAmount += InvoiceGstTaxable(invoice);
-                    existing.CGSTAmount += cgst;
-                    existing.SGSTAmount += sgst;
-                    existing.IGSTAmount += igst;
                 }
             }
 
@@ -404,8 +392,9 @@ namespace ObtaVex.Services
             gstr1.GSTR3B.OutwardSuppliesSGST = gstr1.B2B.Sum(x => x.SGSTAmount) +
                                                 gstr1.B2CSmall.Sum(x => x.SGSTAmount);
 
-            // --- Document Series Summary ---
-            gstr1.DocumentSeriesSummary = GenerateDocumentSeriesSummary(salesInvoices, creditNotes, customerDebitNotes.Where(n => !string.IsNullOrWhiteSpace(n.NoteNo)).Select(n => n.NoteNo).ToList(), purchaseRPs.Where(pr => !string.IsNullOrWhiteSpace(pr.NoteNo)).Select(pr => pr.NoteNo).ToList());
+            // --- HSN and Document Series Summary ---
+            gstr1.HSNSummary = await GenerateHSNSummaryAsync(fromDate, toDate);
+            gstr1.DocumentSummary = GenerateDocumentSeriesSummary(salesInvoices, creditNotes, customerDebitNotes.Where(n => !string.IsNullOrWhiteSpace(n.NoteNo)).Select(n => n.NoteNo).ToList(), await year.AccountCreditNotes.Where(n => n.IsForCustomer && n.IsGSTApplicable && n.NoteDate >= fromDate && n.NoteDate <= toDate).Select(n => n.NoteNo).ToListAsync());
 
             return gstr1;
         }
@@ -608,7 +597,7 @@ namespace ObtaVex.Services
                 {
                     GSTIN = supplierGstin,
                     PartyName = supplier.Name ?? "",
-                    InvoiceNo = pi.InvoiceNo,
+                    InvoiceNo = pi.PartyBillNo ?? pi.InvoiceNo,
                     InvoiceDate = pi.InvoiceDate,
                     TaxableAmount = InvoiceGstTaxable(pi),
                     GSTAmount = piCgst + piSgst + piIgst,
@@ -648,33 +637,6 @@ namespace ObtaVex.Services
                 .ToListAsync();
             foreach (var note in supplierDebits)
                 AddSupplierAccountNote(gstr2, note.PartyGSTIN ?? parties.GetValueOrDefault(note.PartyId).GSTIN ?? "", parties.GetValueOrDefault(note.PartyId).StateId, firm, masterContext, "CreditNote", note.NoteNo, note.NoteDate, note.SubTotal, note.TotalGSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.Reference);
-
-            var customerCreditNotes = await year.CreditNotes
-                .Include(note => note.OriginalSalesInvoice)
-                .Include(note => note.Items)
-                .Where(n => n.NoteDate >= fromDate && n.NoteDate <= toDate)
-                .AsNoTracking()
-                .ToListAsync();
-            foreach (var note in customerCreditNotes)
-            {
-                // Customer-side notes are added only when the party has a GSTIN.
-                // AddSupplierAccountNote also drops any GSTIN shorter than two characters.
-                var np = parties.GetValueOrDefault(note.PartyId);
-                if (!string.IsNullOrWhiteSpace(np.GSTIN))
-                    AddSupplierAccountNote(gstr2, np.GSTIN, np.StateId, firm, masterContext, "CreditNote", note.NoteNo, note.NoteDate, NoteGstTaxable(note), note.GSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.OriginalSalesInvoice?.InvoiceNo);
-            }
-
-            var customerDebitNotes = await year.AccountDebitNotes
-                .Include(note => note.Items)
-                .Where(n => n.IsForCustomer && n.IsGSTApplicable && n.NoteDate >= fromDate && n.NoteDate <= toDate)
-                .AsNoTracking()
-                .ToListAsync();
-            foreach (var note in customerDebitNotes)
-            {
-                var np = parties.GetValueOrDefault(note.PartyId);
-                if (!string.IsNullOrWhiteSpace(note.PartyGSTIN))
-                    AddSupplierAccountNote(gstr2, note.PartyGSTIN, np.StateId, firm, masterContext, "DebitNote", note.NoteNo, note.NoteDate, note.SubTotal, note.TotalGSTAmount, note.NetAmount, GetDominantRate(note.Items?.Select(i => i.GSTRate)), note.Reference);
-            }
 
             // --- HSN Summary ---
             var hsnGroups = new Dictionary<string, HSNSummaryRow>();
@@ -966,13 +928,12 @@ namespace ObtaVex.Services
         }
 
         /// <summary>
-        /// Groups the line GST by rate before allocation. The second tuple member carries GST, not
-        /// taxable value, so AllocateHeader uses each rate's GST both as the taxable weight and as
-        /// that rate's GST amount.
+        /// Groups the line taxable value and GST by rate before allocation; AllocateHeader shares
+        /// the header taxable by each rate's taxable value and keeps each rate's GST.
         /// </summary>
-        private static List<(decimal key, decimal taxable, decimal igst)> SplitHeaderByRate(IEnumerable<(decimal key, decimal igst)> source, decimal headerTaxable, decimal headerGst)
+        private static List<(decimal key, decimal taxable, decimal igst)> SplitHeaderByRate(IEnumerable<(decimal key, decimal taxable, decimal igst)> source, decimal headerTaxable, decimal headerGst)
         {
-            return AllocateHeader(source.GroupBy(x => x.key).Select(g => (g.Key, g.Sum(x => x.igst))).ToList(), headerTaxable, headerGst).Select(x => (x.Key, x.Taxable, x.Gst)).ToList();
+            return AllocateHeader(source.GroupBy(x => x.key).Select(g => (g.Key, g.Sum(x => x.taxable), g.Sum(x => x.igst))).ToList(), headerTaxable, headerGst).Select(x => (x.Key, x.Taxable, x.Gst)).ToList();
         }
 
         /// <summary>
@@ -994,7 +955,7 @@ namespace ObtaVex.Services
         /// which rate gets the odd paisa. An empty list returns an empty list, and callers must
         /// handle that case.
         /// </summary>
-        private static List<(TKey Key, decimal Taxable, decimal Gst)> AllocateHeader<TKey>(IReadOnlyList<(TKey Key, decimal Taxable)> groups, decimal headerTaxable, decimal headerGst)
+        private static List<(TKey Key, decimal Taxable, decimal Gst)> AllocateHeader<TKey>(IReadOnlyList<(TKey Key, decimal Taxable, decimal Gst)> groups, decimal headerTaxable, decimal headerGst)
         {
             if (groups.Count == 0) return new List<(TKey Key, decimal Taxable, decimal Gst)>();
             // Weights are absolute values so that negative groups, as on returns, still take a
@@ -1017,7 +978,7 @@ namespace ObtaVex.Services
                 // last group takes whatever is left of the header GST, so the returned GST always
                 // sums exactly to headerGst. Example: groups (5%, 10) and (12%, 30) with header
                 // GST 40.50 give 10 and 30.50.
-                var gst = isLast ? headerGst - gstTotal : Math.Round(groups[i].Taxable, 2);
+                var gst = isLast ? headerGst - gstTotal : Math.Round(groups[i].Gst, 2);
                 taxableTotal += taxable; gstTotal += gst;
                 result.Add((groups[i].Key, taxable, gst));
             }
@@ -1031,7 +992,7 @@ namespace ObtaVex.Services
             // Splits the header taxable value and GST by the GST rate of each line. The header
             // figures, not the line figures, are what end up in the return, so header-level
             // discount and other charges are spread across the rates.
-            var splits = SplitHeaderByRate((invoice.Items ?? new List<SalesInvoiceItem>()).Select(i => (key: i.GSTRate, igst: i.GSTAmount)), taxable, invoice.GSTAmount);
+            var splits = SplitHeaderByRate((invoice.Items ?? new List<SalesInvoiceItem>()).Select(i => (i.GSTRate, i.Amount - i.GSTAmount, i.GSTAmount)), taxable, invoice.GSTAmount);
             // An invoice with no item rows still produces one row at rate 0 that carries the full
             // header amounts, so the invoice is never dropped from B2B.
             if (splits.Count == 0) splits.Add((0, taxable, invoice.GSTAmount)); // no lines yet saved

@@ -55,7 +55,7 @@ public sealed class Gstr2BReconciliationService
             {
                 x.Id,
                 x.PartyId,
-                x.InvoiceNo,
+                InvoiceNo = x.PartyBillNo ?? x.InvoiceNo,
                 x.InvoiceDate,
                 x.NetTotal,
                 x.GSTAmount

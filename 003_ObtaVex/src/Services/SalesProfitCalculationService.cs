@@ -25,10 +25,10 @@ public static class SalesProfitCalculationService
         GstStatus firmGstStatus,
         bool ratesIncludeTax = false)
     {
-        // Regular firms work on tax-exclusive figures: GST is taken out of the line net unless
-        // rates already exclude it. Any other status compares tax-inclusive amounts.
+        // Regular firms work on tax-exclusive figures: GST is taken out of the line net, which
+        // holds it whether or not rates include tax. Any other status compares tax-inclusive amounts.
         var unregisteredSales = firmGstStatus == GstStatus.Regular;
-        var salesAmount = ratesIncludeTax || !unregisteredSales
+        var salesAmount = !unregisteredSales
             ? lineNetAmount
             : lineNetAmount - lineGstAmount;
         // Negative quantities or rates count as zero, so cost is never negative. Example: 10

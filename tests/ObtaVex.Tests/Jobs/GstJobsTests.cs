@@ -49,7 +49,7 @@ public sealed class GstJobsTests
         Assert.True(Holds(gstr2, SupplierGstin), "GSTR-2 lacks the saved purchase");
         var gstr3b = await source.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex));
         Assert.True(Holds(gstr3b, d.Supplier), "GSTR-3B supplier purchases lack the saved purchase");
-        Assert.True(gstr3b.Gstr3B!.OutwardSupplies.TaxableValue >= 350m);
+        Assert.True(gstr3b.Gstr3B!.OutwardTaxableSupplies.TaxableValue >= 350m);
         var quarterly = await source.Load(Request(GstReturnKind.Gstr4Quarterly, GstReturnPeriodMode.Quarterly, monthIndex / 3));
         Assert.True(Holds(quarterly, SupplierGstin), "GSTR-4 quarterly lacks the saved purchase");
         var gstr9 = await source.Load(Request(GstReturnKind.Gstr9, GstReturnPeriodMode.Annual, 0));
@@ -199,7 +199,7 @@ public sealed class GstJobsTests
         });
         await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
         var purchase = await year.PurchaseInvoices.AsNoTracking().SingleAsync(p => p.PartyId == d.SupplierId);
-        return new Registered(d.InvoiceNo, d.InvoiceId, d.Supplier, purchase.InvoiceNo, purchase.NetTotal);
+        return new Registered(d.InvoiceNo, d.InvoiceId, d.Supplier, purchase.PartyBillNo!, purchase.NetTotal);
     }
 
     /// <summary>Any cell of any section of the return's workspace shows the text.</summary>

@@ -50,8 +50,8 @@ namespace ObtaVex.Services.GSTReturns
                     // Each return is computed only for the kinds that use it; skipped ones pass
                     // null to the builder.
                     var gstr1 = request.Kind is GstReturnKind.Gstr1 or GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR1(request.From, end) : null;
-                    var gstr2 = request.Kind is GstReturnKind.Gstr2 or GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR2(request.From, end) : null;
-                    var gstr3b = request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR3B(request.From, end) : null;
+                    var gstr2 = request.Kind is GstReturnKind.Gstr2 or GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR2ReportAsync(request.From, end) : null;
+                    var gstr3b = request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr4Quarterly or GstReturnKind.Gstr4Annual or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C ? await gst.GenerateGSTR3BAsync(request.From, end) : null;
                     var workspace = GstReturnWorkspaceBuilder.Build(request, gstr1, gstr2, gstr3b);
                     if (request.Kind is GstReturnKind.Gstr3B or GstReturnKind.Gstr9 or GstReturnKind.Gstr9C)
                     {
@@ -86,7 +86,7 @@ namespace ObtaVex.Services.GSTReturns
                                 // requested From and To, so the four quarters always cover the
                                 // whole financial year.
                                 var (qFrom, qTo) = GstReturnPeriod.Resolve(request.StartYear, GstReturnPeriodMode.Quarterly, q);
-                                var qGst = await gst.GenerateGSTR3B(qFrom, qTo.AddDays(1).AddTicks(-1));
+                                var qGst = await gst.GenerateGSTR3BAsync(qFrom, qTo.AddDays(1).AddTicks(-1));
                                 // Filed and Variance stay null until portal figures are supplied.
                                 quarters.Add(new { Label = $"Q{q + 1}", qFrom, qTo, Book = qGst.OutwardTaxableSupplies.TaxableValue, Filed = (decimal?)null, Variance = (decimal?)null, Note = "Compare with filed quarterly/monthly statements" });
                             }

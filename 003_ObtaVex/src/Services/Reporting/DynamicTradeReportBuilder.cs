@@ -119,9 +119,10 @@ public sealed class DynamicTradeReportBuilder
         var discount = s.HasDiscount ? $"({baseSign}) * li.\"Discount\"" : "0";
         var mrp = s.HasMrp ? "li.\"Mrp\"" : "0";
         var ptr = s.HasPurchaseRate ? "li.\"PurchaseRate\"" : "0";
-        // For return notes a saved NetAmount of zero falls back to Amount + GSTAmount. Other
-        // sources always build net from those two columns.
-        var net = s.Return && !s.Challan ? "COALESCE(NULLIF(li.\"NetAmount\", 0), li.\"Amount\" + li.\"GSTAmount\")" : "(li.\"Amount\" + li.\"GSTAmount\")";
+        // Return note lines keep taxable Amount and NetAmount (a saved zero falls back to Amount +
+        // GSTAmount); bill and challan line Amounts already include their GST.
+        var net = s.Return && !s.Challan ? "COALESCE(NULLIF(li.\"NetAmount\", 0), li.\"Amount\" + li.\"GSTAmount\")" : "li.\"Amount\"";
+        var taxable = s.Return && !s.Challan ? "li.\"Amount\"" : "(li.\"Amount\" - li.\"GSTAmount\")";
         const string master = "master", tx = "transactions";
         return ($@"SELECT h.""{s.Date}"" AS Date, h.""Id"" AS DocumentId, h.""{s.Number}"" AS Document, @EntryType AS EntryType,
     p.""Id"" AS PartyId, p.""Name"" AS Party, p.""Code"" AS PartyCode, COALESCE(p.""GSTIN"", '') AS GSTIN,
@@ -138,7 +139,7 @@ public sealed class DynamicTradeReportBuilder
     COALESCE(li.""HSNCode"", '') AS HSN, (li.""Rate"" / {"COALESCE(NULLIF(li.\"ConversionFactor\", 0), 1)"}) AS Rate,
     {mrp} AS Mrp, li.""Ptr"" AS Ptr, {ptr} AS PurchaseRate,
     ({baseSign}) * li.""Qty"" * {"COALESCE(NULLIF(li.\"ConversionFactor\", 0), 1)"} AS Qty, {free} AS Free, {discount} AS Discount,
-    ({baseSign}) * li.""Amount"" AS Taxable, ({baseSign}) * li.""GSTAmount"" AS Gst, ({baseSign}) * {net} AS Net
+    ({baseSign}) * {taxable} AS Taxable, ({baseSign}) * li.""GSTAmount"" AS Gst, ({baseSign}) * {net} AS Net
 FROM {tx}.""{s.Items}"" li
 INNER JOIN {tx}.""{s.Table}"" h ON h.""Id"" = li.""{s.ForeignKey}""
 INNER JOIN {master}.""Parties"" p ON p.""Id"" = h.""PartyId""

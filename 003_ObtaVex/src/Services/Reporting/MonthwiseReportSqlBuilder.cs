@@ -16,10 +16,10 @@ internal static class MonthwiseReportSqlBuilder
     private static readonly string Tx = "transactions";
 
     /// <summary>
-    /// A null GST counts as zero, so the line contributes its Amount alone. For example, Amount 100
-    /// with GST null gives 100, and Amount 100 with GST 12 gives 112.
+    /// Bill and challan line Amounts already include their GST. For example, taxable 100 with GST
+    /// 12 is stored as Amount 112.
     /// </summary>
-    private const string LineNetAmount = "(li.\"Amount\" + COALESCE(li.\"GSTAmount\", 0))";
+    private const string LineNetAmount = "li.\"Amount\"";
     /// <summary>
     /// NULLIF turns a stored NetAmount of zero into NULL so the COALESCE falls back to Amount plus
     /// GST. For example, NetAmount 0, Amount 100 and GST 12 give 112, while NetAmount 95 gives 95.
@@ -129,11 +129,11 @@ internal static class MonthwiseReportSqlBuilder
         // The first Replace must match the Qty expression in LineDimensionSelect character for
         // character. If that template changes, the Replace silently does nothing and return lines
         // add to Qty instead of subtracting. The amount sign uses the same CASE as SalesLineSign,
-        // so a returned line of Amount 100 and GST 12 yields -112.
+        // so a returned line of Amount 112 (GST 12 included) yields -112.
         var signedSelect = LineDimensionSelect
             .Replace("""(li."Qty" + li."FreeQty") AS Qty""", $"{SalesLineSign} * (li.\"Qty\" + li.\"FreeQty\") AS Qty")
             .Replace("{DATE}", "si.\"InvoiceDate\"")
-            .Replace("{LINE_AMOUNT}", """(CASE WHEN li."IsReturnLine" = 1 THEN -1 ELSE 1 END) * (li."Amount" + COALESCE(li."GSTAmount", 0))""");
+            .Replace("{LINE_AMOUNT}", $"{SalesLineSign} * {LineNetAmount}");
 
         // Division and main company are LEFT joined, so a product without a division still
         // appears, with Id 0 and an empty name. A CompanyIds or MainCompanyIds filter then
@@ -513,7 +513,7 @@ internal static class MonthwiseReportSqlBuilder
         SalesRegisterSqlBuilder.AppendDimensionFilters(p, dp, where, "p", "sm_inv", "sm_party");
         AppendProductAndCompanyFilters(p, dp, where);
 
-        // Challan lines are never signed. Every line adds its quantity and its Amount plus GST.
+        // Challan lines are never signed. Every line adds its quantity and its Amount (GST included).
         var select = LineDimensionSelect
             .Replace("{DATE}", "sc.\"ChallanDate\"")
             .Replace("{LINE_AMOUNT}", LineNetAmount);

@@ -377,11 +377,11 @@ public sealed class YearComparisonReportBuilder
             dynamicParameters.Add(nameof(parameters.RootIds), parameters.RootIds);
         }
 
-        // Return lines prefer their stored NetAmount. A zero NetAmount falls back to Amount plus
-        // GST, the same basis that is always used for bill lines.
+        // Return lines prefer their stored NetAmount; a zero NetAmount falls back to Amount plus
+        // GST. Bill line Amounts already include their GST.
         string amountBase = isReturn
             ? "COALESCE(NULLIF(li.\"NetAmount\", 0), li.\"Amount\" + COALESCE(li.\"GSTAmount\", 0))"
-            : "li.\"Amount\" + COALESCE(li.\"GSTAmount\", 0)";
+            : "li.\"Amount\"";
         string sql = $"""
             SELECT doc."Id" AS DocumentId, doc."{dateColumn}" AS DocumentDate,
                    doc."{noColumn}" AS DocumentNo, {entryExpression} AS EntryType,

@@ -1,0 +1,286 @@
+using System.Collections;
+using System.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ObtaVex.Data;
+using ObtaVex.Models;
+using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
+using ObtaVex.Services;
+using ObtaVex.Services.GSTReturns;
+using ObtaVex.Services.Interfaces;
+using ObtaVex.Services.Reporting;
+using ObtaVex.Tests.Data;
+using Xunit;
+using IReportEngine = ObtaVex.Services.Interfaces.IReportEngine;
+
+namespace ObtaVex.Tests.Jobs;
+
+/// <summary>
+/// The figures of the GST return screen (GstReturnWorkspaceSource) and of the trade, register and
+/// profit reports over bills saved through ITransactionEngine, asked for exactly. Month totals are
+/// read as the change the test's own bills make, since other tests bill in the same month.
+/// </summary>
+[Collection("PostgreSQL")]
+public sealed class GstReturnFiguresTests
+{
+    private const string FirmGstin = "27AABCU9603R1ZN", CustomerGstin = "27AAPFU0939F1ZV", SupplierGstin = "27AAACS1234A1Z2";
+    private static DateTime Today => DateTime.Today;
+    private readonly IServiceProvider _services;
+    private readonly ITransactionEngine _engine;
+
+    public GstReturnFiguresTests(BootstrappedDatabase database)
+    {
+        _services = database.Services;
+        _engine = _services.GetRequiredService<ITransactionEngine>();
+    }
+
+    // GSTR-3B and GSTR-2 on the screen: a sale of 380 taxable adds 380 to 3.1(a) and a purchase of
+    // 920 (GST 110.40) adds 55.20 + 55.20 input tax; the purchase is listed under the supplier's
+    // GSTIN and bill number. GSTR-2 does not list our own sales return.
+    [Fact]
+    public async Task Gstr3BAndGstr2_OnTheScreen_CarryTheSavedBills()
+    {
+        var (customer, supplier, product) = await MastersAsync("GT3");
+        var before = (await LoadAsync(GstReturnKind.Gstr3B)).Gstr3B!;
+        await PurchaseAsync(supplier, product, "SUP-GT3", 23, 40, 12);
+        await SaleAsync(customer, product, (4, 95, 12));
+        var after = (await LoadAsync(GstReturnKind.Gstr3B)).Gstr3B!;
+        Assert.Equal(380m, after.OutwardTaxableSupplies.TaxableValue - before.OutwardTaxableSupplies.TaxableValue);
+        Assert.Equal(55.2m, after.InputTaxCredit.CGSTAmount - before.InputTaxCredit.CGSTAmount);
+        Assert.Equal(55.2m, after.InputTaxCredit.SGSTAmount - before.InputTaxCredit.SGSTAmount);
+
+        var row = Assert.Single((await LoadAsync(GstReturnKind.Gstr2)).Gstr2!.B2B, r => r.InvoiceNo == "SUP-GT3");
+        Assert.Equal((SupplierGstin, 920m, 55.2m, 55.2m), (row.SupplierGstin, row.TaxableValue, row.CgstPaid, row.SgstPaid));
+
+        var salesReturn = await _engine.SaveSalesReturn(new SalesReturnDto
+        {
+            NoteDate = Today, PartyId = customer, Reason = "Damaged strip",
+            Items = [new SalesReturnItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2), Qty = 1, Rate = 95, GSTRate = 12,
+                ReturnDisposition = SalesReturnDisposition.Salable }],
+        });
+        var gstr2 = await _services.GetRequiredService<IGSTEngine>().GenerateGSTR2(Today, Today);
+        Assert.Contains(gstr2.B2B, r => r.InvoiceNo == "SUP-GT3");
+        Assert.DoesNotContain(gstr2.CreditDebitNotes, n => n.NoteNo == salesReturn.NoteNo);
+    }
+
+    // GSTR-1 tables: a B2B bill of 7 x 30 at 5 % and 3 x 75 at 18 % is 210 and 225 taxable; a local
+    // unregistered bill of 100 at 5 % and 300 at 18 % (GST 59) goes to B2CS per rate with CGST and
+    // SGST only; an unregistered Karnataka bill of 3,36,000 goes to B2CL with IGST 36,000; HSN rows
+    // carry the product's code (5 %: 210 + 100 - a return of 30) and Docs count the sales return
+    // as a credit note but not the purchase return.
+    [Fact]
+    public async Task Gstr1_Tables_SplitByRateAndPlaceTheBills()
+    {
+        var (customer, supplier, product) = await MastersAsync("GT1");
+        int local, karnataka;
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            var debtors = await master.LedgerAccountGroups.Where(g => g.Code == "2000").Select(g => (int?)g.Id).FirstAsync();
+            var ka = await StateAsync(master, "29", "Karnataka");
+            var walkIn = new Party { Code = "C-GT1L", Name = "Local GT1", LedgerAccountGroupId = debtors, StateId = (await StateAsync(master, "27", "Maharashtra")).Id };
+            var far = new Party { Code = "C-GT1K", Name = "Karnataka GT1", LedgerAccountGroupId = debtors, StateId = ka.Id };
+            master.AddRange(walkIn, far);
+            await master.SaveChangesAsync();
+            (local, karnataka) = (walkIn.Id, far.Id);
+        }
+        var before = (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!;
+        await PurchaseAsync(supplier, product, "SUP-GT1", 1012, 20, 12);
+        var b2b = await SaleAsync(customer, product, (7, 30, 5), (3, 75, 18));
+        await SaleAsync(local, product, (1, 100, 5), (1, 300, 18));
+        var b2cl = await SaleAsync(karnataka, product, (1000, 300, 12));
+        await _engine.SaveSalesReturn(new SalesReturnDto
+        {
+            NoteDate = Today, PartyId = customer, Reason = "Damaged strip",
+            Items = [new SalesReturnItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2), Qty = 1, Rate = 30, GSTRate = 5,
+                ReturnDisposition = SalesReturnDisposition.Salable }],
+        });
+        await _engine.SavePurchaseReturn(new PurchaseReturnDto
+        {
+            NoteDate = Today, PartyId = supplier, Reason = "Near expiry",
+            Items = [new PurchaseReturnItemDto { ProductId = product, BatchNo = "B1", Qty = 1, Rate = 20, GSTRate = 12 }],
+        });
+        var after = (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!;
+
+        Assert.Equal([(5m, 210m), (18m, 225m)], after.B2B.Where(r => r.InvoiceNo == b2b.InvoiceNo).Select(r => (r.GSTRate, r.TaxableAmount)).OrderBy(r => r.GSTRate));
+        decimal Change(decimal rate, Func<GSTR1B2CSmallEntry, decimal> figure) =>
+            after.B2CSmall.Where(r => r.GSTRate == rate).Sum(figure) - before.B2CSmall.Where(r => r.GSTRate == rate).Sum(figure);
+        Assert.Equal((100m, 2.5m, 2.5m, 0m), (Change(5, r => r.TaxableAmount), Change(5, r => r.CGSTAmount), Change(5, r => r.SGSTAmount), Change(5, r => r.IGSTAmount)));
+        Assert.Equal((300m, 27m, 27m, 0m), (Change(18, r => r.TaxableAmount), Change(18, r => r.CGSTAmount), Change(18, r => r.SGSTAmount), Change(18, r => r.IGSTAmount)));
+        var large = Assert.Single(after.B2CLarge, r => r.InvoiceNo == b2cl.InvoiceNo);
+        Assert.Equal((12m, 300000m, 36000m, 336000m), (large.GSTRate, large.TaxableAmount, large.IGSTAmount, large.InvoiceValue));
+
+        Assert.Equal([(5m, 280m), (12m, 300000m), (18m, 525m)], after.HSNSummary.Where(h => h.HSNCode == "30042011")
+            .GroupBy(h => h.GSTRate).Select(g => (g.Key, g.Sum(h => h.TaxableValue))).OrderBy(r => r.Key));
+        int Issued(GSTR1Data data, string type) => data.DocumentSummary.Where(d => d.DocumentType == type).Sum(d => d.TotalIssued);
+        Assert.Equal((3, 1), (Issued(after, "Invoices for outward supply") - Issued(before, "Invoices for outward supply"),
+            Issued(after, "Credit Note") - Issued(before, "Credit Note")));
+    }
+
+    // Jobs: MonthwiseStatement by product, PurchaseYearComparison by product and the Sales/Purchase Year
+    // Comparison bill lines, DynamicTrade: line amounts already hold their GST (sale 5 x 70 + 12 % = 392,
+    // taxable 350; purchase 800 + 120 + GST 110.40 = 1,030.40, less a return of 89.60).
+    [Fact]
+    public async Task TradeReports_CountLineGstOnce()
+    {
+        var manager = _services.GetRequiredService<IDatabaseManager>();
+        var active = manager.GetAvailableYears().Single(y => y.FinancialYearId == manager.ActiveFinancialYearId);
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            if (!await master.FinancialYears.AnyAsync(y => y.StartYear == active.StartYear - 1))
+            {
+                master.FinancialYears.Add(new FinancialYear
+                {
+                    Name = $"{active.StartYear - 1}-{active.StartYear % 100:00}", StartYear = active.StartYear - 1, EndYear = active.StartYear,
+                    StartDate = new DateTime(active.StartYear - 1, 4, 1), EndDate = new DateTime(active.StartYear, 3, 31),
+                    IsReadOnly = true, ClosedDate = new DateTime(active.StartYear, 4, 1),
+                });
+                await master.SaveChangesAsync();
+            }
+        }
+        manager.InvalidateYearsCache();
+        var years = manager.GetAvailableYears().Where(y => y.StartYear >= active.StartYear - 1).Select(y => y.FinancialYearId).ToList();
+        void ByProduct(ReportRunOptions o)
+        {
+            o.Comparison!.FinancialYearIds = years;
+            o.Comparison.RowDimension = MonthwiseRowDimension.Product;
+        }
+        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "GF");
+
+        Assert.Equal(392m, Field(await RunAsync("MonthwiseStatement", o => o.Monthwise = new() { RowDimension = MonthwiseRowDimension.Product, MeasureMode = MonthwiseMeasureMode.AmountOnly }),
+            "Name", d.Product, "Total Amt"));
+        Assert.Equal(940.8m, Field(await RunAsync("PurchaseYearComparison", ByProduct), "Name", d.Product, "Change Amt"));
+        foreach (var (key, entry, amount) in new[] { ("SalesYearComparison", "Sale", 392m), ("PurchaseYearComparison", "Purchase", 1030.4m) })
+        {
+            var options = Options(key, ByProduct);
+            var lines = await _services.GetRequiredService<YearComparisonReportBuilder>().BuildDetailAsync(options, active.FinancialYearId, d.ProductId, "FY total");
+            Assert.Equal(amount, Assert.Single(lines, l => l.EntryType == entry).Amount);
+        }
+        var trade = await RunAsync("DynamicTrade", o =>
+        {
+            o.DynamicTrade ??= new DynamicTradeReportOptions();
+            o.DynamicTrade.Measures = [TradeMeasure.TaxableAmount, TradeMeasure.NetAmount];
+            ObtaVex.Views.Reports.DynamicTradeLayouts.Apply("Party-wise", o.DynamicTrade);
+        });
+        var party = TradeLabels.Field(TradeField.Party);
+        Assert.Equal((350m, 392m), (Field(trade, party, d.Customer, "Total • " + TradeLabels.Measure(TradeMeasure.TaxableAmount)),
+            Field(trade, party, d.Customer, "Total • " + TradeLabels.Measure(TradeMeasure.NetAmount))));
+    }
+
+    // Jobs: InvoiceDetailRegister: the sales return line of 1 x 70 + GST 8.40 shows 70 and 78.40.
+    [Fact]
+    public async Task InvoiceDetailRegister_ShowsTheSalesReturnLine()
+    {
+        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "GI");
+        await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
+        var noteNo = await year.CreditNotes.Where(n => n.PartyId == d.CustomerId).Select(n => n.NoteNo).SingleAsync();
+        var rows = await RunAsync("InvoiceDetailRegister", _ => { });
+        Assert.Equal((70m, 78.4m), (Field(rows, "DocumentNo", noteNo, "SubTotal"), Field(rows, "DocumentNo", noteNo, "NetTotal")));
+    }
+
+    // Jobs: BillWiseProfit on a retail bill (tax-inclusive rate 112 at 12 %, cost 40): sale 100, profit 60.
+    [Fact]
+    public async Task BillWiseProfit_OfARetailBill_LeavesGstOut()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("GP");
+        await PurchaseAsync(supplier, product, "SUP-GP", 2, 40, 12);
+        var cash = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.CashAccount);
+        var invoice = await _engine.SaveSalesInvoice(new SalesInvoiceDto
+        {
+            InvoiceDate = Today, PartyId = customer, IsRetailSale = true, BillType = BillType.Cash, PatientName = "Walk-in",
+            DocumentSeriesId = _services.GetRequiredService<ISalesEntryDataBridge>().GetSalesInvoiceSeries(true)[0].Id,
+            PaymentLines = [new RetailPaymentLineDto { SlotIndex = 0, Label = "Cash", PartyId = cash, Amount = 112 }],
+            Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2), Qty = 1, Rate = 112, GSTRate = 12,
+                Mrp = 120, PurchaseRate = 40, NetPurchaseRate = 40, EffectivePurchaseRate = 40 }],
+        });
+        var rows = await RunAsync("BillWiseProfit", _ => { });
+        Assert.Equal((100m, 60m), (Field(rows, "DocumentNo", invoice.InvoiceNo, "SaleValue"), Field(rows, "DocumentNo", invoice.InvoiceNo, "GrossProfit")));
+    }
+
+    /// <summary>The firm of GstJobsTests (GSTIN and state Maharashtra), then a customer and supplier with GSTINs and a product with an HSN.</summary>
+    private async Task<(int Customer, int Supplier, int Product)> MastersAsync(string tag)
+    {
+        await JobServices.SignInAsync(_services);
+        var masters = _services.GetRequiredService<IMasterModule>();
+        var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync(tag);
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        var state = await StateAsync(master, "27", "Maharashtra");
+        var firm = (await masters.GetAllActiveAsync<MainFirm>()).FirstOrDefault() ?? await masters.CreateAsync(new MainFirm { Code = "JT", Name = "Jobs Test Pharma" });
+        firm.GSTNo = FirmGstin;
+        firm.StateId = state.Id;
+        await masters.UpdateAsync(firm);
+        _services.GetRequiredService<IFirmContextService>().InvalidateCache();
+        if (!await master.HSNs.AnyAsync(h => h.Code == "30042011"))
+        {
+            master.HSNs.Add(new HSN { Code = "30042011", Description = "Antibiotics" });
+            await master.SaveChangesAsync();
+        }
+        var hsn = await master.HSNs.Where(h => h.Code == "30042011").Select(h => h.Id).FirstAsync();
+        await master.Parties.Where(p => p.Id == customer).ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, CustomerGstin).SetProperty(p => p.StateId, state.Id));
+        await master.Parties.Where(p => p.Id == supplier).ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, SupplierGstin).SetProperty(p => p.StateId, state.Id));
+        await master.Products.Where(p => p.Id == product).ExecuteUpdateAsync(s => s.SetProperty(p => p.HSNId, hsn));
+        return (customer, supplier, product);
+    }
+
+    private static async Task<State> StateAsync(MasterDbContext master, string code, string name)
+    {
+        var state = await master.States.FirstOrDefaultAsync(s => s.GSTCode == code);
+        if (state is null)
+        {
+            master.States.Add(state = new State { Code = name[..2].ToUpperInvariant() + code, Name = name, GSTCode = code });
+            await master.SaveChangesAsync();
+        }
+        return state;
+    }
+
+    private Task<PurchaseInvoice> PurchaseAsync(int supplier, int product, string billNo, decimal qty, decimal rate, decimal gst) =>
+        _engine.SavePurchaseInvoice(new PurchaseInvoiceDto
+        {
+            InvoiceDate = Today, PartyId = supplier, PartyBillNo = billNo, PartyBillDate = Today,
+            Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2), Qty = qty, Rate = rate, GSTRate = gst, Mrp = 400, SaleRate1 = 300 }],
+        });
+
+    private Task<SalesInvoice> SaleAsync(int party, int product, params (decimal Qty, decimal Rate, decimal Gst)[] lines) =>
+        _engine.SaveSalesInvoice(new SalesInvoiceDto
+        {
+            InvoiceDate = Today, PartyId = party,
+            Items = [.. lines.Select(l => new SalesInvoiceItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2), Qty = l.Qty, Rate = l.Rate, GSTRate = l.Gst, Mrp = 400 })],
+        });
+
+    /// <summary>The GST return screen's load (GstReturnFilingWindow) of this month in the active year.</summary>
+    private static async Task<GstReturnWorkspace> LoadAsync(GstReturnKind kind)
+    {
+        var source = GstReturnWorkspaceSource.Create();
+        var year = source.Years.Single(y => y.FinancialYearId == source.ActiveYearId);
+        var (from, to) = GstReturnPeriod.Resolve(year.StartYear, GstReturnPeriodMode.Monthly, (Today.Month + 8) % 12);
+        return await source.Load(new GstReturnRequest(kind, year.FinancialYearId, year.StartYear, from, to));
+    }
+
+    /// <summary>The report screen's options for one menu key over today (ReportOptionsView.BuildOptions).</summary>
+    private static ReportRunOptions Options(string key, Action<ReportRunOptions> adjust)
+    {
+        var options = ReportOptionsCatalog.LoadForReport(key);
+        options.Filter.FromDate = options.Filter.ToDate = Today;
+        options.IncludeClosingStock |= !ReportOptionsCatalog.GetRequired(key).SupportsClosingStock;
+        adjust(options);
+        return options;
+    }
+
+    /// <summary>The report screen's run (ModernReportView.LoadReportAsync).</summary>
+    private async Task<IList> RunAsync(string key, Action<ReportRunOptions> adjust)
+    {
+        var options = Options(key, adjust);
+        var query = _services.GetRequiredService<IReportQueryService>();
+        if (!query.IsDailyDateSummary(key) && query.SupportsStreaming(key))
+            return await query.LoadAsync(key, options);
+        return (await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), options, _services)).Items;
+    }
+
+    /// <summary>One figure of the single row whose <paramref name="column"/> reads <paramref name="value"/>.</summary>
+    private static decimal Field(IList rows, string column, string value, string field)
+    {
+        static object? Get(object row, string name) => row is DataRowView view ? view[name] : row.GetType().GetProperty(name)!.GetValue(row);
+        return Convert.ToDecimal(Get(Assert.Single(rows.Cast<object>(), r => Get(r, column)?.ToString() == value), field));
+    }
+}
