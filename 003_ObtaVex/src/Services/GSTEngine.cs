@@ -149,7 +149,7 @@ namespace ObtaVex.Services
                 // An unregistered buyer is inter-state when its state id differs from the firm's;
                 // a missing state id on either side counts as intra-state.
                 var party = parties.GetValueOrDefault(invoice.PartyId);
-                var isInterState = !string.IsNullOrEmpty(party.GSTIN) ? IsInterStateTransaction(party.GSTIN, firm) : party.StateId != null && firmInfo?.StateId != null && party.StateId != firmInfo.StateId;
+                var isInterState = !string.IsNullOrEmpty(party.GSTIN) ? IsInterStateTransaction(party.GSTIN, firm) : party.StateId != null && _firmContext?.GetActiveFirm()?.StateId is int firmStateId && party.StateId != firmStateId;
 
                 var pos = GetPlaceOfSupply(party.StateId, masterContext);
 

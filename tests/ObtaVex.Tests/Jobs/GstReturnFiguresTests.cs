@@ -198,7 +198,7 @@ public sealed class GstReturnFiguresTests
         Assert.Equal((100m, 60m), (Field(rows, "DocumentNo", invoice.InvoiceNo, "SaleValue"), Field(rows, "DocumentNo", invoice.InvoiceNo, "GrossProfit")));
     }
 
-    /// <summary>The firm of GstJobsTests (GSTIN and state Maharashtra), then a customer and supplier with GSTINs and a product with an HSN.</summary>
+    /// <summary>The active firm as GstJobsTests sets it (GSTIN and state Maharashtra), then a customer and supplier with GSTINs and a product with an HSN.</summary>
     private async Task<(int Customer, int Supplier, int Product)> MastersAsync(string tag)
     {
         await JobServices.SignInAsync(_services);
@@ -206,7 +206,8 @@ public sealed class GstReturnFiguresTests
         var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync(tag);
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
         var state = await StateAsync(master, "27", "Maharashtra");
-        var firm = (await masters.GetAllActiveAsync<MainFirm>()).FirstOrDefault() ?? await masters.CreateAsync(new MainFirm { Code = "JT", Name = "Jobs Test Pharma" });
+        var active = _services.GetRequiredService<IFirmContextService>().GetActiveFirm()?.Id;
+        var firm = (await masters.GetAllActiveAsync<MainFirm>()).FirstOrDefault(f => f.Id == active) ?? await masters.CreateAsync(new MainFirm { Code = "JT", Name = "Jobs Test Pharma" });
         firm.GSTNo = FirmGstin;
         firm.StateId = state.Id;
         await masters.UpdateAsync(firm);
