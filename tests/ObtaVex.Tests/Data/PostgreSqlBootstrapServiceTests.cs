@@ -128,7 +128,7 @@ public sealed class PostgreSqlBootstrapServiceTests
 
         services.GetRequiredService<IFirmContextService>().InvalidateCache();
         var today = DateTime.Today;
-        var purchase = await services.GetRequiredService<ITransactionEngine>().SavePurchaseInvoice(new PurchaseInvoiceDto
+        await services.GetRequiredService<ITransactionEngine>().SavePurchaseInvoice(new PurchaseInvoiceDto
         {
             InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-UT", PartyBillDate = today,
             Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "UT", ExpiryDate = today.AddYears(2),
@@ -136,7 +136,7 @@ public sealed class PostgreSqlBootstrapServiceTests
         });
 
         var gstr2 = await services.GetRequiredService<IGSTEngine>().GenerateGSTR2(today, today);
-        Assert.StartsWith("UIN_04", Assert.Single(gstr2.B2B, r => r.InvoiceNo == purchase.InvoiceNo).GSTIN);
+        Assert.StartsWith("UIN_04", Assert.Single(gstr2.B2B, r => r.InvoiceNo == "SUP-UT").GSTIN);
     }
 
     [Fact]
