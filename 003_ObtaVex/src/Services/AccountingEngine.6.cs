@@ -21,9 +21,9 @@ namespace ObtaVex.Services;
 /// </summary>
 public partial class AccountingEngine : IAccountingEngine
 {
-    private readonly IDbContextFactory<Data.YearDbContext> _factory;
+    private readonly IDbContextFactory<Data.AppDbContext> _factory;
 
-    public AccountingEngine(IDbContextFactory<Data.YearDbContext> factory)
+    public AccountingEngine(IDbContextFactory<Data.AppDbContext> factory)
     {
         _factory = factory;
     }

@@ -7,7 +7,7 @@ namespace ObtaVex.Services;
 
 public sealed partial class DashboardAnalyticsService
 {
-    public async Task ApplyMasterStatsAsync(MasterDbContext dbContext, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
+    public async Task ApplyMasterStatsAsync(ObleviaDbContext dbContext, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
     {
         // Resets the full-test fields before the master counts are rebuilt, so values from an
         // earlier run on the same object do not carry over.
@@ -176,7 +176,7 @@ public sealed partial class DashboardAnalyticsService
     /// Fills the year-bound sales, purchase, return and stock panels. Sales, purchases and returns
     /// use the selected year; stock uses today's date.
     /// </summary>
-    public async Task ApplyOperationalBreakdownsAsync(MasterDbContext dbContext, CompanyFinancialYear? selectedYear, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
+    public async Task ApplyOperationalBreakdownsAsync(ObleviaDbContext dbContext, CompanyFinancialYear? selectedYear, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
     {
         // With no selected year, a fixed April start is used and the period runs exactly one year.
         // The end is exclusive: the year's end date plus one day, so invoices on the last day
@@ -347,7 +347,7 @@ public sealed partial class DashboardAnalyticsService
     /// restrictedPartyIds is not null, only the customer receivables and party-type totals are
     /// narrowed to it.
     /// </summary>
-    public async Task ApplyFinancialBreakdownsAsync(MasterDbContext dbContext, CompanyFinancialYear? selectedYear, HashSet<int>? restrictedPartyIds, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
+    public async Task ApplyFinancialBreakdownsAsync(ObleviaDbContext dbContext, CompanyFinancialYear? selectedYear, HashSet<int>? restrictedPartyIds, DashboardAnalytics analytics, CancellationToken cancellationToken = default)
     {
         var fyStart = selectedYear?.StartDate.Date ?? new DateTime(2025, 4, 1);
         var end = selectedYear?.EndDate.Date.AddDays(1) ?? fyStart.AddYears(1);
@@ -681,7 +681,7 @@ public sealed partial class DashboardAnalyticsService
     /// parties in the user's assigned divisions, the user's marketing party and the salesman's
     /// party. An empty set then hides every party.
     /// </summary>
-    public static async Task<HashSet<int>?> VisiblePartyIdsAsync(MasterDbContext dbContext, ObtaVex.Models.Employee? accessUser, CancellationToken cancellationToken)
+    public static async Task<HashSet<int>?> VisiblePartyIdsAsync(ObleviaDbContext dbContext, ObtaVex.Models.Employee? accessUser, CancellationToken cancellationToken)
     {
         if (NavigationAccess.IsBroadAccess(dbContext, accessUser)) return null;
         var ids = new HashSet<int>();
@@ -710,4 +710,15 @@ public sealed partial class DashboardAnalyticsService
         }
         return ids;
     }
+
+    /// <summary>
+    /// Null name and detail become empty strings, so the rows never carry null text.
+    /// </summary>
+    static DashboardDetailRow Detail(string? name, string? detail, string value, string note, string actionId) => new(name ?? "", detail ?? "", value, note, actionId);
+    static string Currency(decimal value) => $"₹{value:N2}";
+    /// <summary>
+    /// Blank input becomes "-". Longer text is cut to the given length with "..." added; for
+    /// example, length 5 turns "Paracetamol" into "Parac...".
+    /// </summary>
+    static string Truncate(string? value, int length) => string.IsNullOrWhiteSpace(value) ? "-" : value.Length <= length ? value : value[..length] + "...";
 }

@@ -12,6 +12,293 @@ namespace ObtaVex.Services
 {
     public partial class GSTEngine : IGSTEngine
     {
+        public async Task<List<HSNSummaryRow>> GenerateHSNSummaryAsync(DateTime fromDate, DateTime toDate)
+        {
+            // Rows are keyed by HSN code, rate and registered flag. The same code at the same rate
+            // therefore gives two rows when both registered and unregistered parties supply it.
+            var rows = new Dictionary<(string Code, decimal Rate, bool Registered), HSNSummaryRow>();
+            using var masterContext = new MasterDbContext();
+
+            // Active firm's GSTIN decides inter-state vs intra-state routing
+            var activeFirm = ActiveDb.CurrentFirm;
+            // With no active firm this is empty, and IsInterStateTransaction gets an empty firm
+            // GSTIN.
+            var firmGstin = activeFirm?.GSTIN ?? string.Empty;
+
+            // Unlike the annexure query, this has no status filter, so cancelled purchase invoices
+            // are read as well.
+            var purchases = await ActiveDb.Context.PurchaseInvoices.AsNoTracking()
+                .Include(p => p.Items)
+                .Include(p => p.ChargeLines)
+                .Where(p => p.InvoiceDate >= fromDate && p.InvoiceDate <= toDate)
+                .ToListAsync();
+
+            var productLookup = await ActiveDb.Context.Products.AsNoTracking()
+                .ToDictionaryAsync(p => p.Id, p => new { p.HSNId, p.PrimaryUnit });
+            var hsns = await masterContext.HSNs.AsNoTracking().ToDictionaryAsync(h => h.Id, h => h);
+            // Maps each party id to its GSTIN, which may be null or blank for unregistered
+            // parties.
+            var parties = await ActiveDb.Context.Parties.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p.GSTIN);
+
+            // These three lists are not limited to the date range. They hold every note or voucher
+            // tied to any purchase invoice and are matched to invoices by id inside the loop.
+            IEnumerable<AccountCreditNote> supplierCredits = await ActiveDb.Context.AccountCreditNotes.AsNoTracking()
+                .Where(n => n.PurchaseInvoiceId != null)
+                .ToListAsync();
+            IEnumerable<AccountDebitNote> supplierDebits = await ActiveDb.Context.AccountDebitNotes.AsNoTracking()
+                .Where(n => n.PurchaseInvoiceId != null)
+                .ToListAsync();
+            IEnumerable<PurchaseExpenseVoucher> purchaseExpenses = await ActiveDb.Context.PurchaseExpenseVouchers.AsNoTracking()
+                .Where(n => n.PurchaseInvoiceId != null)
+                .ToListAsync();
+
+            // Adds one line into the row for its (code, rate, registered) key, creating the row on
+            // first use. Quantity, taxable value and tax all accumulate, so signed inputs net
+            // against each other.
+            void AddLine(string code, string description, string unit, decimal rate, bool registered, bool inter, decimal quantity, decimal taxable, decimal gst)
+            {
+                var key = (code, rate, registered);
+                if (!rows.TryGetValue(key, out var row))
+                {
+                    // A blank unit is reported as "NOS".
+                    row = new HSNSummaryRow { HSNCode = code, Description = description, UQC = string.IsNullOrWhiteSpace(unit) ? "NOS" : unit, GSTRate = rate, RegisteredSupply = registered };
+                    rows[key] = row;
+                }
+                row.TotalQuantity += quantity;
+                row.TaxableValue += taxable;
+                // Intra-state tax is split evenly between the central and state parts. For
+                // example, 18.00 of GST becomes 9.00 CGST and 9.00 SGST. Inter-state tax goes
+                // entirely to IGST.
+                if (inter) row.IGSTAmount += gst; else { row.CGSTAmount += gst / 2m; row.SGSTAmount += gst / 2m; }
+            }
+
+            // ── PARTY-WISE HSN ARCHITECTURE ─────────────────────────────────
+            // Enforce strict inter-state IGST vs intra-state CGST/SGST routing
+            void AddPartyRows(int partyId, decimal taxable, decimal gst, decimal sign,
+                IEnumerable<(int ProductId, decimal Rate, decimal Taxable, decimal Qty)> items,
+                IEnumerable<string>? codes = null)
+            {
+                // A party missing from the lookup is treated as having no GSTIN.
+                var gstin = parties.TryGetValue(partyId, out var g) ? g : null;
+                // A GSTIN counts as registered only if it is non-blank and at least two characters
+                // long.
+                bool registered = !string.IsNullOrWhiteSpace(gstin) && gstin.Length >= 2;
+                // Unregistered parties are never routed inter-state, so their tax is always split
+                // into CGST and SGST.
+                bool inter = registered && IsInterStateTransaction(gstin, firmGstin);
+
+                // Override codes are matched to items by position. An item beyond the end of the
+                // code list, or one with a blank code, falls back to its product's HSN.
+                var coded = codes?.ToList();
+                // Items are grouped by resolved code and rate, so several items sharing both
+                // become one part with summed taxable value and quantity.
+                var resolved = items.Select((item, index) => (
+                    Item: item,
+                    OverrideCode: coded != null && index < coded.Count ? coded[index] : null))
+                    .ToList()
+                    .GroupBy(entry =>
+                    {
+                        if (!string.IsNullOrWhiteSpace(entry.OverrideCode))
+                            return (Code: entry.OverrideCode!, Rate: entry.Item.Rate, HSNId: (int?)null, PrimaryUnit: (string?)null);
+                        var product = productLookup.TryGetValue(entry.Item.ProductId, out var p) ? p : null;
+                        // A product that is missing, has no HSN id, or points to an HSN not in the
+                        // master table is reported under "UNKNOWN".
+                        string code = product?.HSNId != null && hsns.TryGetValue(product.HSNId.Value, out var h) ? h.Code : "UNKNOWN";
+                        return (Code: code, Rate: entry.Item.Rate, HSNId: product?.HSNId, PrimaryUnit: product?.PrimaryUnit);
+                    })
+                    .Select(grp => (Key: (grp.Key.Code, grp.Key.Rate), Taxable: grp.Sum(x => x.Item.Taxable), Qty: grp.Sum(x => x.Item.Qty), grp.Key.HSNId, grp.Key.PrimaryUnit))
+                    .ToList();
+
+                // The header taxable and GST totals are handed over with each part's own taxable
+                // value. The per-part taxable and tax written below come from this result, not
+                // from the item values.
+                var headerParts = AllocateHeader(
+                    resolved.Select(p => (p.Key, p.Taxable)).ToList(), taxable, gst);
+
+                // With no items, any non-zero header amounts are booked to one "UNKNOWN" row at
+                // rate 0 so they are not lost. All-zero headers add nothing.
+                if (resolved.Count == 0)
+                {
+                    if (taxable != 0 || gst != 0)
+                        AddLine("UNKNOWN", null, "NOS", 0m, registered, inter, 0m, sign * taxable, sign * gst);
+                    return;
+                }
+
+                foreach (var part in resolved)
+                {
+                    // Parts are matched by code and rate. First throws if the allocation returns
+                    // no entry for a part.
+                    var h = headerParts.First(a => a.Item1.Item1 == part.Item1.Item1 && a.Item1.Item2 == part.Item1.Item2);
+                    string? desc = part.HSNId != null && hsns.TryGetValue(part.HSNId.Value, out var hh) ? hh.Description : null;
+                    // Quantity comes from the summed item quantities, while taxable value and tax
+                    // come from the allocated header share. The sign is applied to all three.
+                    AddLine(part.Item1.Item1, desc, part.PrimaryUnit ?? "NOS", part.Item1.Item2, registered, inter,
+                        sign * part.Item3, sign * h.Item2, sign * h.Item3);
+                }
+            }
+
+            foreach (var inv in purchases)
+            {
+                if (inv.Items.Count > 0)
+                {
+                    int invId = inv.Id;
+                    // One query per invoice with items, made inside the loop.
+                    IEnumerable<PurchaseReturnChallanSettlement> settlements = ActiveDb.Context.PurchaseReturnChallanSettlements.AsNoTracking()
+                        .Where(s => s.PurchaseInvoiceId == invId)
+                        .ToList<PurchaseReturnChallanSettlement>();
+                    // The settlements are already filtered to this invoice, so this set holds
+                    // either this invoice's id or nothing.
+                    var creatorIds = settlements
+                        .Where(s => s.PurchaseInvoiceId.HasValue)
+                        .Select(s => s.PurchaseInvoiceId ?? 0)
+                        .Where(id => id != 0)
+                        .Distinct()
+                        .ToHashSet();
+                    IEnumerable<AccountCreditNote> notesOnThisInvoice = supplierCredits.Where(n => n.PurchaseInvoiceId == invId).ToList<AccountCreditNote>();
+                    IEnumerable<AccountCreditNote> notesCreatedByThisInvoice = supplierCredits
+                        .Where(n => n.PurchaseInvoiceId != invId && creatorIds.Contains(n.PurchaseInvoiceId ?? 0))
+                        .ToList<AccountCreditNote>();
+                    IEnumerable<AccountDebitNote> debitsOnThisInvoice = supplierDebits.Where(n => n.PurchaseInvoiceId == invId).ToList<AccountDebitNote>();
+                    IEnumerable<PurchaseExpenseVoucher> expensesOnThisInvoiceId = purchaseExpenses.Where(n => n.PurchaseInvoiceId == invId).ToList<PurchaseExpenseVoucher>();
+
+                    // An invoice counts as linked when it has any settlement, or a credit note
+                    // whose invoice id is in the set above.
+                    bool HasSettlementLink() =>
+                        settlements.Any(s => s.PurchaseInvoiceId == invId) ||
+                        notesOnThisInvoice.Any(n => creatorIds.Contains(n.PurchaseInvoiceId ?? 0));
+
+                    // Unlinked invoices are reported in full from their header totals and item
+                    // lines. Their per-item HSN codes override the product HSN.
+                    if (!HasSettlementLink())
+                        AddPartyRows(inv.SupplierId, inv.TaxableAmount, inv.GSTAmount, +1,
+                            inv.Items.Select(x => (x.ProductId, (decimal)x.GSTRate, x.TaxableValue, (decimal)x.Qty)),
+                            inv.Items.Select(i => i.HSNCode));
+                    else
+                    {
+                        bool skip = false;
+                        // Only the first settlement's original invoice number is checked.
+                        string noteCandidateInv = settlements.FirstOrDefault(s => s.PurchaseInvoiceId.HasValue)?.OriginalInvoiceNo ?? "";
+                        int link = notesOnThisInvoice.FirstOrDefault(n => creatorIds.Contains(n.PurchaseInvoiceId ?? 0))?.PurchaseInvoiceId ?? 0;
+                        // A linked invoice is skipped when a GSTR-2 credit note already exists for
+                        // the settlement's original invoice number. This stops the same purchase
+                        // being counted twice.
+                        if (settlements.Any(s => s.PurchaseInvoiceId.HasValue && s.OriginalInvoiceNo != null))
+                        {
+                            string q = noteCandidateInv;
+                            // This queries the master database once for each linked invoice.
+                            if (!string.IsNullOrEmpty(q) && masterContext.GSTR2CreditDebitNotes.AsNoTracking().Any(n => n.NoteType == "Credit" && n.OriginalInvoiceNo == q)) { skip = true; }
+                        }
+                        // A second skip applies when a credit note raised from a linked invoice
+                        // already has a GSTR-2 credit entry under its own number.
+                        if (!skip && link > 0 && notesCreatedByThisInvoice.Any(n => n.PurchaseInvoiceId == link && !string.IsNullOrEmpty(n.InvoiceNo) &&
+                            masterContext.GSTR2CreditDebitNotes.AsNoTracking().Any(m => m.NoteType == "Credit" && m.OriginalInvoiceNo == n.InvoiceNo)))
+                            skip = true;
+                        // Linked invoices with no matching GSTR-2 credit are reported the same way
+                        // as unlinked ones.
+                        if (!skip)
+                            AddPartyRows(inv.SupplierId, inv.TaxableAmount, inv.GSTAmount, +1,
+                                inv.Items.Select(x => (x.ProductId, (decimal)x.GSTRate, x.TaxableValue, (decimal)x.Qty)),
+                                inv.Items.Select(i => i.HSNCode));
+                    }
+
+                    // Debit notes — restore the original input credit in the same fiscal year; inherit the parent purchase's HSN/GST lines.
+                    foreach (var dn in debitsOnThisInvoice)
+                        AddPartyRows(dn.PartyId, dn.TaxableAmount, dn.GSTAmount, +1,
+                            inv.Items.Select(x => (x.ProductId, (decimal)x.GSTRate, x.TaxableValue, (decimal)x.Qty)),
+                            inv.Items.Select(i => i.HSNCode));
+
+                    // Expense vouchers settled directly against the purchase invoice carry their own taxable + tax (none → still records them)
+                    foreach (var ev in expensesOnThisInvoiceId)
+                        AddPartyRows(ev.PartyId, ev.TaxableAmount, ev.TaxAmount, +1, Array.Empty<(int ProductId, decimal Qty, decimal Taxable, decimal Gst)>());
+                }
+                else if (inv.TaxableAmount > 0 || inv.GSTAmount > 0)
+                {
+                    // Zero-item invoices only reach here when the header carries a positive
+                    // taxable value or GST.
+                    int invId = inv.Id;
+                    IEnumerable<PurchaseReturnChallanSettlement> settlementsZeroItem = ActiveDb.Context.PurchaseReturnChallanSettlements.AsNoTracking()
+                        .Where(s => s.PurchaseInvoiceId == invId)
+                        .ToList<PurchaseReturnChallanSettlement>();
+                    IEnumerable<AccountCreditNote> notesOnThisInvoiceZeroItem = supplierCredits.Where(n => n.PurchaseInvoiceId == invId).ToList<AccountCreditNote>();
+                    // A zero-item invoice with any settlement or credit note against it is left
+                    // out. Its debit notes and expense vouchers are still recorded below.
+                    if (!(settlementsZeroItem.Any() || notesOnThisInvoiceZeroItem.Any()))
+                        AddPartyRows(inv.SupplierId, inv.TaxableAmount, inv.GSTAmount, +1, Array.Empty<(int ProductId, decimal Qty, decimal Taxable, decimal Gst)>());
+                    // Debit notes and expense vouchers can legitimately exist on a 0-item PI too — record them even when untaxed
+                    foreach (var dn2 in supplierDebits.Where(n => n.PurchaseInvoiceId == invId))
+                        AddPartyRows(dn2.PartyId, dn2.TaxableAmount, dn2.GSTAmount, +1, Array.Empty<(int ProductId, decimal Qty, decimal Taxable, decimal Gst)>());
+                    // With no items, these amounts land on an "UNKNOWN" row at rate 0.
+                    foreach (var ev in purchaseExpenses.Where(n => n.PurchaseInvoiceId == invId))
+                        AddPartyRows(ev.PartyId, ev.TaxableAmount, ev.TaxAmount, +1, Array.Empty<(int ProductId, decimal Qty, decimal Taxable, decimal Gst)>());
+                }
+
+            }
+
+            // Debit notes (purchase returns): negative HSN lines, inheriting the original purchase's HSN
+            var debits = await ActiveDb.Context.AccountDebitNotes.AsNoTracking()
+                .Include(n => n.Items)
+                .Where(n => n.Date >= fromDate && n.Date <= toDate)
+                .ToListAsync();
+            // Debit notes in the period are added with sign -1, so they reduce the rows they fall
+            // into.
+            foreach (var dn in debits)
+            {
+                (string Code, string? Description, string Unit, decimal Rate, decimal Taxable, decimal Gst)[] cnLines =
+                    dn.Items.Select(i => (
+                        Code: productLookup.ContainsKey(i.ProductId) ? (hsns.TryGetValue(productLookup[i.ProductId].HSNId ?? 0, out var h) ? h.Code : "UNKNOWN") : "UNKNOWN",
+                        Description: productLookup.ContainsKey(i.ProductId) && productLookup[i.ProductId].HSNId != null
+                            && hsns.TryGetValue(productLookup[i.ProductId].HSNId!.Value, out var hh) ? hh.Description : null,
+                        Unit: productLookup.ContainsKey(i.ProductId) ? (productLookup[i.ProductId].PrimaryUnit ?? "NOS") : "NOS",
+                        Rate: (decimal)i.GSTRate, Taxable: i.Qty * i.Rate, Gst: i.GSTAmount)).ToArray();
+                // Item taxable value here is quantity × rate, before any discount.
+                if (cnLines.Length > 0)
+                {
+                    // Lines are grouped by code, unit and rate, but only the code is passed on.
+                    // The placeholder item has rate 0, so these rows are keyed at rate 0 under the
+                    // group's code.
+                    foreach (var g in cnLines.GroupBy(x => (x.Code, x.Unit, x.Rate)))
+                    {
+                        // Groups netting to zero on both taxable value and tax are skipped.
+                        decimal t = g.Sum(x => x.Taxable); decimal gst = g.Sum(x => x.Gst);
+                        if (t != 0 || gst != 0)
+                            AddPartyRows(dn.PartyId, t, gst, -1, new[] { (0, 0m, 0m, 0m) }, new[] { g.Key.Code });
+                    }
+                }
+                else if (dn.TaxableAmount > 0 || dn.GSTAmount > 0)
+                    AddPartyRows(dn.PartyId, dn.TaxableAmount, dn.GSTAmount, -1, new[] { (0, 0m, 0m, 0m) });
+            }
+
+            // Purchase expense vouchers: HSN summary keyed by the voucher's expense account.
+            var pevs = await ActiveDb.Context.PurchaseExpenseVouchers.AsNoTracking()
+                .Include(p => p.ChargeLines)
+                .Where(p => p.Date >= fromDate && p.Date <= toDate)
+                .ToListAsync();
+            // Expense vouchers use the same registered and inter-state rules as AddPartyRows, but
+            // write rows directly by charge-line HSN.
+            foreach (var p in pevs)
+            {
+                var gstin = parties.TryGetValue(p.PartyId, out var g) ? g : null;
+                bool registered = !string.IsNullOrWhiteSpace(gstin) && gstin.Length >= 2;
+                bool inter = registered && IsInterStateTransaction(gstin, firmGstin);
+                // Only charge lines with both taxable value and tax above zero are used.
+                // Zero-rated charge lines are therefore left out.
+                var lines = p.ChargeLines.Where(c => c.TaxableAmount > 0 && c.TaxAmount > 0).ToList();
+                // A voucher with no qualifying lines but positive header amounts goes to "UNKNOWN"
+                // at rate 0. A voucher with neither adds nothing.
+                if (lines.Count == 0 && (p.TaxableAmount > 0 || p.TaxAmount > 0))
+                    AddLine("UNKNOWN", null, "NOS", 0m, registered, inter, 0, p.TaxableAmount, p.TaxAmount);
+                else
+                    foreach (var line in lines)
+                        AddLine(string.IsNullOrWhiteSpace(line.HSNCode) ? "UNKNOWN" : line.HSNCode.Trim(), null, "NOS",
+                            line.GstRate, registered, inter, 0, line.TaxableAmount, line.TaxAmount);
+            }
+
+            // Rows with every amount at zero are dropped unless they carry a SAC code. Output is
+            // ordered by rate, then HSN code.
+            return rows.Values.Where(r => r.SACCode != null || r.TaxableValue != 0 || r.IGSTAmount != 0 || r.CGSTAmount != 0 || r.SGSTAmount != 0)
+                .OrderBy(r => r.GSTRate).ThenBy(r => r.HSNCode).ToList();
+        }
+
         /// <summary>
         /// Builds GSTR-2 credit note lines from three sources: purchase return challan settlements,
         /// supplier credit notes and customer sales returns, all within the date range.

@@ -1,4 +1,5 @@
 using ObtaVex.Data;
+using ObtaVex.Helpers;
 using ObtaVex.Models.DTOs;
 using Microsoft.EntityFrameworkCore;
 

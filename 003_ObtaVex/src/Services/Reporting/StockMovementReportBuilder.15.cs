@@ -2,6 +2,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.EntityFrameworkCore;
+using ObtaVex.Config;
 using ObtaVex.Models;
 using WinShapes = System.Windows.Shapes;
 

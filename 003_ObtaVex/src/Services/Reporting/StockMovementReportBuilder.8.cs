@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
+using ObtaVex.Services.Inventory;
 
 namespace ObtaVex.Services.Reporting;
 
