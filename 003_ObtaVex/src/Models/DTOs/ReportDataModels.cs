@@ -548,40 +548,6 @@ public class GSTR1DocumentSummary
 }
 
 /// <summary>
-/// One supplier invoice line of the GSTR-2 B2B reconciliation.
-/// </summary>
-public class GSTR2B2BEntry
-{
-    public decimal AdditionalITC { get; set; }
-    public decimal CGSTAmount { get; set; }
-    public string? GstrCategory { get; set; }
-    public string? HSNCode { get; set; }
-    public decimal IGSTAmount { get; set; }
-    public decimal IneligibleITC { get; set; }
-    public DateTime InvoiceDate { get; set; }
-    public string InvoiceNo { get; set; } = string.Empty;
-    public bool IsReconciled { get; set; }
-    public int PartyId { get; set; }
-    public string ReconciliationType { get; set; } = string.Empty;
-    public string ReferenceInvoiceNo { get; set; } = string.Empty;
-    public decimal SGSTAmount { get; set; }
-    public string SupplierGSTIN { get; set; } = string.Empty;
-    public int SupplierId { get; set; }
-    public decimal TaxableValue { get; set; }
-    public decimal TotalITCAmount { get; set; }
-    public string? XPang { get; set; }
-    public decimal CessPaid { get; set; }
-    public decimal CgstPaid { get; set; }
-    public decimal IgstPaid { get; set; }
-    public decimal SgstPaid { get; set; }
-    public decimal GstRate { get; set; }
-    public decimal InvoiceValue { get; set; }
-    public string? PlaceOfSupply { get; set; }
-    public string? SupplierGstin { get; set; }
-
-}
-
-/// <summary>
 /// One credit or debit note from a supplier (GSTR-2).
 /// </summary>
 public class GSTR2CreditDebitNote
@@ -749,12 +715,6 @@ public class SalesRegisterReportData
 {
     public List<SalesRegisterEntry> Entries { get; set; } = new();
     public DateTime FromDate { get; set; }
-    public List<SalesReturnRegisterReportRow> ReturnRows { get; set; } = new();
-    public List<SalesRegisterReportRow> Rows { get; set; } = new();
-    public int SalesBillCount { get; set; }
-    public int SalesReturnBillCount { get; set; }
-    public decimal SalesReturnTotal { get; set; }
-    public decimal SalesTotal { get; set; }
     public DateTime ToDate { get; set; }
     public decimal TotalAmount { get; set; }
     public decimal TotalGST { get; set; }
@@ -1503,38 +1463,6 @@ public class RateUpdateRequest
 }
 
 /// <summary>
-/// One product line of the stock and sales statement as read from stock.
-/// </summary>
-public class StockMovementReport
-{
-    public decimal AddlStk { get; set; }
-    public decimal AdjustStk { get; set; }
-    public decimal Balance { get; set; }
-    public decimal ClosingAmt { get; set; }
-    public decimal ClosingStock { get; set; }
-    public decimal ClsNILAmt { get; set; }
-    public decimal ClsNILQty { get; set; }
-    public decimal Consumption { get; set; }
-    public string DivisionCode { get; set; } = string.Empty;
-    public string DivisionName { get; set; } = string.Empty;
-    public bool IsGroup { get; set; }
-    public decimal Issued { get; set; }
-    public string MainCompany { get; set; } = string.Empty;
-    public decimal Opening { get; set; }
-    public int PartyId { get; set; }
-    public string PartyName { get; set; } = string.Empty;
-    public int ProductId { get; set; }
-    public string ProductName { get; set; } = string.Empty;
-    public decimal PurchaseAmount { get; set; }
-    public decimal Received { get; set; }
-    public decimal SaleAmount { get; set; }
-    public decimal SaleRet { get; set; }
-    public decimal SaleRetAmt { get; set; }
-    public bool ShowDivisionHeading { get; set; }
-    public string SourceType { get; set; } = string.Empty;
-}
-
-/// <summary>
 /// One line of the ledger report.
 /// </summary>
 public class LedgerEntry
@@ -1819,26 +1747,6 @@ public class DueDatePayableEntry
 }
 
 /// <summary>
-/// One row of the sales register report.
-/// </summary>
-public class SalesRegisterReportRow
-{
-    public decimal Amount { get; set; }
-    public int BillCount { get; set; }
-    public string SeriesName { get; set; } = string.Empty;
-}
-
-/// <summary>
-/// One row of the sales return register report.
-/// </summary>
-public class SalesReturnRegisterReportRow
-{
-    public decimal Amount { get; set; }
-    public int BillCount { get; set; }
-    public string SeriesName { get; set; } = string.Empty;
-}
-
-/// <summary>
 /// One input tax credit line gathered with GSTR-1.
 /// </summary>
 public class GSTR1ITCEntry
@@ -1958,15 +1866,6 @@ public class SalesQuotationItemDto
     public decimal SchemeDiscountAmount { get; set; }
     public decimal SchemeFreeQty { get; set; }
     public decimal SchemeQty { get; set; }
-}
-
-/// <summary>
-/// HSN line of the GSTR-2 builder in GSTEngine.cs; the other GSTR-2 builder and all readers use HSNSummaryRow.
-/// </summary>
-public class GSTR2HSNSummaryRow
-{
-    public string HSNCode { get; set; } = string.Empty;
-    public decimal GSTRate { get; set; }
 }
 
 /// <summary>
