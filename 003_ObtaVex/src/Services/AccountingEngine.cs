@@ -404,8 +404,6 @@ namespace ObtaVex.Services
             EmitProgress($"Sales invoice load complete: {salesInvoices.Count} records");
 
             EmitProgress("Loading purchase returns...");
-            // Only debit notes that are not sales returns are reposted as purchase returns; a null
-            // IsSalesReturn counts as a purchase return.
             // Every debit note is reposted, returns and rate differences alike, as every credit
             // note is below.
             var purchaseReturns = await yearContext.DebitNotes
