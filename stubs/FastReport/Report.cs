@@ -56,7 +56,7 @@ public class Report : IDisposable
     /// <summary>Registers a table under a name; bands refer to its columns as [name.Column].</summary>
     public void RegisterData(DataTable table, string name)
     {
-        _dataSources[name] = new DataSourceBase(name, table);
+        _dataSources[name] = new DataSourceBase(table);
     }
 
     public DataSourceBase? GetDataSource(string name) => _dataSources.GetValueOrDefault(name);

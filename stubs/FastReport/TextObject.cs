@@ -7,7 +7,7 @@ namespace FastReport;
 
 public enum HorzAlign { Left, Center, Right }
 
-public enum VertAlign { Top, Center, Bottom }
+public enum VertAlign { Top, Center }
 
 public enum AutoShrinkMode { None, FontWidth }
 
@@ -18,8 +18,6 @@ public class Border
 {
     public BorderLines Lines { get; set; }
     public Color Color { get; set; } = Color.Black;
-    /// <summary>Line width in pixels.</summary>
-    public float Width { get; set; } = 1f;
 }
 
 public class SolidFill

@@ -18,7 +18,7 @@ public sealed record TelegramSentMessage(int MessageId, string Method, string Ch
 
 public sealed class TelegramBotApiStandIn : IDisposable
 {
-    private sealed record Update(int UpdateId, long ChatId, string? Username, string FirstName, string Phone);
+    private sealed record Update(int UpdateId, long ChatId, string FirstName, string Phone);
 
     private readonly string _token;
     private readonly HttpListener _listener = new();
@@ -52,11 +52,11 @@ public sealed class TelegramBotApiStandIn : IDisposable
     /// A user wrote to the bot and shared their phone contact; the chat id is made from the phone's
     /// digits, as Telegram gives each user one private chat id.
     /// </summary>
-    public long AddContactShare(string firstName, string phone, string? username = null)
+    public long AddContactShare(string firstName, string phone)
     {
         var digits = new string(phone.Where(char.IsDigit).ToArray());
         var chatId = 100_000_000 + long.Parse(digits[^Math.Min(9, digits.Length)..]) % 900_000_000;
-        lock (_gate) _updates.Add(new Update(_updates.Count + 1, chatId, username, firstName, "+" + digits));
+        lock (_gate) _updates.Add(new Update(_updates.Count + 1, chatId, firstName, "+" + digits));
         return chatId;
     }
 
@@ -113,8 +113,8 @@ public sealed class TelegramBotApiStandIn : IDisposable
                         ["message"] = new JsonObject
                         {
                             ["message_id"] = u.UpdateId,
-                            ["from"] = new JsonObject { ["id"] = u.ChatId, ["is_bot"] = false, ["first_name"] = u.FirstName, ["username"] = u.Username },
-                            ["chat"] = new JsonObject { ["id"] = u.ChatId, ["type"] = "private", ["first_name"] = u.FirstName, ["username"] = u.Username },
+                            ["from"] = new JsonObject { ["id"] = u.ChatId, ["is_bot"] = false, ["first_name"] = u.FirstName },
+                            ["chat"] = new JsonObject { ["id"] = u.ChatId, ["type"] = "private", ["first_name"] = u.FirstName },
                             ["contact"] = new JsonObject { ["phone_number"] = u.Phone, ["first_name"] = u.FirstName, ["user_id"] = u.ChatId }
                         }
                     }).ToArray()));
@@ -122,7 +122,7 @@ public sealed class TelegramBotApiStandIn : IDisposable
                     var chat = FindChat(fields.GetValueOrDefault("chat_id"));
                     return chat == null
                         ? Error(400, "Bad Request: chat not found")
-                        : Ok(new JsonObject { ["id"] = chat.ChatId, ["type"] = "private", ["first_name"] = chat.FirstName, ["username"] = chat.Username });
+                        : Ok(new JsonObject { ["id"] = chat.ChatId, ["type"] = "private", ["first_name"] = chat.FirstName });
                 case "sendMessage":
                 case "sendDocument":
                     var target = FindChat(fields.GetValueOrDefault("chat_id"));
@@ -207,15 +207,13 @@ public sealed class TelegramBotApiStandIn : IDisposable
         return (fields, files);
     }
 
-    /// <summary>A numeric chat id, or "@username", of a user who wrote to the bot.</summary>
+    /// <summary>The numeric chat id of a user who wrote to the bot.</summary>
     private Update? FindChat(string? chatId)
     {
         if (string.IsNullOrWhiteSpace(chatId))
             return null;
         chatId = chatId.Trim();
-        return chatId.StartsWith('@')
-            ? _updates.FirstOrDefault(u => string.Equals("@" + u.Username, chatId, StringComparison.OrdinalIgnoreCase))
-            : _updates.FirstOrDefault(u => u.ChatId.ToString() == chatId);
+        return _updates.FirstOrDefault(u => u.ChatId.ToString() == chatId);
     }
 
     private static (int, JsonObject) Ok(JsonNode result) => (200, new JsonObject { ["ok"] = true, ["result"] = result });

@@ -6,13 +6,7 @@ namespace FastReport.Data;
 
 public class DataSourceBase
 {
-    internal DataSourceBase(string name, DataTable table)
-    {
-        Name = name;
-        Table = table;
-    }
-
-    public string Name { get; }
+    internal DataSourceBase(DataTable table) => Table = table;
 
     /// <summary>A registered source prints no rows until it is enabled.</summary>
     public bool Enabled { get; set; }

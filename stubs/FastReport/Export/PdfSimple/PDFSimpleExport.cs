@@ -42,7 +42,7 @@ public class PDFSimpleExport : IDisposable
         BorderLines lines = obj.Border.Lines;
         if (lines != BorderLines.None)
         {
-            XPen pen = new(ToXColor(obj.Border.Color), obj.Border.Width * k);
+            XPen pen = new(ToXColor(obj.Border.Color), k); // one pixel wide
             if (lines.HasFlag(BorderLines.Top)) gfx.DrawLine(pen, rect.TopLeft, rect.TopRight);
             if (lines.HasFlag(BorderLines.Bottom)) gfx.DrawLine(pen, rect.BottomLeft, rect.BottomRight);
             if (lines.HasFlag(BorderLines.Left)) gfx.DrawLine(pen, rect.TopLeft, rect.BottomLeft);
@@ -61,7 +61,6 @@ public class PDFSimpleExport : IDisposable
         double y = obj.VertAlign switch
         {
             VertAlign.Center => inner.Y + (inner.Height - blockHeight) / 2,
-            VertAlign.Bottom => inner.Bottom - blockHeight,
             _ => inner.Y
         };
 
