@@ -125,21 +125,7 @@ public sealed class GstReturnFiguresTests
     {
         var manager = _services.GetRequiredService<IDatabaseManager>();
         var active = manager.GetAvailableYears().Single(y => y.FinancialYearId == manager.ActiveFinancialYearId);
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            if (!await master.FinancialYears.AnyAsync(y => y.StartYear == active.StartYear - 1))
-            {
-                master.FinancialYears.Add(new FinancialYear
-                {
-                    Name = $"{active.StartYear - 1}-{active.StartYear % 100:00}", StartYear = active.StartYear - 1, EndYear = active.StartYear,
-                    StartDate = new DateTime(active.StartYear - 1, 4, 1), EndDate = new DateTime(active.StartYear, 3, 31),
-                    IsReadOnly = true, ClosedDate = new DateTime(active.StartYear, 4, 1),
-                });
-                await master.SaveChangesAsync();
-            }
-        }
-        manager.InvalidateYearsCache();
-        var years = manager.GetAvailableYears().Where(y => y.StartYear >= active.StartYear - 1).Select(y => y.FinancialYearId).ToList();
+        var years = await ReportFamiliesJobsTests.ActiveAndPreviousYearsAsync(_services);
         void ByProduct(ReportRunOptions o)
         {
             o.Comparison!.FinancialYearIds = years;

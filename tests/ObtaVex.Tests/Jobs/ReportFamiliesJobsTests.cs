@@ -251,23 +251,7 @@ public sealed class ReportFamiliesJobsTests
     [Fact]
     public async Task YearComparisonReports_ShowTheSavedBillsInTheActiveYear()
     {
-        var manager = _services.GetRequiredService<IDatabaseManager>();
-        var active = manager.GetAvailableYears().Single(y => y.FinancialYearId == manager.ActiveFinancialYearId);
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            if (!await master.FinancialYears.AnyAsync(y => y.StartYear == active.StartYear - 1))
-            {
-                master.FinancialYears.Add(new FinancialYear
-                {
-                    Name = $"{active.StartYear - 1}-{active.StartYear % 100:00}", StartYear = active.StartYear - 1, EndYear = active.StartYear,
-                    StartDate = new DateTime(active.StartYear - 1, 4, 1), EndDate = new DateTime(active.StartYear, 3, 31),
-                    IsReadOnly = true, ClosedDate = new DateTime(active.StartYear, 4, 1),
-                });
-                await master.SaveChangesAsync();
-            }
-        }
-        manager.InvalidateYearsCache();
-        var years = manager.GetAvailableYears().Where(y => y.StartYear >= active.StartYear - 1).Select(y => y.FinancialYearId).ToList();
+        var years = await ActiveAndPreviousYearsAsync(_services);
         void Compare(ReportRunOptions o)
         {
             o.Comparison ??= new YearComparisonOptions();
@@ -290,6 +274,28 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("OutstandingYearComparison", d.Customer, 392m, Compare);
         await CheckChangeAsync("AccountHeadYearComparison", heads, 213.6m, Compare);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
+    }
+
+    /// <summary>The active year and the closed year before it (added once, with no bills), as the year comparisons take them.</summary>
+    internal static async Task<List<int>> ActiveAndPreviousYearsAsync(IServiceProvider services)
+    {
+        var manager = services.GetRequiredService<IDatabaseManager>();
+        var active = manager.GetAvailableYears().Single(y => y.FinancialYearId == manager.ActiveFinancialYearId);
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            if (!await master.FinancialYears.AnyAsync(y => y.StartYear == active.StartYear - 1))
+            {
+                master.FinancialYears.Add(new FinancialYear
+                {
+                    Name = $"{active.StartYear - 1}-{active.StartYear % 100:00}", StartYear = active.StartYear - 1, EndYear = active.StartYear,
+                    StartDate = new DateTime(active.StartYear - 1, 4, 1), EndDate = new DateTime(active.StartYear, 3, 31),
+                    IsReadOnly = true, ClosedDate = new DateTime(active.StartYear, 4, 1),
+                });
+                await master.SaveChangesAsync();
+            }
+        }
+        manager.InvalidateYearsCache();
+        return manager.GetAvailableYears().Where(y => y.StartYear >= active.StartYear - 1).Select(y => y.FinancialYearId).ToList();
     }
 
     internal sealed record SavedDocuments(int CustomerId, int SupplierId, int ProductId, string Customer, string Supplier,
