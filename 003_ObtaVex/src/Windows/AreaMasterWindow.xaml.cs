@@ -34,8 +34,8 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             InitializeServices();
 
-            // Wire up EnhancedDataGrid events after window loads
-            this.Loaded += (s, e) =>
+            // Wire up EnhancedDataGrid events after the content loads (also when hosted in an MDI child)
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 // The grid is looked up by its name in the markup. If the lookup comes back null,
                 // the window still works, but without grid selection, double-click or grid keys.

@@ -27,7 +27,7 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             InitializeServices();
 
-            Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 if (CategoriesDataGridControl != null)
                 {

@@ -30,8 +30,8 @@ public partial class CityMasterWindow : BaseMasterWindow
         InitializeServices();
         
         // Grid handlers are attached on Loaded, after the LoadData call below has already run.
-        // Selection, double-click and Enter therefore only take effect once the window is shown.
-        Loaded += (s, e) =>
+        // Selection, double-click and Enter therefore only take effect once the content is shown.
+        ((FrameworkElement)Content).Loaded += (s, e) =>
         {
             // Hook up EnhancedDataGrid events
             if (FindName("CitiesDataGridControl") is EnhancedDataGrid grid)

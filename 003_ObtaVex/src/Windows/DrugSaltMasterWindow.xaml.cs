@@ -30,10 +30,10 @@ namespace ObtaVex.Windows
             InitializeServices();
 
             // Subscribe to EnhancedDataGrid events after template is applied
-            Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 // Grid events are wired in Loaded, not in the constructor, because the control's
-                // template and inner DataGrid are only ready after the window loads.
+                // template and inner DataGrid are only ready after the content loads.
                 var grid = FindName("DrugSaltsDataGridControl") as EnhancedDataGrid;
                 if (grid != null)
                 {

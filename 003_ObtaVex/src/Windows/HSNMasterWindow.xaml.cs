@@ -31,7 +31,7 @@ namespace ObtaVex.Windows
             InitializeServices();
             // Grid events are hooked on Loaded rather than straight away, while LoadData below
             // runs from the constructor right away.
-            Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 var dataGrid = FindName("HSNsDataGridControl") as EnhancedDataGrid;
                 if (dataGrid != null)

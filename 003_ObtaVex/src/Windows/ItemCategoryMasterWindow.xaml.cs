@@ -36,8 +36,8 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             InitializeServices();
 
-            // Wire up EnhancedDataGrid events when the window is loaded
-            Loaded += (s, e) =>
+            // Wire up EnhancedDataGrid events when the content is loaded
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 if (FindName("ItemCategoriesDataGridControl") is EnhancedDataGrid itemCategoryGrid)
                 {

@@ -35,7 +35,7 @@ public partial class ItemGroupMasterWindow : BaseMasterWindow
         InitializeServices();
         // Grid events are hooked on Loaded, not in the constructor, so they are attached once the
         // control template exists.
-        Loaded += (s, e) =>
+        ((FrameworkElement)Content).Loaded += (s, e) =>
         {
             if (ItemGroupsDataGridControl != null)
             {

@@ -24,9 +24,9 @@ namespace ObtaVex.Windows
             InitializeComponent();
             InitializeDatabase();
             InitializeServices();
-            // The grid's selection, double-click and Enter handlers are attached once the window
+            // The grid's selection, double-click and Enter handlers are attached once the content
             // has loaded. LoadData below runs first, straight from the constructor.
-            Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 if (FindName("LedgerAccountGroupsDataGridControl") is EnhancedDataGrid enhancedDataGridForSelection)
                 {

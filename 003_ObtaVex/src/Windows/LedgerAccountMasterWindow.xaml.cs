@@ -29,9 +29,9 @@ namespace ObtaVex.Windows
             InitializeDatabase();
 
             // Grid events are wired on Loaded, after the template exists, while data is loaded in
-            // the constructor; so selection and double-click handlers are absent until the window
+            // the constructor; so selection and double-click handlers are absent until the content
             // is shown.
-            Loaded += (_, _) =>
+            ((FrameworkElement)Content).Loaded += (_, _) =>
             {
                 if (FindName("LedgerAccountsDataGridControl") is EnhancedDataGrid grid)
                 {

@@ -37,7 +37,7 @@ namespace ObtaVex.Windows
             // not keep a closed window alive or reload it.
             _databaseManager.ActiveYearChanged += OnActiveYearChanged;
             Closed += (_, _) => _databaseManager.ActiveYearChanged -= OnActiveYearChanged;
-            Loaded += (_, _) =>
+            ((FrameworkElement)Content).Loaded += (_, _) =>
             {
                 if (LedgerOpeningBalanceGrid != null)
                 {

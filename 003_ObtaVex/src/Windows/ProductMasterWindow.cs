@@ -32,9 +32,9 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             InitializeServices();
 
-            // The grid's selection, double-click and key handlers are attached once the window has
+            // The grid's selection, double-click and key handlers are attached once the content has
             // loaded.
-            this.Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 var dataGrid = this.FindName("ProductsDataGridControl") as EnhancedDataGrid;
                 if (dataGrid != null)

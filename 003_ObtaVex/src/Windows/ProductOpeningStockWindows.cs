@@ -281,7 +281,7 @@ public partial class ProductOpeningStockWindow : BaseMasterWindow
 
     /// <summary>
     /// LoadData runs in the constructor, before Loaded. Grid event handlers are attached only once
-    /// the window has loaded.
+    /// the content has loaded.
     /// </summary>
     public ProductOpeningStockWindow()
     {
@@ -291,7 +291,7 @@ public partial class ProductOpeningStockWindow : BaseMasterWindow
         // manager would keep this window alive and reload a closed window.
         _databaseManager.ActiveYearChanged += OnActiveYearChanged;
         this.Closed += (_, _) => _databaseManager.ActiveYearChanged -= OnActiveYearChanged;
-        this.Loaded += (_, _) =>
+        ((FrameworkElement)Content).Loaded += (_, _) =>
         {
             if (ProductOpeningGrid != null)
             {

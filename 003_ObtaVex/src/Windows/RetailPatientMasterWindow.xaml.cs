@@ -33,7 +33,7 @@ namespace ObtaVex.Windows
             InitializeServices();
             // Grid events are hooked on Loaded so the named control can be resolved. The data
             // itself is loaded before that, in the constructor.
-            Loaded += (_, _) =>
+            ((FrameworkElement)Content).Loaded += (_, _) =>
             {
                 if (FindName("PatientsDataGridControl") is EnhancedDataGrid grid)
                 {

@@ -34,7 +34,7 @@ namespace ObtaVex.Windows
             InitializeComponent();
             InitializeDatabase();
             InitializeServices();
-            this.Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 var grid = this.FindName("RootsDataGridControl") as EnhancedDataGrid;
                 if (grid != null)

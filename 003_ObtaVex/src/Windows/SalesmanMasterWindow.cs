@@ -29,8 +29,8 @@ namespace ObtaVex.Windows
             InitializeDatabase();
             InitializeServices();
             // Grid events are wired on Loaded because FindName may not resolve the grid's handlers
-            // before the window is loaded.
-            Loaded += (s, e) =>
+            // before the content is loaded.
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 if (FindName("SalesmenDataGridControl") is EnhancedDataGrid dataGrid)
                 {

@@ -37,10 +37,10 @@ namespace ObtaVex.Windows
             InitializeServices();
 
             // Wire up DataGrid events after UI is loaded
-            this.Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 // FindName is used instead of the generated field, and the grid events are hooked
-                // only once the window has loaded.
+                // only once the content has loaded.
                 var dataGrid = FindName("StatesDataGridControl") as EnhancedDataGrid;
                 if (dataGrid != null)
                 {

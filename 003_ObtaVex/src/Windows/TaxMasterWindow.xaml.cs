@@ -30,7 +30,7 @@ namespace ObtaVex.Windows
 
             // Grid events are wired on Loaded rather than in the constructor, after the template
             // has been applied.
-            Loaded += (s, e) =>
+            ((FrameworkElement)Content).Loaded += (s, e) =>
             {
                 if (TaxesDataGridControl != null)
                 {

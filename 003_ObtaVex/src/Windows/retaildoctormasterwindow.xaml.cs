@@ -27,7 +27,7 @@ namespace ObtaVex.Windows
             InitializeComponent();
             InitializeDatabase();
             InitializeServices();
-            Loaded += (_, _) =>
+            ((FrameworkElement)Content).Loaded += (_, _) =>
             {
                 // The named grid is looked up on every use. When the lookup fails, the handlers
                 // are simply not attached.
