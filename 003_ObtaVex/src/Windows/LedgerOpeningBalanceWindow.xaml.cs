@@ -348,7 +348,7 @@ namespace ObtaVex.Windows
 
             var helpWindow = new MasterHelpWindow("Ledger Opening Balance - Help", content)
             {
-                Owner = this
+                Owner = DialogContext as Window ?? Window.GetWindow(DialogContext)
             };
             helpWindow.ShowDialog();
         }

@@ -665,7 +665,7 @@ public partial class ProductOpeningStockWindow : BaseMasterWindow
             Sections = sections
         };
 
-        var window = new MasterHelpWindow("Product Opening Stock - Help", content) { Owner = this };
+        var window = new MasterHelpWindow("Product Opening Stock - Help", content) { Owner = DialogContext as Window ?? Window.GetWindow(DialogContext) };
         window.ShowDialog();
     }
 
