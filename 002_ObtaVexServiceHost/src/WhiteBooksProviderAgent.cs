@@ -14,16 +14,28 @@ namespace ObtaVex.ServiceHost;
 
 /// <summary>
 /// Provider-API mode of the e-Invoice cycle. Pending GenerateEInvoice / CancelEInvoice queue rows,
-/// and GenerateEWayBillPortalUpload rows when e-Way Bill work is on, are sent to the WhiteBooks
+/// and when e-Way Bill work is on the e-Way Bill rows the profile has a path for (generate by IRN,
+/// portal-upload generate, Part B, transporter, extend, cancel; close stays manual), are sent to the WhiteBooks
 /// provider of the saved WhiteBooks settings (the active profile; the ServiceHost API base URL and
 /// GSTIN override it when set) while the provider is enabled there; with manual approval only the
-/// rows the operator picked are sent. The IRN, acknowledgement or e-Way Bill that come back are
+/// rows the operator picked are sent. The e-Way Bill operations other than the two generates send
+/// the request the row holds. The IRN, acknowledgement or e-Way Bill that come back are
 /// written onto the invoice and the row; a transient failure puts the row back in the queue until
 /// the policy's retry count is used up.
 /// </summary>
 internal sealed class WhiteBooksProviderAgent
 {
     private const string EWayGenerate = "GenerateEWayBillPortalUpload";
+    private const string EWayByIrn = "GenerateEWayBill";
+    private static readonly Dictionary<string, Func<WhiteBooksEnvironmentProfile, string>> EWayPaths = new()
+    {
+        [EWayGenerate] = p => p.GeneratePath,
+        [EWayByIrn] = p => p.EInvoiceGenerateEWayBillPath,
+        ["UpdateEWayBillPartB"] = p => p.UpdatePartBPath,
+        ["UpdateEWayBillTransporter"] = p => p.UpdateTransporterPath,
+        ["ExtendEWayBill"] = p => p.ExtendValidityPath,
+        ["CancelEWayBill"] = p => p.CancelPath
+    };
     private readonly EInvoiceAutomationSettings _settings;
     private readonly string _workerId =
         $"{Environment.MachineName}:{Environment.ProcessId}:{Guid.NewGuid():N}";
@@ -67,9 +79,10 @@ internal sealed class WhiteBooksProviderAgent
 
         await using var year = db.GetActiveYearContext();
         var now = DateTime.UtcNow;
+        var ewayOperations = EWayPaths.Keys.ToList();
         var query = year.GstComplianceOutbox
             .Where(x => options.ProcessEInvoice && (x.Operation == "GenerateEInvoice" || x.Operation == "CancelEInvoice")
-                || eway && x.Operation == EWayGenerate)
+                || eway && ewayOperations.Contains(x.Operation))
             .Where(x => x.Status == "Pending" || x.Status == "Processing" && x.LockedUntilUtc < now
                 || selected != null && (x.Status == "Failed" || x.Status == "ValidationFailed"))
             .Where(x => x.NextAttemptUtc == null || x.NextAttemptUtc <= now);
@@ -111,7 +124,7 @@ internal sealed class WhiteBooksProviderAgent
         }
 
         var headers = await AuthenticateAsync(runtime.Settings.EInvoiceParameters, profile.EInvoiceAuthenticationPath).ConfigureAwait(false);
-        var ewayHeaders = headers != null && work.Any(x => x.Operation == EWayGenerate)
+        var ewayHeaders = headers != null && work.Any(x => EWayPaths.ContainsKey(x.Operation) && x.Operation != EWayByIrn)
             ? await AuthenticateAsync(runtime.Settings.Parameters, profile.AuthenticationPath).ConfigureAwait(false)
             : headers;
         if (headers == null || ewayHeaders == null)
@@ -121,7 +134,7 @@ internal sealed class WhiteBooksProviderAgent
             return authMessage;
         }
 
-        int generated = 0, cancelled = 0, ewayGenerated = 0, retrying = 0, failed = 0;
+        int generated = 0, cancelled = 0, ewayGenerated = 0, ewayOther = 0, retrying = 0, failed = 0;
         foreach (var item in work)
         {
             item.Status = "Processing";
@@ -129,7 +142,7 @@ internal sealed class WhiteBooksProviderAgent
             item.LockedUntilUtc = now.AddMinutes(10);
             item.AttemptCount++;
             var isCancel = item.Operation == "CancelEInvoice";
-            var isEWay = item.Operation == EWayGenerate;
+            var isEWay = EWayPaths.ContainsKey(item.Operation);
             var invoice = await year.SalesInvoices.FirstOrDefaultAsync(x => x.Id == item.DocumentId, cancellationToken)
                 .ConfigureAwait(false);
             if (invoice == null)
@@ -143,7 +156,7 @@ internal sealed class WhiteBooksProviderAgent
             if (isEWay) invoice.EWayBillAttemptCount++;
             else invoice.EInvoiceAttemptCount++;
             string? json;
-            if (isCancel)
+            if (isCancel || isEWay && item.Operation is not (EWayGenerate or EWayByIrn))
             {
                 json = string.IsNullOrWhiteSpace(item.RequestJson) ? null : item.RequestJson;
                 if (json == null)
@@ -155,7 +168,8 @@ internal sealed class WhiteBooksProviderAgent
             {
                 bool valid;
                 IReadOnlyList<string> errors;
-                if (isEWay) (valid, json, errors, _, _) = await ewayBuilder.BuildWhiteBooksDirectGenerateAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
+                if (item.Operation == EWayByIrn) (valid, json, errors, _, _) = await ewayBuilder.BuildGenerateByIrnAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
+                else if (isEWay) (valid, json, errors, _, _) = await ewayBuilder.BuildWhiteBooksDirectGenerateAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
                 else (valid, json, errors, _, _) = await builder.BuildSalesInvoiceAsync(item.DocumentId, cancellationToken).ConfigureAwait(false);
                 json = valid ? json : null;
                 if (json == null)
@@ -172,20 +186,23 @@ internal sealed class WhiteBooksProviderAgent
                 continue;
             }
 
-            var path = isEWay ? profile.GeneratePath : isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
-            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, isEWay ? ewayHeaders : headers, json, cancellationToken)
+            var path = isEWay ? EWayPaths[item.Operation](profile) : isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
+            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, isEWay && item.Operation != EWayByIrn ? ewayHeaders : headers, json, cancellationToken)
                 .ConfigureAwait(false);
             if (result.IsSuccess)
             {
                 var irn = ReadData(result.Body, "Irn");
                 if (isEWay)
                 {
-                    invoice.EwayBillNo = ReadData(result.Body, "ewayBillNo");
-                    invoice.EwayBillDate = ParseProviderDate(ReadData(result.Body, "ewayBillDate"));
-                    invoice.EwayValidUpto = ParseProviderDate(ReadData(result.Body, "validUpto"));
-                    invoice.EwayBillStatus = "Completed";
+                    // Generate by IRN answers EwbNo/EwbDt/EwbValidTill; Part B, transporter, extend
+                    // and cancel answer only what they changed, so the rest is kept.
+                    invoice.EwayBillNo = ReadData(result.Body, "ewayBillNo") ?? ReadData(result.Body, "EwbNo") ?? invoice.EwayBillNo;
+                    invoice.EwayBillDate = ParseProviderDate(ReadData(result.Body, "ewayBillDate") ?? ReadData(result.Body, "EwbDt")) ?? invoice.EwayBillDate;
+                    invoice.EwayValidUpto = ParseProviderDate(ReadData(result.Body, "validUpto") ?? ReadData(result.Body, "EwbValidTill")) ?? invoice.EwayValidUpto;
+                    invoice.EwayBillStatus = item.Operation == "CancelEWayBill" ? "Cancelled" : "Completed";
                     item.ProviderTransactionId = invoice.EwayBillNo;
-                    ewayGenerated++;
+                    if (item.Operation is EWayGenerate or EWayByIrn) ewayGenerated++;
+                    else ewayOther++;
                 }
                 else if (isCancel)
                 {
@@ -247,7 +264,7 @@ internal sealed class WhiteBooksProviderAgent
             await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        var summary = $"e-Invoice WhiteBooks: IRN generated={generated}, cancelled={cancelled}, e-Way Bills generated={ewayGenerated}, retry pending={retrying}, failed={failed}";
+        var summary = $"e-Invoice WhiteBooks: IRN generated={generated}, cancelled={cancelled}, e-Way Bills generated={ewayGenerated}, other e-Way Bill operations={ewayOther}, retry pending={retrying}, failed={failed}";
         ServiceHostLog.Info(summary);
         return summary;
     }
@@ -264,7 +281,7 @@ internal sealed class WhiteBooksProviderAgent
             return;
         }
 
-        if (item.Operation == EWayGenerate)
+        if (EWayPaths.ContainsKey(item.Operation))
         {
             invoice.EwayBillStatus = "Failed";
             invoice.EwayLastError = $"{code}: {message}".Truncate(500);
