@@ -255,10 +255,8 @@ namespace ObtaVex.Windows
             // selected the seed is null and the dialog starts unfiltered.
             var seedPartyId = challan?.PartyId;
             var dialog = new ChallanConversionWindow(isSalesMode: false, isSalesReturnMode: false,
-                isPurchaseReturnMode: false, seedPartyId)
-            {
-                Owner = this
-            };
+                isPurchaseReturnMode: false, seedPartyId);
+            DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
 
             // A bill is opened only when the dialog is confirmed and has produced a purchase
             // invoice.

@@ -223,7 +223,8 @@ namespace ObtaVex.Windows
             var selected = GetSelectedItem<PurchaseOrder>();
             // With no selection the dialog opens with a null party, leaving the supplier choice to
             // the dialog.
-            var dialog = new PurchaseOrderConversionWindow(selected?.PartyId) { Owner = this };
+            var dialog = new PurchaseOrderConversionWindow(selected?.PartyId);
+            DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
             // Only a confirmed dialog with a built invoice opens the invoice screen; cancelling
             // does nothing.
             if (dialog.ShowDialog() == true && dialog.ResultPurchaseInvoiceDto != null)

@@ -237,10 +237,8 @@ namespace ObtaVex.Windows
                 isSalesMode: true,
                 isSalesReturnMode: false,
                 isPurchaseReturnMode: true,
-                initialPartyId: selectedPartyId)
-            {
-                Owner = this
-            };
+                initialPartyId: selectedPartyId);
+            DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
 
             // The bill is opened only when the dialog is confirmed and produced a purchase return
             // result; cancelling or an empty result does nothing.

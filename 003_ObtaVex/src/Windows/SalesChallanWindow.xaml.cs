@@ -273,10 +273,8 @@ namespace ObtaVex.Windows
                 isSalesMode: true,
                 isSalesReturnMode: false,
                 isPurchaseReturnMode: false,
-                initialPartyId: partyId)
-            {
-                Owner = this
-            };
+                initialPartyId: partyId);
+            DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
 
             if (dialog.ShowDialog() != true)
             {

@@ -243,7 +243,8 @@ namespace ObtaVex.Windows
         {
             var selected = GetSelectedItem<SalesOrder>();
             // With no row selected the dialog receives a null party id.
-            var dialog = new OrderConversionWindow(selected?.PartyId) { Owner = this };
+            var dialog = new OrderConversionWindow(selected?.PartyId);
+            DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
             if (dialog.ShowDialog() == true && dialog.ResultSalesInvoiceDto != null)
             {
                 ChallanBillConversionLauncher.OpenSalesInvoiceFromConversion(
@@ -284,7 +285,8 @@ namespace ObtaVex.Windows
                 // below require.
                 var snapshot = await service.LoadAsync(selected.Id).ConfigureAwait(true);
 
-                var dialog = new SalesOrderReviewWindow(snapshot) { Owner = this };
+                var dialog = new SalesOrderReviewWindow(snapshot);
+                DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
                 if (dialog.ShowDialog() != true)
                 {
                     return;

@@ -215,10 +215,8 @@ public partial class SalesReturnChallanWindow : MasterListWindowBase
         // With no row selected the party id is null, and the conversion dialog opens without a
         // preset party.
         var partyId = GetSelectedItem<SalesReturnChallan>()?.PartyId;
-        var dialog = new ChallanConversionWindow(isSalesReturnMode: true, isSalesMode: true, initialPartyId: partyId)
-        {
-            Owner = this
-        };
+        var dialog = new ChallanConversionWindow(isSalesReturnMode: true, isSalesMode: true, initialPartyId: partyId);
+        DialogOwnerHelper.TrySetOwner(dialog, DialogContext);
 
         // Nothing is opened unless the dialog was accepted and returned a result.
         if (dialog.ShowDialog() == true && dialog.ResultSalesReturnDto != null)
