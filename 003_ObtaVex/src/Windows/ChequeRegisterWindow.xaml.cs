@@ -35,16 +35,13 @@ public partial class ChequeRegisterWindow : MasterListWindowBase
         _engine = App.Services.GetRequiredService<IChequeBankingEngine>();
         ReloadListWhenActiveYearChanges(_databaseManager);
 
-        Loaded += (_, _) =>
-        {
-            _dueFilterButton = MainToolbar.AddCustomButton("Due / Ready", Due_Click, "Open received/issued cheques whose cheque or maturity date has arrived (all financial years)");
-            MainToolbar.AddCustomButton("Present",   Present_Click, "Present issued advance (post payment)");
-            MainToolbar.AddCustomButton("Clear",     Clear_Click,   "Mark cleared");
-            MainToolbar.AddCustomButton("Bounce",    Bounce_Click,  "Bounce & reverse voucher");
-            MainToolbar.AddCustomButton("Cancel",            Cancel_Click,  "Cancel open cheque");
-            MainToolbar.AddCustomButton("Security cheques",       BlankGiven_Click, "Record several blank leaves handed to one supplier, then print them one by one");
-            MainToolbar.AddCustomButton("Print",             Print_Click,   "Print the selected cheque. Security leaves for the same supplier print one by one");
-        };
+        _dueFilterButton = MainToolbar.AddCustomButton("Due / Ready", Due_Click, "Open received/issued cheques whose cheque or maturity date has arrived (all financial years)");
+        MainToolbar.AddCustomButton("Present",   Present_Click, "Present issued advance (post payment)");
+        MainToolbar.AddCustomButton("Clear",     Clear_Click,   "Mark cleared");
+        MainToolbar.AddCustomButton("Bounce",    Bounce_Click,  "Bounce & reverse voucher");
+        MainToolbar.AddCustomButton("Cancel",            Cancel_Click,  "Cancel open cheque");
+        MainToolbar.AddCustomButton("Security cheques",       BlankGiven_Click, "Record several blank leaves handed to one supplier, then print them one by one");
+        MainToolbar.AddCustomButton("Print",             Print_Click,   "Print the selected cheque. Security leaves for the same supplier print one by one");
     }
 
     protected override Task LoadListDataAsync()
