@@ -109,11 +109,11 @@ public partial class GstComplianceCalendarWindow : Window
     private void Refresh_Click(object sender, RoutedEventArgs e) => RefreshCalendar();
     private void Frequency_Changed(object sender, SelectionChangedEventArgs e)
     {
-        // SelectionChanged fires when the constructor assigns SelectedValue, before the window is
+        // SelectionChanged fires when the constructor assigns SelectedValue, before the content is
         // loaded; the constructor calls RefreshCalendar itself afterwards.
-        if (IsLoaded) RefreshCalendar();
+        if (WorkspaceRoot.IsLoaded) RefreshCalendar();
     }
-    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+    private void Close_Click(object sender, RoutedEventArgs e) => MdiNavigationHelper.CloseHostedContent(WorkspaceRoot);
 
     private sealed record FrequencyOption(GstReturnFrequency Value, string Label);
     private sealed record HourOption(int Hour, string Label);

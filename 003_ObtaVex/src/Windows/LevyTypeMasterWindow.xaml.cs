@@ -93,7 +93,7 @@ namespace ObtaVex.Windows
             }
         }
 
-        private void Close_Click(object sender, RoutedEventArgs e) => Close();
+        private void Close_Click(object sender, RoutedEventArgs e) => MdiNavigationHelper.CloseHostedContent(WorkspaceRoot);
 
         private sealed class LedgerAccountOption
         {
