@@ -31,7 +31,6 @@ public partial class PartyStatusWindow : BaseMasterWindow
         FormName = "Party Status";
         EnableSaveShortcut = false;
         Activated += PartyStatusWindow_Activated;
-        PreviewKeyDown += PartyStatusWindow_PreviewKeyDown;
         EnsureInitialized();
     }
 
@@ -57,17 +56,6 @@ public partial class PartyStatusWindow : BaseMasterWindow
             e.Handled = true;
             PrintEnvelope();
         }
-    }
-
-    private void RootGrid_PreviewKeyDown(object? sender, System.Windows.Input.KeyEventArgs e)
-    {
-        // The window-level handler runs first and marks the key handled, so this only acts when
-        // that handler did not, which avoids printing twice.
-        if (!IsEnvelopeShortcut(e) || e.Handled)
-            return;
-
-        e.Handled = true;
-        PrintEnvelope();
     }
 
     private static bool IsEnvelopeShortcut(System.Windows.Input.KeyEventArgs e) =>

@@ -34,7 +34,6 @@ public partial class ProductStatusWindow : BaseMasterWindow
         FormName = "Product Status";
         EnableSaveShortcut = false;
         Activated += ProductStatusWindow_Activated;
-        PreviewKeyDown += ProductStatusWindow_PreviewKeyDown;
         EnsureInitialized();
     }
 
