@@ -338,6 +338,12 @@ public partial class ReportOptionsView : UserControl
         Fill(body, optionsScroll, ColumnsSplitter, ColumnsPanel);
 
         DockPanel.SetDock(HeaderBorder, Dock.Top);
+        // ConfigureToolbar relabels these buttons: Save runs, Export/Print/View handle settings.
+        OptionsToolbar.SaveClicked += Run_Click;
+        OptionsToolbar.ExportClicked += ExportSettings_Click;
+        OptionsToolbar.PrintClicked += ImportSettings_Click;
+        OptionsToolbar.ViewClicked += ExportAllSettings_Click;
+        OptionsToolbar.CloseClicked += Close_Click;
         DockPanel.SetDock(OptionsToolbar, Dock.Top);
         Content = Fill(new DockPanel(), HeaderBorder, OptionsToolbar, body);
     }
