@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Tests.Data;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace ObtaVex.Tests.Jobs;
 
-/// <summary>Masters (jobs.md, part 003): create, edit, delete through IMasterModule, and each master's own rule.</summary>
+/// <summary>Masters (jobs.md, part 003): IMasterModule's rules and each master's own rule.</summary>
 [Collection("PostgreSQL")]
 public sealed class MasterJobsTests
 {
@@ -23,92 +24,27 @@ public sealed class MasterJobsTests
         _masters = _services.GetRequiredService<IMasterModule>();
     }
 
-    // Jobs: PartyMaster (create, edit, delete; duplicate code refused), ProductMaster (same rule).
+    // IMasterModule's rules (no job: the master screens save and delete through their own MasterDbContext,
+    // followed by reading): a code already used is refused, except for the record itself; a delete is soft.
     [Fact]
-    public async Task PartyAndProductMaster_CreateEditDelete_DuplicateCodeIsRefused()
+    public async Task MasterModule_DuplicateCodeIsRefused_DeleteIsSoft()
     {
         var party = await _masters.CreateAsync(new Party { Code = "JT-P1", Name = "Jobs Test Chemists" });
-        Assert.True(party.Id > 0);
         Assert.False(await _masters.ValidateUniqueCode<Party>("JT-P1"));
         Assert.True(await _masters.ValidateUniqueCode<Party>("JT-P1", excludeId: party.Id));
 
-        party.Name = "Jobs Test Chemists (Main Road)";
-        await _masters.UpdateAsync(party);
         await _masters.DeleteAsync<Party>(party.Id);
-
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            var stored = await master.Parties.AsNoTracking().SingleAsync(p => p.Id == party.Id);
-            Assert.Equal("Jobs Test Chemists (Main Road)", stored.Name);
-            Assert.False(stored.IsActive); // delete of a master is a soft delete
-        }
-        Assert.DoesNotContain(await _masters.GetAllActiveAsync<Party>(), p => p.Id == party.Id);
-
-        var product = await _masters.CreateAsync(new Product { Code = "JT-I1", ItemName = "Paracetamol 500" });
-        Assert.False(await _masters.ValidateUniqueCode<Product>("JT-I1"));
-        Assert.True(await _masters.ValidateUniqueCode<Product>("JT-I2"));
-        Assert.Equal("Paracetamol 500", (await _masters.GetByIdAsync<Product>(product.Id))!.ItemName);
-    }
-
-    // Jobs: AreaMaster, CategoryMaster, CityMaster, CompanyDivisionMaster, DrugSaltMaster, EmployeeMaster,
-    // HSNMaster, ItemCategoryMaster, ItemGroupMaster, LedgerAccountGroupMaster, LevyTypeMaster,
-    // MainCompanyMaster, RootMaster, SalesmanMaster, StateMaster, TaxMaster (each: create, the same code
-    // a second time refused, edit, delete; the edit is stored and the deleted record is no longer listed).
-    [Fact]
-    public async Task SimpleMasters_CreateEditDelete_DuplicateCodeIsRefused()
-    {
-        int company;
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-            company = await master.MainCompanies.Select(c => c.Id).FirstAsync();
-
-        await RoundTripAsync(new Area { Code = "JT-AR", Name = "Jobs Area" });
-        await RoundTripAsync(new Category { Code = "JT-CT", Name = "Jobs Category" });
-        await RoundTripAsync(new City { Code = "JT-CY", Name = "Jobs City" });
-        await RoundTripAsync(new CompanyDivision { Code = "JT-DV", Name = "Jobs Division", MainCompanyId = company });
-        await RoundTripAsync(new DrugSalt { Code = "JT-DS", Name = "Jobs Salt" });
-        await RoundTripAsync(new Employee { Code = "JT-EM", Name = "Jobs Employee" });
-        await RoundTripAsync(new HSN { Code = "JT300490", Description = "Jobs HSN" }, h => h.Description!, (h, v) => h.Description = v);
-        await RoundTripAsync(new ItemCategory { Code = "JT-IC", Name = "Jobs Item Category" });
-        await RoundTripAsync(new ItemGroup { Code = "JT-IG", Name = "Jobs Item Group" });
-        await RoundTripAsync(new LedgerAccountGroup { Code = "JT-LG", Name = "Jobs Ledger Group" });
-        await RoundTripAsync(new LevyType { Code = "JT-LV", Name = "Jobs Levy" });
-        await RoundTripAsync(new MainCompany { Code = "JT-MC", Name = "Jobs Company" });
-        await RoundTripAsync(new Root { Code = "JT-RT", Name = "Jobs Route" });
-        await RoundTripAsync(new Salesman { Code = "JT-SM", Name = "Jobs Salesman" });
-        await RoundTripAsync(new State { Code = "JT-ST", Name = "Jobs State" });
-        await RoundTripAsync(new Tax { Code = "JT-TX", Name = "Jobs Tax 3", Rate = 3m });
-    }
-
-    private Task RoundTripAsync<T>(T entity) where T : class =>
-        RoundTripAsync(entity, e => (string)typeof(T).GetProperty("Name")!.GetValue(e)!,
-            (e, v) => typeof(T).GetProperty("Name")!.SetValue(e, v));
-
-    private async Task RoundTripAsync<T>(T entity, Func<T, string> name, Action<T, string> rename) where T : class
-    {
-        var created = await _masters.CreateAsync(entity);
-        var id = (int)typeof(T).GetProperty("Id")!.GetValue(created)!;
-        var code = (string)typeof(T).GetProperty("Code")!.GetValue(created)!;
-        Assert.False(await _masters.ValidateUniqueCode<T>(code), typeof(T).Name);
-        Assert.True(await _masters.ValidateUniqueCode<T>(code, id), typeof(T).Name);
-
-        rename(created, name(created) + " Edited");
-        await _masters.UpdateAsync(created);
-        await _masters.DeleteAsync<T>(id);
-
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
-        var stored = await master.Set<T>().FindAsync(id);
-        Assert.EndsWith(" Edited", name(stored!));
-        Assert.False((bool)typeof(T).GetProperty("IsActive")!.GetValue(stored)!, typeof(T).Name);
-        Assert.DoesNotContain(await _masters.GetAllActiveAsync<T>(), e => (int)typeof(T).GetProperty("Id")!.GetValue(e)! == id);
+        Assert.False((await master.Parties.AsNoTracking().SingleAsync(p => p.Id == party.Id)).IsActive);
+        Assert.DoesNotContain(await _masters.GetAllActiveAsync<Party>(), p => p.Id == party.Id);
     }
 
     // Jobs: PartyMaster (a party with a sale and one with an opening balance are refused deletion by the check
     // PartyMasterWindow asks, an unused one is allowed), ProductMaster (a product with stock is refused by the
-    // same service's product check, which the bulk delete uses), ProductOpeningStockMaster
-    // (opening stock saved as the screen saves it becomes the batch's opening and closing stock, and stays
-    // so when stock is rebuilt), LedgerOpeningBalanceMaster (an opening balance blocks the party's delete).
+    // same service's product check, which the bulk delete uses), LedgerOpeningBalanceMaster (an opening
+    // balance blocks the party's delete).
     [Fact]
-    public async Task InUseParty_And_ProductWithOpeningStock_AreRefusedDeletion()
+    public async Task InUseParty_And_ProductWithStock_AreRefusedDeletion()
     {
         await JobServices.SignInAsync(_services);
         var audit = _services.GetRequiredService<AuditTrailService>(); // what PartyMasterWindow asks before a delete
@@ -118,16 +54,7 @@ public sealed class MasterJobsTests
 
         await using (var year = db.GetActiveYearContext())
         {
-            var opening = new ProductOpeningStock
-            {
-                ProductId = product, FinancialYearId = db.ActiveFinancialYearId, OpeningDate = today, TotalPrimaryQty = 15,
-            };
-            opening.Batches.Add(new ProductOpeningBatch
-            {
-                FinancialYearId = db.ActiveFinancialYearId, BatchNo = "OP-M3", ExpiryDate = today.AddYears(2),
-                PrimaryQty = 15, MRP = 90, PurchaseRate = 40, SaleRate1 = 70,
-            });
-            year.ProductOpeningStocks.Add(opening);
+            // Setup rows only (their screens are followed by reading): a batch to sell from, the supplier's opening balance.
             year.StockBatches.Add(new StockBatch
             {
                 ProductId = product, BatchNo = "OP-M3", StockType = "Primary", OpeningQty = 15, ClosingQty = 15,
@@ -146,11 +73,6 @@ public sealed class MasterJobsTests
                 Qty = 4, Rate = 70, GSTRate = 12, Mrp = 90 }],
         });
 
-        await _services.GetRequiredService<IStockEngine>().RecalculateAllStock();
-        var batch = await EntryJobsTests.BatchAsync(product, "OP-M3");
-        Assert.Equal(15m, batch.OpeningQty);
-        Assert.Equal(11m, batch.ClosingQty);
-
         Assert.False((await audit.CanDeleteParty(customer)).canDelete);
         Assert.Contains("opening balance", (await audit.CanDeleteParty(supplier)).reason);
         Assert.False((await audit.CanDeleteProduct(product)).canDelete);
@@ -158,8 +80,8 @@ public sealed class MasterJobsTests
         Assert.True((await audit.CanDeleteParty(unused.Id)).canDelete);
     }
 
-    // Jobs: LedgerAccountMaster (a plain ledger account is deleted; a system account used by automatic
-    // postings is refused).
+    // Jobs: LedgerAccountMaster (a plain ledger account is deleted; the system account Purchase A/c, used by
+    // automatic postings, is refused).
     [Fact]
     public async Task LedgerAccountMaster_SystemAccountIsRefused_PlainAccountDeleted()
     {
@@ -167,10 +89,11 @@ public sealed class MasterJobsTests
         var plain = await _masters.CreateAsync(new Party { Code = "JT-LA1", Name = "Jobs Office Rent" });
         int systemAccount;
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-            systemAccount = await master.SystemLedgerAccountSettings.Select(s => s.PartyId).FirstAsync();
+            systemAccount = await master.SystemLedgerAccountSettings.Where(s => s.Role == SystemLedgerRole.PurchaseAccount).Select(s => s.PartyId).SingleAsync();
 
         Assert.False(ledgers.TryDelete(systemAccount, out var refusal));
-        Assert.False(string.IsNullOrEmpty(refusal));
+        Assert.Equal("System account 'PURCHASE A/C' (SYS-PUR) cannot be deleted. It is required for automatic voucher postings. "
+            + "You may remap it or deactivate only after changing the mapping.", refusal);
         Assert.True(ledgers.TryDelete(plain.Id, out var error), error);
         await using var check = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
         Assert.True(await check.Parties.AnyAsync(p => p.Id == systemAccount));
@@ -199,12 +122,12 @@ public sealed class MasterJobsTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => cheques.CreateChequeBookAsync(customer, "JT", 1, 10, 6, null));
     }
 
-    // Jobs: DocumentSeriesMaster (a new series saved as the screen saves it numbers its documents from its
-    // own counter), DocumentCounters (the counter is set and the next number shown follows it).
+    // Jobs: DocumentCounters (a series' counter is set and the next number shown follows it).
     [Fact]
-    public async Task DocumentSeriesAndCounters_NewSeriesNumbersFromItsCounter()
+    public async Task DocumentCounters_NextNumberFollowsTheCounter()
     {
         var db = _services.GetRequiredService<IDatabaseManager>();
+        // A setup row only (the DocumentSeriesMaster save is followed by reading): a series of its own.
         var series = new DocumentSeries { DocumentType = DocumentType.SalesQuotation, Prefix = "JTQ", PadLength = 4, IsActive = true };
         await using (var year = db.GetActiveYearContext())
         {
@@ -315,6 +238,6 @@ public sealed class MasterJobsTests
         var patient = retail.SavePatient(null, "", "Jobs Patient", "9800000001", "Pune", doctor.Id, autoCode: true);
         var stored = retail.GetPatient(patient.Id)!;
         Assert.Equal(doctor.Id, stored.DefaultDoctorId);
-        Assert.False(string.IsNullOrWhiteSpace(stored.Code));
+        Assert.Equal("P000001", stored.Code); // the first patient given a code
     }
 }
