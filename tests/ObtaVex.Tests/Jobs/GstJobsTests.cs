@@ -6,7 +6,9 @@ using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.Services.GSTReturns;
 using ObtaVex.Services.Interfaces;
+using ObtaVex.Services.Reporting;
 using ObtaVex.Tests.Data;
+using ObtaVex.Tests.ServiceHost;
 using Xunit;
 
 namespace ObtaVex.Tests.Jobs;
@@ -14,7 +16,7 @@ namespace ObtaVex.Tests.Jobs;
 /// <summary>
 /// GST (jobs.md, part 003): the GST return screen's workspace and exports (GstReturnWorkspaceSource, as
 /// GstReturnFilingWindow loads it), GSTR-2B reconciliation, the compliance calendar, the WhiteBooks
-/// provider settings rule and the e-Invoice / e-Way Bill JSON of a saved sales invoice.
+/// provider settings rule and the e-Way Bill JSON of a saved sales invoice.
 /// </summary>
 [Collection("PostgreSQL")]
 public sealed class GstJobsTests
@@ -25,9 +27,9 @@ public sealed class GstJobsTests
     public GstJobsTests(BootstrappedDatabase database) => _services = database.Services;
 
     // Jobs: GSTR1, GSTR2, GSTR3B, GSTR4Quarterly, GSTR4Annual, GSTR9 (books workspace of the saved sale and
-    // purchase, the books workpaper and the JSON exports; the official Excel exports fill the government
-    // templates under Config/GST/Templates, which are not shipped), GstComplianceCalendar (GSTR-1 due the
-    // 11th and GSTR-3B the 20th of the next month).
+    // purchase, 23 at 40 = 920 taxable and GST 12% = 110.40; the books workpaper and the JSON exports; the
+    // official Excel exports fill the government templates under Config/GST/Templates, which are not
+    // shipped), GstComplianceCalendar (GSTR-1 due the 11th and GSTR-3B the 20th of the next month).
     [Fact]
     public async Task GstReturns_CarryTheSavedSaleAndPurchase_AndExport()
     {
@@ -48,17 +50,17 @@ public sealed class GstJobsTests
         Assert.True(Holds(gstr1, d.InvoiceNo), "GSTR-1 lacks the saved B2B invoice");
         Assert.Contains(gstr1.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo && r.GSTIN == CustomerGstin && r.InvoiceValue == 392m);
         var gstr2 = await source.Load(Request(GstReturnKind.Gstr2, GstReturnPeriodMode.Monthly, monthIndex));
-        Assert.True(Holds(gstr2, SupplierGstin), "GSTR-2 lacks the saved purchase");
+        Assert.Equal((920m, 110.40m), Purchase(gstr2, d.PurchaseNo));
         var gstr3b = await source.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex));
         Assert.True(Holds(gstr3b, d.Supplier), "GSTR-3B supplier purchases lack the saved purchase");
         Assert.Equal(outwardBefore + 280m, gstr3b.Gstr3B!.OutwardTaxableSupplies.TaxableValue); // sale 350 less the return 70
         var quarterly = await source.Load(Request(GstReturnKind.Gstr4Quarterly, GstReturnPeriodMode.Quarterly, monthIndex / 3));
-        Assert.True(Holds(quarterly, SupplierGstin), "GSTR-4 quarterly lacks the saved purchase");
+        Assert.Equal((920m, 110.40m), Purchase(quarterly, d.PurchaseNo));
         var gstr9 = await source.Load(Request(GstReturnKind.Gstr9, GstReturnPeriodMode.Annual, 0));
-        Assert.True(Holds(gstr9, SupplierGstin), "GSTR-9 lacks the saved purchase");
+        Assert.Equal((920m, 110.40m), Purchase(gstr9, d.PurchaseNo));
         Assert.Contains(gstr9.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo);
         var gstr4 = await source.Load(Request(GstReturnKind.Gstr4Annual, GstReturnPeriodMode.Annual, 0));
-        Assert.True(Holds(gstr4, SupplierGstin), "GSTR-4 annual lacks the saved purchase");
+        Assert.Equal((920m, 110.40m), Purchase(gstr4, d.PurchaseNo));
 
         var dir = Directory.CreateTempSubdirectory("gst-jobs-").FullName;
         try
@@ -136,30 +138,32 @@ public sealed class GstJobsTests
         await JobServices.SignInAsync(_services);
     }
 
-    // Jobs: e-Invoice / e-Way Bill JSON export from a saved sales invoice (the IRP JSON and the portal
-    // bulk e-Way JSON carry both GSTINs, the item's HSN and quantity and the invoice value).
+    // Jobs: e-Invoice / e-Way Bill JSON export from a saved sales invoice (the portal bulk e-Way upload queued as
+    // the e-Way Bill screen queues it, then written by 002's einvoice-now in ManualJson mode, carries both GSTINs,
+    // the item's HSN, the invoice number and value; the IRP JSON is ServiceHostCommandTests').
     [Fact]
-    public async Task SavedSalesInvoice_BuildsEInvoiceAndEWayBillJson()
+    public async Task SavedSalesInvoice_QueuedPortalEWayBill_IsExportedAsJson()
     {
         var d = await SaveRegisteredDocumentsAsync("GE");
-        var manager = _services.GetRequiredService<IDatabaseManager>();
-        var firm = _services.GetRequiredService<IFirmContextService>();
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
         {
             // The e-Way part A as the e-Way Bill screen records it on the invoice.
             await year.SalesInvoices.Where(i => i.Id == d.InvoiceId).ExecuteUpdateAsync(s => s
                 .SetProperty(i => i.EwayVehicleNo, "MH01AB1234").SetProperty(i => i.EwayDistanceKm, 12));
         }
+        var export = Directory.CreateTempSubdirectory("gst-eway-").FullName;
+        ServiceHostCommandTests.SaveSettings(s => (s.EInvoice.Enabled, s.EInvoice.EWayBillEnabled, s.EInvoice.ProviderMode,
+            s.EInvoice.ExportDirectory) = (true, true, "ManualJson", export));
+        HeadlessReportServiceBootstrap.GetRequiredService<IFirmContextService>().InvalidateCache();
+        await new GstComplianceQueueService(_services.GetRequiredService<IDatabaseManager>())
+            .QueueEWayBillOperationAsync(d.InvoiceId, "GenerateEWayBillPortalUpload", null);
 
-        var einvoice = await new EInvoiceJsonService(manager, firm).BuildSalesInvoiceAsync(d.InvoiceId);
-        Assert.True(einvoice.IsValid, string.Join("; ", einvoice.Errors));
+        ServiceHostCommandTests.Run("einvoice-now");
+        var json = await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(export,
+            $"ewb-GenerateEWayBillPortalUpload-portal-{d.InvoiceId}-*.json", SearchOption.AllDirectories)));
         foreach (var text in new[] { FirmGstin, CustomerGstin, "30049099", d.InvoiceNo, "392" })
-            Assert.Contains(text, einvoice.Json);
-
-        var eway = await new EWayBillJsonService(manager, firm).BuildPortalBulkUploadAsync(d.InvoiceId);
-        Assert.True(eway.IsValid, string.Join("; ", eway.Errors));
-        foreach (var text in new[] { FirmGstin, CustomerGstin, "30049099", d.InvoiceNo, "392" })
-            Assert.Contains(text, eway.Json);
+            Assert.Contains(text, json);
+        Directory.Delete(export, true);
     }
 
     private sealed record Registered(string InvoiceNo, int InvoiceId, string Supplier, string PurchaseNo, decimal PurchaseNet);
@@ -211,6 +215,11 @@ public sealed class GstJobsTests
         var purchase = await year.PurchaseInvoices.AsNoTracking().SingleAsync(p => p.PartyId == d.SupplierId);
         return new Registered(d.InvoiceNo, d.InvoiceId, d.Supplier, purchase.PartyBillNo!, purchase.NetTotal);
     }
+
+    /// <summary>The taxable value and CGST + SGST of the purchase row with the supplier's bill number.</summary>
+    private static (decimal, decimal) Purchase(GstReturnWorkspace workspace, string billNo) => workspace.Sections
+        .SelectMany(s => s.Table.Rows.Cast<DataRow>()).Where(r => r.Table.Columns.Contains("CgstPaid") && r["InvoiceNo"] as string == billNo)
+        .Select(r => ((decimal)r["TaxableValue"], (decimal)r["CgstPaid"] + (decimal)r["SgstPaid"])).Single();
 
     /// <summary>Any cell of any section of the return's workspace shows the text.</summary>
     private static bool Holds(GstReturnWorkspace workspace, string text) =>

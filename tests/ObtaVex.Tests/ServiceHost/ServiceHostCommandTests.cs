@@ -267,7 +267,7 @@ public sealed class ServiceHostCommandTests
     }
 
     /// <summary>Settings saved as the ServiceHost screen saves them; the scheduled tasks are off.</summary>
-    private static void SaveSettings(Action<ServiceHostSettings> change)
+    internal static void SaveSettings(Action<ServiceHostSettings> change)
     {
         var settings = new ServiceHostSettings();
         settings.AutoBackup.Enabled = false;
@@ -275,7 +275,7 @@ public sealed class ServiceHostCommandTests
         ServiceHostSettings.Save(settings);
     }
 
-    private static string Run(params string[] args)
+    internal static string Run(params string[] args)
     {
         var previous = Console.Out;
         var output = new StringWriter();
