@@ -85,7 +85,7 @@ public sealed class PostgreSqlBootstrapServiceTests
 
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
         {
-            // Other tests add years, companies, divisions and states: the defaults are found by their codes.
+            // Other tests add years, companies, divisions, states and taxes: the defaults are found by their codes.
             var start = new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
             var year = await master.FinancialYears.SingleAsync(y => y.Name == $"{start.Year}-{start.Year + 1}");
             Assert.Equal((true, start, start.AddYears(1).AddDays(-1)), (year.IsActive, year.StartDate, year.EndDate));
@@ -97,8 +97,9 @@ public sealed class PostgreSqlBootstrapServiceTests
             Assert.Equal(38, await master.States.CountAsync(s => s.Code == s.GSTCode));
             Assert.Equal(["01", "04", "07", "25", "26", "31", "34", "35", "38"],
                 await master.States.Where(s => s.IsUnionTerritory).Select(s => s.Code).OrderBy(c => c).ToListAsync());
-            var rates = await master.Taxes.Select(t => t.Rate).ToListAsync();
-            Assert.Equal(new[] { 0m, 0m, 5m, 12m, 18m, 28m, 40m }, rates.OrderBy(r => r));
+            var rates = await master.Taxes.Where(t => t.Code == "EXEMPTED" || t.Code.StartsWith("GST")).ToDictionaryAsync(t => t.Code, t => t.Rate);
+            Assert.Equal(new Dictionary<string, decimal> { ["GST0"] = 0m, ["GST5"] = 5m, ["GST12"] = 12m, ["GST18"] = 18m,
+                ["GST28"] = 28m, ["GST40"] = 40m, ["EXEMPTED"] = 0m }, rates);
             Assert.True(await master.LedgerAccountGroups.AnyAsync(g => g.ParentGroupId != null));
         }
 

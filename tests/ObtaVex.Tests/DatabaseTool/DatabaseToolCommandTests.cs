@@ -40,7 +40,7 @@ public sealed class DatabaseToolCommandTests
 
         Assert.Equal(0, code);
         Assert.Equal([$"Ensured {Ensured} REINDEX skipped."], Lines(output));
-        Assert.Equal(1L, await ScalarAsync($"SELECT count(*) FROM pg_indexes WHERE schemaname = 'master' AND indexname = '{index}'"));
+        Assert.Equal(1L, await ScalarAsync("SELECT count(*) FROM pg_indexes WHERE schemaname = 'master' AND indexname = $1", index));
         status = Lines((await RunAsync("status")).Output);
         Assert.Equal("Index catalog: v14 (applied v14)", status[3]);
         Assert.Equal("Re-index pending: False", status[4]);
@@ -124,7 +124,8 @@ public sealed class DatabaseToolCommandTests
             Assert.Equal($"Restoring support pack into database '{restored}'...", Lines(output)[0]);
             await using var connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(_database.ConnectionString) { Database = restored }.ConnectionString);
             await connection.OpenAsync();
-            await using var name = new NpgsqlCommand($"SELECT \"Name\" FROM master.\"Parties\" WHERE \"Id\" = {customer}", connection);
+            await using var name = new NpgsqlCommand("SELECT \"Name\" FROM master.\"Parties\" WHERE \"Id\" = $1", connection)
+                { Parameters = { new() { Value = customer } } };
             Assert.Equal("Customer DT9", await name.ExecuteScalarAsync());
         }
         finally
@@ -152,6 +153,7 @@ public sealed class DatabaseToolCommandTests
         await Assert.ThrowsAnyAsync<NpgsqlException>(() => probe.ExecuteScalarAsync());
     }
 
+    // Jobs: restore (without --path it is refused).
     [Fact]
     public async Task Restore_WithoutPath_IsRefused()
     {
@@ -160,6 +162,7 @@ public sealed class DatabaseToolCommandTests
         Assert.Contains("--path", ex.Message);
     }
 
+    // Jobs: backup, verify-backup, restore (the row changed after the backup is back as backed up).
     [Fact]
     public async Task BackupVerifyRestore_BringsBackTheRowAsBackedUp()
     {
@@ -181,6 +184,7 @@ public sealed class DatabaseToolCommandTests
             Assert.Equal("Customer DT1", (await master.Parties.AsNoTracking().SingleAsync(p => p.Id == customer)).Name);
     }
 
+    // Jobs: export-sql (the plain SQL file creates the master and transaction tables).
     [Fact]
     public async Task ExportSql_WritesTheSchemasTables()
     {
@@ -211,18 +215,23 @@ public sealed class DatabaseToolCommandTests
         Assert.Equal("false", master.AppSettings.AsNoTracking().Single(s => s.Key == "DatabaseReindexPending").Value);
     }
 
+    // Jobs: gst-readiness (counts the wholesale invoices; a party's GSTIN failing the check needs attention: exit 2).
     [Fact]
     public async Task GstReadiness_CountsTheWholesaleInvoices()
     {
+        var (customer, _, _) = await EntryJobsTests.CreateMastersAsync("DT7");
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            await master.Parties.Where(p => p.Id == customer).ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, "27AAAAA0000A1Z0"));
         var (code, output) = await RunAsync("gst-readiness");
 
-        Assert.Contains(code, new[] { 0, 2 });
+        Assert.Equal(2, code);
         await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
         var wholesale = await year.SalesInvoices.CountAsync(x => !x.IsRetailSale);
         Assert.Contains($"Wholesale sales invoices: {wholesale:N0}", output);
         Assert.Contains("External API calls made: 0", output);
     }
 
+    // Jobs: cleanup-backups (--keep 1 keeps the newest backup only).
     [Fact]
     public async Task CleanupBackups_KeepOne_DeletesTheOlderBackups()
     {
@@ -236,6 +245,7 @@ public sealed class DatabaseToolCommandTests
         Assert.Equal(newest, Assert.Single(BackupService.ListBackupInfos()).FilePath);
     }
 
+    // Jobs: verify-backup (a folder without a dump is reported invalid: exit 1).
     [Fact]
     public async Task VerifyBackup_PathWithoutADump_IsReportedInvalid()
     {
@@ -268,11 +278,12 @@ public sealed class DatabaseToolCommandTests
         await command.ExecuteNonQueryAsync();
     }
 
-    private async Task<long> ScalarAsync(string sql)
+    private async Task<long> ScalarAsync(string sql, params object[] values)
     {
         await using var connection = new NpgsqlConnection(_database.ConnectionString);
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand(sql, connection);
+        command.Parameters.AddRange(values.Select(v => new NpgsqlParameter { Value = v }).ToArray());
         return Convert.ToInt64(await command.ExecuteScalarAsync());
     }
 

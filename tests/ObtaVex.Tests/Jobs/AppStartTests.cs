@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObtaVex.Tests.Jobs;
 
-/// <summary>003's start (issue 8): App's service registrations and MainWindow's menu.</summary>
+/// <summary>003's start: App's service registrations and MainWindow's menu.</summary>
 [Collection("PostgreSQL")]
 public sealed class AppStartTests
 {
@@ -39,7 +39,7 @@ public sealed class AppStartTests
             catch (Exception ex) { failures.Add($"{serviceType.FullName}: {ex.GetBaseException().Message}"); }
         }
 
-        Assert.True(registrations.Count > 90, registrations.Count.ToString());
+        Assert.Equal(94, registrations.Count); // the AddSingleton calls of AppServiceRegistrations
         Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
         Assert.Equal(["INavigationService", "TransactionBillEmailService", "TransactionBillExportService",
             "TransactionBillTelegramService", "TransactionBillWhatsAppService"], wpfOnly.Order());
@@ -63,7 +63,7 @@ public sealed class AppStartTests
             .Select(m => m.Groups[1].Value).ToHashSet();
         var allClicks = Regex.Matches(xaml, @"\bClick=""(\w+)""").Select(m => m.Groups[1].Value).ToHashSet();
 
-        Assert.True(handlers.Count > 200);
+        Assert.Equal(223, handlers.Count);
         Assert.Empty(handlers.Except(menuClicks));
         Assert.Empty(allClicks.Except(handlers));
         foreach (var job in new[] { "About", "Calculator", "CascadeWindows", "TileHorizontal", "TileVertical",

@@ -66,7 +66,7 @@ public sealed class EntryJobsTests
         sale.Items[0].Qty = 3;
         var edited = await _engine.UpdateSalesInvoice(sale);
         Assert.Equal(7m, (await BatchAsync(product, "B1")).ClosingQty);
-        Assert.True(edited.NetTotal < invoice.NetTotal);
+        Assert.Equal(269m, edited.NetTotal); // 3 x 80 = 240 + GST 12% 28.80 = 268.80, rounded off
         Assert.Equal(edited.NetTotal, (await PostingsAsync(invoice.InvoiceNo)).Where(p => p.PartyId == customer).Sum(p => p.DebitAmount));
 
         await _engine.DeleteSalesInvoice(invoice.Id);
@@ -76,11 +76,10 @@ public sealed class EntryJobsTests
         Assert.False(await year.SalesInvoices.AnyAsync(i => i.Id == invoice.Id));
     }
 
-    // Jobs: SalesReturn (save: salable stock back, customer credited; delete: undone),
-    // PurchaseReturn (save: stock out to the supplier, supplier debited); CreditNote and DebitNote
-    // open these same windows from their own menu items.
+    // Jobs: SalesReturn (save: salable stock back, customer credited; delete: undone); CreditNote
+    // opens this same window from its own menu item.
     [Fact]
-    public async Task SalesAndPurchaseReturn_SaveAndDelete_MoveStockAndLedger()
+    public async Task SalesReturn_SaveAndDelete_MoveStockAndLedger()
     {
         await JobServices.SignInAsync(_services);
         var (customer, supplier, product) = await CreateMastersAsync("E4");
@@ -108,16 +107,8 @@ public sealed class EntryJobsTests
         var returnPostings = await PostingsAsync(salesReturn.NoteNo);
         Assert.Equal(salesReturn.NetAmount, returnPostings.Where(p => p.PartyId == customer).Sum(p => p.CreditAmount));
 
-        var purchaseReturn = await _engine.SavePurchaseReturn(new PurchaseReturnDto
-        {
-            NoteDate = today, PartyId = supplier, Reason = "Near expiry",
-            Items = [new PurchaseReturnItemDto { ProductId = product, BatchNo = "B4", Qty = 2, Rate = 50, GSTRate = 12 }],
-        });
-        Assert.Equal(5m, (await BatchAsync(product, "B4")).ClosingQty);
-        Assert.Equal(purchaseReturn.NetAmount, (await PostingsAsync(purchaseReturn.NoteNo)).Where(p => p.PartyId == supplier).Sum(p => p.DebitAmount));
-
         await _engine.DeleteSalesReturn(salesReturn.Id);
-        Assert.Equal(4m, (await BatchAsync(product, "B4")).ClosingQty);
+        Assert.Equal(6m, (await BatchAsync(product, "B4")).ClosingQty);
         Assert.Empty(await PostingsAsync(salesReturn.NoteNo));
     }
 

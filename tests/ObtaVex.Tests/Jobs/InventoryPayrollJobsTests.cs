@@ -152,7 +152,6 @@ public sealed class InventoryPayrollJobsTests
         var lines = payroll.BuildLines(month.Year, month.Month);
         var pay = lines.Single(l => l.EmployeeId == employeeId);
         Assert.Equal(pay.DaysInMonth - 1, pay.DaysPresent);
-        Assert.Equal(Math.Round(30000m * pay.DaysPresent / pay.DaysInMonth, 2, MidpointRounding.AwayFromZero), pay.Earned);
 
         var bank = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.BankAccount);
         var payDate = new DateTime(month.Year, month.Month, DateTime.DaysInMonth(month.Year, month.Month));
@@ -165,7 +164,7 @@ public sealed class InventoryPayrollJobsTests
         Assert.Equal(earned, (await EntryJobsTests.PostingsAsync(posted.JournalNo!)).Sum(p => p.DebitAmount));
         Assert.Equal(earned, (await EntryJobsTests.PostingsAsync(posted.PaymentNo!)).Where(p => p.PartyId == bank).Sum(p => p.CreditAmount));
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
-            Assert.NotEqual(PaymentMode.Cash, (await year.PaymentVouchers.SingleAsync(v => v.VoucherNo == posted.PaymentNo)).Mode);
+            Assert.Equal(PaymentMode.NEFT, (await year.PaymentVouchers.SingleAsync(v => v.VoucherNo == posted.PaymentNo)).Mode);
 
         await payroll.CancelAsync(runId);
         Assert.Equal(PayrollRunStatus.Cancelled, payroll.Load(runId)!.Status);

@@ -45,24 +45,24 @@ public sealed class ReportFamiliesJobsTests
         var dailyReturn = await SnapshotAsync("DailySalesReturnSummary");
         var d = await SaveDocumentsAsync(_services, "RS");
 
-        await CheckAsync("SalesRegister", d.InvoiceNo, 392m);
-        await CheckAsync("InvoiceDetailRegister", d.InvoiceNo, 5m);
-        await CheckAsync("SalesReturnRegister", d.Customer, 78.4m);
-        await CheckAsync("QuotationRegister", d.Customer, 235.2m);
-        await CheckAsync("PartyWiseSales", d.Customer, 392m);
-        await CheckAsync("ProductWiseSales", d.Product, 5m);
-        await CheckAsync("CompanyWiseSales", d.Company, 392m);
+        await CheckAsync("SalesRegister", d.InvoiceNo, "NetTotal", 392m);
+        await CheckAsync("InvoiceDetailRegister", d.InvoiceNo, "Qty", 5m);
+        await CheckAsync("SalesReturnRegister", d.Customer, "NetTotal", 78.4m);
+        await CheckAsync("QuotationRegister", d.Customer, "NetTotal", 235.2m);
+        await CheckAsync("PartyWiseSales", d.Customer, "TotalNet", 392m);
+        await CheckAsync("ProductWiseSales", d.Product, "TotalQty", 5m);
+        await CheckAsync("CompanyWiseSales", d.Company, "TotalAmount", 392m);
         foreach (var key in new[] { "CompanyItemPartySales", "CompanyPartyItemSales", "PartyItemSales", "ItemPartySales" })
-            await CheckAsync(key, d.Product, 5m);
-        await CheckAsync("AreaWiseSales", d.Area, 392m);
-        await CheckAsync("SalesmanWiseSales", d.Salesman, 392m);
-        await CheckAsync("SalesmanPerformance", d.Salesman, 392m);
+            await CheckAsync(key, d.Product, "Qty", 5m);
+        await CheckAsync("AreaWiseSales", d.Area, "TotalAmount", 392m);
+        await CheckAsync("SalesmanWiseSales", d.Salesman, "TotalAmount", 392m);
+        await CheckAsync("SalesmanPerformance", d.Salesman, "TotalSales", 392m);
         // Other tests' bills share the database: the top list is widened so it holds this one.
-        await CheckAsync("TopParties", d.Customer, 392m, o => (o.Runtime ??= new ReportRuntimeOptions()).TopN = 1000);
-        await CheckAsync("TopProducts", d.Product, 5m, o => (o.Runtime ??= new ReportRuntimeOptions()).TopN = 1000);
-        await CheckAsync("DailyItemSaleStockSummary", d.Product, 5m);
-        await CheckAsync("MonthwiseStatement", d.Customer, 5m);
-        await CheckAsync("DynamicTrade", d.Customer, 5m, o => ObtaVex.Views.Reports.DynamicTradeLayouts.Apply("Party-wise", o.DynamicTrade ??= new DynamicTradeReportOptions()));
+        await CheckAsync("TopParties", d.Customer, "TotalAmount", 392m, o => (o.Runtime ??= new ReportRuntimeOptions()).TopN = 1000);
+        await CheckAsync("TopProducts", d.Product, "TotalQty", 5m, o => (o.Runtime ??= new ReportRuntimeOptions()).TopN = 1000);
+        await CheckAsync("DailyItemSaleStockSummary", d.Product, "SaleQty", 5m);
+        await CheckAsync("MonthwiseStatement", d.Customer, "Total Qty", 5m);
+        await CheckAsync("DynamicTrade", d.Customer, "Total • Qty", 5m, o => ObtaVex.Views.Reports.DynamicTradeLayouts.Apply("Party-wise", o.DynamicTrade ??= new DynamicTradeReportOptions()));
         await CheckChangeAsync("MonthlySalesComparison", monthly, 392m);
         await CheckChangeAsync("DailySalesSummary", daily, 392m);
         await CheckChangeAsync("DailySalesReturnSummary", dailyReturn, 78.4m);
@@ -95,23 +95,23 @@ public sealed class ReportFamiliesJobsTests
         var dailyReturn = await SnapshotAsync("DailyPurchaseReturnSummary");
         var d = await SaveDocumentsAsync(_services, "RP");
 
-        await CheckAsync("PurchaseRegister", d.Supplier, 1030m);
-        await CheckAsync("PurchaseReturnRegister", d.Supplier, 89.6m);
-        await CheckAsync("PartyWisePurchase", d.Supplier, 1030m);
-        await CheckAsync("ProductWisePurchase", d.Product, 23m);
-        await CheckAsync("CompanyWisePurchase", d.Company, 1030.4m);
-        await CheckAsync("PartyItemPurchase", d.Product, 23m);
-        await CheckAsync("ItemPartyPurchase", d.Product, 23m);
-        await CheckAsync("DueDatePayable", d.Supplier, 1030m);
-        await CheckAsync("RateComparison", d.Supplier, 40m, o => o.Filter.ProductId = d.ProductId);
+        await CheckAsync("PurchaseRegister", d.Supplier, "NetTotal", 1030m);
+        await CheckAsync("PurchaseReturnRegister", d.Supplier, "NetAmount", 89.6m);
+        await CheckAsync("PartyWisePurchase", d.Supplier, "TotalNet", 1030m);
+        await CheckAsync("ProductWisePurchase", d.Product, "TotalQty", 23m);
+        await CheckAsync("CompanyWisePurchase", d.Company, "TotalAmount", 1030.4m);
+        await CheckAsync("PartyItemPurchase", d.Product, "Qty", 23m);
+        await CheckAsync("ItemPartyPurchase", d.Product, "Qty", 23m);
+        await CheckAsync("DueDatePayable", d.Supplier, "Amount", 1030m);
+        await CheckAsync("RateComparison", d.Supplier, "Rate", 40m, o => o.Filter.ProductId = d.ProductId);
         // RunWithOptions gives the customers' bills for this key: the screen's streamed grid is checked.
-        await CheckAsync("SupplierOutstanding", d.Supplier, 1030m, streamed: true);
+        await CheckAsync("SupplierOutstanding", d.Supplier, "OutstandingAmount", 1030m, streamed: true);
         await CheckChangeAsync("DailyPurchaseSummary", daily, 1030m);
         await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, 89.6m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
-    // Jobs: StockSummary, StockValuation, BatchWiseStock, NearExpiry, ExpiredStock, StockSalesStatement,
+    // Jobs: StockSummary, StockValuation (17 at cost 40 = 680), BatchWiseStock, NearExpiry, ExpiredStock, StockSalesStatement,
     // StockMovement, StockLedger (both IReportEngine.GenerateStockMovement), SlowFastMoving, ProductStatus,
     // MinStockAlert (minimum 50 against 17 in stock), NonMovingStock (an item bought, never sold: 4),
     // NegativeStock (6 of that item's 4 then sold: -2)
@@ -121,17 +121,17 @@ public sealed class ReportFamiliesJobsTests
     {
         var d = await SaveDocumentsAsync(_services, "RK");
 
-        await CheckAsync("StockSummary", d.Product, 17m);
-        await CheckAsync("StockValuation", d.Product, 17m);
-        await CheckAsync("BatchStockDetail", d.Batch, 14m);
-        await CheckAsync("NearExpiry", d.ExpiringBatch, 3m);
-        await CheckAsync("ExpiredStock", d.ExpiringBatch, 3m);
-        await CheckAsync("StockSalesStatement", d.Product, 17m);
-        await CheckAsync("StockMovement", d.InvoiceNo, 5m, o => o.Filter.ProductId = d.ProductId);
-        await CheckAsync("MovingItems", d.Product, 5m);
+        await CheckAsync("StockSummary", d.Product, "ClosingQty", 17m);
+        await CheckAsync("StockValuation", d.Product, "CostValue", 680m);
+        await CheckAsync("BatchStockDetail", d.Batch, "ClosingQty", 14m);
+        await CheckAsync("NearExpiry", d.ExpiringBatch, "Quantity", 3m);
+        await CheckAsync("ExpiredStock", d.ExpiringBatch, "Quantity", 3m);
+        await CheckAsync("StockSalesStatement", d.Product, "ClosingQty", 17m);
+        await CheckAsync("StockMovement", d.InvoiceNo, "OutwardQty", 5m, o => o.Filter.ProductId = d.ProductId);
+        await CheckAsync("MovingItems", d.Product, "TotalSales", 5m);
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
             await master.Products.Where(p => p.Id == d.ProductId).ExecuteUpdateAsync(s => s.SetProperty(p => p.MinStock, 50m));
-        await CheckAsync("MinStockAlert", d.Product, 17m);
+        await CheckAsync("MinStockAlert", d.Product, "ClosingQty", 17m);
         var (customer, supplier, idle) = await EntryJobsTests.CreateMastersAsync("RN");
         var engine = _services.GetRequiredService<ITransactionEngine>();
         await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
@@ -140,14 +140,14 @@ public sealed class ReportFamiliesJobsTests
             Items = [new PurchaseInvoiceItemDto { ProductId = idle, BatchNo = "RN1", ExpiryDate = DateTime.Today.AddYears(2),
                 Qty = 4, Rate = 40, GSTRate = 12, Mrp = 90, SaleRate1 = 70 }],
         });
-        await CheckAsync("NonMovingStock", "Item RN", 4m);
+        await CheckAsync("NonMovingStock", "Item RN", "ClosingQty", 4m);
         await engine.SaveSalesInvoice(new SalesInvoiceDto // minus billing is allowed by default (Settings → Billing)
         {
             InvoiceDate = DateTime.Today, PartyId = customer,
             Items = [new SalesInvoiceItemDto { ProductId = idle, BatchNo = "RN1", ExpiryDate = DateTime.Today.AddYears(2),
                 Qty = 6, Rate = 70, GSTRate = 12, Mrp = 90 }],
         });
-        await CheckAsync("NegativeStock", "Item RN", -2m);
+        await CheckAsync("NegativeStock", "Item RN", "Quantity", -2m);
         var product = await new ProductStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<ISalesEntryDataBridge>()).LoadSnapshotAsync(d.ProductId);
         CheckObject("ProductStatus", product, 17m);
@@ -169,15 +169,15 @@ public sealed class ReportFamiliesJobsTests
         var transactions = await SnapshotAsync("DailyTransactionSummary");
         var d = await SaveDocumentsAsync(_services, "RA");
 
-        await CheckAsync("TrialBalance", d.Customer, 213.6m);
-        await CheckAsync("BalanceSheet", d.Customer, 213.6m);
-        await CheckAsync("BalanceSheet", d.Supplier, 880.4m);
-        await CheckAsync("DayBook", d.InvoiceNo, 392m);
-        await CheckAsync("Ledger", d.InvoiceNo, 392m, o => o.Filter.PartyId = d.CustomerId);
-        await CheckAsync("PartyConfirmation", "Receipt", 213.6m, o => o.Filter.PartyId = d.CustomerId);
-        await CheckAsync("CustomerOutstanding", d.InvoiceNo, 392m);
-        await CheckAsync("Outstanding", d.InvoiceNo, 392m);
-        await CheckAsync("BillPendingReceivable", d.InvoiceNo, 392m);
+        await CheckAsync("TrialBalance", d.Customer, "ClosingDebit", 213.6m);
+        await CheckAsync("BalanceSheet", d.Customer, "Amount", 213.6m);
+        await CheckAsync("BalanceSheet", d.Supplier, "Amount", 880.4m);
+        await CheckAsync("DayBook", d.InvoiceNo, "DebitAmount", 392m);
+        await CheckAsync("Ledger", d.InvoiceNo, "DebitAmount", 392m, o => o.Filter.PartyId = d.CustomerId);
+        await CheckAsync("PartyConfirmation", "Receipt", "RunningBalance", 213.6m, o => o.Filter.PartyId = d.CustomerId);
+        await CheckAsync("CustomerOutstanding", d.InvoiceNo, "OutstandingAmount", 392m);
+        await CheckAsync("Outstanding", d.InvoiceNo, "OutstandingAmount", 392m);
+        await CheckAsync("BillPendingReceivable", d.InvoiceNo, "OutstandingAmount", 392m);
         var party = await new PartyStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<IDocumentConversionService>()).LoadSnapshotAsync(d.CustomerId);
         CheckObject("PartyStatus", party, 213.6m);
@@ -200,14 +200,14 @@ public sealed class ReportFamiliesJobsTests
         foreach (var level in new[] { ReportGroupLevel.Date, ReportGroupLevel.Product, ReportGroupLevel.Area,
                      ReportGroupLevel.City, ReportGroupLevel.Route, ReportGroupLevel.Division })
         {
-            await CheckAsync("ProductProfit", d.InvoiceNo, 150m, o =>
+            await CheckAsync("ProductProfit", d.InvoiceNo, "GrossProfit", 150m, o =>
             {
                 o.GroupHierarchy = [level];
                 o.GroupDisplay = ReportGroupDisplay.Heading;
                 o.ShowGrandTotal = true;
             });
         }
-        await CheckAsync("BillWiseProfit", d.InvoiceNo, 150m);
+        await CheckAsync("BillWiseProfit", d.InvoiceNo, "GrossProfit", 150m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
@@ -217,11 +217,11 @@ public sealed class ReportFamiliesJobsTests
     public async Task MasterListsAndDepartmentalReports_ShowTheSavedMastersAndSale()
     {
         var d = await SaveDocumentsAsync(_services, "RM");
-        await CheckAsync("PartyMasterList", d.Customer, null);
-        await CheckAsync("ProductMasterList", d.Product, null);
-        await CheckAsync("AreaMasterList", d.Area, null);
-        await CheckAsync("ScheduleHSale", d.Customer, 5m);
-        await CheckAsync("ScheduleHStock", d.Product, 14m);
+        await CheckAsync("PartyMasterList", d.Customer, null, null);
+        await CheckAsync("ProductMasterList", d.Product, null, null);
+        await CheckAsync("AreaMasterList", d.Area, null, null);
+        await CheckAsync("ScheduleHSale", d.Customer, "Qty", 5m);
+        await CheckAsync("ScheduleHStock", d.Product, "ClosingQty", 14m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
@@ -232,22 +232,22 @@ public sealed class ReportFamiliesJobsTests
     public async Task GstRegisters_ShowTheSavedSaleAndPurchase()
     {
         var d = await SaveDocumentsAsync(_services, "RG");
-        await CheckAsync("SaleGstRegister", d.InvoiceNo, 392m);
-        await CheckAsync("SaleTaxWiseGst", d.InvoiceNo, 350m);
-        await CheckAsync("SaleHsnWiseGst", d.Product, 350m);
-        await CheckAsync("SalePartyWiseGst", d.Customer, 42m);
-        await CheckAsync("SalePartyWiseGst", d.Customer, -70m);
-        await CheckAsync("PurchaseGstRegister", d.Supplier, 1030.4m);
-        await CheckAsync("PurchaseTaxWiseGst", d.Supplier, 920m);
-        await CheckAsync("PurchaseHsnWiseGst", d.Product, 800m);
-        await CheckAsync("PurchasePartyWiseGst", d.Supplier, 110.4m);
+        await CheckAsync("SaleGstRegister", d.InvoiceNo, "NetTotal", 392m);
+        await CheckAsync("SaleTaxWiseGst", d.InvoiceNo, "TaxableAmount", 350m);
+        await CheckAsync("SaleHsnWiseGst", d.Product, "TaxableAmount", 350m);
+        await CheckAsync("SalePartyWiseGst", d.Customer, "GSTAmount", 42m);
+        await CheckAsync("SalePartyWiseGst", d.Customer, "TaxableAmount", -70m);
+        await CheckAsync("PurchaseGstRegister", d.Supplier, "NetTotal", 1030.4m);
+        await CheckAsync("PurchaseTaxWiseGst", d.Supplier, "TaxableAmount", 920m);
+        await CheckAsync("PurchaseHsnWiseGst", d.Product, "TaxableAmount", 800m);
+        await CheckAsync("PurchasePartyWiseGst", d.Supplier, "GSTAmount", 110.4m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
     // Jobs: SalesYearComparison, PurchaseYearComparison, StockYearComparison, BalanceSheetYearComparison,
     // ProfitLossYearComparison, OutstandingYearComparison, AccountHeadYearComparison (the active year against
-    // the one before it, a closed year with no bills: sales net of the return 313.60, purchases net 940.40,
-    // net profit +120.40, Sundry Debtors +213.60).
+    // the one before it, a closed year with no bills, so each change is the active year's figure: sales net of
+    // the return 313.60, purchases net 940.40, net profit +120.40, Sundry Debtors +213.60).
     [Fact]
     public async Task YearComparisonReports_ShowTheSavedBillsInTheActiveYear()
     {
@@ -266,12 +266,12 @@ public sealed class ReportFamiliesJobsTests
         var heads = await SnapshotAsync("AccountHeadYearComparison", Compare);
         var d = await SaveDocumentsAsync(_services, "RY");
 
-        await CheckAsync("SalesYearComparison", d.Customer, 313.6m, Compare);
-        await CheckAsync("PurchaseYearComparison", d.Supplier, 940.4m, Compare);
-        await CheckAsync("StockYearComparison", d.Product, 17m, Compare);
-        await CheckAsync("BalanceSheetYearComparison", d.Customer, 213.6m, Compare);
+        await CheckAsync("SalesYearComparison", d.Customer, "Change Amt", 313.6m, Compare);
+        await CheckAsync("PurchaseYearComparison", d.Supplier, "Change Amt", 940.4m, Compare);
+        await CheckAsync("StockYearComparison", d.Product, "Change Qty", 17m, Compare);
+        await CheckAsync("BalanceSheetYearComparison", d.Customer, "Change Amt", 213.6m, Compare);
         await CheckChangeAsync("ProfitLossYearComparison", profitLoss, 120.4m, CompareWithStock);
-        await CheckAsync("OutstandingYearComparison", d.Customer, 392m, Compare);
+        await CheckAsync("OutstandingYearComparison", d.Customer, "Change Amt", 392m, Compare);
         await CheckChangeAsync("AccountHeadYearComparison", heads, 213.6m, Compare);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
@@ -398,15 +398,15 @@ public sealed class ReportFamiliesJobsTests
             : result.Items;
     }
 
-    /// <summary>Some row naming <paramref name="needle"/> must hold <paramref name="value"/> (any figure of it).</summary>
-    private async Task CheckAsync(string key, string needle, decimal? value, Action<ReportRunOptions>? adjust = null, bool streamed = false)
+    /// <summary>Some row naming <paramref name="needle"/> must hold <paramref name="value"/> in its <paramref name="column"/>.</summary>
+    private async Task CheckAsync(string key, string needle, string? column, decimal? value, Action<ReportRunOptions>? adjust = null, bool streamed = false)
     {
         try
         {
             var rows = (await RunReportAsync(key, adjust, streamed)).Cast<object>().Select(Flatten).ToList();
             var named = rows.Where(r => r.Values.OfType<string>().Any(s => s.Contains(needle))).ToList();
-            if (!named.Any(r => value is null || r.Values.OfType<decimal>().Contains(value.Value)))
-                _failures.Add($"{key}: no row naming '{needle}' with {value}; {rows.Count} rows, named: "
+            if (!named.Any(r => value is null || r.Any(f => f.Key.TrimStart('.') == column && f.Value is decimal v && v == value)))
+                _failures.Add($"{key}: no row naming '{needle}' with {column} {value}; {rows.Count} rows, named: "
                     + string.Join(" | ", (named.Count > 0 ? named : rows).Take(3).Select(Show)));
         }
         catch (Exception ex)

@@ -190,7 +190,7 @@ public sealed class SalesPurchaseEntryJobsTests
         returnDto.Reason = "Excess supply";
         var creditNote = await _engine.SaveSalesReturn(returnDto);
         Assert.Equal(8m, (await BatchAsync(product, "RC1")).ClosingQty);
-        Assert.True(creditNote.NetAmount > 0);
+        Assert.Equal(268.80m, creditNote.NetAmount); // 3 x 80 = 240 + GST 12% 28.80
         Assert.Equal(creditNote.NetAmount, (await PostingsAsync(creditNote.NoteNo)).Where(p => p.PartyId == customer).Sum(p => p.CreditAmount));
         await using (var year = Year())
             Assert.Equal(ChallanStatus.Converted, (await year.SalesReturnChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id)).Status);
@@ -311,7 +311,7 @@ public sealed class SalesPurchaseEntryJobsTests
         var filter = new ReportFilter { FromDate = Today.AddDays(-1), ToDate = Today, PartyId = supplier };
         var pending = Assert.Single((await ReportCatalogService.RunAsync("PendingPurchaseReturnChallanClaims", reports, filter, new ReportRuntimeOptions()))
             .Items.Cast<PendingPurchaseReturnChallanClaimRow>(), r => r.ChallanNo == claimed.ChallanNo);
-        Assert.True(pending.PendingAmount > 0);
+        Assert.Equal(168m, pending.PendingAmount); // 3 x 50 = 150 + GST 12% 18
 
         var bill = await _engine.SavePurchaseInvoice(new PurchaseInvoiceDto
         {
@@ -376,8 +376,8 @@ public sealed class SalesPurchaseEntryJobsTests
             Assert.False(await year.PurchaseInvoices.AnyAsync(i => i.Id == invoice.Id));
     }
 
-    // Jobs: DebitNote (purchase return edited: stock and supplier debit follow; deleted: stock
-    // back and the postings removed).
+    // Jobs: PurchaseReturn and DebitNote (purchase return saved, then edited: stock and supplier debit
+    // follow; deleted: stock back and the postings removed).
     [Fact]
     public async Task DebitNote_EditAndDelete_MoveStockAndLedger()
     {
@@ -577,7 +577,7 @@ public sealed class SalesPurchaseEntryJobsTests
     // Jobs: PurchaseExpenseVoucher (save: expense and input GST debited, supplier credited; edit:
     // postings replaced; its delete is WPF code, followed by reading).
     [Fact]
-    public async Task PurchaseExpenseVoucher_SaveEditDelete_PostsLedger()
+    public async Task PurchaseExpenseVoucher_SaveAndEdit_PostsLedger()
     {
         await JobServices.SignInAsync(_services);
         var (_, supplier, _) = await CreateMastersAsync("SP10");

@@ -198,11 +198,12 @@ public sealed class UtilityJobsTests
     public async Task AiAssistant_OrderProposalMatchesTheCatalog()
     {
         await JobServices.SignInAsync(_services);
-        await EntryJobsTests.CreateMastersAsync("U8");
+        var (customer, _, product) = await EntryJobsTests.CreateMastersAsync("U8");
         var drafts = _services.GetRequiredService<AiOrderDraftService>();
 
         var match = await drafts.MatchAsync("""{"party":"customer u8","lines":[{"product":"Item U8","pack":"","quantity":5}]}""");
-        Assert.NotNull(match.Draft);
+        var order = match.Draft!.DeserializePayload<ObtaVex.Models.DTOs.EntryDrafts.SalesOrderEntryDraftPayload>()!;
+        Assert.Equal((customer, product, 5m), ((int)order.PartyId!, Assert.Single(order.Items).ProductId, order.Items[0].Qty));
         Assert.Contains("Customer U8", match.Message);
         Assert.Contains("1 line(s)", match.Message);
         Assert.Null((await drafts.MatchAsync("""{"party":"Nobody U8","lines":[{"product":"Item U8","pack":"","quantity":5}]}""")).Draft);

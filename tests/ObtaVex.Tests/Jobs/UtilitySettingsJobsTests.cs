@@ -90,7 +90,7 @@ public sealed class UtilitySettingsJobsTests
         Directory.Delete(folder, recursive: true);
     }
 
-    // Jobs: Settings (theme font and menu colour saved to the database and loaded by a new SettingsService),
+    // Jobs: Settings (theme font and menu colour saved to the database and loaded by the restarted program),
     // MenuVisibilitySettings (the trade-mode defaults hide the retail documents; the admin may not change them;
     // a SuperAdmin's save with nothing hidden shows every entry, after which the defaults can be set again; a
     // save that hides entries takes the WPF menu's items, which do not load here).
@@ -104,7 +104,7 @@ public sealed class UtilitySettingsJobsTests
             settings.FontSize = 15.5;
             settings.ThemeMenuColor = "#204060";
             settings.SaveSettings();
-            var loaded = new SettingsService(_services.GetRequiredService<IDatabaseManager>());
+            var loaded = JobServices.Restart().GetRequiredService<ISettingsService>();
             loaded.LoadSettings();
             Assert.Equal(15.5, loaded.FontSize);
             Assert.Equal("#204060", loaded.ThemeMenuColor);

@@ -141,6 +141,6 @@ public sealed class PrintStudioTemplateTests : IDisposable
         Assert.Equal(["Product", "Batch", "Qty", "Amount"], table.Columns.Select(column => column.Header));
         Assert.Equal(table.WidthMm, table.Columns.Sum(column => column.WidthMm));
         Assert.Contains("Item columns follow the sample headings: Product, Batch, Qty, Amount.", applied.Summary);
-        Assert.True(Elements(kept.Layout).Single(element => element.Type == PrintElementType.Table).Columns.Count > 4);
+        Assert.Equal(12, Elements(kept.Layout).Single(element => element.Type == PrintElementType.Table).Columns.Count);
     }
 }
