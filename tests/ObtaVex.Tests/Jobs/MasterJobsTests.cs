@@ -54,7 +54,7 @@ public sealed class MasterJobsTests
 
         await using (var year = db.GetActiveYearContext())
         {
-            // Setup rows only (their screens are followed by reading): a batch to sell from, the supplier's opening balance.
+            // Setup rows only, for the rules below: a batch to sell from and the supplier's opening balance.
             year.StockBatches.Add(new StockBatch
             {
                 ProductId = product, BatchNo = "OP-M3", StockType = "Primary", OpeningQty = 15, ClosingQty = 15,
