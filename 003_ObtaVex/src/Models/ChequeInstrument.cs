@@ -14,6 +14,8 @@ namespace ObtaVex.Models
         public int Id { get; set; }
         public ChequeDirection Direction { get; set; }
         public ChequePurpose Purpose { get; set; } = ChequePurpose.Advance;
+        // A blank security leaf a payment completed; the payment's delete makes it blank again.
+        public bool WasBlankSecurity { get; set; }
         public ChequeStatus Status { get; set; }
         [Required, MaxLength(50)] public string ChequeNo { get; set; } = string.Empty;
         public DateTime ChequeDate { get; set; }

@@ -400,7 +400,8 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
                 Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.OnAccount,
                 Status = ChequeStatus.Deposited,
                 DepositedDate = voucher.VoucherDate.Date,
-                CreatedDate = DateTime.Now
+                // The payment's own creation time marks the leaf as made by it, for its delete.
+                CreatedDate = voucher.CreatedDate
             };
             year.ChequeInstruments.Add(instrument);
         }
@@ -413,6 +414,7 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
         if (instrument.Purpose == ChequePurpose.BlankSecurity)
         {
             instrument.Purpose = voucher.BillAllocations?.Count > 0 ? ChequePurpose.Advance : ChequePurpose.OnAccount;
+            instrument.WasBlankSecurity = true;
         }
         if (instrument.Status == ChequeStatus.Open)
         {
@@ -486,13 +488,16 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
             throw new InvalidOperationException("Only deposited/cleared cheques can be bounced.");
 
         // The linked voucher is deleted before the cheque is marked, so its ledger effect is
-        // reversed. If that delete throws, the cheque stays unchanged.
+        // reversed. If a receipt's delete throws, the cheque stays unchanged.
         if (instrument.LinkedVoucherType == DocumentType.Receipt && instrument.LinkedVoucherId is int receiptId)
         {
             await _transactionEngine.DeleteReceiptVoucher(receiptId);
         }
         else if (instrument.LinkedVoucherType == DocumentType.Payment && instrument.LinkedVoucherId is int paymentId)
         {
+            // Unlinked first, so the payment's delete neither removes nor blanks the bounced leaf.
+            instrument.LinkedVoucherId = null;
+            await year.SaveChangesAsync();
             await _transactionEngine.DeletePaymentVoucher(paymentId);
         }
 

@@ -284,13 +284,24 @@ public static partial class ReportCatalogService
         return new ReportScreenResult { Items = data.Entries, ExportData = data.Entries, ExportSheetName = "Outstanding", DrillHint = "Double-click bill to open sales invoice entry.", Summary = Summary($"Bill pending: ₹ {data.TotalOutstanding:N2}", $"0-30: ₹ {data.Total0To30:N2}", $"31-60: ₹ {data.Total31To60:N2}", $"61-90: ₹ {data.Total61To90:N2}", $"90+: ₹ {data.TotalOver90:N2}") };
     }
 
+    /// <summary>
+    /// The payables as the report screen loads them (IReportQueryService); GenerateOutstanding
+    /// holds the receivables only.
+    /// </summary>
+    private static async Task<ReportScreenResult> SupplierOutstanding(ReportRunOptions runOptions, IServiceProvider services)
+    {
+        var query = services.GetRequiredService<Reporting.IReportQueryService>();
+        var rows = await query.LoadAsync("SupplierOutstanding", runOptions);
+        return new ReportScreenResult { Items = rows, ExportData = rows, ExportSheetName = "Supplier Outstanding", DrillHint = "Double-click bill to open purchase invoice entry.", Summary = (await query.BuildSummaryAsync("SupplierOutstanding", runOptions, rows)).ToList() };
+    }
+
     private static async Task<ReportScreenResult> PartyConfirmation(IReportEngine engine, ReportFilter filter)
     {
         // The party confirmation needs a positive party id; it is taken as at the filter's ToDate
         // only, so FromDate is not used.
         if (filter.PartyId is not > 0) throw new InvalidOperationException("Select a party for Balance Confirmation.");
         var data = await engine.GeneratePartyConfirmation(filter.PartyId.Value, filter.ToDate);
-        return new ReportScreenResult { Items = data.Transactions, ExportData = data.Transactions, ExportSheetName = "Balance Confirmation", DrillHint = "Double-click transaction to open source voucher entry.", Summary = Summary($"Party: {data.PartyName}", $"Balance: ₹ {MasterDisplayFormatService.FormatLedgerBalance(data.BalanceAsPerBooks)}") };
+        return new ReportScreenResult { Items = data.Transactions, ExportData = data.Transactions, ExportSheetName = "Balance Confirmation", DrillHint = "Double-click transaction to open source voucher entry.", Summary = Summary($"Party: {data.PartyName}", $"Balance: ₹ {MasterDisplayFormatService.FormatLedgerBalanceAbsolute(data.BalanceAsPerBooks, data.IsDebit)}") };
     }
 
     private static async Task<ReportScreenResult> Ledger(IReportEngine engine, ReportFilter filter)

@@ -89,6 +89,7 @@ public static partial class ReportCatalogService
             "StockValuation" => await BuildStockLedgerResultAsync(engine, runOptions),
             "NonMovingStock" => await NonMovingStock(engine, runOptions),
             "BillPendingReceivable" => await BillPending(engine, runOptions),
+            "SupplierOutstanding" => await SupplierOutstanding(runOptions, services!),
             "ExpiredStock" => await RunMExpiredReportAsync(engine, runOptions),
             "DynamicTrade" => await new DynamicTradeReportBuilder().BuildAsync(
                 runOptions,
@@ -182,7 +183,6 @@ public static partial class ReportCatalogService
             "BalanceSheet" => await BalanceSheet(engine, filter),
             "Outstanding" => await Outstanding(engine, filter),
             "CustomerOutstanding" => await Outstanding(engine, filter),
-            "SupplierOutstanding" => await Outstanding(engine, filter),
             "CashBankBook" => await CashBankBookReport(engine, filter),
             "PartyConfirmation" => await PartyConfirmation(engine, filter),
             "Ledger" => await Ledger(engine, filter),

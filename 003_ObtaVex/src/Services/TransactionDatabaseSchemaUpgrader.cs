@@ -1646,6 +1646,8 @@ CREATE INDEX IF NOT EXISTS ""IX_ChequeInstruments_OurBank""
 
 ALTER TABLE {schema}.""ChequeInstruments""
     ADD COLUMN IF NOT EXISTS ""CompanyDivisionId"" integer;
+ALTER TABLE {schema}.""ChequeInstruments""
+    ADD COLUMN IF NOT EXISTS ""WasBlankSecurity"" boolean NOT NULL DEFAULT FALSE;
 
 CREATE TABLE IF NOT EXISTS {schema}.""BankDepositSlips"" (
     ""Id"" serial PRIMARY KEY,

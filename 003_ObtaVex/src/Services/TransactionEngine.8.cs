@@ -225,10 +225,18 @@ namespace ObtaVex.Services
             if (seriesEffects.applyAccounts)
                 await RemoveLedgerPostingsAsync(context, "Payment", voucher.Id);
 
-            // The cheque goes back to Open and unlinked, the state the payment's save took it from.
+            // The cheque goes back to the state the payment's save took it from: a leaf the payment
+            // made is removed, a blank security leaf is blank again, any other goes back Open and unlinked.
             foreach (var cheque in await context.ChequeInstruments
                          .Where(c => c.LinkedVoucherType == DocumentType.Payment && c.LinkedVoucherId == voucher.Id).ToListAsync())
             {
+                if (cheque.CreatedDate == voucher.CreatedDate)
+                {
+                    context.ChequeInstruments.Remove(cheque);
+                    continue;
+                }
+                if (cheque.WasBlankSecurity)
+                    (cheque.Purpose, cheque.Amount, cheque.WasBlankSecurity) = (ChequePurpose.BlankSecurity, 0m, false);
                 cheque.Status = ChequeStatus.Open;
                 cheque.DepositedDate = cheque.ClearedDate = null;
                 cheque.LinkedVoucherType = null;

@@ -153,7 +153,7 @@ public sealed class GstReturnFiguresTests
             Field(trade, party, d.Customer, "Total • " + TradeLabels.Measure(TradeMeasure.NetAmount))));
     }
 
-    // Jobs: InvoiceDetailRegister: the sales return line of 1 x 70 + GST 8.40 shows 70 and 78.40.
+    // Jobs: InvoiceDetailRegister: the sales return line of 1 x 70 + GST 8.40 shows -70 and -78.40.
     [Fact]
     public async Task InvoiceDetailRegister_ShowsTheSalesReturnLine()
     {
@@ -161,7 +161,7 @@ public sealed class GstReturnFiguresTests
         await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
         var noteNo = await year.CreditNotes.Where(n => n.PartyId == d.CustomerId).Select(n => n.NoteNo).SingleAsync();
         var rows = await RunAsync("InvoiceDetailRegister", _ => { });
-        Assert.Equal((70m, 78.4m), (Field(rows, "DocumentNo", noteNo, "SubTotal"), Field(rows, "DocumentNo", noteNo, "NetTotal")));
+        Assert.Equal((-70m, -78.4m), (Field(rows, "DocumentNo", noteNo, "SubTotal"), Field(rows, "DocumentNo", noteNo, "NetTotal")));
     }
 
     // Jobs: BillWiseProfit on a retail bill (tax-inclusive rate 112 at 12 %, cost 40): sale 100, profit 60.
@@ -269,5 +269,43 @@ public sealed class GstReturnFiguresTests
     {
         static object? Get(object row, string name) => row is DataRowView view ? view[name] : row.GetType().GetProperty(name)!.GetValue(row);
         return Convert.ToDecimal(Get(Assert.Single(rows.Cast<object>(), r => Get(r, column)?.ToString() == value), field));
+    }
+
+    /// <summary>A report key as the scheduled e-mail and WhatsApp jobs run it (ReportCatalogService.RunWithOptions).</summary>
+    private async Task<ReportScreenResult> ScheduledAsync(string key, Action<ReportRunOptions> adjust) =>
+        await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), Options(key, adjust), _services);
+
+    // Jobs: SupplierOutstanding as the scheduled e-mail/WhatsApp sends it: the supplier's bill of
+    // 10 x 50 + 12 % = 560 pending, not the customers' bills.
+    [Fact]
+    public async Task SupplierOutstanding_Scheduled_ListsTheSuppliersBills()
+    {
+        var (customer, supplier, product) = await MastersAsync("GS5");
+        var purchase = await PurchaseAsync(supplier, product, "SUP-GS5", 10, 50, 12);
+        await SaleAsync(customer, product, (2, 100, 12));
+        var rows = (await ScheduledAsync("SupplierOutstanding", _ => { })).Items;
+        Assert.Equal(560m, Field(rows, "BillNo", purchase.InvoiceNo, "OutstandingAmount"));
+    }
+
+    // Jobs: PartyConfirmation: a supplier's purchase of 7 x 28 without GST leaves 196.00 to his credit.
+    [Fact]
+    public async Task BalanceConfirmation_OfASupplier_ShowsTheCreditSide()
+    {
+        var (_, supplier, product) = await MastersAsync("GS6");
+        await PurchaseAsync(supplier, product, "SUP-GS6", 7, 28, 0);
+        var result = await ScheduledAsync("PartyConfirmation", o => o.Filter.PartyId = supplier);
+        Assert.Contains(result.Summary, l => l.Text == "Balance: ₹ 196.00 Cr");
+    }
+
+    // Jobs: SalesRegister, InvoiceDetailRegister: the customer's sale of 392 less the return of 78.40 totals 313.60.
+    [Fact]
+    public async Task SalesRegisters_TakeTheReturnOffTheTotal()
+    {
+        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "GS8");
+        foreach (var key in new[] { "SalesRegister", "InvoiceDetailRegister" })
+        {
+            var rows = (await ScheduledAsync(key, o => o.Filter.PartyId = d.CustomerId)).Items.Cast<ReportDisplayRow>();
+            Assert.Equal(313.6m, rows.Where(r => r.RowKind == ReportRowKind.Data).Sum(r => r.NetTotal));
+        }
     }
 }

@@ -266,8 +266,9 @@ public sealed class PostingRulesTests
         var sheet = payroll.LoadAttendance(june.Year, june.Month);
         payroll.SaveAttendance(june.Year, june.Month, sheet.HolidayMask, sheet.Lines);
         var pay = payroll.BuildLines(june.Year, june.Month).Single(l => l.EmployeeId == employeeId);
-        // June 2026: 26 days without a Sunday, 13 of them from the 16th.
-        Assert.Equal((13, 26, 15000m), (pay.DaysPresent, pay.DaysInMonth, pay.Earned));
+        // June's days without a Sunday, from the 1st and from the 16th (June 2026: 26 and 13, so 15,000).
+        int WorkingDays(int from) => Enumerable.Range(from, 31 - from).Count(d => new DateTime(june.Year, 6, d).DayOfWeek != DayOfWeek.Sunday);
+        Assert.Equal((WorkingDays(16), WorkingDays(1), 30000m * WorkingDays(16) / WorkingDays(1)), (pay.DaysPresent, pay.DaysInMonth, pay.Earned));
     }
 
     // Jobs: AdvanceChequeGiven (an Open leaf paid with a payment voucher: Deposited; the payment
@@ -294,5 +295,29 @@ public sealed class PostingRulesTests
         await _engine.DeletePaymentVoucher(payment.Id);
         var reopened = await LeafAsync();
         Assert.Equal((ChequeStatus.Open, (int?)null, (DateTime?)null), (reopened.Status, reopened.LinkedVoucherId, reopened.DepositedDate));
+    }
+
+    // Jobs: PaymentVoucher (a cheque payment of 300 with no leaf recorded makes its own; the payment
+    // deleted: the leaf is gone), BlankChequeGiven (a security leaf completed by a payment of 250; the
+    // payment deleted: blank security again, Open, no amount, unlinked).
+    [Fact]
+    public async Task PaymentDelete_RemovesTheLeafItMade_AndBlanksTheSecurityLeafAgain()
+    {
+        await JobServices.SignInAsync(_services);
+        var (_, supplier, _) = await CreateMastersAsync("PR6");
+        var bank = Ledger(SystemLedgerRole.BankAccount);
+        var made = await _engine.SavePayment(new PaymentDto { VoucherDate = Today, PartyId = supplier, Amount = 300, Mode = PaymentMode.Cheque,
+            ChequeNo = "776601", BankPartyId = bank, CashBankAmount = 300 });
+        var blank = (await _services.GetRequiredService<IChequeBankingEngine>().SaveSecurityChequesAsync(
+            new ChequeInstrument { PartyId = supplier, OurBankLedgerId = bank, ChequeDate = Today }, ["776602"]))[0];
+        var completing = await _engine.SavePayment(new PaymentDto { VoucherDate = Today, PartyId = supplier, Amount = 250, Mode = PaymentMode.Cheque,
+            ChequeNo = "776602", BankPartyId = bank, CashBankAmount = 250, ChequeInstrumentId = blank.Id });
+        await _engine.DeletePaymentVoucher(made.Id);
+        await _engine.DeletePaymentVoucher(completing.Id);
+
+        await using var year = Year();
+        var leaf = Assert.Single(await year.ChequeInstruments.AsNoTracking().Where(c => c.ChequeNo == "776601" || c.ChequeNo == "776602").ToListAsync());
+        Assert.Equal((blank.Id, ChequePurpose.BlankSecurity, ChequeStatus.Open, 0m, (int?)null),
+            (leaf.Id, leaf.Purpose, leaf.Status, leaf.Amount, leaf.LinkedVoucherId));
     }
 }

@@ -82,7 +82,8 @@ LEFT JOIN LATERAL (
 """;
 
     /// <summary>
-    /// Credit-note lines keep the stored sign; this select has no IsReturnLine negation.
+    /// Credit-note lines take @ReturnSign, -1 when the sales are in the register too, so a return
+    /// lowers its totals.
     /// DispatchThrough is a typed NULL so the column list matches SalesSelect and both map onto
     /// InvoiceDetailSqlRow. Salesman comes only from the party.
     /// </summary>
@@ -108,19 +109,19 @@ SELECT
     i."ExpiryDate" AS ExpiryDate,
     i."Mrp" AS BatchMrp,
     i."Ptr" AS BatchPtr,
-    i."Qty" AS Qty,
+    @ReturnSign * i."Qty" AS Qty,
     i."FreeQty" AS FreeQty,
     i."Rate" AS Rate,
     i."Discount1" AS Discount1,
     i."Discount" AS Discount,
     i."GSTRate" AS GSTRate,
-    i."GSTAmount" AS GSTAmount,
-    i."CgstAmount" AS CGSTAmount,
-    i."SgstAmount" AS SGSTAmount,
-    i."IgstAmount" AS IGSTAmount,
-    i."Amount" AS SubTotal,
-    (i."Amount" + i."GSTAmount") AS NetTotal,
-    cn."NetAmount" AS BillAmount,
+    @ReturnSign * i."GSTAmount" AS GSTAmount,
+    @ReturnSign * i."CgstAmount" AS CGSTAmount,
+    @ReturnSign * i."SgstAmount" AS SGSTAmount,
+    @ReturnSign * i."IgstAmount" AS IGSTAmount,
+    @ReturnSign * i."Amount" AS SubTotal,
+    @ReturnSign * (i."Amount" + i."GSTAmount") AS NetTotal,
+    @ReturnSign * cn."NetAmount" AS BillAmount,
     cn."Reason" AS Remarks,
     NULL::text AS DispatchThrough,
     CASE WHEN cn."BillType" = 0 THEN 'Cash' ELSE 'Credit' END AS BillType,
@@ -194,6 +195,7 @@ LEFT JOIN LATERAL (
     public static (string Sql, DynamicParameters Parameters) BuildSalesReturnQuery(ReportQueryParameters p)
     {
         DynamicParameters parameters = SalesRegisterSqlBuilder.CreateBaseParameters(p);
+        parameters.Add("ReturnSign", p.IncludeSales ? -1 : 1);
         var where = new StringBuilder();
         where.Append(" WHERE cn.\"IsSalesReturn\" = TRUE");
         where.Append(" AND cn.\"NoteDate\" >= @FromDate AND cn.\"NoteDate\" <= @ToDate");

@@ -60,7 +60,8 @@ LEFT JOIN LATERAL (
 
     /// <summary>
     /// Credit notes have no dispatch or payment slots, so typed placeholders keep the column shape
-    /// identical to the sales SELECT; the salesman comes only from the party.
+    /// identical to the sales SELECT; the salesman comes only from the party. @ReturnSign is -1
+    /// when the sales are in the register too, so a return lowers its totals.
     /// </summary>
     private const string SalesReturnSelect = """
 SELECT
@@ -72,10 +73,10 @@ SELECT
     c."Name" AS City,
     a."Name" AS AreaName,
     sm_party."Name" AS SalesmanName,
-    cn."Amount" AS SubTotal,
+    @ReturnSign * cn."Amount" AS SubTotal,
     0::numeric AS Discount,
-    cn."GSTAmount" AS GSTAmount,
-    cn."NetAmount" AS NetTotal,
+    @ReturnSign * cn."GSTAmount" AS GSTAmount,
+    @ReturnSign * cn."NetAmount" AS NetTotal,
     cn."Reason" AS Remarks,
     NULL::text AS DispatchThrough,
     CASE WHEN cn."BillType" = 0 THEN 'Cash' ELSE 'Credit' END AS BillType,
@@ -115,6 +116,7 @@ LEFT JOIN master."Salesmen" sm_party ON sm_party."Id" = p."SalesmanId"
     public static (string Sql, DynamicParameters Parameters) BuildSalesReturnQuery(ReportQueryParameters p)
     {
         var parameters = CreateBaseParameters(p);
+        parameters.Add("ReturnSign", p.IncludeSales ? -1 : 1);
         var where = new StringBuilder();
         where.Append(" WHERE cn.\"IsSalesReturn\" = TRUE");
         where.Append(" AND cn.\"NoteDate\" >= @FromDate AND cn.\"NoteDate\" <= @ToDate");
