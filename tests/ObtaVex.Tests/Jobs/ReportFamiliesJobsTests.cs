@@ -104,8 +104,7 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("ItemPartyPurchase", d.Product, 23m);
         await CheckAsync("DueDatePayable", d.Supplier, 1030m);
         await CheckAsync("RateComparison", d.Supplier, 40m, o => o.Filter.ProductId = d.ProductId);
-        // RunWithOptions gives the customers' bills for this key: the screen's streamed grid is checked.
-        await CheckAsync("SupplierOutstanding", d.Supplier, 1030m, streamed: true);
+        await CheckAsync("SupplierOutstanding", d.Supplier, 1030m);
         await CheckChangeAsync("DailyPurchaseSummary", daily, 1030m);
         await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, 89.6m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
