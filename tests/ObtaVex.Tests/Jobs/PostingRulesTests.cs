@@ -245,7 +245,7 @@ public sealed class PostingRulesTests
     }
 
     // Jobs: Attendance and Payroll (an employee joined mid-month with the default sheet saved: the
-    // month's working days are the divisor, as the month's calendar days are without a sheet).
+    // month's days without a Sunday are the divisor; June 2026: 13 of 26 days, 15,000 of 30,000).
     [Fact]
     public async Task PayrollWithAttendance_MidMonthJoiner_IsPaidForThePartOfTheMonth()
     {
@@ -266,7 +266,6 @@ public sealed class PostingRulesTests
         var sheet = payroll.LoadAttendance(june.Year, june.Month);
         payroll.SaveAttendance(june.Year, june.Month, sheet.HolidayMask, sheet.Lines);
         var pay = payroll.BuildLines(june.Year, june.Month).Single(l => l.EmployeeId == employeeId);
-        // June's days without a Sunday, from the 1st and from the 16th (June 2026: 26 and 13, so 15,000).
         int WorkingDays(int from) => Enumerable.Range(from, 31 - from).Count(d => new DateTime(june.Year, 6, d).DayOfWeek != DayOfWeek.Sunday);
         Assert.Equal((WorkingDays(16), WorkingDays(1), 30000m * WorkingDays(16) / WorkingDays(1)), (pay.DaysPresent, pay.DaysInMonth, pay.Earned));
     }
