@@ -104,8 +104,7 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("ItemPartyPurchase", d.Product, "Qty", 23m);
         await CheckAsync("DueDatePayable", d.Supplier, "Amount", 1030m);
         await CheckAsync("RateComparison", d.Supplier, "Rate", 40m, o => o.Filter.ProductId = d.ProductId);
-        // RunWithOptions gives the customers' bills for this key: the screen's streamed grid is checked.
-        await CheckAsync("SupplierOutstanding", d.Supplier, "OutstandingAmount", 1030m, streamed: true);
+        await CheckAsync("SupplierOutstanding", d.Supplier, "OutstandingAmount", 1030m);
         await CheckChangeAsync("DailyPurchaseSummary", daily, 1030m);
         await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, 89.6m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
@@ -381,16 +380,13 @@ public sealed class ReportFamiliesJobsTests
     }
 
     /// <summary>
-    /// A report key's saved options over today, run by ReportCatalogService.RunWithOptions, or, where
-    /// <paramref name="streamed"/>, loaded by IReportQueryService as the report screen streams that key.
+    /// A report key's saved options over today, run by ReportCatalogService.RunWithOptions.
     /// </summary>
-    private async Task<IList> RunReportAsync(string key, Action<ReportRunOptions>? adjust = null, bool streamed = false)
+    private async Task<IList> RunReportAsync(string key, Action<ReportRunOptions>? adjust = null)
     {
         var options = ReportOptionsCatalog.LoadForReport(key);
         options.Filter.FromDate = options.Filter.ToDate = DateTime.Today;
         adjust?.Invoke(options);
-        if (streamed)
-            return await _services.GetRequiredService<IReportQueryService>().LoadAsync(key, options);
         var result = await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), options, _services);
         // Final accounts show group totals in the grid; their accounts stand in the hierarchy the screen drills into.
         return result.FinalAccountHierarchy is { } h
@@ -399,11 +395,11 @@ public sealed class ReportFamiliesJobsTests
     }
 
     /// <summary>Some row naming <paramref name="needle"/> must hold <paramref name="value"/> in its <paramref name="column"/>.</summary>
-    private async Task CheckAsync(string key, string needle, string? column, decimal? value, Action<ReportRunOptions>? adjust = null, bool streamed = false)
+    private async Task CheckAsync(string key, string needle, string? column, decimal? value, Action<ReportRunOptions>? adjust = null)
     {
         try
         {
-            var rows = (await RunReportAsync(key, adjust, streamed)).Cast<object>().Select(Flatten).ToList();
+            var rows = (await RunReportAsync(key, adjust)).Cast<object>().Select(Flatten).ToList();
             var named = rows.Where(r => r.Values.OfType<string>().Any(s => s.Contains(needle))).ToList();
             if (!named.Any(r => value is null || r.Any(f => f.Key.TrimStart('.') == column && f.Value is decimal v && v == value)))
                 _failures.Add($"{key}: no row naming '{needle}' with {column} {value}; {rows.Count} rows, named: "
