@@ -54,7 +54,7 @@ namespace ObtaVex.Services
                 // together.
                 var itemGroups = (p.Items ?? new List<ObtaVex.Models.PurchaseInvoiceItem>())
                     .GroupBy(i => (
-                        HSNCode: i.HSNCode ?? "UNASSIGNED",
+                        HSNCode: i.HSNCode ?? (productDict.TryGetValue(i.ProductId, out var ph) && ph.HSNId.HasValue && hsns.TryGetValue(ph.HSNId.Value, out var hc) ? hc.Code : "UNASSIGNED"),
                         GSTRate: i.GSTRate,
                         Description: (productDict.TryGetValue(i.ProductId, out var pd) && pd.HSNId.HasValue && hsns.TryGetValue(pd.HSNId.Value, out var hsn) ? hsn.Description ?? "" : "").Trim(),
                         UQC: (productDict.TryGetValue(i.ProductId, out var pu) ? pu.PrimaryUnit ?? "" : "").Trim().ToUpper()

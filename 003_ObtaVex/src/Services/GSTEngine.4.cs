@@ -138,7 +138,7 @@ public partial class GSTEngine : IGSTEngine
             var cp = partyLookup.TryGetValue(cn.PartyId, out var p) ? p : null;
             AddGstr1Note(data, cp?.GSTIN, cp?.Name, cp?.StateId, firmGstin, firmStateId, masterDb, cn.NoteNo, cn.NoteDate,
                 "Credit", NoteGstTaxable(cn), cn.GSTAmount, cn.NetAmount,
-                GetDominantRate(cn.Items?.Select(i => i.GSTRate)),
+                cn.Items.Select(i => (i.GSTRate, i.Amount, i.GSTAmount)),
                 cn.LinkedSalesInvoiceId?.ToString());
         }
 
@@ -157,7 +157,7 @@ public partial class GSTEngine : IGSTEngine
             var cp = partyLookup.TryGetValue(n.PartyId, out var p) ? p : null;
             AddGstr1Note(data, cp?.GSTIN, cp?.Name, cp?.StateId, firmGstin, firmStateId, masterDb, n.NoteNo, n.NoteDate,
                 "Credit", n.SubTotal, n.TotalGSTAmount, n.NetAmount,
-                GetDominantRate(n.Items?.Select(i => i.GSTRate)), n.Reference);
+                n.Items.Select(i => (i.GSTRate, i.TaxableAmount, i.GSTAmount)), n.Reference);
         }
 
         // =====================================================
@@ -175,7 +175,7 @@ public partial class GSTEngine : IGSTEngine
             var cp = partyLookup.TryGetValue(n.PartyId, out var p) ? p : null;
             AddGstr1Note(data, cp?.GSTIN, cp?.Name, cp?.StateId, firmGstin, firmStateId, masterDb, n.NoteNo, n.NoteDate,
                 "Debit", n.SubTotal, n.TotalGSTAmount, n.NetAmount,
-                GetDominantRate(n.Items?.Select(i => i.GSTRate)), n.Reference);
+                n.Items.Select(i => (i.GSTRate, i.TaxableAmount, i.GSTAmount)), n.Reference);
         }
 
         // Must run after all notes are added, since it adjusts the B2CSmall entries built above

@@ -12,9 +12,9 @@ namespace ObtaVex.Services
     public partial class GSTEngine : IGSTEngine
     {
         /// <summary>
-        /// Builds one summary row per (HSN code, GST rate, inter-state flag) from sales invoices,
-        /// credit notes, and customer account credit/debit notes in the range. Both date bounds are
-        /// inclusive, so a toDate carrying a time of day drops later entries on that day.
+        /// Builds one summary row per (HSN code, GST rate, inter-state flag, registered buyer) from
+        /// sales invoices, credit notes, and customer account credit/debit notes in the range. Both
+        /// date bounds are inclusive, so a toDate carrying a time of day drops later entries on that day.
         /// </summary>
         public async Task<List<HSNSummaryRow>> GenerateHSNSummaryAsync(DateTime fromDate, DateTime toDate)
         {
@@ -33,6 +33,8 @@ namespace ObtaVex.Services
             var partyGstinLookup = (await masterDb.Parties.Select(p => new { p.Id, p.GSTIN })
                 .ToListAsync())
                 .ToDictionary(p => p.Id, p => p.GSTIN);
+            var partyStateLookup = await masterDb.Parties.ToDictionaryAsync(p => p.Id, p => p.StateId);
+            var firmStateId = _firmContext?.GetActiveFirm()?.StateId;
 
             var productHsnLookup = (await masterDb.Products
                 .Where(p => p.HSNId != null)
@@ -64,7 +66,7 @@ namespace ObtaVex.Services
                 })
                 .ToListAsync();
 
-            var rows = new Dictionary<(string HSNCode, decimal GSTRate, bool IsIGST), HSNSummaryRow>();
+            var rows = new Dictionary<(string HSNCode, decimal GSTRate, bool IsIGST, bool Registered), HSNSummaryRow>();
 
             // Grouping by invoice first lets the header totals be allocated per invoice before
             // rows are merged across invoices.
@@ -74,10 +76,11 @@ namespace ObtaVex.Services
 
                 string? partyGstin = partyGstinLookup.TryGetValue(invoiceHeader.PartyId, out string? _pgt) ? _pgt : null;
 
-                // A party with no GSTIN, or one shorter than two characters, is never treated as
-                // inter-state, so its tax goes to the CGST/SGST side.
+                // A party with no GSTIN, or one shorter than two characters, is compared by state
+                // with the firm, as GSTR-1 places it; with either state unknown it is intra-state.
                 bool partyHasGstin = !string.IsNullOrWhiteSpace(partyGstin) && partyGstin.Length >= 2;
-                bool isInterState = partyHasGstin && IsInterStateTransaction(partyGstin!, firmGstin);
+                bool isInterState = partyHasGstin ? IsInterStateTransaction(partyGstin!, firmGstin)
+                    : partyStateLookup.GetValueOrDefault(invoiceHeader.PartyId) is int partyState && firmStateId is int firmState && partyState != firmState;
 
                 // Lines are regrouped by resolved HSN code and rate; products without an HSN, or
                 // whose HSN id is absent from the master list, collect under "UNKNOWN".
@@ -139,7 +142,7 @@ namespace ObtaVex.Services
             }
 
             // Account credit notes for customers with GST: taxable = SubTotal, GST = TotalGSTAmount.
-            // Fold into the same (HSN, GSTRate, IsIGST) rows.
+            // Fold into the same (HSN, GSTRate, IsIGST, Registered) rows.
             var accountCreditNotes = await yearDb.AccountCreditNotes.AsNoTracking()
                 .Include(n => n.Items)
                 .Where(n => n.IsForCustomer && n.IsGSTApplicable
@@ -228,12 +231,12 @@ namespace ObtaVex.Services
 
             return result;
 
-            // Adds one HSN/rate part to its (HSN, rate, IGST) row, creating the row on first use.
-            // Intra-state tax is split evenly between CGST and SGST.
+            // Adds one HSN/rate part to its (HSN, rate, IGST, registered) row, creating the row on
+            // first use. Intra-state tax is split evenly between CGST and SGST.
             void AddOrUpdateRow_InvoiceHsn(string code, string? description, string uqc, decimal gstRate,
                 bool registered, bool isIgst, decimal qty, decimal taxable, decimal gst)
             {
-                var key = (code, gstRate, isIgst);
+                var key = (code, gstRate, isIgst, registered);
                 if (!rows.TryGetValue(key, out var row))
                 {
                     row = new HSNSummaryRow
@@ -278,7 +281,8 @@ namespace ObtaVex.Services
             {
                 string? gstin = partyGstinLookup.TryGetValue(party, out string? _g) ? _g : null;
                 bool registered = !string.IsNullOrWhiteSpace(gstin) && gstin.Length >= 2;
-                bool isIgst = registered && IsInterStateTransaction(gstin!, firmGstin);
+                bool isIgst = registered ? IsInterStateTransaction(gstin!, firmGstin)
+                    : partyStateLookup.GetValueOrDefault(party) is int partyState && firmStateId is int firmState && partyState != firmState;
 
                 var lines = lineGst.ToList();
                 var codes = hsnLookup?.ToList();

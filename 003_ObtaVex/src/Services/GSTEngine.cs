@@ -139,6 +139,12 @@ namespace ObtaVex.Services
                 .Where(n => n.IsForCustomer && n.IsGSTApplicable &&
                             n.NoteDate >= fromDate && n.NoteDate <= toDate)
                 .ToListAsync();
+            var customerCreditNotes = await year.AccountCreditNotes
+                .AsNoTracking()
+                .Include(n => n.Items)
+                .Where(n => n.IsForCustomer && n.IsGSTApplicable &&
+                            n.NoteDate >= fromDate && n.NoteDate <= toDate)
+                .ToListAsync();
 
             // Exclude stock-only sales invoice series (e.g. Adjustment ADJ0000/I4-...) from GSTR-1
             ExcludeStockOnlySales(year, salesInvoices);
@@ -188,13 +194,19 @@ namespace ObtaVex.Services
                 // unregistered notes in AddGstr1Note.
                 var firmState = await masterContext.MainFirms.AsNoTracking().Select(f => f.StateId).FirstOrDefaultAsync();
                 var cp = parties.GetValueOrDefault(cn.PartyId);
-                AddGstr1Note(gstr1, cp.GSTIN, cp.Name, cp.StateId, firm, firmState, masterContext, cn.NoteNo, cn.NoteDate, "C", NoteGstTaxable(cn), cn.GSTAmount, cn.NetAmount, GetDominantRate(cn.Items?.Select(i => i.GSTRate)), null);
+                AddGstr1Note(gstr1, cp.GSTIN, cp.Name, cp.StateId, firm, firmState, masterContext, cn.NoteNo, cn.NoteDate, "C", NoteGstTaxable(cn), cn.GSTAmount, cn.NetAmount, cn.Items.Select(i => (i.GSTRate, i.Amount, i.GSTAmount)), null);
             }
             foreach (var dn in customerDebitNotes)
             {
                 var firmState = await masterContext.MainFirms.AsNoTracking().Select(f => f.StateId.HasValue ? f.StateId.Value : (int?)null).FirstOrDefaultAsync();
                 var dp = parties.GetValueOrDefault(dn.PartyId);
-                AddGstr1Note(gstr1, dn.PartyGSTIN ?? dp.GSTIN, dp.Name, dp.StateId, firm, firmState, masterContext, dn.NoteNo, dn.NoteDate, "D", dn.SubTotal, dn.TotalGSTAmount, dn.NetAmount, GetDominantRate(dn.Items?.Select(i => i.GSTRate)), null);
+                AddGstr1Note(gstr1, dn.PartyGSTIN ?? dp.GSTIN, dp.Name, dp.StateId, firm, firmState, masterContext, dn.NoteNo, dn.NoteDate, "D", dn.SubTotal, dn.TotalGSTAmount, dn.NetAmount, dn.Items.Select(i => (i.GSTRate, i.TaxableAmount, i.GSTAmount)), null);
+            }
+            foreach (var cn in customerCreditNotes)
+            {
+                var firmState = await masterContext.MainFirms.AsNoTracking().Select(f => f.StateId).FirstOrDefaultAsync();
+                var cp = parties.GetValueOrDefault(cn.PartyId);
+                AddGstr1Note(gstr1, cn.PartyGSTIN ?? cp.GSTIN, cp.Name, cp.StateId, firm, firmState, masterContext, cn.NoteNo, cn.NoteDate, "C", cn.SubTotal, cn.TotalGSTAmount, cn.NetAmount, cn.Items.Select(i => (i.GSTRate, i.TaxableAmount, i.GSTAmount)), null);
             }
 
             // Must run after both note loops have filled CreditDebitNotes and after the sales loop
@@ -1018,22 +1030,27 @@ namespace ObtaVex.Services
 
         private void AddGstr1Note(GSTR1Data gstr1, string? gstin, string partyName, int? stateId,
             string firmGstin, int? firmStateId, MasterDbContext masterContext, string noteNo, DateTime noteDate,
-            string noteType, decimal taxable, decimal gst, decimal noteValue, decimal rate, string? originalInvoiceNo)
+            string noteType, decimal taxable, decimal gst, decimal noteValue, IEnumerable<(decimal key, decimal taxable, decimal igst)> lines, string? originalInvoiceNo)
         {
             var registered = !string.IsNullOrWhiteSpace(gstin) && gstin.Length >= 2;
             // A registered party's state comes from the first two GSTIN characters. An
             // unregistered party falls back to comparing state ids, and when either id is missing
             // the note is treated as intra-state.
             var isInterState = registered ? IsInterStateTransaction(gstin!, firmGstin) : (stateId.HasValue && firmStateId.HasValue && stateId.Value != firmStateId.Value);
-            gstr1.CreditDebitNotes.Add(new GSTR1CreditDebitNote
-            {
-                NoteNo = noteNo, NoteDate = noteDate, NoteType = noteType,
-                GSTIN = registered ? gstin : null, PartyName = partyName ?? "", OriginalInvoiceNo = originalInvoiceNo,
-                TaxableAmount = taxable,
-                CGSTAmount = isInterState ? 0 : Math.Round(gst / 2, 2), SGSTAmount = isInterState ? 0 : Math.Round(gst / 2, 2),
-                IGSTAmount = isInterState ? Math.Round(gst, 2) : 0,
-                NoteValue = noteValue, PlaceOfSupply = GetPlaceOfSupply(stateId, masterContext), GstRate = rate
-            });
+            // One row per GST rate, split from the header as a bill's rows are; a note with no
+            // lines keeps one row at rate 0.
+            var splits = SplitHeaderByRate(lines, taxable, gst);
+            if (splits.Count == 0) splits.Add((0, taxable, gst));
+            foreach (var s in splits)
+                gstr1.CreditDebitNotes.Add(new GSTR1CreditDebitNote
+                {
+                    NoteNo = noteNo, NoteDate = noteDate, NoteType = noteType,
+                    GSTIN = registered ? gstin : null, PartyName = partyName ?? "", OriginalInvoiceNo = originalInvoiceNo,
+                    TaxableAmount = s.taxable,
+                    CGSTAmount = isInterState ? 0 : Math.Round(s.igst / 2, 2), SGSTAmount = isInterState ? 0 : Math.Round(s.igst / 2, 2),
+                    IGSTAmount = isInterState ? Math.Round(s.igst, 2) : 0,
+                    NoteValue = noteValue, PlaceOfSupply = GetPlaceOfSupply(stateId, masterContext), GstRate = s.key
+                });
         }
 
         private static void NetUnregisteredNotesIntoB2CSmall(GSTR1Data gstr1)

@@ -148,7 +148,10 @@ public partial class TransactionEngine : ITransactionEngine
         if (party == null || string.IsNullOrWhiteSpace(superConfig))
             return false;
 
-        return _gstEngine.IsInterStateTransaction(party.GSTIN ?? string.Empty, superConfig);
+        // A party without a GSTIN is compared by state, as GSTR-1 places it.
+        if (string.IsNullOrWhiteSpace(party.GSTIN))
+            return party.StateId is int partyState && _firmContext.GetActiveFirm()?.StateId is int firmState && partyState != firmState;
+        return _gstEngine.IsInterStateTransaction(party.GSTIN, superConfig);
     }
 
     private static decimal ComputeLineDiscount(decimal qty, decimal rate, decimal disc1, decimal disc2, decimal lumpSum, decimal disc4 = 0m)

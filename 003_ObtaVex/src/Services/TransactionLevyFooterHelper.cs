@@ -131,9 +131,10 @@ public static class TransactionLevyFooterHelper
     {
         var party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == partyId);
         if (party is null || string.IsNullOrWhiteSpace(firmGstin)) return false;
-        var partyState = party.GSTIN ?? string.Empty;
         // The first two characters of a GSTIN are compared as the state code; a party without a
-        // usable GSTIN counts as intra-state.
+        // GSTIN gives its state's GST code instead, and one with neither counts as intra-state.
+        var partyState = !string.IsNullOrWhiteSpace(party.GSTIN) ? party.GSTIN
+            : master.States.AsNoTracking().Where(s => s.Id == party.StateId).Select(s => s.GSTCode).FirstOrDefault() ?? string.Empty;
         if (partyState.Length < 2 || firmGstin.Length < 2) return false;
         return !string.Equals(partyState[..2], firmGstin[..2], StringComparison.OrdinalIgnoreCase);
     }

@@ -256,7 +256,7 @@ public sealed class AccountsBankingJobsTests
     }
 
     /// <summary>A one-line 12 % customer note as the note screens build it (net = taxable + CGST + SGST).</summary>
-    private static AccountCreditNote CreditNote(int partyId, decimal taxable) => new()
+    internal static AccountCreditNote CreditNote(int partyId, decimal taxable) => new()
     {
         NoteDate = DateTime.Today, PartyId = partyId, IsForCustomer = true, Reason = "Rate difference",
         SubTotal = taxable, CGSTAmount = taxable * 0.06m, SGSTAmount = taxable * 0.06m, TotalGSTAmount = taxable * 0.12m, NetAmount = taxable * 1.12m,

@@ -73,17 +73,7 @@ public sealed class GstReturnFiguresTests
     public async Task Gstr1_Tables_SplitByRateAndPlaceTheBills()
     {
         var (customer, supplier, product) = await MastersAsync("GT1");
-        int local, karnataka;
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            var debtors = await master.LedgerAccountGroups.Where(g => g.Code == "2000").Select(g => (int?)g.Id).FirstAsync();
-            var ka = await StateAsync(master, "29", "Karnataka");
-            var walkIn = new Party { Code = "C-GT1L", Name = "Local GT1", LedgerAccountGroupId = debtors, StateId = (await StateAsync(master, "27", "Maharashtra")).Id };
-            var far = new Party { Code = "C-GT1K", Name = "Karnataka GT1", LedgerAccountGroupId = debtors, StateId = ka.Id };
-            master.AddRange(walkIn, far);
-            await master.SaveChangesAsync();
-            (local, karnataka) = (walkIn.Id, far.Id);
-        }
+        var (local, karnataka) = (await UnregisteredAsync("GT1L", "27", "Maharashtra"), await UnregisteredAsync("GT1K", "29", "Karnataka"));
         var before = (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!;
         await PurchaseAsync(supplier, product, "SUP-GT1", 1012, 20, 12);
         var b2b = await SaleAsync(customer, product, (7, 30, 5), (3, 75, 18));
@@ -110,11 +100,85 @@ public sealed class GstReturnFiguresTests
         var large = Assert.Single(after.B2CLarge, r => r.InvoiceNo == b2cl.InvoiceNo);
         Assert.Equal((12m, 300000m, 36000m, 336000m), (large.GSTRate, large.TaxableAmount, large.IGSTAmount, large.InvoiceValue));
 
-        Assert.Equal([(5m, 280m), (12m, 300000m), (18m, 525m)], after.HSNSummary.Where(h => h.HSNCode == "30042011")
-            .GroupBy(h => h.GSTRate).Select(g => (g.Key, g.Sum(h => h.TaxableValue))).OrderBy(r => r.Key));
+        decimal Hsn(decimal rate) => after.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == rate).Sum(h => h.TaxableValue)
+            - before.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == rate).Sum(h => h.TaxableValue);
+        Assert.Equal((280m, 300000m, 525m), (Hsn(5), Hsn(12), Hsn(18)));
         int Issued(GSTR1Data data, string type) => data.DocumentSummary.Where(d => d.DocumentType == type).Sum(d => d.TotalIssued);
         Assert.Equal((3, 1), (Issued(after, "Invoices for outward supply") - Issued(before, "Invoices for outward supply"),
             Issued(after, "Credit Note") - Issued(before, "Credit Note")));
+    }
+
+    // Jobs: GSTR1, AccountCreditNote: a customer account credit note of 200 at 12 % to a registered
+    // buyer is a CDNR credit note of 200 with CGST 12 and SGST 12.
+    [Fact]
+    public async Task Gstr1_ListsTheCustomerAccountCreditNote()
+    {
+        var (customer, _, _) = await MastersAsync("GT4");
+        await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
+        var note = await AccountVoucherPersistenceHelper.SaveCreditNoteAsync(year, AccountsBankingJobsTests.CreditNote(customer, 200), null, null);
+        var row = Assert.Single((await LoadAsync(GstReturnKind.Gstr1)).Gstr1!.CreditDebitNotes, n => n.NoteNo == note.NoteNo);
+        Assert.Equal(("C", CustomerGstin, 200m, 12m, 12m), (row.NoteType, row.GSTIN, row.TaxableAmount, row.CGSTAmount, row.SGSTAmount));
+    }
+
+    // Jobs: GSTR1, SalesReturn: a return of 2 x 50 at 5 % and 2 x 100 at 18 % from a registered buyer
+    // is a credit note row per rate: 100 with 2.50 + 2.50 and 200 with 18 + 18.
+    [Fact]
+    public async Task Gstr1_SplitsACreditNoteByRate()
+    {
+        var (customer, _, product) = await MastersAsync("GT6");
+        var note = await _engine.SaveSalesReturn(new SalesReturnDto
+        {
+            NoteDate = Today, PartyId = customer, Reason = "Damaged strip",
+            Items = [.. new[] { (50m, 5m), (100m, 18m) }.Select(l => new SalesReturnItemDto { ProductId = product, BatchNo = "B1", ExpiryDate = Today.AddYears(2),
+                Qty = 2, Rate = l.Item1, GSTRate = l.Item2, ReturnDisposition = SalesReturnDisposition.Salable })],
+        });
+        Assert.Equal([(5m, 100m, 2.5m, 2.5m), (18m, 200m, 18m, 18m)], (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!.CreditDebitNotes
+            .Where(n => n.NoteNo == note.NoteNo).Select(n => (n.GstRate, n.TaxableAmount, n.CGSTAmount, n.SGSTAmount)).OrderBy(n => n.GstRate));
+    }
+
+    // Jobs: SalesInvoice, GSTR1 (HSN): a bill of 10 x 300 at 12 % to an unregistered Karnataka buyer is
+    // inter-state on the bill, on the sale screen, in the books (IGST 360) and in the HSN table (IGST 360).
+    [Fact]
+    public async Task UnregisteredOtherStateSale_IsIgstInBooksAndReturns()
+    {
+        var (_, supplier, product) = await MastersAsync("GT7");
+        var karnataka = await UnregisteredAsync("GT7K", "29", "Karnataka");
+        decimal Igst(GSTR1Data d) => d.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 12).Sum(h => h.IGSTAmount);
+        var before = Igst((await LoadAsync(GstReturnKind.Gstr1)).Gstr1!);
+        await PurchaseAsync(supplier, product, "SUP-GT7", 10, 20, 12);
+        var bill = await SaleAsync(karnataka, product, (10, 300, 12));
+        var igst = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.IgstAccount);
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        Assert.Equal((true, true, 360m), (bill.IsInterState, TransactionLevyFooterHelper.DetermineInterState(master, karnataka, FirmGstin),
+            (await EntryJobsTests.PostingsAsync(bill.InvoiceNo)).Where(p => p.PartyId == igst).Sum(p => p.CreditAmount)));
+        Assert.Equal(360m, Igst((await LoadAsync(GstReturnKind.Gstr1)).Gstr1!) - before);
+    }
+
+    // Jobs: GSTR1 (HSN): 30042011 at 5 % sold for 200 to a registered buyer and for 200 to a local
+    // unregistered one gives a B2B row and a B2C row of 200 each.
+    [Fact]
+    public async Task Gstr1Hsn_KeepsRegisteredAndUnregisteredSuppliesApart()
+    {
+        var (customer, supplier, product) = await MastersAsync("GT8");
+        var local = await UnregisteredAsync("GT8L", "27", "Maharashtra");
+        decimal Hsn(GSTR1Data d, bool registered) => d.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 5 && h.RegisteredSupply == registered).Sum(h => h.TaxableValue);
+        var before = (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!;
+        await PurchaseAsync(supplier, product, "SUP-GT8", 10, 20, 12);
+        await SaleAsync(customer, product, (2, 100, 5));
+        await SaleAsync(local, product, (2, 100, 5));
+        var after = (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!;
+        Assert.Equal((200m, 200m), (Hsn(after, true) - Hsn(before, true), Hsn(after, false) - Hsn(before, false)));
+    }
+
+    // Jobs: GSTR2, GSTR9 (Table 18): a purchase of 10 x 50 at 12 % is listed under its product's HSN 30042011.
+    [Fact]
+    public async Task Gstr2Hsn_TakesTheProductsHsn()
+    {
+        var (_, supplier, product) = await MastersAsync("GT5");
+        decimal Hsn(GstReturnWorkspace w) => w.Gstr2!.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 12).Sum(h => h.TaxableValue);
+        var before = Hsn(await LoadAsync(GstReturnKind.Gstr2));
+        await PurchaseAsync(supplier, product, "SUP-GT5", 10, 50, 12);
+        Assert.Equal(500m, Hsn(await LoadAsync(GstReturnKind.Gstr2)) - before);
     }
 
     // Jobs: MonthwiseStatement by product, PurchaseYearComparison by product and the Sales/Purchase Year
@@ -208,6 +272,17 @@ public sealed class GstReturnFiguresTests
         await master.Parties.Where(p => p.Id == supplier).ExecuteUpdateAsync(s => s.SetProperty(p => p.GSTIN, SupplierGstin).SetProperty(p => p.StateId, state.Id));
         await master.Products.Where(p => p.Id == product).ExecuteUpdateAsync(s => s.SetProperty(p => p.HSNId, hsn));
         return (customer, supplier, product);
+    }
+
+    /// <summary>A customer without a GSTIN in the given state.</summary>
+    private static async Task<int> UnregisteredAsync(string tag, string stateCode, string stateName)
+    {
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        var debtors = await master.LedgerAccountGroups.Where(g => g.Code == "2000").Select(g => (int?)g.Id).FirstAsync();
+        var party = new Party { Code = "C-" + tag, Name = "Buyer " + tag, LedgerAccountGroupId = debtors, StateId = (await StateAsync(master, stateCode, stateName)).Id };
+        master.Add(party);
+        await master.SaveChangesAsync();
+        return party.Id;
     }
 
     private static async Task<State> StateAsync(MasterDbContext master, string code, string name)
