@@ -319,25 +319,18 @@ public sealed class GstReturnFiguresTests
         return await source.Load(new GstReturnRequest(kind, year.FinancialYearId, year.StartYear, from, to));
     }
 
-    /// <summary>The report screen's options for one menu key over today (ReportOptionsView.BuildOptions).</summary>
+    /// <summary>A report key's saved options over today.</summary>
     private static ReportRunOptions Options(string key, Action<ReportRunOptions> adjust)
     {
         var options = ReportOptionsCatalog.LoadForReport(key);
         options.Filter.FromDate = options.Filter.ToDate = Today;
-        options.IncludeClosingStock |= !ReportOptionsCatalog.GetRequired(key).SupportsClosingStock;
         adjust(options);
         return options;
     }
 
-    /// <summary>The report screen's run (ModernReportView.LoadReportAsync).</summary>
-    private async Task<IList> RunAsync(string key, Action<ReportRunOptions> adjust)
-    {
-        var options = Options(key, adjust);
-        var query = _services.GetRequiredService<IReportQueryService>();
-        if (!query.IsDailyDateSummary(key) && query.SupportsStreaming(key))
-            return await query.LoadAsync(key, options);
-        return (await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), options, _services)).Items;
-    }
+    /// <summary>A report key run by ReportCatalogService.RunWithOptions, as ReportFamiliesJobsTests runs it.</summary>
+    private async Task<IList> RunAsync(string key, Action<ReportRunOptions> adjust) =>
+        (await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), Options(key, adjust), _services)).Items;
 
     /// <summary>One figure of the single row whose <paramref name="column"/> reads <paramref name="value"/>.</summary>
     private static decimal Field(IList rows, string column, string value, string field)
