@@ -319,12 +319,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
+        // The backup right is read before the session is cleared below.
+        var canManageBackup = UserAuthorization.CanManageBackup;
         try
         {
             var sessionContext = App.Services.GetService<UserSessionContext>();
             var authService = App.Services.GetService<IUserAuthenticationService>();
-            // The logout call is not awaited, and the session is cleared straight away. The backup
-            // prompt below therefore runs with no signed-in session.
+            // The logout call is not awaited, and the session is cleared straight away.
             if (sessionContext?.SessionToken is not null && authService is not null)
                 _ = authService.LogoutSessionAsync(sessionContext.SessionToken);
             sessionContext?.Clear();
@@ -337,10 +338,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);
 
-        // A Yes answer takes a backup only when CanManageBackup holds. Otherwise the application
-        // closes without one and without a message.
+        // A Yes answer takes a backup only when the signed-out user could manage backups. Otherwise
+        // the application closes without one and without a message.
         if (backupResult == MessageBoxResult.Yes &&
-            UserAuthorization.CanManageBackup)
+            canManageBackup)
         {
             try
             {

@@ -71,22 +71,23 @@ namespace ObtaVex.Services
             {
                 var dirInfo = new DirectoryInfo(dir);
                 var dumps = Directory.GetFiles(dir, "*.backup");
-                // Only .backup files count toward size; settings snapshots and plain SQL files are
-                // excluded, so a plain-SQL folder reports 0 B.
+                // Only folders holding a .backup dump are backups; a plain-SQL export folder is not
+                // listed. Settings snapshots do not count toward size.
+                if (dumps.Length == 0) continue;
                 var size = dumps.Sum(f => new FileInfo(f).Length);
                 list.Add(new BackupInfo
                 {
                     FilePath = dir,
                     FileName = dirInfo.Name,
-                    CreatedDate = dirInfo.CreationTime,
+                    CreatedDate = dumps.Max(File.GetLastWriteTime),
                     SizeBytes = size,
                     SizeDisplay = FormatSize(size),
                     IncludedDatabases = dumps.Select(Path.GetFileName).ToList()
                 });
             }
 
-            // Ordering uses folder creation time, not the timestamp in the folder name, so
-            // custom-named and copied folders sort by when they appeared on disk.
+            // Ordering uses the newest dump's write time, not the folder's creation or name, so a
+            // reused folder (the exit backup) sorts by when its dump was last written.
             return list.OrderByDescending(b => b.CreatedDate).ToList();
         }
 

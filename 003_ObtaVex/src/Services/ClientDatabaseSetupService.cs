@@ -88,10 +88,11 @@ public static class ClientDatabaseSetupService
             ClientDatabase = new { Name = normalized },
             ClientProfile = new { BusinessMode = businessMode.ToString() },
             Database = new { ConnectionString = connectionString },
+            ConnectionStrings = new { ObtaVex = connectionString },
             Connections = new { Master = "master", Transactions = "transactions" }
         };
         var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true });
-        // Overwrites the whole settings file with only these four sections, so any other keys are
+        // Overwrites the whole settings file with only these five sections, so any other keys are
         // lost.
         File.WriteAllText(settingsPath, json);
         // Sets the variable only for this process, so the new connection is used without a
@@ -129,6 +130,7 @@ public static class ClientDatabaseSetupService
                 ClientDatabase = new { Name = databaseName },
                 ClientProfile = new { BusinessMode = businessMode.ToString() },
                 Database = new { ConnectionString = connectionString },
+                ConnectionStrings = new { ObtaVex = connectionString },
                 Connections = new { Master = "master", Transactions = "transactions" }
             };
             File.WriteAllText(sharedSettings,

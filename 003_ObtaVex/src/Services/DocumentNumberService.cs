@@ -9,12 +9,13 @@ namespace ObtaVex.Services;
 public class DocumentNumberService
 {
     private readonly IDatabaseManager _databaseManager;
-    private readonly FinancialYearService _financialYearService;
+    // Made again on each use: FinancialYearService keeps the year it first reads, and this service
+    // lives as long as the program, so the number follows the active year after a year switch.
+    private FinancialYearService _financialYearService => new(_databaseManager.GetMasterContext());
 
     public DocumentNumberService(IDatabaseManager databaseManager)
     {
         _databaseManager = databaseManager ?? throw new ArgumentNullException(nameof(databaseManager));
-        _financialYearService = new FinancialYearService(_databaseManager.GetMasterContext());
     }
 
     /// <summary>Next number for display only — does not reserve or change the counter.</summary>

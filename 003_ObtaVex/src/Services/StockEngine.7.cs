@@ -55,11 +55,6 @@ public partial class StockEngine : IStockEngine
                 batch.SaleRate4
             }).ToListAsync();
 
-        // With no opening rows for the year, the method returns early, so no existing batch has
-        // its opening quantities zeroed.
-        if (openingRows.Count == 0)
-            return;
-
         var existingBatches = await yearContext.StockBatches.ToListAsync();
         var existingByKey = existingBatches.ToDictionary(
             b => (b.ProductId, b.BatchNo),

@@ -166,15 +166,15 @@ namespace ObtaVex.Services
             allow ??= header is "status" or "party status" or "product status"
                 ? (CanCreateTransactions || CanEditTransactions || CanViewReports) : null;
 
-            // Only a definite refusal changes the item; null (unrecognised header) leaves it as it
-            // is. Nothing here ever re-enables or shows an item, so a menu collapsed for one role
-            // stays collapsed if this runs again after a role change.
-            if (allow == false)
+            // Only a definite answer changes the item; null (unrecognised header) leaves it as it
+            // is. An allowed item is shown and enabled again, so after a role change it follows the
+            // new role; the menu visibility settings are applied after this.
+            if (allow != null)
             {
-                // The item is both disabled and collapsed, so it can be neither seen nor triggered
-                // by its access key.
-                item.IsEnabled = false;
-                item.Visibility = System.Windows.Visibility.Collapsed;
+                // A refused item is both disabled and collapsed, so it can be neither seen nor
+                // triggered by its access key.
+                item.IsEnabled = allow.Value;
+                item.Visibility = allow.Value ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             }
         }
 

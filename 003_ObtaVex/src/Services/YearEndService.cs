@@ -12,8 +12,7 @@ namespace ObtaVex.Services;
 
 /// <summary>
 /// Performs year-end closing: creates a new financial year database,
-/// carries forward closing stock, ledger balances, open bills,
-/// and copies document series definitions.
+/// carries forward closing stock, ledger balances and open bills.
 /// </summary>
 public class YearEndService : IYearEndService
 {
@@ -32,7 +31,8 @@ public class YearEndService : IYearEndService
     /// <summary>
     /// Performs the complete year-end closing process.
     /// Opens a new financial year database, seeds it with carried-forward balance data,
-    /// copies document series, and marks the old year as read-only.
+    /// and marks the old year as read-only. The document series are one table for all years,
+    /// so they and their counters stand for the new year as they are.
     /// </summary>
     public async Task<YearEndResult> PerformYearEnd(int closingYearStart, int closingYearEnd)
     {
@@ -77,9 +77,6 @@ public class YearEndService : IYearEndService
 
             // ── Phase 5: Carry forward open bills ──
             await CarryForwardOpenBills(closingYearStart, closingYearEnd, newYearStart, newYearEnd);
-
-            // ── Phase 6: Copy document series ──
-            await CopyDocumentSeries(closingYearStart, closingYearEnd, newYearStart, newYearEnd);
 
             // ── Phase 7: Mark old year as read-only ──
             var oldFY = await masterContext.FinancialYears
@@ -472,51 +469,10 @@ public class YearEndService : IYearEndService
     }
 
     /// <summary>
-    /// Copies document series definitions from old year to the new year.
-    /// </summary>
-    private async Task CopyDocumentSeries(int fromYearStart, int fromYearEnd, int toYearStart, int toYearEnd)
-    {
-        using var fromContext = _databaseManager.GetYearContext(fromYearStart, fromYearEnd);
-        using var toContext = _databaseManager.GetYearContext(toYearStart, toYearEnd);
-
-        var oldSeries = await fromContext.DocumentSeries.ToListAsync();
-        // With no series in the old year, any series already in the new year are kept as they are.
-        if (!oldSeries.Any()) return;
-
-        var existingSeries = await toContext.DocumentSeries.ToListAsync();
-        if (existingSeries.Any())
-        {
-            toContext.DocumentSeries.RemoveRange(existingSeries);
-            await toContext.SaveChangesAsync();
-        }
-
-        // Series that carried a suffix get the new financial-year label (e.g. "/25-26").
-        var newYearSuffix = $"/{toYearStart % 100:D2}-{toYearEnd % 100:D2}";
-        foreach (var old in oldSeries)
-        {
-            var newSeries = new DocumentSeries
-            {
-                DocumentType = old.DocumentType,
-                Prefix = old.Prefix,
-                Suffix = old.Suffix != null ? newYearSuffix : null,
-                PadLength = old.PadLength,
-                StartNumber = old.StartNumber,
-                ResetFrequency = old.ResetFrequency,
-                AccountEffect = old.AccountEffect,
-                StockEffect = old.StockEffect,
-                IsActive = old.IsActive
-            };
-            toContext.DocumentSeries.Add(newSeries);
-        }
-
-        await toContext.SaveChangesAsync();
-    }
-
-    /// <summary>
     /// Runs pre-close checks: unbalanced entries, the closing year's status,
     /// and whether the next year already exists.
     /// </summary>
-    private async Task<List<string>> RunPreChecks(int closingYearStart, int closingYearEnd)
+    public async Task<List<string>> RunPreChecks(int closingYearStart, int closingYearEnd)
     {
         var warnings = new List<string>();
         using var fromContext = _databaseManager.GetYearContext(closingYearStart, closingYearEnd);

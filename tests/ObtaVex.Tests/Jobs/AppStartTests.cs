@@ -46,6 +46,29 @@ public sealed class AppStartTests
         (provider as IDisposable)?.Dispose();
     }
 
+    // Jobs: Start (the first-run database setup saves the chosen database; the restarted program, with no
+    // connection in its environment, reads the settings file and connects to that database on the same server).
+    [Fact]
+    public void FirstRunSetup_RestartedProgramConnectsToTheChosenDatabase()
+    {
+        var settingsPath = DatabaseConnectionSettings.GetSettingsFilePath();
+        var savedSettings = File.Exists(settingsPath) ? File.ReadAllText(settingsPath) : null;
+        var connection = Environment.GetEnvironmentVariable("PHARMA_DB_CONNECTION");
+        try
+        {
+            ClientDatabaseSetupService.SaveDatabaseName("shop1");
+            Environment.SetEnvironmentVariable("PHARMA_DB_CONNECTION", null);
+            Assert.Equal(new Npgsql.NpgsqlConnectionStringBuilder(connection) { Database = "shop1" }.ConnectionString,
+                DatabaseConnectionSettings.GetConnectionString());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PHARMA_DB_CONNECTION", connection);
+            if (savedSettings is null) File.Delete(settingsPath);
+            else File.WriteAllText(settingsPath, savedSettings);
+        }
+    }
+
     // Jobs: About, Calculator, CascadeWindows, TileHorizontal, TileVertical, CloseAllWindows, Exit,
     // MainToolbarButton, KeyboardShortcuts (a fixed list in its window), MenuSearch (its catalog is the WPF
     // menu itself): jobs that are only a window, each a menu item (or, for the toolbar's buttons, a Click

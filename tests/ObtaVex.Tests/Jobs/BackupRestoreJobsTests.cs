@@ -34,4 +34,20 @@ public sealed class BackupRestoreJobsTests
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
             Assert.Equal("Customer BR1", (await master.Parties.AsNoTracking().SingleAsync(p => p.Id == customer)).Name);
     }
+
+    // Jobs: Backup, Restore, Exit (the latest backup is the newest dump: an exit backup written again into its
+    // "exit" folder after a manual backup comes first, and a plain SQL export, holding no dump, is not listed).
+    [Fact]
+    public void LatestBackup_IsTheNewestDump()
+    {
+        BackupService.CreateBackup("exit");
+        var manual = Path.GetDirectoryName(BackupService.CreateBackup())!;
+        var exit = Path.GetDirectoryName(BackupService.CreateBackup("exit"))!;
+        var export = Path.GetDirectoryName(BackupService.CreatePlainSqlExport())!;
+
+        Assert.Equal([exit, manual], BackupService.ListBackupInfos().Take(2).Select(b => b.FilePath));
+        Assert.DoesNotContain(BackupService.ListBackupInfos(), b => b.FilePath == export);
+        foreach (var folder in new[] { manual, exit, export })
+            Directory.Delete(folder, recursive: true);
+    }
 }

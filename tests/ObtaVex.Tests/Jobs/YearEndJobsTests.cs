@@ -27,9 +27,105 @@ public sealed class YearEndJobsTests
     public YearEndJobsTests(BootstrappedDatabase database) => _shared = database;
 
     // Jobs: YearEndProcess (closing the active year opens the next one as active, the old one read-only; closing
-    // stock becomes the new year's opening; party balances become opening balances).
+    // stock becomes the new year's opening; party balances become opening balances; the document series, one
+    // table for all years, stand as they were, the trade and retail sale series among them).
     [Fact]
-    public async Task YearEnd_OnOwnDatabase_CarriesStockAndBalancesIntoNewActiveYear()
+    public Task YearEnd_OnOwnDatabase_CarriesStockAndBalancesIntoNewActiveYear() => OnOwnDatabaseAsync(async (services, closing) =>
+    {
+        var db = services.GetRequiredService<IDatabaseManager>();
+        var bridge = services.GetRequiredService<ISalesEntryDataBridge>();
+        var series = (Trade: bridge.GetSalesInvoiceSeries()[0].Id, Retail: bridge.GetSalesInvoiceSeries(retailMode: true)[0].Id);
+
+        // A purchase of 10 and a sale of 4 in the closing year, the sale in the preselected series.
+        var engine = services.GetRequiredService<ITransactionEngine>();
+        var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("YE");
+        var today = DateTime.Today;
+        var purchase = await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
+        {
+            InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-YE", PartyBillDate = today,
+            Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
+                Qty = 10, Rate = 50, GSTRate = 12, Mrp = 100, SaleRate1 = 80 }],
+        });
+        var sale = await engine.SaveSalesInvoice(new SalesInvoiceDto
+        {
+            InvoiceDate = today, PartyId = customer, DocumentSeriesId = series.Trade,
+            Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
+                Qty = 4, Rate = 80, GSTRate = 12, Mrp = 100 }],
+        });
+
+        // Year-End Process: Start hands the active year's bounds to the service, then Switch to new year.
+        var result = await services.GetRequiredService<IYearEndService>().PerformYearEnd(closing.StartYear, closing.EndYear);
+        Assert.True(result.Success, result.ErrorMessage);
+        await db.SwitchActiveYear(closing.EndYear, closing.EndYear + 1);
+        Assert.Equal(series, (bridge.GetSalesInvoiceSeries()[0].Id, bridge.GetSalesInvoiceSeries(retailMode: true)[0].Id));
+
+        int newYearId;
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            var years = await master.FinancialYears.AsNoTracking().ToListAsync();
+            var next = Assert.Single(years, y => y.StartYear == closing.EndYear && y.EndYear == closing.EndYear + 1);
+            Assert.True(next.IsActive);
+            Assert.Equal(new DateTime(closing.EndYear, 4, 1), next.StartDate);
+            var old = Assert.Single(years, y => y.Id == closing.FinancialYearId);
+            Assert.True(old.IsReadOnly);
+            Assert.False(old.IsActive);
+            newYearId = next.Id;
+        }
+        Assert.Equal(newYearId, db.ActiveFinancialYearId);
+
+        var batch = await EntryJobsTests.BatchAsync(product, "YE1");
+        Assert.Equal((6m, 0m, 0m, 6m), (batch.OpeningQty, batch.ReceivedQty, batch.DespatchedQty, batch.ClosingQty));
+        await using var year = db.GetYearContext(closing.EndYear, closing.EndYear + 1);
+        Assert.Equal(6m, (await year.ProductOpeningStocks.SingleAsync(s => s.ProductId == product)).TotalPrimaryQty);
+        var openings = await year.LedgerOpeningBalances.AsNoTracking().Where(b => b.PartyId == customer || b.PartyId == supplier).ToListAsync();
+        Assert.Contains(openings, b => b.PartyId == customer && b.IsDebit && b.OpeningAmount == sale.NetTotal);
+        Assert.Contains(openings, b => b.PartyId == supplier && !b.IsDebit && b.OpeningAmount == purchase.NetTotal);
+        Assert.All(openings, b => Assert.Equal(newYearId, b.FinancialYearId));
+    });
+
+    // Jobs: YearEndProcess, SalesInvoice (after the switch to the new year a sale is numbered in that year, e.g.
+    // 27SA00001 in 2027-28), RecalculateStock (the main window's year combo switches back to the closed year and
+    // recalculates its stock from its own documents: bought 50, sold 8, so opening 0 and closing 42, not the
+    // next year's opening of 42 counted again).
+    [Fact]
+    public Task YearSwitch_NumbersFollowTheActiveYearAndTheClosedYearKeepsItsStock() => OnOwnDatabaseAsync(async (services, closing) =>
+    {
+        var db = services.GetRequiredService<IDatabaseManager>();
+        var engine = services.GetRequiredService<ITransactionEngine>();
+        var series = services.GetRequiredService<ISalesEntryDataBridge>().GetSalesInvoiceSeries()[0].Id;
+        var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("YS");
+        Task<SalesInvoice> SellAsync(DateTime date, decimal qty) => engine.SaveSalesInvoice(new SalesInvoiceDto
+        {
+            InvoiceDate = date, PartyId = customer, DocumentSeriesId = series,
+            Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "YS1", ExpiryDate = date.AddYears(2),
+                Qty = qty, Rate = 80, GSTRate = 12, Mrp = 100 }],
+        });
+        var today = DateTime.Today;
+        await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
+        {
+            InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-YS", PartyBillDate = today,
+            Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "YS1", ExpiryDate = today.AddYears(2),
+                Qty = 50, Rate = 50, GSTRate = 12, Mrp = 100, SaleRate1 = 80 }],
+        });
+        await SellAsync(today, 8);
+
+        Assert.True((await services.GetRequiredService<IYearEndService>().PerformYearEnd(closing.StartYear, closing.EndYear)).Success);
+        await db.SwitchActiveYear(closing.EndYear, closing.EndYear + 1);
+        var newYearSale = await SellAsync(new DateTime(closing.EndYear, 4, 2), 2);
+        Assert.Equal($"{closing.EndYear % 100:D2}SA00001", newYearSale.InvoiceNo);
+
+        // The year combo: the closed year is made active, then its stock recalculated.
+        await db.SwitchActiveYear(closing.StartYear, closing.EndYear);
+        await services.GetRequiredService<IStockEngine>().RecalculateAllStock(null);
+        var batch = await EntryJobsTests.BatchAsync(product, "YS1");
+        Assert.Equal((0m, 50m, 8m, 42m), (batch.OpeningQty, batch.ReceivedQty, batch.DespatchedQty, batch.ClosingQty));
+    });
+
+    /// <summary>
+    /// Bootstraps a database of its own, starts App's container on it and signs in, then runs the test with the
+    /// active (closing) year; the shared database's connection and services are put back and the database dropped.
+    /// </summary>
+    private async Task OnOwnDatabaseAsync(Func<IServiceProvider, FinancialYearInfo, Task> test)
     {
         var sharedServices = _shared.Services;
         var previousConnection = Environment.GetEnvironmentVariable(ConnectionVariable);
@@ -46,53 +142,7 @@ public sealed class YearEndJobsTests
             await BootstrappedDatabase.BootstrapAsync();
             var services = JobServices.Start();
             await JobServices.SignInAsync(services);
-            var db = services.GetRequiredService<IDatabaseManager>();
-            var closing = db.GetAvailableYears().Single(y => y.IsActive);
-
-            // A purchase of 10 and a sale of 4 in the closing year.
-            var engine = services.GetRequiredService<ITransactionEngine>();
-            var (customer, supplier, product) = await EntryJobsTests.CreateMastersAsync("YE");
-            var today = DateTime.Today;
-            var purchase = await engine.SavePurchaseInvoice(new PurchaseInvoiceDto
-            {
-                InvoiceDate = today, PartyId = supplier, PartyBillNo = "SUP-YE", PartyBillDate = today,
-                Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
-                    Qty = 10, Rate = 50, GSTRate = 12, Mrp = 100, SaleRate1 = 80 }],
-            });
-            var sale = await engine.SaveSalesInvoice(new SalesInvoiceDto
-            {
-                InvoiceDate = today, PartyId = customer,
-                Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
-                    Qty = 4, Rate = 80, GSTRate = 12, Mrp = 100 }],
-            });
-
-            // Year-End Process: Start hands the active year's bounds to the service, then Switch to new year.
-            var result = await services.GetRequiredService<IYearEndService>().PerformYearEnd(closing.StartYear, closing.EndYear);
-            Assert.True(result.Success, result.ErrorMessage);
-            await db.SwitchActiveYear(closing.EndYear, closing.EndYear + 1);
-
-            int newYearId;
-            await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-            {
-                var years = await master.FinancialYears.AsNoTracking().ToListAsync();
-                var next = Assert.Single(years, y => y.StartYear == closing.EndYear && y.EndYear == closing.EndYear + 1);
-                Assert.True(next.IsActive);
-                Assert.Equal(new DateTime(closing.EndYear, 4, 1), next.StartDate);
-                var old = Assert.Single(years, y => y.Id == closing.FinancialYearId);
-                Assert.True(old.IsReadOnly);
-                Assert.False(old.IsActive);
-                newYearId = next.Id;
-            }
-            Assert.Equal(newYearId, db.ActiveFinancialYearId);
-
-            var batch = await EntryJobsTests.BatchAsync(product, "YE1");
-            Assert.Equal((6m, 0m, 0m, 6m), (batch.OpeningQty, batch.ReceivedQty, batch.DespatchedQty, batch.ClosingQty));
-            await using var year = db.GetYearContext(closing.EndYear, closing.EndYear + 1);
-            Assert.Equal(6m, (await year.ProductOpeningStocks.SingleAsync(s => s.ProductId == product)).TotalPrimaryQty);
-            var openings = await year.LedgerOpeningBalances.AsNoTracking().Where(b => b.PartyId == customer || b.PartyId == supplier).ToListAsync();
-            Assert.Contains(openings, b => b.PartyId == customer && b.IsDebit && b.OpeningAmount == sale.NetTotal);
-            Assert.Contains(openings, b => b.PartyId == supplier && !b.IsDebit && b.OpeningAmount == purchase.NetTotal);
-            Assert.All(openings, b => Assert.Equal(newYearId, b.FinancialYearId));
+            await test(services, services.GetRequiredService<IDatabaseManager>().GetAvailableYears().Single(y => y.IsActive));
         }
         finally
         {

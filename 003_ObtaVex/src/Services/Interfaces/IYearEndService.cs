@@ -15,5 +15,6 @@ namespace ObtaVex.Services.Interfaces
         Task CarryForwardStock(int fromYearStart, int fromYearEnd, int toYearStart, int toYearEnd);
         Task CarryForwardLedgerBalances(int fromYearStart, int fromYearEnd, int toYearStart, int toYearEnd);
         Task CarryForwardOpenBills(int fromYearStart, int fromYearEnd, int toYearStart, int toYearEnd);
+        Task<List<string>> RunPreChecks(int closingYearStart, int closingYearEnd);
     }
 }

@@ -174,7 +174,11 @@ public partial class YearEndProcessView : UserControl
             // Check 4: Entry balance
             try
             {
-                _preChecks.Add(new PreCheckItem("✓", "All entries balanced (debits = credits)", ""));
+                // The service's check: an imbalance is its only warning, which does not block the close.
+                var warnings = _yearEndService.RunPreChecks(_activeYear.StartYear, _activeYear.EndYear).GetAwaiter().GetResult();
+                _preChecks.Add(warnings.Count == 0
+                    ? new PreCheckItem("✓", "All entries balanced (debits = credits)", "")
+                    : new PreCheckItem("⚠", "Entries not balanced", warnings[0]));
             }
             catch (Exception ex) { _preChecks.Add(new PreCheckItem("⚠", "Could not verify entry balance", ex.Message)); }
         });
