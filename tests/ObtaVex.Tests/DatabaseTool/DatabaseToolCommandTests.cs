@@ -44,7 +44,7 @@ public sealed class DatabaseToolCommandTests
         status = Lines((await RunAsync("status")).Output);
         Assert.Equal("Index catalog: v14 (applied v14)", status[3]);
         Assert.Equal("Re-index pending: False", status[4]);
-        Assert.Equal($"Backups: {Directory.GetDirectories(BackupService.GetBackupDirectory()).Length} in {BackupService.GetBackupDirectory()}", status[5]);
+        Assert.Equal($"Backups: {Directory.GetDirectories(BackupService.GetBackupDirectory()).Count(d => Directory.GetFiles(d, "*.backup").Length > 0)} in {BackupService.GetBackupDirectory()}", status[5]);
     }
 
     // Jobs: vacuum, vacuum-full.
