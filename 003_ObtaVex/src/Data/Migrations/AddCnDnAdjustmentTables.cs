@@ -7,6 +7,7 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace ObtaVex.Data.Migrations
 {
+    /// <inheritdoc />
     [DbContext(typeof(YearDbContext))]
     [Migration("20260625105530_AddCnDnAdjustmentTables")]
     public partial class AddCnDnAdjustmentTables : Migration
