@@ -114,11 +114,7 @@ namespace ObtaVex.Services
 
             foreach (var pi in purchaseInvoices)
             {
-                partyLookup.TryGetValue(pi.PartyId, out var party);
-                // Unlike sales, a purchase party without a GSTIN is always treated as intra-state.
-                // There is no fallback to state ids here.
-                bool isInterState = party != null && !string.IsNullOrWhiteSpace(party.GSTIN)
-                                    && IsInterStateTransaction(party.GSTIN, firmGstin);
+                bool isInterState = InwardInterState(pi.PartyId);
 
                 var itemsGst = pi.Items?.Sum(i => i.GSTAmount) ?? 0;
                 // Freight levy GST adds to ITC.
@@ -173,12 +169,8 @@ namespace ObtaVex.Services
                 AccumulateItc(v.PartyId, v.TotalGSTAmount, 1m);
                 if (!v.IsRCM) continue;
                 rcmTaxable += v.SubTotal;
-                partyLookup.TryGetValue(v.PartyId, out var party);
-                bool inter = party != null && !string.IsNullOrWhiteSpace(party.GSTIN)
-                             && IsInterStateTransaction(party.GSTIN, firmGstin);
-                // Reverse-charge tax follows the same GSTIN rule as purchases. Without a GSTIN it
-                // is always split into central and state tax.
-                if (inter) rcmIGST += v.TotalGSTAmount;
+                // Reverse-charge tax follows the same rule as purchases.
+                if (InwardInterState(v.PartyId)) rcmIGST += v.TotalGSTAmount;
                 else { rcmCGST += v.TotalGSTAmount / 2; rcmSGST += v.TotalGSTAmount / 2; }
             }
 
@@ -233,15 +225,21 @@ namespace ObtaVex.Services
                 else { cgst += sign * gst / 2; sgst += sign * gst / 2; }
             }
 
-            // One inward note's GST into ITC, split the way purchases are: without a GSTIN it is
-            // intra-state.
+            // One inward note's GST into ITC, split the way purchases are.
             void AccumulateItc(int partyId, decimal gst, decimal sign)
             {
-                partyLookup.TryGetValue(partyId, out var party);
-                bool isInterState = party != null && !string.IsNullOrWhiteSpace(party.GSTIN)
-                                    && IsInterStateTransaction(party.GSTIN, firmGstin);
-                if (isInterState) itcIGST += sign * gst;
+                if (InwardInterState(partyId)) itcIGST += sign * gst;
                 else { itcCGST += sign * gst / 2; itcSGST += sign * gst / 2; }
+            }
+
+            // Inward documents are split the way sales are, as the books post them: a party
+            // without a GSTIN is inter-state only when its state differs from the firm's.
+            bool InwardInterState(int partyId)
+            {
+                partyLookup.TryGetValue(partyId, out var party);
+                return party == null || string.IsNullOrWhiteSpace(party.GSTIN)
+                    ? party?.StateId.HasValue == true && firmStateId.HasValue && party.StateId.Value != firmStateId.Value
+                    : IsInterStateTransaction(party.GSTIN, firmGstin);
             }
         }
     }

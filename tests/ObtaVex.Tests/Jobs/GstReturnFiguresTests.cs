@@ -136,16 +136,19 @@ public sealed class GstReturnFiguresTests
             .Where(n => n.NoteNo == note.NoteNo).Select(n => (n.GstRate, n.TaxableAmount, n.CGSTAmount, n.SGSTAmount)).OrderBy(n => n.GstRate));
     }
 
-    // Jobs: SalesInvoice, GSTR1 (HSN): a bill of 10 x 300 at 12 % to an unregistered Karnataka buyer is
-    // inter-state on the bill, on the sale screen, in the books (IGST 360) and in the HSN table (IGST 360).
+    // Jobs: SalesInvoice, GSTR1 (HSN), GSTR3B: a bill of 10 x 300 at 12 % to an unregistered Karnataka buyer is
+    // inter-state on the bill, on the sale screen, in the books (IGST 360) and in the HSN table (IGST 360);
+    // our purchase of 10 x 20 at 12 % from him is IGST 24 of GSTR-3B input tax credit.
     [Fact]
     public async Task UnregisteredOtherStateSale_IsIgstInBooksAndReturns()
     {
-        var (_, supplier, product) = await MastersAsync("GT7");
+        var (_, _, product) = await MastersAsync("GT7");
         var karnataka = await UnregisteredAsync("GT7K", "29", "Karnataka");
         decimal Igst(GSTR1Data d) => d.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 12).Sum(h => h.IGSTAmount);
         var before = Igst((await LoadAsync(GstReturnKind.Gstr1)).Gstr1!);
-        await PurchaseAsync(supplier, product, "SUP-GT7", 10, 20, 12);
+        var itcBefore = (await LoadAsync(GstReturnKind.Gstr3B)).Gstr3B!.InputTaxCredit.IGSTAmount;
+        await PurchaseAsync(karnataka, product, "SUP-GT7", 10, 20, 12);
+        Assert.Equal(24m, (await LoadAsync(GstReturnKind.Gstr3B)).Gstr3B!.InputTaxCredit.IGSTAmount - itcBefore);
         var bill = await SaleAsync(karnataka, product, (10, 300, 12));
         var igst = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.IgstAccount);
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
