@@ -27,9 +27,10 @@ public sealed class GstJobsTests
     public GstJobsTests(BootstrappedDatabase database) => _services = database.Services;
 
     // Jobs: GSTR1, GSTR2, GSTR3B, GSTR4Quarterly, GSTR4Annual, GSTR9 (books workspace of the saved sale and
-    // purchase, 23 at 40 = 920 taxable and GST 12% = 110.40; the books workpaper and the JSON exports; the
-    // official Excel exports fill the government templates under Config/GST/Templates, which are not
-    // shipped), GstComplianceCalendar (GSTR-1 due the 11th and GSTR-3B the 20th of the next month).
+    // purchase, 23 at 40 = 920 taxable and GST 12% = 55.20 + 55.20 under the supplier's GSTIN and bill number;
+    // the books workpaper and the JSON exports; the official Excel exports fill the government templates under
+    // Config/GST/Templates, which are not shipped), GstComplianceCalendar (GSTR-1 due the 11th and GSTR-3B the
+    // 20th of the next month).
     [Fact]
     public async Task GstReturns_CarryTheSavedSaleAndPurchase_AndExport()
     {
@@ -41,6 +42,7 @@ public sealed class GstJobsTests
             var (from, to) = GstReturnPeriod.Resolve(year.StartYear, mode, index);
             return new GstReturnRequest(kind, year.FinancialYearId, year.StartYear, from, to);
         }
+        var bought = (SupplierGstin, 920m, 55.2m, 55.2m);
         var outwardBefore = (await before.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex))).Gstr3B!.OutwardTaxableSupplies.TaxableValue;
         var d = await SaveRegisteredDocumentsAsync("GR");
         var source = GstReturnWorkspaceSource.Create();
@@ -50,17 +52,17 @@ public sealed class GstJobsTests
         Assert.True(Holds(gstr1, d.InvoiceNo), "GSTR-1 lacks the saved B2B invoice");
         Assert.Contains(gstr1.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo && r.GSTIN == CustomerGstin && r.InvoiceValue == 392m);
         var gstr2 = await source.Load(Request(GstReturnKind.Gstr2, GstReturnPeriodMode.Monthly, monthIndex));
-        Assert.Equal((920m, 110.40m), Purchase(gstr2, d.PurchaseNo));
+        Assert.Equal(bought, Purchase(gstr2, d.PurchaseNo));
         var gstr3b = await source.Load(Request(GstReturnKind.Gstr3B, GstReturnPeriodMode.Monthly, monthIndex));
         Assert.True(Holds(gstr3b, d.Supplier), "GSTR-3B supplier purchases lack the saved purchase");
         Assert.Equal(outwardBefore + 280m, gstr3b.Gstr3B!.OutwardTaxableSupplies.TaxableValue); // sale 350 less the return 70
         var quarterly = await source.Load(Request(GstReturnKind.Gstr4Quarterly, GstReturnPeriodMode.Quarterly, monthIndex / 3));
-        Assert.Equal((920m, 110.40m), Purchase(quarterly, d.PurchaseNo));
+        Assert.Equal(bought, Purchase(quarterly, d.PurchaseNo));
         var gstr9 = await source.Load(Request(GstReturnKind.Gstr9, GstReturnPeriodMode.Annual, 0));
-        Assert.Equal((920m, 110.40m), Purchase(gstr9, d.PurchaseNo));
+        Assert.Equal(bought, Purchase(gstr9, d.PurchaseNo));
         Assert.Contains(gstr9.Gstr1!.B2B, r => r.InvoiceNo == d.InvoiceNo);
         var gstr4 = await source.Load(Request(GstReturnKind.Gstr4Annual, GstReturnPeriodMode.Annual, 0));
-        Assert.Equal((920m, 110.40m), Purchase(gstr4, d.PurchaseNo));
+        Assert.Equal(bought, Purchase(gstr4, d.PurchaseNo));
 
         var dir = Directory.CreateTempSubdirectory("gst-jobs-").FullName;
         try
@@ -216,10 +218,10 @@ public sealed class GstJobsTests
         return new Registered(d.InvoiceNo, d.InvoiceId, d.Supplier, purchase.PartyBillNo!, purchase.NetTotal);
     }
 
-    /// <summary>The taxable value and CGST + SGST of the purchase row with the supplier's bill number.</summary>
-    private static (decimal, decimal) Purchase(GstReturnWorkspace workspace, string billNo) => workspace.Sections
+    /// <summary>The supplier GSTIN, taxable value, CGST and SGST of the purchase row with the supplier's bill number.</summary>
+    private static (string, decimal, decimal, decimal) Purchase(GstReturnWorkspace workspace, string billNo) => workspace.Sections
         .SelectMany(s => s.Table.Rows.Cast<DataRow>()).Where(r => r.Table.Columns.Contains("CgstPaid") && r["InvoiceNo"] as string == billNo)
-        .Select(r => ((decimal)r["TaxableValue"], (decimal)r["CgstPaid"] + (decimal)r["SgstPaid"])).Single();
+        .Select(r => ((string)r["SupplierGstin"], (decimal)r["TaxableValue"], (decimal)r["CgstPaid"], (decimal)r["SgstPaid"])).Single();
 
     /// <summary>Any cell of any section of the return's workspace shows the text.</summary>
     private static bool Holds(GstReturnWorkspace workspace, string text) =>

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,8 +16,8 @@ using IReportEngine = ObtaVex.Services.Interfaces.IReportEngine;
 namespace ObtaVex.Tests.Jobs;
 
 /// <summary>
-/// The figures of the GST return screen (GstReturnWorkspaceSource) and of the trade, register and
-/// profit reports over bills saved through ITransactionEngine, asked for exactly. Month totals are
+/// The figures of the GST return screen (GstReturnWorkspaceSource) and of the trade, profit and balance
+/// confirmation reports over bills saved through ITransactionEngine, asked for exactly. Month totals are
 /// read as the change the test's own bills make, since other tests bill in the same month.
 /// </summary>
 [Collection("PostgreSQL")]
@@ -35,9 +34,9 @@ public sealed class GstReturnFiguresTests
         _engine = _services.GetRequiredService<ITransactionEngine>();
     }
 
-    // GSTR-3B and GSTR-2 on the screen: a sale of 380 taxable adds 380 to 3.1(a) and a purchase of
-    // 920 (GST 110.40) adds 55.20 + 55.20 input tax; the purchase is listed under the supplier's
-    // GSTIN and bill number. GSTR-2 does not list our own sales return.
+    // Jobs: GSTR3B, GSTR2: a local sale of 4 x 95 at 12 % adds 380 taxable and 22.80 + 22.80 central and
+    // state tax to 3.1(a) and a purchase of 920 (GST 110.40) adds 55.20 + 55.20 input tax (its GSTR-2 row
+    // is GstJobsTests'). GSTR-2 does not list our own sales return.
     [Fact]
     public async Task Gstr3BAndGstr2_OnTheScreen_CarryTheSavedBills()
     {
@@ -46,12 +45,10 @@ public sealed class GstReturnFiguresTests
         await PurchaseAsync(supplier, product, "SUP-GT3", 23, 40, 12);
         await SaleAsync(customer, product, (4, 95, 12));
         var after = (await LoadAsync(GstReturnKind.Gstr3B)).Gstr3B!;
-        Assert.Equal(380m, after.OutwardTaxableSupplies.TaxableValue - before.OutwardTaxableSupplies.TaxableValue);
+        decimal Outward(Func<GSTR3BSupplyDetail, decimal> figure) => figure(after.OutwardTaxableSupplies) - figure(before.OutwardTaxableSupplies);
+        Assert.Equal((380m, 22.8m, 22.8m), (Outward(s => s.TaxableValue), Outward(s => s.CentralTax), Outward(s => s.StateTax)));
         Assert.Equal(55.2m, after.InputTaxCredit.CGSTAmount - before.InputTaxCredit.CGSTAmount);
         Assert.Equal(55.2m, after.InputTaxCredit.SGSTAmount - before.InputTaxCredit.SGSTAmount);
-
-        var row = Assert.Single((await LoadAsync(GstReturnKind.Gstr2)).Gstr2!.B2B, r => r.InvoiceNo == "SUP-GT3");
-        Assert.Equal((SupplierGstin, 920m, 55.2m, 55.2m), (row.SupplierGstin, row.TaxableValue, row.CgstPaid, row.SgstPaid));
 
         var salesReturn = await _engine.SaveSalesReturn(new SalesReturnDto
         {
@@ -217,17 +214,6 @@ public sealed class GstReturnFiguresTests
             Field(trade, party, d.Customer, "Total • " + TradeLabels.Measure(TradeMeasure.NetAmount))));
     }
 
-    // Jobs: InvoiceDetailRegister: the sales return line of 1 x 70 + GST 8.40 shows -70 and -78.40.
-    [Fact]
-    public async Task InvoiceDetailRegister_ShowsTheSalesReturnLine()
-    {
-        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "GI");
-        await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
-        var noteNo = await year.CreditNotes.Where(n => n.PartyId == d.CustomerId).Select(n => n.NoteNo).SingleAsync();
-        var rows = await RunAsync("InvoiceDetailRegister", _ => { });
-        Assert.Equal((-70m, -78.4m), (Field(rows, "DocumentNo", noteNo, "SubTotal"), Field(rows, "DocumentNo", noteNo, "NetTotal")));
-    }
-
     // Jobs: BillWiseProfit on a retail bill (tax-inclusive rate 112 at 12 %, cost 40): sale 100, profit 60.
     [Fact]
     public async Task BillWiseProfit_OfARetailBill_LeavesGstOut()
@@ -328,31 +314,18 @@ public sealed class GstReturnFiguresTests
         return options;
     }
 
-    /// <summary>A report key run by ReportCatalogService.RunWithOptions, as ReportFamiliesJobsTests runs it.</summary>
-    private async Task<IList> RunAsync(string key, Action<ReportRunOptions> adjust) =>
-        (await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), Options(key, adjust), _services)).Items;
-
-    /// <summary>One figure of the single row whose <paramref name="column"/> reads <paramref name="value"/>.</summary>
-    private static decimal Field(IList rows, string column, string value, string field)
-    {
-        static object? Get(object row, string name) => row is DataRowView view ? view[name] : row.GetType().GetProperty(name)!.GetValue(row);
-        return Convert.ToDecimal(Get(Assert.Single(rows.Cast<object>(), r => Get(r, column)?.ToString() == value), field));
-    }
-
-    /// <summary>A report key as the scheduled e-mail and WhatsApp jobs run it (ReportCatalogService.RunWithOptions).</summary>
-    private async Task<ReportScreenResult> ScheduledAsync(string key, Action<ReportRunOptions> adjust) =>
+    /// <summary>
+    /// A report key run by ReportCatalogService.RunWithOptions, as the report screen and the scheduled e-mail
+    /// and WhatsApp jobs run it (and ReportFamiliesJobsTests).
+    /// </summary>
+    private async Task<ReportScreenResult> RunAsync(string key, Action<ReportRunOptions> adjust) =>
         await ReportCatalogService.RunWithOptions(key, _services.GetRequiredService<IReportEngine>(), Options(key, adjust), _services);
 
-    // Jobs: SupplierOutstanding as the scheduled e-mail/WhatsApp sends it: the supplier's bill of
-    // 10 x 50 + 12 % = 560 pending, not the customers' bills.
-    [Fact]
-    public async Task SupplierOutstanding_Scheduled_ListsTheSuppliersBills()
+    /// <summary>One figure of the single row whose <paramref name="column"/> reads <paramref name="value"/>.</summary>
+    private static decimal Field(ReportScreenResult result, string column, string value, string field)
     {
-        var (customer, supplier, product) = await MastersAsync("GS5");
-        var purchase = await PurchaseAsync(supplier, product, "SUP-GS5", 10, 50, 12);
-        await SaleAsync(customer, product, (2, 100, 12));
-        var rows = (await ScheduledAsync("SupplierOutstanding", _ => { })).Items;
-        Assert.Equal(560m, Field(rows, "BillNo", purchase.InvoiceNo, "OutstandingAmount"));
+        static object? Get(object row, string name) => row is DataRowView view ? view[name] : row.GetType().GetProperty(name)!.GetValue(row);
+        return Convert.ToDecimal(Get(Assert.Single(result.Items.Cast<object>(), r => Get(r, column)?.ToString() == value), field));
     }
 
     // Jobs: PartyConfirmation: a supplier's purchase of 7 x 28 without GST leaves 196.00 to his credit.
@@ -361,19 +334,7 @@ public sealed class GstReturnFiguresTests
     {
         var (_, supplier, product) = await MastersAsync("GS6");
         await PurchaseAsync(supplier, product, "SUP-GS6", 7, 28, 0);
-        var result = await ScheduledAsync("PartyConfirmation", o => o.Filter.PartyId = supplier);
+        var result = await RunAsync("PartyConfirmation", o => o.Filter.PartyId = supplier);
         Assert.Contains(result.Summary, l => l.Text == "Balance: ₹ 196.00 Cr");
-    }
-
-    // Jobs: SalesRegister, InvoiceDetailRegister: the customer's sale of 392 less the return of 78.40 totals 313.60.
-    [Fact]
-    public async Task SalesRegisters_TakeTheReturnOffTheTotal()
-    {
-        var d = await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "GS8");
-        foreach (var key in new[] { "SalesRegister", "InvoiceDetailRegister" })
-        {
-            var rows = (await ScheduledAsync(key, o => o.Filter.PartyId = d.CustomerId)).Items.Cast<ReportDisplayRow>();
-            Assert.Equal(313.6m, rows.Where(r => r.RowKind == ReportRowKind.Data).Sum(r => r.NetTotal));
-        }
     }
 }

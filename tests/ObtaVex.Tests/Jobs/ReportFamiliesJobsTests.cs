@@ -35,7 +35,8 @@ public sealed class ReportFamiliesJobsTests
     // ProductWiseSales, CompanyWiseSales, CompanyItemPartySales, CompanyPartyItemSales, PartyItemSales,
     // ItemPartySales, AreaWiseSales, SalesmanWiseSales, SalesmanPerformance, TopParties, TopProducts,
     // MonthlySalesComparison, DailySalesSummary, DailySalesReturnSummary, DailyItemSaleStockSummary,
-    // MonthwiseStatement, DynamicTradeReport (sale 5 x 70 + 12 % = 392, return 1 = 78.40, quotation 3 = 235.20),
+    // MonthwiseStatement, DynamicTradeReport (sale 5 x 70 + 12 % = 392, return 1 = 78.40, quotation 3 = 235.20;
+    // the Sales and Invoice Detail Registers take the return off: -70 taxable, -78.40 net),
     // and the report screens' Excel export (ReportFormattedExportService).
     [Fact]
     public async Task SalesSideReports_ShowTheSavedSaleReturnAndQuotation()
@@ -46,7 +47,10 @@ public sealed class ReportFamiliesJobsTests
         var d = await SaveDocumentsAsync(_services, "RS");
 
         await CheckAsync("SalesRegister", d.InvoiceNo, "NetTotal", 392m);
+        await CheckAsync("SalesRegister", d.Customer, "NetTotal", -78.4m);
         await CheckAsync("InvoiceDetailRegister", d.InvoiceNo, "Qty", 5m);
+        await CheckAsync("InvoiceDetailRegister", d.Customer, "SubTotal", -70m);
+        await CheckAsync("InvoiceDetailRegister", d.Customer, "NetTotal", -78.4m);
         await CheckAsync("SalesReturnRegister", d.Customer, "NetTotal", 78.4m);
         await CheckAsync("QuotationRegister", d.Customer, "NetTotal", 235.2m);
         await CheckAsync("PartyWiseSales", d.Customer, "TotalNet", 392m);
@@ -63,9 +67,9 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("DailyItemSaleStockSummary", d.Product, "SaleQty", 5m);
         await CheckAsync("MonthwiseStatement", d.Customer, "Total Qty", 5m);
         await CheckAsync("DynamicTrade", d.Customer, "Total • Qty", 5m, o => ObtaVex.Views.Reports.DynamicTradeLayouts.Apply("Party-wise", o.DynamicTrade ??= new DynamicTradeReportOptions()));
-        await CheckChangeAsync("MonthlySalesComparison", monthly, 392m);
-        await CheckChangeAsync("DailySalesSummary", daily, 392m);
-        await CheckChangeAsync("DailySalesReturnSummary", dailyReturn, 78.4m);
+        await CheckChangeAsync("MonthlySalesComparison", monthly, "CurrentYearAmount", 392m);
+        await CheckChangeAsync("DailySalesSummary", daily, "TotalAmount", 392m);
+        await CheckChangeAsync("DailySalesReturnSummary", dailyReturn, "TotalAmount", 78.4m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
 
         // Export (Excel), as ModernReportView.Export_Click hands the grid rows to the formatted export.
@@ -105,15 +109,15 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("DueDatePayable", d.Supplier, "Amount", 1030m);
         await CheckAsync("RateComparison", d.Supplier, "Rate", 40m, o => o.Filter.ProductId = d.ProductId);
         await CheckAsync("SupplierOutstanding", d.Supplier, "OutstandingAmount", 1030m);
-        await CheckChangeAsync("DailyPurchaseSummary", daily, 1030m);
-        await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, 89.6m);
+        await CheckChangeAsync("DailyPurchaseSummary", daily, "TotalAmount", 1030m);
+        await CheckChangeAsync("DailyPurchaseReturnSummary", dailyReturn, "TotalAmount", 89.6m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
-    // Jobs: StockSummary, StockValuation (17 at cost 40 = 680), BatchWiseStock, NearExpiry, ExpiredStock, StockSalesStatement,
-    // StockMovement, StockLedger (both IReportEngine.GenerateStockMovement), SlowFastMoving, ProductStatus,
-    // MinStockAlert (minimum 50 against 17 in stock), NonMovingStock (an item bought, never sold: 4),
-    // NegativeStock (6 of that item's 4 then sold: -2)
+    // Jobs: StockSummary, StockValuation (Value at NPR, as the closing stock line opens it: 17 x 40 = 680), BatchWiseStock,
+    // NearExpiry, ExpiredStock, StockSalesStatement, StockMovement, StockLedger (both IReportEngine.GenerateStockMovement),
+    // SlowFastMoving, ProductStatus, MinStockAlert (minimum 50 against 17 in stock), NonMovingStock (an item bought,
+    // never sold: 4), NegativeStock (6 of that item's 4 then sold: -2)
     // (batch 1: 20 in, 5 out, 1 back, 2 returned = 14; batch 2 of 3 expires in 5 days).
     [Fact]
     public async Task StockAndExpiryReports_ShowTheSavedBatches()
@@ -121,7 +125,7 @@ public sealed class ReportFamiliesJobsTests
         var d = await SaveDocumentsAsync(_services, "RK");
 
         await CheckAsync("StockSummary", d.Product, "ClosingQty", 17m);
-        await CheckAsync("StockValuation", d.Product, "CostValue", 680m);
+        await CheckAsync("StockValuation", d.Product, "StockValue", 680m, o => o.StockValueBasis = ReportValuationBasis.Npr);
         await CheckAsync("BatchStockDetail", d.Batch, "ClosingQty", 14m);
         await CheckAsync("NearExpiry", d.ExpiringBatch, "Quantity", 3m);
         await CheckAsync("ExpiredStock", d.ExpiringBatch, "Quantity", 3m);
@@ -149,7 +153,7 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("NegativeStock", "Item RN", "Quantity", -2m);
         var product = await new ProductStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<ISalesEntryDataBridge>()).LoadSnapshotAsync(d.ProductId);
-        CheckObject("ProductStatus", product, 17m);
+        CheckObject("ProductStatus", product, "ClosingQty", 17m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
@@ -179,13 +183,13 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("BillPendingReceivable", d.InvoiceNo, "OutstandingAmount", 392m);
         var party = await new PartyStatusService(_services.GetRequiredService<IDatabaseManager>(),
             _services.GetRequiredService<IDocumentConversionService>()).LoadSnapshotAsync(d.CustomerId);
-        CheckObject("PartyStatus", party, 213.6m);
-        await CheckChangeAsync("TradingAccount", trading, 350m);
-        await CheckChangeAsync("ProfitLoss", profitLoss, 120.4m);
-        await CheckChangeAsync("CashBankBook", cash, 100m);
-        await CheckChangeAsync("DailyReceiptSummary", receipts, 100m);
-        await CheckChangeAsync("DailyPaymentSummary", payments, 60m);
-        await CheckChangeAsync("DailyTransactionSummary", transactions, 392m);
+        CheckObject("PartyStatus", party, "ClosingBalance", 213.6m);
+        await CheckChangeAsync("TradingAccount", trading, "RightAmount", 350m);
+        await CheckChangeAsync("ProfitLoss", profitLoss, "LeftAmount", 120.4m);
+        await CheckChangeAsync("CashBankBook", cash, "ReceiptAmount", 100m);
+        await CheckChangeAsync("DailyReceiptSummary", receipts, "TotalAmount", 100m);
+        await CheckChangeAsync("DailyPaymentSummary", payments, "TotalAmount", 60m);
+        await CheckChangeAsync("DailyTransactionSummary", transactions, "TotalAmount", 392m);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
@@ -269,9 +273,9 @@ public sealed class ReportFamiliesJobsTests
         await CheckAsync("PurchaseYearComparison", d.Supplier, "Change Amt", 940.4m, Compare);
         await CheckAsync("StockYearComparison", d.Product, "Change Qty", 17m, Compare);
         await CheckAsync("BalanceSheetYearComparison", d.Customer, "Change Amt", 213.6m, Compare);
-        await CheckChangeAsync("ProfitLossYearComparison", profitLoss, 120.4m, CompareWithStock);
+        await CheckChangeAsync("ProfitLossYearComparison", profitLoss, "Change Amt", 120.4m, CompareWithStock);
         await CheckAsync("OutstandingYearComparison", d.Customer, "Change Amt", 392m, Compare);
-        await CheckChangeAsync("AccountHeadYearComparison", heads, 213.6m, Compare);
+        await CheckChangeAsync("AccountHeadYearComparison", heads, "Change Amt", 213.6m, Compare);
         Assert.True(_failures.Count == 0, string.Join("\n", _failures));
     }
 
@@ -401,7 +405,7 @@ public sealed class ReportFamiliesJobsTests
         {
             var rows = (await RunReportAsync(key, adjust)).Cast<object>().Select(Flatten).ToList();
             var named = rows.Where(r => r.Values.OfType<string>().Any(s => s.Contains(needle))).ToList();
-            if (!named.Any(r => value is null || r.Any(f => f.Key.TrimStart('.') == column && f.Value is decimal v && v == value)))
+            if (!named.Any(r => value is null || Figure(r, column!) == value))
                 _failures.Add($"{key}: no row naming '{needle}' with {column} {value}; {rows.Count} rows, named: "
                     + string.Join(" | ", (named.Count > 0 ? named : rows).Take(3).Select(Show)));
         }
@@ -411,10 +415,10 @@ public sealed class ReportFamiliesJobsTests
         }
     }
 
-    private void CheckObject(string job, object? status, decimal value)
+    private void CheckObject(string job, object? status, string field, decimal value)
     {
-        if (status is null || !Flatten(status).Values.OfType<decimal>().Contains(value))
-            _failures.Add($"{job}: no {value} in {(status is null ? "null" : Show(Flatten(status)))}");
+        if (status is null || Figure(Flatten(status), field) != value)
+            _failures.Add($"{job}: no {field} {value} in {(status is null ? "null" : Show(Flatten(status)))}");
     }
 
     private async Task<List<Dictionary<string, object?>>> SnapshotAsync(string key, Action<ReportRunOptions>? adjust = null)
@@ -430,17 +434,19 @@ public sealed class ReportFamiliesJobsTests
         }
     }
 
-    /// <summary>Some figure of the report must have grown by <paramref name="change"/> since the snapshot.</summary>
-    private async Task CheckChangeAsync(string key, List<Dictionary<string, object?>> before, decimal change,
+    /// <summary>The report's <paramref name="column"/> must have grown by <paramref name="change"/> in some row since the snapshot.</summary>
+    private async Task CheckChangeAsync(string key, List<Dictionary<string, object?>> before, string column, decimal change,
         Action<ReportRunOptions>? adjust = null)
     {
         var after = await SnapshotAsync(key, adjust);
-        var changes = after.SelectMany((row, i) => row.Where(f => f.Value is decimal)
-            .Select(f => (decimal)f.Value! - (i < before.Count && before[i].TryGetValue(f.Key, out var b) && b is decimal old ? old : 0m)))
-            .ToList();
+        var changes = after.Select((row, i) => (Figure(row, column) ?? 0m) - (i < before.Count ? Figure(before[i], column) ?? 0m : 0m)).ToList();
         if (!changes.Contains(change))
-            _failures.Add($"{key}: no figure grew by {change}; changes: {string.Join(",", changes.Where(c => c != 0).Distinct().Take(12))}");
+            _failures.Add($"{key}: no {column} grew by {change}; changes: {string.Join(",", changes.Where(c => c != 0).Distinct().Take(12))}");
     }
+
+    /// <summary>The figure a flattened row holds in <paramref name="column"/> (its path without the leading dot).</summary>
+    private static decimal? Figure(Dictionary<string, object?> row, string column) =>
+        row.FirstOrDefault(f => f.Key.TrimStart('.') == column).Value as decimal?;
 
     private static readonly JsonSerializerOptions Json = new()
         { ReferenceHandler = ReferenceHandler.IgnoreCycles, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
