@@ -155,7 +155,10 @@ internal sealed class WhiteBooksProviderAgent
 
             if (isEWay) invoice.EWayBillAttemptCount++;
             else invoice.EInvoiceAttemptCount++;
-            string? json;
+            // An IRN generated with EwbDtls already brought this row's bill onto the invoice (Completed),
+            // so the row is completed with that bill and nothing is sent.
+            var recorded = item.Operation == EWayByIrn && !string.IsNullOrWhiteSpace(invoice.EwayBillNo) && invoice.EwayBillStatus == "Completed";
+            string? json = null;
             if (isCancel || isEWay && item.Operation is not (EWayGenerate or EWayByIrn))
             {
                 json = string.IsNullOrWhiteSpace(item.RequestJson) ? null : item.RequestJson;
@@ -164,7 +167,7 @@ internal sealed class WhiteBooksProviderAgent
                     Fail(item, invoice, "validation", $"Queued {item.Operation} work #{item.Id} carries no request JSON.", true);
                 }
             }
-            else
+            else if (!recorded)
             {
                 bool valid;
                 IReadOnlyList<string> errors;
@@ -179,7 +182,7 @@ internal sealed class WhiteBooksProviderAgent
                 }
             }
 
-            if (json == null)
+            if (json == null && !recorded)
             {
                 failed++;
                 await year.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -187,7 +190,7 @@ internal sealed class WhiteBooksProviderAgent
             }
 
             var path = isEWay ? EWayPaths[item.Operation](profile) : isCancel ? profile.EInvoiceCancelIrnPath : profile.EInvoiceGenerateIrnPath;
-            var result = await SendAsync(http, HttpMethod.Post, baseUrl + path, isEWay && item.Operation != EWayByIrn ? ewayHeaders : headers, json, cancellationToken)
+            var result = recorded ? new WhiteBooksApiResult(true, false, HttpStatusCode.OK, null, null, null) : await SendAsync(http, HttpMethod.Post, baseUrl + path, isEWay && item.Operation != EWayByIrn ? ewayHeaders : headers, json, cancellationToken)
                 .ConfigureAwait(false);
             if (result.IsSuccess)
             {
