@@ -162,7 +162,8 @@ public sealed class DatabaseToolCommandTests
         Assert.Contains("--path", ex.Message);
     }
 
-    // Jobs: backup, verify-backup, restore (the row changed after the backup is back as backed up).
+    // Jobs: backup, verify-backup, restore (the row changed after the backup is back as backed up, and a
+    // pre-restore copy of the current database is kept).
     [Fact]
     public async Task BackupVerifyRestore_BringsBackTheRowAsBackedUp()
     {
@@ -178,22 +179,26 @@ public sealed class DatabaseToolCommandTests
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
             await master.Parties.Where(p => p.Id == customer).ExecuteUpdateAsync(s => s.SetProperty(p => p.Name, "Changed DT1"));
         Assert.Equal(0, (await RunAsync("restore", "--path", folder)).Code);
+        Assert.StartsWith("pre_restore_", BackupService.ListBackupInfos()[0].FileName);
 
         NpgsqlConnection.ClearAllPools();
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
             Assert.Equal("Customer DT1", (await master.Parties.AsNoTracking().SingleAsync(p => p.Id == customer)).Name);
     }
 
-    // Jobs: export-sql (the plain SQL file creates the master and transaction tables).
+    // Jobs: export-sql (the plain SQL file creates the master and transaction tables and holds their rows).
     [Fact]
     public async Task ExportSql_WritesTheSchemasTables()
     {
+        var (customer, _, _) = await EntryJobsTests.CreateMastersAsync("DT8");
         var (code, output) = await RunAsync("export-sql");
         Assert.Equal(0, code);
 
         var sql = await File.ReadAllTextAsync(output.Split("Plain SQL export created: ")[1].Trim());
         Assert.Contains("CREATE TABLE master.\"Parties\"", sql);
         Assert.Contains("CREATE TABLE transactions.\"SalesInvoices\"", sql);
+        var parties = sql.Split("\nCOPY master.\"Parties\" ")[1].Split("\n\\.\n")[0];
+        Assert.Contains($"\n{customer}\tC-DT8\t\\N\tCustomer DT8\t", parties); // Id, Code, LegacyCode (null), Name
     }
 
     // Jobs: reindex, reindex-all.

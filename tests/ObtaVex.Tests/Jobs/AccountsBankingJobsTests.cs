@@ -15,7 +15,6 @@ namespace ObtaVex.Tests.Jobs;
 /// Accounts and banking (jobs.md, part 003): vouchers, notes, interest, cheques, deposit slips and
 /// reconciliation through the services their screens hand over to, with the ledger postings and
 /// cheque states read back.
-/// The plain cash ReceiptVoucher and PaymentVoucher saves are in EntryJobsTests.ReceiptAndPaymentVoucher_Save_PostBalancedLedgerEntries.
 /// </summary>
 [Collection("PostgreSQL")]
 public sealed class AccountsBankingJobsTests
@@ -33,9 +32,10 @@ public sealed class AccountsBankingJobsTests
 
     private int Bank => _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.BankAccount);
 
-    // Jobs: ReceiptVoucher (against the customer's pending bill: the bill's pending amount falls;
-    // delete: postings removed, the bill pending again), PaymentVoucher (by cheque: the leaf is
-    // recorded in the cheque register against the payment; delete: postings removed).
+    // Jobs: ReceiptVoucher (in cash against the customer's pending bill: party credited, cash debited,
+    // the bill's pending amount falls; delete: postings removed, the bill pending again), PaymentVoucher
+    // (by cheque: party debited, bank credited, the leaf recorded in the cheque register against the
+    // payment; delete: postings removed).
     [Fact]
     public async Task BillWiseReceiptAndChequePayment_SaveAndDelete()
     {
@@ -63,6 +63,10 @@ public sealed class AccountsBankingJobsTests
             BillAllocations = [new BillAllocationDto { BillNumber = invoice.InvoiceNo, BillDate = today, AllocatedAmount = 100 }],
         });
         Assert.Equal(invoice.NetTotal - 100, await PendingAsync());
+        var cash = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.CashAccount);
+        var receiptPostings = await EntryJobsTests.PostingsAsync(receipt.VoucherNo);
+        Assert.Equal((100m, 100m), (receiptPostings.Where(p => p.PartyId == customer).Sum(p => p.CreditAmount),
+            receiptPostings.Where(p => p.PartyId == cash).Sum(p => p.DebitAmount)));
         await _engine.DeleteReceiptVoucher(receipt.Id);
         Assert.Equal(invoice.NetTotal, await PendingAsync());
         Assert.Empty(await EntryJobsTests.PostingsAsync(receipt.VoucherNo));
@@ -74,7 +78,9 @@ public sealed class AccountsBankingJobsTests
             var leaf = await year.ChequeInstruments.AsNoTracking().SingleAsync(c => c.ChequeNo == "559001");
             Assert.Equal((ChequeDirection.Issued, (int?)payment.Id, 400m), (leaf.Direction, leaf.LinkedVoucherId, leaf.Amount));
         }
-        Assert.Equal(400m, (await EntryJobsTests.PostingsAsync(payment.VoucherNo)).Where(p => p.PartyId == Bank).Sum(p => p.CreditAmount));
+        var paymentPostings = await EntryJobsTests.PostingsAsync(payment.VoucherNo);
+        Assert.Equal((400m, 400m), (paymentPostings.Where(p => p.PartyId == supplier).Sum(p => p.DebitAmount),
+            paymentPostings.Where(p => p.PartyId == Bank).Sum(p => p.CreditAmount)));
         await _engine.DeletePaymentVoucher(payment.Id);
         Assert.Empty(await EntryJobsTests.PostingsAsync(payment.VoucherNo));
     }

@@ -4,6 +4,7 @@ using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
 using ObtaVex.Models.Enums;
+using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Tests.Data;
 using Xunit;
@@ -60,6 +61,9 @@ public sealed class EntryJobsTests
         var postings = await PostingsAsync(invoice.InvoiceNo);
         Assert.Equal(invoice.NetTotal, postings.Where(p => p.PartyId == customer).Sum(p => p.DebitAmount));
         Assert.Equal(postings.Sum(p => p.DebitAmount), postings.Sum(p => p.CreditAmount));
+        var ledgers = _services.GetRequiredService<ISystemLedgerAccountService>();
+        decimal Output(SystemLedgerRole role) => postings.Where(p => p.PartyId == ledgers.GetPartyId(role)).Sum(p => p.CreditAmount);
+        Assert.Equal((19.20m, 19.20m), (Output(SystemLedgerRole.CgstAccount), Output(SystemLedgerRole.SgstAccount))); // 4 x 80 = 320, GST 12 % 38.40 halved
 
         sale.Id = invoice.Id;
         sale.InvoiceNo = invoice.InvoiceNo;
@@ -169,26 +173,6 @@ public sealed class EntryJobsTests
             Assert.False(await year.SalesQuotations.AnyAsync(q => q.Id == quotation.Id));
             Assert.False(await year.SalesChallans.AnyAsync(c => c.Id == challan.Id));
         }
-    }
-
-    // Jobs: ReceiptVoucher (save: party credited, cash debited), PaymentVoucher (save: party debited).
-    [Fact]
-    public async Task ReceiptAndPaymentVoucher_Save_PostBalancedLedgerEntries()
-    {
-        await JobServices.SignInAsync(_services);
-        var (customer, supplier, _) = await CreateMastersAsync("E2");
-
-        var receipt = await _engine.SaveReceipt(new ReceiptDto
-            { VoucherDate = DateTime.Today, PartyId = customer, Amount = 250, Mode = PaymentMode.Cash });
-        var payment = await _engine.SavePayment(new PaymentDto
-            { VoucherDate = DateTime.Today, PartyId = supplier, Amount = 175, Mode = PaymentMode.Cash });
-
-        var receiptPostings = await PostingsAsync(receipt.VoucherNo);
-        Assert.Equal(250m, receiptPostings.Where(p => p.PartyId == customer).Sum(p => p.CreditAmount));
-        Assert.Equal(250m, receiptPostings.Where(p => p.PartyId != customer).Sum(p => p.DebitAmount));
-        var paymentPostings = await PostingsAsync(payment.VoucherNo);
-        Assert.Equal(175m, paymentPostings.Where(p => p.PartyId == supplier).Sum(p => p.DebitAmount));
-        Assert.Equal(175m, paymentPostings.Where(p => p.PartyId != supplier).Sum(p => p.CreditAmount));
     }
 
     // Jobs: SalesInvoice, ReceiptVoucher, JournalVoucher — a harmless mistake is refused and nothing is saved.

@@ -122,22 +122,25 @@ public sealed class InventoryPayrollJobsTests
     }
 
     // Jobs: Attendance (a month saved with one day absent and read back), Payroll (draft built from
-    // that attendance and the salary; a second payroll for the month is refused; posted as a salary
-    // journal and a bank payment; cancelled: both vouchers removed).
+    // that attendance and the salary; one joined mid-month is paid for the part of the month, the days
+    // without a Sunday being the divisor: April 2026, 13 of 26 days, 15,000 of 30,000; a second payroll
+    // for the month is refused; posted as a salary journal and a bank payment; cancelled: both vouchers
+    // removed).
     [Fact]
     public async Task AttendanceThenPayroll_PostAndCancel()
     {
         await JobServices.SignInAsync(_services);
         var payroll = _services.GetRequiredService<PayrollService>();
         var month = payroll.ListMonths()[0];
-        int employeeId;
+        int employeeId, joinerId;
         await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
         {
-            var employee = new Employee { Code = "EMP-IP5", Name = "Employee IP5", JoinDate = new DateTime(month.Year - 1, 1, 1),
-                SalaryRevisions = [new EmployeeSalaryRevision { EffectiveFrom = new DateTime(month.Year - 1, 1, 1), Basic = 30000 }] };
-            master.Employees.Add(employee);
+            Employee Hired(string tag, DateTime joined) => new() { Code = $"EMP-{tag}", Name = $"Employee {tag}", JoinDate = joined,
+                SalaryRevisions = [new EmployeeSalaryRevision { EffectiveFrom = joined, Basic = 30000 }] };
+            var (employee, joiner) = (Hired("IP5", new DateTime(month.Year - 1, 1, 1)), Hired("IP6", new DateTime(month.Year, month.Month, 16)));
+            master.Employees.AddRange(employee, joiner);
             await master.SaveChangesAsync();
-            employeeId = employee.Id;
+            (employeeId, joinerId) = (employee.Id, joiner.Id);
         }
 
         var sheet = payroll.LoadAttendance(month.Year, month.Month);
@@ -152,6 +155,9 @@ public sealed class InventoryPayrollJobsTests
         var lines = payroll.BuildLines(month.Year, month.Month);
         var pay = lines.Single(l => l.EmployeeId == employeeId);
         Assert.Equal(pay.DaysInMonth - 1, pay.DaysPresent);
+        var joined = lines.Single(l => l.EmployeeId == joinerId);
+        int WorkingDays(int from) => Enumerable.Range(from, 31 - from).Count(d => new DateTime(month.Year, month.Month, d).DayOfWeek != DayOfWeek.Sunday);
+        Assert.Equal((WorkingDays(16), WorkingDays(1), 30000m * WorkingDays(16) / WorkingDays(1)), (joined.DaysPresent, joined.DaysInMonth, joined.Earned));
 
         var bank = _services.GetRequiredService<ISystemLedgerAccountService>().GetPartyId(SystemLedgerRole.BankAccount);
         var payDate = new DateTime(month.Year, month.Month, DateTime.DaysInMonth(month.Year, month.Month));

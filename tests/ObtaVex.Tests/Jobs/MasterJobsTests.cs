@@ -154,14 +154,13 @@ public sealed class MasterJobsTests
         var route = await _masters.CreateAsync(new Root { Code = "JT-SQR", Name = "Seq Route" });
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
         var sequences = new PartySequenceService(master);
-        var first = new Party { Code = "JT-SQ1", Name = "Seq First", AreaId = area.Id, CityId = city.Id, RootId = route.Id };
-        var second = new Party { Code = "JT-SQ2", Name = "Seq Second", AreaId = area.Id, CityId = city.Id, RootId = route.Id };
-        foreach (var party in new[] { first, second })
-        {
-            sequences.EnsureAppendOrder(party); // as the party screen does on save
-            master.Parties.Add(party);
-            await master.SaveChangesAsync();
-        }
+        // Setup rows only (the PartyMaster save is followed by reading): two parties placed first and second
+        // in the area, city and route, their names in the other order.
+        Party Placed(string code, string name, int order) => new() { Code = code, Name = name, AreaId = area.Id, CityId = city.Id,
+            RootId = route.Id, AreaDisplayOrder = order, CityDisplayOrder = order, RouteDisplayOrder = order };
+        var (first, second) = (Placed("JT-SQ1", "Seq Z", 1), Placed("JT-SQ2", "Seq A", 2));
+        master.Parties.AddRange(first, second);
+        await master.SaveChangesAsync();
 
         foreach (var (scope, id) in new[] { (PartySequenceScope.Area, area.Id), (PartySequenceScope.City, city.Id), (PartySequenceScope.Route, route.Id) })
         {
@@ -225,7 +224,7 @@ public sealed class MasterJobsTests
     }
 
     // Jobs: RetailDoctorMaster (the same doctor typed another way is one record), RetailPatientMaster
-    // (a patient is saved with its doctor; manual code mode without a code is refused).
+    // (a patient is saved with its mobile and doctor; manual code mode without a code is refused).
     [Fact]
     public void RetailDoctorAndPatient_DuplicateNameIsOneDoctor()
     {
@@ -237,7 +236,7 @@ public sealed class MasterJobsTests
             retail.SavePatient(null, "", "Jobs Patient", "9800000001", "Pune", doctor.Id, autoCode: false));
         var patient = retail.SavePatient(null, "", "Jobs Patient", "9800000001", "Pune", doctor.Id, autoCode: true);
         var stored = retail.GetPatient(patient.Id)!;
-        Assert.Equal(doctor.Id, stored.DefaultDoctorId);
+        Assert.Equal((doctor.Id, "9800000001"), (stored.DefaultDoctorId, stored.Mobile));
         Assert.Equal("P000001", stored.Code); // the first patient given a code
     }
 }

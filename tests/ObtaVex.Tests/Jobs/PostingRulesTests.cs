@@ -15,8 +15,8 @@ namespace ObtaVex.Tests.Jobs;
 /// <summary>
 /// Posting rules of sales, purchase and voucher entry (part 003) with ordinary input: the ledger
 /// amounts of bills and returns with discounts, the repost utility, edits (series stock, party
-/// state, both parties' balances), order fulfilment on invoice delete, payroll with attendance and
-/// the cheque of a deleted payment.
+/// state, both parties' balances), order fulfilment on invoice delete and the cheque of a deleted
+/// payment.
 /// </summary>
 [Collection("PostgreSQL")]
 public sealed class PostingRulesTests
@@ -242,32 +242,6 @@ public sealed class PostingRulesTests
         var storedOrder = await year.SalesOrders.AsNoTracking().Include(o => o.Items).SingleAsync(o => o.Id == order.Id);
         Assert.Equal((OrderStatus.FullyFulfilled, 0m), (storedOrder.Status, storedOrder.Items.Sum(i => i.PendingQty)));
         Assert.Equal(3m, (await year.SalesQuotationItems.AsNoTracking().SingleAsync(i => i.Id == quotation.Items[0].Id)).PendingQty);
-    }
-
-    // Jobs: Attendance and Payroll (an employee joined mid-month with the default sheet saved: the
-    // month's days without a Sunday are the divisor; June 2026: 13 of 26 days, 15,000 of 30,000).
-    [Fact]
-    public async Task PayrollWithAttendance_MidMonthJoiner_IsPaidForThePartOfTheMonth()
-    {
-        await JobServices.SignInAsync(_services);
-        var payroll = _services.GetRequiredService<PayrollService>();
-        var june = payroll.ListMonths().Single(m => m.Month == 6);
-        int employeeId;
-        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
-        {
-            var joined = new DateTime(june.Year, 6, 16);
-            var employee = new Employee { Code = "EMP-PR4", Name = "Employee PR4", JoinDate = joined,
-                SalaryRevisions = [new EmployeeSalaryRevision { EffectiveFrom = joined, Basic = 30000 }] };
-            master.Employees.Add(employee);
-            await master.SaveChangesAsync();
-            employeeId = employee.Id;
-        }
-
-        var sheet = payroll.LoadAttendance(june.Year, june.Month);
-        payroll.SaveAttendance(june.Year, june.Month, sheet.HolidayMask, sheet.Lines);
-        var pay = payroll.BuildLines(june.Year, june.Month).Single(l => l.EmployeeId == employeeId);
-        int WorkingDays(int from) => Enumerable.Range(from, 31 - from).Count(d => new DateTime(june.Year, 6, d).DayOfWeek != DayOfWeek.Sunday);
-        Assert.Equal((WorkingDays(16), WorkingDays(1), 30000m * WorkingDays(16) / WorkingDays(1)), (pay.DaysPresent, pay.DaysInMonth, pay.Earned));
     }
 
     // Jobs: AdvanceChequeGiven (an Open leaf paid with a payment voucher: Deposited; the payment

@@ -74,7 +74,7 @@ public sealed class ServiceHostCommandTests
     }
 
     // Jobs: sync-now (the catalog is pushed to the mobile API, and an order waiting there is pulled
-    // in as an Open Sales Order and acknowledged).
+    // in as an Open Sales Order, at the phone's quantity and rate, and acknowledged).
     [Fact]
     public async Task SyncNow_PushesCatalogAndPullsAnOrder()
     {
@@ -103,7 +103,8 @@ public sealed class ServiceHostCommandTests
         await using var year = new YearDbContext(YearDbContextFactory.CreateOptions());
         var order = await year.SalesOrders.Include(o => o.Items).SingleAsync(o => o.ExternalRef == "MOB-SHS1");
         Assert.Equal(ack.LocalOrderNo, order.OrderNo);
-        Assert.Equal(3m, Assert.Single(order.Items).Qty);
+        var line = Assert.Single(order.Items);
+        Assert.Equal((3m, 50m), (line.Qty, line.Rate)); // as the phone sent them
     }
 
     // Jobs: einvoice-now (ManualJson: the queued invoice's IRP JSON is exported into the export
