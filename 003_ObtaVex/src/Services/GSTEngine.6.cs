@@ -114,7 +114,7 @@ namespace ObtaVex.Services
 
             foreach (var pi in purchaseInvoices)
             {
-                bool isInterState = InwardInterState(pi.PartyId);
+                bool isInterState = PartyIsInterState(pi.PartyId);
 
                 var itemsGst = pi.Items?.Sum(i => i.GSTAmount) ?? 0;
                 // Freight levy GST adds to ITC.
@@ -170,7 +170,7 @@ namespace ObtaVex.Services
                 if (!v.IsRCM) continue;
                 rcmTaxable += v.SubTotal;
                 // Reverse-charge tax follows the same rule as purchases.
-                if (InwardInterState(v.PartyId)) rcmIGST += v.TotalGSTAmount;
+                if (PartyIsInterState(v.PartyId)) rcmIGST += v.TotalGSTAmount;
                 else { rcmCGST += v.TotalGSTAmount / 2; rcmSGST += v.TotalGSTAmount / 2; }
             }
 
@@ -209,32 +209,25 @@ namespace ObtaVex.Services
 
             return result;
 
-            // One outward note, split the way sales invoices are: a party without a GSTIN is
-            // inter-state only when its state differs from the firm's.
+            // One outward note, split the way sales invoices are.
             void AccumulateOutwardSupply(ref decimal taxableTotal, ref decimal igst, ref decimal cgst, ref decimal sgst,
                 int partyId, decimal taxable, decimal gst, decimal sign)
             {
                 taxableTotal += sign * taxable;
-                partyLookup.TryGetValue(partyId, out var party);
-                bool isInterState = party == null || string.IsNullOrWhiteSpace(party.GSTIN)
-                    ? (party?.StateId.HasValue == true && firmStateId.HasValue
-                        ? party.StateId.Value != firmStateId.Value
-                        : false)
-                    : IsInterStateTransaction(party.GSTIN, firmGstin);
-                if (isInterState) igst += sign * gst;
+                if (PartyIsInterState(partyId)) igst += sign * gst;
                 else { cgst += sign * gst / 2; sgst += sign * gst / 2; }
             }
 
             // One inward note's GST into ITC, split the way purchases are.
             void AccumulateItc(int partyId, decimal gst, decimal sign)
             {
-                if (InwardInterState(partyId)) itcIGST += sign * gst;
+                if (PartyIsInterState(partyId)) itcIGST += sign * gst;
                 else { itcCGST += sign * gst / 2; itcSGST += sign * gst / 2; }
             }
 
-            // Inward documents are split the way sales are, as the books post them: a party
-            // without a GSTIN is inter-state only when its state differs from the firm's.
-            bool InwardInterState(int partyId)
+            // Notes and inward documents are split the way sales are, as the books post them: a
+            // party without a GSTIN is inter-state only when its state differs from the firm's.
+            bool PartyIsInterState(int partyId)
             {
                 partyLookup.TryGetValue(partyId, out var party);
                 return party == null || string.IsNullOrWhiteSpace(party.GSTIN)
