@@ -716,7 +716,7 @@ public sealed class EInvoiceManualExportAgent
                 || x.Operation == "CancelEWayBill"
                 || x.Operation == "CloseEWayBill")
             .Where(x => x.Status == "Pending" || x.Status == "Processing" && x.LockedUntilUtc < now
-                || x.Status == "Failed" || x.Status == "ValidationFailed")
+                || selected != null && selected.Count > 0 && (x.Status == "Failed" || x.Status == "ValidationFailed"))
             .Where(x => x.NextAttemptUtc == null || x.NextAttemptUtc <= now)
             .Where(x => selected == null || selected.Count == 0 || selected.Contains(x.Id))
             .OrderBy(x => x.CreatedUtc)
