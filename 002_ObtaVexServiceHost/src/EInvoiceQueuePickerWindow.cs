@@ -236,8 +236,9 @@ public sealed class EInvoiceQueuePickerWindow : Window
         foreach (var item in _items)
             item.IsSelected = selected;
 
-        // Forces the grid to redraw check boxes that are still in edit mode and so may not show
-        // the new value.
+        // Ends any open edit, then forces the grid to redraw check boxes so they show the new
+        // value.
+        _grid.CommitEdit(DataGridEditingUnit.Row, true);
         _grid.Items.Refresh();
     }
 
