@@ -70,11 +70,12 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                     MoveToProcessed(path, Path.Combine(responseDirectory, "processed"));
                     continue;
                 }
-                // A file with no recognisable response is counted as skipped but not moved, so it
-                // is looked at again on every cycle.
+                // A file with no recognisable response is counted as skipped and moved to the
+                // failed folder.
                 if (parsedResponses.Count == 0)
                 {
                     summary.ResponsesSkipped++;
+                    MoveToProcessed(path, Path.Combine(responseDirectory, "failed"));
                     continue;
                 }
 
@@ -142,8 +143,8 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
             {
                 summary.ResponsesFailed++;
                 var errorPath = path + ".error.txt";
-                await File.WriteAllTextAsync(errorPath, ex.ToString(), cancellationToken);
                 MoveToProcessed(path, Path.Combine(responseDirectory, "failed"));
+                await File.WriteAllTextAsync(errorPath, ex.ToString(), cancellationToken);
             }
         }
 
@@ -301,8 +302,8 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                 .FirstOrDefaultAsync(x => x.Id == outboxId.Value, cancellationToken);
         }
 
-        // When the file name gives no job, the newest job for the invoice that is not
-        // GenerateEInvoice is taken, which covers cancel, close and update replies.
+        // When the file name gives no job, the newest unfinished job for the invoice that is not
+        // an e-invoice job is taken, which covers cancel, close and update replies.
         if (work is null && !string.IsNullOrWhiteSpace(response.EWayBillNo))
         {
             var existingInvoiceId = await year.SalesInvoices
@@ -314,7 +315,9 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                 work = await year.GstComplianceOutbox
                     .IgnoreQueryFilters()
                     .Where(x => x.DocumentId == existingInvoiceId.Value
-                        && x.Operation != "GenerateEInvoice")
+                        && x.Operation != "GenerateEInvoice"
+                        && x.Operation != "CancelEInvoice"
+                        && x.Status != "Completed")
                     .OrderByDescending(x => x.CreatedUtc)
                     .FirstOrDefaultAsync(cancellationToken);
             }
@@ -329,6 +332,21 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
         if (invoice is null)
         {
             return false;
+        }
+
+        var failure = ParseResponses(json)
+            .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.ErrorMessage));
+        if (failure is not null)
+        {
+            work.Status = "Failed";
+            work.CompletedUtc = null;
+            work.LastErrorCode = failure.ErrorCode;
+            work.LastErrorMessage = failure.ErrorMessage!.Truncate(2_000);
+            work.LockedBy = null;
+            work.LockedUntilUtc = null;
+            invoice.EwayLastError = $"{failure.ErrorCode}: {failure.ErrorMessage}".Trim();
+            await year.SaveChangesAsync(cancellationToken);
+            return true;
         }
 
         if (!string.IsNullOrWhiteSpace(response.EWayBillNo))
