@@ -245,7 +245,7 @@ namespace ObtaVex
                     // so postings can rely on them.
                     var ledgerSvc = Services.GetRequiredService<ISystemLedgerAccountService>();
                     ledgerSvc.EnsureDefaults();
-                    using var levyCtx = Services.GetRequiredService<MasterDbContext>();
+                    var levyCtx = Services.GetRequiredService<MasterDbContext>();
                     LevyTypeSeedService.EnsureDefaults(levyCtx);
                 }
                 catch (Exception)
@@ -290,8 +290,12 @@ namespace ObtaVex
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception settingsEx)
                 {
+                    CloseStartupSplash(ref startupSplashRef);
+                    MessageBox.Show("Could not load settings: " + settingsEx.Message, "Startup Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Shutdown();
+                    return;
                 }
 
                 // Activate the latest financial year when data exists. A fresh shop

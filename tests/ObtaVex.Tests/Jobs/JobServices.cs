@@ -21,8 +21,8 @@ internal static class JobServices
         AppServiceProvider.Current = provider;
 
         provider.GetRequiredService<ISystemLedgerAccountService>().EnsureDefaults();
-        using (var levyCtx = provider.GetRequiredService<MasterDbContext>())
-            LevyTypeSeedService.EnsureDefaults(levyCtx);
+        var levyCtx = provider.GetRequiredService<MasterDbContext>();
+        LevyTypeSeedService.EnsureDefaults(levyCtx);
         provider.GetRequiredService<ISettingsService>().LoadSettings();
         EditDeletePasswordService.EnsureDefaults();
         provider.GetRequiredService<IFirmContextService>().EnsureActiveFirmConfigured();
