@@ -425,10 +425,9 @@ public partial class MainWindow : Window
             // This must be captured before Select, because Select changes CurrentArea and the
             // comparison would then always be true.
             var wasSameDashboard = existingDashboard.CurrentArea == area;
-            // The current time in ticks, reduced modulo int.MaxValue so it fits the int z-index,
-            // normally gives a value above earlier ones and lifts this window over the other
-            // children.
-            Panel.SetZIndex(existing, (int)(DateTime.Now.Ticks % int.MaxValue));
+            // GetNextMdiZIndex gives a value above the other children's and lifts this window
+            // over them.
+            Panel.SetZIndex(existing, GetNextMdiZIndex());
             // The window may have been hidden rather than closed, so it is made visible again
             // before activation.
             existing.Visibility = Visibility.Visible;

@@ -447,9 +447,9 @@ namespace ObtaVex
             var existing = _childWindows.FirstOrDefault(w => w.Title == "Bulk Tools");
             if (existing != null)
             {
-                // This uses the same tick-based z-order bump as OpenWindow, so Bulk Tools comes to
+                // This uses the same GetNextMdiZIndex bump as OpenWindow, so Bulk Tools comes to
                 // the front when it is already open.
-                Panel.SetZIndex(existing, (int)(DateTime.Now.Ticks % int.MaxValue));
+                Panel.SetZIndex(existing, GetNextMdiZIndex());
                 existing.Visibility = Visibility.Visible;
                 ActivateMdiChild(existing, true);
                 return;
@@ -662,11 +662,10 @@ namespace ObtaVex
             var existing = _childWindows.FirstOrDefault(w => w.Title == title);
             if (existing != null)
             {
-                // The z-order value comes from the clock ticks folded into the int range, so a
-                // later call usually gets a higher value and brings the child to the front. The
-                // value can wrap back to a small number, and UpdateWindowsMenu treats the highest
-                // ZIndex as the active window.
-                Panel.SetZIndex(existing, (int)(DateTime.Now.Ticks % int.MaxValue));
+                // The z-order value comes from GetNextMdiZIndex, one above the highest ZIndex among
+                // the open children, so the child comes to the front. UpdateWindowsMenu treats the
+                // highest ZIndex as the active window.
+                Panel.SetZIndex(existing, GetNextMdiZIndex());
                 existing.Visibility = Visibility.Visible;
                 ActivateMdiChild(existing, true);
                 FocusHostedMasterWindow(existing);
