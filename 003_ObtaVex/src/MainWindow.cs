@@ -13,10 +13,9 @@ namespace ObtaVex
             ObtaVex.Windows.MDIChildWindow? existingWindow = System.Linq.Enumerable.FirstOrDefault(_childWindows, w => w.Title == title);
             if (existingWindow != null)
             {
-                // The z-index comes from the clock tick count modulo int.MaxValue, so it ignores
-                // GetNextMdiZIndex and can land below or above the other windows regardless of
-                // their stacking order.
-                System.Windows.Controls.Panel.SetZIndex(existingWindow, (int)(System.DateTime.Now.Ticks % int.MaxValue));
+                // The z-index comes from GetNextMdiZIndex, so the reused window is placed above
+                // the other windows in the stacking order.
+                System.Windows.Controls.Panel.SetZIndex(existingWindow, GetNextMdiZIndex());
                 existingWindow.Visibility = System.Windows.Visibility.Visible;
                 return;
             }
