@@ -164,10 +164,10 @@ namespace ObtaVex.Models
         {
             get
             {
-                // Measured against local now, so LoginTime must be local time. LogoutTime is
-                // ignored, so an ended session's duration keeps growing. An unset LoginTime gives
+                // Measured against LogoutTime, or local now while none is set, so LoginTime must be
+                // local time. An ended session's duration stops at LogoutTime. An unset LoginTime gives
                 // a huge value.
-                var duration = DateTime.Now - _loginTime;
+                var duration = (_logoutTime ?? DateTime.Now) - _loginTime;
                 // The check uses unrounded minutes: 59.6 shows "60 min", 45 shows "45 min", and 90
                 // shows "1.5 hrs". The value is computed on each read and raises no change
                 // notification.
