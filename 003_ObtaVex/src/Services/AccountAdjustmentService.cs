@@ -411,6 +411,7 @@ public sealed class AccountAdjustmentService
     private async Task PostAsync(string kind, int partyId, DateTime from, DateTime to, decimal amount, JournalDto journal)
     {
         int? previousJournalId = null;
+        AccountAdjustmentVoucher? previous = null;
         await using (var year = _database.GetActiveYearContext())
         {
             // One record per kind and account; the profit share is always filed under account 0,
@@ -419,10 +420,11 @@ public sealed class AccountAdjustmentService
             if (record is not null)
             {
                 previousJournalId = record.JournalVoucherId;
+                previous = record;
                 year.AccountAdjustmentVouchers.Remove(record);
                 // The record is removed and saved before the old journal is deleted, so if the
-                // deletion or the new save fails, the record is already gone and the next scan no
-                // longer drops the old journal.
+                // new save fails, the record is already gone and the next scan no longer drops
+                // the old journal.
                 await year.SaveChangesAsync();
             }
         }
@@ -438,6 +440,22 @@ public sealed class AccountAdjustmentService
             catch (InvalidOperationException)
             {
                 // The old voucher is already gone; the new voucher stands alone.
+            }
+            catch when (previous is not null)
+            {
+                // The old journal still stands, so its record is put back for later scans.
+                await using var restore = _database.GetActiveYearContext();
+                restore.AccountAdjustmentVouchers.Add(new AccountAdjustmentVoucher
+                {
+                    Kind = previous.Kind,
+                    PartyId = previous.PartyId,
+                    JournalVoucherId = previous.JournalVoucherId,
+                    PeriodFrom = previous.PeriodFrom,
+                    PeriodTo = previous.PeriodTo,
+                    Amount = previous.Amount
+                });
+                await restore.SaveChangesAsync();
+                throw;
             }
         }
         // The new record is written only after the journal save returns, so it always points at a

@@ -86,7 +86,8 @@ public sealed class AccountsBankingJobsTests
     }
 
     // Jobs: JournalVoucher (save: balanced lines posted; delete: postings removed), AccountAdjustment
-    // (interest on the customer's balance posted as one journal; posting again replaces it).
+    // (interest on the customer's balance posted as one journal; posting again replaces it; a re-post by
+    // the Operator, who may not delete journals, is refused and keeps the old journal recorded).
     [Fact]
     public async Task JournalAndInterestAdjustment_PostReplaceAndDelete()
     {
@@ -111,6 +112,9 @@ public sealed class AccountsBankingJobsTests
         Assert.Equal(101.92m, interest.Amount); // 10,000 Dr for 31 days at 12 % a year of 365 days
         await adjustments.PostInterestAsync(today, to, interest);
         await adjustments.PostInterestAsync(today, to, interest);
+        await JobServices.SignInAsync(_services, "001", "001");
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => adjustments.PostInterestAsync(today, to, interest));
+        await JobServices.SignInAsync(_services);
 
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
         {
