@@ -129,7 +129,7 @@ public static class AccountGroupAliasCatalog
         // Codes are kept as strings so leading zeros survive, for example "0100" for CAPITAL
         // ACCOUNT. An entry with an empty code is reported as not seeded, just like an absent
         // name.
-        if (SeededCodeByName.TryGetValue(canonicalName!, out var c) && !string.IsNullOrEmpty(c))
+        if (canonicalName != null && SeededCodeByName.TryGetValue(canonicalName, out var c) && !string.IsNullOrEmpty(c))
         {
             // Only a non-empty code from the table reaches the caller.
             code = c;
