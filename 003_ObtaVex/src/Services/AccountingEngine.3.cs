@@ -57,7 +57,7 @@ namespace ObtaVex.Services
                 // example, debits of 1200 and credits of 300 give 900.
                 var rawBalance = pb.TotalDebit - pb.TotalCredit;
 
-                var existingOb = existingOpeningBalances.FirstOrDefault(ob => ob.PartyId == pb.PartyId);
+                var existingOb = existingOpeningBalances.FirstOrDefault(ob => ob.PartyId == pb.PartyId && !ob.IsStockOnly);
 
                 decimal prevNetBalance = 0m;
                 if (existingOb != null)

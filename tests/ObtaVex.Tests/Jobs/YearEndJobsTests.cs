@@ -27,8 +27,9 @@ public sealed class YearEndJobsTests
     public YearEndJobsTests(BootstrappedDatabase database) => _shared = database;
 
     // Jobs: YearEndProcess (closing the active year opens the next one as active, the old one read-only; closing
-    // stock becomes the new year's opening; party balances become opening balances; the document series, one
-    // table for all years, stand as they were, the trade and retail sale series among them).
+    // stock becomes the new year's opening; party balances become opening balances, a stock-only opening carried
+    // apart; the document series, one table for all years, stand as they were, the trade and retail sale series
+    // among them).
     [Fact]
     public Task YearEnd_OnOwnDatabase_CarriesStockAndBalancesIntoNewActiveYear() => OnOwnDatabaseAsync(async (services, closing) =>
     {
@@ -52,6 +53,14 @@ public sealed class YearEndJobsTests
             Items = [new SalesInvoiceItemDto { ProductId = product, BatchNo = "YE1", ExpiryDate = today.AddYears(2),
                 Qty = 4, Rate = 80, GSTRate = 12, Mrp = 100 }],
         });
+
+        // A stock-only opening of 100 Dr for the customer, as the opening balance screen saves it.
+        await using (var opening = db.GetActiveYearContext())
+        {
+            opening.LedgerOpeningBalances.Add(new LedgerOpeningBalance { PartyId = customer, FinancialYearId = closing.FinancialYearId,
+                FirmId = 1, OpeningDate = new DateTime(closing.StartYear, 4, 1), OpeningAmount = 100, IsDebit = true, BalanceType = BalanceType.OnAccount, IsStockOnly = true });
+            await opening.SaveChangesAsync();
+        }
 
         // Year-End Process: Start hands the active year's bounds to the service, then Switch to new year.
         var result = await services.GetRequiredService<IYearEndService>().PerformYearEnd(closing.StartYear, closing.EndYear);
@@ -78,7 +87,7 @@ public sealed class YearEndJobsTests
         await using var year = db.GetYearContext(closing.EndYear, closing.EndYear + 1);
         Assert.Equal(6m, (await year.ProductOpeningStocks.SingleAsync(s => s.ProductId == product)).TotalPrimaryQty);
         var openings = await year.LedgerOpeningBalances.AsNoTracking().Where(b => b.PartyId == customer || b.PartyId == supplier).ToListAsync();
-        Assert.Contains(openings, b => b.PartyId == customer && b.IsDebit && b.OpeningAmount == sale.NetTotal);
+        Assert.Contains(openings, b => b.PartyId == customer && b.IsDebit && b.OpeningAmount == sale.NetTotal && !b.IsStockOnly);
         Assert.Contains(openings, b => b.PartyId == supplier && !b.IsDebit && b.OpeningAmount == purchase.NetTotal);
         Assert.All(openings, b => Assert.Equal(newYearId, b.FinancialYearId));
     });
