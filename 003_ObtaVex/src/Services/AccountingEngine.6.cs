@@ -311,6 +311,7 @@ public partial class AccountingEngine : IAccountingEngine
                 && l.VoucherId != null
                 && l.Voucher!.CompanyId == subCompanyId
                 && l.Voucher!.IsDeleted == false
+                && l.Voucher!.VoucherDate >= from && l.Voucher!.VoucherDate < to
                 && l.Voucher!.ReturnType != "Location")
             .Select(l => l.VoucherId!.Value)
             .Distinct()
