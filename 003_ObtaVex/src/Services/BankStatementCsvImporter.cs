@@ -22,7 +22,8 @@ public static class BankStatementCsvImporter
             {
                 // Exact match wins only within one name; otherwise the first header containing the
                 // name is taken, so "dr" can hit any header holding those letters.
-                var idx = header.FindIndex(h => h == n || h.Contains(n));
+                var idx = header.IndexOf(n);
+                if (idx < 0) idx = header.FindIndex(h => h.Contains(n));
                 if (idx >= 0) return idx;
             }
             return -1;

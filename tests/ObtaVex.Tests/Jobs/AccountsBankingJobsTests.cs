@@ -159,8 +159,8 @@ public sealed class AccountsBankingJobsTests
 
     // Jobs: AdvanceChequeReceived (cheques saved Open, one post-dated), BankDepositSlip (a cheque not
     // yet due is refused; delete: receipt removed, cheque Open again; deposit: receipt posted, cheque
-    // Deposited), BankReconciliation (bank posting reconciled, cheque cleared, session saved),
-    // ChequeRegister (bounce: the receipt is reversed).
+    // Deposited), BankReconciliation (a statement with Dr and Cr columns imported; bank posting reconciled,
+    // cheque cleared, session saved), ChequeRegister (bounce: the receipt is reversed).
     [Fact]
     public async Task ReceivedCheques_DepositReconcileAndBounce()
     {
@@ -190,6 +190,10 @@ public sealed class AccountsBankingJobsTests
         Assert.Equal(500m, postings.Where(p => p.PartyId == customer).Sum(p => p.CreditAmount));
         var bankPosting = Assert.Single(postings, p => p.PartyId == bank && p.DebitAmount == 500m);
 
+        var statement = Path.Combine(Path.GetTempPath(), $"obtavex-statement-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(statement, $"Date,Description,Dr,Cr,Balance\n{today:yyyy-MM-dd},CHQ AB1-001,,500,500\n");
+        Assert.Equal(500m, Assert.Single(BankStatementCsvImporter.ParseCsv(statement)).CreditAmount);
+        File.Delete(statement);
         await _cheques.MarkLedgerPostingsReconciledAsync([bankPosting.Id], today);
         await _cheques.MarkChequesClearedAsync([cheque.Id], today);
         var session = await _cheques.SaveReconSessionAsync(new BankReconSession
