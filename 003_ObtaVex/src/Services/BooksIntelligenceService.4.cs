@@ -72,9 +72,9 @@ public sealed class BooksIntelligenceService
             return new OutstandingRow(id, bal, party, BaqayaPastAmount: past, TodayDocumentDate: today);
         }).Where(x => x != null).Select(x => x!).ToList();
 
-        var (fyNet, fyTrades) = ComputeRangeForTrades(new DateTime(2010, 1, 1), fyStart, trades);
-        var prevStart = new DateTime(fyStart.Year - 1, 1, 1);
-        var prevEndExcl = new DateTime(fyStart.Year, 1, 1);
+        var (fyNet, fyTrades) = ComputeRangeForTrades(fyStart, fyStart.AddYears(1), trades);
+        var prevStart = fyStart.AddYears(-1);
+        var prevEndExcl = fyStart;
         var (prevNet, prevTrades) = ComputeRangeForTrades(prevStart, prevEndExcl, trades);
 
         var sections = await AnalysisSectionsAsync(db, trades, outs, ct).ConfigureAwait(false);
@@ -137,9 +137,9 @@ public sealed class BooksIntelligenceService
         {
             if (r.PartyId != partyId) continue;
             if (mode == OutstandingMode.Walaao && r.SagalId != null) continue;
-            // Rows without a SagalId are skipped when creditorOnly is true. Rows with a SagalId
+            // Rows with a SagalId are skipped when creditorOnly is true. Rows without a SagalId
             // are never skipped by this test.
-            if (creditorOnly.HasValue && (r.SagalId != null ? false : creditorOnly.Value)) continue;
+            if (creditorOnly.HasValue && (r.SagalId != null ? creditorOnly.Value : false)) continue;
             if (r.SagalId != null) refs += r.ParentSignedDebit ?? 0;
             else if (r.Amount >= 0) d += r.Amount;
             else c += -r.Amount;
@@ -168,8 +168,8 @@ public sealed class BooksIntelligenceService
         var d = DateTime.Today;
         var y = d.Year;
         var c2 = DailyLedger.LocalEndOfCalendarYear(y);
-        if (c2 > d) c2 = DailyLedger.LocalEndOfCalendarYear(y - 1);
-        // If this year's local year end is still after today, the cap falls back to the previous
+        if (c2 < d) c2 = DailyLedger.LocalEndOfCalendarYear(y - 1);
+        // If this year's local year end is already before today, the cap falls back to the previous
         // year's end. Trades dated after the cap are left out of the figures.
         return c2 >= DateTime.Today ? new DateTime(c2.Year, 12, 31, 23, 59, 59) : c2;
     }
