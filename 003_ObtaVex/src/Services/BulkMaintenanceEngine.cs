@@ -390,17 +390,19 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
                 // The label is read before the delete, because afterward the row no longer exists.
                 var label = await DescribeMasterAsync(master, kind, id, cancellationToken) ?? $"Id {id}";
                 await DeleteMasterRowAsync(master, kind, id, cancellationToken);
+                await master.SaveChangesAsync(cancellationToken);
                 result.Ok($"Deleted {label}.");
             }
             catch (Exception ex)
             {
                 // A failure on one id is recorded and the loop goes on. Rows that were removed
-                // successfully are still saved below, since there is no shared transaction.
+                // successfully stay saved, since there is no shared transaction.
+                master.ChangeTracker.Clear();
                 result.Fail($"Id {id}: {ex.Message}");
             }
         }
 
-        // All removals are saved in a single call at the end.
+        // Each removal is saved as it is made; this final call saves anything still tracked.
         await master.SaveChangesAsync(cancellationToken);
         return result;
     }
@@ -598,6 +600,8 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
                 foreach (var target in MasterMergeFkCatalog.GetTargets(kind))
                 {
                     var count = await CountFkAsync(target, id, cancellationToken);
+                    if (count < 0)
+                        return (false, $"Reference check failed on {target.Table}.{target.Column}.");
                     if (count > 0)
                         return (false, $"Referenced by {count} row(s) on {target.Table}.{target.Column}. Use Merge first.");
                 }
@@ -648,7 +652,8 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         }
         catch
         {
-            return 0;
+            // A failed count is reported as -1 so it is not mistaken for no references.
+            return -1;
         }
     }
 
@@ -1019,8 +1024,9 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         if (request.SetPartyId && (string.Equals(voucherType, "Receipt", StringComparison.OrdinalIgnoreCase)
                                    || string.Equals(voucherType, "Payment", StringComparison.OrdinalIgnoreCase)))
         {
+            var isReceipt = string.Equals(voucherType, "Receipt", StringComparison.OrdinalIgnoreCase);
             var allocs = await year.BillAllocations
-                .Where(a => (a.ReceiptVoucherId == voucherId || a.PaymentVoucherId == voucherId) && a.BillPartyId == oldPartyId)
+                .Where(a => (isReceipt ? a.ReceiptVoucherId == voucherId : a.PaymentVoucherId == voucherId) && a.BillPartyId == oldPartyId)
                 .ToListAsync(cancellationToken);
             foreach (var alloc in allocs)
                 alloc.BillPartyId = newPartyId;
