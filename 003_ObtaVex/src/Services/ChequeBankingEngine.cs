@@ -691,8 +691,9 @@ public sealed class ChequeBankingEngine : IChequeBankingEngine
         var slip2 = await year2.BankDepositSlips.Include(s => s.Lines).FirstAsync(s => s.Id == slipId);
         foreach (var c in await year2.ChequeInstruments.Where(x => slip2.Lines.Select(l => l.ChequeInstrumentId).Contains(x.Id)).ToListAsync())
         {
-            // Cheques go back to Open so they can be put on another slip. Cheques whose status was
-            // changed elsewhere meanwhile are reset as well.
+            // Cheques go back to Open so they can be put on another slip. Bounced or cancelled
+            // cheques keep their status.
+            if (c.Status == ChequeStatus.Bounced || c.Status == ChequeStatus.Cancelled) continue;
             c.Status = ChequeStatus.Open;
             c.DepositSlipId = null;
             c.DepositedDate = null;

@@ -160,7 +160,8 @@ public sealed class AccountsBankingJobsTests
     // Jobs: AdvanceChequeReceived (cheques saved Open, one post-dated), BankDepositSlip (a cheque not
     // yet due is refused; delete: receipt removed, cheque Open again; deposit: receipt posted, cheque
     // Deposited), BankReconciliation (a statement with Dr and Cr columns imported; bank posting reconciled,
-    // cheque cleared, session saved), ChequeRegister (bounce: the receipt is reversed).
+    // cheque cleared, session saved), ChequeRegister (bounce: the receipt is reversed; deleting the slip
+    // afterwards leaves the cheque Bounced).
     [Fact]
     public async Task ReceivedCheques_DepositReconcileAndBounce()
     {
@@ -212,6 +213,8 @@ public sealed class AccountsBankingJobsTests
         var bounced = await ChequeAsync(cheque.Id);
         Assert.Equal((ChequeStatus.Bounced, (int?)null), (bounced.Status, bounced.LinkedVoucherId));
         Assert.Empty(await EntryJobsTests.PostingsAsync(deposited.LinkedVoucherNo!));
+        await _cheques.DeleteDepositSlipAsync(slip.Id);
+        Assert.Equal(ChequeStatus.Bounced, (await ChequeAsync(cheque.Id)).Status);
     }
 
     // Jobs: AdvanceChequeGiven (the cheque book's next leaf taken and saved, then presented from the
