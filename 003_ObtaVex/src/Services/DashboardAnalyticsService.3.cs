@@ -181,7 +181,7 @@ public sealed partial class DashboardAnalyticsService
         // With no selected year, a fixed April start is used and the period runs exactly one year.
         // The end is exclusive: the year's end date plus one day, so invoices on the last day
         // still match "< end".
-        var fyStart = selectedYear?.StartDate.Date ?? new DateTime(2025, 4, 1);
+        var fyStart = selectedYear?.StartDate.Date ?? new DateTime(DateTime.Today.Month >= 4 ? DateTime.Today.Year : DateTime.Today.Year - 1, 4, 1);
         var end = selectedYear?.EndDate.Date.AddDays(1) ?? fyStart.AddYears(1);
         // With no selected year, the label is built from the two-digit years of the start date and
         // the last included day, giving a label like "FY 25-26".
@@ -440,11 +440,11 @@ public sealed partial class DashboardAnalyticsService
         var outputInvoiceGst = await dbContext.SalesInvoices
             .Where(r => r.DeletedAtUtc == null && r.Status == PostStatus.Posted && r.InvoiceDate >= chartFrom && r.InvoiceDate < chartEnd)
             .SumAsync(r => (decimal?)r.TotalGST, cancellationToken) ?? decimal.Zero;
-        var outputGst = NetGst(false, true) + outputInvoiceGst + NetGst(true, true);
+        var outputGst = NetGst(false, true) + outputInvoiceGst;
         var inputInvoiceGst = await dbContext.PurchaseInvoices
             .Where(r => r.DeletedAtUtc == null && r.Status == PostStatus.Posted && r.InvoiceDate >= chartFrom && r.InvoiceDate < chartEnd)
             .SumAsync(r => (decimal?)r.TotalGST, cancellationToken) ?? decimal.Zero;
-        var inputGst = NetGst(false, false) + inputInvoiceGst + NetGst(true, false);
+        var inputGst = NetGst(false, false) + inputInvoiceGst;
         analytics.GstBalances = new(
         [
             new("B2C GST payable", Currency(outputGst), ActionCatalog.GstSummaryId),
@@ -566,13 +566,13 @@ public sealed partial class DashboardAnalyticsService
             supplierAccountRows.Select(p => new DashboardRank(p.Name, Currency(-p.ClosingBalance), "SupplierOutstanding")),
             "Supplier balances are shown as payable", "Supplier-wise Accounts");
 
-        // Each union branch fills only one of the two amount columns, so the lists below split
-        // rows by whichever column is positive. Union is a set union, so two rows with the same
-        // party and amount on the same side appear only once.
+        // Each branch fills only one of the two amount columns, so the lists below split
+        // rows by whichever column is positive. Concat keeps every row, so two cheques with the
+        // same party and amount on the same side both appear.
         var pending = await dbContext.PartyOutstandingCheques.AsNoTracking()
             .Where(o => o.SettledAtUtc == null)
             .Select(o => new { o.PartyId, ReceivableAmount = o.Amount, PayableAmount = 0m })
-            .Union(dbContext.PayableOutstandingCheques.AsNoTracking()
+            .Concat(dbContext.PayableOutstandingCheques.AsNoTracking()
                 .Where(o => o.SettledAtUtc == null)
                 .Select(o => new { o.PartyId, ReceivableAmount = 0m, PayableAmount = o.Amount }))
             .ToListAsync(cancellationToken);
