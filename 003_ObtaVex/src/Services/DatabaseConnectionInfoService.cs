@@ -72,9 +72,10 @@ public static class DatabaseConnectionInfoService
     /// </summary>
     public static async Task<DatabaseConnectionInfo> GetFullInfoAsync()
     {
-        DatabaseConnectionInfo info = GetLocalInfo();
+        DatabaseConnectionInfo? info = null;
         try
         {
+            info = GetLocalInfo();
             await using NpgsqlConnection connection = new(DatabaseConnectionSettings.GetConnectionString());
             await connection.OpenAsync();
             string? dataDirectory = await QuerySettingAsync(connection, "data_directory");
@@ -93,6 +94,22 @@ public static class DatabaseConnectionInfoService
         }
         catch (Exception exception)
         {
+            info ??= new DatabaseConnectionInfo
+            {
+                ApplicationFolder = string.Empty,
+                ConfigFolder = string.Empty,
+                SettingsFilePath = string.Empty,
+                ConnectionSource = string.Empty,
+                Host = string.Empty,
+                Port = 0,
+                DatabaseName = string.Empty,
+                Username = string.Empty,
+                MasterSchema = DatabaseConnectionSettings.MasterSchema,
+                TransactionsSchema = DatabaseConnectionSettings.TransactionsSchema,
+                DisplayConnectionString = string.Empty,
+                CompactDisplay = string.Empty,
+                FullDisplay = string.Empty
+            };
             return info with { IsConnected = false, ConnectionError = exception.Message };
         }
     }
