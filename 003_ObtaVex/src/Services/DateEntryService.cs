@@ -17,6 +17,15 @@ namespace ObtaVex.Services
             "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yy", "d.M.yy"
         };
 
+        private static readonly DateTimeFormatInfo DayFirstFormat = CreateDayFirstFormat();
+
+        private static DateTimeFormatInfo CreateDayFirstFormat()
+        {
+            var format = (DateTimeFormatInfo)CultureInfo.InvariantCulture.DateTimeFormat.Clone();
+            format.ShortDatePattern = "dd/MM/yyyy";
+            return format;
+        }
+
         /// <summary>
         /// Accepts ddMM / ddMMyy / ddMMyyyy digit entry. Separators are also accepted.
         /// Two-digit compact years stay in the 2000s.
@@ -41,8 +50,8 @@ namespace ObtaVex.Services
             }
 
             // Invariant-culture fallback for text the exact formats miss, e.g. month names; its
-            // field order is not dd/MM.
-            if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+            // field order is dd/MM.
+            if (DateTime.TryParse(text, DayFirstFormat, DateTimeStyles.None, out result))
             {
                 normalized = result.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
                 return true;
@@ -103,7 +112,7 @@ namespace ObtaVex.Services
 
             // Rejects impossible dates such as 310225 (31 February) before construction, so the
             // DateTime constructor never throws.
-            if (month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(year, month))
+            if (year < 1 || month < 1 || month > 12 || day < 1 || day > DateTime.DaysInMonth(year, month))
                 return false;
 
             result = new DateTime(year, month, day, 0, 0, 0, DateTimeKind.Unspecified);
