@@ -798,6 +798,8 @@ public class DocumentConversionService : IDocumentConversionService
                     SaleRate3 = item.SaleRate3,
                     SaleRate4 = item.SaleRate4,
                     Ptr = item.Ptr,
+                    // Carry the packing factor through.
+                    ConversionFactor = ProductUnitConversionService.NormalizeFactor(item.ConversionFactor),
                     SourceItemId = item.Id,
                     SourceDocumentId = q.Id
                 });

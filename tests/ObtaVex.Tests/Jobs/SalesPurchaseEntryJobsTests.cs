@@ -155,6 +155,19 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(OrderStatus.FullyFulfilled, (await year.SalesOrders.AsNoTracking().SingleAsync(o => o.Id == order.Id)).Status);
     }
 
+    // Jobs: SalesQuotation converted into a sales invoice: a line quoted in cases of 10 is billed in
+    // cases of 10.
+    [Fact]
+    public async Task QuotationIntoInvoice_KeepsTheLinePacking()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, _, product) = await CreateMastersAsync("SPQ");
+        var quotation = await _engine.SaveSalesQuotation(new SalesQuotationDto { QuotationDate = Today, PartyId = customer,
+            Items = [new SalesQuotationItemDto { ProductId = product, BatchNo = "QP1", Qty = 2, Rate = 800, GSTRate = 12, ConversionFactor = 10 }] });
+        var invoice = await _services.GetRequiredService<IDocumentConversionService>().ConvertQuotationsToSalesInvoice([quotation.Id]);
+        Assert.Equal(10m, Assert.Single(invoice.Items).ConversionFactor);
+    }
+
     // Jobs: SalesReturnChallan (save: salable stock back, edit, delete; a converted challan is
     // not deleted), CreditNote (the challan converted into a sales return: customer credited,
     // stock not moved twice).
