@@ -78,7 +78,7 @@ public static class DocumentNumberFormatter
 
         remainder = remainder[series.Prefix.Length..];
         // The suffix is removed only when it matches exactly. A number formatted with a different
-        // suffixOverride keeps its suffix here and relies on the fixed-width read below.
+        // suffixOverride keeps its suffix here and relies on the digit read below.
         if (!string.IsNullOrEmpty(series.Suffix) && remainder.EndsWith(series.Suffix, StringComparison.Ordinal))
         {
             remainder = remainder[..^series.Suffix.Length];
@@ -90,9 +90,15 @@ public static class DocumentNumberFormatter
             return false;
         }
 
-        // Reads exactly PadLength digits after the prefix and ignores anything beyond them, so a
-        // series with PadLength 5 reads "25SA00042X" as 42. NumberStyles.None rejects signs and
-        // spaces.
-        return int.TryParse(remainder[..series.PadLength], NumberStyles.None, CultureInfo.InvariantCulture, out sequenceNumber);
+        // Reads every digit after the prefix, at least PadLength characters, and ignores anything
+        // after them, so a series with PadLength 5 reads "25SA00042X" as 42 and "25SA123456" as
+        // 123456. NumberStyles.None rejects signs and spaces.
+        var digitCount = 0;
+        while (digitCount < remainder.Length && remainder[digitCount] is >= '0' and <= '9')
+        {
+            digitCount++;
+        }
+
+        return int.TryParse(remainder[..Math.Max(digitCount, series.PadLength)], NumberStyles.None, CultureInfo.InvariantCulture, out sequenceNumber);
     }
 }

@@ -144,6 +144,30 @@ public sealed class MasterJobsTests
         Assert.Contains("0042", numbers.PeekNextNumber(DocumentType.SalesQuotation, series.Id));
     }
 
+    // Jobs: DocumentCounters (a series synced from its documents: a quotation numbered 10 in a series one
+    // digit wide brings the counter to 10, so the next number is 11).
+    [Fact]
+    public async Task DocumentCounters_SyncReadsANumberWiderThanTheSeries()
+    {
+        await JobServices.SignInAsync(_services);
+        var db = _services.GetRequiredService<IDatabaseManager>();
+        // A setup row only, as above: a series one digit wide.
+        var series = new DocumentSeries { DocumentType = DocumentType.SalesQuotation, Prefix = "JTW", PadLength = 1, IsActive = true };
+        await using (var year = db.GetActiveYearContext())
+        {
+            year.DocumentSeries.Add(series);
+            await year.SaveChangesAsync();
+        }
+        var numbers = new DocumentNumberService(db);
+        await numbers.SetCounterLastNumberAsync(series.Id, 9);
+        var (customer, _, product) = await EntryJobsTests.CreateMastersAsync("MCW");
+        await _services.GetRequiredService<ITransactionEngine>().SaveSalesQuotation(new SalesQuotationDto { QuotationDate = DateTime.Today,
+            PartyId = customer, DocumentSeriesId = series.Id, Items = [new SalesQuotationItemDto { ProductId = product, Qty = 1, Rate = 10, GSTRate = 12 }] });
+
+        await numbers.SyncCounterFromDocumentsAsync(DocumentType.SalesQuotation, series.Id);
+        Assert.EndsWith("JTW11", numbers.PeekNextNumber(DocumentType.SalesQuotation, series.Id));
+    }
+
     // Jobs: AreaPartySequence, CityPartySequence, RoutePartySequence (parties are listed in their saved order
     // within the area, city and route, and moving one up swaps it with the one before).
     [Fact]
