@@ -255,7 +255,7 @@ public sealed class FastGridDataCache
 
     public Dictionary<string, decimal> CalculateTotals(IEnumerable<object> items)
     {
-        var columns = TotalColumns;
+        var columns = TotalColumns.GroupBy(c => c.PropertyName, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
         var totals = columns.ToDictionary(c => c.PropertyName, _ => 0m, StringComparer.OrdinalIgnoreCase);
         if (totals.Count == 0) return totals;
 
