@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -50,6 +51,15 @@ public static class FocusCue
         DependencyProperty.RegisterAttached(
             "CueOwned", typeof(bool), typeof(FocusCue),
             new FrameworkPropertyMetadata(false));
+
+    /// <summary>
+    /// Private store for a dropdown host's own local background, border brush and border thickness,
+    /// restored when its cue is cleared.
+    /// </summary>
+    private static readonly DependencyProperty CueSavedProperty =
+        DependencyProperty.RegisterAttached(
+            "CueSaved", typeof(object[]), typeof(FocusCue),
+            new FrameworkPropertyMetadata(null));
 
     public static void Register()
     {
@@ -180,6 +190,16 @@ public static class FocusCue
         return brush;
     }
 
+    private static void RestoreLocal(DependencyObject target, DependencyProperty property, object value)
+    {
+        if (value == DependencyProperty.UnsetValue)
+            target.ClearValue(property);
+        else if (value is BindingExpressionBase expr)
+            BindingOperations.SetBinding(target, property, expr.ParentBindingBase);
+        else
+            target.SetValue(property, value);
+    }
+
     private static void PaintDropdown(FrameworkElement host, bool active, bool allowRetry = true)
     {
         // ApplyTemplate makes the template parts exist before the visual tree is searched.
@@ -247,6 +267,13 @@ public static class FocusCue
         {
             if (active)
             {
+                if (!(bool)hostControl.GetValue(CueOwnedProperty))
+                    hostControl.SetValue(CueSavedProperty, new[]
+                    {
+                        hostControl.ReadLocalValue(Control.BackgroundProperty),
+                        hostControl.ReadLocalValue(Control.BorderBrushProperty),
+                        hostControl.ReadLocalValue(Control.BorderThicknessProperty)
+                    });
                 hostControl.Background = FocusFill;
                 hostControl.BorderBrush = FocusRing;
                 // The host draws its own ring only when no template border can carry it, which
@@ -258,9 +285,11 @@ public static class FocusCue
             }
             else if ((bool)hostControl.GetValue(CueOwnedProperty))
             {
-                hostControl.ClearValue(Control.BackgroundProperty);
-                hostControl.ClearValue(Control.BorderBrushProperty);
-                hostControl.ClearValue(Control.BorderThicknessProperty);
+                var saved = (object[]?)hostControl.GetValue(CueSavedProperty);
+                RestoreLocal(hostControl, Control.BackgroundProperty, saved?[0] ?? DependencyProperty.UnsetValue);
+                RestoreLocal(hostControl, Control.BorderBrushProperty, saved?[1] ?? DependencyProperty.UnsetValue);
+                RestoreLocal(hostControl, Control.BorderThicknessProperty, saved?[2] ?? DependencyProperty.UnsetValue);
+                hostControl.ClearValue(CueSavedProperty);
                 hostControl.ClearValue(CueOwnedProperty);
             }
         }
