@@ -180,19 +180,18 @@ namespace ObtaVex.Services
                 // state.
                 onClose?.Invoke();
 
-                // First check if in a Window
-                var window = Window.GetWindow(element);
-                // This checks the Window first, the reverse of the order in CloseFormAfterSave.
-                // The MDI child is looked up only when the element has no Window.
-                if (window != null)
+                // First check if in an MDI child, the same order as in CloseFormAfterSave.
+                var mdiChild = FindAncestor<MDIChildWindow>(element);
+                // The Window is looked up only when the element has no MDI child ancestor.
+                if (mdiChild != null)
                 {
-                    window.Close();
+                    mdiChild.Close();
                 }
                 else
                 {
-                    // If not in a Window, try to find parent MDIChildWindow and close it
-                    var mdiChild = FindAncestor<MDIChildWindow>(element);
-                    mdiChild?.Close();
+                    // If not in an MDI child, close the enclosing Window
+                    var window = Window.GetWindow(element);
+                    window?.Close();
                 }
             }
         }
