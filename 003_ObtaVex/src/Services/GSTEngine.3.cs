@@ -85,12 +85,10 @@ namespace ObtaVex.Services
                     continue;
                 }
 
-                foreach (var part in itemGroups)
+                // AllocateHeader returns one part per group in the groups' order, so each group
+                // takes its own part even when several groups share one code and rate.
+                foreach (var (part, match) in itemGroups.Zip(parts))
                 {
-                    // First throws when no allocated part carries this code and rate, so every
-                    // group key passed to AllocateHeader must come back in its result.
-                    var match = parts.First(a => a.Item1.Item1 == part.Key.Item1 && 
-                                                  a.Item1.Item2 == part.Key.Item2);
                     lines.Add((part.Key.Item1, part.Description, part.UQC,
                                part.Key.Item2, part.Quantity,
                                match.Item2, match.Item3, isInter));
@@ -127,11 +125,10 @@ namespace ObtaVex.Services
                     return;
                 }
 
-                foreach (var it in items)
+                foreach (var (it, match) in items.Zip(parts))
                 {
                     // Note items use NOS as the unit with no description. Their quantity takes the
-                    // same sign as the header amounts.
-                    var match = parts.First(a => a.Item1.Item1 == it.Code && a.Item1.Item2 == it.Rate);
+                    // same sign as the header amounts. Each item takes its own allocated part.
                     lines.Add((it.Code, null, "NOS", it.Rate,
                                Math.Abs(it.Qty) * Math.Sign(sign != 0 ? sign : 1),
                                match.Item2, match.Item3, isInter));

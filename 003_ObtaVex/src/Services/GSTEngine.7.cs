@@ -106,12 +106,10 @@ namespace ObtaVex.Services
                 var allocated = AllocateHeader(itemsWithGstInvoice.Select(p => (p.Key, p.Taxable, p.GSTAmount)).ToList(),
                     invoiceHeader.HeaderTaxable, invoiceHeader.HeaderGst);
 
-                foreach (var part in itemsWithGstInvoice)
+                // AllocateHeader returns one entry per part in the parts' order, so each part takes
+                // its own entry even when parts of two HSN ids or units share one code and rate.
+                foreach (var (part, a) in itemsWithGstInvoice.Zip(allocated))
                 {
-                    // AllocateHeader is keyed by (Code, GSTRate) alone, so each part must find
-                    // exactly one entry; First throws if none matches.
-                    var a = allocated.First(x => x.Item1.Code == part.Key.Code && x.Item1.GSTRate == part.Key.GSTRate);
-
                     string? description = null;
                     if (part.HSNId.HasValue && hsnLookup.TryGetValue(part.HSNId.Value, out var hsn))
                         description = hsn.Description;

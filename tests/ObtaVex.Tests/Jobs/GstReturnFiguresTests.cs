@@ -181,6 +181,28 @@ public sealed class GstReturnFiguresTests
         Assert.Equal(500m, Hsn(await LoadAsync(GstReturnKind.Gstr2)) - before);
     }
 
+    // Jobs: GSTR1 (HSN), GSTR2 (HSN): two products of 30042011 at 12 %, one in bottles, bought for 200 and
+    // 300 on one bill and sold for 100 and 300 on one bill, add 500 to the GSTR-2 row and 400 to the GSTR-1 row.
+    [Fact]
+    public async Task Hsn_AddsEachProductOfOneCodeAndRateOnABill()
+    {
+        var (customer, supplier, strip) = await MastersAsync("GTH");
+        var (_, _, bottle) = await MastersAsync("GTHB");
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            await master.Products.Where(p => p.Id == bottle).ExecuteUpdateAsync(s => s.SetProperty(p => p.PrimaryUnit, "BTL"));
+        async Task<(decimal, decimal)> HsnAsync() => ((await LoadAsync(GstReturnKind.Gstr2)).Gstr2!.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 12).Sum(h => h.TaxableValue),
+            (await LoadAsync(GstReturnKind.Gstr1)).Gstr1!.HSNSummary.Where(h => h.HSNCode == "30042011" && h.GSTRate == 12).Sum(h => h.TaxableValue));
+        var before = await HsnAsync();
+        await _engine.SavePurchaseInvoice(new PurchaseInvoiceDto { InvoiceDate = Today, PartyId = supplier, PartyBillNo = "SUP-GTH", PartyBillDate = Today,
+            Items = [.. new[] { (strip, 20m), (bottle, 30m) }.Select(l => new PurchaseInvoiceItemDto { ProductId = l.Item1, BatchNo = "B1",
+                ExpiryDate = Today.AddYears(2), Qty = 10, Rate = l.Item2, GSTRate = 12, Mrp = 400, SaleRate1 = 300 })] });
+        await _engine.SaveSalesInvoice(new SalesInvoiceDto { InvoiceDate = Today, PartyId = customer,
+            Items = [.. new[] { (strip, 100m), (bottle, 300m) }.Select(l => new SalesInvoiceItemDto { ProductId = l.Item1, BatchNo = "B1",
+                ExpiryDate = Today.AddYears(2), Qty = 1, Rate = l.Item2, GSTRate = 12, Mrp = 400 })] });
+        var after = await HsnAsync();
+        Assert.Equal((500m, 400m), (after.Item1 - before.Item1, after.Item2 - before.Item2));
+    }
+
     // Jobs: MonthwiseStatement by product, PurchaseYearComparison by product and the Sales/Purchase Year
     // Comparison bill lines, DynamicTrade: line amounts already hold their GST (sale 5 x 70 + 12 % = 392,
     // taxable 350; purchase 800 + 120 + GST 110.40 = 1,030.40, less a return of 89.60).
