@@ -86,7 +86,8 @@ public partial class GSTEngine : IGSTEngine
             // or dropped.
             if (!partyLookup.TryGetValue(si.PartyId, out var p)) return false;
             return (string.IsNullOrWhiteSpace(p.GSTIN) || p.GSTIN.Length < 2) &&
-                   si.NetTotal <= 250000m;
+                   (si.NetTotal <= 250000m ||
+                    !(p.StateId.HasValue && firmStateId.HasValue && p.StateId.Value != firmStateId.Value));
         }).ToList();
 
         var b2cSmallList = new List<GSTR1B2CSmallEntry>();
