@@ -139,7 +139,7 @@ namespace ObtaVex.Services.GSTReturns
                     cdnr.Cell(row, 7).Value = GstReturnFormatting.FormatNoteType(note.NoteType);
                     // Note types starting with 'D' get one reason code and all others get the
                     // other.
-                    cdnr.Cell(row, 8).Value = note.NoteType.StartsWith('D') ? "01-Sales Return" : "07-Others";
+                    cdnr.Cell(row, 8).Value = note.NoteType.StartsWith('D') ? "07-Others" : "01-Sales Return";
                     cdnr.Cell(row, 9).Value = GstReturnFormatting.FormatSupplyType(isInter);
                     cdnr.Cell(row, 10).Value = note.NoteValue;
                     cdnr.Cell(row, 11).Value = note.GstRate;
