@@ -88,7 +88,8 @@ public static class GridNavigationBehavior
                 HandleTabKey(grid, e);
                 break;
             // Arrow keys are left to a focused TextBox so the caret can move within the text. They
-            // navigate cells only when no text editor has focus.
+            // navigate cells only when no text editor has focus. Up and Down are also left to an
+            // open combo box drop-down so an item can be picked.
             case Key.Right when !IsEditingText(grid):
                 MoveToNextColumn(grid);
                 e.Handled = true;
@@ -97,11 +98,11 @@ public static class GridNavigationBehavior
                 MoveToPreviousColumn(grid);
                 e.Handled = true;
                 break;
-            case Key.Down when !IsEditingText(grid):
+            case Key.Down when !IsEditingText(grid) && !IsComboDropDownOpen():
                 MoveToNextRow(grid);
                 e.Handled = true;
                 break;
-            case Key.Up when !IsEditingText(grid):
+            case Key.Up when !IsEditingText(grid) && !IsComboDropDownOpen():
                 MoveToPreviousRow(grid);
                 e.Handled = true;
                 break;
@@ -338,5 +339,13 @@ public static class GridNavigationBehavior
     {
         // This checks global keyboard focus, not just this grid's cells.
         return Keyboard.FocusedElement is TextBox;
+    }
+
+    private static bool IsComboDropDownOpen()
+    {
+        var focused = Keyboard.FocusedElement as DependencyObject;
+        var comboBox = focused as ComboBox
+            ?? (focused is ComboBoxItem item ? ItemsControl.ItemsControlFromItemContainer(item) as ComboBox : null);
+        return comboBox?.IsDropDownOpen == true;
     }
 }
