@@ -350,7 +350,8 @@ namespace ObtaVex.Services
 
         private static bool IsNavigationPropertyType(Type type)
         {
-            if (type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid) || type.IsEnum)
+            if (type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid) || type.IsEnum
+                || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(byte[]))
             {
                 return false;
             }
@@ -358,7 +359,8 @@ namespace ObtaVex.Services
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>))
             {
                 var underlying = Nullable.GetUnderlyingType(type);
-                if (underlying != null && (underlying.IsPrimitive || underlying == typeof(decimal) || underlying == typeof(DateTime) || underlying.IsEnum))
+                if (underlying != null && (underlying.IsPrimitive || underlying == typeof(decimal) || underlying == typeof(DateTime) || underlying.IsEnum
+                    || underlying == typeof(Guid) || underlying == typeof(DateTimeOffset) || underlying == typeof(TimeSpan)))
                 {
                     return false;
                 }
@@ -371,8 +373,8 @@ namespace ObtaVex.Services
                 return false;
             }
 
-            // Any type that reaches this point and is not primitive counts as navigation, so
-            // structs such as DateTimeOffset or TimeSpan are treated as navigations too.
+            // Any type that reaches this point and is not primitive counts as navigation;
+            // DateTimeOffset, TimeSpan and byte arrays are excluded above.
             return type.Namespace?.StartsWith("ObtaVex", StringComparison.Ordinal) == true
                 || !type.IsPrimitive;
         }
