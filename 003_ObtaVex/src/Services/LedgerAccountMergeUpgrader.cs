@@ -99,9 +99,9 @@ END $$;");
 
         // Each UPDATE first checks that its legacy column exists, so a year schema that was
         // created after the merge, without those columns, goes through without error. Bank and
-        // short/excess links fill only NULL targets. PartyId on vouchers, however, is overwritten
-        // whenever PartySideLedgerAccountId maps, so the party-side link wins over any existing
-        // PartyId on every run.
+        // short/excess links fill only NULL targets. PartyId on vouchers is overwritten when
+        // PartySideLedgerAccountId maps, so the party-side link wins over the existing PartyId;
+        // the link is cleared as it is moved, so a later run keeps a PartyId the user changed.
         context.Database.ExecuteSqlRaw($@"
 DO $$
 BEGIN
@@ -165,7 +165,7 @@ BEGIN
               AND v.""ShortExcessPartyId"" IS NULL;
 
             UPDATE {txSchema}.""ReceiptVouchers"" v
-            SET ""PartyId"" = m.""NewPartyId""
+            SET ""PartyId"" = m.""NewPartyId"", ""PartySideLedgerAccountId"" = NULL
             FROM {masterSchema}.""_LedgerAccountMergeMap"" m
             WHERE v.""PartySideLedgerAccountId"" = m.""OldLedgerAccountId""
               AND v.""PartySideLedgerAccountId"" IS NOT NULL;
@@ -188,7 +188,7 @@ BEGIN
               AND v.""ShortExcessPartyId"" IS NULL;
 
             UPDATE {txSchema}.""PaymentVouchers"" v
-            SET ""PartyId"" = m.""NewPartyId""
+            SET ""PartyId"" = m.""NewPartyId"", ""PartySideLedgerAccountId"" = NULL
             FROM {masterSchema}.""_LedgerAccountMergeMap"" m
             WHERE v.""PartySideLedgerAccountId"" = m.""OldLedgerAccountId""
               AND v.""PartySideLedgerAccountId"" IS NOT NULL;
