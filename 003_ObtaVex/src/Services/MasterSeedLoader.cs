@@ -196,7 +196,7 @@ namespace ObtaVex.Services
                 // the header.
                 if (trimmed.StartsWith('#'))
                     continue;
-                rows.Add(SplitCsvLine(trimmed));
+                rows.Add(SplitCsvLine(line));
             }
             return rows;
         }
