@@ -41,9 +41,16 @@ public class NotesService
                 }
                 catch
                 {
-                    // An unreadable or malformed file starts an empty list, and the next save
-                    // overwrites that file.
+                    // An unreadable or malformed file starts an empty list; a copy of that file is
+                    // kept before the next save overwrites it.
                     _notes = new List<UserNote>();
+                    try
+                    {
+                        File.Copy(_filePath, $"{_filePath}.{DateTime.Now:yyyyMMddHHmmss}.bak", true);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
