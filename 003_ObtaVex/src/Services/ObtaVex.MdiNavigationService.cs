@@ -238,7 +238,7 @@ namespace ObtaVex.Services
 
             Canvas.SetLeft(mdiChild, 0);
             Canvas.SetTop(mdiChild, 0);
-            Panel.SetZIndex(mdiChild, _childWindows.Count + 1);
+            Panel.SetZIndex(mdiChild, _childWindows.Select(w => Panel.GetZIndex(w)).DefaultIfEmpty(0).Max() + 1);
 
             mdiChild.Closed += (s, e) =>
             {
@@ -252,9 +252,9 @@ namespace ObtaVex.Services
         private void BringToFront(MDIChildWindow window)
         {
             window.Visibility = Visibility.Visible;
-            // Current ticks taken modulo int.MaxValue give a Z index that normally grows with
-            // time, putting this child above those raised earlier.
-            Panel.SetZIndex(window, (int)(DateTime.Now.Ticks % int.MaxValue));
+            // One above the highest Z index among open children puts this child above those
+            // raised earlier.
+            Panel.SetZIndex(window, _childWindows.Select(w => Panel.GetZIndex(w)).DefaultIfEmpty(0).Max() + 1);
         }
     }
 }
