@@ -99,7 +99,7 @@ public sealed class FilePrintTemplateRepository : IPrintTemplateRepository
         // imports of the same version could both pass the check.
         lock (_sync)
         {
-            List<InstalledPrintTemplate> catalog = LoadCatalog();
+            List<InstalledPrintTemplate> catalog = LoadCatalog(forUpdate: true);
             InstalledPrintTemplate? existing = catalog.FirstOrDefault(item =>
                 item.TemplateId.Equals(package.Manifest.TemplateId) &&
                 item.TemplateVersion == package.Manifest.TemplateVersion);
@@ -206,12 +206,12 @@ public sealed class FilePrintTemplateRepository : IPrintTemplateRepository
                     "Template package content has changed since import and cannot be activated.");
             }
 
-            // A document type is active on at most one catalogue entry. Clearing it everywhere
-            // before adding keeps that rule, and also stops a repeated SetActive from adding it
-            // twice.
+            // A document type is active on at most one catalogue entry per trade mode. Clearing it
+            // from entries of the same trade mode before adding keeps that rule, and also stops a
+            // repeated SetActive from adding it twice.
             foreach (InstalledPrintTemplate item in catalog)
             {
-                item.ActiveFor.RemoveAll(type => type == documentType);
+                item.ActiveFor.RemoveAll(type => type == documentType && item.TradeMode == installed.TradeMode);
             }
 
             installed.ActiveFor.Add(documentType);
@@ -276,7 +276,7 @@ public sealed class FilePrintTemplateRepository : IPrintTemplateRepository
         }
     }
 
-    private List<InstalledPrintTemplate> LoadCatalog()
+    private List<InstalledPrintTemplate> LoadCatalog(bool forUpdate = false)
     {
         string catalogPath = GetCatalogPath();
         if (!File.Exists(catalogPath))
@@ -294,12 +294,13 @@ public sealed class FilePrintTemplateRepository : IPrintTemplateRepository
                    ?? new List<InstalledPrintTemplate>();
         }
         catch (Exception exception) when (
+            !forUpdate && (
             exception is IOException ||
             exception is JsonException ||
-            exception is UnauthorizedAccessException)
+            exception is UnauthorizedAccessException))
         {
-            // An unreadable or malformed catalogue is treated as empty. The next save then
-            // replaces it with only the entries known at that point.
+            // An unreadable or malformed catalogue is treated as empty for reading. When the
+            // caller is about to add to it, the error is passed on so existing entries are kept.
             return new List<InstalledPrintTemplate>();
         }
     }
