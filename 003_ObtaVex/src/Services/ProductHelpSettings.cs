@@ -41,9 +41,8 @@ public static class ProductHelpSettings
         // A saved choice always wins; otherwise the checkbox starts on for every master mode
         // except All.
         var withStockDefault = saved ?? masterMode != StockBatchHelpDefaultFilter.All;
-        // Non-zero filtering applies only while nothing is saved; once the user toggles, the
-        // positive-quantity filter is used even in NonZero mode.
-        var nonZeroMode = saved is null && masterMode == StockBatchHelpDefaultFilter.NonZero;
+        // Non-zero filtering follows the master mode whether or not a checkbox choice is saved.
+        var nonZeroMode = masterMode == StockBatchHelpDefaultFilter.NonZero;
 
         return new List<QuickFilterDef>
         {
