@@ -528,17 +528,15 @@ public sealed class ProfitReportBuilder
 
     public static List<ReportDisplayRow> AggregateByBill(List<ReportDisplayRow> detailRows)
     {
-        // Rows are keyed by entry type and document id together because invoice and credit-note
-        // ids come from different tables and may coincide. Sale return lines inside an invoice
-        // share the "Sale Return" type with credit notes, so they form their own row for that
-        // invoice id.
+        // Rows are keyed by entry type, merged-return flag and document id together because
+        // invoice and credit-note ids come from different tables and may coincide. Sale return
+        // lines inside an invoice share the "Sale Return" type with credit notes, so the flag
+        // keeps them in their own row for that invoice id.
         return detailRows
-            .GroupBy(r => (r.EntryType, r.DocumentId))
+            .GroupBy(r => (r.EntryType, r.IsMergedReturnLine, r.DocumentId))
             .Select(g =>
             {
-                // Header fields come from the first line; all lines of one document share them,
-                // except that a credit note and an invoice return group could mix if their ids
-                // were equal.
+                // Header fields come from the first line; all lines of one document share them.
                 var first = g.First();
                 return new ReportDisplayRow
                 {
