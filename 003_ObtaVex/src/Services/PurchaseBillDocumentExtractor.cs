@@ -454,8 +454,8 @@ public sealed class PurchaseBillDocumentExtractor
         result.BillNumber ??= MatchValue(rawText, @"\b(?:Invoice|Inv|Bill)\s*(?:No\.?|Number|#)\s*[:\-]?\s*(?<value>[A-Z0-9][A-Z0-9/_.-]{2,})");
         result.BillDate ??= ParseDate(MatchValue(rawText, @"\b(?:Invoice|Inv|Bill)?\s*Date\s*[:\-]?\s*(?<value>\d{1,2}[-/.]\d{1,2}[-/.]\d{2,4})"));
         result.DueDate ??= ParseDate(MatchValue(rawText, @"\bDue\s*Date\s*[:\-]?\s*(?<value>\d{1,2}[-/.]\d{1,2}[-/.]\d{2,4})"));
-        // Labels are tried from most to least specific. Each call returns the last number after
-        // the first occurrence of its label in the whole text.
+        // Labels are tried from most to least specific. Each call returns the last number on the
+        // line of the first occurrence of its label in the whole text.
         result.TaxableAmount = result.TaxableAmount == 0 ? FirstNonZero(
             MatchLabelAmount(rawText, "Net Taxable Amt"),
             MatchLabelAmount(rawText, "Taxable Amount"),
@@ -1286,8 +1286,7 @@ public sealed class PurchaseBillDocumentExtractor
     }
 
     /// <summary>
-    /// Returns the last number after the first occurrence of the label up to the end of the text.
-    /// When the label is searched in full text, this can reach numbers on later lines.
+    /// Returns the last number after the first occurrence of the label up to the end of that line.
     /// </summary>
     private static decimal MatchLabelAmount(string text, string label)
     {
@@ -1298,6 +1297,11 @@ public sealed class PurchaseBillDocumentExtractor
         }
 
         var tail = text[(index + label.Length)..];
+        var lineEnd = tail.IndexOfAny(['\r', '\n']);
+        if (lineEnd >= 0)
+        {
+            tail = tail[..lineEnd];
+        }
         var numbers = Regex.Matches(tail, @"[-+]?\d[\d,]*(?:\.\d+)?")
             .Select(match => ParseDecimal(match.Value))
             .ToList();
@@ -1313,7 +1317,7 @@ public sealed class PurchaseBillDocumentExtractor
 
         // Day-first formats are tried before the culture parser. A value like 03/04/2024 therefore
         // reads as 3 April.
-        var formats = new[] { "dd-MM-yyyy", "d-M-yyyy", "dd/MM/yyyy", "d/M/yyyy", "dd.MM.yyyy", "yyyy-MM-dd", "dd-MMM-yyyy", "d-MMM-yyyy" };
+        var formats = new[] { "dd-MM-yyyy", "d-M-yyyy", "dd/MM/yyyy", "d/M/yyyy", "dd.MM.yyyy", "yyyy-MM-dd", "dd-MMM-yyyy", "d-MMM-yyyy", "dd-MM-yy", "d-M-yy", "dd/MM/yy", "d/M/yy", "dd.MM.yy", "d.M.yy" };
         return DateTime.TryParseExact(value.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
             || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)
                 ? parsed
