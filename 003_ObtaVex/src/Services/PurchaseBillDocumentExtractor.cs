@@ -1341,7 +1341,7 @@ public sealed class PurchaseBillDocumentExtractor
             return new DateTime(expiry.Year, expiry.Month, 1);
         }
 
-        var numeric = Regex.Match(value, @"(?<month>\d{1,2})[-/](?<year>\d{2,4})");
+        var numeric = Regex.Match(value, @"(?<![\d/-])(?<month>\d{1,2})[-/](?<year>\d{2,4})(?![\d/-])");
         if (!numeric.Success || !int.TryParse(numeric.Groups["month"].Value, out var month) || !int.TryParse(numeric.Groups["year"].Value, out var year) || month is < 1 or > 12)
         {
             return null;
@@ -1758,7 +1758,7 @@ public sealed class PurchaseBillDocumentExtractor
             SupplierProductCode = NullIfWhiteSpace(Cell("SupplierProductCode")),
             PrintedPack = NullIfWhiteSpace(Cell("PrintedPack")),
             BatchNo = NullIfWhiteSpace(Cell("BatchNo")),
-            ExpiryDate = ParseExpiry(Cell("ExpiryDate")),
+            ExpiryDate = ParseExpiry(Cell("ExpiryDate")) ?? ParseDate(Cell("ExpiryDate")),
             Qty = qty,
             FreeQty = ParseDecimal(Cell("FreeQty")),
             Mrp = ParseDecimal(Cell("Mrp")),

@@ -155,7 +155,7 @@ public static class PurchaseBillTableReader
             };
             // A discount is turned into free goods when a flag column says so, or when a
             // scheme-discount column exists and holds a positive amount.
-            if (ParseBoolean(Cell(row, schemeFlagIndex)) || (schemeDiscountIndex >= 0 && item.Discount3 > 0))
+            if (ParseBoolean(Cell(row, schemeFlagIndex)) || (schemeDiscountIndex >= 0 && ParseDecimal(Cell(row, schemeDiscountIndex)) > 0))
                 PurchaseBillDocumentExtractor.ConvertSchemeDiscountToFree(item);
             result.Items.Add(item);
         }
@@ -164,7 +164,7 @@ public static class PurchaseBillTableReader
         // rate and discounts, so a true zero also gets recomputed.
         result.TaxableAmount = result.Items.Sum(item => item.TaxableAmount != 0 ? item.TaxableAmount : LineTaxable(item));
         result.GstAmount = result.Items.Sum(item =>
-            item.GstAmount != 0 ? item.GstAmount : Math.Round(LineTaxable(item) * item.GSTRate / 100m, 2));
+            item.GstAmount != 0 ? item.GstAmount : Math.Round((item.TaxableAmount != 0 ? item.TaxableAmount : LineTaxable(item)) * item.GSTRate / 100m, 2));
         var netAmountIndex = Index(["BillNetAmount", "InvoiceAmount", "InvoiceNetAmount", "NetPayable", "BillAmount"]);
         var adjustmentIndex = Index(["Adjustment", "RoundOff", "RoundOffAmount"]);
         var creditIndex = Index(["CreditNote", "CreditNoteAmount", "CrNote", "CrNt"]);
@@ -291,7 +291,7 @@ public static class PurchaseBillTableReader
                 out var alphaExpiry))
             return new DateTime(alphaExpiry.Year, alphaExpiry.Month, 1);
 
-        var match = Regex.Match(value, @"(?<month>\d{1,2})[-/](?<year>\d{2,4})");
+        var match = Regex.Match(value, @"(?<![\d/-])(?<month>\d{1,2})[-/](?<year>\d{2,4})(?![\d/-])");
         if (!match.Success ||
             !int.TryParse(match.Groups["month"].Value, out var month) ||
             !int.TryParse(match.Groups["year"].Value, out var year) ||

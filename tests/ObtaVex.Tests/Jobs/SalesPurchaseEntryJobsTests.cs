@@ -587,6 +587,16 @@ public sealed class SalesPurchaseEntryJobsTests
         }
     }
 
+    // Jobs: PurchaseBillImport of a CSV bill giving each line's taxable amount and GST rate but no rate column
+    // (taxable 500 at 12 %: net 560).
+    [Fact]
+    public void PurchaseBillImport_LineTaxableAndGstRate_GiveTheNet()
+    {
+        var extraction = _services.GetRequiredService<PurchaseBillDocumentExtractor>().Extract(
+            Encoding.UTF8.GetBytes("Item,Qty,Taxable Amount,GST%\nItem SP13,10,500,12\n"), "text/csv", "bill.csv", []);
+        Assert.Equal(560m, extraction.NetAmount);
+    }
+
     // Jobs: PurchaseExpenseVoucher (save: expense and input GST debited, supplier credited; edit:
     // postings replaced; its delete is WPF code, followed by reading).
     [Fact]
