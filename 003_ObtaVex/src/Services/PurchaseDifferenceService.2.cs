@@ -212,7 +212,7 @@ public static class PurchaseDifferenceMath
         var t = text.Trim();
         // The current culture is tried first, then invariant, so "1.5" is still accepted where the
         // local separator is a comma. In that case "1,5" is read with the current culture first.
-        if (!decimal.TryParse(t, NumberStyles.Number, CultureInfo.CurrentCulture, out var parsed)
+        if (!decimal.TryParse(t, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var parsed)
             && !decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed))
         {
             error = "Enter a quantity, or leave the cell blank when it matches the purchase.";

@@ -194,7 +194,7 @@ public static class QtyDecimalEntryGuard
     /// ',' is the separator.
     /// </summary>
     private static bool TryParseDecimal(string? text, out decimal value) =>
-        decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value)
+        decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value)
         || decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value);
 
     private static bool IsQtyOrFreeColumn(DataGridColumn? column)

@@ -72,7 +72,7 @@ public static class QtyDecimalPolicy
         if (string.IsNullOrWhiteSpace(text))
             return true;
 
-        if (!decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+        if (!decimal.TryParse(text.Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
             && !decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
         {
             error = "Enter a number for Qty or Free.";
