@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -28,24 +27,10 @@ public static class QtyDecimalEntryGuard
         // TextBox has already marked the input handled.
         EventManager.RegisterClassHandler(typeof(DataGrid), UIElement.PreviewTextInputEvent,
             new TextCompositionEventHandler(OnPreviewTextInput), handledEventsToo: true);
-        // These DataGrid events are looked up by field name through reflection; if a field is
-        // absent the handler is skipped rather than throwing.
-        RegisterGridEvent("PreparingCellForEditEvent",
-            new EventHandler<DataGridPreparingCellForEditEventArgs>(OnPreparingCellForEdit));
         // Paste goes into the cell's TextBox rather than through text input, so it needs its own
         // handler; the grid is found by walking up the visual tree.
         EventManager.RegisterClassHandler(typeof(TextBox), DataObject.PastingEvent,
             new DataObjectPastingEventHandler(OnPasting), handledEventsToo: true);
-        RegisterGridEvent("CellEditEndingEvent",
-            new EventHandler<DataGridCellEditEndingEventArgs>(OnCellEditEnding));
-    }
-
-    private static void RegisterGridEvent(string fieldName, Delegate handler)
-    {
-        if (typeof(DataGrid).GetField(fieldName, BindingFlags.Public | BindingFlags.Static)?.GetValue(null)
-            is not RoutedEvent routed)
-            return;
-        EventManager.RegisterClassHandler(typeof(DataGrid), routed, handler);
     }
 
     /// <summary>
@@ -54,8 +39,15 @@ public static class QtyDecimalEntryGuard
     /// </summary>
     private static void OnGridLoaded(object sender, RoutedEventArgs e)
     {
-        if (sender is DataGrid grid)
-            ApplyQtyFormats(grid);
+        if (sender is not DataGrid grid)
+            return;
+        ApplyQtyFormats(grid);
+        // These are plain CLR events on DataGrid, so each grid is hooked here; removing first keeps
+        // a repeated Loaded from attaching the handlers twice.
+        grid.PreparingCellForEdit -= OnPreparingCellForEdit;
+        grid.PreparingCellForEdit += OnPreparingCellForEdit;
+        grid.CellEditEnding -= OnCellEditEnding;
+        grid.CellEditEnding += OnCellEditEnding;
     }
 
     public static void ApplyQtyFormats(DataGrid grid)
