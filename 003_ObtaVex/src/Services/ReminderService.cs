@@ -43,8 +43,13 @@ namespace ObtaVex.Services
                     }
                     catch
                     {
-                        // An unreadable file starts an empty list, and the next save overwrites
-                        // it, dropping the old contents.
+                        // An unreadable file is copied aside before an empty list starts, so the
+                        // next save does not drop the old contents.
+                        try
+                        {
+                            File.Copy(_filePath, _filePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", true);
+                        }
+                        catch (Exception) { }
                         _reminders = new List<Reminder>();
                     }
                 }
