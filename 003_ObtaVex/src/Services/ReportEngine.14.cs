@@ -95,7 +95,7 @@ namespace ObtaVex.Services
                     TotalSales = totalSales,
                     AvgStock = avgStock,
                     TurnoverRatio = (decimal)ratio,
-                    DaysInStock = avgStock > 0 ? (int)((avgStock / (ratio > 0 ? ratio : 1)) * 30) : 0,
+                    DaysInStock = avgStock > 0 ? (int)((decimal)days / (ratio > 0 ? ratio : 1)) : 0,
                     Category = ratio > 5 ? "Fast" : (ratio > 1 ? "Moderate" : "Slow"),
                 };
             }).OrderByDescending(r => r.TurnoverRatio).ToList();
