@@ -242,7 +242,7 @@ namespace ObtaVex.Services
             result.GrandTotal = result.Entries.Sum(e => e.TotalAmount);
 
             // Only the filter flag is checked here. Pending delivery notes are fetched for all
-            // salesmen and are not narrowed by filter.SalesmanId.
+            // salesmen and are then narrowed by filter.SalesmanId when it is set.
             if (filter.IncludePendingChallan)
             {
                 var pending = await PendingChallanReportHelper.GetPendingSalesDocumentsAsync(
@@ -250,7 +250,8 @@ namespace ObtaVex.Services
                     filter.FromDate,
                     filter.ToDate,
                     null);
-                foreach (var group in pending.Where(d => d.SalesmanId.HasValue)
+                foreach (var group in pending.Where(d => d.SalesmanId.HasValue &&
+                                                         (!filter.SalesmanId.HasValue || d.SalesmanId == filter.SalesmanId.Value))
                              .GroupBy(d => d.SalesmanId!.Value))
                 {
                     var amount = group.Sum(d => d.PendingNetTotal);
