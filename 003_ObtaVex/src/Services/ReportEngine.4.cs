@@ -260,10 +260,10 @@ namespace ObtaVex.Services
             // ── Pending challan sales (not yet invoiced) ──────────────────────────
             if (filter.IncludePendingChallan)
             {
-                // A PartyId with no value falls through to PartyIds.Count, which throws if
-                // PartyIds is null; a null result means challans for all parties are loaded.
-                var challanPartyIds = filter.PartyId.HasValue ? new List<int> { filter.PartyId.Value } :
-                                      filter.PartyIds.Count > 0 ? filter.PartyIds : null;
+                // A PartyId that is missing or zero falls through to PartyIds, as in the invoice
+                // filter; a null result means challans for all parties are loaded.
+                var challanPartyIds = filter.PartyId.HasValue && filter.PartyId.Value > 0 ? new List<int> { filter.PartyId.Value } :
+                                      filter.PartyIds != null && filter.PartyIds.Count > 0 ? filter.PartyIds : null;
 
                 // DateTime.MinValue as the start takes every unbilled challan up to the as-of
                 // date, matching how invoices are loaded without a lower bound.

@@ -89,6 +89,36 @@ public sealed class ReportFamiliesJobsTests
         }
     }
 
+    // Jobs: SalesmanWiseSales and BillPendingReceivable with pending challans included (a delivery note of 2 x 70 + 12 %
+    // = 156.80 by the customer's salesman): another salesman's report leaves it out; with no party picked (PartyId 0,
+    // all parties for the bills) the bill-wise pending report lists it.
+    [Fact]
+    public async Task PendingChallans_FollowTheSalesmanAndPartyChoice()
+    {
+        var d = await SaveDocumentsAsync(_services, "RC");
+        int salesman, other;
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            salesman = await master.Salesmen.Where(s => s.Code == "M-RC").Select(s => s.Id).SingleAsync();
+            var another = new Salesman { Code = "M-RC2", Name = "Salesman RC2" };
+            master.Add(another);
+            await master.SaveChangesAsync();
+            other = another.Id;
+        }
+        var challan = await _services.GetRequiredService<ITransactionEngine>().SaveSalesChallan(new SalesChallanDto
+        {
+            ChallanDate = DateTime.Today, PartyId = d.CustomerId, SalesmanId = salesman,
+            Items = [new SalesChallanItemDto { ProductId = d.ProductId, BatchNo = d.Batch, ExpiryDate = DateTime.Today.AddYears(2),
+                Qty = 2, Rate = 70, GSTRate = 12 }],
+        });
+
+        var rows = await RunReportAsync("SalesmanWiseSales", o => { o.Filter.SalesmanId = other; o.Filter.IncludePendingChallan = true; });
+        Assert.DoesNotContain(rows.Cast<object>().Select(Flatten), r => Figure(r, "TotalAmount") == 156.8m);
+        await CheckAsync("BillPendingReceivable", challan.ChallanNo, "OutstandingAmount", 156.8m,
+            o => { o.Filter.PartyId = 0; o.Filter.IncludePendingChallan = true; });
+        Assert.True(_failures.Count == 0, string.Join("\n", _failures));
+    }
+
     // Jobs: PurchaseRegister, PurchaseReturnRegister, PartyWisePurchase, ProductWisePurchase, CompanyWisePurchase,
     // PartyItemPurchase, ItemPartyPurchase, DueDatePayable, RateComparison, SupplierOutstanding,
     // DailyPurchaseSummary, DailyPurchaseReturnSummary (purchase 23 units = 1,030 after round-off, return 2 = 89.60).
