@@ -227,15 +227,18 @@ public partial class ReportEngine : IReportEngine
 
                 // A product with pending deliveries but no invoiced sales in the range is never in
                 // this dictionary, since it was only loaded for invoiced product ids, so its
-                // pending totals are dropped and it gets no entry.
-                if (!products.TryGetValue(productId, out var prod))
-                    continue;
+                // name and pack are looked up separately.
+                var prod = products.GetValueOrDefault(productId)
+                    ?? await masterCtx.Products.AsNoTracking()
+                        .Where(p => p.Id == productId)
+                        .Select(p => new { p.ItemName, p.Pack })
+                        .FirstOrDefaultAsync();
 
                 result.Entries.Add(new ProductSummaryEntry
                 {
                     ProductId = productId,
-                    ProductName = prod.ItemName,
-                    Pack = prod.Pack ?? string.Empty,
+                    ProductName = prod?.ItemName ?? $"Product #{productId}",
+                    Pack = prod?.Pack ?? string.Empty,
                     TotalQty = totals.Item1,
                     TotalFreeQty = totals.Item2,
                     TotalAmount = totals.Item3
