@@ -225,18 +225,20 @@ public partial class ReportEngine : IReportEngine
         var yearCtx = GetYearCtx();
         var masterCtx = GetMasterCtx();
 
-        // The day book uses an inclusive <= toDate, unlike the ledger. Postings stamped after
-        // midnight on toDate fall outside it.
+        // Like the ledger, the upper bound is the day after toDate, exclusive, so postings
+        // stamped later on toDate are kept.
+        var toExclusive = toDate.AddDays(1);
+        var fyEndExclusive = fy.FyEndDate.AddDays(1);
         var postings = await yearCtx.LedgerPostings
             .AsNoTracking()
-            .Where(lp => lp.PostingDate >= fromDate && lp.PostingDate <= toDate
-                && lp.PostingDate >= fy.FyStartDate && lp.PostingDate <= fy.FyEndDate)
+            .Where(lp => lp.PostingDate >= fromDate && lp.PostingDate < toExclusive
+                && lp.PostingDate >= fy.FyStartDate && lp.PostingDate < fyEndExclusive)
             .OrderBy(lp => lp.PostingDate)
             .ThenBy(lp => lp.VoucherType)
             .ThenBy(lp => lp.VoucherNo)
             .ToListAsync();
-        // Unlike the ledger, no settlement filter is applied here, so
-        // includeStockSettlementVouchers has no effect on these postings.
+        // As in the ledger, the settlement filter runs before stock-only exclusion.
+        postings = ApplySettlementPostings(yearCtx, postings, includeStockSettlementVouchers);
         postings = StockOnlySeriesHelper.ExcludeFromAccounts(postings, yearCtx);
 
         // Party names are fetched in a single query for all distinct Ids. Postings with no party,
