@@ -503,7 +503,8 @@ public static class ReportNavigationService
             "STOCK SALE" or "STOCKSALE"                      => OpenSalesInvoice(voucherId, voucherNo),
             "PURCHASE"                                       => OpenPurchaseInvoice(voucherId, voucherNo),
             "STOCK PURCHASE" or "STOCKPURCHASE"              => OpenPurchaseInvoice(voucherId, voucherNo),
-            "CREDITNOTE" or "SALESRETURN" or "SALE RETURN"   => OpenSalesReturn(voucherId, voucherNo),
+            "CREDITNOTE" or "SALESRETURN" or "SALE RETURN"
+                or "CREDIT NOTE" or "SALES RETURN"           => OpenSalesReturn(voucherId, voucherNo),
             "DEBIT NOTE" or "DEBITNOTE" or "PURCHASERETURN"
                 or "PURCHASE RETURN"                         => PartyStatusDocumentNavigation.TryOpen(
                                                                      PartyStatusDocumentKind.PurchaseReturn, voucherId, voucherNo),
