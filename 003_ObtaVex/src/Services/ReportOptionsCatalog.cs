@@ -316,26 +316,28 @@ public static class ReportOptionsCatalog
 
         var profile = GetRequired(reportKey);
         // Saved grouping is reduced to levels the current profile still allows, with None removed
-        // and duplicates collapsed. A level dropped from the profile silently disappears from old
-        // saves.
+        // and duplicates collapsed. Item is read as its Product equivalent when only Product is
+        // offered; any other level dropped from the profile silently disappears from old saves.
         var allowed = new HashSet<ReportGroupLevel>(profile.AllowedGroupLevels);
         // A null saved hierarchy is treated as empty.
         options.GroupHierarchy = (options.GroupHierarchy ?? [])
+            .Select(l => l == ReportGroupLevel.Item && !allowed.Contains(l) ? ReportGroupLevel.Product : l)
             .Where(l => l != ReportGroupLevel.None && allowed.Contains(l))
             .Distinct()
             .ToList();
 
         // If these two company reports are left with no grouping, their Division-then-Item default
-        // is restored, but only when the profile still allows both levels.
+        // is restored, but only when the profile still allows Division and Item or its Product
+        // equivalent.
         if (options.GroupHierarchy.Count == 0
             && reportKey is "CompanyPartyItemSales" or "CompanyItemPartySales"
             && allowed.Contains(ReportGroupLevel.Division)
-            && allowed.Contains(ReportGroupLevel.Item))
+            && (allowed.Contains(ReportGroupLevel.Item) || allowed.Contains(ReportGroupLevel.Product)))
         {
             options.GroupHierarchy =
             [
                 ReportGroupLevel.Division,
-                ReportGroupLevel.Item
+                allowed.Contains(ReportGroupLevel.Item) ? ReportGroupLevel.Item : ReportGroupLevel.Product
             ];
         }
 
