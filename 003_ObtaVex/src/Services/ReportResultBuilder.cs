@@ -100,12 +100,18 @@ public static class ReportResultBuilder
                 return;
 
             withMonthTotals.AddRange(monthBuffer);
-            withMonthTotals.Add(CreateTotalRow(ReportRowKind.SubTotal, $"Total for {currentMonth}", monthBuffer));
+            withMonthTotals.Add(CreateTotalRow(ReportRowKind.SubTotal, $"Total for {currentMonth}", monthBuffer.Where(r => r.RowKind == ReportRowKind.Data)));
             monthBuffer.Clear();
         }
 
         foreach (var row in rows)
         {
+            if (row.RowKind == ReportRowKind.DateTotal)
+            {
+                monthBuffer.Add(row);
+                continue;
+            }
+
             if (row.RowKind != ReportRowKind.Data)
             {
                 FlushMonth();
