@@ -316,7 +316,7 @@ WHERE lp."PostingDate" >= @FromDate
     AND ob."IsStockOnly" = FALSE
 """
             : """
-  SELECT ob."PartyId" AS PartyId,
+  SELECT DISTINCT ON (ob."PartyId") ob."PartyId" AS PartyId,
          CASE WHEN ob."IsDebit" THEN ob."OpeningAmount" ELSE -ob."OpeningAmount" END AS Signed
   FROM transactions."LedgerOpeningBalances" ob
   WHERE ob."IsStockOnly" = FALSE
