@@ -132,9 +132,9 @@ public sealed class ReportEmailService : IReportEmailService
             Timeout = settings.TimeoutSeconds * 1000
         };
 
-        // With SSL on, TLS is negotiated only if the server offers STARTTLS; otherwise the
-        // connection stays plain.
-        SecureSocketOptions socketOptions = settings.UseSsl ? SecureSocketOptions.StartTlsWhenAvailable : SecureSocketOptions.None;
+        // With SSL on, STARTTLS is required; if the server does not offer it the connection
+        // fails instead of staying plain.
+        SecureSocketOptions socketOptions = settings.UseSsl ? SecureSocketOptions.StartTls : SecureSocketOptions.None;
         client.Connect(settings.Host, settings.Port, socketOptions);
         // Authentication happens only when a username is set, allowing relays that accept
         // unauthenticated mail.
