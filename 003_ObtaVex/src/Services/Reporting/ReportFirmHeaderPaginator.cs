@@ -196,6 +196,8 @@ private void DrawFooter(DrawingContext context, Size pageSize, int pageNumber)
         {
             AlignmentX = AlignmentX.Left,
             AlignmentY = AlignmentY.Top,
+            Viewbox = new Rect(0, 0, width, height),
+            ViewboxUnits = BrushMappingMode.Absolute,
             Stretch = Stretch.Fill
         };
 
