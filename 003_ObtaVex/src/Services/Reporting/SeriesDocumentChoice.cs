@@ -112,7 +112,7 @@ public readonly record struct SeriesDocumentChoice(
             sql.Append($" AND {seriesIdColumn} = {id}");
         else if (choice.Scope == DocumentSeriesScope.StockOnly)
             sql.Append(StockOnlyReportSql.StockOnlyInvoiceExists(seriesIdColumn));
-        else if (choice.Scope == DocumentSeriesScope.Accounting)
+        else if (choice.Scope is DocumentSeriesScope.Accounting or DocumentSeriesScope.OneSeries)
             StockOnlyReportSql.AppendExcludeStockOnlyInvoice(sql, seriesIdColumn, false);
     }
 
@@ -122,7 +122,7 @@ public readonly record struct SeriesDocumentChoice(
             sql.Append($" AND {seriesIdColumn} = {id}");
         else if (choice.Scope == DocumentSeriesScope.StockOnly)
             sql.Append(StockOnlyReportSql.SettlementSeriesExists(seriesIdColumn));
-        else if (choice.Scope == DocumentSeriesScope.Accounting)
+        else if (choice.Scope is DocumentSeriesScope.Accounting or DocumentSeriesScope.OneSeries)
             StockOnlyReportSql.AppendExcludeSettlementSeries(sql, seriesIdColumn, false);
     }
 
