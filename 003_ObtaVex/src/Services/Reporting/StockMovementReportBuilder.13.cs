@@ -28,10 +28,10 @@ public static partial class StockMovementReportBuilder
                 SourceItemId = x.item.SourceItemId,
                 BatchNo = x.item.BatchNo
             }).ToListAsync();
-        // Items without a source item are always counted, and those whose source item is in the
+        // Items of the requested batch without a source item are counted, and those whose source item is in the
         // return challan set are skipped so they are not counted twice. The filter runs in memory
         // after loading, and an empty result sums to 0.
-        return rows.Where(r => r.SourceItemId == null || !returnChallanItemIdSet.Contains(r.SourceItemId.Value)).Sum(r => r.Qty + r.FreeQty);
+        return rows.Where(r => r.BatchNo == batchNo && (r.SourceItemId == null || !returnChallanItemIdSet.Contains(r.SourceItemId.Value))).Sum(r => r.Qty + r.FreeQty);
     }
 
     private static async Task<decimal> SumDebitNoteReturnsBeforeAsync(int productId, MovementQueryScope scope, DateTime beforeDate, string batchNo, YearDbContext yearCtx)
