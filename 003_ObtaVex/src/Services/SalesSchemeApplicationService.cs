@@ -423,7 +423,7 @@ namespace ObtaVex.Services
             // Current culture is tried first, then invariant culture, so "1.5" is accepted even
             // where the decimal mark is a comma. Text that parses in neither leaves the line
             // unchanged.
-            if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number,
+            if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.CurrentCulture, out var qty)
                 && !decimal.TryParse(text, System.Globalization.NumberStyles.Number,
                     System.Globalization.CultureInfo.InvariantCulture, out qty))
