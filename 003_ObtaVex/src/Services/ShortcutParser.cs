@@ -95,6 +95,15 @@ public static class ShortcutParser
             return true;
         }
 
+        key = token.ToUpperInvariant() switch
+        {
+            "ESC" => Key.Escape,
+            "DEL" => Key.Delete,
+            _ => Key.None
+        };
+        if (key != Key.None)
+            return true;
+
         return Enum.TryParse(token, ignoreCase: true, out key);
     }
 
