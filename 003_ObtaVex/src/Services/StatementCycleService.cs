@@ -59,6 +59,8 @@ public static class StatementCycleService
     {
         var cycle = NormalizeCycleDay(cycleDay);
         var anchor = AlignToCycleDay(cycle, referenceDate);
+        if (anchor > referenceDate.Date)
+            anchor = AlignToCycleDay(cycle, referenceDate.AddMonths(-1));
 
         var from = anchor;
         while (from.Day != cycle && from.Month == anchor.Month)
@@ -70,6 +72,12 @@ public static class StatementCycleService
         var weekEnd = NextOrSameWeekday(from, weeklyDay);
         if (weekEnd < from)
             weekEnd = from.AddDays(7);
+
+        while (weekEnd < referenceDate.Date)
+        {
+            from = weekEnd.AddDays(1);
+            weekEnd = weekEnd.AddDays(7);
+        }
 
         return (from, weekEnd);
     }
