@@ -374,7 +374,7 @@ public static class TallyExportBuilder
                 tallyType,
                 date,
                 number,
-                $"ObtaVex/{snapshot.Options.FinancialYearId}/{voucherGroup.Key.VoucherType}/{voucherGroup.Key.VoucherId}",
+                $"ObtaVex/{(snapshot.Options ?? new TallyExportOptions()).FinancialYearId}/{voucherGroup.Key.VoucherType}/{voucherGroup.Key.VoucherId}",
                 partyLedger,
                 narration,
                 lines));
