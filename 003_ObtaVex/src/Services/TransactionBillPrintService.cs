@@ -266,7 +266,7 @@ namespace ObtaVex.Services
             // If the layout already needs more than one page at the minimum height of 34, growing
             // the grids cannot help, so the heights are left at 34.
             if (Pages(34) > 1) return;
-            double low = 34, high = 34;
+            double low = 34, high = Math.Max(34, pageHeight);
             while (high - low > 1.5)
             {
                 double middle = (low + high) / 2;
