@@ -7,11 +7,12 @@ public static class MasterDatabaseSchemaUpgrader
     public static void EnsureUpToDate(Data.MasterDbContext context)
     {
         const int version = 26;
-        // The version is held in a static field, so the whole chain runs at most once per process
-        // once it has finished. If any step throws, the field is not set and the next call repeats
-        // every step. That is why each statement must tolerate an existing object, using IF NOT
-        // EXISTS or a guard.
-        if (_appliedVersionInSession == version)
+        // The version and the database are held in static fields, so once the whole chain has
+        // finished it runs again in this process only for another database. If any step throws,
+        // the fields are not set and the next call repeats every step. That is why each statement
+        // must tolerate an existing object, using IF NOT EXISTS or a guard.
+        var databaseKey = context.Database.GetConnectionString();
+        if (_appliedVersionInSession == version && _appliedDatabaseInSession == databaseKey)
             return;
 
         // These two run first, before LedgerAccountMergeUpgrader, so any Parties columns they add
@@ -323,6 +324,7 @@ UPDATE {schema}.""LedgerAccountGroups""
         // Set only after every step has finished without throwing. Raise the version constant
         // whenever a step is added, otherwise a process that already ran this method skips the new
         // step.
+        _appliedDatabaseInSession = databaseKey;
         _appliedVersionInSession = version;
     }
 
@@ -533,4 +535,6 @@ UPDATE {schema}.""Products"" p
     /// version number.
     /// </summary>
     private static int _appliedVersionInSession = -1;
+
+    private static string? _appliedDatabaseInSession;
 }

@@ -26,20 +26,23 @@ public static class TransactionDatabaseSchemaUpgrader
     private const int SchemaVersion = 41;
 
     /// <summary>
-    /// Static and process-wide, with no lock. It records only that one full pass finished in this
-    /// process, not which database it ran on. A second YearDbContext for another year database in
-    /// the same process skips the upgrade entirely once this matches. Two threads calling at once
+    /// Static and process-wide, with no lock. It records that one full pass finished in this
+    /// process, and _appliedDatabaseInSession records which database it ran on. A YearDbContext for
+    /// another year database in the same process runs the upgrade again. Two threads calling at once
     /// can both run the upgrade; every statement is written to be repeatable, so that costs time,
     /// not correctness.
     /// </summary>
     private static int _appliedVersionInSession = -1;
+
+    private static string? _appliedDatabaseInSession;
 
     public static void EnsureUpToDate(YearDbContext context)
     {
         // The early return is what makes repeated calls cheap. The marker is set only on the last
         // line, so a throw anywhere leaves it at -1 and the next call starts over from the
         // beginning.
-        if (_appliedVersionInSession == SchemaVersion)
+        var databaseKey = context.Database.GetConnectionString();
+        if (_appliedVersionInSession == SchemaVersion && _appliedDatabaseInSession == databaseKey)
             return;
 
         // Runs before any of this file's DDL. Anything below that relies on the merged transaction
@@ -471,6 +474,7 @@ ALTER TABLE {schema}.""PurchaseReturnChallanItems""
         // Opens a separate master context for each call. It runs after all year-database changes,
         // so it sees the finished schema.
         NotifySchemaUpgradeIfNeeded(context);
+        _appliedDatabaseInSession = databaseKey;
         _appliedVersionInSession = SchemaVersion;
     }
 
@@ -1892,6 +1896,7 @@ ALTER TABLE {schema}.""{table}"" ADD COLUMN IF NOT EXISTS ""LastModifiedByUserna
             // lock_timeout is set for this session only. A single blocked row lock then fails
             // after five seconds instead of waiting out the thirty-minute command timeout, and
             // that failure turns into a deferred backfill rather than a stalled startup.
+            context.Database.OpenConnection();
             context.Database.ExecuteSqlRaw("SET lock_timeout = '5s'");
             // Each UPDATE touches only headers whose ItemCount is still 0, so a second run never
             // rewrites counts that are already stored. A header with no lines has no row in src
@@ -1995,6 +2000,7 @@ WHERE h.""Id"" = src.id AND h.""ItemCount"" = 0;");
             // Restores whatever timeout the context had before, including null, so later EF
             // queries do not inherit thirty minutes.
             context.Database.SetCommandTimeout(originalTimeout);
+            context.Database.CloseConnection();
         }
     }
 
