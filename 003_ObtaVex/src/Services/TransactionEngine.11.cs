@@ -135,6 +135,7 @@ namespace ObtaVex.Services
             }
 
             ValidateSalesOrderDto(dto);
+            EnsureChallanDateInYear(dto.OrderDate, GetCurrentFinancialYear(), "Order Date");
             using var year = _databaseManager.GetActiveYearContext();
             var existing = await year.SalesOrders
                 .Include(o => o.Items)
