@@ -241,6 +241,11 @@ namespace ObtaVex.Services
 
             ValidateChallanDto(dto, dto.Items, DocumentType.SalesReturnChallan);
             ApplySingleBatchMode(dto.Items);
+            foreach (var item in dto.Items)
+            {
+                if (string.IsNullOrWhiteSpace(item.BatchNo))
+                    throw new InvalidOperationException($"Batch is required for product {item.ProductId}.");
+            }
 
             using var context = _databaseManager.GetActiveYearContext();
             var existing = await context.SalesReturnChallans
