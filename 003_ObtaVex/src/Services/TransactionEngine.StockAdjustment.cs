@@ -33,7 +33,15 @@ namespace ObtaVex.Services
             // if this entry had never been posted. For example, stock 3 after an old reduction of
             // 5 goes back to 8, and a new reduction of 8 then passes.
             await ReverseStockAdjustmentAsync(existing);
-            await ValidateAdjustmentStockAvailabilityAsync(dto);
+            try
+            {
+                await ValidateAdjustmentStockAvailabilityAsync(dto);
+            }
+            catch
+            {
+                await ApplyStockAdjustmentAsync(existing);
+                throw;
+            }
 
             var updated = BuildStockAdjustmentEntity(dto, existing.FinancialYearId);
             // The rebuilt entity supplies only values; identity, number and creation date stay

@@ -29,8 +29,9 @@ public sealed class InventoryPayrollJobsTests
         _engine = _services.GetRequiredService<ITransactionEngine>();
     }
 
-    // Jobs: StockEntry (stock adjustment save: the batch takes the counted qty; edit; delete: stock
-    // back; an entry where no count differs is refused).
+    // Jobs: StockEntry (stock adjustment save: the batch takes the counted qty; edit; an edit reducing a
+    // batch that does not exist is refused and the stock stays; delete: stock back; an entry where no
+    // count differs is refused).
     [Fact]
     public async Task StockAdjustment_SaveEditDelete()
     {
@@ -47,6 +48,10 @@ public sealed class InventoryPayrollJobsTests
         dto.Id = entry.Id;
         dto.Items[0].RackQty = 12;
         await _engine.UpdateStockAdjustmentEntry(dto);
+        Assert.Equal(12m, (await EntryJobsTests.BatchAsync(product, "SA1")).ClosingQty);
+        dto.Items[0].BatchNo = "SA9";
+        dto.Items[0].RackQty = 7;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateStockAdjustmentEntry(dto));
         Assert.Equal(12m, (await EntryJobsTests.BatchAsync(product, "SA1")).ClosingQty);
 
         await _engine.DeleteStockAdjustmentEntry(entry.Id);
