@@ -177,7 +177,24 @@ public partial class TransactionEngine : ITransactionEngine
                     item.ProductId, item.BatchNo,
                     ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor),
                     ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor)))
+            {
+                // The edit is rejected, so the old quantities are taken out of stock again.
+                foreach (var oldItem in existing.Items)
+                {
+                    if (string.IsNullOrEmpty(oldItem.BatchNo)) continue;
+                    await _stockEngine.ReduceStockAsync(
+                        oldItem.ProductId,
+                        oldItem.BatchNo,
+                        ProductUnitConversionService.ToPrimary(oldItem.Qty, oldItem.ConversionFactor),
+                        ProductUnitConversionService.ToPrimary(oldItem.FreeQty, oldItem.ConversionFactor));
+                    if (oldItem.SchemeDespatchFreeQty > 0)
+                        await _stockEngine.ReduceFreeStockOnlyAsync(
+                            oldItem.ProductId,
+                            oldItem.BatchNo,
+                            ProductUnitConversionService.ToPrimary(oldItem.SchemeDespatchFreeQty, oldItem.ConversionFactor));
+                }
                 throw new InvalidOperationException($"Insufficient stock for product {item.ProductId}, batch {item.BatchNo}.");
+            }
         }
 
         var isInterState = DetermineInterState(dto.PartyId);

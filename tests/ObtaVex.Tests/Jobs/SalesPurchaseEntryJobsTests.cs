@@ -104,8 +104,8 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
     }
 
-    // Jobs: SalesChallan (edit; converted into a sales invoice: customer debited, stock not taken
-    // twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
+    // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
+    // converted into a sales invoice: customer debited, stock not taken twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
     // (converted into a sales invoice: stock out, customer debited, order fulfilled).
     [Fact]
     public async Task SalesChallanQuotationAndOrder_ConvertIntoInvoices()
@@ -124,6 +124,9 @@ public sealed class SalesPurchaseEntryJobsTests
         challanDto.Id = challan.Id;
         challanDto.Items[0].Qty = 5;
         await _engine.UpdateSalesChallan(challanDto);
+        Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
+        challanDto.Items[0].BatchNo = "CV9";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSalesChallan(challanDto));
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
         var challanInvoice = await conversion.ConvertChallansToSalesInvoice([challan.Id]);
         challanInvoice.DocumentSeriesId = SalesSeries();
