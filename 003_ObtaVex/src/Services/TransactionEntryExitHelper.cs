@@ -64,13 +64,22 @@ public static class TransactionEntryExitHelper
     {
         // No is the default result, so Enter or closing the box without choosing keeps the entry
         // open.
-        var r = MessageBox.Show(
-            owner,
-            "You have unsaved changes. Discard them and close?",
-            $"Close {documentLabel}",
-            MessageBoxButton.YesNo,
-            MessageBoxImage.Warning,
-            MessageBoxResult.No);
+        var message = "You have unsaved changes. Discard them and close?";
+        var caption = $"Close {documentLabel}";
+        var r = owner != null
+            ? MessageBox.Show(
+                owner,
+                message,
+                caption,
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning,
+                MessageBoxResult.No)
+            : MessageBox.Show(
+                message,
+                caption,
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning,
+                MessageBoxResult.No);
         return r == MessageBoxResult.Yes;
     }
 
