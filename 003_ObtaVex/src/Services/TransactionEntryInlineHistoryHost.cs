@@ -155,6 +155,7 @@ public sealed class TransactionEntryInlineHistoryHost : IDisposable
         _showAfterProductPick = false;
         _forceProductPickDisplay = false;
         _sessionVisible = false;
+        CancelLoad();
         HideOverlay();
     }
 
@@ -205,6 +206,7 @@ public sealed class TransactionEntryInlineHistoryHost : IDisposable
 
         if (!ShouldShowOverlay())
         {
+            CancelLoad();
             HideOverlay();
             return;
         }
@@ -216,6 +218,7 @@ public sealed class TransactionEntryInlineHistoryHost : IDisposable
         // than showing stale rows.
         if (partyId is not > 0 || productId is not > 0 || rowIndex < 0)
         {
+            CancelLoad();
             HideOverlay();
             return;
         }
@@ -299,10 +302,11 @@ public sealed class TransactionEntryInlineHistoryHost : IDisposable
             return fromHost;
         }
 
-        // Falls back to the first row with a positive ProductId, which may not be the current row.
-        foreach (var item in _itemsGrid.Items)
+        // Falls back to the ProductId of the grid's current row only.
+        var current = _itemsGrid.CurrentItem ?? _itemsGrid.SelectedItem;
+        if (current != null)
         {
-            var id = TryReadProductId(item);
+            var id = TryReadProductId(current);
             if (id is > 0)
             {
                 return id;
