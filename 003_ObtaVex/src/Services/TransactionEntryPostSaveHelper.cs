@@ -208,25 +208,12 @@ public static class TransactionEntryPostSaveHelper
     }
 
     /// <summary>
-    /// A caller-supplied Print delegate runs outside any try block, so its exceptions reach
-    /// AfterSuccessfulSave. The default route goes through TryPrintDocument, which catches them.
+    /// A caller-supplied Print delegate goes through TryPrintDocument like the default route, so
+    /// its exceptions are caught there and do not reach AfterSuccessfulSave.
     /// </summary>
     private static void TryPrint(TransactionEntryPostSaveActions actions)
     {
-        if (actions.Print is not null)
-        {
-            var result = actions.Print(actions.DocumentId);
-            if (!result.Success && actions.ShowMessages &&
-                !string.Equals(result.ErrorMessage, "Print cancelled.", StringComparison.OrdinalIgnoreCase))
-            {
-                MessageBox.Show(result.ErrorMessage ?? "Print failed.", "Print",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-
-            return;
-        }
-
-        TryPrintDocument(actions.ScreenKey, actions.DocumentId, showMessages: actions.ShowMessages);
+        TryPrintDocument(actions.ScreenKey, actions.DocumentId, actions.Print, actions.ShowMessages);
     }
 
     private static void TryExport(TransactionEntryPostSaveActions actions)
