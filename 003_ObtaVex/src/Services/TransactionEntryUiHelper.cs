@@ -310,7 +310,10 @@ public static class TransactionEntryUiHelper
             {
                 SaveEntryGridState(grid, storageKey);
             }
+
+            DetachColumnWidthWatchers(state);
         };
+        grid.Loaded += (_, _) => AttachColumnWidthWatchers(grid, storageKey, state);
 
         AttachColumnWidthWatchers(grid, storageKey, state);
         // Columns can be added or replaced after attach; the watchers are rebuilt so new columns
@@ -351,6 +354,19 @@ public static class TransactionEntryUiHelper
             descriptor.AddValueChanged(column, handler);
             state.WidthWatchers.Add((column, handler));
         }
+    }
+
+    private static void DetachColumnWidthWatchers(EntryGridPersistState state)
+    {
+        var descriptor = DependencyPropertyDescriptor.FromProperty(
+            DataGridColumn.WidthProperty,
+            typeof(DataGridColumn));
+        foreach (var (column, handler) in state.WidthWatchers)
+        {
+            descriptor?.RemoveValueChanged(column, handler);
+        }
+
+        state.WidthWatchers.Clear();
     }
 
     /// <summary>Shared entry-line columns and user layout.</summary>
