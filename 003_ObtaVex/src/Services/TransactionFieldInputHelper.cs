@@ -298,8 +298,10 @@ public static class TransactionFieldInputHelper
         // Digits typed so far overwrite the leading characters of the current date (or today's
         // when the text does not parse), so a partial entry keeps the rest. Example: the field
         // holds 15/03/2024 and "2","0" are typed, giving buffer "20" and text 20/03/2024.
-        var baseDate = ResolveBaseDate(textBox.Text);
-        var replacement = baseDate.ToString("ddMMyyyy", CultureInfo.InvariantCulture).ToCharArray();
+        var currentDigits = textBox.Text?.Replace("/", string.Empty) ?? string.Empty;
+        var replacement = (buffer.Length > 1 && currentDigits.Length == 8
+            ? currentDigits
+            : ResolveBaseDate(textBox.Text).ToString("ddMMyyyy", CultureInfo.InvariantCulture)).ToCharArray();
 
         for (var i = 0; i < buffer.Length && i < replacement.Length; i++)
         {
@@ -453,7 +455,7 @@ public static class TransactionFieldInputHelper
 
         // Current culture is tried first, then invariant, so a '.' typed where the culture's
         // separator is ',' still parses.
-        if (decimal.TryParse(textBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out var value) ||
+        if (decimal.TryParse(textBox.Text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var value) ||
             decimal.TryParse(textBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
         {
             if (IsRateEditor(textBox))
