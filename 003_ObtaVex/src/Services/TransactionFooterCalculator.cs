@@ -185,7 +185,8 @@ public class TransactionFooterCalculator
         {
             LevyTypeId = t.Id,
             LevyCode = t.Code,
-            Amount = amount
+            Amount = amount,
+            Sign = amount < 0 ? LevySign.Subtract : (LevySign?)null
         });
     }
 

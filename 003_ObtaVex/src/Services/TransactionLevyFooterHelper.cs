@@ -76,7 +76,7 @@ public static class TransactionLevyFooterHelper
                 existing["TCS"] = (tcsTds, 0, LevySign.Add, 0);
             else if (documentId is > 0)
                 existing["TCS"] = (0, 0, LevySign.Add, 0);
-            if (adjustment != 0) existing["ADJ"] = (adjustment, 0, LevySign.Add, 0);
+            if (adjustment != 0) existing["ADJ"] = (Math.Abs(adjustment), 0, adjustment < 0 ? LevySign.Subtract : LevySign.Add, 0);
         }
         else if (documentId is > 0)
         {

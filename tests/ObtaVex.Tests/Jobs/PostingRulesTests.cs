@@ -46,15 +46,16 @@ public sealed class PostingRulesTests
         return await master.Parties.Where(p => p.Id == partyId).Select(p => p.ClosingBalance).SingleAsync();
     }
 
-    private Task<PurchaseInvoice> PurchaseAsync(int supplier, int product, string batch, decimal qty, decimal rate, decimal gstRate, decimal footerDiscount = 0) =>
+    private Task<PurchaseInvoice> PurchaseAsync(int supplier, int product, string batch, decimal qty, decimal rate, decimal gstRate, decimal footerDiscount = 0, decimal adjustment = 0) =>
         _engine.SavePurchaseInvoice(new PurchaseInvoiceDto
         {
-            InvoiceDate = Today, PartyId = supplier, PartyBillNo = $"SUP-{batch}", PartyBillDate = Today, FooterDiscount = footerDiscount,
+            InvoiceDate = Today, PartyId = supplier, PartyBillNo = $"SUP-{batch}", PartyBillDate = Today, FooterDiscount = footerDiscount, Adjustment = adjustment,
             Items = [new PurchaseInvoiceItemDto { ProductId = product, BatchNo = batch, ExpiryDate = Today.AddYears(2),
                 Qty = qty, Rate = rate, GSTRate = gstRate, Mrp = 150, SaleRate1 = 120 }],
         });
 
-    // Jobs: PurchaseInvoice (10 x 100 less a 50 bill discount: purchase at 1000, discount received 50),
+    // Jobs: PurchaseInvoice (10 x 100 less a 50 bill discount: purchase at 1000, discount received 50;
+    // a -4 adjustment sent without levy lines comes off the bill),
     // DebitNote (10 x 100 less 10 % at 12 %: purchase return at 900), CreditNote (saved and edited:
     // Disc4 5 % carried, 950 + 114, the discount kept on the line), RetailSalesReturn (saved and
     // edited: the discount the screen worked out is not taken twice, 180 + 21.60), Utilities
@@ -70,6 +71,8 @@ public sealed class PostingRulesTests
         var postings = await PostingsAsync(purchase.InvoiceNo);
         Assert.Equal((1000m, -50m, -950m, 0m), (Net(postings, Ledger(SystemLedgerRole.PurchaseAccount)),
             Net(postings, Ledger(SystemLedgerRole.DiscountReceivedAccount)), Net(postings, supplier), Net(postings, roundOff)));
+        var adjusted = await PurchaseAsync(supplier, product, "PR1C", 10, 100, 0, adjustment: -4);
+        Assert.Equal((-4m, 996m), (adjusted.Adjustment, adjusted.NetTotal));
 
         var debitNote = await _engine.SavePurchaseReturn(new PurchaseReturnDto
         {
