@@ -61,13 +61,12 @@ public static class TransactionLevyFooterHelper
                     existing[code] = (line.Amount, line.GstAmount, line.Sign, line.GstRate);
             }
         }
-        else if (footerDiscount != 0 || otherCharges != 0 || tcsTds != 0 || adjustment != 0)
+        else if (footerDiscount != 0 || otherCharges != 0 || otherChargesGst != 0 || tcsTds != 0 || adjustment != 0)
         {
             // Legacy footer fields are mapped to fixed codes; these rows appear only if master
             // types with those codes exist in this scope.
             if (footerDiscount != 0) existing["BILL_DISC"] = (footerDiscount, 0, LevySign.Subtract, 0);
-            // Freight is kept when only its GST is non-zero, but otherChargesGst alone does not
-            // enter this branch, since the outer test skips it.
+            // Freight is kept when only its GST is non-zero.
             if (otherCharges != 0 || otherChargesGst != 0)
                 existing["FREIGHT"] = (otherCharges, otherChargesGst, LevySign.Add, 0);
             // On an existing document TCS is kept as a zero row, so it stays visible even when not
