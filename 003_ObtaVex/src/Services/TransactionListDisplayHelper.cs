@@ -830,7 +830,8 @@ public static class TransactionListDisplayHelper
         if (ids.Count == 0)
             return new Dictionary<int, Party>();
 
-        // Only the fields the list shows are projected: the name, plus city, area and root names.
+        // Only the fields the list needs are projected: the name and balance type, plus city, area
+        // and root names.
         // Other Party fields stay at their defaults and must not be saved back.
         return master.Parties
             .AsNoTracking()
@@ -839,6 +840,7 @@ public static class TransactionListDisplayHelper
             {
                 Id = p.Id,
                 Name = p.Name,
+                BalanceType = p.BalanceType,
                 City = p.City == null ? null : new City { Name = p.City.Name },
                 Area = p.Area == null ? null : new Area { Name = p.Area.Name },
                 Root = p.Root == null ? null : new Root { Name = p.Root.Name }
