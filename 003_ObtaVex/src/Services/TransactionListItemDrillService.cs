@@ -44,12 +44,12 @@ namespace ObtaVex.Services
         {
             // Unsupported keys return an empty list rather than throwing, so callers can always
             // bind the result. Null is never returned.
-            if (!SupportsListKey(listStorageKey))
+            if (!SupportedListKeys.TryGetValue(listStorageKey, out var canonicalKey))
                 return Array.Empty<TransactionListLineDisplayRow>();
 
             // Retail and regular sales share the same item tables, so both keys go to one loader.
             // The same holds for the two sales return keys.
-            return listStorageKey switch
+            return canonicalKey switch
             {
                 "SalesInvoice" or "RetailSalesInvoice" => LoadSalesInvoiceLines(year, master, documentId),
                 "PurchaseInvoice" => LoadPurchaseInvoiceLines(year, master, documentId),
