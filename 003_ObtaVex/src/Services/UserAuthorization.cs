@@ -180,6 +180,11 @@ namespace ObtaVex.Services
 
         private static bool IsReportMenuItem(MenuItem item, string header)
         {
+            // A master item is never a report, even when its tag or header holds a report word
+            // such as "Ledger" or "Hsn".
+            if (IsMasterMenuItem(header))
+                return false;
+
             switch (header)
             {
                 case "reports":
@@ -265,7 +270,9 @@ namespace ObtaVex.Services
                 or "company division" or "salesman" or "employee master" or "document series"
                 or "product opening" or "city" or "area" or "unit" or "rack" or "tax" or "hsn"
                 or "ledger account" or "ledger opening" or "transport" or "drug salt" or "levy type"
-                or "item group" or "item category" or "drug schedule" or "opening stock" => true,
+                or "item group" or "item category" or "drug schedule" or "opening stock"
+                or "ledger account master" or "ledger account head master" or "ledger opening balance master"
+                or "hsn master" or "product opening stock master" => true,
             _ => false
         };
 
