@@ -523,8 +523,10 @@ public sealed class WhiteBooksProviderSettingsService
         {
             AddChange(changes, "Enabled", previous.Enabled, current.Enabled);
             AddChange(changes, "ActiveEnvironment", previous.ActiveEnvironment, current.ActiveEnvironment);
-            AddProfileChanges(changes, SandboxEnvironment, previous.Sandbox, current.Sandbox);
-            AddProfileChanges(changes, ProductionEnvironment, previous.Production, current.Production);
+            if (previous.Sandbox is null) changes.Add($"{SandboxEnvironment} profile added");
+            else AddProfileChanges(changes, SandboxEnvironment, previous.Sandbox, current.Sandbox);
+            if (previous.Production is null) changes.Add($"{ProductionEnvironment} profile added");
+            else AddProfileChanges(changes, ProductionEnvironment, previous.Production, current.Production);
             // Lists and policies are compared by their serialized JSON, so reordering rules also
             // counts as a change.
             if (JsonSerializer.Serialize(previous.Operations) != JsonSerializer.Serialize(current.Operations))
