@@ -210,10 +210,11 @@ public abstract partial class MasterViewModelBase<TEntity> : ObservableObject
     {
         IsEditMode = false;
         IsNewRecord = false;
+        CurrentItem = null;
         ErrorMessage = null;
         StatusMessage = "Operation cancelled";
-        // Reloading is started without awaiting, so edits made to CurrentItem are discarded by
-        // fresh data; load errors still land in ErrorMessage because LoadItemsAsync catches them.
+        // CurrentItem is cleared and reloading is started without awaiting, so edits are discarded
+        // by fresh data; load errors still land in ErrorMessage because LoadItemsAsync catches them.
         _ = LoadItemsAsync();
     }
 
