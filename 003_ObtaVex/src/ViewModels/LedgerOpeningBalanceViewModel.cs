@@ -260,8 +260,8 @@ namespace ObtaVex.ViewModels
                         .Include(b => b.Bills)
                         .FirstOrDefaultAsync(b => b.Id == CurrentItem.Id);
 
-                    // If the row was deleted elsewhere meanwhile, nothing is written. Edit mode
-                    // still ends below and the success message still shows.
+                    // If the row was deleted elsewhere meanwhile, nothing is written. An error is
+                    // shown and edit mode stays on.
                     if (existing != null)
                     {
                         existing.PartyId = CurrentItem.PartyId;
@@ -292,6 +292,11 @@ namespace ObtaVex.ViewModels
                         // what was saved. The old instance in Items is left as it was, so the list
                         // is only current after the next load.
                         CurrentItem = existing;
+                    }
+                    else
+                    {
+                        ErrorMessage = "This opening balance no longer exists in the database. Nothing was saved.";
+                        return;
                     }
                 }
 
@@ -353,8 +358,8 @@ namespace ObtaVex.ViewModels
             if (CurrentItem!.OpeningAmount < 0)
                 return "Opening amount cannot be negative.";
 
-            // Check for duplicate party in same FY (only for new records)
-            if (IsNewRecord && Items.Any(i => i.PartyId == SelectedParty.Id))
+            // Check for duplicate party in same FY (excluding the entry being edited)
+            if (Items.Any(i => i.PartyId == SelectedParty.Id && (IsNewRecord || i.Id != CurrentItem.Id)))
                 return $"Opening balance already exists for party '{SelectedParty.Name}' in FY {ActiveFinancialYearName}.";
 
             // Validate bill-to-bill entries
