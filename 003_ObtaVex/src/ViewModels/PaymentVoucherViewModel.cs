@@ -16,6 +16,7 @@ public partial class PaymentVoucherViewModel : ObservableObject
     private readonly IDocumentSeriesService _documentSeriesService;
     private readonly IDatabaseManager _databaseManager;
     private readonly OutstandingBillService _outstandingBillService;
+    private int _partyLoadVersion;
 
     // ─── Header properties ───────────────────────────────
 
@@ -238,15 +239,19 @@ public partial class PaymentVoucherViewModel : ObservableObject
         IsBillToBillParty = party.BalanceType == BalanceType.BillToBill;
 
         // The load is fire-and-forget. If the user switches party quickly, an earlier call
-        // finishing later can overwrite the outstanding figure and bill rows of the newer party.
+        // finishing later discards its results so the newer party's figures stand.
         _ = LoadPartyOutstandingAsync(party.Id);
     }
 
     private async Task LoadPartyOutstandingAsync(int partyId)
     {
+        var version = ++_partyLoadVersion;
         try
         {
-            PartyOutstanding = await _accountingEngine.GetPartyOutstanding(partyId);
+            var outstanding = await _accountingEngine.GetPartyOutstanding(partyId);
+            if (version != _partyLoadVersion)
+                return;
+            PartyOutstanding = outstanding;
             // Rows from a previously selected party are dropped even when the new party is not
             // bill-to-bill, so its save sends no allocations.
             BillAllocations.Clear();
@@ -260,12 +265,14 @@ public partial class PaymentVoucherViewModel : ObservableObject
         {
             // A failed lookup shows zero outstanding rather than an error, so zero here cannot be
             // read as a settled account.
-            PartyOutstanding = 0;
+            if (version == _partyLoadVersion)
+                PartyOutstanding = 0;
         }
     }
 
     private async Task LoadOutstandingBillsAsync(int partyId)
     {
+        var version = _partyLoadVersion;
         try
         {
             BillAllocations.Clear();
@@ -278,6 +285,8 @@ public partial class PaymentVoucherViewModel : ObservableObject
                 null,
                 null,
                 TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SelectedSeriesId));
+            if (version != _partyLoadVersion)
+                return;
             // Only bills with something still pending are listed, oldest date first and bill
             // number breaking ties, so allocation naturally settles the oldest debt first.
             var orderedEntries = payableEntries

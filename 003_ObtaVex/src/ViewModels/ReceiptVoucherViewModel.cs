@@ -19,6 +19,7 @@ public partial class ReceiptVoucherViewModel : ObservableObject
     private readonly IDocumentSeriesService _documentSeriesService;
     private readonly IDatabaseManager _databaseManager;
     private readonly OutstandingBillService _outstandingBillService;
+    private int _partyLoadVersion;
 
     [ObservableProperty]
     private int? _selectedSeriesId;
@@ -160,15 +161,20 @@ public partial class ReceiptVoucherViewModel : ObservableObject
         IsBillToBillParty = party.BalanceType == BalanceType.BillToBill;
 
         // Fire-and-forget, so SetParty returns before the outstanding balance and bill list
-        // arrive. Failures are handled inside the loader.
+        // arrive. Failures are handled inside the loader; a load for an earlier party that
+        // finishes later discards its results.
         _ = LoadPartyOutstandingAsync(party.Id);
     }
 
     private async Task LoadPartyOutstandingAsync(int partyId)
     {
+        var version = ++_partyLoadVersion;
         try
         {
-            PartyOutstanding = await _accountingEngine.GetPartyOutstanding(partyId);
+            var outstanding = await _accountingEngine.GetPartyOutstanding(partyId);
+            if (version != _partyLoadVersion)
+                return;
+            PartyOutstanding = outstanding;
 
             // Clears the previous party's bills even when the new party is not bill-to-bill, so
             // stale rows never carry over.
@@ -185,18 +191,22 @@ public partial class ReceiptVoucherViewModel : ObservableObject
         {
             // On failure the outstanding balance shows zero and the bill list stays as it was at
             // the point of failure.
-            PartyOutstanding = 0;
+            if (version == _partyLoadVersion)
+                PartyOutstanding = 0;
         }
     }
 
     private async Task LoadOutstandingBillsAsync(int partyId)
     {
+        var version = _partyLoadVersion;
         try
         {
             BillAllocations.Clear();
 
             // Load outstanding bills from database
             var bills = await _outstandingBillService.GetReceivableBillsAsync(partyId, stockOnlyScope: TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SelectedSeriesId));
+            if (version != _partyLoadVersion)
+                return;
 
             // Running total of pending amounts in the displayed order, so each row shows what it
             // takes to clear every older bill through that one. For example, pending 500, 300 and
