@@ -201,6 +201,11 @@ namespace ObtaVex.ViewModels
             SelectedParty = party;
             PartyId = party.Id;
 
+            // The GST split depends on the supplier, so existing lines are recomputed.
+            foreach (var li in LineItems)
+                RecalculateLineAmount(li);
+            RecalculateTotals();
+
             // Auto-compute Due Date (30 days from invoice date)
             ComputeDueDate();
 
@@ -214,6 +219,9 @@ namespace ObtaVex.ViewModels
             if (party == null) return;
             SelectedParty = party;
             PartyId = party.Id;
+            foreach (var li in LineItems)
+                RecalculateLineAmount(li);
+            RecalculateTotals();
             // Due date from invoice date; 30 days when no credit days are given
             DueDate = InvoiceDate.AddDays(creditDays > 0 ? creditDays : 30);
             _ = LoadSupplierHistoryAsync(party.Id);
