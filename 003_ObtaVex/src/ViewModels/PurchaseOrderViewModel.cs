@@ -201,6 +201,7 @@ public partial class PurchaseOrderViewModel : TransactionViewModelBase<PurchaseO
         _loadedOrderId = order.Id;
         OrderStatus = OrderStatus.Open;
         OrderStatusDisplay = "Open";
+        CancelOrderCommand.NotifyCanExecuteChanged();
 
         StatusMessage = $"Purchase Order saved — Order No: {OrderNo}";
     }
