@@ -152,8 +152,8 @@ namespace ObtaVex.ViewModels
         }
 
         /// <summary>
-        /// The display wrappers only refresh through these hooks. The challan number and date have
-        /// no such hook, so SourceChallanDateDisplay is not raised when SourceChallanDate changes.
+        /// The display wrappers only refresh through these hooks. The challan number has no such
+        /// hook, as no display wrapper depends on it.
         /// </summary>
         partial void OnSourceInvoiceNoChanged(string value)
         {
@@ -163,6 +163,11 @@ namespace ObtaVex.ViewModels
         partial void OnSourceInvoiceDateChanged(DateTime? value)
         {
             OnPropertyChanged(nameof(SourceInvoiceDateDisplay));
+        }
+
+        partial void OnSourceChallanDateChanged(DateTime? value)
+        {
+            OnPropertyChanged(nameof(SourceChallanDateDisplay));
         }
 
         /// <summary>
