@@ -251,6 +251,12 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         lineItem.ProductId = product.Id;
         lineItem.ProductName = product.ItemName;
         lineItem.GSTRate = gstRate;
+        lineItem.BatchNo = string.Empty;
+        lineItem.ExpiryDate = default;
+        lineItem.Mrp = default;
+        lineItem.AvailableQty = default;
+        lineItem.SaleRate = default;
+        lineItem.PurchaseRate = default;
 
         // The rate from the product master is provisional; a batch found below replaces it with
         // the batch's rate.
@@ -643,9 +649,11 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         OrderNo = invoice.OrderNo;
         OrderDate = invoice.OrderDate;
         Remarks = invoice.Remarks;
+        BillType = invoice.BillType;
 
         // Previous lines are cleared without unhooking their PropertyChanged handlers.
         LineItems.Clear();
+        bool isInterState = DetermineInterState();
         foreach (var item in invoice.Items)
         {
             var lineItem = new SalesInvoiceLineItem
@@ -662,7 +670,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
                 Discount3 = item.Discount3,
                 GSTRate = item.GSTRate,
                 TaxableAmount = item.Amount - item.GSTAmount,
-                CGST = 0, SGST = 0, IGST = 0,
+                CGST = isInterState ? 0 : System.Math.Round(item.GSTAmount / 2, 2),
+                SGST = isInterState ? 0 : item.GSTAmount - System.Math.Round(item.GSTAmount / 2, 2),
+                IGST = isInterState ? item.GSTAmount : 0,
                 NetAmount = item.Amount,
                 Mrp = item.Mrp,
                 SaleRate = item.SaleRate1,
@@ -675,7 +685,7 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         // Totals come from the stored amounts; lines are not recalculated, so current GST rules
         // are not reapplied.
         RecalculateTotals();
-        // Bill type is not loaded from the invoice and keeps its current value.
+        // Bill type is loaded from the invoice above.
         IsEditMode = true;
         StatusMessage = $"Editing Sales Invoice: {invoice.InvoiceNo}";
 
