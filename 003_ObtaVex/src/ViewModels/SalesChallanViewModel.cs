@@ -301,7 +301,7 @@ public partial class SalesChallanViewModel : TransactionViewModelBase<SalesChall
     {
         // A line with only free qty, or a zero rate, carries no amount but still counts in totals
         // and is saved.
-        if (lineItem.Qty <= 0 || lineItem.Rate <= 0)
+        if (lineItem.Qty == 0 || lineItem.Rate <= 0)
         {
             lineItem.NetAmount = 0;
             return;

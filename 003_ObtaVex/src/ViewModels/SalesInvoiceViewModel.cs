@@ -423,9 +423,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
 
     private void RecalculateLineAmount(SalesInvoiceLineItem lineItem)
     {
-        // A line with no positive quantity or rate carries no amount or tax; all derived figures
-        // are zeroed so stale values do not reach the totals.
-        if (lineItem.Qty <= 0 || lineItem.Rate <= 0)
+        // A line with zero quantity or no positive rate carries no amount or tax; all derived
+        // figures are zeroed so stale values do not reach the totals.
+        if (lineItem.Qty == 0 || lineItem.Rate <= 0)
         {
             lineItem.TaxableAmount = 0;
             lineItem.CGST = 0;
@@ -443,9 +443,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
             * (1m - lineItem.Discount2 / 100m)
             * (1m - lineItem.Discount3 / 100m),
             2);
-        // Discounts above 100% would make the product negative; the taxable amount is floored at
-        // zero.
-        if (gross < 0) gross = 0;
+        // Discounts above 100% would make a positive line negative; its taxable amount is floored
+        // at zero.
+        if (lineItem.Qty > 0 && gross < 0) gross = 0;
         lineItem.TaxableAmount = gross;
 
         // Read per line from the current party and firm, so changing the party only updates
@@ -488,8 +488,8 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         TotalIGST = validLines.Sum(li => li.IGST);
         TotalGST = TotalCGST + TotalSGST + TotalIGST;
         // Discount is the undiscounted value minus taxable amount, e.g. 10 × 50 = 500 with taxable
-        // 441 gives 59. Lines that RecalculateLineAmount zeroed (Qty or Rate not positive) still
-        // count here if they pass the filter.
+        // 441 gives 59. Lines that RecalculateLineAmount zeroed (zero Qty or Rate not positive)
+        // still count here if they pass the filter.
         TotalDiscount = validLines.Sum(li => (li.Qty * li.Rate) - li.TaxableAmount);
         NetTotal = validLines.Sum(li => li.NetAmount);
         TotalItems = validLines.Count;

@@ -211,6 +211,7 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
         _loadedOrderId = order.Id;
         OrderStatus = OrderStatus.Open;
         OrderStatusDisplay = "Open";
+        CancelOrderCommand.NotifyCanExecuteChanged();
 
         StatusMessage = $"Sales Order saved — Order No: {OrderNo}";
     }
@@ -347,9 +348,9 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
 
     private void RecalculateLineAmount(SalesOrderLineItem lineItem)
     {
-        // A line with no positive quantity or rate is worth nothing, so a free-goods-only line
+        // A line with zero quantity or no positive rate is worth nothing, so a free-goods-only line
         // (Qty 0, FreeQty > 0) still counts as filled but adds 0 to the totals.
-        if (lineItem.Qty <= 0 || lineItem.Rate <= 0)
+        if (lineItem.Qty == 0 || lineItem.Rate <= 0)
         {
             lineItem.NetAmount = 0;
             return;
