@@ -25,6 +25,8 @@ namespace ObtaVex.Views.Reports
         private bool _isLoading;
         private List<StockMovementRow> _allMovements = new();
         private int _prePeriodMovementCount;
+        private bool _gridHandlersAttached;
+        private DateTime _generatedFromDate;
 
         public ItemLedgerReportView(int productId, string productName, string? initialBatchNo = null)
         {
@@ -51,28 +53,32 @@ namespace ObtaVex.Views.Reports
             MovementGrid.FontSize = Services.HelpWindowDisplayHelper.GridFontSize + 2;
             MovementGrid.RowHeight = Services.HelpWindowDisplayHelper.GridRowHeight + 4;
             MovementGrid.ColumnHeaderHeight = Services.HelpWindowDisplayHelper.GridColumnHeaderHeight + 2;
-            MovementGrid.MouseDoubleClick += (_, args) =>
+            if (!_gridHandlersAttached)
             {
-                // Double-clicks on the scroll bar are ignored so that scrolling does not open a
-                // document.
-                if (ObtaVex.Utilities.DataGridInputHelper.IsClickOnScrollBar(args.OriginalSource))
-                    return;
-                DrillSelectedRow();
-            };
-            MovementGrid.PreviewKeyDown += (_, args) =>
-            {
-                // Enter is handled before the grid's keyboard navigation, so it opens the selected
-                // row's document instead of moving the selection.
-                if (args.Key == Key.Enter)
+                _gridHandlersAttached = true;
+                MovementGrid.MouseDoubleClick += (_, args) =>
                 {
+                    // Double-clicks on the scroll bar are ignored so that scrolling does not open a
+                    // document.
+                    if (ObtaVex.Utilities.DataGridInputHelper.IsClickOnScrollBar(args.OriginalSource))
+                        return;
                     DrillSelectedRow();
-                    args.Handled = true;
-                    return;
-                }
+                };
+                MovementGrid.PreviewKeyDown += (_, args) =>
+                {
+                    // Enter is handled before the grid's keyboard navigation, so it opens the selected
+                    // row's document instead of moving the selection.
+                    if (args.Key == Key.Enter)
+                    {
+                        DrillSelectedRow();
+                        args.Handled = true;
+                        return;
+                    }
 
-                if (Services.Reporting.ReportGridKeyboardNavigation.TryHandle(MovementGrid, args))
-                    args.Handled = true;
-            };
+                    if (Services.Reporting.ReportGridKeyboardNavigation.TryHandle(MovementGrid, args))
+                        args.Handled = true;
+                };
+            }
             // The batch list must be filled before the first GenerateAsync so that
             // ApplyBatchFilterAsync sees the initial batch selection.
             await LoadBatchFilterOptionsAsync();
@@ -151,6 +157,7 @@ namespace ObtaVex.Views.Reports
                 var toDate = ToDatePicker.SelectedDate ?? DateTime.Today;
 
                 _allMovements = await _reportEngine.GenerateStockMovement(_productId, fromDate, toDate);
+                _generatedFromDate = fromDate;
 
                 if (_databaseManager != null)
                 {
@@ -196,7 +203,7 @@ namespace ObtaVex.Views.Reports
                 .Select(CloneMovementRow)
                 .ToList();
 
-            var fromDate = FromDatePicker.SelectedDate ?? GetFinancialYearStart();
+            var fromDate = _generatedFromDate;
             decimal opening;
             if (_databaseManager != null)
             {
