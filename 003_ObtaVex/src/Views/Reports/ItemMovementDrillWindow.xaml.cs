@@ -23,8 +23,10 @@ namespace ObtaVex.Views.Reports
         private readonly DateTime _fromDate;
         private readonly DateTime _toDate;
         private readonly IReportEngine _reportEngine;
+        private readonly IDatabaseManager? _databaseManager;
 
         private List<StockMovementRow> _rows = new();
+        private decimal _batchOpening;
 
         public ItemMovementDrillWindow(int productId, string productName, string batchNo, DateTime fromDate, DateTime toDate)
         {
@@ -41,6 +43,7 @@ namespace ObtaVex.Views.Reports
             // instead of throwing here.
             try { _reportEngine = App.Services.GetRequiredService<IReportEngine>(); }
             catch { _reportEngine = null; }
+            _databaseManager = App.Services.GetService<IDatabaseManager>();
 
             TitleText.Text = string.IsNullOrWhiteSpace(_batchNo) ? _productName : $"{_productName}  ·  Batch {_batchNo}";
             PeriodText.Text = $"Period: {_fromDate:dd-MM-yyyy} to {_toDate:dd-MM-yyyy}";
@@ -69,6 +72,16 @@ namespace ObtaVex.Views.Reports
                 // The engine returns all batches; the batch filter and the running balance are
                 // applied on the client.
                 _rows = await _reportEngine.GenerateStockMovement(_productId, _fromDate, _toDate);
+                // The engine's opening covers all batches, so the batch's own opening is computed
+                // here, as the item ledger does.
+                if (!string.IsNullOrWhiteSpace(_batchNo) && _databaseManager != null)
+                {
+                    using var year = _databaseManager.GetActiveYearContext();
+                    var scope = Services.Reporting.StockMovementReportBuilder.MovementQueryScope.From(
+                        Services.Reporting.FinancialYearReportScope.Resolve(_databaseManager));
+                    _batchOpening = await Services.Reporting.StockMovementReportBuilder.ComputeOpeningBalanceAsync(
+                        year, _productId, _fromDate, scope, _batchNo);
+                }
                 ApplyBatchFilter();
             }
             catch (Exception ex)
@@ -83,18 +96,14 @@ namespace ObtaVex.Views.Reports
             IEnumerable<StockMovementRow> display = _rows;
             if (!string.IsNullOrWhiteSpace(_batchNo))
             {
-                // Only the first "Opening" row is used, and its balance covers all batches, not
-                // only the filtered batch.
-                var openingRow = _rows.FirstOrDefault(r =>
-                    string.Equals(r.DocumentType, "Opening", StringComparison.OrdinalIgnoreCase));
                 var rest = _rows.Where(r =>
                     !string.Equals(r.DocumentType, "Opening", StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(r.BatchNo, _batchNo, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(r => r.Date).ThenBy(r => r.DocumentNo, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-                // With no opening row from the engine, the batch view starts from zero.
-                var openingBalance = openingRow?.BalanceQty ?? 0m;
+                // The batch's opening from LoadAsync; without a database manager it starts from zero.
+                var openingBalance = _batchOpening;
                 var rows = new List<StockMovementRow>
                 {
                     new StockMovementRow
