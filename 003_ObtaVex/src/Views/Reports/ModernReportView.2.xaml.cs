@@ -75,7 +75,7 @@ namespace ObtaVex.Views.Reports
             if (column is DataGridBoundColumn boundColumn && boundColumn.Binding is Binding binding)
             {
                 var path = binding.Path?.Path;
-                if (!string.IsNullOrWhiteSpace(path))
+                if (!string.IsNullOrWhiteSpace(path) && path != ".")
                     return path.Trim('[', ']');
             }
 
@@ -296,6 +296,7 @@ namespace ObtaVex.Views.Reports
         /// </summary>
         private void BuildColumns()
         {
+            DetachColumnWidthWatchers();
             ReportGrid.Columns.Clear();
 
             var columns = _runOptions.Columns
@@ -391,11 +392,22 @@ namespace ObtaVex.Views.Reports
             QtyDecimalEntryGuard.ApplyQtyFormats(ReportGrid);
         }
 
+        private readonly List<DataGridColumn> _widthWatchedColumns = new();
+
         private void AttachColumnWidthWatcher(DataGridColumn column)
         {
             DependencyPropertyDescriptor
                 .FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn))
                 ?.AddValueChanged(column, OnReportColumnWidthChanged);
+            _widthWatchedColumns.Add(column);
+        }
+
+        private void DetachColumnWidthWatchers()
+        {
+            var descriptor = DependencyPropertyDescriptor.FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn));
+            foreach (var watched in _widthWatchedColumns)
+                descriptor?.RemoveValueChanged(watched, OnReportColumnWidthChanged);
+            _widthWatchedColumns.Clear();
         }
 
         /// <summary>

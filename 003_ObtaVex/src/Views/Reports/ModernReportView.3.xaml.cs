@@ -516,6 +516,7 @@ public partial class ModernReportView
 
         RunWithoutColumnLayoutSave(() =>
         {
+            DetachColumnWidthWatchers();
             ReportGrid.Columns.Clear();
             ReportGrid.AutoGenerateColumns = false;
             foreach (System.Data.DataColumn column in displayTable.Columns)
