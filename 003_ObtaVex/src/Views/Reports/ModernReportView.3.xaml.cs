@@ -357,7 +357,7 @@ public partial class ModernReportView
         LoadingPanel.Visibility = Visibility.Collapsed;
 
         var visibleColumns = _runOptions.Columns.Where(c => c.IsVisible).OrderBy(c => c.DisplayOrder).ToList();
-        ReportGridColumnAutoFit.Apply(ReportGrid, visibleColumns, _displayRows);
+        RunWithoutColumnLayoutSave(() => ReportGridColumnAutoFit.Apply(ReportGrid, visibleColumns, _displayRows));
         // With no query service the summary is empty rather than null, so RenderSummary always
         // gets a list.
         var summaryTask = _reportQueryService is null
