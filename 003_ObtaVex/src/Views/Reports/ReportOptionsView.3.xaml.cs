@@ -304,7 +304,9 @@ namespace ObtaVex.Views.Reports
             using var mc = databaseManager.GetMasterContext();
             var matches = mc.CompanyDivisions
                 .AsNoTracking()
-                .Where(d => d.IsActive && StatementCycleService.MatchesCycleDay(d, cycleDay))
+                .Where(d => d.IsActive)
+                .AsEnumerable()
+                .Where(d => StatementCycleService.MatchesCycleDay(d, cycleDay.Value))
                 .OrderBy(d => d.Name)
                 .Select(d => new { d.Id, d.Name })
                 .ToList();
