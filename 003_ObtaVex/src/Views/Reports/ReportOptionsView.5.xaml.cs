@@ -293,11 +293,10 @@ public partial class ReportOptionsView : UserControl
         }
         catch (InvalidOperationException ex)
         {
-            // Only comparison profiles get the message here. Date errors have already warned
-            // inside TryParseRequiredDate, and for other profiles the remaining validation
-            // messages are not shown from this handler.
-            if (_profile.SupportsComparisonOptions)
-                MessageBox.Show(ex.Message, "Comparison options", MessageBoxButton.OK, MessageBoxImage.Warning);
+            // Every validation message is shown here. Date errors have also warned inside
+            // TryParseRequiredDate.
+            MessageBox.Show(ex.Message, _profile.SupportsComparisonOptions ? "Comparison options" : "Report options",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         // Company settings and column settings are saved before the run is raised, so a failing
