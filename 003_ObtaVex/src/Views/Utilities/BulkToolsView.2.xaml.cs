@@ -197,6 +197,10 @@ namespace ObtaVex.Views.Utilities
                     : await _engine.PreviewDeleteTransactionsAsync(opt.TxnKind!.Value, _deleteIds);
                 AppendLog(r);
             }
+            catch (Exception ex)
+            {
+                AppendLog("Error: " + ex.Message);
+            }
             finally { IsEnabled = true; }
         }
 
@@ -239,6 +243,10 @@ namespace ObtaVex.Views.Utilities
                     ? await _engine.MultiDeleteMastersAsync(opt.MasterKind.Value, _deleteIds)
                     : await _engine.MultiDeleteTransactionsAsync(opt.TxnKind!.Value, _deleteIds);
                 AppendLog(r);
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Error: " + ex.Message);
             }
             finally { IsEnabled = true; }
         }
@@ -333,6 +341,10 @@ namespace ObtaVex.Views.Utilities
                 var r = await _engine.PreviewMergeAsync(SelectedMerge.MasterKind.Value, _mergeFromId.Value, _mergeToId.Value);
                 AppendLog(r);
             }
+            catch (Exception ex)
+            {
+                AppendLog("Error: " + ex.Message);
+            }
             finally { IsEnabled = true; }
         }
 
@@ -365,6 +377,10 @@ namespace ObtaVex.Views.Utilities
             {
                 var r = await _engine.MergeMastersAsync(SelectedMerge.MasterKind.Value, _mergeFromId.Value, _mergeToId.Value);
                 AppendLog(r);
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Error: " + ex.Message);
             }
             finally { IsEnabled = true; }
         }

@@ -30,7 +30,7 @@ public partial class BulkToolsView : UserControl
 
         // The whole view is disabled while the remap awaits, so a second click or other edits
         // cannot start during the run. The finally block re-enables it even if the engine call
-        // throws; the exception itself still propagates out of this async void handler.
+        // throws; the exception itself is written to the log.
         IsEnabled = false;
         try
         {
@@ -38,6 +38,10 @@ public partial class BulkToolsView : UserControl
             // or validation of its own.
             var result = await _engine.RemapReckonAccountGroupsAsync();
             AppendLog(result);
+        }
+        catch (Exception ex)
+        {
+            AppendLog("Error: " + ex.Message);
         }
         finally
         {
