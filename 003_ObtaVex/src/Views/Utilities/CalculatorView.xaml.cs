@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -48,6 +49,7 @@ namespace ObtaVex.Views.Utilities
 
         private bool HandleKey(KeyEventArgs e)
         {
+            _suppressNextTextInput = false;
             switch (e.Key)
             {
                 case Key.Enter:
@@ -110,7 +112,7 @@ namespace ObtaVex.Views.Utilities
             {
                 case '.':
                 // Comma is accepted as a decimal key, but the value is always built with '.', so
-                // parsing depends on the current culture treating '.' as the separator.
+                // parsing uses the invariant culture.
                 case ',':
                     Decimal_Click(this, new RoutedEventArgs());
                     return true;
@@ -217,9 +219,9 @@ namespace ObtaVex.Views.Utilities
             if (string.IsNullOrEmpty(_operator) || string.IsNullOrEmpty(_previousValue))
                 return;
 
-            // Parsing uses the current culture, matching the culture-formatted output of
+            // Parsing uses the invariant culture, matching the invariant-formatted output of
             // FormatResult.
-            if (!double.TryParse(_previousValue, out double prev) || !double.TryParse(_currentValue, out double current))
+            if (!double.TryParse(_previousValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double prev) || !double.TryParse(_currentValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double current))
                 return;
 
             double result = 0;
@@ -250,9 +252,9 @@ namespace ObtaVex.Views.Utilities
             // Whole values print without a fraction, e.g. 6.0 shows as "6"; the long cast
             // misbehaves for magnitudes beyond the long range, where G12 would otherwise apply.
             if (value == (long)value)
-                return ((long)value).ToString();
+                return ((long)value).ToString(CultureInfo.InvariantCulture);
             // G12 caps output at 12 significant digits, e.g. 1/3 shows as 0.333333333333.
-            return value.ToString("G12");
+            return value.ToString("G12", CultureInfo.InvariantCulture);
         }
 
         private void Clear_Click(object sender, RoutedEventArgs e)
@@ -284,7 +286,7 @@ namespace ObtaVex.Views.Utilities
 
         private void Negate_Click(object sender, RoutedEventArgs e)
         {
-            if (double.TryParse(_currentValue, out double val))
+            if (double.TryParse(_currentValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
             {
                 _currentValue = FormatResult(-val);
                 UpdateDisplay();
@@ -293,11 +295,11 @@ namespace ObtaVex.Views.Utilities
 
         private void Percent_Click(object sender, RoutedEventArgs e)
         {
-            if (double.TryParse(_currentValue, out double val))
+            if (double.TryParse(_currentValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
             {
                 // With a pending operand this gives a percentage of it, e.g. 200 + 10% turns 10
                 // into 20, so Equals yields 220.
-                if (!string.IsNullOrEmpty(_previousValue) && double.TryParse(_previousValue, out double prev))
+                if (!string.IsNullOrEmpty(_previousValue) && double.TryParse(_previousValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double prev))
                     _currentValue = FormatResult(prev * val / 100);
                 else
                     _currentValue = FormatResult(val / 100);
@@ -307,7 +309,7 @@ namespace ObtaVex.Views.Utilities
 
         private void SquareRoot_Click(object sender, RoutedEventArgs e)
         {
-            if (double.TryParse(_currentValue, out double val))
+            if (double.TryParse(_currentValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
             {
                 if (val >= 0)
                 {
@@ -335,9 +337,9 @@ namespace ObtaVex.Views.Utilities
 
         private void MemoryAdd_Click(object sender, RoutedEventArgs e)
         {
-            // Values that fail to parse, such as "0." parsing oddly under another culture, are
+            // Values that fail to parse, such as a lone "-", are
             // ignored rather than added.
-            if (double.TryParse(_currentValue, out double val))
+            if (double.TryParse(_currentValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 _memory += val;
         }
     }
