@@ -15,14 +15,14 @@ public partial class NotesView : UserControl
     private NotesService? _notesService;
     private UserNote? _currentNote;
     /// <summary>
-    /// Set by any content edit and cleared after load, save, new or delete. Title edits alone never
-    /// set it.
+    /// Set by any content or title edit and cleared after load, save, new or delete.
     /// </summary>
     private bool _isDirty = false;
 
     public NotesView()
     {
         InitializeComponent();
+        NoteTitleTextBox.TextChanged += NoteContentTextBox_TextChanged;
     }
 
     private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -61,11 +61,18 @@ public partial class NotesView : UserControl
             // the editor or reset _isDirty.
             if (ReferenceEquals(note, _currentNote)) return;
 
-            if (_isDirty && _currentNote != null)
+            if (_isDirty)
             {
                 var result = MessageBox.Show("Save changes to current note?", "Notes", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
+                {
                     SaveCurrentNote();
+                    if (_isDirty)
+                    {
+                        NotesListBox.SelectedItem = _currentNote;
+                        return;
+                    }
+                }
                 else if (result == MessageBoxResult.Cancel)
                 {
                     // Reselecting the old note fires SelectionChanged again, which the
@@ -76,7 +83,9 @@ public partial class NotesView : UserControl
             }
             
             _currentNote = note;
-            // Setting the content text raises TextChanged and sets _isDirty, so it is cleared
+            // A prompted save of a new note selects that note, so the chosen one is selected again.
+            NotesListBox.SelectedItem = note;
+            // Setting the title and content raises TextChanged and sets _isDirty, so it is cleared
             // below after both fields are filled.
             NoteTitleTextBox.Text = note.Title;
             NoteContentTextBox.Text = note.Content;
@@ -92,11 +101,15 @@ public partial class NotesView : UserControl
 
     private void NewNote_Click(object sender, RoutedEventArgs e)
     {
-        if (_isDirty && _currentNote != null)
+        if (_isDirty)
         {
             var result = MessageBox.Show("Save changes to current note?", "Notes", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             if (result == MessageBoxResult.Yes)
+            {
                 SaveCurrentNote();
+                if (_isDirty)
+                    return;
+            }
             else if (result == MessageBoxResult.Cancel)
                 return;
         }
@@ -117,8 +130,8 @@ public partial class NotesView : UserControl
 
     private void SaveCurrentNote()
     {
-        // Prompted saves from switching notes also stop here on an empty title. The switch still
-        // goes ahead, so those edits are lost.
+        // Prompted saves from switching notes or from New also stop here on an empty title. The
+        // switch or New is then undone, so those edits stay in the editor.
         if (string.IsNullOrWhiteSpace(NoteTitleTextBox.Text))
         {
             MessageBox.Show("Please enter a note title.", "Notes", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -133,9 +146,10 @@ public partial class NotesView : UserControl
                 if (newNote != null)
                 {
                     // Inserting at 0 matches the newest-first order. SelectedItem is set before
-                    // _currentNote, so the selection handler sees a different note and is not
-                    // dirty-blocked, because _currentNote is still null.
+                    // _currentNote and after _isDirty is cleared, so the selection handler sees a
+                    // different note and loads it without prompting.
                     _notes.Insert(0, newNote);
+                    _isDirty = false;
                     NotesListBox.SelectedItem = newNote;
                     _currentNote = newNote;
                 }
