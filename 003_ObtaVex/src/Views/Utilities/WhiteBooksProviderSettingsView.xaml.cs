@@ -283,6 +283,8 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         defaults.ActiveEnvironment = _currentEnvironment;
         // The operations object is shared with the new defaults, not copied.
         defaults.Operations = _settings.Operations;
+        KeepEnvironmentSettings(_settings.Sandbox, defaults.Sandbox);
+        KeepEnvironmentSettings(_settings.Production, defaults.Production);
         _settings = defaults;
         // The grids are rebound because _settings now refers to a new object whose parameter lists
         // are different.
@@ -290,6 +292,17 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         EInvoiceParameterGrid.ItemsSource = _settings.EInvoiceParameters;
         PopulateCurrentProfile();
         StatusTextBlock.Text = "Mappings and endpoint paths reset to defaults. Select Save to apply.";
+    }
+
+    private static void KeepEnvironmentSettings(WhiteBooksEnvironmentProfile source, WhiteBooksEnvironmentProfile target)
+    {
+        target.ContractVersion = source.ContractVersion;
+        target.Gstin = source.Gstin;
+        target.IpAddressMode = source.IpAddressMode;
+        target.FixedIpAddress = source.FixedIpAddress;
+        target.EInvoiceIpAddressMode = source.EInvoiceIpAddressMode;
+        target.EInvoiceFixedIpAddress = source.EInvoiceFixedIpAddress;
+        target.Irp = source.Irp;
     }
 
     private void Preview_Click(object sender, RoutedEventArgs e)
@@ -392,7 +405,7 @@ public partial class WhiteBooksProviderSettingsView : UserControl
             _replacePasswordOnNextInput.Add(passwordBox);
         }
         else if (e.Key is Key.Back or Key.Delete or Key.Left or Key.Right or Key.Home or Key.End
-            || Keyboard.Modifiers != ModifierKeys.None)
+            || (Keyboard.Modifiers & ~ModifierKeys.Shift) != ModifierKeys.None)
         {
             // Any edit or caret key, or any other chord, disarms the replacement so that the next
             // character is appended to the password.
@@ -408,6 +421,10 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         if (e.Handled || string.IsNullOrEmpty(e.Text) || (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows)) != ModifierKeys.None
             || !e.Text.Any(char.IsLetter))
         {
+            if (Keyboard.FocusedElement is PasswordBox typedPasswordBox)
+            {
+                _replacePasswordOnNextInput.Remove(typedPasswordBox);
+            }
             return;
         }
 
