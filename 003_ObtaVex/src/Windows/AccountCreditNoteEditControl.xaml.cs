@@ -141,6 +141,7 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
         GSTApplicableCheck.IsChecked = note.IsGSTApplicable;
         ReasonText.Text = note.Reason;
         PartyDocNoText.Text = note.Reference ?? string.Empty;
+        RoundingText.Text = note.RoundingAmount.ToString();
         // The lines are cleared first because Refresh binds again onto the same control.
         _lines.Clear();
         foreach (var item in note.Items)
@@ -407,10 +408,10 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
 
         try
         {
+            var previousPartyId = _existing?.PartyId;
             var note = BuildNote();
             var documentSeriesId = SeriesCombo.SelectedValue as int?;
             using var yearContext = _databaseManager.GetActiveYearContext();
-            var previousPartyId = _existing?.PartyId;
             // A null document id makes the save create a new note. Otherwise the note with this id
             // is updated.
             var documentId = _currentDocumentId > 0 ? _currentDocumentId : (int?)null;
@@ -419,6 +420,11 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
                 note,
                 documentId,
                 documentSeriesId);
+            // From here on the control edits the saved note, so another save updates it instead of
+            // creating a second note.
+            _existing = saved;
+            _currentDocumentId = saved.Id;
+            _isEditMode = true;
             // The party from before this save is passed in, so postings made under an earlier
             // party can be dealt with when the party changes.
             await AccountVoucherPersistenceHelper.RepostCreditNoteAsync(
@@ -430,11 +436,6 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
             await new DocumentNumberService(_databaseManager).
                 SyncCounterFromDocumentsAsync(DocumentType.AccountCreditNote, saved.DocumentSeriesId);
 
-            // From here on the control edits the saved note, so another save updates it instead of
-            // creating a second note.
-            _existing = saved;
-            _currentDocumentId = saved.Id;
-            _isEditMode = true;
             NoteNoText.Text = saved.NoteNo;
 
             var postActions = new TransactionEntryPostSaveActions

@@ -151,6 +151,7 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
         PaymentModeCombo.SelectedIndex = voucher.PaymentMode;
         NarrationText.Text = voucher.Narration;
         PartyDocNoText.Text = voucher.Reference ?? string.Empty;
+        RoundingText.Text = voucher.RoundingAmount.ToString();
 
         // Expense account names are resolved from the master Parties table by Id. An Id of 0, or
         // one not found there, shows an empty name rather than failing.
@@ -414,12 +415,12 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
         try
         {
             // BuildVoucher reuses _existing when present and overwrites its fields in place.
+            var oldPartyId = _existing?.PartyId;
+            var oldCashBankPartyId = _existing?.CashBankPartyId;
             var voucher = BuildVoucher();
             var seriesId = SeriesCombo.SelectedValue as int?;
             using var yearContext = _databaseManager.GetActiveYearContext();
 
-            var oldPartyId = _existing?.PartyId;
-            var oldCashBankPartyId = _existing?.CashBankPartyId;
             // A null Id tells the helper to insert; a positive one updates that document.
             var saved = await AccountVoucherPersistenceHelper.SaveExpenseVoucherAsync(
                 yearContext, voucher, _currentDocumentId > 0 ? _currentDocumentId : null, seriesId);
