@@ -128,6 +128,7 @@ namespace ObtaVex.Windows
             GSTApplicableCheck.IsChecked = note.IsGSTApplicable;
             ReasonText.Text = note.Reason;
             PartyDocNoText.Text = note.Reference ?? string.Empty;
+            RoundingText.Text = note.RoundingAmount.ToString();
 
             // Lines are rebuilt from the stored items and each gets a handler; the stored tax
             // amounts are shown until the following RecalculateTotals recomputes them from current
@@ -347,17 +348,23 @@ namespace ObtaVex.Windows
             if (!Validate()) return;
             try
             {
-                var note = BuildNote();
-                var seriesId = SeriesCombo.SelectedValue as int?;
-                using var db = _databaseManager.GetActiveYearContext();
                 // Captured before saving so reposting can clear the ledger entries of the party
                 // the note was posted to before the edit.
                 var oldSubLedger = _existing?.PartyId;
+                var note = BuildNote();
+                var seriesId = SeriesCombo.SelectedValue as int?;
+                using var db = _databaseManager.GetActiveYearContext();
                 var saved = await AccountVoucherPersistenceHelper.SaveDebitNoteAsync(
                     db,
                     note,
                     _currentDocumentId > 0 ? _currentDocumentId : null,
                     seriesId);
+
+                // After the first save the screen switches to edit mode on the saved note, so a
+                // second save updates it instead of inserting another.
+                _existing = saved;
+                _currentDocumentId = saved.Id;
+                _isEditMode = true;
 
                 // Posting follows the save so the ledger refers to the persisted note and its
                 // final number.
@@ -368,11 +375,6 @@ namespace ObtaVex.Windows
                 await new DocumentNumberService(_databaseManager).SyncCounterFromDocumentsAsync(
                     DocumentType.AccountDebitNote, saved.DocumentSeriesId);
 
-                // After the first save the screen switches to edit mode on the saved note, so a
-                // second save updates it instead of inserting another.
-                _existing = saved;
-                _currentDocumentId = saved.Id;
-                _isEditMode = true;
                 NoteNoText.Text = saved.NoteNo;
 
                 TransactionEntryPostSaveHelper.AfterSuccessfulSave(new TransactionEntryPostSaveActions

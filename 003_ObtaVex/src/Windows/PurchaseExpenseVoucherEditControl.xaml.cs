@@ -424,6 +424,11 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
             // A null Id tells the helper to insert; a positive one updates that document.
             var saved = await AccountVoucherPersistenceHelper.SaveExpenseVoucherAsync(
                 yearContext, voucher, _currentDocumentId > 0 ? _currentDocumentId : null, seriesId);
+            // After a save the control switches to editing that voucher, so a second save updates
+            // it instead of inserting again.
+            _existing = saved;
+            _currentDocumentId = saved.Id;
+            _isEditMode = true;
             // Postings are reposted after the save, passing the previous party and cash/bank party
             // so entries made under them can be handled.
             await AccountVoucherPersistenceHelper.RepostExpenseVoucherAsync(
@@ -438,11 +443,6 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
                 DocumentType.PurchaseExpense,
                 saved.DocumentSeriesId);
 
-            // After a save the control switches to editing that voucher, so a second save updates
-            // it instead of inserting again.
-            _existing = saved;
-            _currentDocumentId = saved.Id;
-            _isEditMode = true;
             VoucherNoText.Text = saved.VoucherNo;
 
             var afterSave = new TransactionEntryPostSaveActions
