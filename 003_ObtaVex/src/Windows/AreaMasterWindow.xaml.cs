@@ -369,6 +369,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedArea != null && _context.Entry(_selectedArea).State == EntityState.Deleted)
+                        _context.Entry(_selectedArea).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting area: {ex.Message}", "Error",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -298,7 +299,7 @@ namespace ObtaVex.Windows
                 }
 
                 // The grid item comes from the same context, so Remove acts on the tracked entity.
-                // If the save fails, that entity stays marked Deleted in the context.
+                // If the save fails, the catch below marks that entity Unchanged again.
                 _context.Categories.Remove(_selectedCategory);
                 _context.SaveChanges();
                 LoadData();
@@ -307,6 +308,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedCategory != null && _context.Entry(_selectedCategory).State == EntityState.Deleted)
+                    _context.Entry(_selectedCategory).State = EntityState.Unchanged;
                 MessageBox.Show("Error deleting category: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -140,10 +140,19 @@ namespace ObtaVex.Windows
             // Returns without a message when the row is already gone.
             if (entity == null) return;
 
+            var previousState = Context.Entry(entity).State;
             Context.MainCompanies.Remove(entity);
-            // Unlike load and edit, failures here are not caught in this method and go to the
-            // caller.
-            await Context.SaveChangesAsync();
+            // Unlike load and edit, failures here go to the caller. The removal is undone first,
+            // so a later save does not retry it.
+            try
+            {
+                await Context.SaveChangesAsync();
+            }
+            catch
+            {
+                Context.Entry(entity).State = previousState;
+                throw;
+            }
             LoadListData();
             UpdateListStatus("Main company deleted successfully");
         }

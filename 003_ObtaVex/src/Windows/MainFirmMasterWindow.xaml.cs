@@ -173,14 +173,16 @@ namespace ObtaVex.Windows
                     return;
 
                 Context.MainFirms.Remove(firm);
-                // Related records make SaveChanges throw; the catch reports the innermost message.
-                // The failed removal stays tracked on the shared context.
+                // Related records make SaveChanges throw; the catch undoes the removal in the
+                // shared context and reports the innermost message.
                 await Context.SaveChangesAsync();
                 LoadListData();
                 UpdateListStatus("Firm deleted successfully");
             }
             catch (Exception ex)
             {
+                foreach (var entry in Context.ChangeTracker.Entries<MainFirm>().Where(en => en.State == EntityState.Deleted).ToList())
+                    entry.State = EntityState.Unchanged;
                 MessageBox.Show(
                     $"The firm could not be deleted. It may be in use by financial years or transactions.\n\n{ex.GetBaseException().Message}",
                     "Delete Main Firm",

@@ -419,6 +419,13 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                // The party and any tracked rows the removal cascaded to are kept, not deleted by a
+                // later save.
+                if (_context != null)
+                {
+                    foreach (var entry in _context.ChangeTracker.Entries().Where(en => en.State == EntityState.Deleted).ToList())
+                        entry.State = EntityState.Unchanged;
+                }
                 // EF Core wraps database errors such as foreign-key violations, so the inner
                 // message is the more specific one.
                 var msg = ex.InnerException?.Message ?? ex.Message;

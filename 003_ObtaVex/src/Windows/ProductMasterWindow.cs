@@ -293,6 +293,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedProduct != null && _context.Entry(_selectedProduct).State == EntityState.Deleted)
+                        _context.Entry(_selectedProduct).State = EntityState.Detached;
                     MessageBox.Show($"Error deleting product: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

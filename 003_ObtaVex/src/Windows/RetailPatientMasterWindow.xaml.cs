@@ -280,6 +280,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedPatient != null && _context.Entry(_selectedPatient).State == EntityState.Deleted)
+                    _context.Entry(_selectedPatient).State = EntityState.Unchanged;
                 MessageBox.Show("Error deleting retail patient: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

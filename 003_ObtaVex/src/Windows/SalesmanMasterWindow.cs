@@ -284,6 +284,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedSalesman != null && _context.Entry(_selectedSalesman).State == EntityState.Deleted)
+                        _context.Entry(_selectedSalesman).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting salesman: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -280,6 +281,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedTax != null && _context.Entry(_selectedTax).State == EntityState.Deleted)
+                    _context.Entry(_selectedTax).State = EntityState.Unchanged;
                 MessageBox.Show($"Error deleting tax: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -301,6 +302,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedDoctor != null && _context.Entry(_selectedDoctor).State == EntityState.Deleted)
+                    _context.Entry(_selectedDoctor).State = EntityState.Unchanged;
                 MessageBox.Show($"Error deleting retail doctor: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
