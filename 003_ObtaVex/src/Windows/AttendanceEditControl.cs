@@ -111,7 +111,28 @@ public partial class AttendanceEditControl : UserControl
             return;
         }
 
-        ShowMonth(choice);
+        try
+        {
+            ShowMonth(choice);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(exception.Message, "Attendance", MessageBoxButton.OK, MessageBoxImage.Error);
+            _suppress = true;
+            MonthCombo.SelectedItem = _months.FirstOrDefault(m => m.Year == _shownYear && m.Month == _shownMonth);
+            _suppress = false;
+        }
+    }
+
+    private void DayBox_Click(object sender, RoutedEventArgs e)
+    {
+        // Raised for keyboard toggles; the binding has already written the tick into Days.
+        if (sender is CheckBox { DataContext: AttendanceGridRow row })
+        {
+            row.RefreshSummary();
+            _dirty = true;
+            UpdateStatus();
+        }
     }
 
     private void ShowMonth(PayrollMonthChoice month)
@@ -239,6 +260,7 @@ public partial class AttendanceEditControl : UserControl
             {
                 Mode = BindingMode.TwoWay
             });
+            factory.AddHandler(CheckBox.ClickEvent, new RoutedEventHandler(DayBox_Click));
             // The binding source is the whole row, with the day passed as the parameter, so a cell
             // is enabled only on dates inside the employee's span.
             factory.SetBinding(IsEnabledProperty, new Binding(".")
