@@ -239,6 +239,8 @@ namespace ObtaVex.Windows
                 {
                     control.FontFamily = new FontFamily(ThemeService.FontFamily);
                     control.FontSize = ThemeService.FontSize;
+                    if (control is TextBox uppercaseTextBox)
+                        InputService.AttachUppercaseConverter(uppercaseTextBox);
                 }
                 else if (child is TextBlock textBlock)
                 {
