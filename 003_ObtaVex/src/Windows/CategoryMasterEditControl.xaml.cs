@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -137,8 +138,8 @@ namespace ObtaVex.Windows
                     _category.IsActive = isActive;
                     _category.ModifiedDate = DateTime.Now;
                     // The entity is the same instance the list window loaded from this shared
-                    // context. Its fields are changed before SaveChanges, so a failed save leaves
-                    // the tracked entity modified in memory.
+                    // context. Its fields are changed before SaveChanges, so a failed save restores
+                    // the tracked entity's original values in the catch block.
                     _context.Categories.Update(_category);
                 }
                 else
@@ -162,6 +163,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_category != null)
+                {
+                    var entry = _context.Entry(_category);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _category = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show("Error saving category: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

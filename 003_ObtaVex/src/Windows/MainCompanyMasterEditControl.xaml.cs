@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -181,13 +182,27 @@ namespace ObtaVex.Windows
                     _mainCompany = mainCompany;
                 }
 
-                // If this throws, the added or modified entity stays tracked in the shared context
-                // and is attempted again on the next save.
+                // If this throws, the catch below detaches the added entity or restores the
+                // modified one, so the next save does not attempt it again.
                 _context.SaveChanges();
                 AfterMasterSaveSuccess("Main company saved successfully.");
             }
             catch (Exception ex)
             {
+                if (_mainCompany != null)
+                {
+                    var entry = _context.Entry(_mainCompany);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _mainCompany = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving main company: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

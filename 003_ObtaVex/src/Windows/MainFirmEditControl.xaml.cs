@@ -235,6 +235,16 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                var entry = _context.Entry(_firm);
+                if (entry.State == EntityState.Added)
+                {
+                    entry.State = EntityState.Detached;
+                }
+                else if (entry.State == EntityState.Modified)
+                {
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
                 MessageBox.Show(BuildSaveErrorMessage(ex), "Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -278,8 +288,7 @@ namespace ObtaVex.Windows
             var entry = _context.Entry(_firm);
             if (_firm.Id == 0)
             {
-                // The Detached check stops a second Add on a retry after a failed save, when the
-                // new firm is already in the Added state.
+                // A failed save detaches the new firm again, so a retry adds it anew.
                 if (entry.State == EntityState.Detached)
                     _context.MainFirms.Add(_firm);
                 return;

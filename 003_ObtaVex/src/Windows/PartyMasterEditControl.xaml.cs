@@ -811,6 +811,22 @@ namespace ObtaVex.Windows
             catch (Exception ex) when (ex is not InvalidOperationException)
             {
                 MessageBox.Show($"Error saving party: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // The transaction rolled back, so the shared context keeps nothing of this save:
+                // pending rate rows and a new party are let go, and an edited party is read back.
+                if (_context != null && _party != null)
+                {
+                    foreach (var rate in _context.ChangeTracker.Entries<PartyProductSaleRate>().Where(en => en.State != EntityState.Unchanged).ToList())
+                        rate.State = EntityState.Detached;
+                    if (_isEditMode)
+                    {
+                        _context.Entry(_party).Reload();
+                    }
+                    else
+                    {
+                        _context.Entry(_party).State = EntityState.Detached;
+                        _party = null;
+                    }
+                }
                 throw;
             }
         }

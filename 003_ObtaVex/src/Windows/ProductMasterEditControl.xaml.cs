@@ -450,6 +450,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_product != null && _context != null)
+                {
+                    var entry = _context.Entry(_product);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _product = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving product: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -701,8 +715,8 @@ namespace ObtaVex.Windows
 
         private Product GetProductFromForm()
         {
-            // Reusing _product means field values are copied onto the edited entity even if saving
-            // later fails.
+            // Reusing _product means field values are copied onto the edited entity before saving;
+            // Save_Click puts the loaded values back if saving fails.
             var product = _product ?? new Product();
 
             product.Code = CodeTextBox.Text.Trim();

@@ -214,6 +214,21 @@ public partial class RetailDoctorMasterEditControl : UserControl
         }
         catch (Exception ex)
         {
+            // Nothing of a failed save stays pending in the shared context: an added doctor is let
+            // go, and an edited one, or a new one whose code update failed, gets its stored values
+            // back.
+            foreach (var entry in _context.ChangeTracker.Entries<RetailDoctor>().ToList())
+            {
+                if (entry.State == EntityState.Added)
+                {
+                    entry.State = EntityState.Detached;
+                }
+                else if (entry.State == EntityState.Modified)
+                {
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
+            }
             MessageBox.Show($"Error saving retail doctor: {ex.Message}", "Error",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }

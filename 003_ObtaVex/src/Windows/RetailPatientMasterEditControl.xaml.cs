@@ -221,6 +221,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_patient != null)
+                {
+                    var entry = _context.Entry(_patient);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _patient = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show("Error saving retail patient: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

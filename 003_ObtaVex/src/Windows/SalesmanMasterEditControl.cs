@@ -183,6 +183,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_salesman != null)
+                {
+                    var entry = _context.Entry(_salesman);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _salesman = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving salesman: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -170,13 +170,27 @@ public partial class StateMasterEditControl : UserControl
                 _state = newState;
             }
 
-            // Any failure here, such as a duplicate missed by the earlier check, only shows a
-            // message; the changed entity stays tracked in the shared context.
+            // Any failure here, such as a duplicate missed by the earlier check, shows a message;
+            // the catch below detaches the added entity or restores the modified one.
             _context.SaveChanges();
             AfterMasterSaveSuccess("State saved successfully.");
         }
         catch (Exception ex)
         {
+            if (_state != null)
+            {
+                var entry = _context.Entry(_state);
+                if (entry.State == EntityState.Added)
+                {
+                    entry.State = EntityState.Detached;
+                    _state = null;
+                }
+                else if (entry.State == EntityState.Modified)
+                {
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
+            }
             MessageBox.Show($"Error saving state: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

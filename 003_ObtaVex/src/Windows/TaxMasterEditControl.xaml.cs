@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -158,13 +159,27 @@ namespace ObtaVex.Windows
                     _tax = newTax;
                 }
 
-                // If this throws, changes stay tracked in the shared context and will be retried
-                // by the next SaveChanges from either window.
+                // If this throws, the catch below detaches the added entity or restores the
+                // modified one, so the next SaveChanges from either window does not retry it.
                 _context.SaveChanges();
                 AfterMasterSaveSuccess("Tax saved successfully.");
             }
             catch (Exception ex)
             {
+                if (_tax != null)
+                {
+                    var entry = _context.Entry(_tax);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _tax = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving tax: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
