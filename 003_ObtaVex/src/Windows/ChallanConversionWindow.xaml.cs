@@ -20,6 +20,8 @@ public partial class ChallanConversionWindow : Window
     private readonly bool _isSalesReturnMode;
     private readonly bool _isPurchaseReturnMode;
     private readonly int? _initialPartyId;
+    private bool _isLoading;
+    private bool _isConverting;
     public SalesInvoiceDto? ResultSalesInvoiceDto { get; private set; }
     public PurchaseInvoiceDto? ResultPurchaseInvoiceDto { get; private set; }
     public SalesReturnDto? ResultSalesReturnDto { get; private set; }
@@ -61,7 +63,7 @@ public partial class ChallanConversionWindow : Window
     private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         if (_initialPartyId.HasValue)
-            await LoadPendingChallansAsync();
+            await LoadOnceAsync(LoadPendingChallansAsync);
         if (PendingChallans.Count > 0)
             FocusChallansGrid();
         else
@@ -85,14 +87,14 @@ public partial class ChallanConversionWindow : Window
             e.Handled = true;
             // Fire-and-forget. LoadPendingChallansAsync reports service errors in ErrorText
             // itself, so nothing is awaited here.
-            _ = LoadPendingChallansAsync();
+            _ = LoadOnceAsync(LoadPendingChallansAsync);
             return;
         }
 
         if (e.Key == Key.F6)
         {
             e.Handled = true;
-            _ = LoadConversionLinesAsync();
+            _ = LoadOnceAsync(LoadConversionLinesAsync);
             return;
         }
 
@@ -101,6 +103,7 @@ public partial class ChallanConversionWindow : Window
             e.Handled = true;
             // Passing KeyEventArgs works because it derives from RoutedEventArgs. F10 runs exactly
             // the same path as clicking the button.
+            LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             Convert_Click(sender, e);
         }
     }
@@ -205,7 +208,7 @@ public partial class ChallanConversionWindow : Window
         PartyCombo.SelectedValuePath = "Id";
     }
 
-    private async void LoadChallans_Click(object sender, RoutedEventArgs e) => await LoadPendingChallansAsync();
+    private async void LoadChallans_Click(object sender, RoutedEventArgs e) => await LoadOnceAsync(LoadPendingChallansAsync);
 
     private async Task LoadPendingChallansAsync()
     {
@@ -287,7 +290,22 @@ public partial class ChallanConversionWindow : Window
             FocusChallansGrid();
     }
 
-    private async void LoadLines_Click(object sender, RoutedEventArgs e) => await LoadConversionLinesAsync();
+    private async void LoadLines_Click(object sender, RoutedEventArgs e) => await LoadOnceAsync(LoadConversionLinesAsync);
+
+    private async Task LoadOnceAsync(Func<Task> load)
+    {
+        if (_isLoading)
+            return;
+        _isLoading = true;
+        try
+        {
+            await load();
+        }
+        finally
+        {
+            _isLoading = false;
+        }
+    }
 
     private async Task LoadConversionLinesAsync()
     {
@@ -413,6 +431,8 @@ public partial class ChallanConversionWindow : Window
 
     private async void Convert_Click(object sender, RoutedEventArgs e)
     {
+        if (_isConverting)
+            return;
         ErrorText.Text = string.Empty;
 
         // Selected challan ids are sent together with the per-line quantities. Lines are keyed by
@@ -438,6 +458,7 @@ public partial class ChallanConversionWindow : Window
             .Where(l => l.ConvertQty > 0)
             .ToDictionary(l => l.ItemId, l => l.ConvertQty);
 
+        _isConverting = true;
         try
         {
             if (_isPurchaseReturnMode)
@@ -457,6 +478,10 @@ public partial class ChallanConversionWindow : Window
         {
             // On failure the dialog stays open with the message, so the user can adjust and retry.
             ErrorText.Text = ex.Message;
+        }
+        finally
+        {
+            _isConverting = false;
         }
     }
 
