@@ -308,6 +308,9 @@ public partial class ChequePrintWindow : Window
                     Title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (proceed != MessageBoxResult.Yes) return;
             }
+            printVisual.Measure(new Size(printVisual.Width, printVisual.Height));
+            printVisual.Arrange(new Rect(0, 0, printVisual.Width, printVisual.Height));
+            printVisual.UpdateLayout();
             dialog.PrintVisual(printVisual, "Cheque " + instrument?.ChequeNo);
 
             // Only cheques that already have a saved Id are counted. Counting happens after

@@ -372,6 +372,9 @@ public partial class EnvelopePrintWindow : Window
                 }
             }
 
+            visual.Measure(new Size(visual.Width, visual.Height));
+            visual.Arrange(new Rect(0, 0, visual.Width, visual.Height));
+            visual.UpdateLayout();
             dialog.PrintVisual(visual, "Envelope " + PartyLabel.Text);
             PreviewStatus.Text = "Envelope sent to the printer.";
         }
