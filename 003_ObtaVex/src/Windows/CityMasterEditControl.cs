@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -113,8 +114,8 @@ namespace ObtaVex.Windows
         }
 
         /// <summary>
-        /// Only active states are listed. In edit mode, a city whose StateId points at an inactive
-        /// state shows no selected state, and saving then writes a null StateId.
+        /// Only active states are listed, plus the state the current city already points at, so an
+        /// inactive linked state still shows as selected and is kept on save.
         /// </summary>
         private void LoadComboBoxes()
         {
@@ -123,8 +124,9 @@ namespace ObtaVex.Windows
                 if (_context == null) return;
 
                 // Load states
+                int? currentStateId = _city?.StateId;
                 StateCombo.ItemsSource = _context.States
-                    .Where(s => s.IsActive)
+                    .Where(s => s.IsActive || (currentStateId != null && s.Id == currentStateId))
                     .OrderBy(s => s.Name)
                     .ToList();
             }
@@ -198,11 +200,10 @@ namespace ObtaVex.Windows
 
         private void ExecuteSave()
         {
-            // A failed validation returns normally rather than throwing. Save_Click therefore
-            // still calls AfterMasterSaveSuccess in that case.
+            // A failed validation throws so that Save_Click skips AfterMasterSaveSuccess.
             if (!ValidateForm())
             {
-                return;
+                throw new OperationCanceledException();
             }
 
             try
@@ -253,6 +254,15 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (!_isEditMode && _city != null)
+                {
+                    _context.Entry(_city).State = EntityState.Detached;
+                }
+                else if (_city != null && _context.Entry(_city).State == EntityState.Modified)
+                {
+                    _context.Entry(_city).CurrentValues.SetValues(_context.Entry(_city).OriginalValues);
+                    _context.Entry(_city).State = EntityState.Unchanged;
+                }
                 MessageBox.Show($"Error saving city: {ex.Message}", "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 throw;
