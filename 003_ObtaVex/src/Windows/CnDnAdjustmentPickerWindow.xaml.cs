@@ -222,7 +222,7 @@ public partial class CnDnAdjustmentPickerWindow : Window
 
     private decimal GetTotalAllocated()
     {
-        return _rows.Sum(r => r.AllocateAmount);
+        return _rows.Where(r => r.AllocateAmount > 0).Sum(r => r.AllocateAmount);
     }
 
     private decimal GetRemainingAmount()
