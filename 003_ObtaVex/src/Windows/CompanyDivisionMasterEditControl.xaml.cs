@@ -582,6 +582,16 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_division != null && _context.Entry(_division).State == EntityState.Added)
+                {
+                    _context.Entry(_division).State = EntityState.Detached;
+                }
+                else if (_division != null && _context.Entry(_division).State == EntityState.Modified)
+                {
+                    _context.Entry(_division).CurrentValues.SetValues(_context.Entry(_division).OriginalValues);
+                    _context.Entry(_division).State = EntityState.Unchanged;
+                }
+
                 // The inner exception is preferred because database errors from the save usually
                 // carry their real cause there.
                 var message = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
