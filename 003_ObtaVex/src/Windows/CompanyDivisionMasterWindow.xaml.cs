@@ -191,8 +191,17 @@ namespace ObtaVex.Windows
                 return;
             }
 
+            var previousState = Context.Entry(division).State;
             Context.CompanyDivisions.Remove(division);
-            await Context.SaveChangesAsync();
+            try
+            {
+                await Context.SaveChangesAsync();
+            }
+            catch
+            {
+                Context.Entry(division).State = previousState;
+                throw;
+            }
             LoadListData();
             UpdateListStatus("Company division deleted successfully");
         }
