@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -206,7 +207,7 @@ namespace ObtaVex.Windows
             {
                 ColumnConfigs = columnConfigs.ToList(),
                 Filters = filters,
-                ShowTotals = true,
+                ShowTotals = ShowTotals,
                 ViewPreferences = new GridViewPreferences
                 {
                     ShowInactive = ShowInactiveDefaultCheckBox.IsChecked ?? true,
@@ -280,10 +281,22 @@ namespace ObtaVex.Windows
     /// <summary>
     /// Item for editable filter in settings panel
     /// </summary>
-    public class FilterItem
+    public class FilterItem : INotifyPropertyChanged
     {
+        private string _filterValue = string.Empty;
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
         public string PropertyName { get; set; } = string.Empty;
         public string Header { get; set; } = string.Empty;
-        public string FilterValue { get; set; } = string.Empty;
+        public string FilterValue
+        {
+            get => _filterValue;
+            set
+            {
+                _filterValue = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FilterValue)));
+            }
+        }
     }
 }
