@@ -183,20 +183,27 @@ namespace ObtaVex.Windows
 
             if (result == MessageBoxResult.Yes)
             {
+                EntityState? priorState = null;
                 try
                 {
                     EnsureContext();
                     if (_yearContext == null) return;
 
+                    priorState = _yearContext.Entry(_selected).State;
+
                     // Removal is saved at once and not deferred to F10. SaveChanges also writes
                     // any other pending grid edits.
                     _yearContext.DocumentSeries.Remove(_selected);
-                    _seriesList?.Remove(_selected);
                     _yearContext.SaveChanges();
+                    _seriesList?.Remove(_selected);
                     UpdateStatus("Series deleted successfully.");
                 }
                 catch (Exception ex)
                 {
+                    if (priorState.HasValue && _yearContext != null)
+                    {
+                        _yearContext.Entry(_selected).State = priorState.Value;
+                    }
                     MessageBox.Show($"Error deleting series: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
