@@ -164,6 +164,18 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (!_isEditMode && _drugSalt != null &&
+                    _context.Entry(_drugSalt).State == Microsoft.EntityFrameworkCore.EntityState.Added)
+                {
+                    _context.Entry(_drugSalt).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                    _drugSalt = null;
+                }
+                else if (_drugSalt != null &&
+                    _context.Entry(_drugSalt).State == Microsoft.EntityFrameworkCore.EntityState.Modified)
+                {
+                    _context.Entry(_drugSalt).CurrentValues.SetValues(_context.Entry(_drugSalt).OriginalValues);
+                    _context.Entry(_drugSalt).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
+                }
                 System.Windows.MessageBox.Show($"Error saving drug/salt: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
