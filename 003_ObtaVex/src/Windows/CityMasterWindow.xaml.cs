@@ -121,6 +121,7 @@ public partial class CityMasterWindow : BaseMasterWindow
             // loads. They are ordered by Code, so a new or edited code changes its row position
             // after reload.
             var cities = _context.Cities
+                .AsNoTracking()
                 .Include(c => c.State)
                 .OrderBy(c => c.Code)
                 .ToList();
@@ -313,15 +314,21 @@ public partial class CityMasterWindow : BaseMasterWindow
 
         if (result == MessageBoxResult.Yes)
         {
+            City? city = null;
             try
             {
                 EnsureContext();
                 if (_context == null) return;
 
-                // The grid's instance is removed directly and saved at once. A save failure is
-                // shown to the user and the list is left unchanged.
-                _context.Cities.Remove(_selectedCity);
-                _context.SaveChanges();
+                // The grid's rows are untracked copies, so the city is re-read by Id, removed and
+                // saved at once. A save failure is shown to the user and the list is left
+                // unchanged.
+                city = _context.Cities.FirstOrDefault(c => c.Id == _selectedCity.Id);
+                if (city != null)
+                {
+                    _context.Cities.Remove(city);
+                    _context.SaveChanges();
+                }
                 // Reloading replaces the collection, so the old selected instance no longer
                 // belongs to the grid. It is cleared afterwards.
                 LoadData();
@@ -330,6 +337,8 @@ public partial class CityMasterWindow : BaseMasterWindow
             }
             catch (Exception ex)
             {
+                if (_context != null && city != null && _context.Entry(city).State == EntityState.Deleted)
+                    _context.Entry(city).State = EntityState.Unchanged;
                 MessageBox.Show($"Error deleting city: {ex.Message}", "Error", 
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

@@ -8,6 +8,7 @@ using ObtaVex.Models;
 using ObtaVex.Services;
 using ObtaVex.Windows;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore;
 
 namespace ObtaVex.Windows
 {
@@ -112,6 +113,7 @@ namespace ObtaVex.Windows
                 // Rows come back sorted by Code; this order is what the grid shows after each
                 // reload.
                 var drugSalts = _context.DrugSalts
+                    .AsNoTracking()
                     .OrderBy(d => d.Code)
                     .ToList();
 
@@ -304,9 +306,10 @@ namespace ObtaVex.Windows
                     
                     if (_context == null) return;
 
-                    // Removes the instance bound to the grid. After a context rebuild this entity
-                    // is untracked, so Remove attaches it and SaveChanges deletes by its key.
-                    _context.DrugSalts.Remove(_selectedDrugSalt);
+                    // Removes the tracked instance with the grid row's key if there is one; otherwise
+                    // the grid instance is untracked, so Remove attaches it and SaveChanges deletes by its key.
+                    var drugSaltToDelete = _context.DrugSalts.Local.FirstOrDefault(d => d.Id == _selectedDrugSalt.Id) ?? _selectedDrugSalt;
+                    _context.DrugSalts.Remove(drugSaltToDelete);
                     _context.SaveChanges();
                     LoadData();
                     // The cached selection is cleared after the reload so a later action cannot
@@ -316,6 +319,13 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null)
+                    {
+                        foreach (var entry in _context.ChangeTracker.Entries<DrugSalt>().Where(en => en.State == EntityState.Deleted).ToList())
+                        {
+                            entry.State = EntityState.Unchanged;
+                        }
+                    }
                     MessageBox.Show($"Error deleting drug/salt: {ex.Message}", "Error", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
