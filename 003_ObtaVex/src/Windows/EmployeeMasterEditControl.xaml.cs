@@ -13,6 +13,7 @@ public partial class EmployeeMasterEditControl : UserControl
     private readonly MasterDbContext _context;
     private readonly Employee? _employee;
     private readonly Action _onSaved;
+    private Employee? _newEmployee;
 
     public EmployeeMasterEditControl(MasterDbContext context, Employee? employee, Action onSaved)
     {
@@ -203,7 +204,7 @@ public partial class EmployeeMasterEditControl : UserControl
 
         // A new employee has no id yet; 0 matches no stored row, so every existing row counts as a
         // clash.
-        var excludeId = _employee?.Id ?? 0;
+        var excludeId = (_employee ?? _newEmployee)?.Id ?? 0;
         // This check and the save are separate steps, so a duplicate code saved elsewhere between
         // them is not caught here.
         if (_context.Employees.Any(e => e.Code == code && e.Id != excludeId))
@@ -215,9 +216,12 @@ public partial class EmployeeMasterEditControl : UserControl
         try
         {
             // CreatedDate is set only for a new record; edits keep the stored value.
-            var employee = _employee ?? new Employee { CreatedDate = DateTime.Now };
-            if (_employee == null)
+            var employee = _employee ?? _newEmployee ?? new Employee { CreatedDate = DateTime.Now };
+            if (_employee == null && _newEmployee == null)
+            {
+                _newEmployee = employee;
                 _context.Employees.Add(employee);
+            }
 
             employee.Code = code;
             employee.Name = name;
@@ -238,7 +242,9 @@ public partial class EmployeeMasterEditControl : UserControl
             // Revisions are keyed by month: any date in a month maps to its first day, so 17/03
             // and 02/03 both update the same March row instead of adding two.
             var monthStart = new DateTime(effectiveFrom.Year, effectiveFrom.Month, 1);
-            var revision = _context.EmployeeSalaryRevisions
+            var revision = _context.EmployeeSalaryRevisions.Local
+                .FirstOrDefault(r => r.EmployeeId == employee.Id && r.EffectiveFrom == monthStart)
+                ?? _context.EmployeeSalaryRevisions
                 .FirstOrDefault(r => r.EmployeeId == employee.Id && r.EffectiveFrom == monthStart);
             if (revision == null)
             {
@@ -263,6 +269,18 @@ public partial class EmployeeMasterEditControl : UserControl
         }
         catch (Exception ex)
         {
+            // A new employee whose first save failed is not kept in the shared context; once
+            // stored, it is kept so a retry updates it instead of adding another.
+            if (_newEmployee != null && _context.Entry(_newEmployee).State == Microsoft.EntityFrameworkCore.EntityState.Added)
+            {
+                _context.Entry(_newEmployee).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
+                _newEmployee = null;
+            }
+            else if (_employee != null && _context.Entry(_employee).State == Microsoft.EntityFrameworkCore.EntityState.Modified)
+            {
+                _context.Entry(_employee).CurrentValues.SetValues(_context.Entry(_employee).OriginalValues);
+                _context.Entry(_employee).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
+            }
             MessageBox.Show(ex.Message, "Employee", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
