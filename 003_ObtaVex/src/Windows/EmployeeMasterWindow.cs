@@ -198,7 +198,18 @@ namespace ObtaVex.Windows
                 if (entity != null)
                 {
                     _context.Employees.Remove(entity);
-                    _context.SaveChanges();
+                    try
+                    {
+                        _context.SaveChanges();
+                    }
+                    catch
+                    {
+                        // Salary revisions tracked with the employee were marked deleted by the
+                        // cascade, so they are put back as well.
+                        foreach (var entry in _context.ChangeTracker.Entries().Where(en => en.State == EntityState.Deleted).ToList())
+                            entry.State = EntityState.Unchanged;
+                        throw;
+                    }
                 }
                 LoadData();
             }
