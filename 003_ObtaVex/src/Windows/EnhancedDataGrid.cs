@@ -39,6 +39,7 @@ namespace ObtaVex.Windows
         private ListRowAlerts? _rowAlerts;
         private Dictionary<DataGridColumn, DataGridCell>? _rowCells;
         private bool _scrollClick;
+        private readonly List<DataGridColumn> _watchedColumns = new();
 
         public EnhancedDataGrid()
         {
@@ -199,6 +200,7 @@ namespace ObtaVex.Windows
             // Pending debounced work is stopped before the final save, so a timer cannot fire
             // after unload and save a second time.
             SaveColumnOrder();
+            DetachColumnLayoutWatchers();
         }
 
         // Public properties to access DataGrid
@@ -206,6 +208,7 @@ namespace ObtaVex.Windows
 
         private void EnhancedDataGrid_Loaded(object? sender, RoutedEventArgs e)
         {
+            AttachColumnLayoutWatchers();
             // Deferred to Loaded priority because focus set during the Loaded event can be taken
             // back by the hosting window as it finishes activating.
             Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
@@ -2691,6 +2694,7 @@ namespace ObtaVex.Windows
         {
             // Detach first so repeated Initialize/Settings-apply calls don't accumulate watcher
             // subscriptions and stack QueueLayoutSave calls per fire.
+            DetachColumnLayoutWatchers();
             foreach (DataGridColumn column in MainDataGrid.Columns)
             {
                 // A descriptor is fetched for each column, and the same handler is removed before
@@ -2700,7 +2704,21 @@ namespace ObtaVex.Windows
                     typeof(DataGridColumn));
                 descriptor?.RemoveValueChanged(column, ColumnWidthChanged);
                 descriptor?.AddValueChanged(column, ColumnWidthChanged);
+                _watchedColumns.Add(column);
             }
+        }
+
+        private void DetachColumnLayoutWatchers()
+        {
+            PropertyDescriptor? descriptor = DependencyPropertyDescriptor.FromProperty(
+                DataGridColumn.WidthProperty,
+                typeof(DataGridColumn));
+            foreach (DataGridColumn column in _watchedColumns)
+            {
+                descriptor?.RemoveValueChanged(column, ColumnWidthChanged);
+            }
+
+            _watchedColumns.Clear();
         }
 
         private void ColumnWidthChanged(object? sender, EventArgs e)
