@@ -414,12 +414,12 @@ public partial class ChequePrintWindow : Window
     {
         // Layout numbers use the invariant culture, so a decimal point is always '.', whatever the
         // regional settings. Amounts elsewhere use the current culture.
-        if (!double.TryParse(text, System.Globalization.NumberStyles.Any,
+        if (!double.TryParse(text, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var value)
             || !double.IsFinite(value))
         {
             throw new InvalidOperationException(
-                $"Enter a valid millimetre position (for example {fallback}).");
+                $"Enter a valid millimetre position (for example {fallback.ToString(System.Globalization.CultureInfo.InvariantCulture)}).");
         }
         return value;
     }

@@ -406,7 +406,7 @@ public partial class EnvelopePrintWindow : Window
         // The invariant culture is tried first, so "12.5" is read the same on machines whose
         // culture uses a comma decimal. The current culture is the second chance. NaN and
         // infinities are rejected by both.
-        if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value))
+        if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value))
         {
             return value;
         }
