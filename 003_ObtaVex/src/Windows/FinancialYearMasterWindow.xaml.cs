@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Data;
 using ObtaVex.Models;
@@ -69,6 +70,9 @@ namespace ObtaVex.Windows
                 // Stops quietly if the context could not be created.
                 if (_context == null) return;
 
+                // Unsaved additions and edits are discarded so the grid and the tracker match the
+                // database.
+                _context.ChangeTracker.Clear();
                 var list = _context.FinancialYears
                     .OrderByDescending(fy => fy.IsActive)
                     .ThenByDescending(fy => fy.EndDate)
@@ -247,11 +251,13 @@ namespace ObtaVex.Windows
                     return;
                 }
 
-                // The row is removed from both the tracker and the grid list before SaveChanges
-                // runs.
-                _context.FinancialYears.Remove(_selectedFinancialYear);
+                // Only this row is deleted; unsaved additions and edits of other rows stay pending
+                // until Save validates them. It leaves the tracker and the grid list afterwards.
+                var deleteId = _selectedFinancialYear.Id;
+                if (deleteId > 0)
+                    _context.FinancialYears.Where(fy => fy.Id == deleteId).ExecuteDelete();
+                _context.Entry(_selectedFinancialYear).State = EntityState.Detached;
                 _financialYears?.Remove(_selectedFinancialYear);
-                _context.SaveChanges();
 
                 var dbMgr = App.Services.GetService<ObtaVex.Services.Interfaces.IDatabaseManager>();
                 // Dropped so the cached year list no longer includes the deleted year.
