@@ -177,37 +177,44 @@ namespace ObtaVex.Windows
                     ReportGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Taxable", Binding = new System.Windows.Data.Binding("Taxable"), Width = new System.Windows.Controls.DataGridLength(1.5, System.Windows.Controls.DataGridLengthUnitType.Star) });
                     ReportGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "GST Rate", Binding = new System.Windows.Data.Binding("GSTRate"), Width = new System.Windows.Controls.DataGridLength(1, System.Windows.Controls.DataGridLengthUnitType.Star) });
 
-                    // Group by product
+                    // Group by product and rate, then by HSN code and rate
                     var hsnReport = salesItems
-                        .GroupBy(s => s.ProductId)
+                        .GroupBy(s => new { s.ProductId, s.GSTRate })
                         .Select(g =>
                         {
                             // Products and HSN codes live in the master context and sales items
                             // live in the year context. They cannot be joined in one query, so
                             // each product group does its own lookups.
-                            var product = master.Products.FirstOrDefault(p => p.Id == g.Key);
+                            var product = master.Products.FirstOrDefault(p => p.Id == g.Key.ProductId);
                             var hsn = product?.HSNId != null ? master.HSNs.FirstOrDefault(h => h.Id == product.HSNId) : null;
-                            // The rate shown comes from the first item in the product group. A
-                            // product sold at more than one rate still shows a single rate.
-                            return new HsnSummaryRow
+                            return new
                             {
-                                HSNCode = hsn?.Code ?? "N/A",
-                                Description = product?.ItemName ?? "N/A",
-                                UQC = "PCS",
-                                Qty = g.Sum(x => x.Qty).ToString("N0"),
-                                Taxable = g.Sum(x => x.Amount - x.GSTAmount).ToString("N2"),
-                                GSTRate = $"{g.First().GSTRate:N2}%"
+                                Code = hsn?.Code ?? "N/A",
+                                Name = product?.ItemName ?? "N/A",
+                                Rate = g.Key.GSTRate,
+                                Qty = g.Sum(x => x.Qty),
+                                Taxable = g.Sum(x => x.Amount - x.GSTAmount)
                             };
+                        })
+                        .GroupBy(r => new { r.Code, r.Rate })
+                        .Select(g => new HsnSummaryRow
+                        {
+                            HSNCode = g.Key.Code,
+                            Description = string.Join(", ", g.Select(x => x.Name).Distinct()),
+                            UQC = "PCS",
+                            Qty = g.Sum(x => x.Qty).ToString("N0"),
+                            Taxable = g.Sum(x => x.Taxable).ToString("N2"),
+                            GSTRate = $"{g.Key.Rate:N2}%"
                         })
                         .ToList();
                     // Append account-voucher lines into the matching HSN row
                     foreach (var vl in voucherLines.Where(l => l.Side == GstReportSide.Output && !string.IsNullOrWhiteSpace(l.HsnCode)))
                     {
-                        // The voucher code is trimmed before the exact comparison. Product rows
-                        // with no HSN carry "N/A", so voucher lines merge only into rows that have
-                        // a real code.
+                        // The voucher code is trimmed before the exact comparison, and the rate
+                        // must match too. Product rows with no HSN carry "N/A", so voucher lines
+                        // merge only into rows that have a real code.
                         var key = vl.HsnCode.Trim();
-                        var existing = hsnReport.FirstOrDefault(h => h.HSNCode == key);
+                        var existing = hsnReport.FirstOrDefault(h => h.HSNCode == key && h.GSTRate == $"{vl.GstRate:N2}%");
                         if (existing == null)
                         {
                             hsnReport.Add(new HsnSummaryRow
@@ -224,8 +231,8 @@ namespace ObtaVex.Windows
                         {
                             // Row values are kept as formatted strings, so they are parsed back
                             // before adding. HsnSummaryRow instances are changed in place, so the
-                            // list entry updates without replacement. The voucher's rate is not
-                            // merged into an existing row.
+                            // list entry updates without replacement. The existing row already
+                            // has the voucher's rate.
                             existing.Qty = (decimal.Parse(existing.Qty) + vl.Qty).ToString("N0");
                             existing.Taxable = (decimal.Parse(existing.Taxable) + vl.TaxableAmount).ToString("N2");
                         }
