@@ -160,13 +160,27 @@ namespace ObtaVex.Windows
                     _hsn = newHSN;
                 }
 
-                // If SaveChanges throws, the added or changed entity stays tracked in the shared
-                // context and the error is only shown.
+                // If SaveChanges throws, a new entity is detached and a changed one gets its
+                // loaded values back, so nothing unsaved stays in the shared context.
                 _context.SaveChanges();
                 AfterMasterSaveSuccess("HSN saved successfully.");
             }
             catch (Exception ex)
             {
+                if (_hsn != null)
+                {
+                    var entry = _context.Entry(_hsn);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _hsn = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving HSN: {ex.Message}",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
