@@ -111,6 +111,10 @@ namespace ObtaVex.Windows
                 if (_context == null)
                     return;
                 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<HSN>().ToList())
+                    entry.Reload();
+
                 var hsns = _context.HSNs
                     .OrderBy(h => h.Code)
                     .ToList();
@@ -304,6 +308,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedHSN != null && _context.Entry(_selectedHSN).State == EntityState.Deleted)
+                        _context.Entry(_selectedHSN).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting HSN: {ex.Message}",
                         "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
