@@ -275,7 +275,7 @@ private List<ColumnDefinition> _originalColumnDefs = new();
             ColumnConfigs = configs,
             DefaultSearchField = defaultSearchField,
             Filters = filters,
-            ShowTotals = true,
+            ShowTotals = _originalShowTotals,
             DefaultSortField = string.IsNullOrWhiteSpace(DefaultSortFieldCombo.SelectedValue?.ToString()) ? null : DefaultSortFieldCombo.SelectedValue.ToString(),
             DefaultSortAscending = DefaultSortAscendingCheckBox.IsChecked ?? true
         });
