@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections.Generic;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -181,6 +182,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_category != null)
+                {
+                    var entry = _context.Entry(_category);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _category = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show(
                     $"Error saving item category: {ex.Message}",
                     "Error",
