@@ -115,7 +115,7 @@ namespace ObtaVex.Windows
 
         /// <summary>
         /// Each call runs a fresh query and builds a new collection. Entities already tracked by
-        /// _context are reused by the query.
+        /// _context are reloaded first, since the query reuses them.
         /// </summary>
         private void LoadData()
         {
@@ -124,6 +124,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
                 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Area>().ToList())
+                    entry.Reload();
+
                 var areasList = _context.Areas.ToList();
                 _areas = new ObservableCollection<Area>(areasList);
 

@@ -101,6 +101,10 @@ namespace ObtaVex.Windows
                     return;
                 }
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Category>().ToList())
+                    entry.Reload();
+
                 // Ordered by code so the grid lists categories in code order.
                 var categories = _context.Categories.OrderBy(c => c.Code).ToList();
                 _categories = new ObservableCollection<Category>(categories);

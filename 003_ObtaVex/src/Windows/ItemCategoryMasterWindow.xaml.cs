@@ -122,6 +122,10 @@ namespace ObtaVex.Windows
                 if (_context == null)
                     return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<ItemCategory>().ToList())
+                    entry.Reload();
+
                 // Rows are listed in code order.
                 var categories = _context.ItemCategories
                     .OrderBy(c => c.Code)
@@ -328,6 +332,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedCategory != null && _context.Entry(_selectedCategory).State == EntityState.Deleted)
+                        _context.Entry(_selectedCategory).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting item category: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

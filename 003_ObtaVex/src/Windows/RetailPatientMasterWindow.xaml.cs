@@ -97,6 +97,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<RetailPatient>().ToList())
+                    entry.Reload();
+
                 var patients = _context.RetailPatients
                     .OrderBy(p => p.Code)
                     .ToList();

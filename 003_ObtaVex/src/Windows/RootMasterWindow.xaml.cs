@@ -110,6 +110,10 @@ namespace ObtaVex.Windows
                 if (_context == null)
                     return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Root>().ToList())
+                    entry.Reload();
+
                 // Loads every route, active or not, into a new collection.
                 var roots = _context.Roots.ToList();
                 _roots = new ObservableCollection<Root>(roots);

@@ -102,6 +102,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Salesman>().ToList())
+                    entry.Reload();
+
                 var salesmen = _context.Salesmen
                     .OrderBy(s => s.Code)
                     .ToList();

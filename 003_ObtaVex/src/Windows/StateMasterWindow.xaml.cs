@@ -118,6 +118,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
                 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<State>().ToList())
+                    entry.Reload();
+
                 // Reads every state row with no filter or ordering, so the grid shows them in
                 // whatever order the database returns.
                 var statesList = _context.States.ToList();

@@ -107,6 +107,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Tax>().ToList())
+                    entry.Reload();
+
                 var tax = _context.Taxes
                     .OrderBy(t => t.Code)
                     .ToList();

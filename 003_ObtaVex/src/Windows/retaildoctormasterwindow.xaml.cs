@@ -93,6 +93,10 @@ namespace ObtaVex.Windows
             {
                 EnsureContext();
                 if (_context == null) return;
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<RetailDoctor>().ToList())
+                    entry.Reload();
+
                 // Rows are ordered by Code so the grid shows them in a stable order.
                 var doctorsList = _context.RetailDoctors
                     .OrderBy(d => d.Code)
