@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -169,6 +170,20 @@ public partial class ItemGroupMasterEditControl : UserControl
         }
         catch (Exception ex)
         {
+            if (_group != null)
+            {
+                var entry = _context.Entry(_group);
+                if (entry.State == EntityState.Added)
+                {
+                    entry.State = EntityState.Detached;
+                    _group = null;
+                }
+                else if (entry.State == EntityState.Modified)
+                {
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
+            }
             MessageBox.Show($"Error saving item group: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
