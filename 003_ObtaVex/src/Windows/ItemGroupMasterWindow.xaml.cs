@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -104,6 +105,10 @@ public partial class ItemGroupMasterWindow : BaseMasterWindow
             EnsureContext();
             if (_context == null)
                 return;
+
+            // Tracked rows are re-read from the database so that changes made elsewhere show.
+            foreach (var entry in _context.ChangeTracker.Entries<ItemGroup>().ToList())
+                entry.Reload();
 
             var groups = _context.ItemGroups
                 .OrderBy(g => g.Code)
@@ -318,6 +323,8 @@ public partial class ItemGroupMasterWindow : BaseMasterWindow
         }
         catch (Exception ex)
         {
+            if (_context != null && _selectedGroup != null && _context.Entry(_selectedGroup).State == EntityState.Deleted)
+                _context.Entry(_selectedGroup).State = EntityState.Unchanged;
             MessageBox.Show($"Error deleting item group: {ex.Message}", "Error", 
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
