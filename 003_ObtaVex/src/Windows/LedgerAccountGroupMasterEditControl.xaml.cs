@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
@@ -242,12 +243,27 @@ namespace ObtaVex.Windows
                 }
 
                 // For a new group, Id is still 0 until this call succeeds. If it throws, the catch
-                // below reports the error and the success callbacks never run.
+                // below undoes the unsaved add or edit in the shared context, reports the error,
+                // and the success callbacks never run.
                 _context.SaveChanges();
                 AfterMasterSaveSuccess("Ledger account group saved successfully.");
             }
             catch (Exception ex)
             {
+                if (_group != null)
+                {
+                    var entry = _context.Entry(_group);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _group = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving ledger account head: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
