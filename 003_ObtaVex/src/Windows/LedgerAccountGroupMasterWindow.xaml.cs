@@ -108,6 +108,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<LedgerAccountGroup>().ToList())
+                    entry.Reload();
+
                 // The list is always sorted by Code, so new or edited heads take their place in
                 // code order after a reload.
                 var list = _context.LedgerAccountGroups.OrderBy(g => g.Code).ToList();
@@ -327,6 +331,11 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedLedgerAccountGroup != null
+                        && _context.Entry(_selectedLedgerAccountGroup).State == EntityState.Deleted)
+                    {
+                        _context.Entry(_selectedLedgerAccountGroup).State = EntityState.Unchanged;
+                    }
                     MessageBox.Show("Error deleting ledger account head: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
