@@ -242,6 +242,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_party != null)
+                {
+                    var entry = _context.Entry(_party);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _party = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving ledger account: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -434,6 +448,11 @@ namespace ObtaVex.Windows
                 // unsaved changes made to it.
                 _context?.Entry(_party).Reload();
                 LoadAccountGroups();
+                CodeTextBox.Text = _party.Code;
+                NameTextBox.Text = _party.Name;
+                DescriptionTextBox.Text = _party.Description ?? string.Empty;
+                AccountGroupCombo.SelectedValue = _party.LedgerAccountGroupId;
+                IsActiveCheckBox.IsChecked = _party.IsActive;
             }
             catch (Exception ex)
             {
