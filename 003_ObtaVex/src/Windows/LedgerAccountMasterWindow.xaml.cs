@@ -356,25 +356,44 @@ namespace ObtaVex.Windows
             if (_context == null)
                 return;
 
-            var account = _context.Parties.FirstOrDefault(a => a.Id == row!.Id);
-            if (account == null)
-                return;
-
-            // Reactivation only flips inactive accounts; it goes straight through the context
-            // rather than the ledger account service and asks for no password.
-            if (account.IsActive)
+            try
             {
-                MessageBox.Show("Selected account is already active.", "Info",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
+                var account = _context.Parties.FirstOrDefault(a => a.Id == row!.Id);
+                if (account == null)
+                    return;
+                _context.Entry(account).Reload();
 
-            account.IsActive = true;
-            // The local time is stamped so the change is recorded on the saved entity.
-            account.ModifiedDate = DateTime.Now;
-            _context.SaveChanges();
-            LoadData();
-            UpdateStatus($"Ledger account '{account.Name}' reactivated");
+                // Reactivation only flips inactive accounts; it goes straight through the context
+                // rather than the ledger account service and asks for no password.
+                if (account.IsActive)
+                {
+                    MessageBox.Show("Selected account is already active.", "Info",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                account.IsActive = true;
+                // The local time is stamped so the change is recorded on the saved entity.
+                account.ModifiedDate = DateTime.Now;
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    var entry = _context.Entry(account);
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                    throw;
+                }
+                LoadData();
+                UpdateStatus($"Ledger account '{account.Name}' reactivated");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error reactivating ledger account: {ex.Message}", "Error",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void ExecuteSystemMapping()
