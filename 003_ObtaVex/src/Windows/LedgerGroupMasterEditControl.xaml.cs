@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -215,6 +216,20 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_group != null)
+                {
+                    var entry = _context.Entry(_group);
+                    if (entry.State == EntityState.Added)
+                    {
+                        entry.State = EntityState.Detached;
+                        _group = null;
+                    }
+                    else if (entry.State == EntityState.Modified)
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 MessageBox.Show($"Error saving ledger group: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -392,10 +407,14 @@ namespace ObtaVex.Windows
 
             try
             {
-                // Reload overwrites the entity's values with the database row, but does not copy
-                // them back into the text boxes.
+                // Reload overwrites the entity's values with the database row, and LoadGroup then
+                // copies them back into the text boxes.
                 _context?.Entry(_group).Reload();
                 LoadAccountGroups();
+                if (_isEditMode)
+                {
+                    LoadGroup();
+                }
             }
             catch (Exception ex)
             {
