@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -118,6 +119,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null)
                     return;
+
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<LedgerGroup>().ToList())
+                    entry.Reload();
 
                 // Groups are shown in code order, while the edit screen's account group list is
                 // sorted by name.
@@ -344,6 +349,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedLedgerGroup != null && _context.Entry(_selectedLedgerGroup).State == EntityState.Deleted)
+                        _context.Entry(_selectedLedgerGroup).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting ledger group: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
