@@ -174,9 +174,9 @@ namespace ObtaVex.Windows
 
             var balanceType = party!.BalanceType;
             var isBillToBill = balanceType == BalanceType.BillToBill;
-            // This is a plain sum of BillAmount that ignores each bill's IsDebit flag. Bills of
-            // 600 debit and 400 credit total 1000, not 200.
-            var billSum = _bills.Sum(b => b.BillAmount);
+            // This is the net of BillAmount on the header's side: bills on the same side add and
+            // bills on the other side subtract. With a debit header, 600 debit and 400 credit net to 200.
+            var billSum = _bills.Sum(b => b.IsDebit == isDebit ? b.BillAmount : -b.BillAmount);
 
             if (isBillToBill)
             {
@@ -252,6 +252,7 @@ namespace ObtaVex.Windows
                     entry = _yearContext.LedgerOpeningBalances
                         .Include(x => x.Bills)
                         .First(x => x.Id == _existing.Id);
+                    entry.PartyId = party.Id;
                     entry.OpeningAmount = amount;
                     entry.IsDebit = isDebit;
                     entry.ModifiedDate = DateTime.Now;
@@ -305,6 +306,15 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_existing == null)
+                {
+                    foreach (var added in _yearContext.ChangeTracker.Entries()
+                        .Where(x => x.State == EntityState.Added && (x.Entity is LedgerOpeningBalance || x.Entity is LedgerOpeningBill))
+                        .ToList())
+                    {
+                        added.State = EntityState.Detached;
+                    }
+                }
                 MessageBox.Show("Error saving record: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
