@@ -160,11 +160,19 @@ namespace ObtaVex.Windows
             // Bring to front on left click
             if (e.ChangedButton == MouseButton.Left && _parentCanvas != null)
             {
-                // Uses the current time in ticks, reduced below int.MaxValue, as the z-index, so
-                // the most recently clicked child is usually on top without tracking the other
-                // children. After the modulo wraps, a later click can get a lower value.
-                Panel.SetZIndex(this, (int)(DateTime.Now.Ticks % int.MaxValue));
+                BringToFront();
             }
+        }
+
+        /// <summary>
+        /// Places this child one above the highest z-index among its siblings on the canvas, so
+        /// the child brought forward last is on top.
+        /// </summary>
+        public void BringToFront()
+        {
+            if (Parent is Canvas canvas)
+                Panel.SetZIndex(this, canvas.Children.OfType<UIElement>()
+                    .Where(c => !ReferenceEquals(c, this)).Select(Panel.GetZIndex).DefaultIfEmpty(0).Max() + 1);
         }
 
         private void Border_MouseMove(object sender, MouseEventArgs e)
@@ -175,8 +183,8 @@ namespace ObtaVex.Windows
                 double deltaX = currentPosition.X - _lastMousePosition.X;
                 double deltaY = currentPosition.Y - _lastMousePosition.Y;
 
-                double newLeft = Canvas.GetLeft(this) + deltaX;
-                double newTop = Canvas.GetTop(this) + deltaY;
+                double newLeft = (double.IsNaN(Canvas.GetLeft(this)) ? 0 : Canvas.GetLeft(this)) + deltaX;
+                double newTop = (double.IsNaN(Canvas.GetTop(this)) ? 0 : Canvas.GetTop(this)) + deltaY;
 
                 // Constrain to parent canvas bounds
                 newLeft = Math.Max(0, Math.Min(newLeft, _parentCanvas.ActualWidth - ActualWidth));

@@ -431,14 +431,14 @@ namespace ObtaVex.Windows
 
         private void BringToFront()
         {
-            // Walks up to the hosting MDI child on a canvas and raises it using a ZIndex taken
-            // from the clock ticks, so the most recently loaded window sits on top.
+            // Walks up to the hosting MDI child on a canvas and raises it above its siblings, so
+            // the most recently loaded window sits on top.
             for (DependencyObject? current = Parent; current != null;
                  current = System.Windows.Media.VisualTreeHelper.GetParent(current))
             {
                 if (current is MDIChildWindow window && window.Parent is System.Windows.Controls.Canvas)
                 {
-                    System.Windows.Controls.Panel.SetZIndex(window, (int)(DateTime.Now.Ticks % int.MaxValue));
+                    window.BringToFront();
                     window.Focus();
                     return;
                 }

@@ -478,9 +478,7 @@ public partial class PurchaseInvoiceEditControl : UserControl, ITransactionEntry
         {
             if (current is MDIChildWindow window && window.Parent is System.Windows.Controls.Canvas)
             {
-                // Ticks modulo int.MaxValue rises over time, so the window opened most recently is
-                // drawn on top. Because of the wrap-around, this ordering is not guaranteed.
-                System.Windows.Controls.Panel.SetZIndex(window, (int)(DateTime.Now.Ticks % int.MaxValue));
+                window.BringToFront();
                 window.Focus();
                 return;
             }

@@ -381,7 +381,7 @@ namespace ObtaVex.Windows
                 if (child is MDIChildWindow uc && uc.Parent is System.Windows.Controls.Canvas)
                 {
                     // Set Z-index on the MDIChildWindow (which is the Canvas child)
-                    System.Windows.Controls.Panel.SetZIndex(uc, (int)(DateTime.Now.Ticks % int.MaxValue));
+                    uc.BringToFront();
                     uc.Focus();
                     break;
                 }

@@ -307,10 +307,7 @@ namespace ObtaVex.Windows
             {
                 if (p is MDIChildWindow child && child.Parent is System.Windows.Controls.Canvas)
                 {
-                    // Current ticks modulo int.MaxValue give a z-index that grows over time, so
-                    // the window most recently brought forward sits above the others (until the
-                    // value wraps).
-                    System.Windows.Controls.Panel.SetZIndex(child, (int)(DateTime.Now.Ticks % int.MaxValue));
+                    child.BringToFront();
                     child.Focus();
                     return;
                 }

@@ -156,10 +156,7 @@ public partial class SalesInvoiceEditControl : UserControl, ITransactionEntryDra
         {
             if (obj is MDIChildWindow child && child.Parent is Canvas)
             {
-                // Ticks modulo int.MaxValue gives a z-index that grows with time, so the latest
-                // window to call this sits above its siblings on the canvas, as long as the modulo
-                // does not wrap between calls.
-                Panel.SetZIndex(child, (int)(DateTime.Now.Ticks % int.MaxValue));
+                child.BringToFront();
                 child.Focus();
                 return;
             }

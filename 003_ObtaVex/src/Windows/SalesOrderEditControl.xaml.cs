@@ -633,8 +633,8 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
     }
 
     /// <summary>
-    /// Raises the hosting MDI child window by giving it a z-index from the clock ticks, so the most
-    /// recently opened window sits on top; the modulo keeps the value inside int range.
+    /// Raises the hosting MDI child window above its siblings, so the most recently opened window
+    /// sits on top.
     /// </summary>
     private void BringToFront()
     {
@@ -643,7 +643,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         {
             if (parent is MDIChildWindow mdiChild && mdiChild.Parent is Canvas)
             {
-                Panel.SetZIndex(mdiChild, (int)(DateTime.Now.Ticks % int.MaxValue));
+                mdiChild.BringToFront();
                 mdiChild.Focus();
                 break;
             }

@@ -665,9 +665,7 @@ namespace ObtaVex.Windows
                 {
                     if (mdiChild.Parent is Canvas)
                     {
-                        // Tick count modulo int.MaxValue gives a Z-index that grows with time, so
-                        // the most recently opened MDI child sits on top.
-                        Panel.SetZIndex(mdiChild, (int)(DateTime.Now.Ticks % int.MaxValue));
+                        mdiChild.BringToFront();
                         mdiChild.Focus();
                         break;
                     }

@@ -474,11 +474,7 @@ namespace ObtaVex.Windows
             {
                 if (parent is MDIChildWindow { Parent: Canvas })
                 {
-                    // The current tick count modulo int.MaxValue gives a z-index that grows over
-                    // time, so the most recently loaded child window sits above earlier ones. The
-                    // cast is safe because the remainder is always below int.MaxValue.
-                    var topZ = (int)(DateTime.Now.Ticks % int.MaxValue);
-                    Panel.SetZIndex((MDIChildWindow)parent, topZ);
+                    ((MDIChildWindow)parent).BringToFront();
                     ((MDIChildWindow)parent).Focus();
                     break;
                 }

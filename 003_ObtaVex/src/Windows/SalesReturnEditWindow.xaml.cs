@@ -338,10 +338,7 @@ namespace ObtaVex.Windows
             {
                 if (p is MDIChildWindow mdi && mdi.Parent is Canvas)
                 {
-                    // The z-index is taken from the current tick count modulo int.MaxValue, so a
-                    // window brought forward later normally gets a higher value and sits on top of
-                    // its sibling MDI windows.
-                    Canvas.SetZIndex(mdi, (int)(DateTime.Now.Ticks % int.MaxValue));
+                    mdi.BringToFront();
                     mdi.Focus();
                     return;
                 }
