@@ -251,6 +251,12 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         lineItem.ProductId = product.Id;
         lineItem.ProductName = product.ItemName;
         lineItem.GSTRate = gstRate;
+        lineItem.BatchNo = string.Empty;
+        lineItem.ExpiryDate = default;
+        lineItem.Mrp = default;
+        lineItem.AvailableQty = default;
+        lineItem.SaleRate = default;
+        lineItem.PurchaseRate = default;
 
         // The rate from the product master is provisional; a batch found below replaces it with
         // the batch's rate.
@@ -417,9 +423,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
 
     private void RecalculateLineAmount(SalesInvoiceLineItem lineItem)
     {
-        // A line with no positive quantity or rate carries no amount or tax; all derived figures
-        // are zeroed so stale values do not reach the totals.
-        if (lineItem.Qty <= 0 || lineItem.Rate <= 0)
+        // A line with zero quantity or no positive rate carries no amount or tax; all derived
+        // figures are zeroed so stale values do not reach the totals.
+        if (lineItem.Qty == 0 || lineItem.Rate <= 0)
         {
             lineItem.TaxableAmount = 0;
             lineItem.CGST = 0;
@@ -437,9 +443,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
             * (1m - lineItem.Discount2 / 100m)
             * (1m - lineItem.Discount3 / 100m),
             2);
-        // Discounts above 100% would make the product negative; the taxable amount is floored at
-        // zero.
-        if (gross < 0) gross = 0;
+        // Discounts above 100% would make a positive line negative; its taxable amount is floored
+        // at zero.
+        if (lineItem.Qty > 0 && gross < 0) gross = 0;
         lineItem.TaxableAmount = gross;
 
         // Read per line from the current party and firm, so changing the party only updates
@@ -482,8 +488,8 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         TotalIGST = validLines.Sum(li => li.IGST);
         TotalGST = TotalCGST + TotalSGST + TotalIGST;
         // Discount is the undiscounted value minus taxable amount, e.g. 10 × 50 = 500 with taxable
-        // 441 gives 59. Lines that RecalculateLineAmount zeroed (Qty or Rate not positive) still
-        // count here if they pass the filter.
+        // 441 gives 59. Lines that RecalculateLineAmount zeroed (zero Qty or Rate not positive)
+        // still count here if they pass the filter.
         TotalDiscount = validLines.Sum(li => (li.Qty * li.Rate) - li.TaxableAmount);
         NetTotal = validLines.Sum(li => li.NetAmount);
         TotalItems = validLines.Count;
@@ -643,9 +649,11 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         OrderNo = invoice.OrderNo;
         OrderDate = invoice.OrderDate;
         Remarks = invoice.Remarks;
+        BillType = invoice.BillType;
 
         // Previous lines are cleared without unhooking their PropertyChanged handlers.
         LineItems.Clear();
+        bool isInterState = DetermineInterState();
         foreach (var item in invoice.Items)
         {
             var lineItem = new SalesInvoiceLineItem
@@ -662,7 +670,9 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
                 Discount3 = item.Discount3,
                 GSTRate = item.GSTRate,
                 TaxableAmount = item.Amount - item.GSTAmount,
-                CGST = 0, SGST = 0, IGST = 0,
+                CGST = isInterState ? 0 : System.Math.Round(item.GSTAmount / 2, 2),
+                SGST = isInterState ? 0 : item.GSTAmount - System.Math.Round(item.GSTAmount / 2, 2),
+                IGST = isInterState ? item.GSTAmount : 0,
                 NetAmount = item.Amount,
                 Mrp = item.Mrp,
                 SaleRate = item.SaleRate1,
@@ -675,7 +685,7 @@ public partial class SalesInvoiceViewModel : TransactionViewModelBase<SalesInvoi
         // Totals come from the stored amounts; lines are not recalculated, so current GST rules
         // are not reapplied.
         RecalculateTotals();
-        // Bill type is not loaded from the invoice and keeps its current value.
+        // Bill type is loaded from the invoice above.
         IsEditMode = true;
         StatusMessage = $"Editing Sales Invoice: {invoice.InvoiceNo}";
 

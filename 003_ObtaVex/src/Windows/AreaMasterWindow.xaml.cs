@@ -115,7 +115,7 @@ namespace ObtaVex.Windows
 
         /// <summary>
         /// Each call runs a fresh query and builds a new collection. Entities already tracked by
-        /// _context are reused by the query.
+        /// _context are reloaded first, since the query reuses them.
         /// </summary>
         private void LoadData()
         {
@@ -124,6 +124,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
                 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Area>().ToList())
+                    entry.Reload();
+
                 var areasList = _context.Areas.ToList();
                 _areas = new ObservableCollection<Area>(areasList);
 
@@ -369,6 +373,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedArea != null && _context.Entry(_selectedArea).State == EntityState.Deleted)
+                        _context.Entry(_selectedArea).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting area: {ex.Message}", "Error",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }

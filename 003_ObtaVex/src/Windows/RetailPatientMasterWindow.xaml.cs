@@ -97,6 +97,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<RetailPatient>().ToList())
+                    entry.Reload();
+
                 var patients = _context.RetailPatients
                     .OrderBy(p => p.Code)
                     .ToList();
@@ -280,6 +284,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedPatient != null && _context.Entry(_selectedPatient).State == EntityState.Deleted)
+                    _context.Entry(_selectedPatient).State = EntityState.Unchanged;
                 MessageBox.Show("Error deleting retail patient: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

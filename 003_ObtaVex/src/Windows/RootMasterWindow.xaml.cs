@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -108,6 +109,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null)
                     return;
+
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Root>().ToList())
+                    entry.Reload();
 
                 // Loads every route, active or not, into a new collection.
                 var roots = _context.Roots.ToList();
@@ -372,6 +377,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedRoot != null && _context.Entry(_selectedRoot).State == EntityState.Deleted)
+                        _context.Entry(_selectedRoot).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting route: {ex.Message}", "Error", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }

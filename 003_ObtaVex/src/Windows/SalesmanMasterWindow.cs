@@ -102,6 +102,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Salesman>().ToList())
+                    entry.Reload();
+
                 var salesmen = _context.Salesmen
                     .OrderBy(s => s.Code)
                     .ToList();
@@ -284,6 +288,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedSalesman != null && _context.Entry(_selectedSalesman).State == EntityState.Deleted)
+                        _context.Entry(_selectedSalesman).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting salesman: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -117,6 +118,10 @@ namespace ObtaVex.Windows
                 EnsureContext();
                 if (_context == null) return;
                 
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<State>().ToList())
+                    entry.Reload();
+
                 // Reads every state row with no filter or ordering, so the grid shows them in
                 // whatever order the database returns.
                 var statesList = _context.States.ToList();
@@ -378,6 +383,8 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
+                    if (_context != null && _selectedState != null && _context.Entry(_selectedState).State == EntityState.Deleted)
+                        _context.Entry(_selectedState).State = EntityState.Unchanged;
                     MessageBox.Show($"Error deleting state: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -105,6 +106,10 @@ namespace ObtaVex.Windows
             {
                 EnsureContext();
                 if (_context == null) return;
+
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<Tax>().ToList())
+                    entry.Reload();
 
                 var tax = _context.Taxes
                     .OrderBy(t => t.Code)
@@ -280,6 +285,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedTax != null && _context.Entry(_selectedTax).State == EntityState.Deleted)
+                    _context.Entry(_selectedTax).State = EntityState.Unchanged;
                 MessageBox.Show($"Error deleting tax: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

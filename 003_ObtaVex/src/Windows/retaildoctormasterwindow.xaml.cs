@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Services;
@@ -92,6 +93,10 @@ namespace ObtaVex.Windows
             {
                 EnsureContext();
                 if (_context == null) return;
+                // Tracked rows are re-read from the database so that changes made elsewhere show.
+                foreach (var entry in _context.ChangeTracker.Entries<RetailDoctor>().ToList())
+                    entry.Reload();
+
                 // Rows are ordered by Code so the grid shows them in a stable order.
                 var doctorsList = _context.RetailDoctors
                     .OrderBy(d => d.Code)
@@ -301,6 +306,8 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                if (_context != null && _selectedDoctor != null && _context.Entry(_selectedDoctor).State == EntityState.Deleted)
+                    _context.Entry(_selectedDoctor).State = EntityState.Unchanged;
                 MessageBox.Show($"Error deleting retail doctor: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

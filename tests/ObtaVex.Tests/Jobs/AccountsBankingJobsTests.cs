@@ -86,7 +86,8 @@ public sealed class AccountsBankingJobsTests
     }
 
     // Jobs: JournalVoucher (save: balanced lines posted; delete: postings removed), AccountAdjustment
-    // (interest on the customer's balance posted as one journal; posting again replaces it).
+    // (interest on the customer's balance posted as one journal; posting again replaces it; a re-post by
+    // the Operator, who may not delete journals, is refused and keeps the old journal recorded).
     [Fact]
     public async Task JournalAndInterestAdjustment_PostReplaceAndDelete()
     {
@@ -111,6 +112,9 @@ public sealed class AccountsBankingJobsTests
         Assert.Equal(101.92m, interest.Amount); // 10,000 Dr for 31 days at 12 % a year of 365 days
         await adjustments.PostInterestAsync(today, to, interest);
         await adjustments.PostInterestAsync(today, to, interest);
+        await JobServices.SignInAsync(_services, "001", "001");
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => adjustments.PostInterestAsync(today, to, interest));
+        await JobServices.SignInAsync(_services);
 
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
         {
@@ -155,8 +159,9 @@ public sealed class AccountsBankingJobsTests
 
     // Jobs: AdvanceChequeReceived (cheques saved Open, one post-dated), BankDepositSlip (a cheque not
     // yet due is refused; delete: receipt removed, cheque Open again; deposit: receipt posted, cheque
-    // Deposited), BankReconciliation (bank posting reconciled, cheque cleared, session saved),
-    // ChequeRegister (bounce: the receipt is reversed).
+    // Deposited), BankReconciliation (a statement with Dr and Cr columns imported; bank posting reconciled,
+    // cheque cleared, session saved), ChequeRegister (bounce: the receipt is reversed; deleting the slip
+    // afterwards leaves the cheque Bounced).
     [Fact]
     public async Task ReceivedCheques_DepositReconcileAndBounce()
     {
@@ -186,6 +191,10 @@ public sealed class AccountsBankingJobsTests
         Assert.Equal(500m, postings.Where(p => p.PartyId == customer).Sum(p => p.CreditAmount));
         var bankPosting = Assert.Single(postings, p => p.PartyId == bank && p.DebitAmount == 500m);
 
+        var statement = Path.Combine(Path.GetTempPath(), $"obtavex-statement-{Guid.NewGuid():N}.csv");
+        await File.WriteAllTextAsync(statement, $"Date,Description,Dr,Cr,Balance\n{today:yyyy-MM-dd},CHQ AB1-001,,500,500\n");
+        Assert.Equal(500m, Assert.Single(BankStatementCsvImporter.ParseCsv(statement)).CreditAmount);
+        File.Delete(statement);
         await _cheques.MarkLedgerPostingsReconciledAsync([bankPosting.Id], today);
         await _cheques.MarkChequesClearedAsync([cheque.Id], today);
         var session = await _cheques.SaveReconSessionAsync(new BankReconSession
@@ -204,6 +213,8 @@ public sealed class AccountsBankingJobsTests
         var bounced = await ChequeAsync(cheque.Id);
         Assert.Equal((ChequeStatus.Bounced, (int?)null), (bounced.Status, bounced.LinkedVoucherId));
         Assert.Empty(await EntryJobsTests.PostingsAsync(deposited.LinkedVoucherNo!));
+        await _cheques.DeleteDepositSlipAsync(slip.Id);
+        Assert.Equal(ChequeStatus.Bounced, (await ChequeAsync(cheque.Id)).Status);
     }
 
     // Jobs: AdvanceChequeGiven (the cheque book's next leaf taken and saved, then presented from the

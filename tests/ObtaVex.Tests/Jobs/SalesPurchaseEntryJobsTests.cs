@@ -104,8 +104,8 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
     }
 
-    // Jobs: SalesChallan (edit; converted into a sales invoice: customer debited, stock not taken
-    // twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
+    // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
+    // converted into a sales invoice: customer debited, stock not taken twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
     // (converted into a sales invoice: stock out, customer debited, order fulfilled).
     [Fact]
     public async Task SalesChallanQuotationAndOrder_ConvertIntoInvoices()
@@ -124,6 +124,9 @@ public sealed class SalesPurchaseEntryJobsTests
         challanDto.Id = challan.Id;
         challanDto.Items[0].Qty = 5;
         await _engine.UpdateSalesChallan(challanDto);
+        Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
+        challanDto.Items[0].BatchNo = "CV9";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSalesChallan(challanDto));
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
         var challanInvoice = await conversion.ConvertChallansToSalesInvoice([challan.Id]);
         challanInvoice.DocumentSeriesId = SalesSeries();
@@ -153,6 +156,19 @@ public sealed class SalesPurchaseEntryJobsTests
         await using var year = Year();
         Assert.Equal(ChallanStatus.Converted, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id)).Status);
         Assert.Equal(OrderStatus.FullyFulfilled, (await year.SalesOrders.AsNoTracking().SingleAsync(o => o.Id == order.Id)).Status);
+    }
+
+    // Jobs: SalesQuotation converted into a sales invoice: a line quoted in cases of 10 is billed in
+    // cases of 10.
+    [Fact]
+    public async Task QuotationIntoInvoice_KeepsTheLinePacking()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, _, product) = await CreateMastersAsync("SPQ");
+        var quotation = await _engine.SaveSalesQuotation(new SalesQuotationDto { QuotationDate = Today, PartyId = customer,
+            Items = [new SalesQuotationItemDto { ProductId = product, BatchNo = "QP1", Qty = 2, Rate = 800, GSTRate = 12, ConversionFactor = 10 }] });
+        var invoice = await _services.GetRequiredService<IDocumentConversionService>().ConvertQuotationsToSalesInvoice([quotation.Id]);
+        Assert.Equal(10m, Assert.Single(invoice.Items).ConversionFactor);
     }
 
     // Jobs: SalesReturnChallan (save: salable stock back, edit, delete; a converted challan is
@@ -572,6 +588,16 @@ public sealed class SalesPurchaseEntryJobsTests
         {
             File.Delete(file);
         }
+    }
+
+    // Jobs: PurchaseBillImport of a CSV bill giving each line's taxable amount and GST rate but no rate column
+    // (taxable 500 at 12 %: net 560).
+    [Fact]
+    public void PurchaseBillImport_LineTaxableAndGstRate_GiveTheNet()
+    {
+        var extraction = _services.GetRequiredService<PurchaseBillDocumentExtractor>().Extract(
+            Encoding.UTF8.GetBytes("Item,Qty,Taxable Amount,GST%\nItem SP13,10,500,12\n"), "text/csv", "bill.csv", []);
+        Assert.Equal(560m, extraction.NetAmount);
     }
 
     // Jobs: PurchaseExpenseVoucher (save: expense and input GST debited, supplier credited; edit:
