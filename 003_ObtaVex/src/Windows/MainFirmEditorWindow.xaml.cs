@@ -37,6 +37,7 @@ namespace ObtaVex.Windows
                 });
 
             Host.Content = editor;
+            KeyDown += Window_PreviewKeyDown;
         }
 
         public event EventHandler? Saved;
@@ -45,7 +46,7 @@ namespace ObtaVex.Windows
         {
             // Escape is skipped when an inner control already handled it, so editors that use
             // Escape to cancel a cell edit keep that behaviour.
-            if (e.Key != Key.Escape || e.Handled)
+            if (e.RoutedEvent == UIElement.PreviewKeyDownEvent || e.Key != Key.Escape || e.Handled)
                 return;
 
             e.Handled = true;
