@@ -185,6 +185,8 @@ namespace ObtaVex.Windows
             // Drops the year subscription so the database manager no longer holds this closed
             // window or reloads it.
             StopActiveYearReload();
+            if (_databaseManager != null)
+                _databaseManager.ActiveYearChanged -= OnActiveYearChangedForContextBar;
             base.OnClosed(e);
         }
 
