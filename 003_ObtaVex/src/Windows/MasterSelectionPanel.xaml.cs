@@ -1609,6 +1609,7 @@ namespace ObtaVex.Windows
                     return;
                 }
 
+                BindItemsView();
                 ApplyFilter();
                 return;
             }
@@ -1751,7 +1752,9 @@ namespace ObtaVex.Windows
 
         private void InitializeColumns(List<ColumnDefinition> columns)
         {
+            DetachColumnLayoutWatchers();
             MasterDataGrid.Columns.Clear();
+            _pickColumnAdded = false;
             HelpWindowDisplayHelper.ApplyGridChrome(MasterDataGrid);
 
             // Only visible definitions become grid columns; hidden ones stay searchable through
@@ -1858,6 +1861,11 @@ namespace ObtaVex.Windows
             // Virtualization settings must land after the columns exist.
             DataGridListVirtualization.Ensure(MasterDataGrid);
             ApplyBrowseAppearance();
+
+            if (_pickColumnEnabled)
+            {
+                EnsurePickColumn();
+            }
 
             ApplyColumnFilterHeaders();
 
@@ -2181,6 +2189,22 @@ namespace ObtaVex.Windows
 
                 descriptor?.RemoveValueChanged(column, ColumnWidthChanged);
                 descriptor?.AddValueChanged(column, ColumnWidthChanged);
+            }
+        }
+
+        private void DetachColumnLayoutWatchers()
+        {
+            var descriptor = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(
+                DataGridColumn.WidthProperty,
+                typeof(DataGridColumn));
+            if (descriptor == null)
+            {
+                return;
+            }
+
+            foreach (DataGridColumn column in MasterDataGrid.Columns)
+            {
+                descriptor.RemoveValueChanged(column, ColumnWidthChanged);
             }
         }
 
@@ -3115,7 +3139,10 @@ namespace ObtaVex.Windows
             if (e.Key == Key.Enter)
             {
                 // Enter searches at once instead of waiting for the debounce.
-                _searchDebounceTimer.Stop();
+                if (_searchDebounceTimer.IsEnabled)
+                {
+                    ApplyFilter();
+                }
 
                 // Extended-selection mode: Enter only applies the search.
                 if (_pickColumnEnabled)
@@ -3790,6 +3817,7 @@ namespace ObtaVex.Windows
             _totalsDebounceTimer.Stop();
             // Saves right away, since the pending debounced save would not run after unload.
             SaveColumnLayout();
+            DetachColumnLayoutWatchers();
         }
 
         private void SyncSelectionBeforeConfirm()
@@ -4108,6 +4136,7 @@ namespace ObtaVex.Windows
 
         private void Panel_Loaded(object sender, RoutedEventArgs e)
         {
+            AttachColumnLayoutWatchers();
             ApplyBrowseAppearance();
             ApplyColumnFilterHeaders();
             UpdateFilterSummary();
