@@ -194,7 +194,7 @@ namespace ObtaVex.Windows
         {
             // The panel may confirm more than once, for example a double-click followed by Enter;
             // only the first confirm counts.
-            if (_isClosing) return;
+            if (_isClosing || _nestedEditorDepth > 0) return;
             _isClosing = true;
             // Cancelling, or confirming with nothing selected, both end as DialogResult false.
             _confirmed = !_panel.WasCancelled && _panel.CurrentItem != null;
