@@ -49,6 +49,7 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
     private int? _salesmanId;
     private AppServices.DocumentNumberService? _documentNumberService;
     private bool _billPickerOpen;
+    private bool _remarkEditAfterPicker;
 
     public event Action<int, DateTime, DateTime>? VouchersSaved;
 
@@ -1340,8 +1341,16 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
         UpdateLineRemarkFromBills(line);
         await RefreshFooterBillsAsync(line);
         RecalculateFooter();
-        FocusGridColumn("LineRemark");
-        LinesGrid.BeginEdit();
+        _remarkEditAfterPicker = true;
+        try
+        {
+            FocusGridColumn("LineRemark");
+            LinesGrid.BeginEdit();
+        }
+        finally
+        {
+            _remarkEditAfterPicker = false;
+        }
     }
 
     private bool HandleGridEnterKey()
@@ -2472,7 +2481,7 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
 
         // Entering the remark of a Bill-to-Bill line that is not fully settled is cancelled and
         // sent through the picker first.
-        if (IsRemarkColumn(e.Column))
+        if (IsRemarkColumn(e.Column) && !_remarkEditAfterPicker)
         {
             var partyAmount = GetPartyAmount(line);
             if (line.IsBillToBill && partyAmount > 0 && !IsBillAdjustmentComplete(line, partyAmount))
@@ -2792,6 +2801,8 @@ public partial class MultiVoucherEditControl : UserControl, ITransactionPostingS
             line.PartyBankName = null;
             line.Remark = null;
             line.BillAllocations.Clear();
+            line.ShortExcessAmount = 0;
+            line.AdvanceAmount = 0;
             line.ManualVoucherNo = null;
             _pendingBills.Clear();
             _adjustedBills.Clear();
