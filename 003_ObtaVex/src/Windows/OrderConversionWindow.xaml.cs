@@ -258,6 +258,7 @@ public partial class OrderConversionWindow : Window
                 .Where(o => selectedIds.Contains(o.Id))
                 .ToDictionaryAsync(o => o.Id, o => o);
 
+            ConversionLines.Clear();
             foreach (var item in items)
             {
                 // Order numbers are looked up separately and matched by id. If no order matches,
