@@ -483,6 +483,16 @@ namespace ObtaVex.Windows
                 Phone1TextBox.Text = string.Empty;
                 Phone2TextBox.Text = string.Empty;
                 EmailTextBox.Text = string.Empty;
+                TelegramChatIdTextBox.Text = string.Empty;
+                TelegramUsernameTextBox.Text = string.Empty;
+                StateCombo.SelectedIndex = -1;
+                StateCombo.Text = string.Empty;
+                CityCombo.SelectedIndex = -1;
+                CityCombo.Text = string.Empty;
+                AreaCombo.SelectedIndex = -1;
+                AreaCombo.Text = string.Empty;
+                RootCombo.SelectedIndex = -1;
+                RootCombo.Text = string.Empty;
 
                 // The caller may preselect an account head by code, compared without case. An
                 // unknown code leaves the head empty, and the user must then choose one before
@@ -500,6 +510,7 @@ namespace ObtaVex.Windows
                     LedgerAccountGroupCombo.Text = string.Empty;
                 }
 
+                CategoryCombo.SelectedIndex = -1;
                 SalesmanCombo.SelectedIndex = -1;
                 DeliveryManCombo.SelectedIndex = -1;
                 CreditDaysTextBox.Text = "0";
@@ -1552,7 +1563,7 @@ namespace ObtaVex.Windows
             // The invariant culture is tried first so values written by LoadParty parse the same
             // way on any system. The current culture is the fallback for text typed in the local
             // format.
-            if (decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var value))
+            if (decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 return value;
 
             if (decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))
@@ -1572,7 +1583,7 @@ namespace ObtaVex.Windows
             if (string.IsNullOrWhiteSpace(raw))
                 return true;
 
-            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value))
                 return true;
 
             if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))
