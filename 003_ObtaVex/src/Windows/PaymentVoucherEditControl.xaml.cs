@@ -26,6 +26,7 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
     private TransactionAccountPostingHost? _accountPostingHost;
     private readonly OutstandingBillService _outstandingBillService;
     private int _lastSavedDocumentId;
+    private bool _isBindingExisting;
 
     public PaymentVoucherEditControl(PaymentVoucher? existing, IDatabaseManager databaseManager,
         ITransactionEngine transactionEngine, bool isEditMode, Action? onSaveCallback, Action? onCloseCallback)
@@ -80,7 +81,9 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
         VoucherNoText.Text = voucher.VoucherNo;
         VoucherDateText.Text = DateEntryService.ToDisplayString(voucher.VoucherDate);
         TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, voucher.DocumentSeriesId, isEditMode: true);
+        _isBindingExisting = true;
         PartyCombo.SelectedValue = voucher.PartyId;
+        _isBindingExisting = false;
         AmountText.Text = voucher.Amount.ToString("N2");
         DiscountText.Text = voucher.DiscountReceived.ToString("N2");
         AccountingVoucherEntrySupport.BindPaymentModes(ModeCombo, voucher.Mode);
@@ -166,7 +169,10 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
             return;
 
         // Outstanding is shown for every party. The bill list only applies to BillToBill parties.
+        var bindingExisting = _isBindingExisting;
         OutstandingText.Text = $"₹ {await AccountingVoucherEntrySupport.LoadPartyOutstandingAsync(_accountingEngine, partyId):N2}";
+        if (bindingExisting)
+            return;
 
         using var master = _databaseManager.GetMasterContext();
         var party = master.Parties.AsNoTracking().FirstOrDefault(p => p.Id == partyId);
