@@ -27,6 +27,7 @@ namespace ObtaVex.Windows
         private Action? _onCloseCallback;
         private readonly Action<int>? _onSavedWithIdCallback;
         private const string ScreenKey = "ProductMaster";
+        private const string ValidationFailedMessage = "Validation failed. Please correct the errors and try again.";
 
         public Product? Product => _product;
 
@@ -374,13 +375,13 @@ namespace ObtaVex.Windows
         }
 
         /// <summary>
-        /// Every failure is raised as InvalidOperationException, which Save_Click catches silently.
-        /// Any message has to be shown before the throw, as ValidateForm does.
+        /// Every failure is raised as an exception. Save_Click stays silent only for the validation
+        /// failure, whose message ValidateForm shows before the throw; other failures are reported.
         /// </summary>
         private void ExecuteSave()
         {
             if (!ValidateForm())
-                throw new InvalidOperationException("Validation failed. Please correct the errors and try again.");
+                throw new InvalidOperationException(ValidationFailedMessage);
 
             if (_context == null)
                 throw new InvalidOperationException("Database context is not available.");
@@ -443,7 +444,7 @@ namespace ObtaVex.Windows
                     _onSavedWithIdCallback,
                     _product?.Id ?? 0);
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException ex) when (ex.Message == ValidationFailedMessage)
             {
                 // Validation errors are already displayed to user
                 return;
