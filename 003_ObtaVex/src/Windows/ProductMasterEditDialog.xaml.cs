@@ -209,17 +209,20 @@ namespace ObtaVex.Windows
                 return false;
             }
 
-            // Check if code is unique (only for new product)
-            if (!_isEditMode)
+            // Check if code is unique (excluding the current product when editing)
+            if (_context != null)
             {
                 try
                 {
                     if (_context != null)
                     {
-                        // Runs only for new products, so in edit mode a changed code is not
-                        // checked against other products. The comparison is exact after trimming
+                        // In edit mode the product's own row is left out by Id, so keeping its
+                        // current code does not count as a duplicate. The comparison is exact after trimming
                         // the box text; any case folding depends on the database collation.
-                        var existing = _context.Products.Any(p => p.Code == CodeTextBox.Text.Trim());
+                        var code = CodeTextBox.Text.Trim();
+                        var existing = _isEditMode && _product != null
+                            ? _context.Products.Any(p => p.Id != _product.Id && p.Code == code)
+                            : _context.Products.Any(p => p.Code == code);
                         if (existing)
                         {
                             MessageBox.Show("Product code already exists.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
