@@ -281,10 +281,14 @@ namespace ObtaVex.Windows
                     EnsureContext();
                     if (_context == null) return;
                     
-                    // The selected row is a detached copy, so Remove attaches it as deleted and
-                    // SaveChanges issues the delete by its key.
-                    _context.Products.Remove(_selectedProduct);
-                    _context.SaveChanges();
+                    // The selected row is a detached copy, so the tracked instance with its key is
+                    // looked up and removed, and SaveChanges issues the delete by that key.
+                    var product = _context.Products.Find(_selectedProduct.Id);
+                    if (product != null)
+                    {
+                        _context.Products.Remove(product);
+                        _context.SaveChanges();
+                    }
                     LoadData();
                     // Cleared after the reload, because the list now holds new instances and the
                     // old reference no longer matches any row.
@@ -293,8 +297,13 @@ namespace ObtaVex.Windows
                 }
                 catch (Exception ex)
                 {
-                    if (_context != null && _selectedProduct != null && _context.Entry(_selectedProduct).State == EntityState.Deleted)
-                        _context.Entry(_selectedProduct).State = EntityState.Detached;
+                    // The tracked product and any tracked rows the removal cascaded to are kept, not
+                    // deleted by a later save.
+                    if (_context != null)
+                    {
+                        foreach (var entry in _context.ChangeTracker.Entries().Where(en => en.State == EntityState.Deleted).ToList())
+                            entry.State = EntityState.Unchanged;
+                    }
                     MessageBox.Show($"Error deleting product: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
