@@ -222,6 +222,7 @@ namespace ObtaVex.Windows
                     entity = _yearContext.ProductOpeningStocks
                         .Include(p => p.Batches)
                         .First(p => p.Id == _existing.Id);
+                    entity.ProductId = product.Id;
                     entity.TotalPrimaryQty = primaryQty;
                     entity.TotalSecondaryQty = secondaryQty;
                     entity.ModifiedDate = DateTime.Now;
