@@ -99,16 +99,22 @@ namespace ObtaVex.Windows
             {
                 dto.SourceDocumentType = _prefilledConversionDto.SourceDocumentType;
                 dto.SourceDocumentIds = _prefilledConversionDto.SourceDocumentIds;
-                // Source links are copied by row position, so conversion rows must still be in
-                // their original order and count when this runs. Rows beyond the shorter of the
-                // two lists get no source link, and a row added or removed in between shifts every
-                // later link onto the wrong item.
-                for (int i = 0; i < dto.Items.Count && i < _prefilledConversionDto.Items.Count; i++)
+                // Source links are matched by product (same batch preferred), each source line
+                // used at most once, so added, removed or empty rows do not shift other links.
+                // Rows with no matching source line get no source link.
+                var unmatchedSources = _prefilledConversionDto.Items.ToList();
+                foreach (var item in dto.Items)
                 {
-                    dto.Items[i].SourceItemId = _prefilledConversionDto.Items[i].SourceItemId;
-                    dto.Items[i].SourceDocumentId = _prefilledConversionDto.Items[i].SourceDocumentId;
-                    dto.Items[i].SourceChallanNo = _prefilledConversionDto.Items[i].SourceChallanNo;
-                    dto.Items[i].SourceChallanDate = _prefilledConversionDto.Items[i].SourceChallanDate;
+                    var source = unmatchedSources.FirstOrDefault(s => s.ProductId == item.ProductId
+                            && string.Equals(s.BatchNo?.Trim(), item.BatchNo, StringComparison.OrdinalIgnoreCase))
+                        ?? unmatchedSources.FirstOrDefault(s => s.ProductId == item.ProductId);
+                    if (source == null)
+                        continue;
+                    unmatchedSources.Remove(source);
+                    item.SourceItemId = source.SourceItemId;
+                    item.SourceDocumentId = source.SourceDocumentId;
+                    item.SourceChallanNo = source.SourceChallanNo;
+                    item.SourceChallanDate = source.SourceChallanDate;
                 }
             }
 
