@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,6 +19,7 @@ public partial class PurchaseOrderConversionWindow : Window
     private readonly IDocumentConversionService _conversionService;
     private readonly IDatabaseManager _databaseManager;
     private readonly int? _initialPartyId;
+    private List<int> _linesOrderIds = [];
 
     public PurchaseInvoiceDto? ResultPurchaseInvoiceDto { get; private set; }
     public ObservableCollection<OrderPickRow> PendingOrders { get; } = [];
@@ -253,6 +255,7 @@ public partial class PurchaseOrderConversionWindow : Window
             ErrorText.Text = "Select at least one order.";
             return;
         }
+        _linesOrderIds = selectedIds;
 
         try
         {
@@ -301,13 +304,20 @@ public partial class PurchaseOrderConversionWindow : Window
     private async void Convert_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
-        // The order ids are read from the current checkboxes, not from the ones used to load the
-        // lines. Ticking or unticking orders after loading lines can therefore send order ids that
-        // do not match the listed lines.
+        // The order ids are read from the current checkboxes. If they differ from the ones used to
+        // load the lines, the lines are reloaded for review instead of converting.
         var selectedIds = PendingOrders.Where(o => o.IsSelected).Select(o => o.OrderId).ToList();
         if (selectedIds.Count == 0)
         {
             ErrorText.Text = "Select at least one order.";
+            return;
+        }
+
+        if (ConversionLines.Count > 0 && !_linesOrderIds.SequenceEqual(selectedIds))
+        {
+            await LoadConversionLinesAsync();
+            if (ErrorText.Text.Length == 0)
+                ErrorText.Text = "Order selection changed. Check the reloaded lines and convert again.";
             return;
         }
 
