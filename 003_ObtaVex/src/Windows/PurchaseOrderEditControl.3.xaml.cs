@@ -510,6 +510,7 @@ namespace ObtaVex.Windows
                 if (node is ComboBox cb && ReferenceEquals(cb, PartyCombo))    { ShowPartyHelp();    return; }
                 if (ReferenceEquals(node, DivisionPick))                      { DivisionPick.OpenPicker(); return; }
                 if (node is ComboBox cb3 && ReferenceEquals(cb3, SalesmanCombo)){ ShowSalesmanHelp();  return; }
+                if (node is ComboBox cb2 && ReferenceEquals(cb2, SeriesCombo)) { ShowSeriesHelp(); return; }
                 if (node is ComboBox cb4 && ReferenceEquals(cb4, DispatchThroughCombo))
                 {
                     ComboSelfHelpService.ShowPickList(DispatchThroughCombo, () => _dispatchHistory, "Select Dispatch");
