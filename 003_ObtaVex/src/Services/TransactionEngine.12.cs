@@ -94,6 +94,7 @@ public partial class TransactionEngine : ITransactionEngine
             PeriodTo = dto.PeriodTo,
             SalesmanId = dto.SalesmanId,
             DocumentSeriesId = dto.DocumentSeriesId,
+            DispatchThrough = dto.DispatchThrough,
             Transport = dto.Transport,
             Remarks = dto.Remarks,
             ShipToPartyId = dto.ShipToPartyId,
@@ -197,6 +198,7 @@ public partial class TransactionEngine : ITransactionEngine
         target.PeriodTo = source.PeriodTo;
         target.SalesmanId = source.SalesmanId;
         target.DocumentSeriesId = source.DocumentSeriesId;
+        target.DispatchThrough = source.DispatchThrough;
         target.Transport = source.Transport;
         target.Remarks = source.Remarks;
         target.ShipToPartyId = source.ShipToPartyId;

@@ -296,6 +296,7 @@ namespace ObtaVex.Windows
                 PeriodTo = TryReadPeriodDate(PeriodToText),
                 SalesmanId = SalesmanCombo.SelectedValue as int?,
                 DocumentSeriesId = SeriesCombo.SelectedValue as int?,
+                DispatchThrough = string.IsNullOrWhiteSpace(DispatchThroughCombo.Text) ? null : DispatchThroughCombo.Text.Trim(),
                 Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),
                 Remarks = string.IsNullOrWhiteSpace(RemarksText.Text) ? null : RemarksText.Text.Trim()
             };

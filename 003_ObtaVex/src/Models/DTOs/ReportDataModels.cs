@@ -54,6 +54,7 @@ public class PurchaseOrderDto
 {
     public int CompanyDivisionId { get; set; }
     public List<int> CompanyDivisionIds { get; set; } = new();
+    public string? DispatchThrough { get; set; }
     public int? DocumentSeriesId { get; set; }
     public int? Id { get; set; }
     public List<PurchaseOrderItemDto> Items { get; set; } = new();
