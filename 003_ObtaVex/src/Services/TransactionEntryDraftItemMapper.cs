@@ -44,7 +44,8 @@ public static class TransactionEntryDraftItemMapper
         decimal claimFreeQty = 0,
         decimal schemeDespatchFreeQty = 0,
         string? unit = null,
-        bool isReplacement = false)
+        bool isReplacement = false,
+        decimal discount4 = 0)
         => new()
         {
             SerialNo = serialNo,
@@ -60,6 +61,7 @@ public static class TransactionEntryDraftItemMapper
             Discount1 = discount1,
             Discount2 = discount2,
             Discount3 = discount3,
+            Discount4 = discount4,
             GSTRate = gstRate,
             Mrp = mrp,
             SaleRate1 = saleRate1,

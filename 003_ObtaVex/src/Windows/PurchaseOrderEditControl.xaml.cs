@@ -100,7 +100,8 @@ namespace ObtaVex.Windows
                     isSchemeClaim: i.IsSchemeClaim,
                     schemeDiscountAmount: i.SchemeDiscountAmount,
                     claimFreeQty: i.ClaimFreeQty,
-                    schemeDespatchFreeQty: i.SchemeDespatchFreeQty))
+                    schemeDespatchFreeQty: i.SchemeDespatchFreeQty,
+                    discount4: i.Discount4))
                 .ToList();
 
             // Only the first positive division id fills the single-division field. The full list
