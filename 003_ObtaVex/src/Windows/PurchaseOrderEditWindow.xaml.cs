@@ -165,7 +165,7 @@ namespace ObtaVex.Windows
 
             // Invariant culture is tried first so "1.5" reads the same everywhere; the current
             // culture is the fallback for locale-style input such as "1,5".
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var inv))
+            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var inv))
             {
                 return inv;
             }
