@@ -83,7 +83,7 @@ public static class PurchaseOrderRatioDialog
         {
             // Invariant parsing is tried first so the prefilled value always parses; the current
             // culture is the fallback for a local decimal comma.
-            if (!decimal.TryParse(box.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var val)
+            if (!decimal.TryParse(box.Text.Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var val)
                 && !decimal.TryParse(box.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out val))
             {
                 error.Text = "Enter a numeric ratio.";
