@@ -130,9 +130,10 @@ namespace ObtaVex.Windows
         private void AutoAllocate_Click(object sender, RoutedEventArgs e)
         {
             // Fills challans in list order until the ceiling is used. Example: a ceiling of 500
-            // over pendings 300 and 400 gives 300 and 200. Rows after the break keep whatever
-            // amount they already had.
+            // over pendings 300 and 400 gives 300 and 200. Rows after the break are left at
+            // zero.
             var remaining = _maxAllocate;
+            foreach (var r in _rows) r.AllocateAmount = 0m;
             foreach (var row in _rows)
             {
                 var take = Math.Min(row.PendingAmount, remaining);
