@@ -77,6 +77,9 @@ public partial class ReportPrintPreviewWindow : Window
         if (_useFlowDocumentViewer)
             return;
 
+        if (!_paginator.IsPageCountValid)
+            _paginator.ComputePageCount();
+
         if (_paginator.PageCount == 0)
         {
             PageInfoText.Text = "No pages";
