@@ -183,7 +183,7 @@ public partial class RetailDoctorMasterEditControl : UserControl
             else
             {
                 // A blank code is given a unique placeholder so the row can be inserted; its final
-                // code depends on the Id the database assigns.
+                // code is assigned after the insert.
                 var doctor = new RetailDoctor
                 {
                     Code = string.IsNullOrWhiteSpace(code) ? $"AUTO-{Guid.NewGuid():N}" : code,
@@ -196,15 +196,16 @@ public partial class RetailDoctorMasterEditControl : UserControl
                 _context.RetailDoctors.Add(doctor);
                 _context.SaveChanges();
 
-                // Second save: once the Id is known, the placeholder becomes D plus the Id padded
-                // to five digits, so Id 7 gives D00007.
+                // Second save: after the insert, the placeholder becomes the next free D code,
+                // one above the highest existing D number.
                 if (string.IsNullOrWhiteSpace(code) || doctor.Code.StartsWith("AUTO-", StringComparison.OrdinalIgnoreCase))
                 {
-                    doctor.Code = $"D{doctor.Id:D5}";
+                    doctor.Code = GenerateNextDoctorCode();
                     _context.SaveChanges();
                 }
 
                 _doctor = doctor;
+                _isEditMode = true;
                 // Shows the final code and keeps the new entity so later saves and refresh work on
                 // the stored row.
                 CodeTextBox.Text = _doctor.Code;
