@@ -126,7 +126,8 @@ namespace ObtaVex.Windows
                     i.IsSchemeClaim,
                     i.SchemeDiscountAmount,
                     i.ClaimFreeQty,
-                    i.SchemeDespatchFreeQty))
+                    i.SchemeDespatchFreeQty,
+                    discount4: i.Discount4))
                 .ToList();
 
             // SelectedValue is boxed, so "as int?" gives null rather than throwing when no party
