@@ -244,9 +244,10 @@ namespace ObtaVex.Windows
                         });
                     }
                 }
-                // Unlike the other picker path, this path recalculates totals but does not mark
-                // the entry dirty.
+                // As in the other picker path, totals are recalculated and the entry is marked
+                // dirty.
                 RecalculateTotals();
+                MarkDirty();
             }
         }
         // Saves the invoice, then runs the credit-note prompt and the post-save actions.
