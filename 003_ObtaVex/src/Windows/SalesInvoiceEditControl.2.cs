@@ -167,10 +167,9 @@ namespace ObtaVex.Windows
                     string.Equals(s.BatchNo ?? string.Empty, target.BatchNo ?? string.Empty, StringComparison.OrdinalIgnoreCase) &&
                     s.Qty == target.Qty);
 
-                // As a last resort the line takes the first unused source line, so leftover
-                // challan links still get assigned. This can pair a line with a different product
-                // when nothing better remains.
-                match ??= unmatched.Count > 0 ? unmatched[0] : null;
+                // As a last resort the line takes the first unused source line of the same
+                // product, so leftover challan links still get assigned.
+                match ??= unmatched.FirstOrDefault(s => s.ProductId == target.ProductId);
 
                 if (match is null) continue;
 
