@@ -209,7 +209,8 @@ namespace ObtaVex.Windows
             catch (Exception ex)
             {
                 // If an exception occurs after suppression was turned on, _suppressDirtyTracking
-                // is left true, because the catch block does not reset it.
+                // is reset here so later edits are still tracked.
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
