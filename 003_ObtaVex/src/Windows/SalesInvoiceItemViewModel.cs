@@ -119,7 +119,10 @@ public class SalesInvoiceItemViewModel : INotifyPropertyChanged, ISalesSchemeLin
 
         // This runs before AcceptSystemRate and AcceptSystemDiscount, so any rescaling of the rate
         // during the sync becomes part of the system baseline.
-        if (_ratesIncludeTax)
+        if (_ratesIncludeTax && product != null
+            && ProductUnitConversionService.FactorsEqual(
+                ProductUnitConversionService.GetRetailDefaultOption(product).ToPrimaryFactor,
+                _conversionFactor))
             SyncRetailConversionFromMaster();
 
         // Whatever was loaded is taken as the system baseline, so a freshly loaded line reports no
