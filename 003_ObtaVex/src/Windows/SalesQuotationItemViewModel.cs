@@ -542,6 +542,8 @@ public class SalesQuotationItemViewModel : INotifyPropertyChanged, ISalesSchemeL
             {
                 GivenSchemeSaleQty = 0;
                 GivenSchemeFreeQty = 0;
+                SchemeQty = 0;
+                SchemeFreeQty = 0;
                 return;
             }
 
