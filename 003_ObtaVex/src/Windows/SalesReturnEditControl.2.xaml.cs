@@ -201,7 +201,11 @@ namespace ObtaVex.Windows
                 if (ResolveRetailPatient(field, textBox.Text, allowPicker: true))
                     MoveAfterRetailHeaderField(textBox);
             };
-            textBox.LostFocus += (_, _) => ResolveRetailPatient(field, textBox.Text, allowPicker: false);
+            textBox.LostFocus += (_, _) =>
+            {
+                if (_selectedRetailPatientId is not > 0)
+                    ResolveRetailPatient(field, textBox.Text, allowPicker: false);
+            };
             textBox.TextChanged += (_, _) =>
             {
                 if (_resolvingRetailPatient || _loadingRetailPatientFields)
