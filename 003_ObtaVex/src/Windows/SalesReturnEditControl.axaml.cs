@@ -135,9 +135,8 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
         }
 
         // A line counts as converted when it has a SourceItemId or a non-blank challan number.
-        // Only those lines go into the rebuilt dto, so in a mixed return its Items list is shorter
-        // than the grid. The save loop pairs the two lists by index, so the save step can then
-        // copy a challan reference onto the wrong grid line.
+        // Every stored line goes into the rebuilt dto, in stored order, so the save loop's index
+        // pairing lines up with the reloaded grid.
         var conversionItems = note.Items
             .Where(i => i.SourceItemId.HasValue || !string.IsNullOrWhiteSpace(i.SourceChallanNo))
             .ToList();
@@ -156,7 +155,7 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
                 .Select(i => i.SourceDocumentId!.Value)
                 .Distinct()
                 .ToList(),
-            Items = conversionItems.Select(i => new SalesReturnItemDto
+            Items = note.Items.Select(i => new SalesReturnItemDto
             {
                 ProductId          = i.ProductId,
                 Qty                = i.Qty,
@@ -523,7 +522,7 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
                 SourceSalesInvoiceId     = item.SourceSalesInvoiceId,
                 SourceSalesInvoiceItemId = item.SourceSalesInvoiceItemId,
                 Mrp                      = item.Mrp,
-                LookupFound        = true
+                LookupFound        = false
             };
             vm.PropertyChanged += (_, _) => RecalculateTotals();
             _itemViewModels.Add(vm);
