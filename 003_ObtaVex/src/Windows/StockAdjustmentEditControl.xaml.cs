@@ -181,6 +181,7 @@ namespace ObtaVex.Windows
         private bool _isSaving;
         private bool _entryDirty;
         private bool _modeChosen;
+        private bool _entryBound;
         private string[] _editableGridColumns = Array.Empty<string>();
         private TransactionEntryLiveSettings? _liveSettings;
         private Dictionary<string, FrameworkElement>? _headerFieldMap;
@@ -238,8 +239,13 @@ namespace ObtaVex.Windows
             // The schema upgrade must run before the series lookup reads from this year's context.
             using var context = _databaseManager.GetActiveYearContext();
             TransactionDatabaseSchemaUpgrader.EnsureUpToDate(context);
-            AccountingVoucherEntrySupport.LoadDocumentSeries(SeriesCombo, context, DocumentType.StockEntry, PreviewEntryNumber);
-            LoadFilterLookups();
+            // A repeat Loaded keeps the chosen series and filters; reloading them would reset the
+            // series, entry number and rate basis of the entry on screen.
+            if (!_entryBound)
+            {
+                AccountingVoucherEntrySupport.LoadDocumentSeries(SeriesCombo, context, DocumentType.StockEntry, PreviewEntryNumber);
+                LoadFilterLookups();
+            }
             // Created once; later Loaded events reuse it so settings callbacks are not registered
             // twice.
             _liveSettings ??= new TransactionEntryLiveSettings(
@@ -254,7 +260,11 @@ namespace ObtaVex.Windows
                 TransactionEntryDraftScreenKeys.StockAdjustment,
                 EntryGridSettingsKey);
 
-            if (_entry is null)
+            if (_entryBound)
+            {
+                // A repeat Loaded (e.g. an MDI tab switch) keeps the header and lines already on screen.
+            }
+            else if (_entry is null)
             {
                 EntryDateText.Text = DateEntryService.ToDisplayString(DateTime.Today);
                 PreviewEntryNumber();
@@ -270,6 +280,7 @@ namespace ObtaVex.Windows
                 BindExistingEntry(_entry);
             }
 
+            _entryBound = true;
             ApplyModeUi();
             TransactionEntryInitialFocusHelper.FocusHeader(
                 this,
