@@ -194,7 +194,7 @@ public partial class StockBatchEditWindow : Window
             var holdQty = ParseNonNegative(HoldQtyText.Text, "Hold Qty");
             // Checked against the quantity loaded when the window opened; it is checked again
             // against the stored row below.
-            if (holdQty > _batch.ClosingQty) throw new InvalidOperationException($"Hold Qty cannot exceed physical Closing Qty {_batch.ClosingQty:N3}.");
+            if (holdQty > 0 && holdQty > _batch.ClosingQty) throw new InvalidOperationException($"Hold Qty cannot exceed physical Closing Qty {_batch.ClosingQty:N3}.");
             var mrp = ParseNonNegative(MrpText.Text, "MRP");
             var saleRate1 = RoundRate(ParseNonNegative(SaleRate1Text.Text, "Sale Rate 1"));
             var saleRate2 = RoundRate(ParseNonNegative(SaleRate2Text.Text, "Sale Rate 2"));
@@ -235,7 +235,7 @@ public partial class StockBatchEditWindow : Window
             // Re-checked against the row loaded in this context: another user may have sold stock
             // after the window loaded, so the earlier check against the cached batch alone is not
             // enough.
-            if (holdQty > entity.ClosingQty) throw new InvalidOperationException($"Stock changed while this window was open. Hold Qty cannot exceed the current " + $"physical Closing Qty {entity.ClosingQty:N3}.");
+            if (holdQty > 0 && holdQty > entity.ClosingQty) throw new InvalidOperationException($"Stock changed while this window was open. Hold Qty cannot exceed the current " + $"physical Closing Qty {entity.ClosingQty:N3}.");
             entity.ExpiryDate = expiry;
             entity.Barcode = string.IsNullOrWhiteSpace(BarcodeText.Text) ? null : BarcodeText.Text.Trim();
             entity.MRP = mrp;
@@ -324,7 +324,7 @@ public partial class StockBatchEditWindow : Window
     private void Close_Click(object sender, RoutedEventArgs e) => DialogResult = false;
     private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F10)
+        if (e.Key == Key.F10 || (e.Key == Key.System && e.SystemKey == Key.F10))
         {
             e.Handled = true;
             // Saving through the keyboard shortcut keeps the same in-progress guard as the button.
