@@ -138,16 +138,16 @@ namespace ObtaVex.Windows
                 };
                 ctx.StockEntries.Add(entry);
                 
-                // The lookup uses the trimmed batch text, empty when blank, while a new batch
-                // created for a blank entry is named BATCH-yyyyMMdd, so a later blank-batch save
-                // will not find that batch and creates another one with the same date name.
-                var batch = ctx.StockBatches.FirstOrDefault(sb => sb.ProductId == productId && sb.BatchNo == batchNo && sb.StockType == "Primary");
+                // A blank batch text maps to the name BATCH-yyyyMMdd, and the lookup uses that same
+                // name, so later blank-batch saves on the same day reuse the dated batch.
+                var batchName = string.IsNullOrWhiteSpace(batchNo) ? $"BATCH-{DateTime.Now:yyyyMMdd}" : batchNo;
+                var batch = ctx.StockBatches.FirstOrDefault(sb => sb.ProductId == productId && sb.BatchNo == batchName && sb.StockType == "Primary");
                 if (batch == null)
                 {
                     batch = new StockBatch
                     {
                         ProductId = productId,
-                        BatchNo = string.IsNullOrWhiteSpace(batchNo) ? $"BATCH-{DateTime.Now:yyyyMMdd}" : batchNo,
+                        BatchNo = batchName,
                         StockType = "Primary",
                         OpeningQty = 0,
                         ReceivedQty = 0,
