@@ -421,6 +421,6 @@ public partial class MainWindow : Window
     /// The invariant culture is tried first, and the current culture only if that fails.
     /// </summary>
     private static bool TryDecimal(string value, out decimal result) =>
-        decimal.TryParse(value, System.Globalization.NumberStyles.Number, CultureInfo.InvariantCulture, out result) ||
+        decimal.TryParse(value, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) ||
         decimal.TryParse(value, System.Globalization.NumberStyles.Number, CultureInfo.CurrentCulture, out result);
 }
