@@ -407,6 +407,7 @@ public partial class MainWindow
         _selectedBand.Elements.Add(element);
         _selectedElement = element;
         RefreshCanvas();
+        ShowSelectedBand();
         ShowSelectedElement();
         SetDirty();
     }
