@@ -260,12 +260,15 @@ public sealed class RetailPharmacyMasterService
 
         if (doctor == null)
         {
-            // The temporary unique code lets the first insert succeed before the Id is known; the
-            // second save then sets e.g. D00017 for Id 17.
+            // The temporary unique code lets the first insert succeed; the second save then sets
+            // the next free D code, one above the highest D number, e.g. D00017 after D00016.
             doctor = new RetailDoctor { Code = $"AUTO-{Guid.NewGuid():N}", Name = normalized };
             masterContext.RetailDoctors.Add(doctor);
             masterContext.SaveChanges();
-            doctor.Code = $"D{doctor.Id:D5}";
+            var maxNumber = masterContext.RetailDoctors.AsNoTracking().Select(d => d.Code.Trim()).AsEnumerable()
+                .Select(c => c.StartsWith("D", StringComparison.OrdinalIgnoreCase) && int.TryParse(c[1..], out var n) && n > 0 ? n : 0)
+                .DefaultIfEmpty(0).Max();
+            doctor.Code = $"D{maxNumber + 1:D5}";
         }
 
         doctor.Name = normalized;
