@@ -255,6 +255,14 @@ public sealed class MasterJobsTests
         var retail = _services.GetRequiredService<RetailPharmacyMasterService>();
         var doctor = retail.SaveDoctor(null, "Dr. Jobs Test-Shah")!;
         Assert.Equal(doctor.Id, retail.SaveDoctor(null, "jobs test shah")!.Id);
+        // A code given by the screen's max-plus-one suggestion, ahead of the Ids, is not given again.
+        using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+        {
+            master.RetailDoctors.Single(d => d.Id == doctor.Id).Code = $"D{doctor.Id + 1:D5}";
+            master.SaveChanges();
+            var next = retail.SaveDoctor(null, "Dr. Jobs Next")!;
+            Assert.Equal(1, master.RetailDoctors.Count(d => d.Code == next.Code));
+        }
 
         Assert.Throws<InvalidOperationException>(() =>
             retail.SavePatient(null, "", "Jobs Patient", "9800000001", "Pune", doctor.Id, autoCode: false));
