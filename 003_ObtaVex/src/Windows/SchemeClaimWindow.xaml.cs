@@ -30,14 +30,11 @@ public partial class SchemeClaimWindow : MasterListWindowBase
         _databaseManager = App.Services.GetRequiredService<IDatabaseManager>();
         _transactionEngine = App.Services.GetRequiredService<ITransactionEngine>();
         // The list reloads when the active financial year changes. The handler marshals to the UI
-        // thread, because the event may be raised from another thread.
-        _databaseManager.ActiveYearChanged += OnActiveYearChanged;
+        // thread, because the event may be raised from another thread, and is dropped on close.
+        ReloadListWhenActiveYearChanges(_databaseManager);
         // Touching ThemeService forces it to initialise while the window is constructed.
         _ = ThemeService;
     }
-
-    private void OnActiveYearChanged(object? sender, Models.DTOs.FinancialYearInfo e) =>
-        Dispatcher.Invoke(LoadListData);
 
     protected override Task LoadListDataAsync() =>
         RunListQueryAsync(range =>
