@@ -83,7 +83,7 @@ public static class ProductTaxSelection
 
         // Invariant culture is tried first, so "12.5" reads as 12.5 even under a comma-decimal
         // culture. The current culture is the fallback.
-        return decimal.TryParse(numeric, NumberStyles.Number, CultureInfo.InvariantCulture, out rate)
+        return decimal.TryParse(numeric, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out rate)
                || decimal.TryParse(numeric, NumberStyles.Number, CultureInfo.CurrentCulture, out rate);
     }
 }
