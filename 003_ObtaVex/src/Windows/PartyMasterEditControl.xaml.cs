@@ -763,8 +763,8 @@ namespace ObtaVex.Windows
 
         /// <summary>
         /// Throws InvalidOperationException when validation fails, so Save_Click skips the success
-        /// path. ValidateForm has already shown its message. The exception filter below lets that
-        /// exception pass without a second dialog. Any other exception is shown here and rethrown.
+        /// path. ValidateForm has already shown its message, and the throw comes before the try
+        /// below, so it gets no second dialog. Any failure inside the try is shown here and rethrown.
         /// </summary>
         private void ExecuteSave()
         {
@@ -819,7 +819,7 @@ namespace ObtaVex.Windows
                 // Set only after commit. A rollback leaves IsSaved unchanged.
                 IsSaved = true;
             }
-            catch (Exception ex) when (ex is not InvalidOperationException)
+            catch (Exception ex)
             {
                 MessageBox.Show($"Error saving party: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // The transaction rolled back, so the shared context keeps nothing of this save:
@@ -1319,13 +1319,16 @@ namespace ObtaVex.Windows
                 if (!TryGetDecimalFromTextBox(Discount2TextBox, "Discount 2", out _))
                     return false;
             }
-            if (!_isEditMode)
+            if (_context != null)
             {
                 try
                 {
-                    // Only new parties are checked, and the code is compared with case, as typed
-                    // and trimmed. In edit mode the code is not checked again.
-                    if (_context != null && _context.Parties.Any(p => p.Code == CodeTextBox.Text.Trim()))
+                    // The code is compared with case, as typed and trimmed. In edit mode the
+                    // party's own row is excluded, so keeping its code does not count as a duplicate.
+                    var code = CodeTextBox.Text.Trim();
+                    if (_isEditMode && _party != null
+                        ? _context.Parties.Any(p => p.Id != _party.Id && p.Code == code)
+                        : _context.Parties.Any(p => p.Code == code))
                     {
                         System.Windows.MessageBox.Show("Party code already exists.", "Validation Error", 
                             MessageBoxButton.OK, MessageBoxImage.Warning);
