@@ -611,15 +611,18 @@ namespace ObtaVex.Windows
                 return false;
             }
 
-            // Duplicate codes are checked only for new entries, so an edit that changes the code
-            // is not checked here. The comparison uses the trimmed text, which is what gets saved.
-            if (!_isEditMode)
+            // Duplicate codes are checked against other products; in edit mode the product's own
+            // row is left out by Id. The comparison uses the trimmed text, which is what gets saved.
+            if (_context != null)
             {
                 try
                 {
                     if (_context != null)
                     {
-                        var existingCode = _context.Products.Any(p => p.Code == CodeTextBox.Text.Trim());
+                        var code = CodeTextBox.Text.Trim();
+                        var existingCode = _isEditMode && _product != null
+                            ? _context.Products.Any(p => p.Id != _product.Id && p.Code == code)
+                            : _context.Products.Any(p => p.Code == code);
                         if (existingCode)
                         {
                             MessageBox.Show("Product code already exists.", "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
