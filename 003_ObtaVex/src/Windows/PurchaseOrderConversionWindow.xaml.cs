@@ -274,6 +274,7 @@ public partial class PurchaseOrderConversionWindow : Window
                 .Where(o => selectedIds.Contains(o.Id))
                 .ToDictionaryAsync(o => o.Id);
 
+            ConversionLines.Clear();
             foreach (var i in items)
             {
                 // A line whose order is missing from the dictionary still gets added, with an
