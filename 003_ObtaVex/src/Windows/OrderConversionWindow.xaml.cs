@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
@@ -22,6 +23,7 @@ public partial class OrderConversionWindow : Window
     private readonly IDocumentConversionService _conversionService;
     private readonly IDatabaseManager _databaseManager;
     private readonly int? _initialPartyId;
+    private List<int> _linesOrderIds = new();
 
     public ObservableCollection<OrderPickRow> PendingOrders { get; } = new();
     public ObservableCollection<OrderConvertLineRow> ConversionLines { get; } = new();
@@ -243,6 +245,7 @@ public partial class OrderConversionWindow : Window
             ErrorText.Text = "Select at least one order.";
             return;
         }
+        _linesOrderIds = selectedIds;
 
         try
         {
@@ -288,12 +291,20 @@ public partial class OrderConversionWindow : Window
     private async void Convert_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
-        // The selection is read again at convert time. Orders ticked or unticked after lines were
-        // loaded are not reconciled with the lines already in ConversionLines.
+        // The selection is read again at convert time. If it differs from the one used to load the
+        // lines, the lines are reloaded for review instead of converting.
         var selectedIds = PendingOrders.Where(o => o.IsSelected).Select(o => o.OrderId).ToList();
         if (selectedIds.Count == 0)
         {
             ErrorText.Text = "Select at least one order.";
+            return;
+        }
+
+        if (ConversionLines.Count > 0 && !_linesOrderIds.SequenceEqual(selectedIds))
+        {
+            await LoadConversionLinesAsync();
+            if (ErrorText.Text.Length == 0)
+                ErrorText.Text = "Order selection changed. Check the reloaded lines and convert again.";
             return;
         }
 
