@@ -523,6 +523,7 @@ public partial class PurchaseExpenseVoucherEditControl : UserControl, ITransacti
 
             _existing = fresh;
             BindExisting(fresh);
+            RecalculateTotals();
         }
         catch (Exception ex)
         {
