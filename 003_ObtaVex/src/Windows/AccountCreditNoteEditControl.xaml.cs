@@ -515,6 +515,7 @@ public partial class AccountCreditNoteEditControl : UserControl, ITransactionPos
 
             _existing = note;
             BindExisting(note);
+            RecalculateTotals();
         }
         catch (Exception ex)
         {
