@@ -445,10 +445,11 @@ namespace ObtaVex.Windows
                     return;
                 }
 
-                // Reloaded untracked and bound in place; totals are not recalculated here, so the
-                // stored amounts stay on screen until an input changes.
+                // Reloaded untracked and bound in place; totals are recalculated from the reloaded
+                // lines.
                 _existing = note;
                 BindExisting(note);
+                RecalculateTotals();
             }
             catch (Exception ex)
             {
