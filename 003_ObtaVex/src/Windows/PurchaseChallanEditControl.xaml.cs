@@ -1188,6 +1188,12 @@ namespace ObtaVex.Windows
                     return;
                 }
 
+                if (ReferenceEquals(current, SeriesCombo))
+                {
+                    ShowSeriesHelp();
+                    return;
+                }
+
                 if (ReferenceEquals(current, TransportCombo))
                 {
                     ComboSelfHelpService.ShowPickList(TransportCombo, () => _transportHistory, "Select Transport");
