@@ -546,7 +546,7 @@ namespace ObtaVex.Windows
             foreach (var element in _headerFieldMap.Values.Distinct())
             {
                 // F1 is handled in the preview phase so the field itself does not act on it; only
-                // Party and Transport open a lookup from here.
+                // Party, Series and Transport open a lookup from here.
                 element.PreviewKeyDown += (_, e) =>
                 {
                     if (e.Key == Key.F1)
@@ -583,6 +583,7 @@ namespace ObtaVex.Windows
                  current = System.Windows.Media.VisualTreeHelper.GetParent(current))
             {
                 if (current == PartyCombo) { ShowSupplierHelp(); break; }
+                if (current == SeriesCombo) { ShowSeriesHelp(); break; }
                 if (current == TransportCombo)
                 {
                     ComboSelfHelpService.ShowPickList(TransportCombo, () => _transportHistory, "Select Transport");
