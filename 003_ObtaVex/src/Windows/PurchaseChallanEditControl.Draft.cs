@@ -82,8 +82,7 @@ namespace ObtaVex.Windows
         TransactionEntryDraftEnvelope? ITransactionEntryDraftProvider.CaptureDraft()
         {
             // Several arguments are passed as literals instead of line values: 1m, then 0m, 0m and
-            // null near the end. Discount4 is not passed at all, even though RestoreDraft reads
-            // line.Discount4.
+            // null near the end.
             var items = (_itemViewModels ?? new System.Collections.ObjectModel.ObservableCollection<PurchaseChallanItemViewModel>())
                 .Where(i => i.ProductId > 0)
                 .Select(i => TransactionEntryDraftItemMapper.ToDraftLine(
@@ -114,7 +113,8 @@ namespace ObtaVex.Windows
                     i.SchemeDiscountAmount,
                     0m,
                     0m,
-                    null))
+                    null,
+                    discount4: i.Discount4))
                 .ToList();
 
             var payload = new PurchaseChallanEntryDraftPayload
