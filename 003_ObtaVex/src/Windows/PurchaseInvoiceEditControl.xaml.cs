@@ -128,7 +128,7 @@ namespace ObtaVex.Windows
                     i.Mrp, i.SaleRate1, i.SaleRate2, i.SaleRate3, i.SaleRate4,
                     i.SchemeQty, i.SchemeFreeQty, i.GivenSchemeSaleQty, i.GivenSchemeFreeQty,
                     i.SchemeApplicationMode, i.IsSchemeClaim, i.SchemeDiscountAmount,
-                    isReplacement: i.IsReplacement))
+                    isReplacement: i.IsReplacement, discount4: i.Discount4))
                 .ToList();
 
             var payload = new PurchaseInvoiceEntryDraftPayload
