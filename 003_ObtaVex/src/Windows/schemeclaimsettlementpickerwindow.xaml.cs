@@ -78,11 +78,12 @@ public partial class SchemeClaimSettlementPickerWindow : Window
     /// <summary>
     /// Fills rows in grid order, each up to its pending amount, until the pool runs out. With a
     /// pool of 1,500 and pending amounts 1,000 and 800, this gives 1,000 then 500. Rows after the
-    /// break keep whatever they held before.
+    /// break are left at zero.
     /// </summary>
     private void AutoAllocate_Click(object sender, RoutedEventArgs e)
     {
         var remaining = _maxAllocate;
+        foreach (var r in _rows) r.AllocateAmount = 0m;
         foreach (var row in _rows)
         {
             var take = Math.Min(row.PendingAmount, remaining);
