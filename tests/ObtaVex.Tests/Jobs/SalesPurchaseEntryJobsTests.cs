@@ -262,8 +262,8 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(0m, (await BatchAsync(product, "PC2")).ClosingQty);
     }
 
-    // Jobs: PurchaseOrder (save, edit, delete — no stock; converted into a purchase invoice:
-    // stock in, supplier credited, order fulfilled and no longer deletable).
+    // Jobs: PurchaseOrder (save, edit, delete — no stock; dispatch-through kept; converted into a
+    // purchase invoice: stock in, supplier credited, order fulfilled and no longer deletable).
     [Fact]
     public async Task PurchaseOrder_SaveEditDelete_AndConvertToInvoice()
     {
@@ -271,17 +271,21 @@ public sealed class SalesPurchaseEntryJobsTests
         var (_, supplier, product) = await CreateMastersAsync("SP4");
         var dto = new PurchaseOrderDto
         {
-            OrderDate = Today, PartyId = supplier,
+            OrderDate = Today, PartyId = supplier, DispatchThrough = "Courier",
             Items = [new PurchaseOrderItemDto { ProductId = product, Qty = 6, Rate = 50, GSTRate = 12, Mrp = 100 }],
         };
         var order = await _engine.SavePurchaseOrder(dto);
+        Assert.Equal("Courier", order.DispatchThrough);
         dto.Id = order.Id;
         dto.OrderNo = order.OrderNo;
+        dto.DispatchThrough = "Road";
         dto.Items[0].Qty = 5;
         await _engine.UpdatePurchaseOrder(dto);
         await using (var year = Year())
         {
-            Assert.Equal(5m, Assert.Single((await year.PurchaseOrders.AsNoTracking().Include(o => o.Items).SingleAsync(o => o.Id == order.Id)).Items).Qty);
+            var saved = await year.PurchaseOrders.AsNoTracking().Include(o => o.Items).SingleAsync(o => o.Id == order.Id);
+            Assert.Equal(5m, Assert.Single(saved.Items).Qty);
+            Assert.Equal("Road", saved.DispatchThrough);
             Assert.False(await year.StockBatches.AnyAsync(b => b.ProductId == product));
         }
 
