@@ -88,6 +88,7 @@ public partial class OrderConversionWindow : Window
         {
             e.Handled = true;
             // F10 goes through the same path as clicking the button, with the same validation.
+            LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             Convert_Click(sender, e);
         }
     }
