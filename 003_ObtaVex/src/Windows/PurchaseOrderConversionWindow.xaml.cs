@@ -86,6 +86,7 @@ public partial class PurchaseOrderConversionWindow : Window
         if (e.Key == Key.F10)
         {
             e.Handled = true;
+            LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             Convert_Click(sender, e);
         }
     }
