@@ -170,7 +170,8 @@ namespace ObtaVex.Windows
                         i.SchemeApplicationMode, i.IsSchemeClaim, i.SchemeDiscountAmount,
                         i.ClaimFreeQty, i.SchemeDespatchFreeQty,
                         unit: i.UnitName,
-                        isReplacement: false);
+                        isReplacement: false,
+                        discount4: i.Discount4);
                     // Source links are set after mapping so lines brought in from a challan keep
                     // their origin when the draft is restored.
                     line.SourceItemId = i.SourceItemId;
