@@ -106,7 +106,8 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 i.ClaimFreeQty,
                 i.SchemeDespatchFreeQty,
                 null,
-                false))
+                false,
+                i.Discount4))
             .ToList();
 
         var payload = new SalesOrderEntryDraftPayload
