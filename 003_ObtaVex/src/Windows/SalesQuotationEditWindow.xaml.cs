@@ -143,7 +143,8 @@ namespace ObtaVex.Windows
                     i.IsSchemeClaim,
                     i.SchemeDiscountAmount,
                     i.ClaimFreeQty,
-                    i.SchemeDespatchFreeQty))
+                    i.SchemeDespatchFreeQty,
+                    discount4: i.Discount4))
                 .ToList();
 
             var payload = new SalesQuotationEntryDraftPayload
