@@ -2070,7 +2070,7 @@ namespace ObtaVex.Windows
                 }
 
                 // The reload is suppressed so filling the fields does not mark the entry dirty. On
-                // an exception the flag stays set.
+                // an exception the catch clears the flag.
                 _suppressDirtyTracking = true;
                 _isEditMode = true;
                 ReloadFromChallan(challan);
@@ -2079,6 +2079,7 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
