@@ -249,7 +249,7 @@ namespace ObtaVex.Windows
                     return;
                 }
                 // Reload writes into many fields. Dirty tracking is suppressed so those writes are
-                // not counted as user edits. If ReloadFromInvoice throws, the flag stays set.
+                // not counted as user edits. If ReloadFromInvoice throws, the catch clears it.
                 _suppressDirtyTracking = true;
                 _isEditMode = true;
                 ReloadFromInvoice(invoice);
@@ -258,6 +258,7 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
