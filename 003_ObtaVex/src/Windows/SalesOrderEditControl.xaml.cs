@@ -2546,6 +2546,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         }
         catch (Exception ex)
         {
+            _suppressDirtyTracking = false;
             MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
