@@ -2578,6 +2578,7 @@ namespace ObtaVex.Windows
             }
             catch (System.Exception ex)
             {
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
