@@ -606,6 +606,7 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
