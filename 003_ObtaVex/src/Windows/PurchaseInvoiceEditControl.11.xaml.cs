@@ -67,14 +67,14 @@ namespace ObtaVex.Windows
                 Owner = Window.GetWindow(this)
             };
 
-            // Unlike the note adjustments, confirming here calls no MarkDirty, so this method
-            // alone does not mark the invoice changed.
+            // As with the note adjustments, confirming here marks the invoice changed.
             if (window.ShowDialog() == true)
             {
                 _claimFundingAdjustments.Clear();
                 foreach (var dto in window.SelectedClaimFundingAdjustments)
                     _claimFundingAdjustments.Add(dto);
                 UpdateChallanClaimAgainstCharges();
+                MarkDirty();
             }
         }
     }
