@@ -137,9 +137,15 @@ namespace ObtaVex.Windows
                     foreach (var item in validItems)
                     {
                         // A product missing from the catalog query falls back to the line's own
-                        // master data instead of failing the save.
+                        // master data instead of failing the save. A line whose unit differs from
+                        // the retail default keeps it, as its rate is per that unit.
                         if (retailCatalog.TryGetValue(item.ProductId, out var product))
-                            item.SyncRetailConversionFromProduct(product, true);
+                        {
+                            if (ProductUnitConversionService.FactorsEqual(
+                                    ProductUnitConversionService.GetRetailDefaultOption(product).ToPrimaryFactor,
+                                    item.ConversionFactor))
+                                item.SyncRetailConversionFromProduct(product, true);
+                        }
                         else
                             item.SyncRetailConversionFromMaster(true);
                     }
