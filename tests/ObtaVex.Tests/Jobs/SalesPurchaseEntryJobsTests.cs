@@ -99,6 +99,17 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(8m, (await BatchAsync(product, "RT1")).ClosingQty);
         Assert.Equal(112m, (await PostingsAsync(retailReturn.NoteNo)).Where(p => p.PartyId == cash).Sum(p => p.CreditAmount));
 
+        // The product gains a strip of 10 after the sale: the saved line reloads in its own unit
+        // at its saved rate and amount.
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            await master.Products.Where(p => p.Id == product).ExecuteUpdateAsync(s => s.SetProperty(p => p.SecondaryConversion, 10m));
+        await using (var year = Year())
+        {
+            var line = new ObtaVex.Windows.SalesInvoiceItemViewModel(await year.SalesInvoiceItems.AsNoTracking().SingleAsync(i => i.SalesInvoiceId == invoice.Id),
+                _services.GetRequiredService<IDatabaseManager>(), ratesIncludeTax: true);
+            Assert.Equal((1m, 112m, 336m), (line.ConversionFactor, line.Rate, line.Amount));
+        }
+
         await _engine.DeleteSalesInvoice(invoice.Id);
         Assert.Equal(11m, (await BatchAsync(product, "RT1")).ClosingQty);
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
