@@ -345,7 +345,7 @@ namespace ObtaVex.Windows
                     MoveAfterRetailHeaderField(textBox);
             };
             if (field == RetailPatientLookupField.Code)
-                textBox.LostFocus += (_, _) => ResolveRetailPatient(field, textBox.Text, false);
+                textBox.LostFocus += (_, _) => { if (_selectedRetailPatientId is not > 0) ResolveRetailPatient(field, textBox.Text, false); };
             textBox.TextChanged += (_, _) =>
             {
                 if (_resolvingRetailPatient || _loadingRetailPatientFields) return;
