@@ -198,7 +198,7 @@ public class PurchaseOrderItemViewModel : INotifyPropertyChanged, ISalesSchemeLi
         if (manager == null || productId == 0)
             return null;
         using var context = manager.GetMasterContext();
-        return context.Products.AsNoTracking().FirstOrDefault(p => p.Id == productId);
+        return context.Products.AsNoTracking().Include(p => p.HSN).FirstOrDefault(p => p.Id == productId);
     }
 
     public int SerialNo
