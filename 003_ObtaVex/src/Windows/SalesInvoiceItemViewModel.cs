@@ -306,7 +306,7 @@ public class SalesInvoiceItemViewModel : INotifyPropertyChanged, ISalesSchemeLin
         using var ctx = dm.GetMasterContext();
         // Each call opens a short-lived context and does an untracked read, so the returned
         // snapshot is detached.
-        return ctx.Products.AsNoTracking().FirstOrDefault(p => p.Id == productId);
+        return ctx.Products.AsNoTracking().Include(p => p.HSN).FirstOrDefault(p => p.Id == productId);
     }
 
     public int SerialNo { get => _serialNo; set { _serialNo = value; OnPropertyChanged(nameof(SerialNo)); } }
