@@ -186,7 +186,7 @@ namespace ObtaVex.Windows
             if (db == null || productId == 0) return null;
 
             using var ctx = db.GetMasterContext();
-            return ctx.Products.AsNoTracking().FirstOrDefault(p => p.Id == productId);
+            return ctx.Products.AsNoTracking().Include(p => p.HSN).FirstOrDefault(p => p.Id == productId);
         }
 
         public int SerialNo { get => _serialNo; set { _serialNo = value; OnPropertyChanged(); } }
