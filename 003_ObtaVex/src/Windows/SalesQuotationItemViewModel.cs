@@ -175,7 +175,7 @@ public class SalesQuotationItemViewModel : INotifyPropertyChanged, ISalesSchemeL
         var db = databaseManager ?? _databaseManager;
         if (db == null || productId == 0) return null;
         using var ctx = db.GetMasterContext();
-        return ctx.Products.AsNoTracking().FirstOrDefault(p => p.Id == productId);
+        return ctx.Products.AsNoTracking().Include(p => p.HSN).FirstOrDefault(p => p.Id == productId);
     }
 
     public int SerialNo
