@@ -38,6 +38,7 @@ public partial class ReceiptVoucherEditControl : UserControl
     /// when _existing is null. Zero means nothing has been saved yet.
     /// </summary>
     private int _lastSavedDocumentId;
+    private bool _isBindingExisting;
 
     public ReceiptVoucherEditControl(
         ReceiptVoucher? existing,
@@ -115,7 +116,9 @@ public partial class ReceiptVoucherEditControl : UserControl
         // voucher's series is fixed.
         TransactionEntryUiHelper.ApplySeriesSelection(
             SeriesCombo, voucher.DocumentSeriesId, isEditMode: true);
+        _isBindingExisting = true;
         PartyCombo.SelectedValue = voucher.PartyId;
+        _isBindingExisting = false;
         AmountText.Text = voucher.Amount.ToString("N2");
         DiscountText.Text = voucher.DiscountAllowed.ToString("N2");
         AccountingVoucherEntrySupport.BindPaymentModes(ModeCombo, voucher.Mode);
@@ -218,8 +221,11 @@ public partial class ReceiptVoucherEditControl : UserControl
                 return;
             }
 
+            var bindingExisting = _isBindingExisting;
             var outstanding = await AccountingVoucherEntrySupport.LoadPartyOutstandingAsync(_accountingEngine, partyId);
             OutstandingText.Text = $"₹ {outstanding:N2}";
+            if (bindingExisting)
+                return;
 
             using var master = _databaseManager.GetMasterContext();
             var party = await master.Parties.AsNoTracking().FirstOrDefaultAsync(p => p.Id == partyId);
