@@ -453,7 +453,7 @@ public partial class AdvanceChequeEditControl : UserControl
     private void UserControl_KeyDown(object sender, KeyEventArgs e)
     {
         // F10 calls the same handler as the button, so the _saving guard also covers the keyboard.
-        if (e.Key == Key.F10) { Save_Click(sender, e); e.Handled = true; }
+        if (KeyboardService.IsKey(e, Key.F10)) { Save_Click(sender, e); e.Handled = true; }
         else if (e.Key == Key.Escape) { Close_Click(sender, e); e.Handled = true; }
     }
 }
