@@ -371,7 +371,7 @@ public partial class AttendanceEditControl : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             SaveSheet();
             e.Handled = true;
