@@ -145,7 +145,7 @@ public partial class BankDepositSlipEditControl : UserControl
 
     private void UserControl_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             // F10 reuses the Save button path, including its checks and error message.
             Save_Click(sender, e);
