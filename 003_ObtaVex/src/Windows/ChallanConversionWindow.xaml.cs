@@ -98,7 +98,7 @@ public partial class ChallanConversionWindow : Window
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
             // Passing KeyEventArgs works because it derives from RoutedEventArgs. F10 runs exactly
