@@ -147,7 +147,7 @@ public partial class EmployeeMasterEditControl : UserControl
     {
         // Preview handling catches F10 and Escape before the focused field's own key handling sees
         // them.
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             ExecuteSave();
             e.Handled = true;
