@@ -441,7 +441,7 @@ public partial class GstReturnFilingWindow : Window
             MdiNavigationHelper.CloseHostedContent(WorkspaceRoot);
             e.Handled = true;
         }
-        else if (e.Key == Key.F10)
+        else if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
             // Marked handled before the await so the key does not reach other controls while the
