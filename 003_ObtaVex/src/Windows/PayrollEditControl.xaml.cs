@@ -279,7 +279,7 @@ public partial class PayrollEditControl : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             SaveDraft();
             e.Handled = true;
