@@ -83,7 +83,7 @@ namespace ObtaVex.Windows
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.F10)
+            if (KeyboardService.IsKey(e, Key.F10))
             {
                 e.Handled = true;
                 TryAccept();
