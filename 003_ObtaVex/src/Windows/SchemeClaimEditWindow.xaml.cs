@@ -396,7 +396,7 @@ namespace ObtaVex.Windows
 
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.F10)
+            if (KeyboardService.IsKey(e, Key.F10))
             {
                 e.Handled = true;
                 // F10 starts the save without waiting for it. SaveAsync shows its own messages
