@@ -418,6 +418,7 @@ public partial class MainWindow
             // The band grows to fit the dropped element plus 2 mm. For example, a top of 15 and a
             // height of 6 in an 18 mm band give a 23 mm band. Bands never shrink here.
             if (element.TopMm + element.HeightMm > band.HeightMm) band.HeightMm = element.TopMm + element.HeightMm + 2;
+            ShowSelectedBand();
             ShowSelectedElement();
             RefreshCanvas();
             args.Handled = true;
