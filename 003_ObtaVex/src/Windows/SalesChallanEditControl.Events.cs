@@ -1514,6 +1514,7 @@ namespace ObtaVex.Windows
             {
                 if (ReferenceEquals(control, PartyCombo)) { ShowPartyHelp(); return; }
                 if (ReferenceEquals(control, SalesmanCombo)) { ShowSalesmanHelp(); return; }
+                if (ReferenceEquals(control, SeriesCombo)) { ShowSeriesHelp(); return; }
                 if (ReferenceEquals(control, DispatchThroughCombo))
                 {
                     ComboSelfHelpService.ShowPickList(
