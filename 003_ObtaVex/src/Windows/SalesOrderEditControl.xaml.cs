@@ -1811,6 +1811,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 return;
             }
             if (ReferenceEquals(visual, SalesmanCombo)) { ShowSalesmanHelp(); return; }
+            if (ReferenceEquals(visual, SeriesCombo)) { ShowSeriesHelp(); return; }
             if (ReferenceEquals(visual, DispatchThroughCombo))
             {
                 ComboSelfHelpService.ShowPickList(DispatchThroughCombo, () => _dispatchHistory, "Select Dispatch");
