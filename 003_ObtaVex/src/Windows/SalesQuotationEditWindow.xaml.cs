@@ -1833,6 +1833,12 @@ namespace ObtaVex.Windows
                     return;
                 }
 
+                if (ReferenceEquals(dep, SeriesCombo))
+                {
+                    ShowSeriesHelp();
+                    return;
+                }
+
                 if (DispatchThroughCombo != null && ReferenceEquals(dep, DispatchThroughCombo))
                 {
                     ComboSelfHelpService.ShowPickList(
