@@ -84,7 +84,7 @@ public partial class OrderConversionWindow : Window
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
             // F10 goes through the same path as clicking the button, with the same validation.
