@@ -10,6 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Windows;
@@ -83,7 +84,7 @@ public partial class PurchaseOrderConversionWindow : Window
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
             LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
