@@ -55,6 +55,7 @@ namespace ObtaVex.Windows
             }
             catch (System.Exception ex)
             {
+                _suppressDirtyTracking = false;
                 System.Windows.MessageBox.Show(ex.Message, "Refresh", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
