@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
@@ -22,6 +23,7 @@ public partial class OrderConversionWindow : Window
     private readonly IDocumentConversionService _conversionService;
     private readonly IDatabaseManager _databaseManager;
     private readonly int? _initialPartyId;
+    private List<int> _linesOrderIds = new();
 
     public ObservableCollection<OrderPickRow> PendingOrders { get; } = new();
     public ObservableCollection<OrderConvertLineRow> ConversionLines { get; } = new();
@@ -82,10 +84,11 @@ public partial class OrderConversionWindow : Window
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
             // F10 goes through the same path as clicking the button, with the same validation.
+            LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             Convert_Click(sender, e);
         }
     }
@@ -243,6 +246,7 @@ public partial class OrderConversionWindow : Window
             ErrorText.Text = "Select at least one order.";
             return;
         }
+        _linesOrderIds = selectedIds;
 
         try
         {
@@ -258,6 +262,7 @@ public partial class OrderConversionWindow : Window
                 .Where(o => selectedIds.Contains(o.Id))
                 .ToDictionaryAsync(o => o.Id, o => o);
 
+            ConversionLines.Clear();
             foreach (var item in items)
             {
                 // Order numbers are looked up separately and matched by id. If no order matches,
@@ -287,12 +292,20 @@ public partial class OrderConversionWindow : Window
     private async void Convert_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
-        // The selection is read again at convert time. Orders ticked or unticked after lines were
-        // loaded are not reconciled with the lines already in ConversionLines.
+        // The selection is read again at convert time. If it differs from the one used to load the
+        // lines, the lines are reloaded for review instead of converting.
         var selectedIds = PendingOrders.Where(o => o.IsSelected).Select(o => o.OrderId).ToList();
         if (selectedIds.Count == 0)
         {
             ErrorText.Text = "Select at least one order.";
+            return;
+        }
+
+        if (ConversionLines.Count > 0 && !_linesOrderIds.SequenceEqual(selectedIds))
+        {
+            await LoadConversionLinesAsync();
+            if (ErrorText.Text.Length == 0)
+                ErrorText.Text = "Order selection changed. Check the reloaded lines and convert again.";
             return;
         }
 

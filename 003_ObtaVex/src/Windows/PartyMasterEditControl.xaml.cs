@@ -483,6 +483,16 @@ namespace ObtaVex.Windows
                 Phone1TextBox.Text = string.Empty;
                 Phone2TextBox.Text = string.Empty;
                 EmailTextBox.Text = string.Empty;
+                TelegramChatIdTextBox.Text = string.Empty;
+                TelegramUsernameTextBox.Text = string.Empty;
+                StateCombo.SelectedIndex = -1;
+                StateCombo.Text = string.Empty;
+                CityCombo.SelectedIndex = -1;
+                CityCombo.Text = string.Empty;
+                AreaCombo.SelectedIndex = -1;
+                AreaCombo.Text = string.Empty;
+                RootCombo.SelectedIndex = -1;
+                RootCombo.Text = string.Empty;
 
                 // The caller may preselect an account head by code, compared without case. An
                 // unknown code leaves the head empty, and the user must then choose one before
@@ -500,6 +510,7 @@ namespace ObtaVex.Windows
                     LedgerAccountGroupCombo.Text = string.Empty;
                 }
 
+                CategoryCombo.SelectedIndex = -1;
                 SalesmanCombo.SelectedIndex = -1;
                 DeliveryManCombo.SelectedIndex = -1;
                 CreditDaysTextBox.Text = "0";
@@ -752,8 +763,8 @@ namespace ObtaVex.Windows
 
         /// <summary>
         /// Throws InvalidOperationException when validation fails, so Save_Click skips the success
-        /// path. ValidateForm has already shown its message. The exception filter below lets that
-        /// exception pass without a second dialog. Any other exception is shown here and rethrown.
+        /// path. ValidateForm has already shown its message, and the throw comes before the try
+        /// below, so it gets no second dialog. Any failure inside the try is shown here and rethrown.
         /// </summary>
         private void ExecuteSave()
         {
@@ -808,7 +819,7 @@ namespace ObtaVex.Windows
                 // Set only after commit. A rollback leaves IsSaved unchanged.
                 IsSaved = true;
             }
-            catch (Exception ex) when (ex is not InvalidOperationException)
+            catch (Exception ex)
             {
                 MessageBox.Show($"Error saving party: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // The transaction rolled back, so the shared context keeps nothing of this save:
@@ -1308,13 +1319,16 @@ namespace ObtaVex.Windows
                 if (!TryGetDecimalFromTextBox(Discount2TextBox, "Discount 2", out _))
                     return false;
             }
-            if (!_isEditMode)
+            if (_context != null)
             {
                 try
                 {
-                    // Only new parties are checked, and the code is compared with case, as typed
-                    // and trimmed. In edit mode the code is not checked again.
-                    if (_context != null && _context.Parties.Any(p => p.Code == CodeTextBox.Text.Trim()))
+                    // The code is compared with case, as typed and trimmed. In edit mode the
+                    // party's own row is excluded, so keeping its code does not count as a duplicate.
+                    var code = CodeTextBox.Text.Trim();
+                    if (_isEditMode && _party != null
+                        ? _context.Parties.Any(p => p.Id != _party.Id && p.Code == code)
+                        : _context.Parties.Any(p => p.Code == code))
                     {
                         System.Windows.MessageBox.Show("Party code already exists.", "Validation Error", 
                             MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1552,7 +1566,7 @@ namespace ObtaVex.Windows
             // The invariant culture is tried first so values written by LoadParty parse the same
             // way on any system. The current culture is the fallback for text typed in the local
             // format.
-            if (decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var value))
+            if (decimal.TryParse(text, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var value))
                 return value;
 
             if (decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))
@@ -1572,7 +1586,7 @@ namespace ObtaVex.Windows
             if (string.IsNullOrWhiteSpace(raw))
                 return true;
 
-            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value))
                 return true;
 
             if (decimal.TryParse(raw, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))

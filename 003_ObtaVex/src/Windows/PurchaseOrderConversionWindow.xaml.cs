@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -9,6 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 
 namespace ObtaVex.Windows;
@@ -18,6 +20,7 @@ public partial class PurchaseOrderConversionWindow : Window
     private readonly IDocumentConversionService _conversionService;
     private readonly IDatabaseManager _databaseManager;
     private readonly int? _initialPartyId;
+    private List<int> _linesOrderIds = [];
 
     public PurchaseInvoiceDto? ResultPurchaseInvoiceDto { get; private set; }
     public ObservableCollection<OrderPickRow> PendingOrders { get; } = [];
@@ -81,9 +84,10 @@ public partial class PurchaseOrderConversionWindow : Window
             return;
         }
 
-        if (e.Key == Key.F10)
+        if (KeyboardService.IsKey(e, Key.F10))
         {
             e.Handled = true;
+            LinesGrid.CommitEdit(DataGridEditingUnit.Cell, true);
             Convert_Click(sender, e);
         }
     }
@@ -253,6 +257,7 @@ public partial class PurchaseOrderConversionWindow : Window
             ErrorText.Text = "Select at least one order.";
             return;
         }
+        _linesOrderIds = selectedIds;
 
         try
         {
@@ -271,6 +276,7 @@ public partial class PurchaseOrderConversionWindow : Window
                 .Where(o => selectedIds.Contains(o.Id))
                 .ToDictionaryAsync(o => o.Id);
 
+            ConversionLines.Clear();
             foreach (var i in items)
             {
                 // A line whose order is missing from the dictionary still gets added, with an
@@ -301,13 +307,20 @@ public partial class PurchaseOrderConversionWindow : Window
     private async void Convert_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
-        // The order ids are read from the current checkboxes, not from the ones used to load the
-        // lines. Ticking or unticking orders after loading lines can therefore send order ids that
-        // do not match the listed lines.
+        // The order ids are read from the current checkboxes. If they differ from the ones used to
+        // load the lines, the lines are reloaded for review instead of converting.
         var selectedIds = PendingOrders.Where(o => o.IsSelected).Select(o => o.OrderId).ToList();
         if (selectedIds.Count == 0)
         {
             ErrorText.Text = "Select at least one order.";
+            return;
+        }
+
+        if (ConversionLines.Count > 0 && !_linesOrderIds.SequenceEqual(selectedIds))
+        {
+            await LoadConversionLinesAsync();
+            if (ErrorText.Text.Length == 0)
+                ErrorText.Text = "Order selection changed. Check the reloaded lines and convert again.";
             return;
         }
 

@@ -55,6 +55,7 @@ namespace ObtaVex.Windows
             }
             catch (System.Exception ex)
             {
+                _suppressDirtyTracking = false;
                 System.Windows.MessageBox.Show(ex.Message, "Refresh", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
@@ -296,6 +297,7 @@ namespace ObtaVex.Windows
                 PeriodTo = TryReadPeriodDate(PeriodToText),
                 SalesmanId = SalesmanCombo.SelectedValue as int?,
                 DocumentSeriesId = SeriesCombo.SelectedValue as int?,
+                DispatchThrough = string.IsNullOrWhiteSpace(DispatchThroughCombo.Text) ? null : DispatchThroughCombo.Text.Trim(),
                 Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),
                 Remarks = string.IsNullOrWhiteSpace(RemarksText.Text) ? null : RemarksText.Text.Trim()
             };

@@ -119,7 +119,10 @@ public class SalesInvoiceItemViewModel : INotifyPropertyChanged, ISalesSchemeLin
 
         // This runs before AcceptSystemRate and AcceptSystemDiscount, so any rescaling of the rate
         // during the sync becomes part of the system baseline.
-        if (_ratesIncludeTax)
+        if (_ratesIncludeTax && product != null
+            && ProductUnitConversionService.FactorsEqual(
+                ProductUnitConversionService.GetRetailDefaultOption(product).ToPrimaryFactor,
+                _conversionFactor))
             SyncRetailConversionFromMaster();
 
         // Whatever was loaded is taken as the system baseline, so a freshly loaded line reports no
@@ -303,7 +306,7 @@ public class SalesInvoiceItemViewModel : INotifyPropertyChanged, ISalesSchemeLin
         using var ctx = dm.GetMasterContext();
         // Each call opens a short-lived context and does an untracked read, so the returned
         // snapshot is detached.
-        return ctx.Products.AsNoTracking().FirstOrDefault(p => p.Id == productId);
+        return ctx.Products.AsNoTracking().Include(p => p.HSN).FirstOrDefault(p => p.Id == productId);
     }
 
     public int SerialNo { get => _serialNo; set { _serialNo = value; OnPropertyChanged(nameof(SerialNo)); } }

@@ -106,7 +106,8 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 i.ClaimFreeQty,
                 i.SchemeDespatchFreeQty,
                 null,
-                false))
+                false,
+                i.Discount4))
             .ToList();
 
         var payload = new SalesOrderEntryDraftPayload
@@ -1810,6 +1811,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                 return;
             }
             if (ReferenceEquals(visual, SalesmanCombo)) { ShowSalesmanHelp(); return; }
+            if (ReferenceEquals(visual, SeriesCombo)) { ShowSeriesHelp(); return; }
             if (ReferenceEquals(visual, DispatchThroughCombo))
             {
                 ComboSelfHelpService.ShowPickList(DispatchThroughCombo, () => _dispatchHistory, "Select Dispatch");
@@ -2545,6 +2547,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         }
         catch (Exception ex)
         {
+            _suppressDirtyTracking = false;
             MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

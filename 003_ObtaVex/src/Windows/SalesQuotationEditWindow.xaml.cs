@@ -143,7 +143,8 @@ namespace ObtaVex.Windows
                     i.IsSchemeClaim,
                     i.SchemeDiscountAmount,
                     i.ClaimFreeQty,
-                    i.SchemeDespatchFreeQty))
+                    i.SchemeDespatchFreeQty,
+                    discount4: i.Discount4))
                 .ToList();
 
             var payload = new SalesQuotationEntryDraftPayload
@@ -1832,6 +1833,12 @@ namespace ObtaVex.Windows
                     return;
                 }
 
+                if (ReferenceEquals(dep, SeriesCombo))
+                {
+                    ShowSeriesHelp();
+                    return;
+                }
+
                 if (DispatchThroughCombo != null && ReferenceEquals(dep, DispatchThroughCombo))
                 {
                     ComboSelfHelpService.ShowPickList(
@@ -2584,6 +2591,7 @@ namespace ObtaVex.Windows
             }
             catch (Exception ex)
             {
+                _suppressDirtyTracking = false;
                 MessageBox.Show(ex.Message, "Refresh", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -99,6 +99,17 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(8m, (await BatchAsync(product, "RT1")).ClosingQty);
         Assert.Equal(112m, (await PostingsAsync(retailReturn.NoteNo)).Where(p => p.PartyId == cash).Sum(p => p.CreditAmount));
 
+        // The product gains a strip of 10 after the sale: the saved line reloads in its own unit
+        // at its saved rate and amount.
+        await using (var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions()))
+            await master.Products.Where(p => p.Id == product).ExecuteUpdateAsync(s => s.SetProperty(p => p.SecondaryConversion, 10m));
+        await using (var year = Year())
+        {
+            var line = new ObtaVex.Windows.SalesInvoiceItemViewModel(await year.SalesInvoiceItems.AsNoTracking().SingleAsync(i => i.SalesInvoiceId == invoice.Id),
+                _services.GetRequiredService<IDatabaseManager>(), ratesIncludeTax: true);
+            Assert.Equal((1m, 112m, 336m), (line.ConversionFactor, line.Rate, line.Amount));
+        }
+
         await _engine.DeleteSalesInvoice(invoice.Id);
         Assert.Equal(11m, (await BatchAsync(product, "RT1")).ClosingQty);
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
@@ -262,8 +273,8 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(0m, (await BatchAsync(product, "PC2")).ClosingQty);
     }
 
-    // Jobs: PurchaseOrder (save, edit, delete — no stock; converted into a purchase invoice:
-    // stock in, supplier credited, order fulfilled and no longer deletable).
+    // Jobs: PurchaseOrder (save, edit, delete — no stock; dispatch-through kept; converted into a
+    // purchase invoice: stock in, supplier credited, order fulfilled and no longer deletable).
     [Fact]
     public async Task PurchaseOrder_SaveEditDelete_AndConvertToInvoice()
     {
@@ -271,17 +282,21 @@ public sealed class SalesPurchaseEntryJobsTests
         var (_, supplier, product) = await CreateMastersAsync("SP4");
         var dto = new PurchaseOrderDto
         {
-            OrderDate = Today, PartyId = supplier,
+            OrderDate = Today, PartyId = supplier, DispatchThrough = "Courier",
             Items = [new PurchaseOrderItemDto { ProductId = product, Qty = 6, Rate = 50, GSTRate = 12, Mrp = 100 }],
         };
         var order = await _engine.SavePurchaseOrder(dto);
+        Assert.Equal("Courier", order.DispatchThrough);
         dto.Id = order.Id;
         dto.OrderNo = order.OrderNo;
+        dto.DispatchThrough = "Road";
         dto.Items[0].Qty = 5;
         await _engine.UpdatePurchaseOrder(dto);
         await using (var year = Year())
         {
-            Assert.Equal(5m, Assert.Single((await year.PurchaseOrders.AsNoTracking().Include(o => o.Items).SingleAsync(o => o.Id == order.Id)).Items).Qty);
+            var saved = await year.PurchaseOrders.AsNoTracking().Include(o => o.Items).SingleAsync(o => o.Id == order.Id);
+            Assert.Equal(5m, Assert.Single(saved.Items).Qty);
+            Assert.Equal("Road", saved.DispatchThrough);
             Assert.False(await year.StockBatches.AnyAsync(b => b.ProductId == product));
         }
 
