@@ -153,7 +153,7 @@ internal static class Program
         Console.WriteLine($"Database: {info.DatabaseName}");
         Console.WriteLine($"Connection: {info.DisplayConnectionString}");
         Console.WriteLine($"Install folder: {info.ApplicationFolder}");
-        Console.WriteLine($"Index catalog: v{14} (applied v{GetAppliedCatalog()})");
+        Console.WriteLine($"Index catalog: v{DatabaseIndexCatalog.CatalogVersion} (applied v{GetAppliedCatalog()})");
         Console.WriteLine($"Re-index pending: {IsReindexPending()}");
         Console.WriteLine($"Backups: {backups.Count} in {BackupService.GetBackupDirectory()}");
         Console.WriteLine($"License: {license.Message}");
