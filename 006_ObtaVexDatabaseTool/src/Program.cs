@@ -487,7 +487,7 @@ internal static class Program
         var validPartyIds = parties.Where(x => GstIdentityValidator.IsValidGstin(x.GSTIN)).Select(x => x.Id).ToHashSet();
         // This counts every party with a non-blank GSTIN, valid or not. It is printed as the first
         // figure of the "with GSTIN / invalid" pair.
-        var unknownFormatGstins = parties.Count(x => !string.IsNullOrWhiteSpace(x.GSTIN));
+        var partiesWithGstin = parties.Count(x => !string.IsNullOrWhiteSpace(x.GSTIN));
         var invalidGstins = parties.Count(x => !string.IsNullOrWhiteSpace(x.GSTIN) && !GstIdentityValidator.IsValidGstin(x.GSTIN));
 
         using var year = databaseManager.GetActiveYearContext();
@@ -562,7 +562,7 @@ internal static class Program
         Console.WriteLine($"Active firm GSTIN valid : {GstIdentityValidator.IsValidGstin(firm?.GSTNo)}");
         Console.WriteLine($"Wholesale sales invoices: {totalWholesale:N0}");
         Console.WriteLine($"B2B invoices (valid party GSTIN): {b2bCandidates:N0}");
-        Console.WriteLine($"Parties with GSTIN / invalid GSTIN: {unknownFormatGstins:N0} / {invalidGstins:N0}");
+        Console.WriteLine($"Parties with GSTIN / invalid GSTIN: {partiesWithGstin:N0} / {invalidGstins:N0}");
         Console.WriteLine($"Latest B2B JSON dry-runs valid: {eInvoiceValid}/{recentB2bIds.Count}");
         if (eInvoiceIssues.Count > 0)
         {
