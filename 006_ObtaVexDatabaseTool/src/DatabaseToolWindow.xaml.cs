@@ -54,20 +54,20 @@ public partial class DatabaseToolWindow : Window
         if (string.IsNullOrWhiteSpace(name))
             return;
 
-        var emailArgs = new List<string> { "support-pack", "--name", name.Trim() };
+        var commandArgs = new List<string> { "support-pack", "--name", name.Trim() };
         // The email flag is added only when report SMTP is configured and the user agrees.
         // Otherwise the pack is saved locally only.
         if (Program.IsReportSmtpConfigured())
         {
             if (Confirm("Also email the ZIP to support@vendor.example using this PC's report SMTP settings?\n\n(Same settings as ObtaVex → Report Email. ZIP must be under ~22 MB; larger packs stay in Data\\SupportPacks only.)", "Email support pack?"))
-                emailArgs.Add("--email");
+                commandArgs.Add("--email");
         }
         else
         {
             AppendLine("SMTP not configured — pack will be saved locally only. To email packs, set Report Email (SMTP) in ObtaVex first.");
         }
 
-        await RunSafeAsync("support-pack", () => Program.RunMaintenanceCommandAsync(emailArgs.ToArray()));
+        await RunSafeAsync("support-pack", () => Program.RunMaintenanceCommandAsync(commandArgs.ToArray()));
     }
 
     private async void SupportRestore_Click(object sender, RoutedEventArgs e)
