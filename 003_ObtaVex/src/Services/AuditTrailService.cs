@@ -140,7 +140,7 @@ namespace ObtaVex.Services
             return (false, "Party has purchase returns / debit notes and cannot be deleted.");
 
         // The cast makes the comparison work against a nullable PartyId column.
-        var hasPostings = await yearCtx.LedgerPostings.AnyAsync(l => l.PartyId == (int?)partyId);
+        var hasPostings = await yearCtx.LedgerPostings.AnyAsync(l => l.PartyId == partyId);
         if (hasPostings)
             return (false, "Party has ledger postings and cannot be deleted.");
 

@@ -99,8 +99,8 @@ public static class ChallanStatusDisplayHelper
         // build their cells later and the template can reset the backgrounds. Without these
         // passes, cells that appear afterwards stay untinted.
         Apply();
-        row.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, (Action)Apply);
-        row.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, (Action)Apply);
+        row.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, Apply);
+        row.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, Apply);
     }
 
     private static IEnumerable<DataGridCell> FindCells(DataGridRow row)

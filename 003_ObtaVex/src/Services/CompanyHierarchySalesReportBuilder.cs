@@ -511,7 +511,7 @@ public sealed class CompanyHierarchySalesReportBuilder
             : await master.CompanyDivisions
                 .AsNoTracking()
                 .Where(d => divisionIds.Contains(d.Id))
-                .ToDictionaryAsync(d => d.Id, d => (Name: (string)d.Name, MainCompanyId: (int?)d.MainCompanyId));
+                .ToDictionaryAsync(d => d.Id, d => (Name: d.Name, MainCompanyId: (int?)d.MainCompanyId));
 
         var mainCompanyIds = divisions.Values
             .Where(v => v.MainCompanyId.HasValue)

@@ -436,25 +436,25 @@ public static class ReportNavigationService
         // opens for the product as a whole.
         var (productId, productName, batchNo) = row switch
         {
-            ProductSummaryEntry pse => (pse.ProductId, pse.ProductName, (string?)null),
-            DailyItemSaleStockRow dr => (dr.ProductId, dr.ProductName, (string?)null),
-            StockSummaryRow sr => (sr.ProductId, sr.ProductName, (string?)null),
+            ProductSummaryEntry pse => (pse.ProductId, pse.ProductName, null),
+            DailyItemSaleStockRow dr => (dr.ProductId, dr.ProductName, null),
+            StockSummaryRow sr => (sr.ProductId, sr.ProductName, null),
             BatchStockDetailRow br => (br.ProductId, br.ProductName, br.BatchNo),
             ExpiryStockRow er => (er.ProductId, er.ProductName, er.BatchNo),
             NegativeStockRow ng => (ng.ProductId, ng.ProductName, ng.BatchNo),
-            MinStockAlertRow ma => (ma.ProductId, ma.ProductName, (string?)null),
-            NonMovingStockRow nr => (nr.ProductId, nr.ProductName, (string?)null),
-            StockValuationRow vr => (vr.ProductId, vr.ProductName, (string?)null),
-            ProductProfitRow pr => (pr.ProductId, pr.ProductName, (string?)null),
-            TopNRow tn when tn.Id > 0 => (tn.Id, tn.Name, (string?)null),
-            MovingItemRow mr => (mr.ProductId, mr.ProductName, (string?)null),
+            MinStockAlertRow ma => (ma.ProductId, ma.ProductName, null),
+            NonMovingStockRow nr => (nr.ProductId, nr.ProductName, null),
+            StockValuationRow vr => (vr.ProductId, vr.ProductName, null),
+            ProductProfitRow pr => (pr.ProductId, pr.ProductName, null),
+            TopNRow tn when tn.Id > 0 => (tn.Id, tn.Name, null),
+            MovingItemRow mr => (mr.ProductId, mr.ProductName, null),
             ReportDisplayRow dpr when dpr.ProductId > 0 =>
                 (dpr.ProductId, dpr.ProductName ?? string.Empty, dpr.BatchNo),
             PendingChallanReportItem pc when pc.ProductId > 0 =>
                 (pc.ProductId, pc.ProductName, pc.BatchNo),
             PendingOrderReportItem po when po.ProductId > 0 =>
                 (po.ProductId, po.ProductName, po.BatchNo),
-            _ => (0, string.Empty, (string?)null)
+            _ => (0, string.Empty, null)
         };
 
         // Rows of an unlisted type, or with product id 0, are not handled here.

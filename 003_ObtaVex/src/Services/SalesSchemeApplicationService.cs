@@ -134,7 +134,7 @@ namespace ObtaVex.Services
                 return (schemeSale, schemeFree);
 
             var g = Gcd(saleMills, freeMills);
-            return ((decimal)(saleMills / g), (decimal)(freeMills / g));
+            return (saleMills / g, freeMills / g);
         }
 
         /// <summary>Bill qty must be exact multiple of normalized sale qty.</summary>

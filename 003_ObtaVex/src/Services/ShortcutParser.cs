@@ -109,8 +109,8 @@ public static class ShortcutParser
 
     private static string KeyToDisplay(Key key) => key switch
     {
-        >= Key.D0 and <= Key.D9 => ((int)(key - Key.D0)).ToString(),
-        >= Key.F1 and <= Key.F24 => $"F{(int)(key - Key.F1 + 1)}",
+        >= Key.D0 and <= Key.D9 => (key - Key.D0).ToString(),
+        >= Key.F1 and <= Key.F24 => $"F{key - Key.F1 + 1}",
         Key.Escape => "Esc",
         Key.Delete => "Del",
         _ => key.ToString()

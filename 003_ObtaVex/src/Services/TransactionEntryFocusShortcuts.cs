@@ -43,7 +43,7 @@ public static class TransactionEntryFocusShortcuts
         }
 
         target.Focus();
-        Keyboard.Focus(target as IInputElement);
+        Keyboard.Focus(target);
         if (target is TextBox textBox)
             textBox.SelectAll();
     }

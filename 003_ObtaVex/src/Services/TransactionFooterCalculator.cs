@@ -186,7 +186,7 @@ public class TransactionFooterCalculator
             LevyTypeId = t.Id,
             LevyCode = t.Code,
             Amount = amount,
-            Sign = amount < 0 ? LevySign.Subtract : (LevySign?)null
+            Sign = amount < 0 ? LevySign.Subtract : null
         });
     }
 

@@ -182,7 +182,7 @@ namespace ObtaVex.Windows
                 bool isActive = IsActiveCheckBox.IsChecked ?? true;
                 // Any SelectedValue that is not an int, including no selection, is stored as a
                 // null account group.
-                int? ledgerAccountGroupId = LedgerAccountGroupCombo.SelectedValue is int id ? id : (int?)null;
+                int? ledgerAccountGroupId = LedgerAccountGroupCombo.SelectedValue is int id ? id : null;
 
                 if (_isEditMode && _group != null)
                 {

@@ -555,7 +555,7 @@ namespace ObtaVex.Windows
             if (_goNewHost)
                 return;
 
-            var root = VisualContentRoot ?? (FrameworkElement)this;
+            var root = VisualContentRoot ?? this;
             MasterListWindowHelper.UpdateStatus(root, message);
         }
 
@@ -922,7 +922,7 @@ namespace ObtaVex.Windows
                     grid.PreviewKeyDown += HandleListItemDrillKeys;
             }
 
-            var root = VisualContentRoot ?? (FrameworkElement)this;
+            var root = VisualContentRoot ?? this;
             MasterListWindowHelper.WireKeyboard(this, _handlers, root);
         }
 

@@ -491,7 +491,7 @@ namespace ObtaVex.Windows
             {
                 // The row index comes from the grid's collection view, which follows display
                 // order.
-                return ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(ItemsGrid.CurrentCell.Item);
+                return ItemsGrid.Items.IndexOf(ItemsGrid.CurrentCell.Item);
             }
 
             return ItemsGrid.SelectedIndex;
@@ -521,7 +521,7 @@ namespace ObtaVex.Windows
         private void ApplyHistoryRowToLine(PartyItemHistory row)
         {
             var rowIndex = ItemsGrid.CurrentCell.Item != null
-                ? ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(ItemsGrid.CurrentCell.Item)
+                ? ItemsGrid.Items.IndexOf(ItemsGrid.CurrentCell.Item)
                 : ItemsGrid.SelectedIndex;
             if (rowIndex < 0 || _itemViewModels == null || rowIndex >= _itemViewModels.Count)
             {

@@ -37,7 +37,7 @@ namespace ObtaVex.Windows
             if (dto.DocumentSeriesId.HasValue) TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, dto.DocumentSeriesId, false);
             TransportCombo.Text = dto.Transport ?? string.Empty;
             RemarksText.Text    = dto.Remarks   ?? string.Empty;
-            ((System.Windows.Controls.Primitives.Selector)BillTypeCombo).SelectedItem = dto.BillType;
+            BillTypeCombo.SelectedItem = dto.BillType;
 
             // The collection is reused rather than replaced, so a grid already bound to it sees
             // the new rows.
@@ -78,7 +78,7 @@ namespace ObtaVex.Windows
             DueDateText.Text = DateEntryService.ToDisplayString(dto.DueDate);
             TransportCombo.Text = dto.Transport ?? string.Empty;
             RemarksText.Text = dto.Remarks ?? string.Empty;
-            ((System.Windows.Controls.Primitives.Selector)BillTypeCombo).SelectedItem = dto.BillType;
+            BillTypeCombo.SelectedItem = dto.BillType;
 
             _itemViewModels ??= new ObservableCollection<PurchaseInvoiceItemViewModel>();
             _itemViewModels.Clear();

@@ -85,7 +85,7 @@ namespace ObtaVex.Windows
                 Pack = i.Pack,
                 BatchNo = i.BatchNo,
                 Expiry = i.Expiry,
-                ExpiryDate = ExpiryDateService.TryParse(i.Expiry, out var xd, out _) ? xd : (DateTime?)null,
+                ExpiryDate = ExpiryDateService.TryParse(i.Expiry, out var xd, out _) ? xd : null,
                 Qty = i.Qty,
                 FreeQty = i.FreeQty,
                 ConversionFactor = i.ConversionFactor,

@@ -2064,7 +2064,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                     q => q.Where(p => p.IsActive).OrderBy(p => p.ItemName),
                     initialSearchText: TransactionEntryMasterHelpHelper.ResolveInitialSearchText(
                         currentItem?.ProductName,
-                        currentItem is { ProductId: > 0 } ? currentItem.ProductId : (int?)null),
+                        currentItem is { ProductId: > 0 } ? currentItem.ProductId : null),
                     initialSelectedId: TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(
                         currentItem?.ProductId),
                     settingsKey: "Product",
@@ -2251,7 +2251,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                     quickFilters: filters,
                     masterEditKey: "Party",
                     preferredPartyAccountGroupCode: "2000",
-                    includes: PartyListQueryHelper.HelpIncludes) as Party;
+                    includes: PartyListQueryHelper.HelpIncludes);
 
                 if (selectedParty != null)
                 {
@@ -2293,7 +2293,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
                         salesmanId),
                     initialSelectedId: salesmanId,
                     settingsKey: "Salesman",
-                    masterEditKey: "Salesman") as Salesman;
+                    masterEditKey: "Salesman");
 
                 if (selected != null)
                 {

@@ -1476,7 +1476,7 @@ namespace ObtaVex.Windows
                 return;
             // The row is looked up in the grid's view, which matches the collection index as long
             // as the view is not sorted or filtered. It falls back to the selected index.
-            var rowIndex = ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(cell.Item);
+            var rowIndex = ItemsGrid.Items.IndexOf(cell.Item);
             if (rowIndex < 0) rowIndex = ItemsGrid.SelectedIndex;
             if (rowIndex < 0 || _itemViewModels == null || rowIndex >= _itemViewModels.Count)
                 return;
@@ -1634,7 +1634,7 @@ namespace ObtaVex.Windows
         private int GetCurrentRowIndex()
         {
             if (ItemsGrid.CurrentCell.Item != null)
-                return ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(ItemsGrid.CurrentCell.Item);
+                return ItemsGrid.Items.IndexOf(ItemsGrid.CurrentCell.Item);
             return ItemsGrid.SelectedIndex;
         }
 
@@ -2367,7 +2367,7 @@ namespace ObtaVex.Windows
             // A pending cell edit is committed before refreshing so that the refresh does not
             // discard typed text. Either step failing is ignored.
             try { ItemsGrid.CommitEdit(DataGridEditingUnit.Cell, true); } catch { }
-            try { ((System.Windows.Data.CollectionView)ItemsGrid.Items).Refresh(); } catch { }
+            try { ItemsGrid.Items.Refresh(); } catch { }
         }
 
         private void FocusGridCell(int rowIndex, string columnHeader)

@@ -646,8 +646,8 @@ namespace ObtaVex.Windows
                 categoryIds,
                 _allItemCategories.Where(c => categoryIds.Contains(c.Id)).Select(c => (c.Id, c.Name)));
 
-            StockFilterCombo.SelectedValue = (int)entry.StockQtyFilter;
-            BatchLifeCombo.SelectedValue = (int)entry.BatchFilter;
+            StockFilterCombo.SelectedValue = entry.StockQtyFilter;
+            BatchLifeCombo.SelectedValue = entry.BatchFilter;
             // A saved entry keeps its stored rates; switching the basis later would overwrite them
             // with PTS or PTR.
             RateBasisCombo.SelectedValue = (int)AdjustmentRateBasis.EnteredOrSaved;

@@ -203,7 +203,7 @@ namespace ObtaVex.Windows
             {
                 // Selection is read fresh from the grid rather than trusting _selectedTax, which
                 // can be stale after a reload.
-                _selectedTax = (activeGrid.DataGrid as DataGrid)?.SelectedItem as Tax;
+                _selectedTax = activeGrid.DataGrid?.SelectedItem as Tax;
             }
 
             if (_selectedTax == null)
@@ -252,7 +252,7 @@ namespace ObtaVex.Windows
             var activeGrid = TaxesDataGridControl;
             if (activeGrid != null)
             {
-                _selectedTax = (activeGrid.DataGrid as DataGrid)?.SelectedItem as Tax;
+                _selectedTax = activeGrid.DataGrid?.SelectedItem as Tax;
             }
 
             if (_selectedTax == null)
@@ -317,7 +317,7 @@ namespace ObtaVex.Windows
             var activeGrid = TaxesDataGridControl;
             if (activeGrid != null)
             {
-                _selectedTax = (activeGrid.DataGrid as DataGrid)?.SelectedItem as Tax;
+                _selectedTax = activeGrid.DataGrid?.SelectedItem as Tax;
                 if (_selectedTax != null)
                 {
                     UpdateStatus($"Selected: {_selectedTax.Code} - {_selectedTax.Name} ({_selectedTax.Rate.ToString("N2", CultureInfo.InvariantCulture)}%)");

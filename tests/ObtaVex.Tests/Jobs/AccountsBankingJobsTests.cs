@@ -76,7 +76,7 @@ public sealed class AccountsBankingJobsTests
         await using (var year = new YearDbContext(YearDbContextFactory.CreateOptions()))
         {
             var leaf = await year.ChequeInstruments.AsNoTracking().SingleAsync(c => c.ChequeNo == "559001");
-            Assert.Equal((ChequeDirection.Issued, (int?)payment.Id, 400m), (leaf.Direction, leaf.LinkedVoucherId, leaf.Amount));
+            Assert.Equal((ChequeDirection.Issued, payment.Id, 400m), (leaf.Direction, leaf.LinkedVoucherId, leaf.Amount));
         }
         var paymentPostings = await EntryJobsTests.PostingsAsync(payment.VoucherNo);
         Assert.Equal((400m, 400m), (paymentPostings.Where(p => p.PartyId == supplier).Sum(p => p.DebitAmount),
@@ -180,7 +180,7 @@ public sealed class AccountsBankingJobsTests
         var firstReceiptNo = (await ChequeAsync(cheque.Id)).LinkedVoucherNo!;
         await _cheques.DeleteDepositSlipAsync(firstSlip.Id);
         var reopened = await ChequeAsync(cheque.Id);
-        Assert.Equal((ChequeStatus.Open, (int?)null), (reopened.Status, reopened.DepositSlipId));
+        Assert.Equal((ChequeStatus.Open, null), (reopened.Status, reopened.DepositSlipId));
         Assert.Empty(await EntryJobsTests.PostingsAsync(firstReceiptNo));
 
         var slip = await _cheques.SaveDepositSlipAsync(today, bank, [cheque.Id]);
@@ -211,7 +211,7 @@ public sealed class AccountsBankingJobsTests
 
         await _cheques.BounceAsync(cheque.Id, "Funds insufficient");
         var bounced = await ChequeAsync(cheque.Id);
-        Assert.Equal((ChequeStatus.Bounced, (int?)null), (bounced.Status, bounced.LinkedVoucherId));
+        Assert.Equal((ChequeStatus.Bounced, null), (bounced.Status, bounced.LinkedVoucherId));
         Assert.Empty(await EntryJobsTests.PostingsAsync(deposited.LinkedVoucherNo!));
         await _cheques.DeleteDepositSlipAsync(slip.Id);
         Assert.Equal(ChequeStatus.Bounced, (await ChequeAsync(cheque.Id)).Status);

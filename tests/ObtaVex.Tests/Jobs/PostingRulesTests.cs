@@ -266,11 +266,11 @@ public sealed class PostingRulesTests
             return await year.ChequeInstruments.AsNoTracking().SingleAsync(c => c.Id == leaf.Id);
         }
         var deposited = await LeafAsync();
-        Assert.Equal((ChequeStatus.Deposited, (int?)payment.Id), (deposited.Status, deposited.LinkedVoucherId));
+        Assert.Equal((ChequeStatus.Deposited, payment.Id), (deposited.Status, deposited.LinkedVoucherId));
 
         await _engine.DeletePaymentVoucher(payment.Id);
         var reopened = await LeafAsync();
-        Assert.Equal((ChequeStatus.Open, (int?)null, (DateTime?)null), (reopened.Status, reopened.LinkedVoucherId, reopened.DepositedDate));
+        Assert.Equal((ChequeStatus.Open, null, null), (reopened.Status, reopened.LinkedVoucherId, reopened.DepositedDate));
     }
 
     // Jobs: PaymentVoucher (a cheque payment of 300 with no leaf recorded makes its own; the payment
@@ -293,7 +293,7 @@ public sealed class PostingRulesTests
 
         await using var year = Year();
         var leaf = Assert.Single(await year.ChequeInstruments.AsNoTracking().Where(c => c.ChequeNo == "776601" || c.ChequeNo == "776602").ToListAsync());
-        Assert.Equal((blank.Id, ChequePurpose.BlankSecurity, ChequeStatus.Open, 0m, (int?)null),
+        Assert.Equal((blank.Id, ChequePurpose.BlankSecurity, ChequeStatus.Open, 0m, null),
             (leaf.Id, leaf.Purpose, leaf.Status, leaf.Amount, leaf.LinkedVoucherId));
     }
 }

@@ -271,7 +271,7 @@ public sealed partial class ReportRecipientSplitter : IReportRecipientSplitter
         var rows = master.CompanyDivisionSuppliers.AsNoTracking()
             .Where(m => m.IsActive && ids.Contains(m.CompanyDivisionId))
             .Join(master.Parties.AsNoTracking(), m => m.PartyId, p => p.Id, (m, p) => new { m.CompanyDivisionId, m.IsPrimary, m.DisplayOrder, p.CityId })
-            .Join(master.Cities.AsNoTracking(), x => x.CityId, c => (int?)c.Id, (x, c) => new { x.CompanyDivisionId, x.IsPrimary, x.DisplayOrder, City = c.Name })
+            .Join(master.Cities.AsNoTracking(), x => x.CityId, c => c.Id, (x, c) => new { x.CompanyDivisionId, x.IsPrimary, x.DisplayOrder, City = c.Name })
             .ToList();
 
         return rows
