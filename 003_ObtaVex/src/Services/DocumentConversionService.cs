@@ -93,7 +93,7 @@ public class DocumentConversionService : IDocumentConversionService
                     ExpiryDate = item.ExpiryDate,
                     Qty = conversionQty,
                     FreeQty = item.FreeQty,
-                    // Phase 1/2 of product-oriented UoM: carry the packing factor through.
+                    // Product-oriented UoM: carry the packing factor through.
                     ConversionFactor = ProductUnitConversionService.NormalizeFactor(item.ConversionFactor),
                     Rate = item.Rate,
                     Discount1 = item.Discount1,
@@ -174,7 +174,7 @@ public class DocumentConversionService : IDocumentConversionService
                     ExpiryDate = item.ExpiryDate,
                     Qty = conversionQty,
                     FreeQty = item.FreeQty,
-                    // Phase 1/2 of product-oriented UoM: carry the packing factor through.
+                    // Product-oriented UoM: carry the packing factor through.
                     ConversionFactor = ProductUnitConversionService.NormalizeFactor(item.ConversionFactor),
                     Rate = item.Rate,
                     Discount1 = item.Discount1,
@@ -253,7 +253,7 @@ public class DocumentConversionService : IDocumentConversionService
                     ExpiryDate = item.ExpiryDate,
                     Qty = conversionQty,
                     FreeQty = item.FreeQty,
-                    // Phase 1/2 of product-oriented UoM: carry the packing factor through.
+                    // Product-oriented UoM: carry the packing factor through.
                     ConversionFactor = ProductUnitConversionService.NormalizeFactor(item.ConversionFactor),
                     Rate = item.Rate,
                     Disc1 = item.Discount1,
@@ -293,7 +293,7 @@ public class DocumentConversionService : IDocumentConversionService
             ExpiryDate = i.ExpiryDate,
             Qty = i.Qty,
             FreeQty = i.FreeQty,
-            // Phase 1/2 of product-oriented UoM: carry the packing factor through.
+            // Product-oriented UoM: carry the packing factor through.
             ConversionFactor = ProductUnitConversionService.NormalizeFactor(i.ConversionFactor),
             Rate = i.Rate,
             Discount1 = i.Disc1,
