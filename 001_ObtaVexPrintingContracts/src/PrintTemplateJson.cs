@@ -10,7 +10,7 @@ public static class PrintTemplateJson
     /// </summary>
     public static JsonSerializerOptions CreateOptions(bool writeIndented = false)
     {
-        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web)
+        return new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
             PropertyNameCaseInsensitive = true,
             WriteIndented = writeIndented,
@@ -18,6 +18,5 @@ public static class PrintTemplateJson
             ReadCommentHandling = JsonCommentHandling.Disallow,
             Converters = { new JsonStringEnumConverter() }
         };
-        return options;
     }
 }
