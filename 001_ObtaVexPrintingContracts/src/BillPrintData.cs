@@ -15,7 +15,7 @@ public sealed class BillPrintData
     /// or purchase document; every other part defaults to an empty object instead.
     /// </summary>
     public required PrintDocumentType DocumentType { get; init; }
-    public int DataContractVersion { get; init; } = 1;
+    public int DataContractVersion { get; init; } = PrintTemplateManifest.CurrentDataContractVersion;
     public PrintTradeMode TradeMode { get; init; } = PrintTradeMode.Wholesale;
     /// <summary>
     /// Sections default to empty instances rather than null, so a template binding such as
