@@ -144,30 +144,30 @@ public partial class MainWindow : Window
         _loading = true;
         try
         {
-            bool has = _selectedElement is not null;
-            NoSelectionText.Visibility = has ? Visibility.Collapsed : Visibility.Visible;
-            ElementPropertiesPanel.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
-            if (!has) return;
-            var e = _selectedElement!;
-            ElementNameText.Text = e.Name;
-            ElementTypeText.Text = e.Type.ToString();
-            ElementBindingCombo.SelectedValue = e.Binding;
+            bool hasSelection = _selectedElement is not null;
+            NoSelectionText.Visibility = hasSelection ? Visibility.Collapsed : Visibility.Visible;
+            ElementPropertiesPanel.Visibility = hasSelection ? Visibility.Visible : Visibility.Collapsed;
+            if (!hasSelection) return;
+            var element = _selectedElement!;
+            ElementNameText.Text = element.Name;
+            ElementTypeText.Text = element.Type.ToString();
+            ElementBindingCombo.SelectedValue = element.Binding;
             // Text is set as well, so a binding that is not in the list still shows.
-            ElementBindingCombo.Text = e.Binding ?? string.Empty;
-            ElementTextText.Text = e.Text ?? string.Empty;
-            ElementLeftText.Text = e.LeftMm.ToString("0.##", CultureInfo.InvariantCulture);
-            ElementTopText.Text = e.TopMm.ToString("0.##", CultureInfo.InvariantCulture);
-            ElementWidthText.Text = e.WidthMm.ToString("0.##", CultureInfo.InvariantCulture);
-            ElementHeightText.Text = e.HeightMm.ToString("0.##", CultureInfo.InvariantCulture);
-            ElementFormatText.Text = e.Format ?? string.Empty;
-            ElementFontSizeText.Text = e.Style.FontSize.ToString("0.##", CultureInfo.InvariantCulture);
-            ElementFontFamilyCombo.Text = e.Style.FontFamily;
-            ElementAlignmentCombo.SelectedItem = e.Style.HorizontalAlignment;
-            ElementForegroundText.Text = e.Style.Foreground;
-            ElementBoldCheck.IsChecked = e.Style.Bold;
-            ElementWrapCheck.IsChecked = e.Style.Wrap;
-            ElementHideEmptyCheck.IsChecked = e.Style.HideWhenEmpty;
-            TablePropertiesPanel.Visibility = e.Type == PrintElementType.Table ? Visibility.Visible : Visibility.Collapsed;
+            ElementBindingCombo.Text = element.Binding ?? string.Empty;
+            ElementTextText.Text = element.Text ?? string.Empty;
+            ElementLeftText.Text = element.LeftMm.ToString("0.##", CultureInfo.InvariantCulture);
+            ElementTopText.Text = element.TopMm.ToString("0.##", CultureInfo.InvariantCulture);
+            ElementWidthText.Text = element.WidthMm.ToString("0.##", CultureInfo.InvariantCulture);
+            ElementHeightText.Text = element.HeightMm.ToString("0.##", CultureInfo.InvariantCulture);
+            ElementFormatText.Text = element.Format ?? string.Empty;
+            ElementFontSizeText.Text = element.Style.FontSize.ToString("0.##", CultureInfo.InvariantCulture);
+            ElementFontFamilyCombo.Text = element.Style.FontFamily;
+            ElementAlignmentCombo.SelectedItem = element.Style.HorizontalAlignment;
+            ElementForegroundText.Text = element.Style.Foreground;
+            ElementBoldCheck.IsChecked = element.Style.Bold;
+            ElementWrapCheck.IsChecked = element.Style.Wrap;
+            ElementHideEmptyCheck.IsChecked = element.Style.HideWhenEmpty;
+            TablePropertiesPanel.Visibility = element.Type == PrintElementType.Table ? Visibility.Visible : Visibility.Collapsed;
             RefreshTableColumns();
             ShowSelectedColumn();
         }
