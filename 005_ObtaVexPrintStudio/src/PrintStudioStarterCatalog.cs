@@ -59,16 +59,16 @@ public static class PrintStudioStarterCatalog
         // 190 + 18 + 28 = 282 mm.
         decimal headerHeight=halfPage ? (gstFocus ? 16m : 18m) : 24m;
         decimal patientHeight=halfPage ? 18m : 22m;
-        decimal itemRowsTop=halfPage ? (gstFocus ? 68m : 76m) : 190m;
+        decimal itemHeight=halfPage ? (gstFocus ? 68m : 76m) : 190m;
         decimal gstHeight=gstFocus ? (halfPage ? 16m : 18m) : 0m;
         decimal totalHeight=halfPage ? (gstFocus ? 21m : 24m) : 28m;
         var bands=new List<PrintLayoutBand>
         {
             FirmHeader("RETAIL PHARMACY INVOICE",headerHeight,!halfPage,halfPage),
             RetailPatientBand(patientHeight),
-            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.Items,HeightMm=itemRowsTop,Elements=
+            new PrintLayoutBand{Name="Medicine items",Type=PrintBandType.Items,HeightMm=itemHeight,Elements=
             [
-                Table("Retail medicine table",itemRowsTop,halfPage ? RetailHalfColumns() : RetailFullColumns(),halfPage ? 7.2m : 7.7m)
+                Table("Retail medicine table",itemHeight,halfPage ? RetailHalfColumns() : RetailFullColumns(),halfPage ? 7.2m : 7.7m)
             ]},
         };
         if(gstFocus)bands.Add(GstSummaryBand(gstHeight));
@@ -468,7 +468,7 @@ public static class PrintStudioStarterCatalog
         decimal totalLeft=width*.66m;
         // The tax summary and bank rows use the space to the left of the totals column, less a 2
         // mm gap.
-        decimal totalWidth=totalLeft-2;
+        decimal summaryWidth=totalLeft-2;
         e.Add(Frame("Footer border",0,0,width,height));
         if(kind==2)
         {
@@ -489,8 +489,8 @@ public static class PrintStudioStarterCatalog
         }
         else
         {
-            e.Add(Text("Tax heading","GST %       TAXABLE VALUE       GST AMOUNT",1,1,totalWidth,5,7,true));
-            var taxes=Field("Tax summary by rate","Totals.TaxSummaryText",1,6,totalWidth,half ? 18 : 26,half ? 7 : 9);
+            e.Add(Text("Tax heading","GST %       TAXABLE VALUE       GST AMOUNT",1,1,summaryWidth,5,7,true));
+            var taxes=Field("Tax summary by rate","Totals.TaxSummaryText",1,6,summaryWidth,half ? 18 : 26,half ? 7 : 9);
             // A monospaced font keeps the per-rate summary text aligned under the space-separated
             // heading.
             taxes.Style.FontFamily="Consolas";
@@ -512,9 +512,9 @@ public static class PrintStudioStarterCatalog
             // tax summary.
             if(!half)
             {
-                Pair(e,"Bank","Firm.BankName",1,33,totalWidth);
-                Pair(e,"A/c","Firm.BankAccount",1,38,totalWidth/2);
-                Pair(e,"IFSC","Firm.Ifsc",totalWidth/2+1,38,totalWidth/2-1);
+                Pair(e,"Bank","Firm.BankName",1,33,summaryWidth);
+                Pair(e,"A/c","Firm.BankAccount",1,38,summaryWidth/2);
+                Pair(e,"IFSC","Firm.Ifsc",summaryWidth/2+1,38,summaryWidth/2-1);
             }
             decimal words=half ? 25m : 44m;
             e.Add(Field("Amount in words","Totals.AmountInWords",1,words,width-2,half ? 4 : 6,7,true));
