@@ -69,7 +69,7 @@ public static class SampleBillPdfLayout
             Type = PrintBandType.Header,
             HeightMm = Round(headingHeight)
         };
-        var all = new PrintLayoutBand
+        var itemsBand = new PrintLayoutBand
         {
             Name = "Items",
             Type = PrintBandType.Items,
@@ -83,7 +83,7 @@ public static class SampleBillPdfLayout
         };
         var placed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         CopyPage(request, reading, target, words, headerY, totalsY,
-            marginTop, marginSide, contentWidth, header, all, totals,
+            marginTop, marginSide, contentWidth, header, itemsBand, totals,
             placed);
         // A plain-paper bill always gets a firm name field, even when no line was recognised as
         // one. It goes at the top-left of the heading.
@@ -116,7 +116,7 @@ public static class SampleBillPdfLayout
             LeftMm = tableX,
             TopMm = 0,
             WidthMm = Round(tableWidth),
-            HeightMm = all.HeightMm,
+            HeightMm = itemsBand.HeightMm,
             Columns = columns.Select(column => new PrintTableColumn
             {
                 Header = column.Header,
@@ -140,7 +140,7 @@ public static class SampleBillPdfLayout
         if (request.Paper == SampleBillPaper.FullForm)
             items.Properties["showHeader"] = JsonSerializer.SerializeToElement(false);
         FitColumns(items);
-        all.Elements.Add(items);
+        itemsBand.Elements.Add(items);
 
         if (request.Paper == SampleBillPaper.PlainPaper &&
             !request.SignatureAlreadyPrinted &&
@@ -153,10 +153,10 @@ public static class SampleBillPdfLayout
         // Clamping runs after all elements exist, so both copied words and fallback fields are
         // trimmed to the band.
         ClampBand(header, contentWidth);
-        ClampBand(all, contentWidth);
+        ClampBand(itemsBand, contentWidth);
         ClampBand(totals, contentWidth);
 
-        var layout = new PrintTemplateLayout { Bands = [header, all, totals] };
+        var layout = new PrintTemplateLayout { Bands = [header, itemsBand, totals] };
         var manifest = new PrintTemplateManifest
         {
             TemplateId = Guid.NewGuid(),
@@ -240,7 +240,7 @@ public static class SampleBillPdfLayout
         var fullForm = request.Paper == SampleBillPaper.FullForm;
         var partyStarted = false;
         var firmNameCovered = false;
-        var fullFormContactPlaced = false;
+        var firmAddressCovered = false;
         var wordCount = 0;
         foreach (var line in Lines(words))
         {
@@ -279,11 +279,11 @@ public static class SampleBillPdfLayout
                 wordCount++;
                 continue;
             }
-            if (usePlain && firmNameCovered && !partyStarted && !fullFormContactPlaced && !LineHasLabel(line) &&
+            if (usePlain && firmNameCovered && !partyStarted && !firmAddressCovered && !LineHasLabel(line) &&
                 line.All(word => !IsDataToken(word.Text)))
             {
                 Cover(band, line, "Firm address", "Firm.Address", bandTop, marginSide, contentWidth, 8, false, placed);
-                fullFormContactPlaced = true;
+                firmAddressCovered = true;
                 wordCount++;
                 continue;
             }
@@ -301,16 +301,16 @@ public static class SampleBillPdfLayout
                     if (!fullForm && !firmRow)
                     {
                         if (!request.TitleAlreadyPrinted || rule.Key != "taxinvoice")
-                            for (var left = 0; left < consumed && index + left < line.Count; left++)
-                                DrawWord(band, line[index + left], bandTop, marginSide, contentWidth);
+                            for (var offset = 0; offset < consumed && index + offset < line.Count; offset++)
+                                DrawWord(band, line[index + offset], bandTop, marginSide, contentWidth);
                     }
                     var end = index + consumed;
-                    var gap = new List<SampleBillWord>();
+                    var valueWords = new List<SampleBillWord>();
                     // Every word up to the next recognised label counts as this label's value. For
                     // example, in "Invoice No 123 Date 01-02-24", "123" becomes the value of
                     // Document.Number and the scan stops at "Date".
                     while (end < line.Count && !TryReadLabel(line, end, out _, out _))
-                        gap.Add(line[end++]);
+                        valueWords.Add(line[end++]);
                     if (!firmRow && !bankRow)
                     {
                         // Totals labels found above the item table are not given live fields.
@@ -320,8 +320,8 @@ public static class SampleBillPdfLayout
                         {
                             if (rule.Key != "taxinvoice")
                             {
-                                if (gap.Count > 0)
-                                    Cover(band, gap, rule.Caption, binding, bandTop,
+                                if (valueWords.Count > 0)
+                                    Cover(band, valueWords, rule.Caption, binding, bandTop,
                                         marginSide, contentWidth, 8, placed: placed);
                                 else
                                 {
@@ -663,12 +663,12 @@ public static class SampleBillPdfLayout
             element.LeftMm = Math.Max(0, element.LeftMm);
             element.TopMm = Math.Max(0, element.TopMm);
             var thin = element.Type is PrintElementType.Rectangle or PrintElementType.Line;
-            var minTextWidth = thin ? 0.2M : 1M;
+            var minWidth = thin ? 0.2M : 1M;
             if (element.LeftMm + element.WidthMm > contentWidth)
-                element.WidthMm = Math.Max(minTextWidth, contentWidth - element.LeftMm);
+                element.WidthMm = Math.Max(minWidth, contentWidth - element.LeftMm);
             if (element.TopMm + element.HeightMm > band.HeightMm)
                 element.HeightMm = band.HeightMm - element.TopMm;
-            return element.WidthMm < minTextWidth ||
+            return element.WidthMm < minWidth ||
                 element.HeightMm < (thin ? 0.2M : 3M);
         });
     }
@@ -723,52 +723,52 @@ public static class SampleBillPdfLayout
     private static Dictionary<string, LabelRule> BuildLabels()
     {
         var map = new Dictionary<string, LabelRule>(StringComparer.Ordinal);
-        void A(string key, string binding, string caption, bool belowTable = false) =>
+        void Add(string key, string binding, string caption, bool belowTable = false) =>
             map[key] = new LabelRule(key, binding, caption, belowTable);
-        A("taxinvoice", "Document.Title", "TAX INVOICE");
-        A("invoiceno", "Document.Number", "Invoice");
-        A("invoicenumber", "Document.Number", "Invoice");
-        A("billno", "Document.Number", "Invoice");
-        A("billnumber", "Document.Number", "Invoice");
-        A("invno", "Document.Number", "Invoice");
-        A("invoice", "Document.Number", "Invoice");
-        A("bill", "Document.Number", "Invoice");
-        A("date", "Document.Date", "Date");
-        A("partyname", ContextName, "Party");
-        A("customername", ContextName, "Party");
-        A("patientname", "Patient.Name", "Patient");
-        A("patient", "Patient.Name", "Patient");
-        A("doctor", "Patient.Doctor", "Doctor");
-        A("party", ContextName, "Party");
-        A("customer", ContextName, "Party");
-        A("buyer", ContextName, "Party");
-        A("messrs", ContextName, "Party");
-        A("ms", ContextName, "Party");
-        A("name", ContextName, "Party");
-        A("gstin", ContextGstin, "GSTIN");
-        A("gstno", ContextGstin, "GSTIN");
-        A("dlno", ContextLicence, "DL");
-        A("druglicense", ContextLicence, "DL");
-        A("druglicence", ContextLicence, "DL");
-        A("mobileno", ContextPhone, "Mobile");
-        A("mobile", ContextPhone, "Mobile");
-        A("phone", ContextPhone, "Phone");
-        A("address", ContextAddress, "Address");
-        A("place", "Patient.Place", "Place");
-        A("taxablevalue", "Totals.Taxable", "Taxable", true);
-        A("taxable", "Totals.Taxable", "Taxable", true);
-        A("cgst", "Totals.Cgst", "CGST", true);
-        A("sgst", "Totals.Sgst", "SGST", true);
-        A("igst", "Totals.Igst", "IGST", true);
-        A("grandtotal", "Totals.Net", "Total", true);
-        A("netamount", "Totals.Net", "Total", true);
-        A("netpayable", "Totals.Net", "Total", true);
-        A("amountinwords", "Totals.AmountInWords", "In words", true);
-        A("inwords", "Totals.AmountInWords", "In words", true);
-        A("total", "Totals.Net", "Total", true);
-        A("bankname", "Firm.BankName", "Bank");
-        A("accountno", "Firm.BankAccount", "Account");
-        A("ifsc", "Firm.Ifsc", "IFSC");
+        Add("taxinvoice", "Document.Title", "TAX INVOICE");
+        Add("invoiceno", "Document.Number", "Invoice");
+        Add("invoicenumber", "Document.Number", "Invoice");
+        Add("billno", "Document.Number", "Invoice");
+        Add("billnumber", "Document.Number", "Invoice");
+        Add("invno", "Document.Number", "Invoice");
+        Add("invoice", "Document.Number", "Invoice");
+        Add("bill", "Document.Number", "Invoice");
+        Add("date", "Document.Date", "Date");
+        Add("partyname", ContextName, "Party");
+        Add("customername", ContextName, "Party");
+        Add("patientname", "Patient.Name", "Patient");
+        Add("patient", "Patient.Name", "Patient");
+        Add("doctor", "Patient.Doctor", "Doctor");
+        Add("party", ContextName, "Party");
+        Add("customer", ContextName, "Party");
+        Add("buyer", ContextName, "Party");
+        Add("messrs", ContextName, "Party");
+        Add("ms", ContextName, "Party");
+        Add("name", ContextName, "Party");
+        Add("gstin", ContextGstin, "GSTIN");
+        Add("gstno", ContextGstin, "GSTIN");
+        Add("dlno", ContextLicence, "DL");
+        Add("druglicense", ContextLicence, "DL");
+        Add("druglicence", ContextLicence, "DL");
+        Add("mobileno", ContextPhone, "Mobile");
+        Add("mobile", ContextPhone, "Mobile");
+        Add("phone", ContextPhone, "Phone");
+        Add("address", ContextAddress, "Address");
+        Add("place", "Patient.Place", "Place");
+        Add("taxablevalue", "Totals.Taxable", "Taxable", true);
+        Add("taxable", "Totals.Taxable", "Taxable", true);
+        Add("cgst", "Totals.Cgst", "CGST", true);
+        Add("sgst", "Totals.Sgst", "SGST", true);
+        Add("igst", "Totals.Igst", "IGST", true);
+        Add("grandtotal", "Totals.Net", "Total", true);
+        Add("netamount", "Totals.Net", "Total", true);
+        Add("netpayable", "Totals.Net", "Total", true);
+        Add("amountinwords", "Totals.AmountInWords", "In words", true);
+        Add("inwords", "Totals.AmountInWords", "In words", true);
+        Add("total", "Totals.Net", "Total", true);
+        Add("bankname", "Firm.BankName", "Bank");
+        Add("accountno", "Firm.BankAccount", "Account");
+        Add("ifsc", "Firm.Ifsc", "IFSC");
         return map;
     }
 }
