@@ -93,7 +93,7 @@ public static class SampleBillFormatBuilder
         // The top margin may not go below the point where 78 mm for totals/signature plus the 4 mm
         // bottom margin still fit. On a half A4 page of 148.5 mm this gives min(50, 148.5 - 4 -
         // 78) = 50; on a 120 mm page it would be 38.
-        var latestTopMargin = Math.Min(50m, pageHeight - 4m - MinimumSignatureHeight);
+        var latestTopMargin = Math.Min(50m, pageHeight - BottomMarginMm - MinimumSignatureHeight);
         // Plain paper always uses 4 mm. Pre-printed stationery uses the measured blank top, or 38
         // mm when none was measured, clamped to 8 mm and the latest margin. Math.Max keeps the
         // upper bound from dropping below 8, which would make Clamp throw.
