@@ -319,7 +319,7 @@ public partial class MainWindow
 
     private void AddTable_Click(object sender, RoutedEventArgs e)
     {
-        PrintLayoutElement element = new()
+        AddElement(new PrintLayoutElement
         {
             Name = "Item table",
             Type = PrintElementType.Table,
@@ -335,8 +335,7 @@ public partial class MainWindow
                 TableColumn("Rate", "Line.Rate", 30, "Right", "0.00"),
                 TableColumn("Amount", "Line.Amount", 35, "Right", "0.00")
             ]
-        };
-        AddElement(element);
+        });
     }
 
     private void AddImage_Click(object sender, RoutedEventArgs e)

@@ -118,7 +118,7 @@ internal sealed class SampleBillPreviewWindow : Window
 
     private static FrameworkElement Text(string value, PrintLayoutElement element, bool header)
     {
-        var text = new TextBlock
+        return new TextBlock
         {
             Text = value ?? string.Empty,
             FontFamily = new FontFamily(string.IsNullOrWhiteSpace(element.Style.FontFamily) ? "Arial" : element.Style.FontFamily),
@@ -128,7 +128,6 @@ internal sealed class SampleBillPreviewWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             TextAlignment = element.Style.HorizontalAlignment switch { "Center" => TextAlignment.Center, "Right" => TextAlignment.Right, _ => TextAlignment.Left }
         };
-        return text;
     }
 
     private static FrameworkElement Table(PrintLayoutElement element, IReadOnlyList<PreviewLine> lines)
