@@ -190,7 +190,7 @@ public sealed class ServiceHostWorker : IDisposable
                 RunAutoWhatsAppScheduled();
 
             if (_settings.MobileSync.Enabled)
-                RunMobileSyncStub(startup);
+                RunMobileSyncScheduled(startup);
 
             if (_settings.EInvoice.Enabled)
                 RunEInvoiceScheduled(startup);
@@ -546,7 +546,7 @@ public sealed class ServiceHostWorker : IDisposable
         }
     }
 
-    private void RunMobileSyncStub(bool force)
+    private void RunMobileSyncScheduled(bool force)
     {
         // The upload interval has a floor of five minutes, whatever the settings say.
         var interval = TimeSpan.FromMinutes(Math.Max(5, _settings.MobileSync.UploadIntervalMinutes));
