@@ -327,11 +327,11 @@ public class ServiceHostMainWindow : Window
             Background = WinMedia.Brushes.Transparent
         };
 
-        var generalTab = new WinControls.TabItem { Header = "Dashboard", Content = BuildDashboardTab() };
-        tabs.Items.Add(generalTab);
+        var dashboardTab = new WinControls.TabItem { Header = "Dashboard", Content = BuildDashboardTab() };
+        tabs.Items.Add(dashboardTab);
 
-        var generalTab2 = new WinControls.TabItem { Header = "General", Content = BuildGeneralTab() };
-        tabs.Items.Add(generalTab2);
+        var generalTab = new WinControls.TabItem { Header = "General", Content = BuildGeneralTab() };
+        tabs.Items.Add(generalTab);
 
         var backupTab = new WinControls.TabItem { Header = "Backup", Content = BuildBackupTab() };
         tabs.Items.Add(backupTab);
