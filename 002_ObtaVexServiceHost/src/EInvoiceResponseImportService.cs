@@ -54,7 +54,7 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                 {
                     summary.ResponsesRead++;
                     summary.InvoicesUpdated++;
-                    MoveToProcessed(path, Path.Combine(responseDirectory, "processed"));
+                    MoveToFolder(path, Path.Combine(responseDirectory, "processed"));
                     continue;
                 }
 
@@ -67,7 +67,7 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                 {
                     summary.ResponsesRead++;
                     summary.InvoicesUpdated++;
-                    MoveToProcessed(path, Path.Combine(responseDirectory, "processed"));
+                    MoveToFolder(path, Path.Combine(responseDirectory, "processed"));
                     continue;
                 }
                 // A file with no recognisable response is counted as skipped and moved to the
@@ -75,7 +75,7 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                 if (parsedResponses.Count == 0)
                 {
                     summary.ResponsesSkipped++;
-                    MoveToProcessed(path, Path.Combine(responseDirectory, "failed"));
+                    MoveToFolder(path, Path.Combine(responseDirectory, "failed"));
                     continue;
                 }
 
@@ -137,13 +137,13 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
                     summary.InvoicesUpdated++;
                 }
 
-                MoveToProcessed(path, Path.Combine(responseDirectory, "processed"));
+                MoveToFolder(path, Path.Combine(responseDirectory, "processed"));
             }
             catch (Exception ex)
             {
                 summary.ResponsesFailed++;
                 var errorPath = path + ".error.txt";
-                MoveToProcessed(path, Path.Combine(responseDirectory, "failed"));
+                MoveToFolder(path, Path.Combine(responseDirectory, "failed"));
                 await File.WriteAllTextAsync(errorPath, ex.ToString(), cancellationToken);
             }
         }
@@ -785,15 +785,15 @@ public sealed class EInvoiceResponseImportService(EInvoiceAutomationSettings set
         return false;
     }
 
-    private static void MoveToProcessed(string path, string processedRoot)
+    private static void MoveToFolder(string path, string folder)
     {
-        var destination = Path.Combine(processedRoot, Path.GetFileName(path));
+        var destination = Path.Combine(folder, Path.GetFileName(path));
         // A name clash gets a local timestamp suffix, for example "reply_20240101_101500123.json",
         // so earlier files are never overwritten.
         if (File.Exists(destination))
         {
             destination = Path.Combine(
-                processedRoot,
+                folder,
                 $"{Path.GetFileNameWithoutExtension(path)}_{DateTime.Now:yyyyMMdd_HHmmssfff}{Path.GetExtension(path)}");
         }
 
