@@ -253,8 +253,7 @@ public sealed partial class MobileSyncAgent
         var resp = await http.PostAsJsonAsync("api/sync/outstanding", payload, JsonOptions);
         resp.EnsureSuccessStatusCode();
         // A success status with an empty or null body is treated as success.
-        var result = await resp.Content.ReadFromJsonAsync<SyncPushResult>(JsonOptions)
-                     ?? new SyncPushResult { Success = true };
-        return result;
+        return await resp.Content.ReadFromJsonAsync<SyncPushResult>(JsonOptions)
+               ?? new SyncPushResult { Success = true };
     }
 }

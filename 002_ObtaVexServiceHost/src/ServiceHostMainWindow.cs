@@ -372,8 +372,7 @@ public class ServiceHostMainWindow : Window
         panel.Children.Add(_dashboardText);
         panel.Children.Add(Button("Refresh status", (_, _) => RefreshDashboard(), 120));
 
-        var scroll = new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private UIElement BuildGeneralTab()
@@ -425,8 +424,7 @@ public class ServiceHostMainWindow : Window
         // folder explicitly in LoadSettings.
         _backupDirectoryText.TextChanged += (_, _) => UpdateEffectiveBackupFolder();
 
-        var scroll = new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private UIElement BuildEmailTab()
@@ -510,8 +508,7 @@ public class ServiceHostMainWindow : Window
             Margin = new Thickness(0, 8, 0, 0)
         });
 
-        var scroll = new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private UIElement BuildWhatsAppTab()
@@ -758,8 +755,7 @@ public class ServiceHostMainWindow : Window
             "Live progress for users, catalog, balances, ledger, orders, and collections.",
             statusPanel));
 
-        var scroll = new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return scroll;
+        return new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private UIElement BuildOrderIntakeTab()
@@ -806,8 +802,7 @@ public class ServiceHostMainWindow : Window
         inboxPanel.Children.Add(_whatsAppInboxGrid);
         panel.Children.Add(CreateSectionCard("WhatsApp ORDER: review inbox", "Queued messages let you compare a Sales Order's ExternalRef to its original text. Copy unmatched text into the main app's AI Assistant or enter it manually. Dismiss only an exception after it has been handled.", inboxPanel));
 
-        var settingsScroll = new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        return settingsScroll;
+        return new WinControls.ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     private async Task RefreshWhatsAppInboxAsync()
