@@ -38,7 +38,7 @@ namespace ObtaVex.Windows
             var claimQueryService = App.Services.GetRequiredService<PurchaseReturnChallanClaimQueryService>();
             // The current document id is passed only once the invoice has been saved (id above
             // zero); a new entry passes null.
-            var pendingClaims = await claimQueryService.GetPendingClaimsAsync(partyId, _currentDocumentId > 0 ? _currentDocumentId : (int?)null);
+            var pendingClaims = await claimQueryService.GetPendingClaimsAsync(partyId, _currentDocumentId > 0 ? _currentDocumentId : null);
             if (pendingClaims.Count == 0)
             {
                 if (promptIfEmpty)

@@ -176,7 +176,7 @@ namespace ObtaVex.Windows
             }
             // A stored bill type of 0 is read as Credit, so orders saved without a bill type
             // reload as Credit instead of an unset selection.
-            BillTypeCombo.SelectedItem = (BillType)((int)order.BillType == 0 ? (int)BillType.Credit : (int)order.BillType);
+            BillTypeCombo.SelectedItem = (BillType)(order.BillType == 0 ? (int)BillType.Credit : (int)order.BillType);
             DispatchThroughCombo.Text = order.DispatchThrough ?? "";
             TransportCombo.Text = order.Transport ?? "";
             TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, order.DocumentSeriesId, _isEditMode);

@@ -121,7 +121,7 @@ namespace ObtaVex.Windows
                 var selected = selectionService.ShowEntityHelp<Product>(
                     "Select Product",
                     query => query.Where(p => p.IsActive).OrderBy(p => p.ItemName),
-                    TransactionEntryMasterHelpHelper.ResolveInitialSearchText(row?.ProductName, row != null && row.ProductId > 0 ? (int?)row.ProductId : null),
+                    TransactionEntryMasterHelpHelper.ResolveInitialSearchText(row?.ProductName, row != null && row.ProductId > 0 ? row.ProductId : null),
                     TransactionEntryMasterHelpHelper.ResolveProductHelpSelectedId(row?.ProductId, "Product"),
                     "Product",
                     quickFilters,

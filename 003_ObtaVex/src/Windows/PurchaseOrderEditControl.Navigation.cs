@@ -490,7 +490,7 @@ namespace ObtaVex.Windows
             catch { }
             try
             {
-                ((System.Windows.Data.CollectionView)ItemsGrid.Items).Refresh();
+                ItemsGrid.Items.Refresh();
             }
             catch { }
         }
@@ -619,7 +619,7 @@ namespace ObtaVex.Windows
             // falling back to SelectedIndex when no cell is current.
             int currentRow = cell.Item == null
                 ? ItemsGrid.SelectedIndex
-                : ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(cell.Item);
+                : ItemsGrid.Items.IndexOf(cell.Item);
             if (currentRow < 0) currentRow = ItemsGrid.SelectedIndex;
             if (currentRow < 0) currentRow = 0;
 
@@ -646,7 +646,7 @@ namespace ObtaVex.Windows
 
             // The row index comes from the item view, falling back to SelectedIndex, so a current
             // cell whose item is not in the view still finds its row.
-            int rowIndex = ((System.Windows.Data.CollectionView)ItemsGrid.Items).IndexOf(cell.Item);
+            int rowIndex = ItemsGrid.Items.IndexOf(cell.Item);
             if (rowIndex < 0) rowIndex = ItemsGrid.SelectedIndex;
             if (rowIndex < 0 || _itemViewModels == null || rowIndex >= _itemViewModels.Count) return;
 

@@ -113,7 +113,7 @@ namespace ObtaVex.Windows
                 SeriesId = SeriesCombo.SelectedValue as int?,
                 PartyId = PartyCombo.SelectedValue as int?,
                 PartyDisplayName = PartyCombo.Text,
-                CompanyDivisionId = DivisionPick.SelectedIds.FirstOrDefault() is > 0 and var divId ? divId : (int?)null,
+                CompanyDivisionId = DivisionPick.SelectedIds.FirstOrDefault() is > 0 and var divId ? divId : null,
                 CompanyDivisionIds = DivisionPick.SelectedIds.Where(id => id > 0).Distinct().ToList(),
                 PeriodFromText = PeriodFromText.Text,
                 PeriodToText = PeriodToText.Text,

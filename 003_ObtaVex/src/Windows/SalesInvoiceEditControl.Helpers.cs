@@ -92,7 +92,7 @@ namespace ObtaVex.Windows
         }
         private BillEmailResult BuildRetailWhatsAppDocument(int invoiceId)
         {
-            var includeFre = ((ToggleButton)RetailWhatsAppConsentCheck).IsChecked == true;
+            var includeFre = RetailWhatsAppConsentCheck.IsChecked == true;
             var printService = App.Services.GetRequiredService<TransactionBillWhatsAppService>();
             return printService.WhatsAppDocument(SettingsScreenKey, invoiceId, includeFre);
         }

@@ -132,7 +132,7 @@ public partial class SalesInvoiceEditControl : UserControl, ITransactionEntryDra
     {
         var cell = ItemsGrid.CurrentCell;
         int idx = cell.Item != null
-            ? ((CollectionView)ItemsGrid.Items).IndexOf(cell.Item)
+            ? ItemsGrid.Items.IndexOf(cell.Item)
             : ItemsGrid.SelectedIndex;
         // History is applied only to an existing row that already has a product. A blank batch or
         // a zero or negative rate in the history row leaves the line's own value in place.

@@ -64,7 +64,7 @@ public partial class SalesReturnEditControl
         };
         // Alt+S is registered only when more than one series exists; with a single series the
         // combo is skipped so the key stays free.
-        if (((ItemsControl)SeriesCombo).ItemsSource is System.Collections.IList series && series.Count > 1)
+        if (SeriesCombo.ItemsSource is System.Collections.IList series && series.Count > 1)
             _altFocusShortcuts[Key.S] = SeriesCombo;
     }
 
