@@ -94,7 +94,7 @@ namespace ObtaVex.Windows
         private bool _suppressDirtyTracking = true;
         private readonly TransactionEntryRecalcHelper _recalcHelper = new();
 
-        public PurchaseOrderEditControl(PurchaseOrder salesOrder, IDatabaseManager databaseManager,
+        public PurchaseOrderEditControl(PurchaseOrder purchaseOrder, IDatabaseManager databaseManager,
             ITransactionEngine transactionEngine, bool isEditMode = false,
             Action? onSaveCallback = null, Action? onCloseCallback = null)
         {
@@ -102,7 +102,7 @@ namespace ObtaVex.Windows
                     // Applied right after InitializeComponent because the checkbox must exist
                     // before its default is set.
                     TransactionEntryPostSaveHelper.ApplyPrintCheckboxDefault(PrintAfterSaveCheck, "PurchaseOrder");
-            _purchaseOrder = salesOrder;
+            _purchaseOrder = purchaseOrder;
             _databaseManager = databaseManager;
             _transactionEngine = transactionEngine;
             _documentSeriesService = App.Services.GetRequiredService<IDocumentSeriesService>();
@@ -110,7 +110,7 @@ namespace ObtaVex.Windows
             _footerCalculator = App.Services.GetRequiredService<TransactionFooterCalculator>();
             _isEditMode = isEditMode;
             // A null order yields id 0, which marks a new, unsaved document.
-            _currentDocumentId = salesOrder?.Id ?? 0;
+            _currentDocumentId = purchaseOrder?.Id ?? 0;
             _onSaveCallback = onSaveCallback;
             _onCloseCallback = onCloseCallback;
 
