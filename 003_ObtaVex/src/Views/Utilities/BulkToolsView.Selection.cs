@@ -97,7 +97,7 @@ namespace ObtaVex.Views.Utilities
                 return await Pick(opt.MasterKind.Value, applyDeleteFilters);
 
             if (opt.TxnKind.HasValue)
-                return await MasterGroup_PickBulkIdsAsync(opt.TxnKind.Value);
+                return await PickTransactionIdsAsync(opt.TxnKind.Value);
 
             // An option with neither a master kind nor a transaction kind yields an empty
             // selection rather than an error.

@@ -21,7 +21,7 @@ namespace ObtaVex.Views.Utilities
     public partial class BulkToolsView : UserControl
     {
         /// <summary>Shows a picker over the latest 2000 documents of the given kind (newest first) and returns the chosen ids.</summary>
-        private async Task<List<int>> MasterGroup_PickBulkIdsAsync(BulkTransactionKind kind)
+        private async Task<List<int>> PickTransactionIdsAsync(BulkTransactionKind kind)
         {
             // The context is disposed when this method returns, so every query below must be fully
             // consumed inside ShowMasterPick before its task completes.
