@@ -279,7 +279,7 @@ namespace ObtaVex.Windows
                     {
                         await ObtaVex.Services.PendingCreditNoteAdjustHelper.TryPromptAndAdjustSalesAsync(
                             _databaseManager, _transactionEngine, partyId, _currentDocumentId, saveInvoiceNet,
-                            LoadDataImpl);
+                            RefreshSettlementsAndAdjustmentsAsync);
                     }
                     ObtaVex.Services.TransactionEntryPostSaveHelper.AfterSuccessfulSave(new ObtaVex.Services.TransactionEntryPostSaveActions
                     {

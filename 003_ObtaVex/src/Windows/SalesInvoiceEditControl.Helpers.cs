@@ -75,7 +75,7 @@ namespace ObtaVex.Windows
             }
         }
 
-        private async Task LoadDataImpl()
+        private async Task RefreshSettlementsAndAdjustmentsAsync()
         {
             await RefreshBillSettlementsAsync();
             UpdateCreditAdjustmentDisplay();
