@@ -1,5 +1,0 @@
-namespace ObtaVex.Services;
-
-public sealed partial class DashboardAnalyticsService
-{
-}
