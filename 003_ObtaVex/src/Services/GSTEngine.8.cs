@@ -1,7 +1,0 @@
-using ObtaVex.Services.Interfaces;
-
-namespace ObtaVex.Services;
-
-public partial class GSTEngine : IGSTEngine
-{
-}
