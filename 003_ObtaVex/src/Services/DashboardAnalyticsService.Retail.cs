@@ -80,7 +80,7 @@ public sealed partial class DashboardAnalyticsService
             Ranking("Retail cash bills with Pending", "Newest matching bills by invoice ID; no patient details", "RetailSalesInvoice", pending.Select(g => new DashboardRank(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), Currency(g.Pending)))), "Retail is selected by the invoice IsRetailSale flag; wholesale bills are excluded. Pending follows the pink cash-bill list rule (sum of Pending slots ≠ 0); refunds/returns are not deducted. Patient/doctor totals are live master counts.", $"Selected FY retail bills through {asOf:dd MMM yyyy} · patient/doctor masters live"),
             [
                 Chart("Retail billed · 14 days", "Daily retail invoice net", DashboardChartKind.Line, chartPoints, "RetailSalesInvoice"),
-                Chart($"Pending tender · {periodLabel}", "Cash Pending-slot total in chart period", DashboardChartKind.Bar, [new("Pending", pendingInChart, "RetailSalesInvoice"), new("FY pending bills", (decimal)pendingBills, "RetailSalesInvoice")], "RetailSalesInvoice")
+                Chart($"Pending tender · {periodLabel}", "Cash Pending-slot total in chart period", DashboardChartKind.Bar, [new("Pending", pendingInChart, "RetailSalesInvoice"), new("FY pending bills", pendingBills, "RetailSalesInvoice")], "RetailSalesInvoice")
             ], pending.Select(g => new DashboardDetailRow(pendingRows.GetValueOrDefault(g.Id, $"Bill #{g.Id}"), "Pending tender", Currency(g.Pending), "Cash bill")).ToList(), "Cash bills with Pending tender", true);
         return data;
     }

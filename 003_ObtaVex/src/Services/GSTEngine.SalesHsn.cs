@@ -288,7 +288,7 @@ namespace ObtaVex.Services
                     .Select((l, i) =>
                     {
                         var resolved = codes != null && i < codes.Count
-                            ? (Code: codes[i], Description: (string?)null, Uqc: "NOS")
+                            ? (Code: codes[i], Description: null, Uqc: "NOS")
                             : ResolveProductHsn(l.ProductId);
                         return (resolved.Code, resolved.Description, resolved.Uqc, l.GSTRate, l.Taxable, l.GSTAmount, l.Qty);
                     })
