@@ -70,7 +70,7 @@ public partial class GSTEngine : IGSTEngine
                 AddRateLines(inv, isInter, buyer.GSTIN, buyer.Name,
                     GetPlaceOfSupply(buyer.StateId, masterDb), data.B2B, data.B2CLarge, true);
             }
-            else if (isInter && inv.NetTotal > 250000m)
+            else if (isInter && inv.NetTotal > B2CLargeThreshold)
             {
                 AddRateLines(inv, true, string.Empty, string.Empty,
                     GetPlaceOfSupply(buyer.StateId, masterDb), data.B2B, data.B2CLarge, false);
@@ -86,7 +86,7 @@ public partial class GSTEngine : IGSTEngine
             // or dropped.
             if (!partyLookup.TryGetValue(si.PartyId, out var p)) return false;
             return (string.IsNullOrWhiteSpace(p.GSTIN) || p.GSTIN.Length < 2) &&
-                   (si.NetTotal <= 250000m ||
+                   (si.NetTotal <= B2CLargeThreshold ||
                     !(p.StateId.HasValue && firmStateId.HasValue && p.StateId.Value != firmStateId.Value));
         }).ToList();
 

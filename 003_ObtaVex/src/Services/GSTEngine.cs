@@ -1056,7 +1056,7 @@ namespace ObtaVex.Services
         private static void NetUnregisteredNotesIntoB2CSmall(GSTR1Data gstr1)
         {
             // unregistered notes that are intra-state or ≤2.5L -> B2C small (same row a direct B2C sale tags)
-            var smallNotes = gstr1.CreditDebitNotes.Where(n => string.IsNullOrWhiteSpace(n.GSTIN) && (n.IGSTAmount == 0 || n.NoteValue <= 250_000m)).ToList();
+            var smallNotes = gstr1.CreditDebitNotes.Where(n => string.IsNullOrWhiteSpace(n.GSTIN) && (n.IGSTAmount == 0 || n.NoteValue <= B2CLargeThreshold)).ToList();
             if (smallNotes.Count == 0) return;
             // Removes the notes from the note list before they are added into B2C small, so no
             // note is counted in both places.
