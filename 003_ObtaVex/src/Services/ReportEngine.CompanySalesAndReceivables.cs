@@ -151,7 +151,7 @@ namespace ObtaVex.Services
                 // 1,200 against 1,000 gives (200 / 1000) * 100 = 20.
                 var growth = previousAmount != 0
                     ? (difference / previousAmount) * 100
-                    : (decimal)0;
+                    : 0;
 
                 result.Entries.Add(new MonthlySalesComparisonEntry
                 {
@@ -168,7 +168,7 @@ namespace ObtaVex.Services
             result.PreviousYearTotal = result.Entries.Sum(e => e.PreviousYearAmount);
             result.GrowthPercentage = result.PreviousYearTotal != 0
                 ? ((result.CurrentYearTotal - result.PreviousYearTotal) / result.PreviousYearTotal) * 100
-                : (decimal)0;
+                : 0;
 
             return result;
         }

@@ -94,7 +94,7 @@ namespace ObtaVex.Services
                     ProductName = p.ItemName,
                     TotalSales = totalSales,
                     AvgStock = avgStock,
-                    TurnoverRatio = (decimal)ratio,
+                    TurnoverRatio = ratio,
                     DaysInStock = avgStock > 0 ? (int)((decimal)days / (ratio > 0 ? ratio : 1)) : 0,
                     Category = ratio > 5 ? "Fast" : (ratio > 1 ? "Moderate" : "Slow"),
                 };

@@ -141,7 +141,7 @@ public sealed partial class OutstandingFifoSettlementService
             }
             // Credit notes take their already-settled amount from Settled. Receipts and payments
             // sum their existing allocations, and a voucher without any counts as 0.
-            var existingAmount = (voucher.Source == OutstandingFifoSource.CreditNote ? voucher.Settled : (decimal?)existing?.Sum(a => a.AllocatedAmount)) ?? 0;
+            var existingAmount = (voucher.Source == OutstandingFifoSource.CreditNote ? voucher.Settled : existing?.Sum(a => a.AllocatedAmount)) ?? 0;
             var unallocated = UnallocatedVoucherAmount(voucher.Amount, [existingAmount]);
             // A negative remainder means existing allocations exceed the voucher amount, so the
             // voucher is reported and not used.

@@ -21,7 +21,7 @@ public static partial class StockMovementReportBuilder
         // ReturnDisposition 0 count.
         var rows = await yearCtx.CreditNoteItems.AsNoTracking()
             .Where(item => item.ProductId == productId
-                && ((int)item.ReturnDisposition) == 0)
+                && item.ReturnDisposition == 0)
             .Join(yearCtx.CreditNotes.AsNoTracking(),
                 item => item.CreditNoteId,
                 note => note.Id,

@@ -48,7 +48,7 @@ public static partial class StockMovementReportBuilder
         // date window alone bounds the rows.
         var dnOutRows = await yearCtx.DebitNoteItems.AsNoTracking()
             .Where(item => item.ProductId == productId
-                        && (int)item.SourceDisposition == 0
+                        && item.SourceDisposition == 0
                         && item.SourceChallanNo == null)
             .Join(yearCtx.DebitNotes.AsNoTracking(),
                   item => item.DebitNoteId,

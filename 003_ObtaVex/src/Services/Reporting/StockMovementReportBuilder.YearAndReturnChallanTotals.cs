@@ -65,7 +65,7 @@ namespace ObtaVex.Services.Reporting
             var rows = await yearCtx.PurchaseReturnChallanItems.AsNoTracking()
                 .Where(item =>
                     item.ProductId == productId &&
-                    (int)item.SourceDisposition == 0)
+                    item.SourceDisposition == 0)
                 .Join(
                     yearCtx.PurchaseReturnChallans.AsNoTracking()
                         .Where(ch => ch.FinancialYearId == scope.ActiveFyId),
