@@ -54,7 +54,7 @@ namespace ObtaVex.Services
                 .ToDictionaryAsync(p => p.Id);
 
             // This map covers every party, not only those on these invoices.
-            var partyIds = await LoadPartyMeta(masterCtx);
+            var partyMeta = await LoadPartyMeta(masterCtx);
 
             var rows = new List<ReportDisplayRow>();
 
@@ -66,7 +66,7 @@ namespace ObtaVex.Services
 
                 // Missing party, product or division entries are tolerated. The row shows
                 // placeholders such as "Party #12" or "Product #45" instead of failing.
-                partyIds.TryGetValue(inv.PartyId, out var party);
+                partyMeta.TryGetValue(inv.PartyId, out var party);
                 products.TryGetValue(item.ProductId, out var product);
                 productToDivision.TryGetValue(item.ProductId, out var divisionInfo);
 

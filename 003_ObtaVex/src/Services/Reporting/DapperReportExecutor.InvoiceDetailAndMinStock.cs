@@ -22,14 +22,14 @@ public sealed partial class DapperReportExecutor
             var (sql, dynamicParameters) = InvoiceDetailRegisterSqlBuilder.BuildSalesQuery(parameters);
             // This enumerator is disposed when the block ends, so the sales query is closed before
             // the return query opens.
-            await using var qq = StreamQueryAsync<InvoiceDetailSqlRow>(
+            await using var enumerator = StreamQueryAsync<InvoiceDetailSqlRow>(
                 sql,
                 dynamicParameters,
                 cancellationToken).GetAsyncEnumerator();
 
-            while (await qq.MoveNextAsync())
+            while (await enumerator.MoveNextAsync())
             {
-                var row = qq.Current;
+                var row = enumerator.Current;
                 yield return MapInvoiceDetailRow(row);
             }
         }
@@ -38,14 +38,14 @@ public sealed partial class DapperReportExecutor
         if (parameters.IncludeSalesReturn)
         {
             var (sql, dynamicParameters) = InvoiceDetailRegisterSqlBuilder.BuildSalesReturnQuery(parameters);
-            await using var qq = StreamQueryAsync<InvoiceDetailSqlRow>(
+            await using var enumerator = StreamQueryAsync<InvoiceDetailSqlRow>(
                 sql,
                 dynamicParameters,
                 cancellationToken).GetAsyncEnumerator();
 
-            while (await qq.MoveNextAsync())
+            while (await enumerator.MoveNextAsync())
             {
-                var row = qq.Current;
+                var row = enumerator.Current;
                 yield return MapInvoiceDetailRow(row);
             }
         }
@@ -60,14 +60,14 @@ public sealed partial class DapperReportExecutor
     {
         var (sql, dynamicParameters) = StockReportSqlBuilder.BuildMinStockAlertQuery(parameters);
 
-        await using var qq = StreamQueryAsync<StockReportSqlRow>(
+        await using var enumerator = StreamQueryAsync<StockReportSqlRow>(
             sql,
             dynamicParameters,
             cancellationToken).GetAsyncEnumerator();
 
-        while (await qq.MoveNextAsync())
+        while (await enumerator.MoveNextAsync())
         {
-            var row = qq.Current;
+            var row = enumerator.Current;
             yield return MapStockReportRow(row);
         }
     }

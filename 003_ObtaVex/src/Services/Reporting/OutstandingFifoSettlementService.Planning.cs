@@ -24,14 +24,14 @@ public sealed partial class OutstandingFifoSettlementService
         // With no parties there is nothing to query, so an empty plan is returned.
         if (partyIds.Length == 0) return EmptyPlan(fy, payable, groupId, accountId, asOf, parties);
 
-        var (sql, bills) = OutstandingSqlBuilder.BuildQuery(parameters, payable, true);
+        var (sql, billParameters) = OutstandingSqlBuilder.BuildQuery(parameters, payable, true);
         var (openingSql, openingParameters) = OutstandingSqlBuilder.BuildOpeningQuery(parameters, payable, true);
         var connection = year.Database.GetDbConnection();
         // Dapper runs on the context's connection and any open transaction, so it reads the same
         // state as the EF queries.
         var tx = year.Database.CurrentTransaction?.GetDbTransaction();
         var dbBills = (await connection.QueryAsync<OutstandingSqlRow>(
-            new CommandDefinition(sql, bills, tx, cancellationToken: token))).ToList();
+            new CommandDefinition(sql, billParameters, tx, cancellationToken: token))).ToList();
         var dbOpenings = (await connection.QueryAsync<OutstandingSqlRow>(new CommandDefinition(
             openingSql, openingParameters, tx, cancellationToken: token))).ToList();
         // Trimmed, upper-cased numbers are used to narrow the ambiguity queries. They match the
@@ -47,18 +47,18 @@ public sealed partial class OutstandingFifoSettlementService
             pendingNumbers.Contains(b.BillNumber.Trim().ToUpper()))
             .Select(b => new BillNumberRef(
                 b.LedgerOpeningBalance!.PartyId, b.BillNumber)).ToListAsync(token);
-        var sAmb = await year.SalesInvoices.AsNoTracking().Where(i =>
+        var salesInvoiceNumbers = await year.SalesInvoices.AsNoTracking().Where(i =>
             i.FinancialYearId == fy.FinancialYearId && partyIds.Contains(i.PartyId) &&
             pendingNumbers.Contains(i.InvoiceNo.Trim().ToUpper()))
             .Select(i => new BillNumberRef(i.PartyId, i.InvoiceNo)).ToListAsync(token);
-        var pAmb = await year.PurchaseInvoices.AsNoTracking().Where(i =>
+        var purchaseInvoiceNumbers = await year.PurchaseInvoices.AsNoTracking().Where(i =>
             i.FinancialYearId == fy.FinancialYearId && partyIds.Contains(i.PartyId) &&
             pendingNumbers.Contains(i.InvoiceNo.Trim().ToUpper()))
             .Select(i => new BillNumberRef(i.PartyId, i.InvoiceNo)).ToListAsync(token);
         // Flags a bill number that appears more than once for the same party across opening bills
         // and sales and purchase invoices. Matching ignores case and surrounding spaces, so "a1 "
         // and "A1" count as one number.
-        var ambiguousNumbers = openings.Concat(sAmb).Concat(pAmb)
+        var ambiguousNumbers = openings.Concat(salesInvoiceNumbers).Concat(purchaseInvoiceNumbers)
             .GroupBy(b => (b.PartyId, Number: b.Number.Trim().ToUpperInvariant()))
             .Where(g => g.Count() > 1)
             .Select(g => g.Key)
@@ -67,7 +67,7 @@ public sealed partial class OutstandingFifoSettlementService
         // extras. Rows with zero or negative outstanding are also dropped. OrderBy on a bool puts
         // false first, so rows with a negative DocumentId come before the rest, and within each
         // block the order is oldest date, then number, then id.
-        var bills2 = dbOpenings.Concat(dbBills)
+        var fifoBills = dbOpenings.Concat(dbBills)
             .GroupBy(b => (b.PartyId, Number: b.BillNo.Trim().ToUpperInvariant()))
             .ToDictionary(g => g.Key, g => g.ToList())
             .Where(g => !ambiguousNumbers.Contains(g.Key))
@@ -76,7 +76,7 @@ public sealed partial class OutstandingFifoSettlementService
             .OrderBy(b => b.DocumentId >= 0).ThenBy(b => b.BillDate).ThenBy(b => b.BillNo).ThenBy(b => b.DocumentId)
             .Select(b => new FifoBill(b.PartyId, b.BillNo, b.BillDate, b.DocumentId, Currency(b.OutstandingAmount)))
             .ToList();
-        var billsByParty = bills2.GroupBy(b => b.PartyId).ToDictionary(g => g.Key, g => g.ToList());
+        var billsByParty = fifoBills.GroupBy(b => b.PartyId).ToDictionary(g => g.Key, g => g.ToList());
         var ambiguousSkipMessages = ambiguousNumbers.Select(g =>
             $"Party #{g.Item1}: bill number '{g.Item2}' occurs more than once; no FIFO allocation will use it.").ToList();
 
