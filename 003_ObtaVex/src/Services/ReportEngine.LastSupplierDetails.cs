@@ -22,9 +22,9 @@ namespace ObtaVex.Services
     {
         /// <summary>
         /// Returns one entry per product that has at least one purchase invoice line, keyed by
-        /// ProductId; despite the name, the party is the supplier of the latest purchase.
+        /// ProductId; the party is the supplier of the latest purchase.
         /// </summary>
-        private async Task<Dictionary<int, (string PartyName, string PartyMobile)>> GetLastSalePartyDetailsAsync(
+        private async Task<Dictionary<int, (string PartyName, string PartyMobile)>> GetLastPurchasePartyDetailsAsync(
             YearDbContext yearCtx,
             MasterDbContext masterCtx,
             IReadOnlyList<int> productIds)
