@@ -29,8 +29,7 @@ public sealed partial class DapperReportExecutor
 
             while (await enumerator.MoveNextAsync())
             {
-                var row = enumerator.Current;
-                yield return MapInvoiceDetailRow(row);
+                yield return MapInvoiceDetailRow(enumerator.Current);
             }
         }
 
@@ -45,8 +44,7 @@ public sealed partial class DapperReportExecutor
 
             while (await enumerator.MoveNextAsync())
             {
-                var row = enumerator.Current;
-                yield return MapInvoiceDetailRow(row);
+                yield return MapInvoiceDetailRow(enumerator.Current);
             }
         }
     }
@@ -67,8 +65,7 @@ public sealed partial class DapperReportExecutor
 
         while (await enumerator.MoveNextAsync())
         {
-            var row = enumerator.Current;
-            yield return MapStockReportRow(row);
+            yield return MapStockReportRow(enumerator.Current);
         }
     }
 }

@@ -79,8 +79,7 @@ public static partial class StockMovementReportBuilder
 
         // The two lists are concatenated, not merged. A document found by both queries would
         // appear twice.
-        var results = challans.Concat(invoices).ToList();
-        return results;
+        return challans.Concat(invoices).ToList();
     }
 
     public static async Task<List<MovementEvent>> LoadSalesChallanOutwardAsync(
