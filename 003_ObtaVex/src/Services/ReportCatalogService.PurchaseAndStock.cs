@@ -100,7 +100,7 @@ public static partial class ReportCatalogService
         // Idle days fall back to 60 unless the runtime options both mark the value as chosen and
         // hold a positive number; e.g. DaysIdleChosen with DaysIdle 0 still gives 60, and DaysIdle
         // 90 without the flag also gives 60.
-        var days = (options.Runtime?.DaysIdleChosen ?? false) && options.Runtime!.DaysIdle > 0 ? options.Runtime.DaysIdle : 60;
+        var days = (options.Runtime?.DaysIdleChosen ?? false) && options.Runtime!.DaysIdle > 0 ? options.Runtime.DaysIdle : StockReportRules.DefaultIdleDays;
         var result = StockClosingReportHelper.ToNonMovingDisplayRows(await engine.GenerateNonMovingStock(days), options);
         // The display rows can include non-data rows, so the product count only takes rows of kind
         // Data rather than result.Count.

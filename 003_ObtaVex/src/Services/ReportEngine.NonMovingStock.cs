@@ -25,7 +25,7 @@ namespace ObtaVex.Services
 
             var today = DateTime.Today;
             // Zero or negative input falls back to 60 days.
-            var idleDays = days > 0 ? days : 60;
+            var idleDays = days > 0 ? days : StockReportRules.DefaultIdleDays;
 
             // Sale dates come from the year context only, so a sale recorded in another year's
             // data counts as no sale here.
