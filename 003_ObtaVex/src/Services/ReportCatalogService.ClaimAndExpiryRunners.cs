@@ -18,7 +18,7 @@ namespace ObtaVex.Services
     /// <summary>Executes report types and builds legacy screen result shells.</summary>
     public static partial class ReportCatalogService
     {
-        static async Task<ReportScreenResult> RunMPispReportAsync(IReportEngine engine, ReportRunOptions runOptions)
+        static async Task<ReportScreenResult> RunDailyItemSaleStockSummaryAsync(IReportEngine engine, ReportRunOptions runOptions)
         {
             List<DailyItemSaleStockRow> rows = await engine.GenerateDailyItemSaleStockSummary(runOptions);
             // A row counts toward reorder if it has a positive suggested quantity or its status is

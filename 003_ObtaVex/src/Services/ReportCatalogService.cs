@@ -140,7 +140,7 @@ public static partial class ReportCatalogService
             "PendingSchemeClaims" => await RunPendingSchemeClaimsAsync(engine, filter),
             "PartyWiseSales" => await PartyWiseSales(engine, filter),
             "ProductWiseSales" => await ProductWiseSales(engine, filter),
-            "DailyItemSaleStockSummary" => await RunMPispReportAsync(
+            "DailyItemSaleStockSummary" => await RunDailyItemSaleStockSummaryAsync(
                 engine,
                 LegacyOptions("DailyItemSaleStockSummary", filter, true)),
             "SalesmanWiseSales" => await SalesmanWiseSales(engine, filter),
