@@ -106,7 +106,7 @@ namespace ObtaVex.Services
                     0m,
                     0m,
                     ReportValuationBasis.SaleRate,
-                    (Product)null);
+                    null);
                 // When no free rate resolves, free units fall back to the PTR rate, which may
                 // itself be zero.
                 if (freeRate <= 0m)

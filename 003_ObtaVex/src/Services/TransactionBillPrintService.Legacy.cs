@@ -485,7 +485,7 @@ public sealed partial class TransactionBillPrintService
         {
             BorderBrush = GridLineBrush,
             BorderThickness = GridBorder,
-            Background = isHeader ? (Brush)HeaderBackgroundBrush : Brushes.White,
+            Background = isHeader ? HeaderBackgroundBrush : Brushes.White,
             Padding = new Thickness(2, 0.5, 2, 0.5),
         };
 
