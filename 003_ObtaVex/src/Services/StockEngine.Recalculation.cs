@@ -162,17 +162,17 @@ namespace ObtaVex.Services
             // StockTransfer: keys from BOTH the FromLocation AND ToLocation as
             // two key members per transfer.
             {
-                var pureFilterStockTransfers = yearContext.StockTransfers
+                var yearTransfers = yearContext.StockTransfers
                     .AsNoTracking()
                     .Where(i => i.FinancialYearId == activeFyId);
 
-                var fromLocationKeys = await pureFilterStockTransfers
+                var transferLocations = await yearTransfers
                     .Select(i => new { i.ProductId, i.FromLocation, i.ToLocation })
                     .ToListAsync();
                 // Each transfer gives two keys, one from FromLocation and one from ToLocation,
                 // both used as BatchNo. A transfer of product 7 from "A" to "B" adds (7, "A") and
                 // (7, "B").
-                keys.UnionWith(fromLocationKeys.SelectMany(i => new[]
+                keys.UnionWith(transferLocations.SelectMany(i => new[]
                 {
                     new ValueTuple<int, string?>(i.ProductId, i.FromLocation),
                     new ValueTuple<int, string?>(i.ProductId, i.ToLocation)

@@ -20,23 +20,23 @@ public sealed partial class TransactionBillPrintService
     /// </summary>
     private static TableRow CreateGeneralTradeLineRow(int serial, BillPrintLine line, BillPrintTypography typo, int[] columnLimits)
     {
-        var du = typo.GridDataFontSize;
+        var dataFontSize = typo.GridDataFontSize;
         return new TableRow
         {
             Cells =
             {
                 GridDataCell(serial.ToString(CultureInfo.InvariantCulture), TextAlignment.Right, false, false,
-                    du, maxChars: columnLimits[0]),
-                GridDataCell(line.Description, TextAlignment.Left, false, true, du, maxChars: columnLimits[1]),
-                GridDataCell(line.Pack ?? string.Empty, TextAlignment.Left, false, false, du, maxChars: columnLimits[2]),
-                GridDataCell(FormatQty(line.Qty), TextAlignment.Right, false, true, du, maxChars: columnLimits[3]),
-                GridDataCell(FormatRate(line.Rate), TextAlignment.Right, false, false, du, maxChars: columnLimits[4]),
-                GridDataCell(FormatMoney(line.Mrp), TextAlignment.Right, false, false, du, maxChars: columnLimits[5]),
-                GridDataCell(FormatPercent(line.Discount1Percent), TextAlignment.Right, false, false, du, maxChars: columnLimits[6]),
-                GridDataCell(FormatPercent(line.Discount2Percent), TextAlignment.Right, false, false, du, maxChars: columnLimits[7]),
-                GridDataCell(FormatMoney(line.TaxableAmount), TextAlignment.Right, false, false, du, maxChars: columnLimits[8]),
-                GridDataCell(FormatPercent(line.GstRate), TextAlignment.Right, false, false, du, maxChars: columnLimits[9]),
-                GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, false, true, du, maxChars: columnLimits[10]),
+                    dataFontSize, maxChars: columnLimits[0]),
+                GridDataCell(line.Description, TextAlignment.Left, false, true, dataFontSize, maxChars: columnLimits[1]),
+                GridDataCell(line.Pack ?? string.Empty, TextAlignment.Left, false, false, dataFontSize, maxChars: columnLimits[2]),
+                GridDataCell(FormatQty(line.Qty), TextAlignment.Right, false, true, dataFontSize, maxChars: columnLimits[3]),
+                GridDataCell(FormatRate(line.Rate), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[4]),
+                GridDataCell(FormatMoney(line.Mrp), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[5]),
+                GridDataCell(FormatPercent(line.Discount1Percent), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[6]),
+                GridDataCell(FormatPercent(line.Discount2Percent), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[7]),
+                GridDataCell(FormatMoney(line.TaxableAmount), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[8]),
+                GridDataCell(FormatPercent(line.GstRate), TextAlignment.Right, false, false, dataFontSize, maxChars: columnLimits[9]),
+                GridDataCell(FormatMoney(line.LineTotal), TextAlignment.Right, false, true, dataFontSize, maxChars: columnLimits[10]),
             },
         };
     }

@@ -143,15 +143,15 @@ public partial class TransactionEngine : ITransactionEngine
             .AsNoTracking()
             .FirstOrDefault(p => p.Id == partyId);
 
-        var superConfig = _firmContext.GetActiveFirmGstin() ?? string.Empty;
+        var firmGstin = _firmContext.GetActiveFirmGstin() ?? string.Empty;
 
-        if (party == null || string.IsNullOrWhiteSpace(superConfig))
+        if (party == null || string.IsNullOrWhiteSpace(firmGstin))
             return false;
 
         // A party without a GSTIN is compared by state, as GSTR-1 places it.
         if (string.IsNullOrWhiteSpace(party.GSTIN))
             return party.StateId is int partyState && _firmContext.GetActiveFirm()?.StateId is int firmState && partyState != firmState;
-        return _gstEngine.IsInterStateTransaction(party.GSTIN, superConfig);
+        return _gstEngine.IsInterStateTransaction(party.GSTIN, firmGstin);
     }
 
     private static decimal ComputeLineDiscount(decimal qty, decimal rate, decimal disc1, decimal disc2, decimal lumpSum, decimal disc4 = 0m)
