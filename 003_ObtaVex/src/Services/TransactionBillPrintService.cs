@@ -182,8 +182,7 @@ namespace ObtaVex.Services
             // Every stretch grid starts at a height of 34 and carries the shared tag. This is how
             // FitWholesaleHalfPageFooter finds it, and 34 is the minimum height that method will
             // ever set.
-            var grid = new Controls.Grid { Background = background, Height = 34, Tag = WholesaleStretchTag, SnapsToDevicePixels = true };
-            return grid;
+            return new Controls.Grid { Background = background, Height = 34, Tag = WholesaleStretchTag, SnapsToDevicePixels = true };
         }
 
         private static Controls.TextBlock WholesaleText(string text, double fontSize, FontWeight weight, TextAlignment alignment)
