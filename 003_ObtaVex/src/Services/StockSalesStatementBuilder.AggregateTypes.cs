@@ -54,12 +54,12 @@ public sealed partial class StockSalesStatementBuilder
 
     private readonly partial struct BatchKey : IEquatable<BatchKey>
     {
-        private readonly string akjh;
+        private readonly string batchNo;
 
         public string BatchNo
         {
-            get => akjh;
-            init => akjh = value;
+            get => batchNo;
+            init => batchNo = value;
         }
 
         public override string ToString()
@@ -94,7 +94,7 @@ public sealed partial class StockSalesStatementBuilder
             // same two fields with the default comparers, so batch number matching is
             // case-sensitive.
             return EqualityComparer<int>.Default.GetHashCode(ProductId) * -1521134295
-                + EqualityComparer<string>.Default.GetHashCode(akjh);
+                + EqualityComparer<string>.Default.GetHashCode(batchNo);
         }
 
         public override bool Equals(object obj) => obj is BatchKey other && Equals(other);
@@ -102,7 +102,7 @@ public sealed partial class StockSalesStatementBuilder
         public bool Equals(BatchKey other)
         {
             return EqualityComparer<int>.Default.Equals(ProductId, other.ProductId)
-                && EqualityComparer<string>.Default.Equals(akjh, other.akjh);
+                && EqualityComparer<string>.Default.Equals(batchNo, other.batchNo);
         }
 
         public void Deconstruct(out int ProductId, out string BatchNo)
