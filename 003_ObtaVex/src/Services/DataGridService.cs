@@ -749,8 +749,7 @@ namespace ObtaVex.Services
             if (IsNavigationProperty(property))
                 return name;
             
-            var displayName = Regex.Replace(name, @"([A-Z])", " $1", RegexOptions.Compiled).Trim();
-            return displayName;
+            return Regex.Replace(name, @"([A-Z])", " $1", RegexOptions.Compiled).Trim();
         }
 
         /// <summary>

@@ -46,9 +46,8 @@ namespace ObtaVex.Services
                 // primary units; with factor 10, Qty 2 becomes 20.
                 decimal primaryQty = ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor);
                 decimal primaryFree = ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor);
-                decimal saleFree = primaryFree;
-                apply.Add(() => _stockEngine.ReduceStockAsync(invoiceStockProdId, invoiceStockBatch, primaryQty, saleFree));
-                undo.Add(() => _stockEngine.RestoreStockFromSaleAsync(invoiceStockProdId, invoiceStockBatch, primaryQty, saleFree));
+                apply.Add(() => _stockEngine.ReduceStockAsync(invoiceStockProdId, invoiceStockBatch, primaryQty, primaryFree));
+                undo.Add(() => _stockEngine.RestoreStockFromSaleAsync(invoiceStockProdId, invoiceStockBatch, primaryQty, primaryFree));
                 // Scheme despatch free quantity is a second, free-only movement on the same batch,
                 // with its own undo entry.
                 if (item.SchemeDespatchFreeQty > 0)
@@ -153,10 +152,9 @@ namespace ObtaVex.Services
                 string saleRetBatch = item.BatchNo!;
                 decimal primaryQty = ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor);
                 decimal primaryFree = ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor);
-                decimal saleRetFree = primaryFree;
                 // The mirror of a sales invoice: apply restores stock and undo reduces it again.
-                apply.Add(() => _stockEngine.RestoreStockFromSaleAsync(saleRetProdId, saleRetBatch, primaryQty, saleRetFree));
-                undo.Add(() => _stockEngine.ReduceStockAsync(saleRetProdId, saleRetBatch, primaryQty, saleRetFree));
+                apply.Add(() => _stockEngine.RestoreStockFromSaleAsync(saleRetProdId, saleRetBatch, primaryQty, primaryFree));
+                undo.Add(() => _stockEngine.ReduceStockAsync(saleRetProdId, saleRetBatch, primaryQty, primaryFree));
 
                 if (item.SchemeDespatchFreeQty > 0)
                 {

@@ -1303,8 +1303,7 @@ public partial class PurchaseReturnEditControl : UserControl, ObtaVex.Services.I
             using var year = _databaseManager.GetActiveYearContext();
             // If the number matches no invoice, the id is null, and the note saves with no linked
             // invoice.
-            var piId = year.PurchaseInvoices.AsNoTracking().Where(pi => pi.InvoiceNo == srcInvNo).Select(pi => (int?)pi.Id).FirstOrDefault();
-            linkedPurchaseInvoiceId = piId;
+            linkedPurchaseInvoiceId = year.PurchaseInvoices.AsNoTracking().Where(pi => pi.InvoiceNo == srcInvNo).Select(pi => (int?)pi.Id).FirstOrDefault();
         }
 
         var dto = new ObtaVex.Models.DTOs.PurchaseReturnDto
