@@ -265,9 +265,9 @@ public sealed partial class TransactionBillPrintService
             },
             DocumentPrintFormat.GeneralTradeFullPage => new BillPrintTypography
             {
-                FirmNameSize = 19,
+                FirmNameSize = WholesaleFirmNameFont,
                 PartyNameSize = 11.2,
-                GridHeaderFontSize = 10.2,
+                GridHeaderFontSize = WholesaleGridHeaderFont,
                 GridDataFontSize = WholesaleGridFont,
                 DocTitleSize = 14.5,
                 FooterTitleSize = 9,
