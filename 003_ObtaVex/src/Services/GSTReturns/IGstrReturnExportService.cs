@@ -1,24 +1,26 @@
-using ObtaVex.Models.DTOs;
-
 namespace ObtaVex.Services.GSTReturns;
 
-public sealed class GstrExportResult
-{
-    /// <summary>
-    /// Points at the written file; a sidecar manifest is also written next to it.
-    /// </summary>
-    public required string FilePath { get; init; }
-    public required GstReturnKind ReturnKind { get; init; }
-    public required string Format { get; init; }
-    public string? Summary { get; init; }
-}
+using ObtaVex.Models.DTOs;
 
-public sealed class GstPortalFilingResult
+public interface IGstrReturnExportService
 {
     /// <summary>
-    /// Defaults to false, so a result created without setting Success reads as a failure.
+    /// Firm GSTIN and name are optional and written into the file header when given.
     /// </summary>
-    public bool Success { get; init; }
-    public string Message { get; init; } = string.Empty;
-    public string? ReferenceId { get; init; }
+    Task<GstrExportResult> ExportGstr1ExcelAsync(GSTR1Data data, string filePath, string? firmGstin = null, string? firmName = null);
+
+    Task<GstrExportResult> ExportGstr1JsonAsync(GSTR1Data data, string filePath, string? firmGstin = null);
+
+    Task<GstrExportResult> ExportGstr3BExcelAsync(GSTR3BData data, string filePath, string? firmGstin = null, string? firmName = null);
+
+    Task<GstrExportResult> ExportGstr3BJsonAsync(GSTR3BData data, string filePath, string? firmGstin = null);
+
+    Task<GstrExportResult> ExportGstr2ExcelAsync(GSTR2Data data, string filePath, string? firmGstin = null);
+
+    /// <summary>
+    /// Annual exports take only the period end and work out the year from it.
+    /// </summary>
+    Task<GstrExportResult> ExportGstr9ExcelAsync(DateTime periodEnd, string filePath, string? firmGstin = null);
+
+    Task<GstrExportResult> ExportGstr4AnnualExcelAsync(DateTime periodEnd, string filePath, string? firmGstin = null);
 }
