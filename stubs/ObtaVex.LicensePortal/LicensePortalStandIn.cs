@@ -4,6 +4,9 @@
 // token and no expiry. It speaks HTTPS, because the client accepts only an HTTPS portal: a small
 // HTTP/1.1 server over TLS on a free localhost port, with a self-signed certificate made when it
 // starts and trusted in the current user's root store only while it runs (removed on Dispose).
+// Its subject is its own name, not CN=localhost: a machine's certificates folder may already hold
+// another CN=localhost certificate (Debian's snakeoil one), which would be taken as its issuer.
+// The host name localhost is in its alternative names.
 // Each request is kept (path and JSON body) so a caller can look at what arrived.
 using System.Net;
 using System.Net.Security;
@@ -28,7 +31,7 @@ public sealed class LicensePortalStandIn : IDisposable
     public LicensePortalStandIn()
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=ObtaVex licence portal stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
         names.AddIpAddress(IPAddress.Loopback);
