@@ -125,16 +125,18 @@ public static class PartyCreditControlService
             var asOf = DateTime.Today;
             var invoices = await context.SalesInvoices.AsNoTracking()
                 .Where(si => si.PartyId == partyId)
-                .Select(si => new { si.NetTotal, si.InvoiceDate, si.DueDate })
+                .Select(si => new { si.Id, si.NetTotal, si.InvoiceDate, si.DueDate })
                 .ToListAsync();
-            // An invoice counts as overdue when its due date is before today and its net total is
-            // positive; payments against it are not looked at.
+            var pendingIds = (await new OutstandingBillService(databaseManager).GetReceivableBillsAsync(partyId, stockOnlyScope: StockOnlyBillScope.Include))
+                .Select(b => b.SourceDocumentId).ToHashSet();
+            // An invoice counts as overdue when its due date is before today, its net total is
+            // positive and receipts and credit notes have not settled it.
             return invoices.Any(inv =>
             {
                 // Without a stored due date, the invoice date plus the party's credit days is
                 // used, e.g. invoiced on the 1st with 30 days falls due on the 31st.
                 var due = inv.DueDate ?? inv.InvoiceDate.AddDays(creditDays);
-                return due < asOf && inv.NetTotal > 0m;
+                return due < asOf && inv.NetTotal > 0m && pendingIds.Contains(inv.Id);
             });
         }
         catch
