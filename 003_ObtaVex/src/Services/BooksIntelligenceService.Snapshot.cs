@@ -77,9 +77,9 @@ public sealed partial class BooksIntelligenceService
         // loudly instead.
         if (debtorGroups.Count == 0 || creditorGroups.Count == 0 || bankGroups.Count == 0 || cashGroups.Count == 0 || operatingExpenseTree.Count == 0)
             throw new InvalidOperationException("Debtor, creditor, cash, bank or Indirect Expenses account head is missing. Check Account Heads before relying on book analysis.");
-        // Expense groups are chosen by nature and statement type, not by the "4000" tree, so any
-        // P&L expense group counts here.
-        var expenseGroups = groups.Where(g => g.FinancialStatement == FinancialStatementType.ProfitAndLoss && g.Nature == AccountNature.Expense).Select(g => g.Id).ToHashSet();
+        // Expense groups are the P&L expense groups of the "4000" tree, so expense heads outside
+        // Indirect Expenses stay out of the operating figures.
+        var expenseGroups = groups.Where(g => operatingExpenseTree.Contains(g.Id) && g.FinancialStatement == FinancialStatementType.ProfitAndLoss && g.Nature == AccountNature.Expense).Select(g => g.Id).ToHashSet();
         // The direct-expense tree may be empty. It is optional, and its section is skipped when it
         // has no accounts.
         var directExpenseGroups = TreeIds("1300");

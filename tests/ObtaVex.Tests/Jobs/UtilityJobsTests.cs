@@ -5,6 +5,7 @@ using ClosedXML.Excel;
 using Npgsql;
 using ObtaVex.Data;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
@@ -169,6 +170,26 @@ public sealed class UtilityJobsTests
 
         Assert.Equal(Invoices(before) + 1, Invoices(await dashboard.LoadAsync(DashboardArea.Sales, force: true)));
         Assert.Equal(sparkBefore + invoice.NetTotal, (await dashboard.LoadOverviewSparklinesAsync()).Sales.Points[^1].Value);
+    }
+
+    // Jobs: Dashboard (the books analysis's operating expenses are the Indirect Expenses head's: a journal to
+    // the Debit Note A/c, a P&L expense head of its own, leaves them as they were).
+    [Fact]
+    public async Task BooksAnalysis_OperatingExpensesKeepToIndirectExpenses()
+    {
+        await JobServices.SignInAsync(_services);
+        var books = _services.GetRequiredService<BooksIntelligenceService>();
+        async Task<string> OperatingAsync() => (await books.BuildAsync()).Sections.Single(s => s.Title.StartsWith("Operating expenses")).Summary;
+        var before = await OperatingAsync();
+
+        var ledgers = _services.GetRequiredService<ISystemLedgerAccountService>();
+        await _services.GetRequiredService<ITransactionEngine>().SaveJournal(new JournalDto
+        {
+            VoucherDate = DateTime.Today, Narration = "Debit note U9",
+            Items = [new JournalItemDto { PartyId = ledgers.GetPartyId(SystemLedgerRole.DebitNoteAccount), DebitAmount = 700 },
+                     new JournalItemDto { PartyId = ledgers.GetPartyId(SystemLedgerRole.CashAccount), CreditAmount = 700 }],
+        });
+        Assert.Equal(before, await OperatingAsync());
     }
 
     // Jobs: BulkTools (a party in use is not bulk-deleted; merging it moves its invoice to the other party
