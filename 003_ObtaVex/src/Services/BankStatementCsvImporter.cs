@@ -87,9 +87,9 @@ public static class BankStatementCsvImporter
 
     private static bool TryParseDate(string value, out DateTime date)
     {
-        // Current culture is tried first, so on a day-first locale 03/04/2024 reads as 3 April
-        // before any invariant or exact format is tried.
-        if (DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out date)) return true;
+        // The Indian culture is tried first, so 03/04/2024 reads as 3 April whatever the machine's
+        // locale, before any invariant or exact format is tried.
+        if (DateTime.TryParse(value, CultureInfo.GetCultureInfo("en-IN"), DateTimeStyles.None, out date)) return true;
         if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) return true;
         string[] formats = ["dd/MM/yyyy", "dd-MM-yyyy", "yyyy-MM-dd", "d/M/yyyy"];
         return DateTime.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using System.Globalization;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
@@ -159,9 +160,9 @@ public sealed class AccountsBankingJobsTests
 
     // Jobs: AdvanceChequeReceived (cheques saved Open, one post-dated), BankDepositSlip (a cheque not
     // yet due is refused; delete: receipt removed, cheque Open again; deposit: receipt posted, cheque
-    // Deposited), BankReconciliation (a statement with Dr and Cr columns imported; bank posting reconciled,
-    // cheque cleared, session saved), ChequeRegister (bounce: the receipt is reversed; deleting the slip
-    // afterwards leaves the cheque Bounced).
+    // Deposited), BankReconciliation (a statement with Dr and Cr columns imported, and a day-first one read
+    // day first on a month-first machine; bank posting reconciled, cheque cleared, session saved),
+    // ChequeRegister (bounce: the receipt is reversed; deleting the slip afterwards leaves the cheque Bounced).
     [Fact]
     public async Task ReceivedCheques_DepositReconcileAndBounce()
     {
@@ -194,6 +195,12 @@ public sealed class AccountsBankingJobsTests
         var statement = Path.Combine(Path.GetTempPath(), $"obtavex-statement-{Guid.NewGuid():N}.csv");
         await File.WriteAllTextAsync(statement, $"Date,Description,Dr,Cr,Balance\n{today:yyyy-MM-dd},CHQ AB1-001,,500,500\n");
         Assert.Equal(500m, Assert.Single(BankStatementCsvImporter.ParseCsv(statement)).CreditAmount);
+        // An Indian bank's day-first statement read on a month-first machine.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        await File.WriteAllTextAsync(statement, "Date,Description,Dr,Cr\n03/04/2024,NEFT,,10\n13/04/2024,NEFT,,20\n");
+        Assert.Equal([new DateTime(2024, 4, 3), new DateTime(2024, 4, 13)], BankStatementCsvImporter.ParseCsv(statement).Select(l => l.StatementDate));
+        CultureInfo.CurrentCulture = culture;
         File.Delete(statement);
         await _cheques.MarkLedgerPostingsReconciledAsync([bankPosting.Id], today);
         await _cheques.MarkChequesClearedAsync([cheque.Id], today);
