@@ -90,8 +90,8 @@ public sealed partial class BooksIntelligenceService
             opening.Where(o => ids.Contains(o.PartyId)).Sum(o => o.IsDebit ? o.OpeningAmount : -o.OpeningAmount)
             + postings.Where(p => p.PartyId.HasValue && ids.Contains(p.PartyId.Value)).Sum(p => p.DebitAmount - p.CreditAmount);
 
-        var creditorIds = accounts.Where(p => !p.System && debtorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
-        var debtorIds = accounts.Where(p => !p.System && creditorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
+        var creditorIds = accounts.Where(p => !p.System && creditorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
+        var debtorIds = accounts.Where(p => !p.System && debtorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
         var moneyAccounts = accounts.Where(p => bankGroups.Contains(p.GroupId)).Select(p => p.Id)
             .Concat(accounts.Where(p => cashGroups.Contains(p.GroupId)).Select(p => p.Id)).ToHashSet();
         var expenseIds = accounts.Where(p => expenseGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
