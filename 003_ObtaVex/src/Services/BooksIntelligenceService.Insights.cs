@@ -74,7 +74,7 @@ public sealed partial class BooksIntelligenceService
         // Stock initialization postings are left out of every balance, expense and cash figure
         // derived from this list.
         var postings = await year.DayBookLines.Where(line => line.UserId == userId && ledgerIds.Contains(line.DayBookLedgerId) && line.IsActive && !line.DayBookLedger.IsCancelled)
-            .Where(line => line.PostingDate < end && !line.VoucherType.Equals("StockInitialization", StringComparison.OrdinalIgnoreCase))
+            .Where(line => line.PostingDate < end && line.VoucherType.ToLower() != "stockinitialization")
             .Select(line => new { PartyId = (int?)line.AccountId, line.PostingDate, line.VoucherType, line.VoucherId, line.DebitAmount, line.CreditAmount })
             .ToListAsync(ct);
         // Drops Receipt and Payment postings whose voucher id matches a non-cancelled voucher of
