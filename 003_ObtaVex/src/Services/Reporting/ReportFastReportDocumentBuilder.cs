@@ -91,13 +91,13 @@ public sealed class ReportFastReportDocumentBuilder
         // Header cells sit below the firm header, so the band height is the sum of both parts.
         float tableHeaderHeight = Units.Millimeters * (headerFontSize <= 9.5f ? 9.5f : 8.5f);
 
-        // Paper size stays fixed at portrait A4 dimensions; the Landscape flag alone rotates the
-        // page.
+        // Paper size is set at portrait A4 dimensions before the Landscape flag: FastReport swaps
+        // width and height when the flag is set, so a size set after it would undo the swap.
         ReportPage page = new ReportPage
         {
-            Landscape = landscape,
             PaperWidth = 210f,
             PaperHeight = 297f,
+            Landscape = landscape,
             LeftMargin = marginMm,
             RightMargin = marginMm,
             TopMargin = marginMm,
