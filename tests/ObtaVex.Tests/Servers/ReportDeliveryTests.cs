@@ -9,6 +9,7 @@ using ObtaVex.Services.Reporting;
 using ObtaVex.SmtpServer.StandIn;
 using ObtaVex.TelegramApi.StandIn;
 using ObtaVex.Tests.Data;
+using ObtaVex.Tests.Jobs;
 using ObtaVex.WhatsAppApi.StandIn;
 using Xunit;
 
@@ -127,6 +128,39 @@ public sealed class ReportDeliveryTests
         }
     }
 
+    // Jobs: auto-email (ScheduledReportEmailRunner, as ServiceHost's email-now runs it): a dry run sends
+    // nothing, and once dry run is off the real run for the same period still sends the report.
+    [Fact]
+    public async Task ScheduledEmail_DryRunThenRealRun_SendsTheReport()
+    {
+        await ReportFamiliesJobsTests.SaveDocumentsAsync(_services, "RDJ");
+        using var smtp = new SmtpServerStandIn("reports", "smtp-pass");
+        var smtpSettings = _services.GetRequiredService<IReportSmtpSettingsService>();
+        var smtpBefore = smtpSettings.GetSettings();
+        try
+        {
+            smtpSettings.SaveSettings(new ReportSmtpSettings
+            {
+                Host = smtp.Host, Port = smtp.Port, Username = "reports", Password = "smtp-pass",
+                FromAddress = "reports@firm.test", TimeoutSeconds = 30
+            });
+            var orchestrator = ActivatorUtilities.CreateInstance<ReportDeliveryOrchestrator>(_services, new RecordingPrintService());
+            var runner = new ScheduledReportEmailRunner(new WithOrchestrator(_services, orchestrator));
+            var job = new AutoEmailJobSettings { Enabled = true, ReportKey = "SalesRegister", UseDivisionCycle = false, FallbackRecipients = ["owner@firm.test"] };
+            var completed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            Assert.Equal("Dry run completed.", (await runner.RunJobAsync(job, new AutoEmailSettings { DryRun = true }, completed)).Message);
+            var real = await runner.RunJobAsync(job, new AutoEmailSettings { DryRun = false }, completed);
+
+            Assert.True(real.Success, real.Message);
+            Assert.Equal(["owner@firm.test"], Assert.Single(smtp.Messages).To);
+        }
+        finally
+        {
+            smtpSettings.SaveSettings(smtpBefore);
+        }
+    }
+
     /// <summary>Changes a JSON settings file; the returned action puts back what was there.</summary>
     private static Action PatchJson(string path, Action<JsonObject> change)
     {
@@ -142,6 +176,13 @@ public sealed class ReportDeliveryTests
             else
                 File.WriteAllText(path, previous);
         };
+    }
+
+    /// <summary>App's services with the orchestrator that writes through the recording print service.</summary>
+    private sealed class WithOrchestrator(IServiceProvider services, IReportDeliveryOrchestrator orchestrator) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) =>
+            serviceType == typeof(IReportDeliveryOrchestrator) ? orchestrator : services.GetService(serviceType);
     }
 
     /// <summary>Writes the title and rows to the file the orchestrator asks for and keeps what it wrote.</summary>

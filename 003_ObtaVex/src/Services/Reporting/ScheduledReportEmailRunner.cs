@@ -151,7 +151,8 @@ namespace ObtaVex.Services.Reporting
             var options = ReportOptionsCatalog.LoadForReport(job.ReportKey);
             ApplyJobOverrides(options, job, companyIds, periodFrom, periodTo);
 
-            var idempotencyKey = BuildIdempotencyKey(job.ReportKey, options);
+            // A dry run's key ends in "|dry", so it does not mark the real send as done.
+            var idempotencyKey = BuildIdempotencyKey(job.ReportKey, options) + (dryRun ? "|dry" : "");
             if (completedKeys.Contains(idempotencyKey))
             {
                 _log($"Auto-email skip (already sent): {idempotencyKey}");

@@ -154,8 +154,9 @@ public sealed class ScheduledReportWhatsAppRunner
         ApplyJobOverrides(options, job, companyIds, periodFrom, periodTo);
 
         // The "wa|" prefix keeps WhatsApp completion keys apart from other keys held in the same
-        // set, so one channel's send does not mark the other as done.
-        var idempotencyKey = $"wa|{BuildIdempotencyKey(job.ReportKey, options)}";
+        // set, so one channel's send does not mark the other as done. A dry run's key ends in
+        // "|dry", so it does not mark the real send as done.
+        var idempotencyKey = $"wa|{BuildIdempotencyKey(job.ReportKey, options)}{(dryRun ? "|dry" : "")}";
         if (completedKeys.Contains(idempotencyKey))
         {
             _log("Auto-WhatsApp skip (already sent): " + idempotencyKey);
@@ -185,8 +186,8 @@ public sealed class ScheduledReportWhatsAppRunner
         {
             var plan = _services.GetRequiredService<IReportRecipientSplitter>().BuildPlan(job.ReportKey, options, rows);
             var withMobile = plan.Slices.Count(s => s.HasWhatsApp);
-            // A dry run also records the key, so a later real run for the same period and
-            // divisions is skipped as already sent.
+            // A dry run records its own key, so it is not repeated for the same period and
+            // divisions, while a later real run still sends.
             completedKeys.Add(idempotencyKey);
             _log($"DRY RUN WhatsApp {definition.Title}: {rows.Count} rows, {withMobile} slice(s) with mobile.");
             return new ScheduledReportEmailRunResult
