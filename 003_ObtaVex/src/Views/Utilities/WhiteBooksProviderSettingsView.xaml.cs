@@ -19,7 +19,6 @@ public partial class WhiteBooksProviderSettingsView : UserControl
     private WhiteBooksCredentialBundle _credentials = new();
     private bool _loading = false;
     private string _currentEnvironment = "Sandbox";
-    private readonly HashSet<PasswordBox> _replacePasswordOnNextInput = new();
 
     public WhiteBooksProviderSettingsView()
     {
@@ -34,11 +33,10 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         {
             Reload();
         };
-        // Registered with handledEventsToo so that focus, key and text events are seen even after
+        // Registered with handledEventsToo so that focus and text events are seen even after
         // child controls have marked them handled.
         AddHandler(Keyboard.GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler(WhiteBooksProviderSettingsView_GotKeyboardFocus), true);
         AddHandler(TextCompositionManager.PreviewTextInputEvent, new TextCompositionEventHandler(WhiteBooksProviderSettingsView_PreviewTextInput), true);
-        AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(WhiteBooksProviderSettingsView_PreviewKeyDown), true);
         // Caps Lock is forced off while focus is inside the view and turned back on when focus
         // leaves or the view unloads.
         IsKeyboardFocusWithinChanged += WhiteBooksProviderSettingsView_IsKeyboardFocusWithinChanged;
@@ -390,29 +388,6 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         CapsLockService.EnsureOn();
     }
 
-    private void WhiteBooksProviderSettingsView_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        // Mark Ctrl+A so that the next typed character replaces the whole password.
-        if (Keyboard.FocusedElement is not PasswordBox passwordBox)
-        {
-            return;
-        }
-
-        // Ctrl+A arms whole-password replacement for the focused box; the press itself is not
-        // handled, so the box still runs its own select-all.
-        if (e.Key == Key.A && Keyboard.Modifiers == ModifierKeys.Control)
-        {
-            _replacePasswordOnNextInput.Add(passwordBox);
-        }
-        else if (e.Key is Key.Back or Key.Delete or Key.Left or Key.Right or Key.Home or Key.End
-            || (Keyboard.Modifiers & ~ModifierKeys.Shift) != ModifierKeys.None)
-        {
-            // Any edit or caret key, or any other chord, disarms the replacement so that the next
-            // character is appended to the password.
-            _replacePasswordOnNextInput.Remove(passwordBox);
-        }
-    }
-
     private void WhiteBooksProviderSettingsView_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         // Typed text is rewritten only for plain letter input; input already handled,
@@ -421,10 +396,6 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         if (e.Handled || string.IsNullOrEmpty(e.Text) || (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Windows)) != ModifierKeys.None
             || !e.Text.Any(char.IsLetter))
         {
-            if (Keyboard.FocusedElement is PasswordBox typedPasswordBox)
-            {
-                _replacePasswordOnNextInput.Remove(typedPasswordBox);
-            }
             return;
         }
 
@@ -448,19 +419,14 @@ public partial class WhiteBooksProviderSettingsView : UserControl
         else if (Keyboard.FocusedElement is PasswordBox passwordBox)
         {
             string replacement = NormalizeAsCapsLockOff(e.Text, shiftPressed);
-            // Remove returns true only when Ctrl+A was the last marking key for this box, so the
-            // marker is spent on one character and that character replaces the whole password.
-            string value = _replacePasswordOnNextInput.Remove(passwordBox)
-                ? replacement
-                : passwordBox.Password + replacement;
-            // Assigning Password sidesteps MaxLength, so the length cap is applied here by hand; a
-            // MaxLength of zero means no cap.
-            if (passwordBox.MaxLength > 0 && value.Length > passwordBox.MaxLength)
+            // The box inserts the text itself, at the caret, over any selection and within
+            // MaxLength. Text in the wrong case is handed back to it recased, and so comes back
+            // here already in case and is left alone.
+            if (replacement != e.Text)
             {
-                value = value[..passwordBox.MaxLength];
+                e.Handled = true;
+                TextCompositionManager.StartComposition(new TextComposition(InputManager.Current, passwordBox, replacement));
             }
-            passwordBox.Password = value;
-            e.Handled = true;
         }
     }
 
