@@ -126,11 +126,15 @@ namespace ObtaVex.Windows
                 var documentNumberService = new DocumentNumberService(_databaseManager);
                 using var ctx = _databaseManager.GetActiveYearContext();
                 
+                // A blank batch text maps to the name BATCH-yyyyMMdd, and the lookup uses that same
+                // name, so later blank-batch saves on the same day reuse the dated batch. The entry
+                // keeps the batch name, so deleting it takes the quantity back from that batch.
+                var batchName = string.IsNullOrWhiteSpace(batchNo) ? $"BATCH-{DateTime.Now:yyyyMMdd}" : batchNo;
                 var entry = new StockEntry
                 {
                     ProductId = productId,
                     Qty = qty,
-                    BatchNo = string.IsNullOrWhiteSpace(batchNo) ? null : batchNo,
+                    BatchNo = batchName,
                     EntryDate = date,
                     FinancialYearId = fy.Id,
                     EntryNo = documentNumberService.GetNextNumber(DocumentType.StockEntry),
@@ -138,9 +142,6 @@ namespace ObtaVex.Windows
                 };
                 ctx.StockEntries.Add(entry);
                 
-                // A blank batch text maps to the name BATCH-yyyyMMdd, and the lookup uses that same
-                // name, so later blank-batch saves on the same day reuse the dated batch.
-                var batchName = string.IsNullOrWhiteSpace(batchNo) ? $"BATCH-{DateTime.Now:yyyyMMdd}" : batchNo;
                 var batch = ctx.StockBatches.FirstOrDefault(sb => sb.ProductId == productId && sb.BatchNo == batchName && sb.StockType == "Primary");
                 if (batch == null)
                 {
@@ -191,8 +192,14 @@ namespace ObtaVex.Windows
                     var entry = ctx.StockEntries.FirstOrDefault(en => en.EntryNo == selected.EntryNo || en.Id.ToString() == selected.EntryNo.Replace("E", ""));
                     if (entry != null)
                     {
-                        // Only the entry row is removed; the batch quantities added when it was
-                        // saved are left as they are.
+                        // The received and closing quantities added to the batch when the entry was
+                        // saved are taken back in the same SaveChanges call that removes the entry.
+                        var batch = ctx.StockBatches.FirstOrDefault(sb => sb.ProductId == entry.ProductId && sb.BatchNo == entry.BatchNo && sb.StockType == "Primary");
+                        if (batch != null)
+                        {
+                            batch.ReceivedQty -= entry.Qty;
+                            batch.ClosingQty -= entry.Qty;
+                        }
                         ctx.StockEntries.Remove(entry);
                         ctx.SaveChanges();
                     }
