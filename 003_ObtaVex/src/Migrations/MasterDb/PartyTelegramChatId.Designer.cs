@@ -8,6 +8,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace ObtaVex.Migrations.MasterDb
 {
+    [DbContext(typeof(MasterDbContext))]
+    [Migration("20251101000000_PartyTelegramChatId")]
     public partial class PartyTelegramChatId : Migration
     {
     }
