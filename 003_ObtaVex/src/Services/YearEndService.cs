@@ -37,6 +37,9 @@ public class YearEndService : IYearEndService
     public async Task<YearEndResult> PerformYearEnd(int closingYearStart, int closingYearEnd)
     {
         var result = new YearEndResult();
+        // Id of the next year's master row while this run has registered it but not yet closed
+        // the old year; a failure in between removes the row, so the close can be run again.
+        var registeredYearId = 0;
 
         try
         {
@@ -66,6 +69,7 @@ public class YearEndService : IYearEndService
             // CarryForwardStock and CarryForwardOpenBills look it up by start and end year, so
             // this save must come first.
             await masterContext.SaveChangesAsync();
+            registeredYearId = newFY.Id;
 
             await _databaseManager.CreateYearDatabase(newYearStart, newYearEnd);
 
@@ -90,6 +94,7 @@ public class YearEndService : IYearEndService
                 oldFY.IsActive = false;
                 await masterContext.SaveChangesAsync();
             }
+            registeredYearId = 0;
 
             // ── Collect result ──
             using var newYearContext = _databaseManager.GetYearContext(newYearStart, newYearEnd);
@@ -104,6 +109,11 @@ public class YearEndService : IYearEndService
         {
             result.Success = false;
             result.ErrorMessage = ex.Message;
+            if (registeredYearId > 0)
+            {
+                using var cleanupContext = _databaseManager.GetMasterContext();
+                await cleanupContext.FinancialYears.Where(fy => fy.Id == registeredYearId).ExecuteDeleteAsync();
+            }
         }
 
         return result;
