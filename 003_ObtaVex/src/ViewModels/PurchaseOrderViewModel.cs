@@ -161,6 +161,7 @@ public partial class PurchaseOrderViewModel : TransactionViewModelBase<PurchaseO
             OrderNo = OrderNo,
             OrderDate = OrderDate,
             PartyId = PartyId.GetValueOrDefault(),
+            FinancialYearId = _databaseManager.ActiveFinancialYearId,
             DocumentSeriesId = SelectedSeriesId,
             SubTotal = SubTotal,
             Discount = TotalDiscount,

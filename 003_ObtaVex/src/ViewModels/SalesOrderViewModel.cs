@@ -164,7 +164,7 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
             .ToList();
 
         // The order goes into the active year's database, so it is stored in whichever year is
-        // current when saving.
+        // current when saving, and carries that year's id, which the year's queries filter on.
         var yearContext = _databaseManager.GetActiveYearContext();
 
         var order = new SalesOrder
@@ -172,6 +172,7 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
             OrderNo = OrderNo,
             OrderDate = OrderDate,
             PartyId = PartyId.GetValueOrDefault(),
+            FinancialYearId = _databaseManager.ActiveFinancialYearId,
             DocumentSeriesId = SelectedSeriesId,
             SalesmanId = SalesmanId,
             Transport = Transport,

@@ -7,6 +7,7 @@ using ObtaVex.Models.Enums;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Tests.Data;
+using ObtaVex.ViewModels;
 using Xunit;
 
 namespace ObtaVex.Tests.Jobs;
@@ -173,6 +174,37 @@ public sealed class EntryJobsTests
             Assert.False(await year.SalesQuotations.AnyAsync(q => q.Id == quotation.Id));
             Assert.False(await year.SalesChallans.AnyAsync(c => c.Id == challan.Id));
         }
+    }
+
+    // Jobs: SalesOrder and PurchaseOrder (save and edit, through their view models) — a saved order is
+    // in the active year's lists, and an open order loaded from them and saved again is updated in
+    // place, not saved a second time under a new number.
+    [Fact]
+    public async Task OrderViewModels_SaveThenEdit_OneOrderInTheActiveYear()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, supplier, product) = await CreateMastersAsync("E6");
+        var yearDb = _services.GetRequiredService<IDatabaseManager>();
+        var item = new Product { Id = product, ItemName = "Item E6", SaleRate1 = 80, PurchaseRate = 50 };
+
+        var sales = ActivatorUtilities.CreateInstance<SalesOrderViewModel>(_services);
+        sales.SetParty(new Party { Id = customer });
+        sales.SetProductForLineItem(sales.LineItems[0], item);
+        sales.LineItems[0].Qty = 6;
+        await sales.SaveCommand.ExecuteAsync(null);
+        var purchase = ActivatorUtilities.CreateInstance<PurchaseOrderViewModel>(_services);
+        purchase.SetParty(new Party { Id = supplier });
+        purchase.SetProductForLineItem(purchase.LineItems[0], item);
+        purchase.LineItems[0].Qty = 6;
+        await purchase.SaveCommand.ExecuteAsync(null);
+        Assert.Null(sales.ErrorMessage ?? purchase.ErrorMessage);
+
+        await using (var year = yearDb.GetActiveYearContext())
+        {
+            sales.LoadOrder(await year.SalesOrders.Include(o => o.Items).SingleAsync(o => o.PartyId == customer));
+            purchase.LoadOrder(await year.PurchaseOrders.Include(o => o.Items).SingleAsync(o => o.PartyId == supplier));
+        }
+        Assert.Equal((6m, 6m), (sales.TotalQty, purchase.TotalQty));
     }
 
     // Jobs: SalesInvoice, ReceiptVoucher, JournalVoucher — a harmless mistake is refused and nothing is saved.
