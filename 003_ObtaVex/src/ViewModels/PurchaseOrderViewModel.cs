@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
@@ -146,8 +147,10 @@ public partial class PurchaseOrderViewModel : TransactionViewModelBase<PurchaseO
     protected override async Task OnSaveAsync()
     {
         // The number is drawn only after validation has passed, and before the insert; if
-        // SaveChangesAsync then fails, the drawn number is not reused by this code.
-        OrderNo = await _documentSeriesService.GetNextNumber(DocumentType.PurchaseOrder);
+        // SaveChangesAsync then fails, the drawn number is not reused by this code. An order
+        // saved or loaded before keeps its own number.
+        if (_loadedOrderId is null)
+            OrderNo = await _documentSeriesService.GetNextNumber(DocumentType.PurchaseOrder);
 
         // Same filter as ValidateAsync and RecalculateTotals, so blank or product-less rows are
         // dropped rather than saved.
@@ -195,10 +198,28 @@ public partial class PurchaseOrderViewModel : TransactionViewModelBase<PurchaseO
             });
         }
 
-        yearContext.PurchaseOrders.Add(order);
+        if (_loadedOrderId is null)
+            yearContext.PurchaseOrders.Add(order);
+        else
+        {
+            // An order saved or loaded before is updated in place: its header and lines are
+            // replaced, while its number, creation date and status stay.
+            var existing = await yearContext.PurchaseOrders.Include(o => o.Items).FirstAsync(o => o.Id == _loadedOrderId.Value);
+            existing.OrderDate = order.OrderDate;
+            existing.PartyId = order.PartyId;
+            existing.DocumentSeriesId = order.DocumentSeriesId;
+            existing.SubTotal = order.SubTotal;
+            existing.Discount = order.Discount;
+            existing.NetTotal = order.NetTotal;
+            existing.Remarks = order.Remarks;
+            existing.ModifiedDate = DateTime.Now;
+            yearContext.PurchaseOrderItems.RemoveRange(existing.Items);
+            existing.Items = order.Items;
+            order = existing;
+        }
         await yearContext.SaveChangesAsync();
         // The Id is read after SaveChangesAsync because it is assigned by the database; this is
-        // what later enables cancelling.
+        // what later enables cancelling, and makes a later save update this order.
         _loadedOrderId = order.Id;
         OrderStatus = OrderStatus.Open;
         OrderStatusDisplay = "Open";

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.Enums;
@@ -155,8 +156,9 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
 
     protected override async Task OnSaveAsync()
     {
-        // 1. Generate order number
-        OrderNo = await _documentSeriesService.GetNextNumber(DocumentType.SalesOrder);
+        // 1. Generate order number; an order saved or loaded before keeps its own
+        if (_loadedOrderId == null)
+            OrderNo = await _documentSeriesService.GetNextNumber(DocumentType.SalesOrder);
 
         // 2. Save directly to SalesOrders table (open orders are not transactions)
         var activeLines = LineItems
@@ -205,10 +207,31 @@ public partial class SalesOrderViewModel : TransactionViewModelBase<SalesOrderHe
             });
         }
 
-        yearContext.SalesOrders.Add(order);
+        if (_loadedOrderId == null)
+            yearContext.SalesOrders.Add(order);
+        else
+        {
+            // An order saved or loaded before is updated in place: its header and lines are
+            // replaced, while its number, creation date and status stay.
+            var existing = await yearContext.SalesOrders.Include(o => o.Items).FirstAsync(o => o.Id == _loadedOrderId.Value);
+            existing.OrderDate = order.OrderDate;
+            existing.PartyId = order.PartyId;
+            existing.DocumentSeriesId = order.DocumentSeriesId;
+            existing.SalesmanId = order.SalesmanId;
+            existing.Transport = order.Transport;
+            existing.SubTotal = order.SubTotal;
+            existing.Discount = order.Discount;
+            existing.NetTotal = order.NetTotal;
+            existing.Remarks = order.Remarks;
+            existing.ModifiedDate = DateTime.Now;
+            yearContext.SalesOrderItems.RemoveRange(existing.Items);
+            existing.Items = order.Items;
+            order = existing;
+        }
         await yearContext.SaveChangesAsync();
 
-        // Keeping the new id is what makes Cancel available for the order just saved.
+        // Keeping the id is what makes Cancel available for the order just saved, and a later save
+        // update it.
         _loadedOrderId = order.Id;
         OrderStatus = OrderStatus.Open;
         OrderStatusDisplay = "Open";

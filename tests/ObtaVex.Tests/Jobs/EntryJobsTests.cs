@@ -204,7 +204,19 @@ public sealed class EntryJobsTests
             sales.LoadOrder(await year.SalesOrders.Include(o => o.Items).SingleAsync(o => o.PartyId == customer));
             purchase.LoadOrder(await year.PurchaseOrders.Include(o => o.Items).SingleAsync(o => o.PartyId == supplier));
         }
-        Assert.Equal((6m, 6m), (sales.TotalQty, purchase.TotalQty));
+        sales.LineItems[0].Qty = 5;
+        await sales.SaveCommand.ExecuteAsync(null);
+        purchase.LineItems[0].Qty = 5;
+        await purchase.SaveCommand.ExecuteAsync(null);
+        Assert.Null(sales.ErrorMessage ?? purchase.ErrorMessage);
+
+        await using (var year = yearDb.GetActiveYearContext())
+        {
+            var salesOrder = Assert.Single(await year.SalesOrders.Include(o => o.Items).Where(o => o.PartyId == customer).ToListAsync());
+            Assert.Equal(5m, Assert.Single(salesOrder.Items).Qty);
+            var purchaseOrder = Assert.Single(await year.PurchaseOrders.Include(o => o.Items).Where(o => o.PartyId == supplier).ToListAsync());
+            Assert.Equal(5m, Assert.Single(purchaseOrder.Items).Qty);
+        }
     }
 
     // Jobs: SalesInvoice, ReceiptVoucher, JournalVoucher — a harmless mistake is refused and nothing is saved.
