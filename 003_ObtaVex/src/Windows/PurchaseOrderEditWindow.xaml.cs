@@ -399,9 +399,10 @@ namespace ObtaVex.Windows
 
         private async void BtnConvertToBill_Click(object sender, RoutedEventArgs e)
         {
-            // Conversion needs a saved order id and is refused once the order is fully fulfilled,
-            // since nothing remains to bill.
-            if (_purchaseOrder?.Id is not { } orderId || _purchaseOrder.Status == OrderStatus.FullyFulfilled)
+            // Conversion needs the order on screen to be saved, and is refused when the one this
+            // screen was opened with was fully fulfilled, since nothing remains to bill.
+            if (_currentDocumentId <= 0 ||
+                _purchaseOrder?.Id == _currentDocumentId && _purchaseOrder.Status == OrderStatus.FullyFulfilled)
             {
                 MessageBox.Show("Save the order first and ensure it has pending quantity to convert.", "Convert to Bill", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -410,7 +411,7 @@ namespace ObtaVex.Windows
             try
             {
                 var service = App.Services.GetRequiredService<IDocumentConversionService>();
-                var navigationIds = await service.ConvertOrdersToPurchaseInvoice(new List<int> { orderId });
+                var navigationIds = await service.ConvertOrdersToPurchaseInvoice(new List<int> { _currentDocumentId });
                 ChallanBillConversionLauncher.OpenPurchaseInvoiceFromConversion(navigationIds, _onCloseCallback);
             }
             catch (Exception ex)

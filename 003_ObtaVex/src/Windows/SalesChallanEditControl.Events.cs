@@ -3065,9 +3065,10 @@ namespace ObtaVex.Windows
 
         private async void BtnConvertToBill_Click(object sender, RoutedEventArgs e)
         {
-            // Conversion needs a loaded challan that is not already converted; challans saved in
-            // this session have no _salesChallan here and are refused.
-            if (_salesChallan?.Id is not int challanId || _salesChallan.Status == ChallanStatus.Converted)
+            // Conversion needs the challan on screen to be saved; the one this screen was opened
+            // with must not have been converted already when opened.
+            if (_currentDocumentId <= 0 ||
+                _salesChallan?.Id == _currentDocumentId && _salesChallan.Status == ChallanStatus.Converted)
             {
                 MessageBox.Show("Save the challan first and ensure it has pending quantity to convert.",
                     "Convert to Bill", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -3080,7 +3081,7 @@ namespace ObtaVex.Windows
                 // Converts this one challan into an invoice and opens it, passing the close
                 // callback on.
                 var invoice = await conversionService.ConvertChallansToSalesInvoice(
-                    new() { challanId });
+                    new() { _currentDocumentId });
                 ChallanBillConversionLauncher.OpenSalesInvoiceFromConversion(
                     invoice,
                     _onCloseCallback);

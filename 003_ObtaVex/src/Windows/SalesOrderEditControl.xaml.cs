@@ -3087,9 +3087,10 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
 
     private async void BtnConvertToBill_Click(object sender, RoutedEventArgs e)
     {
-        // Conversion uses the order this control was opened with, so an order first saved in this
-        // session cannot be converted until reopened.
-        if (_salesOrder?.Id is not int orderId || _salesOrder.Status == OrderStatus.FullyFulfilled)
+        // Conversion needs the order on screen to be saved; the one this control was opened with
+        // must not have been fully fulfilled when opened.
+        if (_currentDocumentId <= 0 ||
+            _salesOrder?.Id == _currentDocumentId && _salesOrder.Status == OrderStatus.FullyFulfilled)
         {
             MessageBox.Show("Save the order first and ensure it has pending quantity to convert.", "Convert to Bill", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -3098,7 +3099,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         try
         {
             var result = await App.Services.GetRequiredService<IDocumentConversionService>()
-                .ConvertOrdersToSalesInvoice(new List<int> { orderId });
+                .ConvertOrdersToSalesInvoice(new List<int> { _currentDocumentId });
             ChallanBillConversionLauncher.OpenSalesInvoiceFromConversion(result, _onCloseCallback);
         }
         catch (Exception ex)

@@ -3128,9 +3128,10 @@ namespace ObtaVex.Windows
 
         private async void BtnConvertToBill_Click(object sender, RoutedEventArgs e)
         {
-            // Conversion needs a saved quotation, not one that was Completed or Cancelled when
-            // this screen was opened.
-            if (_salesQuotation?.Id is not > 0 ||
+            // Conversion needs the quotation on screen to be saved; the one this screen was opened
+            // with must not have been Completed or Cancelled when opened.
+            if (_currentDocumentId <= 0 ||
+                _salesQuotation?.Id == _currentDocumentId &&
                 _salesQuotation.Status is OrderStatus.FullyFulfilled or OrderStatus.Cancelled)
             {
                 MessageBox.Show("Save the quotation first and ensure it has pending quantity to convert.",
@@ -3141,7 +3142,7 @@ namespace ObtaVex.Windows
             try
             {
                 var service = App.Services.GetRequiredService<IDocumentConversionService>();
-                var invoice = await service.ConvertQuotationsToSalesInvoice(new List<int> { _salesQuotation.Id });
+                var invoice = await service.ConvertQuotationsToSalesInvoice(new List<int> { _currentDocumentId });
                 ChallanBillConversionLauncher.OpenSalesInvoiceFromConversion(invoice, _onCloseCallback);
             }
             catch (Exception ex)
