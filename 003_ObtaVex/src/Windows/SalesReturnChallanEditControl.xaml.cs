@@ -111,6 +111,8 @@ namespace ObtaVex.Windows
                 PartyDisplayName = PartyCombo.Text,
                 SeriesId = SeriesCombo.SelectedValue as int?,
                 Reason = ReasonText.Text,
+                SourceInvoiceNo = SourceInvoiceNoText.Text,
+                SourceInvoiceDateText = SourceInvoiceDateText.Text,
                 Remarks = RemarksText.Text,
                 Items = items,
                 LevyLines = TransactionLevyFooterHelper.ToDto(_levyLines)
@@ -164,6 +166,8 @@ namespace ObtaVex.Windows
 
                 TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, payload.SeriesId, _isEditMode);
                 ReasonText.Text = payload.Reason ?? string.Empty;
+                SourceInvoiceNoText.Text = payload.SourceInvoiceNo ?? string.Empty;
+                SourceInvoiceDateText.Text = payload.SourceInvoiceDateText ?? string.Empty;
                 RemarksText.Text = payload.Remarks ?? string.Empty;
 
                 // NoDiscount is not stored in the draft. It is reloaded from the current product

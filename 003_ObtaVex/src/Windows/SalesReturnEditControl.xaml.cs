@@ -201,6 +201,10 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
             PatientPlace = PatientPlaceText.Text,
             DoctorName = DoctorNameText.Text,
             Remarks = RemarksText.Text,
+            Reason = ReasonText.Text,
+            SourceInvoiceNo = SourceInvoiceNoText.Text,
+            SourceInvoiceDateText = SourceInvoiceDateText.Text,
+            LinkedSalesInvoiceId = _linkedSalesInvoiceId,
             Items = items,
             LevyLines = TransactionLevyFooterHelper.ToDto(_levyLines)
         };
@@ -265,6 +269,10 @@ public partial class SalesReturnEditControl : UserControl, ITransactionEntryDraf
             // applied.
             TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, payload.SeriesId, _isEditMode);
             RemarksText.Text = payload.Remarks ?? string.Empty;
+            ReasonText.Text = payload.Reason ?? string.Empty;
+            SourceInvoiceNoText.Text = payload.SourceInvoiceNo ?? string.Empty;
+            SourceInvoiceDateText.Text = payload.SourceInvoiceDateText ?? string.Empty;
+            _linkedSalesInvoiceId = payload.LinkedSalesInvoiceId;
 
             if (_isRetailMode)
             {

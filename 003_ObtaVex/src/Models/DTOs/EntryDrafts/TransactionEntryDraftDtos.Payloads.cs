@@ -242,6 +242,10 @@ public class SalesReturnEntryDraftPayload
     public string? PatientMobile { get; set; }
     public string? PatientPlace { get; set; }
     public string? DoctorName { get; set; }
+    public string? Reason { get; set; }
+    public string? SourceInvoiceNo { get; set; }
+    public string? SourceInvoiceDateText { get; set; }
+    public int? LinkedSalesInvoiceId { get; set; }
     public List<SalesReturnDraftItemLine> Items { get; set; } = new();
     public List<DocumentLevyLineDto> LevyLines { get; set; } = new();
 }
@@ -276,6 +280,8 @@ public class SalesReturnChallanEntryDraftPayload
     public string? PartyDisplayName { get; set; }
     public int? SeriesId { get; set; }
     public string? Reason { get; set; }
+    public string? SourceInvoiceNo { get; set; }
+    public string? SourceInvoiceDateText { get; set; }
     public string? Remarks { get; set; }
     public List<SalesReturnDraftItemLine> Items { get; set; } = new();
     public List<DocumentLevyLineDto> LevyLines { get; set; } = new();
