@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using ObtaVex.Data;
 using ObtaVex.Models;
 using ObtaVex.Models.DTOs;
@@ -535,16 +536,16 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
             // rewrite. Otherwise the rewrite would move the source rows across and leave two
             // batches or opening rows for the same key.
             if (kind == BulkMasterKind.Product)
-                await CoalesceProductBatchesAsync(fromId, toId, result, cancellationToken);
+                await CoalesceProductBatchesAsync(master, fromId, toId, result, cancellationToken);
 
             if (kind == BulkMasterKind.Party)
-                await MergePartyOpeningsAsync(fromId, toId, result, cancellationToken);
+                await MergePartyOpeningsAsync(master, fromId, toId, result, cancellationToken);
 
             // Every column listed for this kind in the merge catalog is repointed from the source
             // id to the kept id, and only then is the source row deleted.
             foreach (var target in MasterMergeFkCatalog.GetTargets(kind))
             {
-                var rows = await RemapFkAsync(target, fromId, toId, cancellationToken);
+                var rows = await RemapFkAsync(master, target, fromId, toId, cancellationToken);
                 if (rows > 0)
                     result.Ok($"Rewrote {rows} row(s) on {target.Schema}.{target.Table}.{target.Column}.");
             }
@@ -554,7 +555,7 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
             if (kind == BulkMasterKind.RetailDoctor)
             {
                 var doctor = await master.RetailDoctors.AsNoTracking().FirstAsync(d => d.Id == toId, cancellationToken);
-                var snaps = await RewriteRetailDoctorNameSnapshotsAsync(doctor.Name, toId, cancellationToken);
+                var snaps = await RewriteRetailDoctorNameSnapshotsAsync(master, doctor.Name, toId, cancellationToken);
                 if (snaps > 0)
                     result.Ok($"Updated DoctorName on {snaps} retail bill/return row(s).");
             }
@@ -562,7 +563,7 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
             if (kind == BulkMasterKind.RetailPatient)
             {
                 var patient = await master.RetailPatients.AsNoTracking().FirstAsync(p => p.Id == toId, cancellationToken);
-                var snaps = await RewriteRetailPatientSnapshotsAsync(patient, toId, cancellationToken);
+                var snaps = await RewriteRetailPatientSnapshotsAsync(master, patient, toId, cancellationToken);
                 if (snaps > 0)
                     result.Ok($"Updated patient snapshots on {snaps} retail bill/return row(s).");
             }
@@ -675,14 +676,15 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         return Convert.ToInt32(scalar);
     }
 
-    private async Task<int> RemapFkAsync(MergeFkTarget target, int fromId, int toId, CancellationToken cancellationToken)
+    private async Task<int> RemapFkAsync(MasterDbContext master, MergeFkTarget target, int fromId, int toId, CancellationToken cancellationToken)
     {
-        // This opens its own context and connection, so the UPDATE commits apart from the merge
-        // transaction held by the caller.
+        // This opens its own context but joins the merge transaction held by the caller, so the
+        // UPDATE commits or rolls back with the merge.
         DbContext ctx = target.Schema == "master"
             ? _db.GetMasterContext()
             : _db.GetUnfilteredYearContext();
         await using var _ = ctx;
+        await JoinMergeTransactionAsync(ctx, master, cancellationToken);
         try
         {
             var sql = $"UPDATE {target.Schema}.\"{target.Table}\" " +
@@ -697,10 +699,12 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         }
     }
 
-    private async Task<int> RewriteRetailDoctorNameSnapshotsAsync(string doctorName, int doctorId, CancellationToken cancellationToken)
+    private async Task<int> RewriteRetailDoctorNameSnapshotsAsync(MasterDbContext master, string doctorName, int doctorId, CancellationToken cancellationToken)
     {
-        // The unfiltered year context rewrites bills in every year at once.
+        // The unfiltered year context rewrites bills in every year at once, inside the merge
+        // transaction.
         await using var year = _db.GetUnfilteredYearContext();
+        await JoinMergeTransactionAsync(year, master, cancellationToken);
         var total = 0;
         try
         {
@@ -721,9 +725,10 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         return total;
     }
 
-    private async Task<int> RewriteRetailPatientSnapshotsAsync(RetailPatient patient, int patientId, CancellationToken cancellationToken)
+    private async Task<int> RewriteRetailPatientSnapshotsAsync(MasterDbContext master, RetailPatient patient, int patientId, CancellationToken cancellationToken)
     {
         await using var year = _db.GetUnfilteredYearContext();
+        await JoinMergeTransactionAsync(year, master, cancellationToken);
         var total = 0;
         try
         {
@@ -752,6 +757,16 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         {
         }
         return total;
+    }
+
+    /// <summary>
+    /// Puts the context on the merge context's connection and transaction. Both schemas live in the
+    /// one database, so its writes commit or roll back with the merge.
+    /// </summary>
+    private static async Task JoinMergeTransactionAsync(DbContext ctx, MasterDbContext master, CancellationToken cancellationToken)
+    {
+        ctx.Database.SetDbConnection(master.Database.GetDbConnection());
+        await ctx.Database.UseTransactionAsync(master.Database.CurrentTransaction!.GetDbTransaction(), cancellationToken);
     }
 
     /// <summary>
@@ -833,14 +848,15 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         }
     }
 
-    private async Task CoalesceProductBatchesAsync(int fromProductId, int toProductId, BulkOpResult result, CancellationToken cancellationToken)
+    private async Task CoalesceProductBatchesAsync(MasterDbContext master, int fromProductId, int toProductId, BulkOpResult result, CancellationToken cancellationToken)
     {
         // This runs once for every available year, and each year has its own context and its own
-        // SaveChanges. It does not join the master transaction opened by the caller, so a rollback
-        // there leaves batches that were already coalesced in place.
+        // SaveChanges. Each context joins the master transaction opened by the caller, so a
+        // rollback there also undoes the coalesced batches.
         foreach (var year in _db.GetAvailableYears())
         {
             await using var ctx = _db.GetYearContext(year.StartYear, year.EndYear);
+            await JoinMergeTransactionAsync(ctx, master, cancellationToken);
             var fromBatches = await ctx.StockBatches.Where(b => b.ProductId == fromProductId).ToListAsync(cancellationToken);
             foreach (var from in fromBatches)
             {
@@ -874,13 +890,14 @@ public sealed class BulkMaintenanceEngine : IBulkMaintenanceEngine
         }
     }
 
-    private async Task MergePartyOpeningsAsync(int fromPartyId, int toPartyId, BulkOpResult result, CancellationToken cancellationToken)
+    private async Task MergePartyOpeningsAsync(MasterDbContext master, int fromPartyId, int toPartyId, BulkOpResult result, CancellationToken cancellationToken)
     {
-        // Runs per year with its own context and save, outside the caller's master transaction.
+        // Runs per year with its own context and save, inside the caller's master transaction.
         // Only one opening row per party and firm survives in each year.
         foreach (var year in _db.GetAvailableYears())
         {
             await using var ctx = _db.GetYearContext(year.StartYear, year.EndYear);
+            await JoinMergeTransactionAsync(ctx, master, cancellationToken);
             var fromRows = await ctx.LedgerOpeningBalances.Where(o => o.PartyId == fromPartyId).ToListAsync(cancellationToken);
             foreach (var from in fromRows)
             {

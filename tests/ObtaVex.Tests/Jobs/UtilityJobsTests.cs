@@ -213,6 +213,25 @@ public sealed class UtilityJobsTests
         Assert.False(await master.Parties.AnyAsync(p => p.Id == customer && p.IsActive));
     }
 
+    // Jobs: BulkTools (a merge that fails at its last step, here an account group that still heads a
+    // subgroup and so cannot be deleted, leaves its party in that group).
+    [Fact]
+    public async Task BulkTools_FailedMerge_LeavesTheReferencesWhereTheyWere()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, supplier, _) = await EntryJobsTests.CreateMastersAsync("U12");
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        var group = new ObtaVex.Models.LedgerAccountGroup { Code = "G-U12", Name = "Group U12" };
+        master.AddRange(group, new ObtaVex.Models.LedgerAccountGroup { Code = "G-U12S", Name = "Subgroup U12", ParentGroup = group });
+        await master.SaveChangesAsync();
+        await master.Parties.Where(p => p.Id == customer).ExecuteUpdateAsync(s => s.SetProperty(p => p.LedgerAccountGroupId, group.Id));
+        var creditors = await master.Parties.Where(p => p.Id == supplier).Select(p => p.LedgerAccountGroupId!.Value).SingleAsync();
+
+        var merge = await _services.GetRequiredService<IBulkMaintenanceEngine>().MergeMastersAsync(BulkMasterKind.LedgerAccountGroup, group.Id, creditors);
+        Assert.Equal(1, merge.Failed);
+        Assert.Equal(group.Id, await master.Parties.Where(p => p.Id == customer).Select(p => p.LedgerAccountGroupId).SingleAsync());
+    }
+
     // Jobs: AiAssistant (an order proposal is matched to the exact party and product and becomes an
     // unsaved sales order draft; an unknown party gives no draft).
     [Fact]
