@@ -190,8 +190,19 @@ namespace ObtaVex.Services
                 await ReversePurchaseReturnPoolConsumptionAsync(context, ToPurchaseReturnPoolItems(oldItems));
                 await ApplyPurchaseReturnChallanStockAsync(oldItems, reverse: true);
                 // Stock is checked only after the reversal above, so the check sees the batch as
-                // it stood without this challan.
-                await ValidatePurchaseReturnChallanStockAsync(dto.Items);
+                // it stood without this challan. A rejected edit takes the old stock and pool use
+                // again.
+                try
+                {
+                    await ValidatePurchaseReturnChallanStockAsync(dto.Items);
+                }
+                catch
+                {
+                    await ApplyPurchaseReturnChallanStockAsync(oldItems, reverse: false);
+                    await ValidateAndConsumePurchaseReturnPoolsAsync(context, ToPurchaseReturnPoolItems(oldItems));
+                    await context.SaveChangesAsync();
+                    throw;
+                }
 
                 var isInterState = DetermineInterState(dto.PartyId);
                 var updated = BuildPurchaseReturnChallanEntity(dto, isInterState, existing.FinancialYearId);

@@ -162,10 +162,6 @@ public partial class TransactionEngine : ITransactionEngine
             throw new InvalidOperationException(
                 "This invoice already has an IRN and cannot be edited. Cancel the e-Invoice within the permitted time and create the corrected document.");
 
-        // Challan links from the old lines are undone before anything else, so that
-        // ApplyChallanConversionAfterSaveAsync can re-link from the new lines after the save.
-        await ReverseSalesInvoiceChallanLinksAsync(existing.Items);
-
         int previousPartyId = existing.PartyId;
         (bool Ledger, bool Stock) seriesEffects = await GetDocumentSeriesEffectsAsync(dto.DocumentSeriesId, DocumentType.SalesInvoice);
         ApplySingleBatchMode(dto.Items);
@@ -198,7 +194,24 @@ public partial class TransactionEngine : ITransactionEngine
                 ProductUnitConversionService.ToPrimary(item.Qty, item.ConversionFactor),
                 ProductUnitConversionService.ToPrimary(item.FreeQty, item.ConversionFactor))));
         if (firstInShortU != null)
+        {
+            // The edit is rejected, so the old quantities are taken out of stock again.
+            foreach (var oldItem in existing.Items.Where(i => oldSeriesStock && SalesInvoiceItemNeedsStockOutward(i) && !string.IsNullOrEmpty(i.BatchNo)))
+            {
+                await _stockEngine.ReduceStockAsync(
+                    oldItem.ProductId,
+                    oldItem.BatchNo,
+                    ProductUnitConversionService.ToPrimary(oldItem.Qty, oldItem.ConversionFactor),
+                    ProductUnitConversionService.ToPrimary(oldItem.FreeQty, oldItem.ConversionFactor));
+                if (oldItem.SchemeDespatchFreeQty > 0)
+                    await _stockEngine.ReduceFreeStockOnlyAsync(oldItem.ProductId, oldItem.BatchNo, ProductUnitConversionService.ToPrimary(oldItem.SchemeDespatchFreeQty, oldItem.ConversionFactor));
+            }
             throw new InvalidOperationException(firstInShortU);
+        }
+
+        // Challan links from the old lines are undone once the edit has passed its checks, so
+        // that ApplyChallanConversionAfterSaveAsync can re-link from the new lines after the save.
+        await ReverseSalesInvoiceChallanLinksAsync(existing.Items);
 
         // Old ledger postings are removed before the entity is rebuilt, so that PostSalesEntries
         // in the side-effect step does not post on top of them.

@@ -281,6 +281,8 @@ public partial class TransactionEngine : ITransactionEngine
 				    line.Qty,
 				    0m))
 			{
+				// The edit is rejected, so the old lines take their stock and pool rows again.
+				await ApplySelfExpiryStockAndPoolAsync(context, existing, dto);
 				throw new InvalidOperationException(
 					$"Insufficient stock for product {line.ProductId}, batch {line.BatchNo}.");
 			}

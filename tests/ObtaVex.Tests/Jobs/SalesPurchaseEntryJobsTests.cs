@@ -117,7 +117,8 @@ public sealed class SalesPurchaseEntryJobsTests
 
     // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
     // converted into a sales invoice: customer debited, stock not taken twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
-    // (converted into a sales invoice: stock out, customer debited, order fulfilled).
+    // (converted into a sales invoice: stock out, customer debited, order fulfilled; an edit of that invoice naming a batch
+    // that does not exist is refused, and the stock and the order stay).
     [Fact]
     public async Task SalesChallanQuotationAndOrder_ConvertIntoInvoices()
     {
@@ -163,6 +164,10 @@ public sealed class SalesPurchaseEntryJobsTests
         var fromOrder = await _engine.SaveSalesInvoice(invoiceDto);
         Assert.Equal(12m, (await BatchAsync(product, "CV1")).ClosingQty);
         Assert.Equal(fromOrder.NetTotal, (await PostingsAsync(fromOrder.InvoiceNo)).Where(p => p.PartyId == customer).Sum(p => p.DebitAmount));
+        invoiceDto.Id = fromOrder.Id;
+        invoiceDto.Items[0].BatchNo = "CV9";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSalesInvoice(invoiceDto));
+        Assert.Equal(12m, (await BatchAsync(product, "CV1")).ClosingQty);
 
         await using var year = Year();
         Assert.Equal(ChallanStatus.Converted, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id)).Status);
@@ -320,7 +325,8 @@ public sealed class SalesPurchaseEntryJobsTests
             Assert.False(await year.PurchaseOrders.AnyAsync(o => o.Id == second.Id));
     }
 
-    // Jobs: PurchaseReturnChallan (save: stock out to the supplier; delete: stock back),
+    // Jobs: PurchaseReturnChallan (save: stock out to the supplier; an edit naming a batch that does
+    // not exist is refused and the stock stays; delete: stock back),
     // PendingPurchaseReturnChallanClaims (the challan's claim shown pending, then settled by a
     // supplier credit note on a purchase bill), DebitNote (a challan converted into a purchase
     // return: supplier debited, stock not moved twice).
@@ -368,6 +374,10 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Equal(112m, (await PostingsAsync(debitNote.NoteNo)).Where(p => p.PartyId == supplier).Sum(p => p.DebitAmount));
 
         var dropped = await _engine.SavePurchaseReturnChallan(Challan(1));
+        Assert.Equal(4m, (await BatchAsync(product, "PR1")).ClosingQty);
+        var edit = Challan(1);
+        (edit.Id, edit.Items[0].BatchNo) = (dropped.Id, "PR9");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdatePurchaseReturnChallan(edit));
         Assert.Equal(4m, (await BatchAsync(product, "PR1")).ClosingQty);
         await _engine.DeletePurchaseReturnChallan(dropped.Id);
         Assert.Equal(5m, (await BatchAsync(product, "PR1")).ClosingQty);
@@ -509,7 +519,8 @@ public sealed class SalesPurchaseEntryJobsTests
     }
 
     // Jobs: ExpiryReturn (self expiry / breakage entry: save takes the batch out of stock, edit
-    // changes the quantity; its return-to-supplier pool is issued on a purchase return challan
+    // changes the quantity, an edit naming a batch that does not exist is refused and the stock and
+    // pool stay; its return-to-supplier pool is issued on a purchase return challan
     // and then the entry cannot be deleted; once the challan is gone, delete puts the stock back).
     [Fact]
     public async Task ExpiryReturn_SaveEditDelete_MovesStockAndFeedsSupplierReturn()
@@ -529,6 +540,9 @@ public sealed class SalesPurchaseEntryJobsTests
         dto.Id = entry.Id;
         dto.Items[0].Qty = 2;
         await _engine.UpdateSelfExpiryEntry(dto);
+        Assert.Equal(8m, (await BatchAsync(product, "EX1")).ClosingQty);
+        dto.Items[0].BatchNo = "EX9";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSelfExpiryEntry(dto));
         Assert.Equal(8m, (await BatchAsync(product, "EX1")).ClosingQty);
         SelfExpiryPoolEntry pool;
         await using (var year = Year())
