@@ -74,7 +74,7 @@ public sealed partial class BooksIntelligenceService
         // Stock initialization postings are left out of every balance, expense and cash figure
         // derived from this list.
         var postings = await year.DayBookLines.Where(line => line.UserId == userId && ledgerIds.Contains(line.DayBookLedgerId) && line.IsActive && !line.DayBookLedger.IsCancelled)
-            .Where(line => line.PostingDate < end && !line.VoucherType.Equals("StockInitialization", StringComparison.OrdinalIgnoreCase))
+            .Where(line => line.PostingDate < end && line.VoucherType.ToLower() != "stockinitialization")
             .Select(line => new { PartyId = (int?)line.AccountId, line.PostingDate, line.VoucherType, line.VoucherId, line.DebitAmount, line.CreditAmount })
             .ToListAsync(ct);
         // Drops Receipt and Payment postings whose voucher id matches a non-cancelled voucher of
@@ -90,8 +90,8 @@ public sealed partial class BooksIntelligenceService
             opening.Where(o => ids.Contains(o.PartyId)).Sum(o => o.IsDebit ? o.OpeningAmount : -o.OpeningAmount)
             + postings.Where(p => p.PartyId.HasValue && ids.Contains(p.PartyId.Value)).Sum(p => p.DebitAmount - p.CreditAmount);
 
-        var creditorIds = accounts.Where(p => !p.System && debtorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
-        var debtorIds = accounts.Where(p => !p.System && creditorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
+        var creditorIds = accounts.Where(p => !p.System && creditorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
+        var debtorIds = accounts.Where(p => !p.System && debtorGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();
         var moneyAccounts = accounts.Where(p => bankGroups.Contains(p.GroupId)).Select(p => p.Id)
             .Concat(accounts.Where(p => cashGroups.Contains(p.GroupId)).Select(p => p.Id)).ToHashSet();
         var expenseIds = accounts.Where(p => expenseGroups.Contains(p.GroupId)).Select(p => p.Id).ToHashSet();

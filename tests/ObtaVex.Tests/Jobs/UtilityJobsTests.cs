@@ -5,6 +5,7 @@ using ClosedXML.Excel;
 using Npgsql;
 using ObtaVex.Data;
 using ObtaVex.Models.DTOs;
+using ObtaVex.Models.Enums;
 using ObtaVex.Services;
 using ObtaVex.Services.Interfaces;
 using ObtaVex.Services.Reporting;
@@ -171,6 +172,26 @@ public sealed class UtilityJobsTests
         Assert.Equal(sparkBefore + invoice.NetTotal, (await dashboard.LoadOverviewSparklinesAsync()).Sales.Points[^1].Value);
     }
 
+    // Jobs: Dashboard (the books analysis's operating expenses are the Indirect Expenses head's: a journal to
+    // the Debit Note A/c, a P&L expense head of its own, leaves them as they were).
+    [Fact]
+    public async Task BooksAnalysis_OperatingExpensesKeepToIndirectExpenses()
+    {
+        await JobServices.SignInAsync(_services);
+        var books = _services.GetRequiredService<BooksIntelligenceService>();
+        async Task<string> OperatingAsync() => (await books.BuildAsync()).Sections.Single(s => s.Title.StartsWith("Operating expenses")).Summary;
+        var before = await OperatingAsync();
+
+        var ledgers = _services.GetRequiredService<ISystemLedgerAccountService>();
+        await _services.GetRequiredService<ITransactionEngine>().SaveJournal(new JournalDto
+        {
+            VoucherDate = DateTime.Today, Narration = "Debit note U9",
+            Items = [new JournalItemDto { PartyId = ledgers.GetPartyId(SystemLedgerRole.DebitNoteAccount), DebitAmount = 700 },
+                     new JournalItemDto { PartyId = ledgers.GetPartyId(SystemLedgerRole.CashAccount), CreditAmount = 700 }],
+        });
+        Assert.Equal(before, await OperatingAsync());
+    }
+
     // Jobs: BulkTools (a party in use is not bulk-deleted; merging it moves its invoice to the other party
     // and removes it).
     [Fact]
@@ -190,6 +211,25 @@ public sealed class UtilityJobsTests
         Assert.Equal(other, (await year.SalesInvoices.AsNoTracking().SingleAsync(i => i.Id == invoice.Id)).PartyId);
         await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
         Assert.False(await master.Parties.AnyAsync(p => p.Id == customer && p.IsActive));
+    }
+
+    // Jobs: BulkTools (a merge that fails at its last step, here an account group that still heads a
+    // subgroup and so cannot be deleted, leaves its party in that group).
+    [Fact]
+    public async Task BulkTools_FailedMerge_LeavesTheReferencesWhereTheyWere()
+    {
+        await JobServices.SignInAsync(_services);
+        var (customer, supplier, _) = await EntryJobsTests.CreateMastersAsync("U12");
+        await using var master = new MasterDbContext(YearDbContextFactory.CreateMasterOptions());
+        var group = new ObtaVex.Models.LedgerAccountGroup { Code = "G-U12", Name = "Group U12" };
+        master.AddRange(group, new ObtaVex.Models.LedgerAccountGroup { Code = "G-U12S", Name = "Subgroup U12", ParentGroup = group });
+        await master.SaveChangesAsync();
+        await master.Parties.Where(p => p.Id == customer).ExecuteUpdateAsync(s => s.SetProperty(p => p.LedgerAccountGroupId, group.Id));
+        var creditors = await master.Parties.Where(p => p.Id == supplier).Select(p => p.LedgerAccountGroupId!.Value).SingleAsync();
+
+        var merge = await _services.GetRequiredService<IBulkMaintenanceEngine>().MergeMastersAsync(BulkMasterKind.LedgerAccountGroup, group.Id, creditors);
+        Assert.Equal(1, merge.Failed);
+        Assert.Equal(group.Id, await master.Parties.Where(p => p.Id == customer).Select(p => p.LedgerAccountGroupId).SingleAsync());
     }
 
     // Jobs: AiAssistant (an order proposal is matched to the exact party and product and becomes an
