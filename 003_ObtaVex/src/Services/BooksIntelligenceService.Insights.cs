@@ -51,12 +51,12 @@ public sealed partial class BooksIntelligenceService
             return result;
         }
 
-        var operatingExpenseTree = Tree("2200");
+        var operatingExpenseTree = Tree("4000");
         var relevantGroups = groups.Where(g => operatingExpenseTree.Contains(g.Id) &&
             IsOperatingExpense(g.Nature, g.FinancialStatement)).Select(g => g.Id).ToHashSet();
-        var debtorGroups = Tree("1100"); var creditorGroups = Tree("1200");
-        var bankGroups = Tree("1110"); var cashGroups = Tree("1100"); cashGroups.ExceptWith(bankGroups);
-        var expenseGroups = Tree("2200");
+        var debtorGroups = Tree("2000"); var creditorGroups = Tree("1000");
+        var bankGroups = Tree("1600"); var cashGroups = Tree("1700"); cashGroups.ExceptWith(bankGroups);
+        var expenseGroups = Tree("4000");
         var directExpenseGroups = relevantGroups;
 
         var accounts = await year.Accounts.AsNoTracking().ToListAsync(ct);
