@@ -228,7 +228,28 @@ namespace ObtaVex.Windows
                     entity.ModifiedDate = DateTime.Now;
                     // Editing drops every old opening batch row and rebuilds the list from the
                     // grid, so a row deleted in the grid disappears from the opening entry. Its
-                    // StockBatch record is never removed and keeps its last opening figures.
+                    // StockBatch record is kept but loses its opening figures here; rows still in
+                    // the grid set them again below.
+                    foreach (var oldBatch in entity.Batches)
+                    {
+                        var oldStock = _yearContext.StockBatches.FirstOrDefault(sb =>
+                            sb.ProductId == _existing.ProductId && sb.BatchNo == oldBatch.BatchNo && sb.StockType == "Primary");
+                        if (oldStock == null)
+                            continue;
+                        oldStock.OpeningQty = 0;
+                        oldStock.ClosingQty = oldStock.ReceivedQty - oldStock.DespatchedQty;
+                        oldStock.OpeningFreeQty = 0;
+                        oldStock.ClosingFreeQty = oldStock.ReceivedFreeQty - oldStock.DespatchedFreeQty;
+                    }
+                    // An entry moved to another product leaves the old product without opening
+                    // stock, so its totals lose the opening figures the same way.
+                    if (_existing.ProductId != product.Id && _products.FirstOrDefault(p => p.Id == _existing.ProductId) is { } oldProduct)
+                    {
+                        oldProduct.OpeningQty = 0;
+                        oldProduct.OpeningFreeQty = 0;
+                        oldProduct.ClosingQty = oldProduct.ReceivedQty - oldProduct.DespatchedQty;
+                        oldProduct.ClosingFreeQty = oldProduct.ReceivedFreeQty - oldProduct.DespatchedFreeQty;
+                    }
                     _yearContext.ProductOpeningBatches.RemoveRange(entity.Batches);
                     entity.Batches.Clear();
                 }
