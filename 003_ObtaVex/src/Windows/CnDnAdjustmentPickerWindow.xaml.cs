@@ -331,6 +331,19 @@ public partial class CnDnAdjustmentPickerWindow : Window
             return;
         }
 
+        // Handle a row allocated beyond its note's pending amount
+        var overRow = _rows.FirstOrDefault(r => r.AllocateAmount > 0 && r.AllocateAmount > r.PendingAmount);
+        if (overRow != null)
+        {
+            MessageBox.Show(
+                $"Allocated ₹ {overRow.AllocateAmount:N2} on {overRow.NoteNo} exceeds its pending ₹ {overRow.PendingAmount:N2}.",
+                "Over Allocation",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+
+            return;
+        }
+
         // Valid allocation - select allocated notes
         var allocated = _rows.Where(r => r.AllocateAmount > 0).ToList();
 
