@@ -190,9 +190,15 @@ public partial class PaymentVoucherEditControl : System.Windows.Controls.UserCon
         _billAllocations.Clear();
         // The series decides which bills count as outstanding, so a series change must reload the
         // list. SeriesCombo_SelectionChanged does this.
-        var billScope = TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SeriesCombo.SelectedValue as int?);
+        var seriesId = SeriesCombo.SelectedValue as int?;
+        var billScope = TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, seriesId);
 
         var bills = await _outstandingBillService.GetPayableBillsAsync(partyId, stockOnlyScope: billScope);
+        // A party or series change during the await starts its own load, so a load whose party or
+        // series is no longer selected adds nothing, and the current one replaces the list.
+        if (!Equals(PartyCombo.SelectedValue, partyId) || SeriesCombo.SelectedValue as int? != seriesId)
+            return;
+        _billAllocations.Clear();
         decimal cumulative = 0;
         // Bills with nothing pending are dropped. Sorting by date and then by number gives a
         // stable oldest-first order when several bills share a date.

@@ -249,8 +249,14 @@ public partial class ReceiptVoucherEditControl : UserControl
         // Clear before the await, so bills from the previous party or series are never shown
         // alongside the new list.
         _billAllocations.Clear();
-        var stockScope = TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, SeriesCombo.SelectedValue as int?);
+        var seriesId = SeriesCombo.SelectedValue as int?;
+        var stockScope = TransactionEntryUiHelper.ResolveStockOnlyBillScope(_databaseManager, seriesId);
         var bills = await _outstandingBillService.GetReceivableBillsAsync(partyId, stockOnlyScope: stockScope);
+        // A party or series change during the await starts its own load, so a load whose party or
+        // series is no longer selected adds nothing, and the current one replaces the list.
+        if (!Equals(PartyCombo.SelectedValue, partyId) || SeriesCombo.SelectedValue as int? != seriesId)
+            return;
+        _billAllocations.Clear();
         decimal cumulative = 0;
 
         // Only bills with something pending are listed, oldest first, with bill number breaking
