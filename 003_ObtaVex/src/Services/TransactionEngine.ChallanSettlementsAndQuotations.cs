@@ -395,10 +395,12 @@ namespace ObtaVex.Services
             {
                 QuotationDate = dto.QuotationDate,
                 ValidUntilDate = dto.ValidUntilDate,
+                DueDate = dto.DueDate,
                 PartyId = dto.PartyId,
                 SalesmanId = dto.SalesmanId,
                 DocumentSeriesId = dto.DocumentSeriesId,
                 Transport = dto.Transport,
+                DispatchThrough = dto.DispatchThrough,
                 Remarks = dto.Remarks,
                 ShipToPartyId = dto.ShipToPartyId,
                 ShipToName = NormalizeOptional(dto.ShipToName),
@@ -408,7 +410,7 @@ namespace ObtaVex.Services
                 FinancialYearId = financialYearId,
                 IsInterState = isInterState,
                 Status = OrderStatus.Open,
-                BillType = BillType.Credit,
+                BillType = dto.BillType,
                 Items = new List<SalesQuotationItem>()
             };
 
@@ -494,10 +496,12 @@ namespace ObtaVex.Services
         {
             target.QuotationDate = source.QuotationDate;
             target.ValidUntilDate = source.ValidUntilDate;
+            target.DueDate = source.DueDate;
             target.PartyId = source.PartyId;
             target.SalesmanId = source.SalesmanId;
             target.DocumentSeriesId = source.DocumentSeriesId;
             target.Transport = source.Transport;
+            target.DispatchThrough = source.DispatchThrough;
             target.Remarks = source.Remarks;
             target.ShipToPartyId = source.ShipToPartyId;
             target.ShipToName = source.ShipToName;

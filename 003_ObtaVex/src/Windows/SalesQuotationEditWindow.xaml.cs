@@ -2822,15 +2822,22 @@ namespace ObtaVex.Windows
             if (!string.IsNullOrWhiteSpace(ValidUntilDateText.Text)
                 && DateEntryService.TryParse(ValidUntilDateText.Text, out var vu, out _))
                 validUntil = vu.Date;
+            DateTime? dueDate = null;
+            if (!string.IsNullOrWhiteSpace(DueDateText.Text)
+                && DateEntryService.TryParse(DueDateText.Text, out var due, out _))
+                dueDate = due.Date;
 
             return new SalesQuotationDto
             {
                 QuotationDate = quotationDate,
                 ValidUntilDate = validUntil,
+                DueDate = dueDate,
+                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.Credit,
                 PartyId = partyId,
                 SalesmanId = SalesmanCombo.SelectedValue as int?,
                 DocumentSeriesId = SeriesCombo.SelectedValue as int?,
                 Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),
+                DispatchThrough = string.IsNullOrWhiteSpace(DispatchThroughCombo.Text) ? null : DispatchThroughCombo.Text.Trim(),
                 Remarks = string.IsNullOrWhiteSpace(RemarksText.Text) ? null : RemarksText.Text.Trim(),
                 ShipToPartyId = _shipToHost?.ResolvePartyId(partyId),
                 ShipToName = _shipToHost?.ResolveName(),

@@ -149,13 +149,19 @@ public sealed class SalesPurchaseEntryJobsTests
 
         var quotationDto = new SalesQuotationDto
         {
-            QuotationDate = Today, PartyId = customer,
+            QuotationDate = Today, PartyId = customer, BillType = BillType.Cash, DueDate = Today.AddDays(15), DispatchThrough = "Courier",
             Items = [new SalesQuotationItemDto { ProductId = product, BatchNo = "CV1", Qty = 2, Rate = 80, GSTRate = 12 }],
         };
         var quotation = await _engine.SaveSalesQuotation(quotationDto);
         quotationDto.Id = quotation.Id;
         quotationDto.Items[0].Qty = 3;
+        quotationDto.DispatchThrough = "By road";
         await _engine.UpdateSalesQuotation(quotationDto);
+        await using (var quotationYear = Year())
+        {
+            var savedQuotation = await quotationYear.SalesQuotations.AsNoTracking().SingleAsync(q => q.Id == quotation.Id);
+            Assert.Equal((BillType.Cash, (DateTime?)Today.AddDays(15), "By road"), (savedQuotation.BillType, savedQuotation.DueDate, savedQuotation.DispatchThrough));
+        }
         var order = await _engine.SaveSalesOrder(await conversion.ConvertQuotationsToSalesOrder([quotation.Id]));
         Assert.Equal(3m, Assert.Single(order.Items).Qty);
         var invoiceDto = await conversion.ConvertOrdersToSalesInvoice([order.Id]);

@@ -30,7 +30,10 @@ public class SalesOrderDto
 /// </summary>
 public class SalesQuotationDto
 {
+    public BillType BillType { get; set; } = BillType.Credit;
+    public string? DispatchThrough { get; set; }
     public int? DocumentSeriesId { get; set; }
+    public DateTime? DueDate { get; set; }
     public int? Id { get; set; }
     public List<SalesQuotationItemDto> Items { get; set; } = new();
     public int PartyId { get; set; }
