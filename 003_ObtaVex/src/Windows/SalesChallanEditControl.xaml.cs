@@ -143,6 +143,7 @@ namespace ObtaVex.Windows
                 PartyDisplayName = PartyCombo.Text,
                 SeriesId = SeriesCombo.SelectedValue as int?,
                 SalesmanId = SalesmanCombo.SelectedValue as int?,
+                OrderNo = OrderNoText.Text,
                 Transport = TransportCombo.Text,
                 Remarks = RemarksText.Text,
                 Items = lines,
@@ -202,6 +203,7 @@ namespace ObtaVex.Windows
 
                 ObtaVex.Services.TransactionEntryUiHelper.ApplySeriesSelection(SeriesCombo, payload.SeriesId, _isEditMode);
                 ApplySalesmanDraftSelection(payload.SalesmanId);
+                OrderNoText.Text = payload.OrderNo ?? string.Empty;
                 TransportCombo.Text = payload.Transport ?? string.Empty;
                 RemarksText.Text = payload.Remarks ?? string.Empty;
 

@@ -98,6 +98,7 @@ public class SalesChallanEntryDraftPayload
     public string? PartyDisplayName { get; set; }
     public int? SeriesId { get; set; }
     public int? SalesmanId { get; set; }
+    public string? OrderNo { get; set; }
     public string? Transport { get; set; }
     public string? Remarks { get; set; }
     public List<TransactionEntryDraftItemLine> Items { get; set; } = new();
