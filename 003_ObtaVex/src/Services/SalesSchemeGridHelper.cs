@@ -437,9 +437,6 @@ public static class SalesSchemeGridHelper
         if (halfGiven <= 0 || halfGivenFree <= 0)
             return;
 
-        // Removes the discount added by a previous half or net scheme from Discount3 before the
-        // new result is computed, so discounts are not stacked.
-        ClearPriorSchemeAmounts(line);
         var result = SalesSchemeApplicationService.ApplyHalfScheme(line.Qty, line.Rate, halfGiven, halfGivenFree, isClaim);
         if (!result.Success)
         {
@@ -456,6 +453,11 @@ public static class SalesSchemeGridHelper
             return;
         }
 
+        // Removes the discount added by a previous half or net scheme from Discount3 before the
+        // new result is applied, so discounts are not stacked; a failed result leaves the line
+        // unchanged.
+        ClearPriorSchemeAmounts(line);
+
         // The claim warning is shown only when a result has succeeded and there is an owner window
         // to attach it to.
         if (isClaim && owner != null)
@@ -471,7 +473,6 @@ public static class SalesSchemeGridHelper
         if (netGiven <= 0 || netGivenFree <= 0)
             return;
 
-        ClearPriorSchemeAmounts(line);
         var result = SalesSchemeApplicationService.ApplyNetScheme(line.Qty, line.Rate, netGiven, netGivenFree, isClaim);
         if (!result.Success)
         {
@@ -488,6 +489,7 @@ public static class SalesSchemeGridHelper
             return;
         }
 
+        ClearPriorSchemeAmounts(line);
         if (isClaim && owner != null)
             WarnClaim(owner);
 
