@@ -21,6 +21,7 @@ public partial class TransactionEngine : ITransactionEngine
         Dictionary<int, decimal> challanConversionMap = items
             .Where(i => i.SourceItemId.HasValue
                         && !i.IsReturnLine
+                        && i.Qty > 0
                         && !string.IsNullOrWhiteSpace(i.SourceChallanNo))
             .GroupBy(i => i.SourceItemId!.Value)
             .ToDictionary(g => g.Key, g => g.Sum(i => i.Qty));
@@ -32,11 +33,12 @@ public partial class TransactionEngine : ITransactionEngine
         }
 
         // Sales lines with a source item but no challan number came straight from an order or a
-        // quotation, so both are reversed for them, keyed by source document and item. Unlike the
-        // build maps, this filter keeps zero or negative quantities.
+        // quotation, so both are reversed for them, keyed by source document and item. As in the
+        // build maps, only positive quantities count.
         Dictionary<(int, int), decimal> salesOrderQty = items
             .Where(i => i.SourceItemId.HasValue
                         && !i.IsReturnLine
+                        && i.Qty > 0
                         && string.IsNullOrWhiteSpace(i.SourceChallanNo))
             .GroupBy(i => (i.SourceDocumentId ?? 0, i.SourceItemId!.Value))
             .ToDictionary(g => g.Key, g => g.Sum(i => i.Qty));
@@ -64,10 +66,10 @@ public partial class TransactionEngine : ITransactionEngine
     private async Task ReversePurchaseInvoiceChallanLinksAsync(
         IReadOnlyList<PurchaseInvoiceItem> items)
     {
-        // Purchase lines carry no return-line flag, so every sourced line with a challan number is
-        // treated as a challan conversion, whatever its quantity.
+        // Purchase lines carry no return-line flag, so every sourced line with a challan number and,
+        // as in the forward map, a positive quantity is treated as a challan conversion.
         Dictionary<int, decimal> challanConversionMap = items
-            .Where(i => i.SourceItemId.HasValue && !string.IsNullOrWhiteSpace(i.SourceChallanNo))
+            .Where(i => i.SourceItemId.HasValue && i.Qty > 0 && !string.IsNullOrWhiteSpace(i.SourceChallanNo))
             .GroupBy(i => i.SourceItemId!.Value)
             .ToDictionary(g => g.Key, g => g.Sum(i => i.Qty));
 
@@ -158,8 +160,7 @@ public partial class TransactionEngine : ITransactionEngine
     private static Dictionary<int, decimal> BuildSalesChallanConversionMap(
         IReadOnlyList<SalesInvoiceItemDto> items)
     {
-        // Forward counterpart of the sales challan reversal, but it also requires a positive
-        // quantity, which the reversal filter does not.
+        // Forward counterpart of the sales challan reversal; both require a positive quantity.
         return items
             .Where(i => i.SourceItemId.HasValue
                         && !i.IsReturnLine

@@ -116,7 +116,8 @@ public sealed class SalesPurchaseEntryJobsTests
     }
 
     // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
-    // converted into a sales invoice: customer debited, stock not taken twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
+    // converted into a sales invoice: customer debited, stock not taken twice, challan converted; a bill with a
+    // minus line of the challan deleted: the challan open again), SalesQuotation (edit; converted into a sales order), SalesOrder
     // (converted into a sales invoice: stock out, customer debited, order fulfilled; an edit of that invoice naming a batch
     // that does not exist is refused, and the stock and the order stay).
     [Fact]
@@ -178,6 +179,20 @@ public sealed class SalesPurchaseEntryJobsTests
         await using var year = Year();
         Assert.Equal(ChallanStatus.Converted, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id)).Status);
         Assert.Equal(OrderStatus.FullyFulfilled, (await year.SalesOrders.AsNoTracking().SingleAsync(o => o.Id == order.Id)).Status);
+
+        // A challan billed with a second, minus line of the same challan item: deleting the bill
+        // gives the challan back all that the bill converted.
+        var minusChallan = await _engine.SaveSalesChallan(new SalesChallanDto { ChallanDate = Today, PartyId = customer,
+            Items = [new SalesChallanItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = Today.AddYears(2), Qty = 2, Rate = 80, GSTRate = 12 }] });
+        var minusDto = await conversion.ConvertChallansToSalesInvoice([minusChallan.Id]);
+        minusDto.DocumentSeriesId = SalesSeries();
+        var billed = minusDto.Items[0];
+        minusDto.Items.Add(new SalesInvoiceItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = billed.ExpiryDate, Qty = -1, Rate = 80, GSTRate = 12,
+            SourceItemId = billed.SourceItemId, SourceDocumentId = billed.SourceDocumentId, SourceChallanNo = billed.SourceChallanNo });
+        await _engine.DeleteSalesInvoice((await _engine.SaveSalesInvoice(minusDto)).Id);
+        var minusLine = await year.SalesChallanItems.AsNoTracking().SingleAsync(i => i.SalesChallanId == minusChallan.Id);
+        Assert.Equal((0m, 2m), (minusLine.ConvertedQty, minusLine.PendingQty));
+        Assert.Equal(ChallanStatus.Open, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == minusChallan.Id)).Status);
     }
 
     // Jobs: SalesQuotation converted into a sales invoice: a line quoted in cases of 10 is billed in
