@@ -246,6 +246,9 @@ public partial class TransactionEngine : ITransactionEngine
             SalesmanId = dto.SalesmanId,
             DocumentSeriesId = dto.DocumentSeriesId,
             Transport = dto.Transport,
+            DispatchThrough = dto.DispatchThrough,
+            BillType = dto.BillType,
+            DueDate = dto.DueDate,
             Remarks = dto.Remarks,
             ShipToPartyId = dto.ShipToPartyId,
             ShipToName = NormalizeOptional(dto.ShipToName),
@@ -379,6 +382,9 @@ public partial class TransactionEngine : ITransactionEngine
         target.SalesmanId = source.SalesmanId;
         target.DocumentSeriesId = source.DocumentSeriesId;
         target.Transport = source.Transport;
+        target.DispatchThrough = source.DispatchThrough;
+        target.BillType = source.BillType;
+        target.DueDate = source.DueDate;
         target.Remarks = source.Remarks;
         target.ShipToPartyId = source.ShipToPartyId;
         target.ShipToName = source.ShipToName;

@@ -293,6 +293,8 @@ namespace ObtaVex.Services
                 SalesmanId = dto.SalesmanId,
                 DocumentSeriesId = dto.DocumentSeriesId,
                 Transport = dto.Transport,
+                DispatchThrough = dto.DispatchThrough,
+                DueDate = dto.DueDate,
                 Remarks = dto.Remarks,
                 OrderSource = dto.OrderSource,
                 NeedsReview = dto.NeedsReview,
@@ -304,7 +306,7 @@ namespace ObtaVex.Services
                 FinancialYearId = financialYearId,
                 IsInterState = isInterState,
                 Status = OrderStatus.Open,
-                BillType = BillType.Credit,
+                BillType = dto.BillType,
                 Items = new List<SalesOrderItem>()
             };
 
@@ -392,6 +394,8 @@ namespace ObtaVex.Services
             target.SalesmanId = source.SalesmanId;
             target.DocumentSeriesId = source.DocumentSeriesId;
             target.Transport = source.Transport;
+            target.DispatchThrough = source.DispatchThrough;
+            target.DueDate = source.DueDate;
             target.Remarks = source.Remarks;
             // A blank source on the edit keeps the stored source, so the review policy still sees
             // how the order first came in.

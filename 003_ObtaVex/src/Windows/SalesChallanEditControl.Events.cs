@@ -2718,6 +2718,7 @@ namespace ObtaVex.Windows
             var products = master.Products.AsNoTracking()
                 .Where(p => productIds.Contains(p.Id))
                 .ToDictionary(p => p.Id);
+            ObtaVex.Services.DateEntryService.TryParseOptional(DueDateText.Text, out var dueDate, out _);
 
             return new SalesChallanDto
             {
@@ -2726,6 +2727,9 @@ namespace ObtaVex.Windows
                 SalesmanId = SalesmanCombo.SelectedValue as int?,
                 DocumentSeriesId = SeriesCombo.SelectedValue as int?,
                 Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),
+                DispatchThrough = string.IsNullOrWhiteSpace(DispatchThroughCombo.Text) ? null : DispatchThroughCombo.Text.Trim(),
+                BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.Credit,
+                DueDate = dueDate,
                 Remarks = string.IsNullOrWhiteSpace(RemarksText.Text) ? null : RemarksText.Text.Trim(),
                 ShipToPartyId = _shipToHost?.ResolvePartyId(partyId),
                 ShipToName = _shipToHost?.ResolveName(),

@@ -2755,6 +2755,7 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
         using var ctx = Master();
         var productIds = validItems.Select(i => i.ProductId).Distinct().ToList();
         var products = ctx.Products.AsNoTracking().Where(p => productIds.Contains(p.Id)).ToDictionary(p => p.Id);
+        DateEntryService.TryParseOptional(DueDateText.Text, out var dueDate, out _);
         return new SalesOrderDto
         {
             OrderDate = orderDate,
@@ -2762,6 +2763,9 @@ public partial class SalesOrderEditControl : UserControl, ITransactionEntryDraft
             SalesmanId = SalesmanCombo.SelectedValue as int?,
             DocumentSeriesId = SeriesCombo.SelectedValue as int?,
             Transport = string.IsNullOrWhiteSpace(TransportCombo.Text) ? null : TransportCombo.Text.Trim(),
+            DispatchThrough = string.IsNullOrWhiteSpace(DispatchThroughCombo.Text) ? null : DispatchThroughCombo.Text.Trim(),
+            BillType = BillTypeCombo.SelectedItem is BillType bt ? bt : BillType.Credit,
+            DueDate = dueDate,
             Remarks = string.IsNullOrWhiteSpace(RemarksText.Text) ? null : RemarksText.Text.Trim(),
             OrderSource = _fromAiTextDraft ? "AI-Text" : null,
             NeedsReview = _fromAiTextDraft,

@@ -115,9 +115,10 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
     }
 
-    // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
+    // Jobs: SalesChallan (edit, keeping its bill type and dispatch; an edit naming a batch that does not exist is refused and the stock stays;
     // converted into a sales invoice: customer debited, stock not taken twice, challan converted; a bill with a
-    // minus line of the challan deleted: the challan open again), SalesQuotation (edit; converted into a sales order), SalesOrder
+    // minus line of the challan deleted: the challan open again), SalesQuotation (edit, keeping its bill type, due date and dispatch;
+    // converted into a sales order), SalesOrder
     // (converted into a sales invoice: stock out, customer debited, order fulfilled; an edit of that invoice naming a batch
     // that does not exist is refused, and the stock and the order stay).
     [Fact]
@@ -130,7 +131,7 @@ public sealed class SalesPurchaseEntryJobsTests
 
         var challanDto = new SalesChallanDto
         {
-            ChallanDate = Today, PartyId = customer,
+            ChallanDate = Today, PartyId = customer, BillType = BillType.Cash, DispatchThrough = "Courier",
             Items = [new SalesChallanItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = Today.AddYears(2), Qty = 4, Rate = 80, GSTRate = 12 }],
         };
         var challan = await _engine.SaveSalesChallan(challanDto);
@@ -138,6 +139,11 @@ public sealed class SalesPurchaseEntryJobsTests
         challanDto.Items[0].Qty = 5;
         await _engine.UpdateSalesChallan(challanDto);
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
+        await using (var challanYear = Year())
+        {
+            var savedChallan = await challanYear.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id);
+            Assert.Equal((BillType.Cash, "Courier"), (savedChallan.BillType, savedChallan.DispatchThrough));
+        }
         challanDto.Items[0].BatchNo = "CV9";
         await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSalesChallan(challanDto));
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);

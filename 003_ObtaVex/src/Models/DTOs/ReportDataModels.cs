@@ -7,7 +7,10 @@ namespace ObtaVex.Models.DTOs;
 /// </summary>
 public class SalesOrderDto
 {
+    public BillType BillType { get; set; } = BillType.Credit;
+    public string? DispatchThrough { get; set; }
     public int? DocumentSeriesId { get; set; }
+    public DateTime? DueDate { get; set; }
     public int? Id { get; set; }
     public List<SalesOrderItemDto> Items { get; set; } = new();
     public bool NeedsReview { get; set; }

@@ -19,6 +19,9 @@ public class SalesChallanDto
     public int? SalesmanId { get; set; }
     public int? DocumentSeriesId { get; set; }
     public string Transport { get; set; }
+    public string DispatchThrough { get; set; }
+    public BillType BillType { get; set; } = BillType.Credit;
+    public DateTime? DueDate { get; set; }
     public string Remarks { get; set; }
     public int? ShipToPartyId { get; set; }
     public string ShipToName { get; set; }
