@@ -115,8 +115,10 @@ public sealed class SalesPurchaseEntryJobsTests
         Assert.Empty(await PostingsAsync(invoice.InvoiceNo));
     }
 
-    // Jobs: SalesChallan (edit; an edit naming a batch that does not exist is refused and the stock stays;
-    // converted into a sales invoice: customer debited, stock not taken twice, challan converted), SalesQuotation (edit; converted into a sales order), SalesOrder
+    // Jobs: SalesChallan (edit, keeping its bill type and dispatch; an edit naming a batch that does not exist is refused and the stock stays;
+    // converted into a sales invoice: customer debited, stock not taken twice, challan converted; a bill with a
+    // minus line of the challan deleted: the challan open again), SalesQuotation (edit, keeping its bill type, due date and dispatch;
+    // converted into a sales order), SalesOrder
     // (converted into a sales invoice: stock out, customer debited, order fulfilled; an edit of that invoice naming a batch
     // that does not exist is refused, and the stock and the order stay).
     [Fact]
@@ -129,7 +131,7 @@ public sealed class SalesPurchaseEntryJobsTests
 
         var challanDto = new SalesChallanDto
         {
-            ChallanDate = Today, PartyId = customer,
+            ChallanDate = Today, PartyId = customer, BillType = BillType.Cash, DispatchThrough = "Courier",
             Items = [new SalesChallanItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = Today.AddYears(2), Qty = 4, Rate = 80, GSTRate = 12 }],
         };
         var challan = await _engine.SaveSalesChallan(challanDto);
@@ -137,6 +139,11 @@ public sealed class SalesPurchaseEntryJobsTests
         challanDto.Items[0].Qty = 5;
         await _engine.UpdateSalesChallan(challanDto);
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
+        await using (var challanYear = Year())
+        {
+            var savedChallan = await challanYear.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id);
+            Assert.Equal((BillType.Cash, "Courier"), (savedChallan.BillType, savedChallan.DispatchThrough));
+        }
         challanDto.Items[0].BatchNo = "CV9";
         await Assert.ThrowsAsync<InvalidOperationException>(() => _engine.UpdateSalesChallan(challanDto));
         Assert.Equal(15m, (await BatchAsync(product, "CV1")).ClosingQty);
@@ -149,13 +156,19 @@ public sealed class SalesPurchaseEntryJobsTests
 
         var quotationDto = new SalesQuotationDto
         {
-            QuotationDate = Today, PartyId = customer,
+            QuotationDate = Today, PartyId = customer, BillType = BillType.Cash, DueDate = Today.AddDays(15), DispatchThrough = "Courier",
             Items = [new SalesQuotationItemDto { ProductId = product, BatchNo = "CV1", Qty = 2, Rate = 80, GSTRate = 12 }],
         };
         var quotation = await _engine.SaveSalesQuotation(quotationDto);
         quotationDto.Id = quotation.Id;
         quotationDto.Items[0].Qty = 3;
+        quotationDto.DispatchThrough = "By road";
         await _engine.UpdateSalesQuotation(quotationDto);
+        await using (var quotationYear = Year())
+        {
+            var savedQuotation = await quotationYear.SalesQuotations.AsNoTracking().SingleAsync(q => q.Id == quotation.Id);
+            Assert.Equal((BillType.Cash, (DateTime?)Today.AddDays(15), "By road"), (savedQuotation.BillType, savedQuotation.DueDate, savedQuotation.DispatchThrough));
+        }
         var order = await _engine.SaveSalesOrder(await conversion.ConvertQuotationsToSalesOrder([quotation.Id]));
         Assert.Equal(3m, Assert.Single(order.Items).Qty);
         var invoiceDto = await conversion.ConvertOrdersToSalesInvoice([order.Id]);
@@ -172,6 +185,20 @@ public sealed class SalesPurchaseEntryJobsTests
         await using var year = Year();
         Assert.Equal(ChallanStatus.Converted, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == challan.Id)).Status);
         Assert.Equal(OrderStatus.FullyFulfilled, (await year.SalesOrders.AsNoTracking().SingleAsync(o => o.Id == order.Id)).Status);
+
+        // A challan billed with a second, minus line of the same challan item: deleting the bill
+        // gives the challan back all that the bill converted.
+        var minusChallan = await _engine.SaveSalesChallan(new SalesChallanDto { ChallanDate = Today, PartyId = customer,
+            Items = [new SalesChallanItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = Today.AddYears(2), Qty = 2, Rate = 80, GSTRate = 12 }] });
+        var minusDto = await conversion.ConvertChallansToSalesInvoice([minusChallan.Id]);
+        minusDto.DocumentSeriesId = SalesSeries();
+        var billed = minusDto.Items[0];
+        minusDto.Items.Add(new SalesInvoiceItemDto { ProductId = product, BatchNo = "CV1", ExpiryDate = billed.ExpiryDate, Qty = -1, Rate = 80, GSTRate = 12,
+            SourceItemId = billed.SourceItemId, SourceDocumentId = billed.SourceDocumentId, SourceChallanNo = billed.SourceChallanNo });
+        await _engine.DeleteSalesInvoice((await _engine.SaveSalesInvoice(minusDto)).Id);
+        var minusLine = await year.SalesChallanItems.AsNoTracking().SingleAsync(i => i.SalesChallanId == minusChallan.Id);
+        Assert.Equal((0m, 2m), (minusLine.ConvertedQty, minusLine.PendingQty));
+        Assert.Equal(ChallanStatus.Open, (await year.SalesChallans.AsNoTracking().SingleAsync(c => c.Id == minusChallan.Id)).Status);
     }
 
     // Jobs: SalesQuotation converted into a sales invoice: a line quoted in cases of 10 is billed in
