@@ -2822,10 +2822,7 @@ namespace ObtaVex.Windows
             if (!string.IsNullOrWhiteSpace(ValidUntilDateText.Text)
                 && DateEntryService.TryParse(ValidUntilDateText.Text, out var vu, out _))
                 validUntil = vu.Date;
-            DateTime? dueDate = null;
-            if (!string.IsNullOrWhiteSpace(DueDateText.Text)
-                && DateEntryService.TryParse(DueDateText.Text, out var due, out _))
-                dueDate = due.Date;
+            DateEntryService.TryParseOptional(DueDateText.Text, out var dueDate, out _);
 
             return new SalesQuotationDto
             {
